@@ -1,0 +1,19 @@
+namespace RallaRen.LayoutEngine
+{
+    public enum TabStopType
+    {
+        Left,
+        Center,
+        Right,
+    }
+
+    public enum TabPattern
+    {
+        None,
+        Dot,
+        Hyphen,
+        Underscore,
+        Heavy,
+        MiddleDot,
+    }
+}

@@ -1,0 +1,75 @@
+using System.Collections.Generic;
+using System.Drawing;
+
+namespace RallaRen
+{
+     /// <summary>
+     /// Splits packed gradient stops into colors and pixel positions.
+     /// </summary>
+     public class ShadeColor
+    {
+        private List<Point> m_positions = new List<Point>();
+        private List<RGBColor> m_colors = new List<RGBColor>();
+
+        /// <summary>
+        /// This function builds shadecolor class
+        /// </summary>
+        /// <param name="values">shade colors cub and pos</param>
+        /// <param name="elemSize">elemSize</param>
+        public ShadeColor(long[] values, ushort elemSize)
+        {
+            // An odd-length or null array yields empty lists.
+            if (values != null && values.Length % 2 == 0)
+            {
+                // Each value packs a color in its low half and a point in the high half. Elements
+                // under 8 bytes use 16-bit halves with 8-bit coordinates.
+                long mask1 = uint.MaxValue;
+                int mask2 = 0xFFFF;
+                int shift1 = 32;
+                int shift2 = 16;
+                if (elemSize < 8)
+                {
+                    mask1 = (long)ushort.MaxValue;
+                    mask2 = 0xFF;
+                    shift1 = 16;
+                    shift2 = 8;
+                }
+                for (int index = 0; index < values.Length; index++)
+                {
+                    long val = (long)values[index];
+                    uint fillColor = (uint)0;
+                    fillColor = (uint)(val & mask1);
+                    m_colors.Add(new RGBColor(fillColor));
+                    {
+                        // Example with 8-byte elements: a high half of 0x00020001 gives x = 1 and
+                        // y = 2 in EMU before scaling.
+                        int pointVal = (int)((val >> shift1) & mask1);
+                        int x = pointVal & mask2;
+                        int y = (pointVal >> shift2) & mask2;
+                        // Integer division truncates, so sub-pixel positions collapse to whole
+                        // pixels.
+                        x /= OfficeBinaryUtil.EmuToPx;
+                        y /= OfficeBinaryUtil.EmuToPx;
+                        m_positions.Add(new Point(x, y));
+                    }
+                }
+            }
+        }
+
+        public List<Point> Positions
+        {
+            get
+            {
+                return m_positions;
+            }
+        }
+
+        public List<RGBColor> Colors
+        {
+            get
+            {
+                return m_colors;
+            }
+        }
+    }
+}

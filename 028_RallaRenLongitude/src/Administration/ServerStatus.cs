@@ -1,0 +1,12 @@
+namespace RallaRen.Longitude.Administration
+{
+    /// <summary>
+    /// The server's current activity state.
+    /// </summary>
+    public enum ServerStatus
+    {
+        Idle,
+        Importing,
+        Stopped
+    }
+}

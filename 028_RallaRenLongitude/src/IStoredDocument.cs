@@ -1,0 +1,10 @@
+namespace RallaRen.Longitude
+{
+    /// <summary>
+    /// A document stored with its URL.
+    /// </summary>
+    public interface IStoredDocument
+    {
+        string DocumentUrl { get; set; }
+    }
+}

@@ -1,0 +1,7 @@
+namespace RallaRen.Longitude.RallaRen.Longitude.Administration.ReportGenerator
+{
+    /// <summary>
+    /// Raised to report progress while a report is generated.
+    /// </summary>
+    public delegate void ReportProgressEventHandler(object sender, ReportProgressEventArgs e);
+}

@@ -1,0 +1,12 @@
+using RallaRen.Data;
+
+namespace RallaRen.Longitude.RallaRen.Longitude.Import
+{
+    /// <summary>
+    /// Lists the pending files in a folder.
+    /// </summary>
+    public interface IPendingFilesProvider
+    {
+        string[] LoadPendingFiles(string folderPath);
+    }
+}

@@ -1,0 +1,7 @@
+namespace RallaRen.Longitude.PreviewChecker.BLL.DataProviders
+{
+    public interface ILogProvider
+    {
+        string[] GetLogFiles();
+    }
+}

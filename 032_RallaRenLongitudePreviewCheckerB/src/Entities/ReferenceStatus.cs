@@ -1,0 +1,9 @@
+namespace RallaRen.Longitude.PreviewChecker.BLL.Entities
+{
+    public enum ReferenceStatus
+    {
+        Success,
+        Info,
+        Error
+    }
+}

@@ -1,0 +1,8 @@
+namespace RallaRen.Longitude.WebAdmin.Mvc.Infrastructure
+{
+    public interface IBusinessTransaction
+    {
+        void Start();
+        void Rollback();
+    }
+}

@@ -1,0 +1,11 @@
+using System;
+
+namespace RallaRen.LongitudePreviewServices.Search.Stemming
+{
+    public class StemmerDoesNotExistException : Exception
+    {
+        public StemmerDoesNotExistException(string errorMessage) : base(errorMessage)
+        {
+        }
+    }
+}

@@ -1,0 +1,8 @@
+namespace SmartPreviewService.Fetchers.Authentication
+{
+    public class OAuthTokenPair
+    {
+        public string AccessToken;
+        public string RefreshToken;
+    }
+}

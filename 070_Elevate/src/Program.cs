@@ -1,0 +1,54 @@
+using System;
+using System.Diagnostics;
+using System.Windows.Forms;
+
+namespace Elevate
+{
+    internal class Program
+    {
+        private const int ReturnCodeSuccess = 0;
+        private const int ReturnCodeInvalidArgument = 1;
+        private const int ReturnCodeFailedToStart = 2;
+
+        [STAThread]
+        private static int Main(string[] args)
+        {
+            if (args.Length == 0)
+            {
+                MessageBox.Show("Argument missing: shell command to execute", "Application error");
+                return ReturnCodeInvalidArgument;
+            }
+
+            var command = args[0];
+            var commandArgs = string.Empty;
+
+            for (var i = 1; i < args.Length; i++)
+            {
+                // Joins each argument with a trailing space and no quoting, so "a b" arrives as
+                // two words and the string ends with a space; e.g. args x, y give "x y ".
+                commandArgs += args[i] + " ";
+            }
+
+            try
+            {
+                var process = new ProcessStartInfo
+                {
+                    UseShellExecute = true,
+                    FileName = command,
+                    Arguments = commandArgs
+                };
+
+                Process.Start(process);
+
+                // Success means only that the start call returned; the child's exit code is never
+                // awaited.
+                return ReturnCodeSuccess;
+            }
+            catch (Exception e)
+            {
+                MessageBox.Show(string.Format("Failed to execute command [{0}]. Error: {1}", command, e.Message), "Application error");
+                return ReturnCodeFailedToStart;
+            }
+        }
+    }
+}

@@ -1,0 +1,7 @@
+namespace RallaRen.DocumentAssembly.Engine.Objects
+{
+    class PathObject : BaseObject
+    {
+        //Empty class for now.
+    }
+}

@@ -1,0 +1,7 @@
+namespace RallaRen.DocumentAssembly.Engine.Objects
+{
+    class SubPathObject : BaseObject
+    {
+        //Empty class for now.
+    }
+}

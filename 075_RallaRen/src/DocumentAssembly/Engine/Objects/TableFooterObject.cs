@@ -1,0 +1,7 @@
+namespace RallaRen.DocumentAssembly.Engine.Objects
+{
+    class TableFooterObject : TableComponent
+    {
+        //Empty class for now.
+    }
+}

@@ -1,0 +1,102 @@
+using DocumentFormat.OpenXml;
+using System;
+
+namespace RallaRen.DocumentAssembly.Engine.Objects
+{
+    /// <summary>
+    /// Row that inserts continuation clones for cells spanning down from earlier rows, so each row
+    /// covers the full grid.
+    /// </summary>
+    class TableRowObject : BaseObject
+    {
+        /// <summary>
+        /// Next grid column to fill in this row; 0 means no cell was added.
+        /// </summary>
+        private int m_cellIdx;
+
+        /// <summary>
+        /// Needs both TableComponent and TableObject ancestors, so the row must be attached before
+        /// cells are added.
+        /// </summary>
+        public override void AddChildren(BaseObject child)
+        {
+            CellSpanGroup multiCell = GetAncestor<TableComponent>().MultiCell;
+
+            int nextIdx = multiCell.NextFreeColIdx(m_cellIdx);
+
+            int colCount = GetAncestor<TableObject>().NoOfColumns;
+            int temp1 = m_cellIdx;
+            // Fills each span-held column in front of the new cell with a clone, and counts down
+            // the span's remaining rows.
+            while (temp1 < nextIdx)
+            {
+                TableCellObject c = multiCell.GetSpanCell(temp1).SpanClone();
+                c.Parent = this;
+                m_children.Add(c);
+                var prevIdx = temp1;
+                if (multiCell.GetSpanCell(temp1).Attributes.ContainsKey("columnspan"))
+                {
+                    temp1 += Convert.ToInt32(multiCell.GetSpanCell(temp1).Attributes["columnspan"]);
+                }
+                else
+                {
+                    temp1 += 1;
+                }
+                multiCell.DecreaseSpan(prevIdx);
+            }
+
+            m_cellIdx = nextIdx;
+
+            if (child.Attributes.ContainsKey("rowspan"))
+            {
+                // The span is registered with rowspan-1, the rows left after this one. A rowspan
+                // of 1 registers 0, which DecreaseSpan then takes to -1 and never removes.
+                multiCell.AddSpanCell(m_cellIdx, Convert.ToInt32(child.Attributes["rowspan"]) - 1, (TableCellObject)child);
+            }
+
+            child.Parent = this;
+            m_children.Add(child);
+            m_cellIdx += (child.Attributes.ContainsKey("columnspan")) ? Convert.ToInt32(child.Attributes["columnspan"]) : 1;
+
+            // If the rest of the row is only span-held columns, their clones are appended now,
+            // because no later cell would trigger them.
+            if (multiCell.OnlySpanCells(m_cellIdx, colCount))
+            {
+                int temp = m_cellIdx;
+                while (temp <= multiCell.ColSpanMax)
+                {
+                    TableCellObject c = multiCell.GetSpanCell(temp).SpanClone();
+                    c.Parent = this;
+                    m_children.Add(c);
+                    var prevIdx = temp;
+                    if (multiCell.GetSpanCell(temp).Attributes.ContainsKey("columnspan"))
+                    {
+                        temp += Convert.ToInt32(multiCell.GetSpanCell(temp).Attributes["columnspan"]);
+                    }
+                    else
+                    {
+                        temp += 1;
+                    }
+                    multiCell.DecreaseSpan(prevIdx);
+                }
+            }
+        }
+
+        public override void Write(DocumentExportContext ctx, OpenXmlElement elem)
+        {
+            // Rows with no cells are left out of DocX and PptX output.
+            if (m_cellIdx == 0)
+            {
+                if (ctx is DocXExport || ctx is PptXExport)
+                    return;
+            }
+
+            OpenXmlElement row = ctx.Write(this, elem);
+            foreach (BaseObject child in Children)
+            {
+                child.Write(ctx, row);
+            }
+            ctx.EndTableRow(row);
+        }
+    }
+}

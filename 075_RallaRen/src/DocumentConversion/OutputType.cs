@@ -1,0 +1,12 @@
+namespace RallaRen.DocumentConversion
+{
+    /// <summary>
+    /// Output format kinds.
+    /// </summary>
+    public enum OutputType
+    {
+        DocX,
+        PptX,
+        Other
+    }
+}
