@@ -3,6 +3,7 @@ using System.Drawing;
 using System.Drawing.Drawing2D;
 using System.Drawing.Imaging;
 using RallaRen.DocumentConversion;
+using InterpolationMode = System.Drawing.Drawing2D.InterpolationMode;
 
 namespace RallaRen
 {

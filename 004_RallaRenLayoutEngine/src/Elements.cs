@@ -4,6 +4,7 @@ using System.Collections.Generic;
 using System.Xml;
 using System.Windows.Forms;
 using RallaRen.DocumentConversion;
+using InMemoryOutput = RallaRen.DocumentConversion.InMemoryOutput;
 using System.Linq;
 
 namespace RallaRen.LayoutEngine

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Drawing;
+using Font = System.Drawing.Font;
 using System.IO;
 using System.Linq;
 using System.Xml;
@@ -729,7 +730,7 @@ namespace RallaRen.LayoutEngine
             LayoutFont layoutFont = _currentLayoutFont;
             // Text with a non-normal vertical alignment is measured with a font scaled to 60
             // percent, while the parts keep the full font.
-            if (obj.VerticalAlignment != TextVerticalAlignment.Normal)
+            if (obj.VerticalAlignment != Text.VerticalAlignmentValue.Baseline)
                 layoutFont = new LayoutFont(this._currentLayoutFont.Font, this._currentLayoutFont.ScaleX * 0.6f, this._currentLayoutFont.LetterSpacing * 0.6f);
 
             List<InlineLayoutPart> newParts = new List<InlineLayoutPart>();

@@ -44,8 +44,8 @@ namespace RallaRen.LayoutEngine
 					m_fontFamily = replacement.Replacement;
 					m_scaleX = replacement.ScaleX;
 					m_sizeAdjust = replacement.SizeAdjust;
-					m_isBold = m_isBold || replacement.Weight == FontWeight.Bold;
-					m_isItalic = m_isItalic || replacement.Style == FontStyle.Italic;
+					m_isBold = m_isBold || replacement.Weight == FontWeight.bold;
+					m_isItalic = m_isItalic || replacement.Style == FontStyle.italic;
 				}
 				else
 					SetDefaultFont();

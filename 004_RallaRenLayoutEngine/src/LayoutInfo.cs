@@ -5,7 +5,6 @@ using System.Windows.Forms;
 using System.Drawing.Text;
 
 using RallaRen.DocumentConversion;
-using RallaRen.XCEL;
 using Font = System.Drawing.Font;
 
 namespace RallaRen.LayoutEngine

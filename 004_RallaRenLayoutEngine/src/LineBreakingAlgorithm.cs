@@ -1,7 +1,6 @@
 using System;
 using System.Drawing;
 using System.Text;
-using RallaRen.XCEL;
 
 namespace RallaRen.LayoutEngine
 {

@@ -33,7 +33,7 @@ namespace RallaRen.LayoutEngine
             return string.Empty;
          }
 
-         TextLine text = algorithm.Next();
+         TextLayoutPart text = algorithm.Next();
 
          return text.Text;
       }

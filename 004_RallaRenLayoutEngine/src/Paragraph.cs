@@ -4,7 +4,6 @@ using System.Linq;
 using RallaRen.DocumentConversion;
 using RallaRen.PreviewGeneration.Common;
 using RallaRen.PreviewGen.Common;
-using RallaRen.DocumentConversion.ExceptionManagement;
 
 namespace RallaRen.LayoutEngine
 {

@@ -70,7 +70,7 @@ namespace RallaRen
                 // returning empty PNG bytes.
                 if (decodedImage == null)
                 {
-                    throw new CorruptedDataException("JBig2 image data");
+                    throw new CorruptedDataException("JBig2 image data", null);
                 }
                 using (System.IO.MemoryStream outputMemoryStream = new System.IO.MemoryStream())
                 {

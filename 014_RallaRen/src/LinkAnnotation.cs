@@ -52,12 +52,12 @@ namespace RallaRen
 
                 // This check runs even when A was neither a dictionary nor a reference, so a link
                 // without A falls to the else branch and its Dest is read as a GoTo.
-                if ( (m_A != null) && (m_A.ObjType == ObjectType.Dictionary))
+                if ( (m_A != null) && (m_A.ObjType == PDFObject.ObjectType.Dictionary))
                 {
                     //if the A key is present and its or a name we process it further and square off the Dest if any i.e. Dest will not be processed.
                     PDFObject actionType = m_A.GetValue("S");
 
-                    if (actionType != null && actionType.ObjType == ObjectType.Name)
+                    if (actionType != null && actionType.ObjType == PDFObject.ObjectType.Name)
                     {
                         string actionName = ((NameObject)actionType).Val;
                         // Action types other than GoTo, GoToR and URI leave m_actionObject null,

@@ -62,7 +62,7 @@ namespace RallaRen
             // The same key gives back the same resource id, so a link repeated across pages shares
             // one resource. Each page records the id at most once.
             int resourceKey = resourcesHandler.GetOrCreateResourceKey(key.ToString());
-            document.AddNewResource(resourceKey.ToString(), ResourceType.ImageResource, HYPERLINK_RESOURCE, attributes);
+            document.AddNewResource(resourceKey.ToString(), ResourceType.Hyperlink, HYPERLINK_RESOURCE, attributes);
             if (!resourcesHandler.PageResourceIds[pageIndex].Contains(resourceKey))
             {
                 resourcesHandler.PageResourceIds_Add(pageIndex, resourceKey);
@@ -83,7 +83,7 @@ namespace RallaRen
             Dictionary<string, string> attributes = StringUtils.GetHyperlinkResourceAttributes(textUri, EXTERNAL_HYPERLINK, key);
 
             int resourceKey = resourcesHandler.GetOrCreateResourceKey(key.ToString());
-            document.AddNewResource(resourceKey.ToString(), ResourceType.ImageResource, HYPERLINK_RESOURCE, attributes);
+            document.AddNewResource(resourceKey.ToString(), ResourceType.Hyperlink, HYPERLINK_RESOURCE, attributes);
             if (!resourcesHandler.PageResourceIds[pageIndex].Contains(resourceKey))
             {
                 resourcesHandler.PageResourceIds_Add(pageIndex, resourceKey);

@@ -1,8 +1,6 @@
 using System;
 using System.Text;
 using System.Collections.Generic;
-using GarbeTor.DocumentConversion.ExceptionManagement;
-using GarbeTor.ConversionInternals.LayoutEngine.ObjectModel;
 using RallaRen.Objects.PDFFunctions;
 
 namespace RallaRen

@@ -120,7 +120,7 @@ namespace RallaRen
 
             m_imageBytes = PDFDecompressor.DecompressObject(imageStream, imageStreamLength, doc, out m_imageEncoding, true);
             if (m_imageBytes == null)
-                throw new CorruptedDataException("Image stream");
+                throw new CorruptedDataException("Image stream", null);
 
             if (m_imageEncoding != PDFStreamEncoding.Jpeg2000Image)
             {

@@ -358,7 +358,7 @@ namespace RallaRen
             else
                 pen.WriteAttributeString("clip-path", "false");
 
-            if (m_clippingType == ClippingType.NonZeroWindingNumber)
+            if (m_clippingType == ClippingType.NonZeroWindingNumberRule)
                 pen.WriteAttributeString("intersection", "non-zero-winding-number-rule");
             else
                 pen.WriteAttributeString("intersection", "even-odd-rule");

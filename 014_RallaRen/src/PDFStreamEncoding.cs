@@ -11,6 +11,7 @@ namespace RallaRen
         /// The entire PDF Object's stream is a single byte array which contains raw data such as e.g. ASCIIEncoded text.
         /// </summary>
         RawData,
+        Undefined = RawData,
         /// <summary>
         /// The entire PDF Object's stream is a single byte array which contains a single Jpeg image.
         /// </summary>

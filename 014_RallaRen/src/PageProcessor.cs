@@ -1,9 +1,6 @@
 using RallaRen.DocumentConversion;
-using RallaRen.DocumentConversion.EngineParameters;
-using RallaRen.DocumentConversion.ExceptionManagement;
 using RallaRen.DocumentConversion.InMemoryOutput;
-using RallaRen.DocumentConversion.OCR;
-using RallaRen.PreviewGen.Common;
+using RallaRen.PreviewGeneration.Common;
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -124,8 +121,8 @@ namespace RallaRen
                 // Level 1 favours speed over size, on a scale from 1 (fastest) to 9 (slowest,
                 // smallest).
                 int compressionLevel        = 1;   // speed: 1 2 3 4 5 6 7 8 9 :taking the longest
-                ZipLib.Zip.Compression.Streams.DeflaterOutputStream deflaterStream = 
-                    new ZipLib.Zip.Compression.Streams.DeflaterOutputStream(compressedMs, new ZipLib.Zip.Compression.Deflater(compressionLevel));
+                ICSharpCode.SharpZipLib.Zip.Compression.Streams.DeflaterOutputStream deflaterStream = 
+                    new ICSharpCode.SharpZipLib.Zip.Compression.Streams.DeflaterOutputStream(compressedMs, new ICSharpCode.SharpZipLib.Zip.Compression.Deflater(compressionLevel));
                 XmlWriter writer = XmlWriter.Create(deflaterStream, settings);
                 stats = ProcessPage(document, resourceHandler, profile, writer, annotations, pageIndex);
                 // The XML writer has to be flushed into the deflater before Finish, or its

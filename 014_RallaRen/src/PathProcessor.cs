@@ -1,6 +1,4 @@
 using RallaRen.DocumentConversion;
-using RallaRen.DocumentConversion.EngineParameters;
-using RallaRen.DocumentConversion.ExceptionManagement;
 using RallaRen.DocumentConversion.InMemoryOutput;
 using System;
 using System.Collections.Generic;

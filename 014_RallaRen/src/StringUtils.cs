@@ -7,7 +7,7 @@ using System.Globalization;
 using System.Linq;
 using System.Text;
 using RallaRen.DocumentConversion;
-using RallaRen.PreviewGen.Common;
+using RallaRen.PreviewGeneration.Common;
 
 #endregion
 
@@ -32,7 +32,7 @@ namespace RallaRen
         ///   <value>true</value>
         ///   if check succeeds; otherwise, <value>false</value>.
         /// </returns>
-        public static bool WhiteSpace( char ch )
+        public static bool WhiteSpace( this char ch )
         {
             return WhiteSpace( (int)ch );
         }
@@ -59,7 +59,7 @@ namespace RallaRen
         ///   <value>true</value>
         ///   if check succeeds; otherwise, <value>false</value>.
         /// </returns>
-        public static bool Delimiter( char ch )
+        public static bool Delimiter( this char ch )
         {
             return Delimiter( (int)ch );
         }
@@ -100,7 +100,7 @@ namespace RallaRen
         ///   <value>true</value>
         ///   if check succeeds; otherwise, <value>false</value>.
         /// </returns>
-        public static bool HexaDigit( char ch )
+        public static bool HexaDigit( this char ch )
         {
             return HexaDigit( (int)ch );
         }
@@ -169,7 +169,7 @@ namespace RallaRen
         /// <returns>
         ///   Char conversion.
         /// </returns>
-        public static char ConvertToUTF8( char value )
+        public static char ConvertToUTF8( this char value )
         {
             // This assumes the char fits in one byte, because StringToBytes keeps only the low 8
             // bits of each char.
@@ -187,7 +187,7 @@ namespace RallaRen
         /// <returns>
         ///   The decimal equivalent.
         /// </returns>
-        public static int HexaToDec( string hexa )
+        public static int HexaToDec( this string hexa )
         {
             // This throws FormatException on non-hex input and OverflowException above 0x7FFFFFFF;
             // "1F" parses to 31.

@@ -64,7 +64,7 @@ namespace RallaRen
             }
             catch (Exception ex)
             {
-                throw new RallaRen.ExceptionManagement.UnexpectedErrorException("Rtf document processing ", ex);
+                throw new RallaRen.UnexpectedErrorException("Rtf document processing ", ex);
             }
             // The writer is created on outStm and is flushed at the end, but it is never disposed
             // here.

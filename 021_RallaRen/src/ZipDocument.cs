@@ -11,7 +11,7 @@ using Document = RallaRen.DocumentConversion.InMemoryOutput.Document;
 using System.Xml.Xsl;
 using System.Xml;
 using System.Xml.XPath;
-using ZipLib.Zip;
+using ICSharpCode.SharpZipLib.Zip;
 
 namespace RallaRen
 {

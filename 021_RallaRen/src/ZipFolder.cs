@@ -1,4 +1,4 @@
-using ZipLib.Zip;
+using ICSharpCode.SharpZipLib.Zip;
 using System.Collections.Generic;
 
 namespace RallaRen

@@ -7,7 +7,6 @@ using System.Drawing.Drawing2D;
 using System.Linq;
 using System.Xml.Serialization;
 using System.Collections.Generic;
-using RallaRen.PreviewGen.Logging;
 using RallaRen.PreviewGeneration.Common;
 using System.Text;
 

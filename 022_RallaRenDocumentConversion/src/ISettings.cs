@@ -146,7 +146,19 @@ namespace RallaRen.DocumentConversion
         /// <summary>
         /// Smaller page size images for lower performance and memory consumption
         /// </summary>
-        SmallerSize
+        SmallerSize,
+
+        /// <summary>
+        /// In a per-format section: take the global mode.
+        /// </summary>
+        Passthrough,
+
+        None,
+
+        // Names ImageUtil.GetOptimalLimit uses for the modes above.
+        Relative = Balanced,
+        Absolute = BetterQuality,
+        AlwaysScale = SmallerSize
     }
 
     [Serializable]
@@ -210,7 +222,32 @@ namespace RallaRen.DocumentConversion
         DontCare = 16,
         Visio = 17,
         OneNote = 18,
-        BoXml = 19
+        BoXml = 19,
+        MHT = 20,
+        Xml = 21,
+        Custom = 22,
+        OOXML = 23,
+        DocHtml = 24,
+        OtherDoOCR = 25,
+        SVG = 26,
+
+        // Other names the callers use for the formats above.
+        Pdf = PDF,
+        Rtf = RTF,
+        HTML = Html,
+        html = Html,
+        EML = Eml,
+        eml = Eml,
+        MSG = Msg,
+        PlainText = Txt,
+        ImageFormats = Image,
+        PNG = Image,
+        Boom = BOOM,
+        Docx = DocX,
+        XLSX = XlsX,
+        ppt = Ppt,
+        PPTDocument = Ppt,
+        PPTXDocument = PptX
     }
 
 

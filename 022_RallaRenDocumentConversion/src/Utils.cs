@@ -25,7 +25,11 @@ namespace RallaRen.DocumentConversion
             /// <summary>
             /// Removes the invalid input text
             /// </summary>
-            Remove
+            Remove,
+
+            // Other names the callers use for the options above.
+            FindAndReplaceOnly = ReplaceWithSpace,
+            FullSanitize = Remove
         };
 
         // array to store unsupported Xml chars

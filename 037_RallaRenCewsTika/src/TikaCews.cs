@@ -35,7 +35,7 @@ namespace RallaRen.Cews.Tika
 					{
 						new ContentProcessing.LogEntry
 						{
-							Level = ContentProcessing.LogLevel.Information,
+							Level = ContentProcessing.LogLevel.Info,
 							Message = "Raw data is null or empty."
 						}
 					};

@@ -1,6 +1,7 @@
 using System;
 using System.Net.Http;
 using System.Net.Http.Headers;
+using MimeTypes;
 
 namespace RallaRen.Cews.Tika
 {

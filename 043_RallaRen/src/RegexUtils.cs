@@ -1,7 +1,6 @@
 using System;
 using System.Globalization;
 using System.Text.RegularExpressions;
-using ExceptionManagement;
 
 /// <summary>
 /// Important class used for various Regular Expression Activities in the Application at both Client and Web Server Tiers

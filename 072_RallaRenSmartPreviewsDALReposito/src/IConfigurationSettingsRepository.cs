@@ -20,7 +20,7 @@ namespace RallaRen.SmartPreviews.DAL.Repositories
         /// Values are explicit, so storing the number keeps its meaning if members are reordered.
         /// </summary>
         SqlServer = 0,
-        AzureStorage = 1,
-        AmazonStorage = 2
+        Azure = 1,
+        Amazon = 2
     }
 }

@@ -26,9 +26,10 @@ namespace RallaRen.LayoutEngine.Fonts
                 foreach (FontFamily font in installedFontsCollection.Families)
                 {
                     string installedFontFamilyName = font.Name;
-                    // Two families that clean to the same key make Add throw inside the static
-                    // constructor, and the type then cannot be used.
-                    _installedFonts.Add(Clean(installedFontFamilyName), installedFontFamilyName);
+                    // The first of the families that clean to the same key is kept (GDI+ may list
+                    // a family once per style).
+                    if (!_installedFonts.ContainsKey(Clean(installedFontFamilyName)))
+                        _installedFonts.Add(Clean(installedFontFamilyName), installedFontFamilyName);
                 }
             }
 

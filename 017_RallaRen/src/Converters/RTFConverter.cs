@@ -1,7 +1,5 @@
 using System.IO;
 using RallaRen.DocumentConversion;
-using RallaRen.DocumentConversion.EngineParameters;
-using RallaRen.DocumentConversion.ExceptionManagement;
 using RallaRen.DocumentConversion.InMemoryOutput;
 using RallaRen.LayoutEngine;
 using Document = RallaRen.DocumentConversion.InMemoryOutput.Document;

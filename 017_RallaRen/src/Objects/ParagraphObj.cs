@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.IO;
 using RallaRen.DocumentConversion;
 using RallaRen.LayoutEngine;
-using RallaRen.LayoutEngine.FontMetrics;
 using RallaRen.PreviewGen.Common;
 using System.Xml;
 

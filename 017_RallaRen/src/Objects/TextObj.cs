@@ -150,8 +150,8 @@ namespace RallaRen.Objects
                     sizeAdjust = tempFont.SizeAdjust;
                     // A mapped font overrides the run's bold and italic with the mapping's own
                     // style.
-                    isItalic = tempFont.Style == FontStyle.Italic;
-                    isBold = tempFont.Weight == FontWeight.Bold;
+                    isItalic = tempFont.Style == FontStyle.italic;
+                    isBold = tempFont.Weight == FontWeight.bold;
 
                 }
                 else

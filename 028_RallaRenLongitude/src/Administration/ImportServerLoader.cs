@@ -1,7 +1,7 @@
 using System;
 using System.Collections.Generic;
 using RallaRen.Utils;
-using RallaRen.Longitude.RallaRen.Longitude.Administration;
+using RallaRen.Longitude.Administration;
 using Microsoft.Data.SqlClient;
 using System.Data;
 

@@ -1,6 +1,6 @@
 using System;
 using RallaRen.Utils;
-using RallaRen.Longitude.RallaRen.Longitude.Administration;
+using RallaRen.Longitude.Administration;
 
 namespace RallaRen.Longitude.Administration
 {

@@ -1,5 +1,5 @@
 using RallaRen.Utils;
-using RallaRen.Longitude.RallaRen.Longitude.Administration;
+using RallaRen.Longitude.Administration;
 using Microsoft.Win32;
 
 namespace RallaRen.Longitude.Administration

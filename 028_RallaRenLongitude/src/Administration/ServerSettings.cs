@@ -1,4 +1,3 @@
-using Longitude.Import;
 using System;
 using System.Collections;
 using System.Data;
@@ -10,7 +9,6 @@ using System.Xml.Serialization;
 using System.Reflection;
 using Microsoft.Win32;
 using System.Security;
-using RallaRen.RallaRen.Longitude.Common;
 using System.Text;
 using RallaRen.Library.DAL.Interface;
 

@@ -7,6 +7,7 @@ namespace RallaRen.Longitude.Administration
     {
         Idle,
         Importing,
-        Stopped
+        Stopped,
+        Running
     }
 }

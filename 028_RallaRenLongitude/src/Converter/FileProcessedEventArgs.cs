@@ -14,7 +14,7 @@ namespace RallaRen.Longitude.Converter
 		public bool IsTimeout { get; set; }
         public string ErrorMessage { get; set; }
         public ProcessedFileStatus Status { get; set; }
-		public global::RallaRen.Longitude.RallaRen.Longitude.Import.ConversionResult DocumentConversionResult { get; set; }		
+		public global::RallaRen.Longitude.Import.ConversionResult DocumentConversionResult { get; set; }		
         public bool ProcessedOnline { get; set; }
 	}
 }

@@ -8,7 +8,7 @@ namespace RallaRen.Longitude.Import
 
     using Longitude.Search.Schema;
 
-    public class FileDocumentFactory : global::RallaRen.Longitude.RallaRen.Longitude.Import.BaseFileDocumentFactory
+    public class FileDocumentFactory : global::RallaRen.Longitude.Import.BaseFileDocumentFactory
     {
         /// <summary>
         /// The hash element is read into exactly this many bytes, so a longer hash is cut off and a

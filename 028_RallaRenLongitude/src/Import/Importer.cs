@@ -4,20 +4,14 @@ using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using RallaRen.DocumentConversion;
-using RallaRen.DocumentConversion.Settings;
 using RallaRen.Library.Domain.Services;
 using RallaRen.Library.Domain.Services.Interfaces;
-using RallaRen.Library.EntityData.Core.Implementation.Specified;
-using RallaRen.Library.EntityData.Core.PersistedTypes;
 using RallaRen.Library.Entities;
 using RallaRen.Library.Entities.Enums;
-using RallaRen.Library.Exceptions;
-using RallaRen.Longitude.RallaRen.Longitude.Import;
+using RallaRen.Longitude.Import;
 using RallaRen.Longitude.Common;
 using RallaRen.Longitude.Converter;
 using RallaRen.Longitude.SharepointProvider;
-using RallaRen.Longitude.Util;
-using LongitudeSection = RallaRen.DocumentConversion.Settings.LongitudeSection;
 
 namespace RallaRen.Longitude.Import
 {

@@ -1,10 +1,7 @@
 using System.Data;
 using System.Data.SqlClient;
-using RallaRen.Longitude.Common.WebServicesAccessors;
-using RallaRen.Longitude.BALayer.WebServices;
 using RallaRen.Logging;
 using RallaRen.Longitude.Administration;
-using RallaRen.Longitude.Common.Utility;
 
 namespace RallaRen.Longitude.SharepointProvider
 {

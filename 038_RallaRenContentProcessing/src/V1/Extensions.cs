@@ -41,12 +41,13 @@ namespace RallaRen.ContentProcessing.V1
                     RallaRen.ContentProcessing.LogLevel parsedvalue;
                     Enum.TryParse(l.Level.ToString(), out parsedvalue);
 
-                    logs.Append(new RallaRen.ContentProcessing.LogEntry()
+                    logs = logs.Append(new RallaRen.ContentProcessing.LogEntry()
                     {
                         Level = parsedvalue,
                         Message = l.Message
-                    });
+                    }).ToArray();
                 }
+            upgried.Logs = logs;
 
             if (item.ItemProperties != null)
                 foreach (AbstractProperty p in item.ItemProperties)

@@ -5,8 +5,8 @@ using System.Text;
 using System.Xml;
 using System.Drawing;
 using RallaRen.DocumentConversion.InMemoryOutput;
-using ZipLib.Zip.Compression.Streams;
-using ZipLib.Zip.Compression;
+using ICSharpCode.SharpZipLib.Zip.Compression.Streams;
+using ICSharpCode.SharpZipLib.Zip.Compression;
 using System.Security.Cryptography;
 
 namespace RallaRen.DocumentConversion
@@ -458,7 +458,7 @@ namespace RallaRen.DocumentConversion
 		/// </summary>
 		public void AddPage(Document doc, Stream pageStm, SettingsScope ss)
 		{
-			m_isCompressed = InputFormatProvider.GetCompress_Setting(pageStm.Length, ss, ConversionEngineAPI.InputFormat.SVG);
+			m_isCompressed = InputFormatProvider.GetCompress_Setting(pageStm.Length, ss, InputFormat.SVG);
 
 			pageStm.Seek (0, SeekOrigin.Begin);
 			XmlReaderSettings xmlReaderSettings = new XmlReaderSettings();
@@ -472,7 +472,7 @@ namespace RallaRen.DocumentConversion
         [Obsolete]
         public void AddPage(Document doc, Stream pageStm)
         {
-            m_isCompressed = InputFormatProvider.GetCompress_Setting(pageStm.Length, ConversionEngineAPI.InputFormat.SVG);
+            m_isCompressed = InputFormatProvider.GetCompress_Setting(pageStm.Length, InputFormat.SVG);
 
             pageStm.Seek(0, SeekOrigin.Begin);
             XmlReaderSettings xmlReaderSettings = new XmlReaderSettings();

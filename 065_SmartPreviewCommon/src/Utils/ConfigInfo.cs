@@ -11,6 +11,13 @@ namespace SmartPreview.Common.Utils
         Tenant,
         TenantName,
         ConfigurationStorage,
-        PreviewGenerationServiceUrl
+        PreviewGenerationServiceUrl,
+        // The pages read the stored connection string and service address under these names.
+        PreviewGenerationToken = ConfigurationStorage,
+        PreviewGenerationUrl = PreviewGenerationServiceUrl,
+        // Kept in the application's appSettings under these names.
+        SearchPreviewServiceUrl,
+        SearchConextOpenWhiteConnectionString,
+        dbConnectionString
     }
 }

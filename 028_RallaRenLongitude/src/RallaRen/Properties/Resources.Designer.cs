@@ -1,4 +1,4 @@
-namespace RallaRen.Properties {
+namespace RallaRen.Longitude.Properties {
     
     
     /// <summary>
@@ -28,7 +28,7 @@ namespace RallaRen.Properties {
         internal static global::System.Resources.ResourceManager ResourceManager {
             get {
                 if (object.ReferenceEquals(resourceMan, null)) {
-                    global::System.Resources.ResourceManager temp = new global::System.Resources.ResourceManager("RallaRen.Properties.Resources", typeof(Resources).Assembly);
+                    global::System.Resources.ResourceManager temp = new global::System.Resources.ResourceManager("RallaRen.Longitude.Properties.Resources", typeof(Resources).Assembly);
                     resourceMan = temp;
                 }
                 return resourceMan;

@@ -2,12 +2,7 @@ using System;
 using System.Data.Common;
 using System.Diagnostics;
 
-using RallaRen.Longitude.DTO;
-using RallaRen.SearchDependencyProvider;
 using log4net;
-using RallaRen.Longitude.Description;
-using RallaRen.Longitude.DAL;
-using RallaRen.Longitude.Configuration;
 
 namespace RallaRen.Longitude.Storage.SqlServer
 {

@@ -4,7 +4,7 @@ using System.IO;
 using System.Linq;
 using System.Xml;
 using System.Xml.XPath;
-using ZipLib.Zip;
+using ICSharpCode.SharpZipLib.Zip;
 using System.Threading.Tasks;
 
 namespace RallaRen.DocumentConversion.InMemoryOutput
@@ -246,15 +246,15 @@ namespace RallaRen.DocumentConversion.InMemoryOutput
 
             while (reader.NodeType == XmlNodeType.Element)
             {
-                if (reader.Name == "metadata")
+                if (reader.Name == "record")
                 {
                     string key = reader.GetAttribute("id");
-                    // The element's value is read synchronously through the async API.
-                    var m = new Metadata(reader.GetValueAsync().GetAwaiter().GetResult()); ;
+                    // Reads the record's text and moves past its end element.
+                    var m = new Metadata(reader.ReadElementContentAsString());
                     metadataMap.Add(key, m);
                 }
-
-                reader.ReadStartElement();
+                else
+                    reader.ReadStartElement();
             }
 
             reader.Close();

@@ -3,7 +3,7 @@ using System.IO;
 using System.Xml;
 using System.Xml.Schema;
 using System.Xml.Serialization;
-using ZipLib.Zip;
+using ICSharpCode.SharpZipLib.Zip;
 
 namespace RallaRen.DocumentConversion.InMemoryOutput
 {

@@ -4,9 +4,9 @@ using System.IO;
 using System.Linq;
 using System.Xml;
 using System.Xml.XPath;
-using ZipLib.Zip;
-using ZipLib.Zip.Compression;
-using ZipLib.Zip.Compression.Streams;
+using ICSharpCode.SharpZipLib.Zip;
+using ICSharpCode.SharpZipLib.Zip.Compression;
+using ICSharpCode.SharpZipLib.Zip.Compression.Streams;
 
 namespace RallaRen.DocumentConversion.InMemoryOutput
 {

@@ -1,7 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Xml;
-using ZipLib.Zip;
+using ICSharpCode.SharpZipLib.Zip;
 using System.IO;
 using System.Xml.Schema;
 using System.Xml.Serialization;

@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Xml;
-using ZipLib.Zip;
+using ICSharpCode.SharpZipLib.Zip;
 
 namespace RallaRen.DocumentConversion.InMemoryOutput
 {

@@ -378,7 +378,7 @@ namespace RallaRen.DocumentLibraryPlugin.Layouts.PreviewContextOption.Configurat
                         {
                             // Deactivation disables every web but keeps each web's recorded
                             // status.
-                            SetFeatureActiveStatus(siteCol1, isActive: false);
+                            SetFeatureActiveStatus(siteCol1, activeStatus: false);
                         }
 
                     }

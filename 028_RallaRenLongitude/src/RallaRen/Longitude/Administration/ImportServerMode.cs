@@ -4,12 +4,10 @@ using System.Xml.Schema;
 using System.Xml.Serialization;
 using Microsoft.Win32;
 using System.Security;
-using RallaRen.RallaRen.Longitude.Common;
 
-using Longitude.Exceptions;
 using RallaRen.Longitude.Administration;
  
-namespace RallaRen.Longitude.RallaRen.Longitude.Administration
+namespace RallaRen.Longitude.Administration
 {
 	/// <summary>
 	/// Describes how the import server was started and whether it is connected to the import
@@ -31,6 +29,12 @@ namespace RallaRen.Longitude.RallaRen.Longitude.Administration
 		/// There are both, a conection to the service and a server running 
 		/// manually from the Server Console.
 		/// </summary>
-		CombinedMode
+		CombinedMode,
+		/// <summary>
+		/// The names the web administration uses for the same three modes.
+		/// </summary>
+		Offline = OfflineMode,
+		Online = OnlineMode,
+		Both = CombinedMode
 	}
 }

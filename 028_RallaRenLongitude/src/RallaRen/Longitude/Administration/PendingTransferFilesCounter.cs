@@ -5,7 +5,7 @@ using System.Linq;
 using CodeProject;
 using RallaRen.Longitude.Administration;
 
-namespace RallaRen.Longitude.RallaRen.Longitude.Administration
+namespace RallaRen.Longitude.Administration
 {
     /// <summary>
     /// provides the number of files in "pending" transfer folders 

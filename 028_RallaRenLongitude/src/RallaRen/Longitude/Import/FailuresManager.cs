@@ -8,7 +8,7 @@ using Timer = System.Timers.Timer;
 using RallaRen.Longitude.Converter;
 using CodeProject;
 
-namespace RallaRen.Longitude.RallaRen.Longitude.Import
+namespace RallaRen.Longitude.Import
 {
     /// <summary>
     /// Manages storage of failed documents, tracks their total size, 

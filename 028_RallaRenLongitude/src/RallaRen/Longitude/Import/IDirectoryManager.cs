@@ -1,4 +1,4 @@
-namespace RallaRen.Longitude.RallaRen.Longitude.Import
+namespace RallaRen.Longitude.Import
 {
     /// <summary>
     /// Wraps directory checks and creation behind an interface.

@@ -1,7 +1,7 @@
 using RallaRen.Longitude.Import;
 using RallaRen.Longitude.SharepointProvider;
 
-namespace RallaRen.Longitude.RallaRen.Longitude.Import
+namespace RallaRen.Longitude.Import
 {
     /// <summary>
     /// Builds file documents from paths or from serialized files.

@@ -1,6 +1,6 @@
 using RallaRen.Data;
 
-namespace RallaRen.Longitude.RallaRen.Longitude.Import
+namespace RallaRen.Longitude.Import
 {
     /// <summary>
     /// Lists the pending files in a folder.

@@ -8,7 +8,7 @@ using RallaRen.Library.ConfigurationStorageDAL;
 
 #endregion
 
-namespace RallaRen.Longitude.RallaRen.Longitude.Import
+namespace RallaRen.Longitude.Import
 {
     /// <summary>
     /// This class facilitates the OCR operations for importer

@@ -8,7 +8,7 @@ using System.Diagnostics;
 
 #endregion
 
-namespace RallaRen.Longitude.RallaRen.Longitude.Import
+namespace RallaRen.Longitude.Import
 {
     /// <summary>
     /// Loads the queued files of one folder, deleting those whose names fail

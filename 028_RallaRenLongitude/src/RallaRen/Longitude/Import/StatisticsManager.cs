@@ -5,7 +5,7 @@ using RallaRen.Library.Domain.Services.Interfaces;
 using RallaRen.Library.Entities;
 using RallaRen.Library.Entities.Enums;
 
-namespace RallaRen.Longitude.RallaRen.Longitude.Import
+namespace RallaRen.Longitude.Import
 {
     public class StatisticsManager
     {
@@ -48,7 +48,7 @@ namespace RallaRen.Longitude.RallaRen.Longitude.Import
                     info.DocumentUri = args.FileDocument.DocumentUrl;
                     info.FileExtension = args.FileDocument.OriginalExtension;
                     // The status enum is stored as a byte, so its values must stay within 0–255.
-                    info.FileStatus = (byte)args.Status;
+                    info.FileStatus = args.Status;
                     info.FailureMessage = args.ErrorMessage;
                     info.ServerName = FarmManager.CurrentFarm.LocalImportServer.Name;
                     info.HasAttachments = args.FileDocument.HasAttachments;

@@ -11,12 +11,12 @@ namespace RallaRen.SmartPreviews.Logging
     {
         public ILongitudeLog GetLogger(string name)
         {
-            return new SmartPreviewsLogger(LogManager.GetLogger(name));
+            return new SmartPreviewsLogger(log4net.LogManager.GetLogger(name));
         }
 
         public ILongitudeLog GetLogger(System.Type type)
         {
-            return new SmartPreviewsLogger(LogManager.GetLogger(type));
+            return new SmartPreviewsLogger(log4net.LogManager.GetLogger(type));
         }
 
     }

@@ -1,6 +1,5 @@
 using RallaRen.Library.DAL.Configuration;
 using RallaRen.Library.ConfigurationStorageDAL;
-using RallaRen.Library.Log;
 using Microsoft.Data.SqlClient;
 
 using SmartPreview.Common.Security;

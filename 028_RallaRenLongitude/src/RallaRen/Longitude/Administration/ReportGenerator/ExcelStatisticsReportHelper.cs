@@ -8,7 +8,7 @@ using DocumentFormat.OpenXml.Spreadsheet;
 using A = DocumentFormat.OpenXml.Drawing;
 using C = DocumentFormat.OpenXml.Drawing.Charts;
 
-namespace RallaRen.Longitude.RallaRen.Longitude.Administration.ReportGenerator
+namespace RallaRen.Longitude.Administration.ReportGenerator
 {
     /// <summary>
     /// Wraps one open SpreadsheetDocument and keeps a current worksheet and chart, so most methods

@@ -1,4 +1,4 @@
-namespace RallaRen.Longitude.RallaRen.Longitude.Administration.ReportGenerator
+namespace RallaRen.Longitude.Administration.ReportGenerator
 {
     /// <summary>
     /// Raised to report progress while a report is generated.

@@ -1,6 +1,6 @@
 using System;
 
-namespace RallaRen.Longitude.RallaRen.Longitude.Administration.ReportGenerator
+namespace RallaRen.Longitude.Administration.ReportGenerator
 {
     //Progress event args declaration
     public class ReportProgressEventArgs : EventArgs

@@ -13,7 +13,7 @@ using DocumentFormat.OpenXml.Spreadsheet;
 using DocumentFormat.OpenXml.Drawing.Charts;
 using Values = DocumentFormat.OpenXml.Drawing.Charts.Values;
 
-namespace RallaRen.Longitude.RallaRen.Longitude.Administration.ReportGenerator
+namespace RallaRen.Longitude.Administration.ReportGenerator
 {
     /// <summary>
     /// Generates the Excel conversion statistics report.

@@ -1,9 +1,5 @@
 using System.IO;
-using RallaRen.Library.Utilities;
 using RallaRen.Longitude.Common;
-using RallaRen.Library.Log;
-using RallaRen.Longitude.DAL;
-using RallaRen.SearchDependencies.AS.V4_5.Security;
     
 
 namespace RallaRen.Longitude.Common.SharepointProvider.Common
