@@ -141,6 +141,14 @@ AS
 	FROM dbo.ContentSourcePreviewMapping m JOIN dbo.CrawledDocument d ON d.ContentSource = m.ContentSourceName
 	WHERE d.Path = @DocumentUri
 GO
+CREATE PROCEDURE dbo.sp_GetAllPreviewDatabases
+AS
+	SELECT ContentSourceId, ContentSourceName, ConnectionString FROM dbo.ContentSourcePreviewMapping ORDER BY ContentSourceId
+GO
+CREATE PROCEDURE dbo.sp_DeletePreviewDatabase @id int
+AS
+	DELETE FROM dbo.ContentSourcePreviewMapping WHERE ContentSourceId = @id
+GO
 CREATE PROCEDURE dbo.GetDocumentsPropertiesByLongitudeID @LongitudeID nvarchar(1000), @OutPutValue nvarchar(4000) OUTPUT
 AS
 	SET @OutPutValue = (SELECT LongitudeIdentifier, SessionId, Path, Size, ContentSource, ContentType, ContentClass, LastModifiedTime
