@@ -5,6 +5,7 @@ using System.Linq;
 using System.Xml;
 using System.Xml.Linq;
 using System.Xml.XPath;
+using RallaRen.PreviewGen.Logging;
 
 namespace FontMappingEditor
 {
@@ -250,7 +251,7 @@ namespace FontMappingEditor
                     }
                 }
             }
-            XmlTextWriter xmlTextWriter = new XmlTextWriter("C:\\Users\\editor\\Desktop\\latest\\FontMapping.config", null);
+            XmlTextWriter xmlTextWriter = new XmlTextWriter(outputFilePath, null);
             xmlTextWriter.WriteStartElement("FontMapping");
             foreach (FontProperties mergedFont in dictionary.Values)
             {
