@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.IO;
 using RallaRen.DocumentConversion.InMemoryOutput;
 using RallaRen.DocumentConversion;
-using RallaRen.DocumentConversion.ExceptionManagement;
 using RallaRen;
 
 namespace RallaRen.Converters

@@ -8,7 +8,6 @@ namespace RallaRen
 	using DocumentFormat.OpenXml.Drawing;
 
     using RallaRen.DocumentConversion;
-    using RallaRen.DocumentConversion.EngineParameters;
 
 	internal class DocXDrawingDocument: DrawingDocument
 	{

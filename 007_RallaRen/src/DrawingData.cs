@@ -1,6 +1,5 @@
 using System.Drawing;
 using System.Xml;
-using RallaRen.ConversionInternals.FormatAnalyser.Common;
 
 namespace RallaRen
 {

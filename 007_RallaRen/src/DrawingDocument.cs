@@ -6,7 +6,6 @@ namespace RallaRen
 	using DocumentFormat.OpenXml.Wordprocessing;
 	using DocumentFormat.OpenXml.Drawing;
 
-    using RallaRen.DocumentConversion.EngineParameters;
 
 	internal abstract class DrawingDocument
 	{

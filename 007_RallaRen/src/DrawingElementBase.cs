@@ -34,14 +34,6 @@ namespace RallaRen
         /// for each gr in the list we will perform the mapping above using as p1 the last mapped point and as output the mapped point
         /// eventually the last gr in the list will give us the coordinates of this point in it's parent's coordinate system.
         /// </summary>
-        public struct GroupProperties
-        {
-            /// <summary>
-            /// A point p in child coordinates maps to (p.X * s.X + t.X, p.Y * s.Y + t.Y).
-            /// </summary>
-            public PointF s; //scale
-            public PointF t; //translate
-        }
         
         /// <summary>
         /// Provides the document specific parser for getting the picture or conversion support
@@ -128,7 +120,7 @@ namespace RallaRen
         /// <summary>
         /// This object holds all transformation informations within a grouped shape or drawing
         /// </summary>
-        protected List<DrawingElementBase.GroupProperties> m_grpPrLst = new List<DrawingElementBase.GroupProperties>();
+        protected List<GroupProperties> m_grpPrLst = new List<GroupProperties>();
 
 		/// <summary>
 		/// Represents the indicator used to sort this drawing element based on its display order
@@ -199,7 +191,7 @@ namespace RallaRen
             if (transGroupList == null)
                 return;
             
-            DrawingElementBase.GroupProperties gp;
+            GroupProperties gp;
 
             foreach (TransformGroup transGroup in transGroupList)
             {
@@ -251,13 +243,33 @@ namespace RallaRen
         /// </summary>
         /// <param name="groupShapeElement">The element that holds the grouping element</param>
         /// <returns>The TransformGroup element of the group</returns>
-        protected abstract TransformGroup GetTransformGroup(OpenXmlElement groupShapeElement);
+        protected virtual TransformGroup GetTransformGroup(OpenXmlElement groupShapeElement)
+        {
+            // A group keeps its transform in a:xfrm under its group shape properties (grpSpPr).
+            foreach (OpenXmlElement child in groupShapeElement.ChildElements)
+            {
+                if (child.LocalName == "grpSpPr")
+                    return child.GetFirstChild<TransformGroup>();
+            }
+            return null;
+        }
 
         /// <summary>
         /// Obtains a List of TransformGroups for the input drawing element.
         /// </summary>
         /// <param name="drawing">The DrawingElement that MIGHT hold a grouping element (two levels deep).</param>
         /// <returns>All TransformGroups preceded by their OpenXmlElements.</returns>
-        protected abstract List<TransformGroup> GetTransformGroupList(OpenXmlElement drawing);
+        protected virtual List<TransformGroup> GetTransformGroupList(OpenXmlElement drawing)
+        {
+            List<TransformGroup> transformGroupList = new List<TransformGroup>();
+            for (OpenXmlElement parent = drawing.Parent; parent != null; parent = parent.Parent)
+            {
+                TransformGroup transformGroup = GetTransformGroup(parent);
+                if (transformGroup == null)
+                    break;
+                transformGroupList.Add(transformGroup);
+            }
+            return transformGroupList;
+        }
 	}
 }

@@ -1,7 +1,6 @@
 namespace RallaRen
 {
 	using DocumentFormat.OpenXml;
-	using RallaRen.DocumentConversion.EngineParameters;
 
 	/// <summary>
 	/// Drawing element base objects factory

@@ -1,5 +1,4 @@
 using System.Linq;
-using RallaRen.DocumentConversion.ExceptionManagement;
 using DocumentFormat.OpenXml;
 using DocumentFormat.OpenXml.Drawing;
 

@@ -6,7 +6,6 @@ using System.Text.RegularExpressions;
 using DocumentFormat.OpenXml;
 using System.Drawing.Drawing2D;
 using DocumentFormat.OpenXml.Presentation;
-using RallaRen.DocumentConversion.Engine;
 using DocumentFormat.OpenXml.Packaging;
 
 namespace RallaRen

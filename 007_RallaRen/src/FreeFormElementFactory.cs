@@ -3,7 +3,6 @@ namespace RallaRen
 	using System;
 	using DocumentFormat.OpenXml;
 	using System.Drawing;
-	using RallaRen.DocumentConversion.ExceptionManagement;
 
 	/// <summary>
 	/// Creates FreeFormElement objects out of a DrawingML path.

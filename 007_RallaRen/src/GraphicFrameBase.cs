@@ -56,8 +56,8 @@ namespace RallaRen
             {
                 foreach (DrawingMLElement childDrawingMLElement in m_data.AlternativeData)
                 {
-                    if (childDrawingMLElement is DrawingMLShape)
-                        ((DrawingMLShape)childDrawingMLElement).AdjustExtents(BoundingBox.Width, BoundingBox.Height);
+                    if (childDrawingMLElement is OpenXmlDrawingShapes.DrawingMLShape)
+                        ((OpenXmlDrawingShapes.DrawingMLShape)childDrawingMLElement).AdjustExtents(BoundingBox.Width, BoundingBox.Height);
                     childDrawingMLElement.Draw(pen);
                 }
             }
@@ -100,7 +100,7 @@ namespace RallaRen
                 xmlWriter.WriteAttributeString("rot",m_rotAdjust.ToString());
             }
             // m_data is dereferenced here without a null check, so Convert must run first.
-            if(m_data.DataType == GraphicDataType.DrawingMLElements)
+            if(m_data.DataType == GraphicDataType.GraphicFrameChildren)
             {
                 m_data.Data.WriteAdditionalInfo(xmlWriter);
             }

@@ -209,7 +209,7 @@ namespace RallaRen
         {
             // Relies on this fixed shape: the first extension holds an unknown element whose first
             // extended attribute is the relationship id. Any missing step throws.
-            return dataPart.DataModelRoot.ExtensionList.GetFirstChild<DocumentFormat.OpenXml.Drawing.Extension>().GetFirstChild<OpenXmlUnknownElement>().ExtendedAttributes.First();
+            return dataPart.DataModelRoot.DataModelExtensionList.FirstChild.FirstChild.GetAttributes().First(a => a.LocalName == "relId");
         }
 
         private void CreateXlsXChartConverter(GraphicData graphicData, IHostDocumentContentHandler _foreignDocumentHandler)

@@ -50,7 +50,7 @@ namespace RallaRen
 
         protected List<Font> m_fontList = new List<Font>();
 
-        protected List<Fill> m_fillList = new List<Fill>();
+        protected List<s.Fill> m_fillList = new List<s.Fill>();
 
         protected List<NumberingFormat> m_numberFormatList = new List<NumberingFormat>();
 
@@ -74,7 +74,7 @@ namespace RallaRen
             }
         }
 
-        public List<Fill> FillList
+        public List<s.Fill> FillList
         {
             get
             {

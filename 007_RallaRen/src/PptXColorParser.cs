@@ -502,7 +502,7 @@ namespace RallaRen
 						//Set schClr(phClr) to values of schclr from line stylelist	
 						foreach (OpenXmlElement element in m_styleschClr.ChildElements)
 						{
-							m_schColor.AppendChild(element.Clone());
+							m_schColor.AppendChild(element.CloneNode(true));
 						}
 						var solidFill = new Drawing.SolidFill();
 						solidFill.AppendChild<Drawing.SchemeColor>(m_schColor);

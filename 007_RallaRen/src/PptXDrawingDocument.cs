@@ -8,8 +8,6 @@ namespace RallaRen
 	using DocumentFormat.OpenXml.Drawing;
 
     using RallaRen.DocumentConversion;
-    using RallaRen.DocumentConversion.EngineParameters;
-	using RallaRen.DocumentConversion.ExceptionManagement;
 
 	internal class PptXDrawingDocument : DrawingDocument
 	{

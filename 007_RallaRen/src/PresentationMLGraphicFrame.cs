@@ -1,5 +1,4 @@
 using RallaRen;
-using RallaRen.DocumentConversion.ExceptionManagement;
 using DocumentFormat.OpenXml;
 using DocumentFormat.OpenXml.Drawing;
 using DocumentFormat.OpenXml.Presentation;
@@ -188,7 +187,7 @@ namespace RallaRen
                 layoutXmlWriter.WriteAttributeString("center-x", (BoundingBox.Width / 2f).ToString());
                 layoutXmlWriter.WriteAttributeString("center-y", (BoundingBox.Height / 2f).ToString());
 
-                if (m_data.DataType == GraphicDataType.Diagram)
+                if (m_data.DataType == GraphicDataType.GraphicFrameChildren)
                 {
                     m_data.Data.WriteAdditionalInfo(layoutXmlWriter);
                 }

@@ -1,4 +1,3 @@
-using RallaRen.DocumentConversion.ExceptionManagement;
 using DocumentFormat.OpenXml;
 using DocumentFormat.OpenXml.Drawing;
 using DocumentFormat.OpenXml.Presentation;

@@ -21,7 +21,7 @@ namespace RallaRen
     {
         ShapeIdentificator m_shapeId;
         bool m_isInDiagram;
-        DrawingMLShape m_shape;
+        OpenXmlDrawingShapes.DrawingMLShape m_shape;
         readonly List<KeyValuePair<RectangleF, OpenXmlElement>> m_foreignContentMap
             = new List<KeyValuePair<RectangleF, OpenXmlElement>>(2);
         PresetShapeRect m_defaultShape;
@@ -33,7 +33,7 @@ namespace RallaRen
         internal static DrawingElementBase Create(P.Slide parentSlide, OpenXmlElement rootDrawingElement, IHostDocumentContentHandler foreignDocumentHandler, bool isInDiagram)
         {
             DrawingMLElement drawing = DrawingMLElement.Create(parentSlide, rootDrawingElement, foreignDocumentHandler);
-            DrawingMLShape shape = drawing as DrawingMLShape;
+            OpenXmlDrawingShapes.DrawingMLShape shape = drawing as OpenXmlDrawingShapes.DrawingMLShape;
             if (shape != null)
             {
                 return new PresentationMLShape(parentSlide, rootDrawingElement, shape,
@@ -57,7 +57,7 @@ namespace RallaRen
                                               rootDrawingElement.GetType().ToString()));
         }
 
-        private PresentationMLShape(P.Slide parentSlide, OpenXmlElement rootDrawingElement, DrawingMLShape drawingShape,
+        private PresentationMLShape(P.Slide parentSlide, OpenXmlElement rootDrawingElement, OpenXmlDrawingShapes.DrawingMLShape drawingShape,
             IHostDocumentContentHandler foreignDocumentHandler, bool isInDiagram)
             : base(rootDrawingElement, foreignDocumentHandler)
         {
@@ -66,7 +66,7 @@ namespace RallaRen
             this.m_isInDiagram = isInDiagram;
             this.m_shape = (drawingShape != null
                 ? drawingShape
-                : DrawingMLElement.Create(parentSlide, rootDrawingElement, foreignDocumentHandler) as DrawingMLShape);
+                : DrawingMLElement.Create(parentSlide, rootDrawingElement, foreignDocumentHandler) as OpenXmlDrawingShapes.DrawingMLShape);
         }
 
         public override void Convert()
@@ -110,7 +110,7 @@ namespace RallaRen
         private bool InitiliazeShape()
         {
             bool adjusted = false;
-            if (m_shape.ShapeProperties.ShapeType == DrawingMLShapeType.Freeform)
+            if (m_shape.ShapeProperties.ShapeType == DrawingMLShapeType.Custom)
             {
                 m_shape.AdjustGeometryToGroup(m_grpPrLst);
             }

@@ -1,6 +1,5 @@
 using System;
 
-using RallaRen.DocumentConversion.Engine;
 
 namespace RallaRen
 {

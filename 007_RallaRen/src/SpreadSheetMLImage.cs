@@ -11,15 +11,12 @@ using System.Drawing;
 
 using DocumentFormat.OpenXml;
 
-using RallaRen.DocumentConversion.Output.Preprocessing;
 using RallaRen.DocumentConversion.Output;
 using RallaRen.DocumentConversion.Output.Xml;
 
 using X = DocumentFormat.OpenXml.Drawing.Spreadsheet;
 using A = DocumentFormat.OpenXml.Drawing;
 
-using RallaRen.DocumentConversion.ExceptionManagement;
-using RallaRen.OpenXmlUtils;
 using RallaRen.OpenXmlDrawingShapes;
 
 namespace RallaRen

@@ -2,8 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Xml;
 using DocumentFormat.OpenXml;
-using ExceptionManagement;
-using RallaRen.DocumentConversion.ExceptionManagement;
 using RallaRen.DocumentConversion.Output;
 using RallaRen.OpenXmlDrawingShapes;
 using DocumentFormat.OpenXml.Drawing.Spreadsheet;

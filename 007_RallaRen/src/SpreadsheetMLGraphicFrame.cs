@@ -5,7 +5,6 @@ using System.IO;
 using DocumentFormat.OpenXml;
 
 using RallaRen.DocumentConversion.Output;
-using RallaRen.DocumentConversion.ExceptionManagement;
 using DocumentFormat.OpenXml.Packaging;
 using DocumentFormat.OpenXml.Drawing;
 using DocumentFormat.OpenXml.Drawing.Spreadsheet;
@@ -88,7 +87,7 @@ namespace RallaRen
 				xmlWriter.WriteAttributeString("center-x", (BoundingBox.Width / 2).ToString());
 				xmlWriter.WriteAttributeString("center-y", (BoundingBox.Height / 2).ToString());
 
-				if(m_data.DataType == GraphicDataType.ChartML)
+				if(m_data.DataType == GraphicDataType.GraphicFrameChildren)
 				{
 					m_data.Data.WriteAdditionalInfo(xmlWriter);
 				}

@@ -236,7 +236,7 @@ namespace RallaRen
 			
 			if (m_shape == null)
 			{
-				ErrorProcessing.ErrorHandler.ReportError(new Exception("Could not find the shape for this drawing"));
+				ErrorHandler.ReportError(new Exception("Could not find the shape for this drawing"));
 				return;
 			}
 

@@ -12,9 +12,7 @@ using System.Drawing;
 
 using DocumentFormat.OpenXml.Vml;
 using RallaRen.DocumentConversion.Output.Xml;
-using RallaRen.DocumentConversion.ExceptionManagement;
 
-using RallaRen.OpenXmlUtils;
 namespace RallaRen
 {
     internal abstract class VMLElement : DrawingElementBase

@@ -14,7 +14,6 @@ using RallaRen.DocumentConversion.Output.Xml;
 using RallaRen.DocumentConversion.Output;
 
 using RallaRen.VML;
-using RallaRen.OpenXmlUtils;
 using EMU = System.Int64;
 
 using System.IO;
@@ -69,7 +68,7 @@ namespace RallaRen
                 switch (m_rootElementType)
                 {
                     case RootElementType.Anchor:
-                        ExtractAndProcessProperties(RootDrawingElement.FirstChild as Anchor);
+                        ExtractAndProcessProperties(RootDrawingElement.FirstChild as DW.Anchor);
                         break;
                     case RootElementType.Inline:
                         ExtractAndProcessProperties(RootDrawingElement.FirstChild as Inline);
@@ -209,11 +208,11 @@ namespace RallaRen
                 // If the anchor is laid out in a table cell, the position is relative to the cell
                 if (RootDrawingElement.GetAncestor<DocumentFormat.OpenXml.Wordprocessing.TableCell>() != null && m_anchorProperties.LayoutInCell)
                 {
-                    hRelativeTo = HorizontalRelativeTo.TableCell;
+                    hRelativeTo = HorizontalRelativeTo.Cell;
 
                     if (vRelativeTo != VerticalRelativeTo.Paragraph)
                     {
-                        vRelativeTo = VerticalRelativeTo.TableCell;
+                        vRelativeTo = VerticalRelativeTo.Cell;
                     }
                 }
 
@@ -286,14 +285,14 @@ namespace RallaRen
         /// <summary>
         /// Reads the anchor's properties, layering, simple position and extents.
         /// </summary>
-        protected void ExtractAndProcessProperties(Anchor anchor)
+        protected void ExtractAndProcessProperties(DW.Anchor anchor)
         {
             if (anchor == null)
             {
                 return;
             }
 
-            m_anchorProperties = DrawingMLAnchorProperties.Create(RootDrawingElement.FirstChild as Anchor);
+            m_anchorProperties = DrawingMLAnchorProperties.Create(RootDrawingElement.FirstChild as DW.Anchor);
 
             m_isInline = false;
 

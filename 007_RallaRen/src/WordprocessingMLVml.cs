@@ -14,7 +14,6 @@ using RallaRen.VML;
 using RallaRen.DocumentConversion.Output.Xml;
 using RallaRen.DocumentConversion.Output;
 
-using RallaRen.OpenXmlUtils;
 using V = DocumentFormat.OpenXml.Vml;
 
 namespace RallaRen

@@ -8,13 +8,9 @@ using DocumentFormat.OpenXml;
 using X = DocumentFormat.OpenXml.Drawing.Spreadsheet;
 
 
-using RallaRen.DocumentConversion.ExceptionManagement;
 using RallaRen.DocumentConversion.Output;
-using RallaRen.DocumentConversion.Output.PreprocessedInput;
-using RallaRen.DocumentConversion.Output.Preprocessing;
 
 using RallaRen.DocumentConversion.Output.Xml;
-using RallaRen.DocumentConversion.Output.Utils;
 using RallaRen.OpenXmlDrawingShapes;
 
 namespace RallaRen

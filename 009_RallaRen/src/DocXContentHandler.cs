@@ -15,6 +15,8 @@ using DrawingML = DocumentFormat.OpenXml.Drawing;
 using WP = DocumentFormat.OpenXml.Drawing.Wordprocessing;
 using Vml = DocumentFormat.OpenXml.Vml;
 using Office = DocumentFormat.OpenXml.Vml.Office;
+// SDK 2.20 has no SmartTagRun (w:smartTag): custom XML runs are the run container it serves.
+using SmartTagRun = DocumentFormat.OpenXml.Wordprocessing.CustomXmlRun;
 
 namespace RallaRen
 {
@@ -575,7 +577,7 @@ namespace RallaRen
         {
             get
             {
-                return HostDocumentContentType.OfficeOpenXml;
+                return HostDocumentContentType.DocX;
             }
         }
 

@@ -9,6 +9,7 @@ namespace RallaRen
     using RallaRen.DocumentConversion;
     using DocumentFormat.OpenXml;
     using DocumentFormat.OpenXml.Wordprocessing;
+using TabStop = DocumentFormat.OpenXml.Wordprocessing.TabStop;
 
     using RallaRen.LayoutEngine;
 

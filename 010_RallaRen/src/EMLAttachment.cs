@@ -5,8 +5,6 @@ using System.Text.RegularExpressions;
 using System.Diagnostics;
 using RallaRen.DocumentConversion;
 using RallaRen.DocumentConversion.Output;
-using RallaRen.DocumentConversion.EngineParameters;
-using RallaRen.DocumentConversion.Exceptions;
 
 
 namespace RallaRen
@@ -57,7 +55,7 @@ namespace RallaRen
             }
         }
 
-        public override void AppendToInMemoryDocument(InMemoryOutput.Document document)
+        public override void AppendToInMemoryDocument(DocumentConversion.InMemoryOutput.Document document)
         {
             this.m_parentDoc.AddAttachment(this);
         }

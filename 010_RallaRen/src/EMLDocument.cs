@@ -4,11 +4,8 @@ using System.Collections.Generic;
 using RallaRen.DocumentConversion;
 using RallaRen.DocumentConversion.InMemoryOutput;
 using RallaRen.LayoutEngine;
-using RallaRen.ConversionInternals.ConverterManagement;
-using RallaRen.DocumentConversion.ExceptionManagement;
 using System.IO;
 using RallaRen.Converters;
-using RallaRen.DocumentConversion.ConverterManagement;
 using System.Xml;
 
 namespace RallaRen {

@@ -3,7 +3,6 @@ using System.Linq;
 using System.Text;
 using System.Text.RegularExpressions;
 using System.IO;
-using RallaRen.DocumentConversion.ConverterManagement;
 using RallaRen.DocumentConversion;
 using System.Xml.XPath;
 using System.Xml;

@@ -3,10 +3,8 @@ using System.IO;
 using System.Text;
 using RallaRen.DocumentConversion;
 using RallaRen.DocumentConversion.InMemoryOutput;
-using RallaRen.ConversionInternals.ConverterManagement;
 using System.Text.RegularExpressions;
 using RallaRen.Converters;
-using RallaRen.DocumentConversion.ConverterManagement;
 using System.Xml;
 using System.Xml.XPath;
 

@@ -2,8 +2,6 @@ using System;
 using System.Text.RegularExpressions;
 using System.IO;
 using RallaRen.DocumentConversion;
-using RallaRen.DocumentConversion.Configuration;
-using RallaRen.DocumentConversion.Exceptions;
 
 namespace RallaRen
 {

@@ -2,8 +2,6 @@ using RallaRen.DocumentConversion;
 using RallaRen.DocumentConversion.Output;
 using System.Text.RegularExpressions;
 using RallaRen.LayoutEngine;
-using RallaRen.DocumentConversion.OutputV2;
-using RallaRen.DocumentConversion.Utils;
 using RallaRen.DocumentConversion.InMemoryOutput;
 
 namespace RallaRen

@@ -1,5 +1,4 @@
 using RallaRen.DocumentConversion;
-using RallaRen.DocumentConversion.OutputV2;
 using System.IO;
 using System.Text;
 using System.Text.RegularExpressions;

@@ -1,7 +1,6 @@
 /* Start of custom using */
 using System.Xml.Schema;
 using System.Xml.XPath;
-using RallaRen.DocumentConversion.ExceptionManagement;
 using RallaRen.DocumentConversion.Output;
 /* End of custom using */
 namespace RallaRen
@@ -49,6 +48,10 @@ namespace RallaRen
     internal enum LayoutState
     {
         Section,
+        /// <summary>
+        /// The section is the document's level: a table starts straight in it.
+        /// </summary>
+        Document = Section,
         Paragraph,
         /// <summary>
         /// Value 2 is skipped, so Table is 3, TableBody 4, TableRow 5 and TableCell 6; keep these

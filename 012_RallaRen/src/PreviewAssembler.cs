@@ -1,5 +1,7 @@
 using System.Collections.Generic;
 using System.Drawing;
+using Font = System.Drawing.Font;
+using FontStyle = System.Drawing.FontStyle;
 using System.Linq;
 using System.Text;
 using System.Xml;
@@ -53,7 +55,7 @@ namespace RallaRen
                 wrtr.Flush();
             }
             var bytes = Encoding.UTF8.GetBytes(strBld.ToString());
-            return new Resource(resId, ResourceType.Font, bytes);
+            return new Resource(resId, ResourceType.FontReference, bytes);
         }
 
         /// <summary>

@@ -7,7 +7,6 @@ using Ap = DocumentFormat.OpenXml.ExtendedProperties;
 
 namespace RallaRen
 {
-    using RallaRen.Utility;
 
     /// <summary>
     /// Emits one field as a run; when the element is not a field, the converter is marked invalid

@@ -14,6 +14,7 @@ namespace RallaRen
         private GraphicFrame m_graphicFrame;
         private DrawingData m_drawingData;
         private DrawingConverter drawingConverter;
+        private long q; // the z-index of the frame
 
 
         public GraphicFrameConverter(OpenXmlElement element, long zIndex, IPptXObjectConverter parent)

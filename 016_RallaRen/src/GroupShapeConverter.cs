@@ -16,6 +16,7 @@ namespace RallaRen
     internal class GroupShapeConverter : PptXObjectConverter
     {
         private readonly GroupShape m_groupShape;
+        private long q; // the z-index of the group, then of its next child
         private readonly AnimateMotion m_shapeMotionAnimation;
         private readonly SlideSize m_slideSize;
 

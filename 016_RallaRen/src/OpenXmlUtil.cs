@@ -9,7 +9,7 @@ using Presentation = DocumentFormat.OpenXml.Presentation;
 
 namespace RallaRen
 {
-    class OpenXmlUtil
+    static class OpenXmlUtil
     {
         /// <summary>
         /// Gets the first object of an enumerator, why needed? Empty enumerators// EnumParent does not seem to work
@@ -18,7 +18,7 @@ namespace RallaRen
         /// <typeparam name="T"></typeparam>
         /// <param name="elements"></param>
         /// <returns></returns>
-        public static T GetFirstElementFromEnum<T>(IEnumerable<T> elements) where T : OpenXmlElement
+        public static T GetFirstElementFromEnum<T>(this IEnumerable<T> elements) where T : OpenXmlElement
         {
             // Returns the first item without requiring it to exist, so an empty sequence gives
             // null instead of throwing as First() would.
@@ -43,7 +43,7 @@ namespace RallaRen
             return element;
         }
 
-        public static ThemePart GetThemePart(OpenXmlElement element)
+        public static ThemePart GetThemePart(this OpenXmlElement element)
         {
             if (element == null) return null;
 
@@ -70,7 +70,7 @@ namespace RallaRen
             return null;
         }
 
-        public static TableStylesPart GetTableStylePart(OpenXmlElement element)
+        public static TableStylesPart GetTableStylePart(this OpenXmlElement element)
         {
             if (element == null) return null;
 
@@ -81,7 +81,7 @@ namespace RallaRen
 
         }
 
-        public static OpenXmlElementType GetElementType(OpenXmlElement element)
+        public static OpenXmlElementType GetElementType(this OpenXmlElement element)
         {
             if (element == null) return OpenXmlElementType.Unknown;
 

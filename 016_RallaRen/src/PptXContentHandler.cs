@@ -222,7 +222,7 @@ namespace RallaRen
 
         public HostDocumentContentType DocumentType
         {
-            get { return HostDocumentContentType.PowerpointSlide; }
+            get { return HostDocumentContentType.PptX; }
         }
 
         public IDocumentResourceHandler ResourcesHandler

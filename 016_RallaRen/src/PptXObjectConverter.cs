@@ -165,6 +165,22 @@ namespace RallaRen
             return null;
         }
 
+        /// <summary>
+        /// The element of type T that this converter or the nearest converter above it converts
+        /// (the slide, the presentation...), or null.
+        /// </summary>
+        protected T Find<T>() where T : OpenXmlElement
+        {
+            for (IPptXObjectConverter converter = this; converter != null; converter = converter.Parent)
+            {
+                if (converter.OpenXmlElement is T)
+                {
+                    return (T)converter.OpenXmlElement;
+                }
+            }
+            return null;
+        }
+
         public OpenXmlElement OpenXmlElement
         {
             get { return m_element; }

@@ -9,7 +9,6 @@ using DocumentFormat.OpenXml;
 using DocumentFormat.OpenXml.Drawing;
 using DocumentFormat.OpenXml.Packaging;
 using DocumentFormat.OpenXml.Presentation;
-using PathData = DocumentFormat.OpenXml.Drawing.PathData;
 using Text = DocumentFormat.OpenXml.Drawing.Text;
 
 namespace RallaRen

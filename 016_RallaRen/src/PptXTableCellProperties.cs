@@ -324,7 +324,7 @@ namespace RallaRen
       // This assumes the cell's grandparent is a table converter. Resolving the line style needs a
       // content handler built over that table's theme part.
       PptXContentHandler pptxContentHandler = new PptXContentHandler((tableCellConverter.Parent.Parent as TableConverter).ThemePart,
-                null, null, null, RallaRen.DocumentConversion.SmartArtFallback.Off);
+                null, null, null, RallaRen.DocumentConversion.SmartArtFallback.Never);
       Outline outline = pptxContentHandler.ThemeResolver.GetLineStyle(idx) as Outline;
       return new BorderInfo()
       {

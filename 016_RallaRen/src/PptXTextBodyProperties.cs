@@ -2,7 +2,7 @@ using System.Linq;
 
 using DocumentFormat.OpenXml;
 using DocumentFormat.OpenXml.Presentation;
-using OpenXmlDrawing = DocumentFormat.OpenXml.Drawing;
+using DrawingML = DocumentFormat.OpenXml.Drawing; // OpenXmlDrawing names the namespace RallaRen.OpenXmlDrawing (007)
 
 namespace RallaRen
 {
@@ -11,8 +11,8 @@ namespace RallaRen
     /// </summary>
     class PptXTextBodyProperties : PptXProperties
     {
-        OpenXmlDrawing.TextVerticalValues m_vertical;
-        OpenXmlDrawing.TextAnchoringTypeValues m_anchor;
+        DrawingML.TextVerticalValues m_vertical;
+        DrawingML.TextAnchoringTypeValues m_anchor;
         bool m_anchorCenter = false;
         /// <summary>
         /// Insets are in EMUs; 45720 EMU is 0.05 inch (914400 EMU per inch), used when neither a
@@ -44,14 +44,14 @@ namespace RallaRen
         /// Called once per inheritance level, master first, then layout, then the shape itself, so
         /// each call only overwrites what that level sets and later calls win.
         /// </summary>
-        public void UpdateProperties(OpenXmlDrawing.BodyProperties properties)
+        public void UpdateProperties(DrawingML.BodyProperties properties)
         {
             // If the parent is a table cell, then use the table's cell margins
             if (Parent.GetParent<TableCellConverter>() is TableCellConverter tableCellConverter)
             {
                 // Table cell margins are applied before the bodyPr attributes below, so an
                 // explicit inset on the body properties still overrides the cell margin.
-                var tableCell = (OpenXmlDrawing.TableCell)tableCellConverter.OpenXmlElement;
+                var tableCell = (DrawingML.TableCell)tableCellConverter.OpenXmlElement;
                 if (tableCell.TableCellProperties.LeftMargin != null)
                 {
                     m_leftInset = tableCell.TableCellProperties.LeftMargin;
@@ -109,7 +109,7 @@ namespace RallaRen
             // not turn it back on after an earlier level disabled it.
             if (properties.Wrap != null && properties.Wrap.HasValue)
             {
-                if (properties.Wrap.Value == OpenXmlDrawing.TextWrappingValues.None)
+                if (properties.Wrap.Value == DrawingML.TextWrappingValues.None)
                 {
                     m_wrap = false;
                 }
@@ -135,9 +135,9 @@ namespace RallaRen
             // type keep the values from earlier levels or the defaults.
             foreach (var childElement in properties.ChildElements)
             {
-                if (childElement is OpenXmlDrawing.NormalAutoFit)
+                if (childElement is DrawingML.NormalAutoFit)
                 {
-                    var normalAutofit = childElement as OpenXmlDrawing.NormalAutoFit;
+                    var normalAutofit = childElement as DrawingML.NormalAutoFit;
                     if (normalAutofit.FontScale != null)
                     {
                         m_fontScale = (int)normalAutofit.FontScale;
@@ -160,7 +160,7 @@ namespace RallaRen
         /// <summary>
         /// Get the anchor for the text inside of the text body.
         /// </summary>
-        public OpenXmlDrawing.TextAnchoringTypeValues Anchor
+        public DrawingML.TextAnchoringTypeValues Anchor
         {
             get { return m_anchor; }
         }
@@ -217,7 +217,7 @@ namespace RallaRen
             get { return m_wrap; }
         }
 
-        public OpenXmlDrawing.TextVerticalValues Vertical
+        public DrawingML.TextVerticalValues Vertical
         {
             get { return m_vertical; }
         }
@@ -254,7 +254,7 @@ namespace RallaRen
         /// <summary>
         /// The preset text warp from the shape properties.
         /// </summary>
-        public OpenXmlDrawing.PresetTextWrap PresetTextWarp { get; private set; }
+        public DrawingML.PresetTextWrap PresetTextWarp { get; private set; }
 
         /// <summary>
         /// Returns true if there is a preset text warp on the shape.

@@ -4,7 +4,6 @@ using DocumentFormat.OpenXml;
 using DocumentFormat.OpenXml.Drawing;
 using DocumentFormat.OpenXml.Packaging;
 using DocumentFormat.OpenXml.Presentation;
-using Aspose.Slides;
 using A = DocumentFormat.OpenXml.Drawing;
 
 namespace RallaRen

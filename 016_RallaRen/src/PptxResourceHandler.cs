@@ -7,11 +7,12 @@ using System.Text;
 using RallaRen.DocumentConversion;
 using System.Xml;
 using System.Security.Cryptography;
+#if ASPOSE_SLIDES // Aspose.Slides (paid) renders fallback frames; it is not in this build.
 using Aspose.Slides;
+#endif
 
 namespace RallaRen
 {
-    using RallaRen.Utility;
 
     internal class PptxResourceHandler : IPptxResourcesHandler, IDocumentResourceHandler
     {
@@ -75,6 +76,7 @@ namespace RallaRen
             {
                 return;
             }
+#if ASPOSE_SLIDES
             inStm.Seek(0, SeekOrigin.Begin);
             
             using (Aspose.Slides.Presentation presentation = new Aspose.Slides.Presentation(inStm))
@@ -103,6 +105,7 @@ namespace RallaRen
                     }
                 }
             }
+#endif
 
         }
         public void WriteFontResources(XmlWriter xmlWriter)

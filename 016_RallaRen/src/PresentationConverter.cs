@@ -79,7 +79,7 @@ namespace RallaRen
             PptxResourceHandler resources = (PptxResourceHandler)this.m_pptxContentHandler.ResourcesHandler;
             // Fallback rendering must run after all slides are written, because slides register
             // the frames that need pictures while being written.
-            if (resources.SmartArtFallback != SmartArtFallback.TextOnly)
+            if (resources.SmartArtFallback != SmartArtFallback.Never)
             {
                 try
                 {

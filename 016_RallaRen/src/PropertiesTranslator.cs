@@ -224,7 +224,7 @@ namespace RallaRen
         /// <summary>
         /// This uses the same first-match order as the other solid colour overloads.
         /// </summary>
-        public void TranslateProperty(ISchemeColorHandler schemeColorHandler, ColorType colorType, XmlWriter xmlWriter, String tag)
+        public void TranslateProperty(ISchemeColorHandler schemeColorHandler, A.ColorType colorType, XmlWriter xmlWriter, String tag)
         {
             if (colorType != null)
             {
@@ -305,7 +305,7 @@ namespace RallaRen
             {
                 return String.Empty;
             }
-            switch (textAlign)
+            switch (textAlign.Value)
             {
                 case TextAlignmentTypeValues.Left:
                     return "left";

@@ -3,7 +3,7 @@ using System.Xml;
 
 using DocumentFormat.OpenXml;
 using DocumentFormat.OpenXml.Drawing;
-using OpenXmlDrawing = DocumentFormat.OpenXml.Drawing;
+using DrawingML = DocumentFormat.OpenXml.Drawing; // OpenXmlDrawing names the namespace RallaRen.OpenXmlDrawing (007)
 
 namespace RallaRen
 {
@@ -101,7 +101,7 @@ namespace RallaRen
             // Requires a ParagraphConverter ancestor; without one this throws.
             var paragraphConverter = GetParent<ParagraphConverter>();
             paragraphConverter.ExtractProperties(m_runProperties);
-            m_runProperties.UpdateProperties(m_run.Descendants<OpenXmlDrawing.RunProperties>().GetFirstElementFromEnum());
+            m_runProperties.UpdateProperties(m_run.Descendants<DrawingML.RunProperties>().GetFirstElementFromEnum());
             m_runProperties.UpdateProperties(m_endParagraphRunProperties);
         }
     }

@@ -38,7 +38,7 @@ namespace RallaRen
             m_slide = (Slide)element;
             // Slide shapes get z-indexes from 10001 upward, above master and layout drawings,
             // which start counting from 0.
-            this.m_zIndexStart = 10000;
+            this.m_drawingObjectIdCounter = 10000;
             if (m_slide != null && parent != null)
             {
                 // Assumes every slide has a layout, master and theme part; a missing link throws
@@ -91,7 +91,7 @@ namespace RallaRen
             {
                 foreach (var element in shapeTree.Elements())
                 {
-                    m_zIndexStart++;
+                    m_drawingObjectIdCounter++;
                     AddChildren(element);
                 }
             }

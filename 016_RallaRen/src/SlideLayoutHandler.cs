@@ -1,6 +1,6 @@
 using DocumentFormat.OpenXml;
 using DocumentFormat.OpenXml.Presentation;
-using OpenXmlDrawing = DocumentFormat.OpenXml.Drawing;
+using DrawingML = DocumentFormat.OpenXml.Drawing; // OpenXmlDrawing names the namespace RallaRen.OpenXmlDrawing (007)
 using System;
 
 namespace RallaRen
@@ -127,7 +127,7 @@ namespace RallaRen
 
             // Assumes the matched layout shape has a text body; a layout shape without one throws
             // here.
-            bodyProperties.UpdateProperties(m_layoutShape.TextBody.Descendants<OpenXmlDrawing.BodyProperties>().GetFirstElementFromEnum());
+            bodyProperties.UpdateProperties(m_layoutShape.TextBody.Descendants<DrawingML.BodyProperties>().GetFirstElementFromEnum());
         }
 
         /// <summary>
@@ -142,7 +142,7 @@ namespace RallaRen
                 return;
             }
 
-            var layoutShapeListStyle = m_layoutShape.Descendants<OpenXmlDrawing.ListStyle>().GetFirstElementFromEnum();
+            var layoutShapeListStyle = m_layoutShape.Descendants<DrawingML.ListStyle>().GetFirstElementFromEnum();
             OpenXmlUtil.UpdateParagraphPropertiesFromListStyle(paragraphProperties, paragraphLevel, layoutShapeListStyle);
         }
 
@@ -154,7 +154,7 @@ namespace RallaRen
                 return;
             }
 
-            var layoutShapeListStyle = m_layoutShape.Descendants<OpenXmlDrawing.ListStyle>().GetFirstElementFromEnum();
+            var layoutShapeListStyle = m_layoutShape.Descendants<DrawingML.ListStyle>().GetFirstElementFromEnum();
             OpenXmlUtil.UpdateRunPropertiesFromListStyle(runProperties, paragraphLevel, layoutShapeListStyle);
         }
 

@@ -1,5 +1,5 @@
 using DocumentFormat.OpenXml.Presentation;
-using OpenXmlDrawing = DocumentFormat.OpenXml.Drawing;
+using DrawingML = DocumentFormat.OpenXml.Drawing; // OpenXmlDrawing names the namespace RallaRen.OpenXmlDrawing (007)
 using System;
 using System.Linq;
 
@@ -70,7 +70,7 @@ namespace RallaRen
             {
                 return;
             }
-            bodyProperties.UpdateProperties(m_masterShape.TextBody.Descendants<OpenXmlDrawing.BodyProperties>().GetFirstElementFromEnum());
+            bodyProperties.UpdateProperties(m_masterShape.TextBody.Descendants<DrawingML.BodyProperties>().GetFirstElementFromEnum());
         }
 
         /// <summary>
@@ -109,7 +109,7 @@ namespace RallaRen
         }
         private void UpdateFontSize(PptXRunProperties runProperties)
         {
-            var defaultRunProperties = runProperties.Parent?.GetParent<PresentationConverter>()?.Presentation?.PresentationPart?.ThemePart?.Theme?.Descendants<OpenXmlDrawing.DefaultRunProperties>();
+            var defaultRunProperties = runProperties.Parent?.GetParent<PresentationConverter>()?.Presentation?.PresentationPart?.ThemePart?.Theme?.Descendants<DrawingML.DefaultRunProperties>();
             if (defaultRunProperties != null)
             {
                 // Only a defRPr element qualifies; the first one found in document order is used.
@@ -121,14 +121,14 @@ namespace RallaRen
             }
         }
 
-        OpenXmlDrawing.ListStyle GetListStyle()
+        DrawingML.ListStyle GetListStyle()
         {
             if (m_masterShape == null)
             {
                 return null;
             }
 
-            return m_masterShape.Descendants<OpenXmlDrawing.ListStyle>().GetFirstElementFromEnum();
+            return m_masterShape.Descendants<DrawingML.ListStyle>().GetFirstElementFromEnum();
         }
 
         TextListStyleType GetTextStyleType()

@@ -3,7 +3,6 @@ using DocumentFormat.OpenXml.Drawing;
 using DocumentFormat.OpenXml.Packaging;
 using System.Xml;
 using System.Collections.Generic;
-using RallaRen.Converters.Pptx.DefaultTableStyles;
 
 namespace RallaRen
 {

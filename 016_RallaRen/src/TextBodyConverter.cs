@@ -1,7 +1,6 @@
 using AI = DocumentFormat.OpenXml.Drawing;
 using P = DocumentFormat.OpenXml.Presentation;
 using RallaRen.LayoutEngine;
-using RallaRen.Scripting;
 using System;
 using System.Collections.Generic;
 using DocumentFormat.OpenXml;
@@ -10,7 +9,6 @@ using System.Drawing;
 using DocumentFormat.OpenXml.Drawing;
 using System.Linq;
 using System.Globalization;
-using RallaRen.LayoutEngine.Util;
 using System.IO;
 using System.Xml;
 using Ap = DocumentFormat.OpenXml.ExtendedProperties;

@@ -29,7 +29,12 @@ namespace RallaRen.DocumentConversion
 
             // Other names the callers use for the options above.
             FindAndReplaceOnly = ReplaceWithSpace,
-            FullSanitize = Remove
+            FullSanitize = Remove,
+            Xml = ReplaceWithSpace,
+            Normal = ReplaceWithSpace,
+            FontName = Remove,
+            XmlText = ReplaceWithSpace,
+            FullOOXml = Remove
         };
 
         // array to store unsupported Xml chars

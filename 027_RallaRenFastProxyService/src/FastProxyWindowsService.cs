@@ -12,12 +12,14 @@ using RallaRen.Library.Domain.Services.Interfaces;
 using RallaRen.Library.Entities;
 using RallaRen.Library.ImportRules;
 using RallaRen.FastProxyService.FileFilters;
-using Microsoft.Practices.Unity;
+using RallaRen.CewsFileFilter.FileFilters;
+using Unity;
 using Microsoft.Practices.Unity.Configuration;
 using RallaRen.FastProxyService.FileMonitor;
 using RallaRen.FastProxyService.Router;
 using RallaRen.FastProxyService.Router.Interfaces;
 using RallaRen.SmartPreviews.DAL.Repositories;
+using RallaRen.Longitude.Administration;
 
 namespace RallaRen.FastProxyService
 {
@@ -133,7 +135,7 @@ namespace RallaRen.FastProxyService
                                                       processedDocumentsRepository,
                                                       deletePreviewService,
                                                       filterSettingsService);
-      var fileFilterFactory = new FileFilterFactory();
+      var fileFilterFactory = new FileFilterFactory(new IFileFilter[0]);
       fileFilterFactory.RegisterFilter(new ImportRulesFilter(ruleProcessor, processedDocumentsRepository));
       fileFilterFactory.RegisterFilter(new FileContentFilter(docService));
       var outputRouter = new FastOutputRouter(container.ResolveAll<IRouterRule>().ToArray());

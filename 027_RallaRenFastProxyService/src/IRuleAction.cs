@@ -1,3 +1,5 @@
+using RallaRen.CewsFileFilter;
+
 namespace RallaRen.FastProxyService
 {
     /// <summary>

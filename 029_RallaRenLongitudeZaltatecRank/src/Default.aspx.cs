@@ -1,6 +1,6 @@
 using RallaRen.Library.Domain.Services.Interfaces;
 using log4net;
-using Microsoft.Practices.Unity;
+using Unity;
 using System;
 using System.Linq;
 using System.Web;

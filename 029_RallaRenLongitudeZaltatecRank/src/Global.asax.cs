@@ -1,5 +1,5 @@
 using log4net.Config;
-using Microsoft.Practices.Unity;
+using Unity;
 using Microsoft.Practices.Unity.Configuration;
 using System;
 using System.Configuration;

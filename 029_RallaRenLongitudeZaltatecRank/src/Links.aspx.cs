@@ -1,7 +1,7 @@
 using RallaRen.Library.Domain.Services.Interfaces;
 using RallaRen.Library.Entities;
 using log4net;
-using Microsoft.Practices.Unity;
+using Unity;
 using System;
 using System.Collections.Generic;
 using System.Web.UI;

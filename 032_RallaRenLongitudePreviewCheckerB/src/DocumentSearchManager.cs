@@ -281,7 +281,7 @@ namespace RallaRen.Longitude.PreviewChecker.BLL
                 }
 
                 // we have info from database
-                if (reference.Source == ReferenceSource.Database)
+                if (reference.Source == ReferenceSource.ConfigurationDatabase)
                 {
                     if (reference.Status == ReferenceStatus.Success)
                     {

@@ -1,4 +1,5 @@
 using System;
+using RallaRen.Longitude.WebAdmin;
 using System.Web;
 using System.Web.UI;
 using System.Web.UI.WebControls;
@@ -17,15 +18,15 @@ using log4net;
 public partial class ConfigurationDatabase : PageWithPreCondition
 {
     private readonly DatabaseCreationHelper m_DatabaseHelper =
-        new DatabaseCreationHelper(RallaRen.Longitude.WebAdmin.Mvc.Infrastructure.DatabaseScripts.CreateConfigurationDatabaseInstance, 
-                                    RallaRen.Longitude.WebAdmin.Mvc.Infrastructure.DatabaseScripts.CreateConfigurationDatabase, 
-                                    RallaRen.Longitude.WebAdmin.Mvc.Infrastructure.DatabaseScripts.CreateUserProfileDatabaseInstance,
-                                    RallaRen.Longitude.WebAdmin.Mvc.Infrastructure.DatabaseScripts.CreateUserProfileDatabase,
-                                    RallaRen.Longitude.WebAdmin.Mvc.Infrastructure.DatabaseScripts.CreatePreviewCacheDatabase, 
-                                    RallaRen.Longitude.WebAdmin.Mvc.Infrastructure.DatabaseScripts.DeleteConfigurationDatabase,
-                                    RallaRen.Longitude.WebAdmin.Mvc.Infrastructure.DatabaseScripts.DeletePreviewCacheDatabase, 
-                                    RallaRen.Longitude.WebAdmin.Mvc.Infrastructure.DatabaseScripts.RegisterPreviewCacheDatabase,
-                                    RallaRen.Longitude.WebAdmin.Mvc.Infrastructure.DatabaseScripts.RegisterUserProfilesDatabase);
+        new DatabaseCreationHelper(DatabaseScripts.CreateConfigurationDatabaseInstance, 
+                                    DatabaseScripts.CreateConfigurationDatabase, 
+                                    DatabaseScripts.CreateUserProfileDatabaseInstance,
+                                    DatabaseScripts.CreateUserProfileDatabase,
+                                    DatabaseScripts.CreatePreviewCacheDatabase, 
+                                    DatabaseScripts.DeleteConfigurationDatabase,
+                                    DatabaseScripts.DeletePreviewCacheDatabase, 
+                                    DatabaseScripts.RegisterPreviewCacheDatabase,
+                                    DatabaseScripts.RegisterUserProfilesDatabase);
 
     private const string DefaultContentSourceName = "default";
     private const string DbNameRegexPattern = @"^[a-zA-Z\d_()-]+$";

@@ -13,5 +13,5 @@ public partial class ConfigurationDatabaseError : System.Web.UI.Page
       ((MasterPage)Master).SubTitle = "Longitude settings error";  
   }
 
-  private static readonly ILog m_Log = LogManager.GetLogger(typeof(FarmConfigurationError));
+  private static readonly ILog m_Log = LogManager.GetLogger(typeof(WebAdmin.FarmConfigurationError));
 }

@@ -1,4 +1,5 @@
 using RallaRen.Library.DAL.Repositories.Configuration;
+using RallaRen.Longitude.WebAdmin;
 using RallaRen.Longitude.Administration;
 using RallaRen.SmartPreviews.WebAdmin.Classes;
 

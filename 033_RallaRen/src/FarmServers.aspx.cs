@@ -1,4 +1,5 @@
 using log4net;
+using RallaRen.Longitude.WebAdmin;
 using System;
 using RallaRen.Longitude.Administration;
 

@@ -1,4 +1,5 @@
 using System;
+using RallaRen.Longitude.WebAdmin;
 using System.Web;
 using System.Web.Mvc;
 using System.Web.Routing;
@@ -7,7 +8,7 @@ using RallaRen.Longitude.WebAdmin.Mvc.Infrastructure;
 using RallaRen.SmartPreviews.WebAdmin;
 using RallaRen.SmartPreviews.WebAdmin.Classes;
 using Microsoft.Data.SqlClient;
-using Microsoft.Practices.Unity;
+using Unity;
 using Microsoft.Practices.Unity.Configuration;
 using Unity.Integration.Web;
 using log4net;
@@ -22,7 +23,7 @@ public class Global : HttpApplication
         routes.IgnoreRoute("favicon.ico");
         routes.MapPageRoute("DefaultUrl", "", "~/Default.aspx");
 
-        routes.MapRoute("Default", "{controller}/{action}", new { controller = "TestPage" });
+        routes.MapRoute("Default", "{controller}/{action}", new { controller = "Home" });
     }
 
     void Application_Start(object sender, EventArgs e)
@@ -59,7 +60,7 @@ public class Global : HttpApplication
         //Enhanced error handling for query issues deriving from database unavailability. A unity resolution failure
         // may wrap the underlying SqlException.
         if (lastError is SqlException ||
-            lastError is Microsoft.Practices.Unity.ResolutionFailedException && lastError.InnerException is SqlException)
+            lastError is ResolutionFailedException && lastError.InnerException is SqlException)
         {
           Response.Redirect("~/DatabaseError.aspx");
         }

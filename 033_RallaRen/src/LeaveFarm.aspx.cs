@@ -1,4 +1,5 @@
 using RallaRen.Longitude.Administration;
+using RallaRen.Longitude.WebAdmin;
 using log4net;
 using System;
 using System.Threading;

@@ -1,8 +1,10 @@
 using System;
+using WebAdmin;
+using RallaRen.Longitude.WebAdmin;
 using System.Collections.Specialized;
 
 using RallaRen.Longitude.Administration;
-using RallaRen.Longitude.RallaRen.Longitude.Administration;
+using RallaRen.Longitude.Administration;
 
 using log4net;
 
@@ -62,7 +64,7 @@ public class ManageService : PageWithPreCondition
             m_Log.DebugFormat("Server status {0}", Enum.GetName(typeof(ServerStatus), importServer.Status));
             // Only when the server mode changed and the service is not started is the service
             // recycled, and the page stays here.
-            if (importServer.Status != ServerStatus.Started && oldMode != newMode)
+            if (importServer.Status != ServerStatus.Running && oldMode != newMode)
             {
                 m_Log.DebugFormat("Config was changed: was {0} become {1}", Enum.GetName(typeof(ImportServerMode), oldMode), Enum.GetName(typeof(ImportServerMode), newMode));
                 serviceManagerControl.RecycleService();

@@ -1,4 +1,5 @@
 using RallaRen.Longitude.LogParsing;
+using RallaRen.Longitude.WebAdmin;
 
 using log4net;
 

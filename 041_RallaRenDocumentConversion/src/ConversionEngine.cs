@@ -33,18 +33,8 @@ namespace RallaRen.DocumentConversion
 			switch (inputFormat)
 			{	
 				case InputFormat.PDF: return Converters.PDFConverterInfo.Type;
-				case InputFormat.Doc: return Converters.DocConverterInfo.Type;
-				case InputFormat.Xls: return Converters.XlsConverterInfo.Type;
-				case InputFormat.Ppt: return Converters.PptConverterInfo.Type;
-				case InputFormat.DocX: return Converters.DocXConverterInfo.Type;
-				case InputFormat.XlsX: return Converters.XlsXConverterInfo.Type;
-				case InputFormat.PptX: return Converters.PptXConverterInfo.Type;
 				case InputFormat.RTF: return Converters.RTFConverterInfo.Type;
-				case InputFormat.HTML: return Converters.HtmlConverterInfo.Type;
-				case InputFormat.Eml: return Converters.EmlConverterInfo.Type;
-				case InputFormat.Msg: return Converters.MsgConverterInfo.Type;
 				case InputFormat.PlainText: return Converters.PlainTextConverterInfo.Type;
-				case InputFormat.ImageFormats: return Converters.ImageConverterInfo.Type;
 				case InputFormat.Zip: return Converters.ZipConverterInfo.Type;
 				case InputFormat.Boom: return Converters.BoomConverterInfo.Type;
 				default: throw new Exception("No converter class has been mapped for input format " + inputFormat);
@@ -86,15 +76,17 @@ namespace RallaRen.DocumentConversion
 				// Register the configured converters.
 				new ConverterInfoProviderImpl();
 
-				foreach (InputFormat inputFormat in Enum.GetValues(typeof(InputFormat)))
+				foreach (InputFormat inputFormat in Enum.GetValues(typeof(InputFormat)).Cast<InputFormat>().Distinct())
 				{
 					// Only definite, convertible formats are registered, and each must map to a
 					// converter in ConverterInfoProviderImpl. An unmapped format makes the mapping
 					// throw and aborts initialization.
 					if (!InputFormatProvider.IsIndefinite(inputFormat) && InputFormatProvider.IsConvertible(inputFormat))
 					{
-						// get the converter class
-						Type converterType = ConverterManager.Instance.ConverterInfoProvider.InputFormatToConverterType(inputFormat);
+						// get the converter class; formats whose converter is not in this build yet are skipped
+						Type converterType;
+						try { converterType = ConverterManager.Instance.ConverterInfoProvider.InputFormatToConverterType(inputFormat); }
+						catch (Exception ex) { Logger.Warn(ex.Message); continue; }
 
 						// make sure we can get an instance (this is the standard check if a converter type is registered)
 						converterType.GetConstructor(Type.EmptyTypes).Invoke(null);

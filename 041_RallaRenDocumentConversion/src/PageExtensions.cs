@@ -87,9 +87,9 @@ namespace RallaRen.DocumentConversion
 							for (int i = 0; i != page.PageResourcesRef.Count; ++i)
 							{
 								Resource resource = resources[page.PageResourcesRef[i]];
-								if (resource.Type == ResourceType.Font)
+								if (resource.Type == ResourceType.FontReference)
 								{
-									resourceMap[page.PageResourcesRef[i]] = Silverlight.Resource.Create(Silverlight.ResourceType.Font, resource.Bytes);
+									resourceMap[page.PageResourcesRef[i]] = Silverlight.Resource.Create(Silverlight.ResourceType.FontReference, resource.Bytes);
 								}
 							}
 							fixedDocumentPage.Load(reader, resourceMap);

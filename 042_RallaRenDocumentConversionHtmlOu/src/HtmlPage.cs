@@ -5,7 +5,6 @@ using System.IO;
 using System.Text;
 using System.Windows.Media;
 using System.Xml;
-using RallaRen.DocumentConversion.EngineParameters;
 using RallaRen.DocumentConversion.InMemoryOutput;
 using RallaRen.Silverlight;
 using RallaRen.Thumbnails.WPFRenderer;
@@ -119,7 +118,7 @@ namespace RallaRen.DocumentConversion.HtmlOutput
         private readonly List<HtmlElement> m_frontCanvasElements = new List<HtmlElement>();
 
         private readonly double m_pageMargin;
-        private readonly ResourceMap m_map;
+        private readonly Silverlight.ResourceMap m_map;
         private readonly int m_pageNumber;
 
         // Custom page margins

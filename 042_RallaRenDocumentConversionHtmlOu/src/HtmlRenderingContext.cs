@@ -1,5 +1,4 @@
 using RallaRen.Silverlight;
-using RallaRen.DocumentConversion.EngineParameters;
 
 namespace RallaRen.DocumentConversion.HtmlOutput
 {

@@ -5,7 +5,6 @@ using RallaRen.Silverlight;
 using RallaRen.DocumentConversion.HtmlOutput.Objects;
 using RallaRen.DocumentConversion.HtmlOutput.Objects.SVG;
 using RallaRen.DocumentConversion.InMemoryOutput;
-using RallaRen.DocumentConversion.EngineParameters;
 using RallaRen.Thumbnails.WPFRenderer;
 
 namespace RallaRen.DocumentConversion.HtmlOutput

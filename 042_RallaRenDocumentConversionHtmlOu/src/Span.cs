@@ -9,6 +9,8 @@ using RallaRen.DocumentConversion.HtmlOutput;
 using RallaRen.LayoutEngine;
 using RallaRen.Silverlight;
 
+using Mode = RallaRen.DocumentConversion.HtmlOutput.RenderingMode;
+
 namespace RallaRen.DocumentConversion.HtmlOutput
 {
     /// <summary>

@@ -1,6 +1,6 @@
 using System;
 using System.Configuration;
-using Microsoft.Practices.Unity;
+using Unity;
 using Microsoft.Practices.Unity.Configuration;
 using RallaRen.Longitude.Logging;
 using RallaRen.PreviewConsumption.Common;

@@ -38,6 +38,7 @@ using System.Web;
 using System.Web.Script.Serialization;
 using InMemoryOutput = RallaRen.DocumentConversion.InMemoryOutput;
 using DocumentMetadata = RallaRen.DocumentPreview.WebServices.DTO.DocumentMetadata;
+using ProcessedDocument = RallaRen.Library.ConfigurationStorageDAL.Business.ProcessedDocument;
 
 namespace RallaRen.LongitudePreviewServices.PreviewService
 {
@@ -588,7 +589,7 @@ namespace RallaRen.LongitudePreviewServices.PreviewService
             UserActionTracker.UserActionTracker actionTracker = new UserActionTracker.UserActionTracker(action, m_UnityContainerLoader);
             m_UnityContainerLoader.SecurityProvider.RunWithElevatedPrivileges(delegate
             {
-                actionTracker.LogUserAction(action.GetType() == typeof(PreviewActionData) ? UserAction.Open : UserAction.Search);
+                actionTracker.LogUserAction(action.GetType() == typeof(PreviewActionData) ? UserAction.Preview : UserAction.Download);
             });
         }
 

@@ -4,7 +4,9 @@ namespace RallaRen.LongitudePreviewServices.PreviewService
     using RallaRen.LongitudePreviewServices.PreviewService.Interfaces;
     using RallaRen.Longitude.Common.FileDownload;
     using RallaRen.Library.DAL.Configuration;
-    using Microsoft.Practices.Unity;
+    using Unity;
+    using Unity.Injection;
+    using Unity.Resolution;
     using Microsoft.Practices.Unity.Configuration;
     using RallaRen.SmartPreviews.DAL.Repositories;
     using RallaRen.Longitude.Logging;

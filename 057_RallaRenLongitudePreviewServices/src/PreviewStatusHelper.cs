@@ -9,7 +9,6 @@ using RallaRen.LongitudePreviewServices.PreviewService.Interfaces;
 using RallaRen.Longitude.Common.AlternateMapping;
 using RallaRen.Longitude.Logging;
 using RallaRen.Library.ConfigurationStorageDAL;
-using RallaRen.Library.ConfigurationStorageEntities;
 using RallaRen.Library.DAL.Configuration;
 using RallaRen.Library.DAL.Repositories;
 using RallaRen.Library.DAL.Repositories.Interfaces;
@@ -20,6 +19,7 @@ using RallaRen.Library.ImportRules;
 using RallaRen.LongitudePreviewServices.LongitudeServiceClientInterface;
 using RallaRen.SmartPreviews.DAL.Repositories;
 using RallaRen.SmartPreviews.DAL.Repositories.SqlServer;
+using Rule = RallaRen.Library.Entities.Rule;
 
 namespace RallaRen.LongitudePreviewServices.Search
 {

@@ -693,7 +693,7 @@ namespace RallaRen.PreviewConsumption.Processing
         {
             // Index 1 is the main document, which is also the fallback when there are no hits.
             if ((int)preview.GetProperty("AttachmentCount") == 0
-                || startDocType == PreviewConsumptionManager.StartDocType.MainDoc)
+                || startDocType == PreviewConsumptionManager.StartDocType.FirstDoc)
                 // There is no attachments returning main page
                 // else main doc selected
                 return 1;

@@ -33,7 +33,7 @@ namespace RallaRen.SmartPreviews.DAL.Repositories.Azure
             // A missing document, or any status other than Success, throws
             // PreviewDatabaseNotAvailableException. Previews are therefore served only for
             // documents that were processed successfully.
-            if(processedDocument == null || processedDocument.DocumentStatus != RallaRen.Library.Entities.DocumentStatus.Success)
+            if(processedDocument == null || processedDocument.DocumentStatus != (short)RallaRen.Library.Entities.DocumentStatus.Success)
             {
                 throw new PreviewDatabaseNotAvailableException(documentUri);
             }

@@ -79,7 +79,7 @@ namespace RallaRen.SmartPreviews.DAL.Repositories.Azure
                 ContentSourceId = documentEntry.ContentSourceId,
                 Hash = ParseHash(documentEntry.Hash),
                 LastModifiedTime = DateTime.SpecifyKind(documentEntry.LastModifiedTime ?? DateTime.MinValue, DateTimeKind.Utc),
-                DocumentStatus = documentEntry.DocumentStatus
+                DocumentStatus = (short)documentEntry.DocumentStatus
             };
         }
 
@@ -119,7 +119,7 @@ namespace RallaRen.SmartPreviews.DAL.Repositories.Azure
                 if (entry != null)
                 {
                     item.ContentSourceId = entry.ContentSourceId;
-                    item.DocumentStatus = entry.DocumentStatus;
+                    item.DocumentStatus = (short)entry.DocumentStatus;
                     item.Hash = ParseHash(entry.Hash);
                     item.PreviewId = entry.PreviewId;
                     item.ProcessedDocumentId = Convert.ToInt32(entry.RowKey);
@@ -127,7 +127,7 @@ namespace RallaRen.SmartPreviews.DAL.Repositories.Azure
                 }
                 else
                 {
-                    item.DocumentStatus = DocumentStatus.New;
+                    item.DocumentStatus = (short)DocumentStatus.New;
                 }
 
                 documents.Add(item);
@@ -233,7 +233,7 @@ namespace RallaRen.SmartPreviews.DAL.Repositories.Azure
                 var ongoingTransaction = new List<TableTransactionAction>();
                 foreach (var document in existingDocuments)
                 {
-                    document.DocumentStatus = DocumentStatus.New;
+                    document.DocumentStatus = (int)DocumentStatus.New;
                     ongoingTransaction.Add(new TableTransactionAction(TableTransactionActionType.UpdateMerge, document));
                 }
                 // One transaction is allowed here because every row shares the same PartitionKey.
@@ -266,7 +266,7 @@ namespace RallaRen.SmartPreviews.DAL.Repositories.Azure
                 {
                     item.ContentSourceId = null;
                     item.PreviewId = null;
-                    item.DocumentStatus = DocumentStatus.New;
+                    item.DocumentStatus = (int)DocumentStatus.New;
 
                     ongoingTransaction.Add(new TableTransactionAction(TableTransactionActionType.UpdateMerge, item));
                 }

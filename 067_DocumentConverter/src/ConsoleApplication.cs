@@ -11,6 +11,7 @@ using RallaRen.Thumbnails;
 using System.Threading;
 using RallaRen.Utils.Console;
 using RJH.CommandLineHelper;
+using ZipLib = ICSharpCode.SharpZipLib;
 
 namespace DocumentConverter
 {
@@ -68,6 +69,11 @@ namespace DocumentConverter
         /// </summary>
         private string Read()
         {
+            // Without a receive pipe (stdin/stdout server mode) there is no acknowledgement to read.
+            if (pipeStreamRecv == null)
+            {
+                return string.Empty;
+            }
             byte[] buffer = new byte[BUFFER_SIZE];
             ASCIIEncoding encoder = new ASCIIEncoding();
             int bytesRead = pipeStreamRecv.Read(buffer, 0, BUFFER_SIZE);
@@ -809,6 +815,7 @@ namespace DocumentConverter
                     this.Read();
                     WriteOutput("LOG");
                 }
+                Console.WriteLine("FAIL: " + (args.Error as Exception).Message);
                 return;
             }
             else

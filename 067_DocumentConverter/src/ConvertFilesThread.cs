@@ -9,7 +9,8 @@ using System.Threading;
 using System.Xml;
 using RallaRen.Thumbnails.WPFRenderer;
 using log4net;
-using ZipLib.Zip;
+using ICSharpCode.SharpZipLib.Zip;
+using ZipLib = ICSharpCode.SharpZipLib;
 
 using RallaRen;
 using RallaRen.DocumentConversion;
@@ -362,7 +363,7 @@ namespace DocumentConverter
                     for (int i = 0; i < doc.Pages.Count; i++)
                     {
                         DateTime start2 = DateTime.Now;
-                        MemoryStream imgStream = new ThumbnailGenerator().MakeThumbnailFromPage(doc.Pages[i], 0, 0, null, true);
+                        MemoryStream imgStream = new ThumbnailGenerator().MakeThumbnailFromPage(doc.Pages[i], 0, 0, (RallaRen.Silverlight.PageRenderingOptions)null, true);
                         imgStream.Flush();
                         File.WriteAllBytes(Path.Combine(imageOutDir, String.Format("page{0}.png", i + 1)), imgStream.ToArray());
                         int elapse2 = (int)(DateTime.Now - start2).TotalMilliseconds;

@@ -1,7 +1,7 @@
 using System;
 using System.Xml.XPath;
 using RallaRen.DocumentConversion;
-using ZipLib.Zip;
+using ICSharpCode.SharpZipLib.Zip;
 using RallaRen.DocumentConversion.InMemoryOutput;
 using xapZipFile = RallaRen.DocumentConversion.InMemoryOutput.Document;
 using RallaRen.Thumbnails.WPFRenderer; 

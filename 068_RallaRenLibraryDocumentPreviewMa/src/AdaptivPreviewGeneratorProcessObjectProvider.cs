@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.Linq;
 using RallaRen.Library.DocumentPreviewManager.Interfaces;
-using RallaRen.Longitude.RallaRen.Longitude.Administration;
+using RallaRen.Longitude.Administration;
 
 namespace RallaRen.Library.DocumentPreviewManager
 {

@@ -9,8 +9,7 @@ using RallaRen.Library.DocumentPreviewManager.Data;
 using RallaRen.Library.DocumentPreviewManager.Interfaces;
 using RallaRen.Library.Entities.Enums;
 using RallaRen.Longitude;
-using RallaRen.Longitude.RallaRen.Longitude.Import;
-using RallaRen.Longitude.RallaRen.Longitude.Indexing;
+using RallaRen.Longitude.Import;
 using RallaRen.Longitude.Converter;
 using RallaRen.Longitude.Import;
 

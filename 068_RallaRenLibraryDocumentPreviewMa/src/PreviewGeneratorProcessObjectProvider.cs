@@ -1,7 +1,7 @@
 using System.Collections.Generic;
 using System.Diagnostics;
 using RallaRen.Library.DocumentPreviewManager.Interfaces;
-using RallaRen.Longitude.RallaRen.Longitude.Administration;
+using RallaRen.Longitude.Administration;
 
 namespace RallaRen.Library.DocumentPreviewManager
 {

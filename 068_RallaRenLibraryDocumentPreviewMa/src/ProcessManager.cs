@@ -1,8 +1,7 @@
-using BA.DocumentManager;
 using RallaRen.Library.DocumentPreviewManager.Interfaces;
 using RallaRen.Library.Entities.Enums;
 using RallaRen.Longitude;
-using RallaRen.Longitude.RallaRen.Longitude.Administration;
+using RallaRen.Longitude.Administration;
 using RallaRen.Longitude.Import;
 using System;
 using System.Collections.Generic;

@@ -1,6 +1,6 @@
 using RallaRen.Library.DocumentPreviewSettings.Interface;
 using RallaRen.Longitude.Logging;
-using Microsoft.Practices.Unity;
+using Unity;
 using Microsoft.Practices.Unity.Configuration;
 using System.Configuration;
 using System.Web.Script.Services;

@@ -11,7 +11,7 @@ using System.Web.Script.Services;
 using RallaRen.Longitude.DocumentPreviewWebService.Interfaces;
 using System.Configuration;
 using Microsoft.Practices.Unity.Configuration;
-using Microsoft.Practices.Unity;
+using Unity;
 using RallaRen.LongitudePreviewServices.LongitudeServiceClientInterface;
 using System.Web.Script.Serialization;
 using RallaRen.Library.DAL.Configuration;

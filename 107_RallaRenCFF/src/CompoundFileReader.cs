@@ -54,7 +54,8 @@ namespace RallaRen
         }
 
         /// <summary>
-        /// The paths of every stream in the file, storages first visited before their siblings.
+        /// The paths of every stream in the file, in directory order; the streams of a storage
+        /// follow one another.
         /// </summary>
         public List<string> GetAllStreamPaths()
         {

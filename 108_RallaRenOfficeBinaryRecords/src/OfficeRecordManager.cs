@@ -94,8 +94,20 @@ namespace RallaRen
             {
                 if (assembly.IsDynamic || assembly != own && Array.Find(assembly.GetReferencedAssemblies(), a => a.Name == own.GetName().Name) == null)
                     continue;
-                foreach (Type type in assembly.GetTypes())
+                Type[] types;
+                try
                 {
+                    types = assembly.GetTypes();
+                }
+                catch (ReflectionTypeLoadException e)
+                {
+                    // Types whose dependencies are missing cannot be records read here.
+                    types = e.Types;
+                }
+                foreach (Type type in types)
+                {
+                    if (type == null)
+                        continue;
                     OfficeRecordAttribute attribute = (OfficeRecordAttribute)Attribute.GetCustomAttribute(type, typeof(OfficeRecordAttribute));
                     if (attribute != null && typeof(Record).IsAssignableFrom(type))
                         foreach (ushort code in attribute.TypeCodes)

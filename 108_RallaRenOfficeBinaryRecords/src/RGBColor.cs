@@ -13,6 +13,13 @@ namespace RallaRen
             m_value = colorValue;
         }
 
+        /// <summary>From hex digits "RRGGBB", with or without a leading '#'.</summary>
+        public RGBColor(string hexCode)
+        {
+            uint rgb = System.Convert.ToUInt32(hexCode.TrimStart('#'), 16);
+            m_value = (rgb >> 16 & 0xFF) | (rgb & 0xFF00) | (rgb & 0xFF) << 16;
+        }
+
         public byte RedByte
         {
             get { return (byte)m_value; }

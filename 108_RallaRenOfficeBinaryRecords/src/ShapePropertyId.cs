@@ -97,7 +97,7 @@ namespace RallaRen
         vPosition = 0x0391,
         vPositionRelative = 0x0392,
         posrelv = vPositionRelative,
-        tableProperties = 0x03A0,
+        tableProperties = 0x039F,
         Metroblob = 0x03A9,
     }
 }

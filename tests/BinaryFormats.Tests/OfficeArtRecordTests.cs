@@ -4,18 +4,11 @@ using System.IO.Compression;
 using System.Linq;
 using System.Text;
 using RallaRen;
-using RallaRen.OfficeBinaryRecords;
 using Xunit;
 using Record = RallaRen.Record;
 
 namespace BinaryFormats.Tests
 {
-    /// <summary>A host record (TextCharsAtom of a presentation), found through its attribute.</summary>
-    [OfficeRecord(0x0FA0)]
-    public class TextCharsAtom : Record
-    {
-    }
-
     public class OfficeArtRecordTests
     {
         private static Record Find(Record record, ushort type)
@@ -48,8 +41,8 @@ namespace BinaryFormats.Tests
             FillStyleProperties fill = new FillStyleProperties();
             fill.ExtractProperties(textBox.ExtractProperties().First(p => p.pid == ShapePropertyId.fillStyleBooleans).op);
             Assert.True(fill.UseFFilled && fill.FFilled);
-            TextCharsAtom text = textBox.GetChild<ClientTextBoxRecord>().GetChild<TextCharsAtom>();
-            Assert.Equal("Hello slide text", Encoding.Unicode.GetString(text.Bytes));
+            // A host record of another assembly, found through its attribute.
+            Assert.Equal("Hello slide text", textBox.GetChild<ClientTextBoxRecord>().GetChild<TextCharsAtomRecord>().Text);
 
             ClientDataRecord clientData = ((ShapeContainer)Find(master, 0xF011).Parent).GetChild<ClientDataRecord>();
             Assert.Empty(clientData.Children);

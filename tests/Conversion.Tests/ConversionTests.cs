@@ -1,9 +1,12 @@
 using System;
+using System.Diagnostics;
 using System.Drawing;
 using System.Drawing.Imaging;
 using System.IO;
 using System.Reflection;
+using System.Runtime.InteropServices;
 using System.Text;
+using System.Threading;
 using RallaRen;
 using RallaRen.Converters;
 using RallaRen.Converters.PDF.Bookmarks;
@@ -28,19 +31,39 @@ namespace Conversion.Tests
 				switch (inputFormat)
 				{
 					case InputFormat.PlainText: return PlainTextConverterInfo.Type;
+					case InputFormat.DocX: return DocXConverterInfo.Type;
+					case InputFormat.RTF: return RTFConverterInfo.Type;
+					case InputFormat.HTML: return HtmlConverterInfo.Type;
+					case InputFormat.Eml: return EmlConverterInfo.Type;
+					case InputFormat.Msg: return MsgConverterInfo.Type;
+					case InputFormat.ImageFormats: return ImageConverterInfo.Type;
 					default: throw new Exception("No converter class has been mapped for input format " + inputFormat);
 				}
 			}
 		}
 
+		[DllImport("libX11")]
+		static extern IntPtr XOpenDisplay(string name);
+
 		static Engine()
 		{
 			// Settings.Default reads ConversionEngine.config and FontMapping.config from here.
 			Directory.SetCurrentDirectory(AppDomain.CurrentDomain.BaseDirectory);
+			// Image OCR measures glyphs through WinForms, which needs an X display before its first use.
+			if (string.IsNullOrEmpty(Environment.GetEnvironmentVariable("DISPLAY")))
+			{
+				string display = ":" + (100 + Process.GetCurrentProcess().Id % 800);
+				Process.Start("Xvfb", display + " -terminate -nolisten tcp");
+				for (int i = 0; i < 50 && !File.Exists("/tmp/.X11-unix/X" + display.Substring(1)); i++)
+					Thread.Sleep(100);
+				// Held for the run: the server ends with its last client, so with this process.
+				XOpenDisplay(display);
+				Environment.SetEnvironmentVariable("DISPLAY", display);
+			}
 			if (SettingsScope.Manager.GlobalSettings.FontResolver == null)
 				SettingsScope.Manager.GlobalSettings.FontResolver = new SystemFontResolver();
 			new InfoProvider();
-			foreach (var format in new[] { InputFormat.PlainText })
+			foreach (var format in new[] { InputFormat.PlainText, InputFormat.DocX, InputFormat.RTF, InputFormat.HTML, InputFormat.Eml, InputFormat.Msg, InputFormat.ImageFormats })
 			{
 				Type converterType = ConverterManager.Instance.ConverterInfoProvider.InputFormatToConverterType(format);
 				converterType.GetConstructor(Type.EmptyTypes).Invoke(null);

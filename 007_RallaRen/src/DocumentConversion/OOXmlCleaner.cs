@@ -6,7 +6,7 @@ using System.Text.RegularExpressions;
 using System.Xml;
 using System.Xml.Linq;
 using DocumentFormat.OpenXml.Packaging;
-using ZipLib.Zip;
+using ICSharpCode.SharpZipLib.Zip;
 
 namespace RallaRen.DocumentConversion
 {

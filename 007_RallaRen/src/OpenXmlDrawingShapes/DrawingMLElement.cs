@@ -5,7 +5,6 @@ using System.Xml;
 using DocumentFormat.OpenXml;
 using RallaRen.DocumentConversion.Output;
 using DocumentFormat.OpenXml.Drawing;
-using LayoutEngine;
 using Color = System.Drawing.Color;
 namespace RallaRen.OpenXmlDrawingShapes
 {

@@ -9,11 +9,7 @@ using System.Diagnostics;
 using DocumentFormat.OpenXml;
 using DocumentFormat.OpenXml.Presentation;
 using DocumentFormat.OpenXml.Packaging;
-using ImageProcessing;
-using Logging;
-using Paths;
 using RallaRen.DocumentConversion;
-using RallaRen.DocumentConversion.ExceptionManagement;
 using RallaRen.OpenXmlDrawingShapes.GeometryShapes;
 
 namespace RallaRen.OpenXmlDrawingShapes

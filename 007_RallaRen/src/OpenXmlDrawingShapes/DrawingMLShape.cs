@@ -4,7 +4,6 @@ using DocumentFormat.OpenXml;
 using DocumentFormat.OpenXml.Presentation;
 using RallaRen.OpenXmlDrawingShapes.GeometryShapes;
 using System.Drawing;
-using RallaRen.DocumentConversion.ExceptionManagement;
 
 namespace RallaRen.OpenXmlDrawingShapes
 {

@@ -13,7 +13,7 @@ namespace RallaRen.OpenXmlDrawingShapes
     /// Preset shape read from the shared preset definitions; flips are applied through the owning
     /// element's shape properties.
     /// </summary>
-    class PresetShape : PresetShapeBase
+    class PresetShape : GeometryShapes.PresetShapes.PresetShapeBase
     {
         private readonly DrawingMLPresetShape m_parent;
         private PresetShapeElement m_pathLst;

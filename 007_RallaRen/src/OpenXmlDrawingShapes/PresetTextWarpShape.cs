@@ -10,7 +10,7 @@ namespace RallaRen.OpenXmlDrawingShapes
     /// Text-warp preset: same path pipeline as preset shapes, sized by the caller rather than by an
     /// owning element.
     /// </summary>
-    public class PresetTextWarpShape : PresetShapeBase
+    public class PresetTextWarpShape : GeometryShapes.PresetShapes.PresetShapeBase
     {
         private bool m_found;
         protected PresetShapeElement _pathLst;

@@ -66,7 +66,7 @@ namespace RallaRen.VML
     /// </summary>
     class UnsupportedObject : VMLElement
     {
-        public UnsupportedObject(OpenXmlElement _rootDrawingElement, INTERNAL.IHostDocumentContentHandler _foreignDocumentHandler)
+        public UnsupportedObject(OpenXmlElement _rootDrawingElement, IHostDocumentContentHandler _foreignDocumentHandler)
             : base(_rootDrawingElement, _foreignDocumentHandler)
         {
             this.BoundingBox = new RectangleF(0, 0, 200, 100);

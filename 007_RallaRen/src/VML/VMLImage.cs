@@ -22,7 +22,7 @@ namespace RallaRen.VML
         VMLShapeStyle groupStyle;
         RectangleF groupLimits;
 
-        public VMLImage(OpenXmlElement _rootDrawingElement, INTERNAL.IHostDocumentContentHandler _foreignDocumentHandler)
+        public VMLImage(OpenXmlElement _rootDrawingElement, IHostDocumentContentHandler _foreignDocumentHandler)
             : base(_rootDrawingElement, _foreignDocumentHandler)
         {
              group = RootDrawingElement.GetFirstChild<TAB_VML.Group>();

@@ -1,7 +1,6 @@
 using System;
 using DocumentFormat.OpenXml;
 using DocumentFormat.OpenXml.Vml;
-using RallaRen.VML.XmloutputInterface;
 using System.Xml;
 using System.Drawing;
 

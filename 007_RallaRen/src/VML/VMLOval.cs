@@ -1,5 +1,4 @@
 using System.Xml;
-using RallaRen.VML.XmloutputInterface;
 using DocumentFormat.OpenXml;
 using DocumentFormat.OpenXml.Vml;
 using System.Drawing;

@@ -1,6 +1,5 @@
 using System;
 using System.Drawing;
-using RallaRen.VML.XmloutputInterface;
 
 namespace RallaRen.VML
 {

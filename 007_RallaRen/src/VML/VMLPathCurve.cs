@@ -1,5 +1,4 @@
 using System.Drawing;
-using RallaRen.VML.XmloutputInterface;
 
 namespace RallaRen.VML
 {

@@ -482,7 +482,7 @@ namespace RallaRen.VML
 							// A single flip mirrors the arc, which reverses its direction, while
 							// two flips cancel out. The clockwise variants "wa" and "wr" invert
 							// this choice.
-							ArcDirection dir = ((!FlipX && !FlipY) || (FlipX && FlipY)) ? ArcDirection.Anticlockwise : ArcDirection.Clockwise;
+							ArcDirection dir = ((!FlipX && !FlipY) || (FlipX && FlipY)) ? ArcDirection.CounterClockWise : ArcDirection.ClockWise;
 							
 							subPaths.Last().AddPathElement(new VMLPathArcTo(VMLLineType.ArcTo, endAngle, boundingBox, dir));
 							i+=8;
@@ -521,7 +521,7 @@ namespace RallaRen.VML
 								firstTimearar = false;
 							}
 							
-							ArcDirection dir = ((!FlipX && !FlipY) || (FlipX && FlipY)) ? ArcDirection.Anticlockwise : ArcDirection.Clockwise;
+							ArcDirection dir = ((!FlipX && !FlipY) || (FlipX && FlipY)) ? ArcDirection.CounterClockWise : ArcDirection.ClockWise;
 						
 							subPaths.Last().AddPathElement(new VMLPathArcTo(VMLLineType.ArcTo,endAngleWAR,boundingBoxWar,dir));
 							
@@ -559,7 +559,7 @@ namespace RallaRen.VML
 								firstTimewr = false;
 							}
 							
-							ArcDirection dir = ((!FlipX && !FlipY) || (FlipX && FlipY)) ? ArcDirection.Clockwise : ArcDirection.Anticlockwise;
+							ArcDirection dir = ((!FlipX && !FlipY) || (FlipX && FlipY)) ? ArcDirection.ClockWise : ArcDirection.CounterClockWise;
 							
 							subPaths.Last().AddPathElement(new VMLPathArcTo(VMLLineType.ArcTo,endAngleWR,boundingBoxWr,dir));
 							
@@ -590,7 +590,7 @@ namespace RallaRen.VML
 							
 							subPaths.Last().AddPathElement(new VMLPathLine(VMLLineType.Line, startAngleWa));
 							
-							ArcDirection dir = ((!FlipX && !FlipY) || (FlipX && FlipY)) ? ArcDirection.Clockwise : ArcDirection.Anticlockwise;
+							ArcDirection dir = ((!FlipX && !FlipY) || (FlipX && FlipY)) ? ArcDirection.ClockWise : ArcDirection.CounterClockWise;
 							
 							
 							subPaths.Last().AddPathElement(new VMLPathArcTo(VMLLineType.ArcTo,endAngleWa,boundingBoxWa,dir));

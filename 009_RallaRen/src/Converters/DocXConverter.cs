@@ -1,14 +1,9 @@
 using System;
 using System.IO;
 
-using RallaRen.DocumentConversion.EngineParameters;
-using RallaRen.DocumentConversion.Log;
 using RallaRen.LayoutEngine;
 using RallaRen.DocumentConversion;
-using RallaRen.ConverterManagement;
-using RallaRen.DocumentConversion.ConversionUtils;
 using DocumentFormat.OpenXml.Packaging;
-using RallaRen.Misc;
 using RallaRen.DocumentConversion.InMemoryOutput;
 
 namespace RallaRen.Converters

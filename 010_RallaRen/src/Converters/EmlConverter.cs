@@ -1,6 +1,5 @@
 using RallaRen.DocumentConversion;
 using RallaRen.DocumentConversion.InMemoryOutput;
-using RallaRen.DocumentConversion.OutputV2;
 using System.IO;
 
 namespace RallaRen.Converters

@@ -4,8 +4,6 @@ using System.IO;
 using System.Text;
 
 using RallaRen.DocumentConversion;
-using RallaRen.DocumentConversion.ExceptionManagement;
-using RallaRen.DocumentConversion.EngineParameters;
 using RallaRen.DocumentConversion.InMemoryOutput;
 using System;
 

@@ -1,3 +1,4 @@
+using RallaRen.CewsFileFilter;
 using System;
 using System.Data.SqlTypes;
 using System.Globalization;

@@ -1,3 +1,5 @@
+using RallaRen.CewsFileFilter;
+using RallaRen.CewsFileFilter.FileFilters;
 using System;
 using RallaRen.Library.Domain.Services.Interfaces;
 using RallaRen.Library.Entities.Enums;

@@ -1,9 +1,10 @@
+using RallaRen.CewsFileFilter;
+using RallaRen.CewsFileFilter.FileFilters;
 using System;
 using System.Collections.Generic;
 using RallaRen.Library.Entities;
 using RallaRen.Library.ImportRules;
 using RallaRen.SmartPreviews.DAL.Repositories;
-using Microsoft.Practices.ServiceLocation;
 using log4net;
 
 namespace RallaRen.FastProxyService.FileFilters

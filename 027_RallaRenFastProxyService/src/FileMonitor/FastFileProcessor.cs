@@ -1,3 +1,5 @@
+using RallaRen.CewsFileFilter;
+using RallaRen.CewsFileFilter.FileFilters;
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -11,9 +13,7 @@ using RallaRen.FastProxyService.FastPipelineXml;
 using RallaRen.FastProxyService.Properties;
 using RallaRen.FastProxyService.Router;
 using RallaRen.Library.Domain.Services.Interfaces;
-using RallaRen.SmartPreviews.DAL.Repositories.SqlServer;
 using log4net;
-using Microsoft.Practices.ServiceLocation;
 using RallaRen.Library.ImportRules;
 
 namespace RallaRen.FastProxyService.FileMonitor
@@ -263,7 +263,7 @@ namespace RallaRen.FastProxyService.FileMonitor
                                 var originalExtension = item.Extension;
 
                                 //Apply filters to the File Item
-                                FileFilterResult filterResult = m_FileFilterFactory.ApplyFilters(item);
+                                FileFilterResult filterResult = m_FileFilterFactory.ApplyFilter(item);
 
                                 // Preview deletion runs before the process decision, so excluded
                                 // documents still get their previews removed.

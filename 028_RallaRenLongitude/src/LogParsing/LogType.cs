@@ -7,6 +7,8 @@ namespace RallaRen.Longitude.LogParsing
     {
         Undefined,
         Import,
-        WebAdmin
+        WebAdmin,
+        Longitude,
+        Errors
     }
 }

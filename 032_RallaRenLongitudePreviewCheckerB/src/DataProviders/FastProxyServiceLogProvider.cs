@@ -20,7 +20,7 @@ namespace RallaRen.Longitude.PreviewChecker.BLL.DataProviders
         {
             try
             {
-                return Directory.GetFiles(m_Path, FPSLogFileMask).Reverse().ToArray();
+                return Enumerable.Reverse(Directory.GetFiles(m_Path, FPSLogFileMask)).ToArray();
             }
             catch (Exception ex)
             {

@@ -1,7 +1,8 @@
 using RallaRen.Longitude;
+using RallaRen.Longitude.WebAdmin;
 using RallaRen.Longitude.Administration;
 using RallaRen.SmartPreviews.WebAdmin;
-using Microsoft.Practices.Unity;
+using Unity;
 using Unity.Integration.Web;
 using Farm = RallaRen.Longitude.Administration.Farm;
 

@@ -1,11 +1,12 @@
 using System;
+using RallaRen.Longitude.WebAdmin;
 using System.Globalization;
 using System.IO;
 using System.Threading;
 using RallaRen.Longitude;
 using RallaRen.Longitude.Administration;
 using RallaRen.SmartPreviews.WebAdmin;
-using Microsoft.Practices.Unity;
+using Unity;
 using Unity.Integration.Web;
 using Farm = RallaRen.Longitude.Administration.Farm;
 

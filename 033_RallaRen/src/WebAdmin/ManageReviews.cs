@@ -1,4 +1,5 @@
 using System;
+using RallaRen.Longitude.WebAdmin;
 using System.Linq;
 using System.Collections.Generic;
 using System.Web.UI;

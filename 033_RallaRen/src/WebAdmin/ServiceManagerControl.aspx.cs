@@ -1,4 +1,5 @@
 using System;
+using RallaRen.Longitude.WebAdmin;
 using System.Threading;
 using RallaRen.Library.Domain.Services.Interfaces;
 using RallaRen.Longitude;
@@ -10,7 +11,7 @@ namespace WebAdmin
     using System.Configuration;
     using System.Globalization;
     using System.Web.UI;
-    using Microsoft.Practices.Unity;
+    using Unity;
     using WebAdmin.Classes;
 
     public partial class ServiceManagerControl : System.Web.UI.UserControl

@@ -1,6 +1,6 @@
 using System.Web.Mvc;
 using System.Web.Routing;
-using Microsoft.Practices.Unity;
+using Unity;
 
 namespace WebAdmin {
     /// <summary>

@@ -1,4 +1,5 @@
 using System;
+using RallaRen.Longitude.WebAdmin;
 using System.Configuration;
 using System.Drawing;
 using System.Threading;
@@ -8,7 +9,6 @@ using System.Web.UI.HtmlControls;
 using System.Web.UI.WebControls;
 using RallaRen.Library.DAL.Repositories.Configuration;
 using RallaRen.Longitude.Administration;
-using RallaRen.WebAdmin.Common.Authentication;
 using RallaRen.WebAdmin.Tasks;
 using log4net;
 

@@ -7,7 +7,7 @@ using System.Web.Mvc;
 using RallaRen.Library.Domain.Services.Interfaces;
 using RallaRen.Library.Entities;
 using RallaRen.Longitude.Administration;
-using RallaRen.Longitude.RallaRen.Longitude.Administration.ReportGenerator;
+using RallaRen.Longitude.Administration.ReportGenerator;
 using RallaRen.Longitude.WebAdmin.Mvc.Infrastructure;
 using RallaRen.Longitude.WebAdmin.Mvc.Models;
 using RallaRen.SmartPreviews.DAL.Repositories;
@@ -40,15 +40,15 @@ namespace RallaRen.Longitude.WebAdmin.Mvc.Controllers
         private readonly IConfigurationSettingsRepository _configurationSettingsRepository;
         private readonly IStorageManagerFactory _previewStorageManagerFactory;
         private readonly DatabaseCreationHelper m_DatabaseHelper = new DatabaseCreationHelper(
-              Infrastructure.DatabaseScripts.CreateConfigurationDatabaseInstance,
-              Infrastructure.DatabaseScripts.CreateConfigurationDatabase,
-              Infrastructure.DatabaseScripts.CreateUserProfileDatabaseInstance,
-              Infrastructure.DatabaseScripts.CreateUserProfileDatabase,
-              Infrastructure.DatabaseScripts.CreatePreviewCacheDatabase,
-              Infrastructure.DatabaseScripts.DeleteConfigurationDatabase,
-              Infrastructure.DatabaseScripts.DeletePreviewCacheDatabase,
-              Infrastructure.DatabaseScripts.RegisterPreviewCacheDatabase,
-              Infrastructure.DatabaseScripts.RegisterUserProfilesDatabase);
+              DatabaseScripts.CreateConfigurationDatabaseInstance,
+              DatabaseScripts.CreateConfigurationDatabase,
+              DatabaseScripts.CreateUserProfileDatabaseInstance,
+              DatabaseScripts.CreateUserProfileDatabase,
+              DatabaseScripts.CreatePreviewCacheDatabase,
+              DatabaseScripts.DeleteConfigurationDatabase,
+              DatabaseScripts.DeletePreviewCacheDatabase,
+              DatabaseScripts.RegisterPreviewCacheDatabase,
+              DatabaseScripts.RegisterUserProfilesDatabase);
 
         #endregion
 
@@ -223,7 +223,7 @@ namespace RallaRen.Longitude.WebAdmin.Mvc.Controllers
         public ActionResult GetRemainingDocumentsCount()
         {
             var counter = new PendingFilesCounter();
-            return Json(counter.GetNumberOfPendingFiles());
+            return Json(counter.GetNumberOfPendingFiles(), JsonRequestBehavior.AllowGet);
         }
 
         /// <summary>

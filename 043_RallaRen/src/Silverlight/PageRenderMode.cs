@@ -12,12 +12,21 @@ namespace RallaRen.Silverlight
         SkipText = 1,
         SkipDrawings = 2,
         POCSkip = 3,
+        RenderTextElement = 4,
+        IncludeV6 = 8,
+        OnlyIncludeText = 16,
+        RasterizeForPrint = 32,
+        AllText = 64,
     }
 
     public enum PageRenderMode
     {
         Normal,
         TextOnly,
-        Selective
+        Selective,
+        Xaml,
+        FlatTree,
+        HtmlOnly,
+        PageTextHTMLPath
     }
 }

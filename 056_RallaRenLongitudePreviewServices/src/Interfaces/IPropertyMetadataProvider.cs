@@ -2,8 +2,6 @@ using System.Collections.Generic;
 using RallaRen.DocumentPreview.WebServices.DTO;
 using RallaRen.Library.DAL.Interface;
 using RallaRen.Library.Entities;
-using RallaRen.Longitude.Common.DAL.Interfaces;
-using RallaRen.Longitude.Common.Entities;
 
 namespace RallaRen.LongitudePreviewServices.PreviewService.Interfaces
 {

@@ -1,13 +1,10 @@
 using RallaRen.Library.DAL.Configuration;
-using RallaRen.Library.ImportRules.Domain.Model;
 using RallaRen.Longitude.Common;
 using RallaRen.Longitude.Common.AlternateMapping;
 using RallaRen.Longitude.Common.UserProfiles;
 using RallaRen.Longitude.Logging;
 using RallaRen.Longitude.Logging.SharePoint;
-using RallaRen.Longitude.Logging.SharePoint.v15;
-using RallaRen.SmartPreviews.Library.Domain.SqlServer;
-using Microsoft.Practices.Unity;
+using Unity;
 using Microsoft.SharePoint;
 using System;
 using System.Collections.Generic;

@@ -256,7 +256,7 @@ for {1} database {4} on server: {2}. Connection string: {3}.";
         {
             try
             {
-                ConfigurationStorageFactory configurationStorageFactory = ConfigurationStorageFactory.GetInstance(configurationDbConnectionString);
+                IConfigurationStorage configurationStorageFactory = ConfigurationStorageFactory.GetInstance(configurationDbConnectionString);
                 string encryptedConnectionString = configurationStorageFactory.GetConfigurationParameterValue(UserProfilesDatabaseConnectionStringParameter);
 
                 // Failures while reading or decrypting propagate unchanged to the caller.

@@ -90,7 +90,7 @@ namespace RallaRen.SmartPreviews.DAL.Repositories.Amazon.Management
         {
             // We want to mask the access key and secret, to prevent it from being visible in the admin section
             var connectionStringParts = _storageConnectionString.Split(';');
-            if (connectionStringParts.Length == 4)
+            if (connectionStringParts.Length >= 4)
             {
                 connectionStringParts[0] = new string('*', connectionStringParts[0].Length);
                 connectionStringParts[1] = new string('*', connectionStringParts[1].Length);

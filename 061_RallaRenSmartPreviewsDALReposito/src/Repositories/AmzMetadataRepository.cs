@@ -47,7 +47,7 @@ namespace RallaRen.SmartPreviews.DAL.Repositories.Amazon.Repositories
             }
         }
 
-        public async Task<List<DocumentMetadata>> GetDocumentMetadataAsync(int documentContainerId)
+        public async Task<List<DocumentMetadata>> GetDocumentMetadataAsync(int documentContainerId, int documentId)
         {
             try
             {
@@ -56,9 +56,8 @@ namespace RallaRen.SmartPreviews.DAL.Repositories.Amazon.Repositories
                     throw new AmazonClientException("Amazon client is null");
                 }
 
-                // This prefix uses the container id in the document position as well, so it only
-                // lists metadata stored under a document whose id equals the container id.
-                var path = $"containers/{documentContainerId}/documents/{documentContainerId}/";
+                // The same prefix CreateMetadataAsync writes under, so each item is one metadata id.
+                var path = $"containers/{documentContainerId}/documents/{documentId}/meta/";
                 var get = await _containerRepository.GetObjectsAsync<DocumentMetadata>(path, true);
                 return get.ToList();
             }

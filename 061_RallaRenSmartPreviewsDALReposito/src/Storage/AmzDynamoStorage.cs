@@ -34,7 +34,9 @@ namespace RallaRen.SmartPreviews.DAL.Repositories.Amazon.Storage
             _amzConnectionInfo = amzConnectionInfo;
 
             var basicCredentials = new BasicAWSCredentials(_amzConnectionInfo.AccessKey, _amzConnectionInfo.SecretKey);      
-            _client = new AmazonDynamoDBClient(basicCredentials, _amzConnectionInfo.RegionEndpoint);
+            _client = string.IsNullOrEmpty(_amzConnectionInfo.DynamoDbServiceUrl)
+                ? new AmazonDynamoDBClient(basicCredentials, _amzConnectionInfo.RegionEndpoint)
+                : new AmazonDynamoDBClient(basicCredentials, new AmazonDynamoDBConfig { ServiceURL = _amzConnectionInfo.DynamoDbServiceUrl, AuthenticationRegion = _amzConnectionInfo.RegionEndpoint.SystemName });
         }
 
         public async Task<int> GenerateIdAsync(string entityName)

@@ -64,7 +64,7 @@ namespace RallaRen.SmartPreviews.DAL.Repositories.Amazon.Storage
             containerTask.Result.Documents = documentsTask.Result;
 
             List<Task<List<DocumentMetadata>>> tasks = new List<Task<List<DocumentMetadata>>>();
-            containerTask.Result.Documents.ForEach(x => tasks.Add(_metadataRepository.GetDocumentMetadataAsync(x.DocumentId)));
+            containerTask.Result.Documents.ForEach(x => tasks.Add(_metadataRepository.GetDocumentMetadataAsync(documentContainerId, x.DocumentId)));
             List<DocumentMetadata>[] metadata = Task.WhenAll(tasks).GetAwaiter().GetResult();
             // Task.WhenAll keeps input order, so metadata[i] belongs to Documents[i]; the lookup
             // below instead matches by the id in the first metadata entry.

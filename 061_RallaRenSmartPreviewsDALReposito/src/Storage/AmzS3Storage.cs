@@ -36,7 +36,7 @@ namespace RallaRen.SmartPreviews.DAL.Repositories.Amazon.Storage
 
             // The client and the Dynamo storage both come from the same parsed connection string,
             // so bucket, keys and region always match.
-            Client = CreateClient(_amzConnectionInfo.AccessKey, _amzConnectionInfo.SecretKey, _amzConnectionInfo.RegionEndpoint);
+            Client = CreateClient(_amzConnectionInfo.AccessKey, _amzConnectionInfo.SecretKey, _amzConnectionInfo.RegionEndpoint, _amzConnectionInfo.S3ServiceUrl);
             _amzDynamoStorage = new AmzDynamoStorage(_amzConnectionInfo);
 
             // Logger stays null when no log manager is given, yet several methods below call
@@ -289,7 +289,7 @@ namespace RallaRen.SmartPreviews.DAL.Repositories.Amazon.Storage
                 // The containers folder and the counter table are created only after the bucket
                 // put returns OK, so a failed bucket never gets a table.
                 CreateFolder("", "containers");
-                await _amzDynamoStorage.CreateTableCounterAndFillAsync(@"8_3");
+                await _amzDynamoStorage.CreateTableCounterAndFillAsync("8.3");
                 Logger.Info($"CreateBucketAsync: Bucket: {BucketName} and a counter table are created successfully");
             }
             catch (Exception ex)
@@ -361,9 +361,15 @@ namespace RallaRen.SmartPreviews.DAL.Repositories.Amazon.Storage
             }
         }
 
-        private static IAmazonS3 CreateClient(string accessKey, string secretKey, RegionEndpoint endpoint)
+        private static IAmazonS3 CreateClient(string accessKey, string secretKey, RegionEndpoint endpoint, string serviceUrl)
         {
-            return new AmazonS3Client(accessKey, secretKey, endpoint);
+            if (string.IsNullOrEmpty(serviceUrl))
+            {
+                return new AmazonS3Client(accessKey, secretKey, endpoint);
+            }
+
+            // Another server is addressed by path, as bucket host names don't resolve there.
+            return new AmazonS3Client(accessKey, secretKey, new AmazonS3Config { ServiceURL = serviceUrl, ForcePathStyle = true, AuthenticationRegion = endpoint.SystemName });
         }
 
         #endregion

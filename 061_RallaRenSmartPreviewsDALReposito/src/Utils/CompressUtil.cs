@@ -5,20 +5,20 @@ using System.Text;
 
 namespace RallaRen.SmartPreviews.DAL.Repositories.Amazon.Utils
 {
-    public class CompressUtil
+    public static class CompressUtil
     {
-        public static string Compress(string text)
+        public static string Compress(this string text)
         {
             return Convert.ToBase64String(Compress(Encoding.UTF8.GetBytes(text)));
         }
 
-        public static string Decompress(string compressedText)
+        public static string Decompress(this string compressedText)
         {
             byte[] uncompressedBuffer = Decompress(Convert.FromBase64String(compressedText));
             return Encoding.UTF8.GetString(uncompressedBuffer);
         }
 
-        public static byte[] Compress(byte[] buffer)
+        public static byte[] Compress(this byte[] buffer)
         {
             var memoryStream = new MemoryStream();
 
@@ -43,7 +43,7 @@ namespace RallaRen.SmartPreviews.DAL.Repositories.Amazon.Utils
             return gZipBuffer;
         }
 
-        public static byte[] Decompress(byte[] compressedBuffer)
+        public static byte[] Decompress(this byte[] compressedBuffer)
         {
             using (var memoryStream = new MemoryStream())
             {

@@ -3,6 +3,8 @@ using System.Linq;
 using System.Windows;
 using System.Windows.Media;
 
+using DrawingPosition = RallaRen.Silverlight.Position;
+
 namespace RallaRen.Silverlight
 {
     /// <summary>

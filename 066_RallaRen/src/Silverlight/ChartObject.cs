@@ -166,6 +166,16 @@ namespace RallaRen.Silverlight
         public override void Draw()
         {
         }
+
+        public override Point ComputeOffset(FrameworkElement fe)
+        {
+            return new Point(0, 0);
+        }
+
+        public override void AddClip(SilverlightPath clipPath)
+        {
+            m_visualElement.Clip = CopyPathGeom(clipPath);
+        }
     }
 
     public class ClipPathObject : UIElementObject

@@ -8,7 +8,7 @@ using System.Windows.Ink;
 using System.IO.Compression;
 using Compression = System.IO.Compression;
 using RallaRen.DocumentConversion.Output;
-using RallaRen.WPFRenderer.Algorithms;
+using WPFRenderer.Algorithms;
 using RallaRen.DocumentConversion.Output.Highlighting;
 
 namespace RallaRen.Silverlight

@@ -161,7 +161,7 @@ namespace RallaRen.Silverlight
 
                                 // Global segment data may be null when no "jbig2-global-data-src"
                                 // is given.
-                                Drawing.Bitmap bmp = (new JBig2Decoder()).ConvertToBitmap(globalData, bytes);
+                                System.Drawing.Bitmap bmp = (new JBig2Decoder()).ConvertToBitmap(globalData, bytes);
 
                                 if (bmp == null)
                                 {
@@ -170,8 +170,8 @@ namespace RallaRen.Silverlight
 
                                 // White foreground and black background by default. Colours are
                                 // read as AARRGGBB hex, with alpha first.
-                                Drawing.Color fgColor = System.Drawing.Color.White;
-                                Drawing.Color bkColor = System.Drawing.Color.Black;
+                                System.Drawing.Color fgColor = System.Drawing.Color.White;
+                                System.Drawing.Color bkColor = System.Drawing.Color.Black;
                                 if (m_attributes.ContainsKey("back-color"))
                                 {
                                     bkColor = GetDrawingColorFromHexa(m_attributes["back-color"]);
@@ -396,9 +396,9 @@ namespace RallaRen.Silverlight
                 Convert.ToByte(hexaColor.Substring(6, 2), 16));
         }
 
-        private Drawing.Color GetDrawingColorFromHexa(string hexaColor)
+        private System.Drawing.Color GetDrawingColorFromHexa(string hexaColor)
         {
-            return Drawing.Color.FromArgb(
+            return System.Drawing.Color.FromArgb(
                 (int)Convert.ToByte(hexaColor.Substring(0, 2), 16),
                 (int)Convert.ToByte(hexaColor.Substring(2, 2), 16),
                 (int)Convert.ToByte(hexaColor.Substring(4, 2), 16),

@@ -74,7 +74,7 @@ namespace RallaRen.Silverlight
                 {
                     if (((Text)child).BackgroundRectangle != null)
                     {
-                        m_visualElement.Children.Add(((Text)child).BackgroundRectangle as System.Windows.Shapes.Rectangle);
+                        m_visualElement.Children.Add(((Text)child).BackgroundRectangle);
                         continue;
                     }
                 }
@@ -107,7 +107,7 @@ namespace RallaRen.Silverlight
                 // the text.
                 if (child is Text)
                 {
-                    if (((Text)child).BackgroundRectangle != null) m_visualElement.Children.Add(((Text)child).BackgroundRectangle as System.Windows.Shapes.Rectangle);
+                    if (((Text)child).BackgroundRectangle != null) m_visualElement.Children.Add(((Text)child).BackgroundRectangle);
                 }
 
                 if (child is DrawingObject)

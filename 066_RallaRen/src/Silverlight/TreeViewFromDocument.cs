@@ -38,6 +38,7 @@ namespace RallaRen.Silverlight
 		XlsxFile,
 		PptFile,
 		PptxFile,
+		Html,
 		Other
 	}
 
@@ -116,7 +117,7 @@ namespace RallaRen.Silverlight
         Done,
         Null
     };
-    public enum ImageType { Native, JBIG2 }
+    public enum ImageType { Native, JBIG2, Raster }
     public enum Position { Inline, Absolute }
     public enum SilverlightHAlignment { Left, Center, Right, Absolute }
     public enum SilverlightVAlignment { Top, Centered, Bottom, Inside, Outside, Absolute }
@@ -129,7 +130,7 @@ namespace RallaRen.Silverlight
         public long LinePosition;
     }
 
-    public enum RotateMode { None, Clockwise, CounterClockwise, UpsideDown }
+    public enum RotateMode { None, Clockwise, CounterClockwise, UpsideDown, R0 = None, NoRotation = None }
     /// <summary>
     /// A fixed-layout page read from XML, with resources resolved through the given map.
     /// </summary>

@@ -6,7 +6,6 @@ using System.Windows.Media;
 using System.Windows.Media.Imaging;
 using RallaRen.Silverlight;
 using WPFRenderer;
-using RallaRen.DocumentConversion.ExceptionManagement;
 using System.IO;
 using System.Collections.Concurrent;
 using System.Linq;

@@ -16,6 +16,8 @@ namespace RallaRen.CewsFileFilter.FileFilters
         DeleteOnlyPreview = 2,
         DeleteAllExceptReviews = 4,
         DeleteAll = 8,
+        /// <summary>Mark the previews deleted and remove them from the cache in batches (FAST proxy service, 027).</summary>
+        MarkDeletedInChunk = 16,
     }
 
     public class FileFilterResult

@@ -23,17 +23,17 @@ namespace RallaRen.Longitude.PreviewChecker.Converters
                 // other type throws.
                 switch ((DocumentStatus)value)
                 {
-                    case DocumentStatus.InIncoming:
-                    case DocumentStatus.Unsupported:
-                    case DocumentStatus.InTemp:
-                    case DocumentStatus.InTransfer:
+                    case DocumentStatus.StayingInIncomingFolder:
+                    case DocumentStatus.ProcessedWithSuccessNoPreview:
+                    case DocumentStatus.StayingInTempFolder:
+                    case DocumentStatus.StayingInTransferFolder:
                     // Waiting and not-found states stay neutral black. Only Success is shown
                     // green.
-                    case DocumentStatus.NotSet:
+                    case DocumentStatus.NotFound:
                         return Brushes.Black;
-                    case DocumentStatus.Success:
+                    case DocumentStatus.PreviewAvailable:
                         return Brushes.Green;
-                    case DocumentStatus.Failed:
+                    case DocumentStatus.ProcessedWithError:
                         return Brushes.Red;
                     // Any unlisted status is shown red, the same as Failed.
                     default:
@@ -44,19 +44,19 @@ namespace RallaRen.Longitude.PreviewChecker.Converters
             {
                 switch ((DocumentStatus)value)
                 {
-                    case DocumentStatus.NotSet:
+                    case DocumentStatus.NotFound:
                         return "Document not found in the system";
-                    case DocumentStatus.Success:
+                    case DocumentStatus.PreviewAvailable:
                         return "Preview is available";
-                    case DocumentStatus.Unsupported:
+                    case DocumentStatus.ProcessedWithSuccessNoPreview:
                         return "Document was successfully processed; preview wasn't generated (due to import rules or content type)";
-                    case DocumentStatus.Failed:
+                    case DocumentStatus.ProcessedWithError:
                         return "Document conversion failed";
-                    case DocumentStatus.InTemp:
+                    case DocumentStatus.StayingInTempFolder:
                         return "Document waiting for conversion in Temp folder";
-                    case DocumentStatus.InIncoming:
+                    case DocumentStatus.StayingInIncomingFolder:
                         return "Document waiting for conversion in Incoming folder";
-                    case DocumentStatus.InTransfer:
+                    case DocumentStatus.StayingInTransferFolder:
                         return "Document stays in Transfer folder";
                     // New DocumentStatus members fall through to this text until a case is added
                     // for them.

@@ -26,18 +26,18 @@ namespace RallaRen.Longitude.PreviewChecker.Converters
             {
                 switch ((BLL.Entities.UriMatchType)value)
                 {
-                    // Several match types share one label. Full-URI and ID matches both count as
+                    // Several match types share one label. Full-URI matches, plain or encoded, count as
                     // exact.
-                    case BLL.Entities.UriMatchType.FullUriMatch:
-                    case BLL.Entities.UriMatchType.IdMatch:
+                    case BLL.Entities.UriMatchType.FullUri:
+                    case BLL.Entities.UriMatchType.FullUriEncoded:
                         return "Exact match";
-                    case BLL.Entities.UriMatchType.AltMappingFullUriMatch:
-                    case BLL.Entities.UriMatchType.AltMappingIdOnlyMatch:
+                    case BLL.Entities.UriMatchType.AamMatch:
+                    case BLL.Entities.UriMatchType.AamMatchEncoded:
                         return "Match by alternate mapping";
-                    case BLL.Entities.UriMatchType.incURIMatch:
-                    case BLL.Entities.UriMatchType.OriginalURIMatch:
+                    case BLL.Entities.UriMatchType.PathAndQuery:
+                    case BLL.Entities.UriMatchType.PathAndQueryEncoded:
                         return "Partial match";
-                    case BLL.Entities.UriMatchType.Unresolved:
+                    case BLL.Entities.UriMatchType.None:
                         return "No match";
                     default:
                         // An undefined numeric value cast to the enum lands here.
@@ -48,11 +48,11 @@ namespace RallaRen.Longitude.PreviewChecker.Converters
             {
                 switch ((BLL.Entities.ReferenceStatus)value)
                 {
-                    case BLL.Entities.ReferenceStatus.failure:
+                    case BLL.Entities.ReferenceStatus.Error:
                         return "Error";
-                    case BLL.Entities.ReferenceStatus.info:
+                    case BLL.Entities.ReferenceStatus.Info:
                         return "Info";
-                    case BLL.Entities.ReferenceStatus.success:
+                    case BLL.Entities.ReferenceStatus.Success:
                         return "Success";
                     default:
                         return "Unknown status";
@@ -64,14 +64,14 @@ namespace RallaRen.Longitude.PreviewChecker.Converters
                 {
                     // Both database sources show the same label, so the list cannot tell them
                     // apart.
-                    case BLL.Entities.ReferenceSource.DbContent:
-                    case BLL.Entities.ReferenceSource.DbUriIndex:
+                    case BLL.Entities.ReferenceSource.ConfigurationDatabase:
+                    case BLL.Entities.ReferenceSource.PreviewCacheDatabase:
                         return "Database";
-                    case BLL.Entities.ReferenceSource.IpsConverter:
+                    case BLL.Entities.ReferenceSource.ConversionLog:
                         return "Conversion logs";
-                    case BLL.Entities.ReferenceSource.FastProxyService:
+                    case BLL.Entities.ReferenceSource.FastProxyServiceLog:
                         return "FastProxyService logs";
-                    case BLL.Entities.ReferenceSource.SpsMonitoringService:
+                    case BLL.Entities.ReferenceSource.SpsMonitoringServiceLog:
                         return "SpsMonitoringService logs";
                     case BLL.Entities.ReferenceSource.TempFolder:
                         return "Temp folder";

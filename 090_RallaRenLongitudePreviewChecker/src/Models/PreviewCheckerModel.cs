@@ -87,7 +87,7 @@ namespace RallaRen.Longitude.PreviewChecker.Models
         {
             // Fields are assigned directly here. Nothing is subscribed yet, so no change
             // notifications are needed.
-            m_Status = DocumentStatus.NotSet;
+            m_Status = DocumentStatus.NotFound;
             m_StatusMessage = "Preview Checker initialized";
             References = new ObservableCollection<DocumentReference>();
             StartSearchCommand = new CommandStartSearch(this);

@@ -9,7 +9,6 @@ using System.Threading;
 using RallaRen.Longitude.Administration;
 using RallaRen.Longitude.MonitoringService.Business;
 using RallaRen.Longitude.MonitoringService.Business.FileShareImpl;
-using RallaRen.Longitude.MonitoringService.OSServices.ServiceController;
 using RallaRen.Longitude.MonitoringService.Properties;
 using log4net;
 using log4net.Config;

@@ -89,6 +89,8 @@ namespace Microsoft.SharePoint
 
         public string Url { get; }
 
+        public string Name => Url.Substring(Url.LastIndexOf('/') + 1);
+
         public Stream OpenBinaryStream() => new MemoryStream(m_Content, false);
     }
 }

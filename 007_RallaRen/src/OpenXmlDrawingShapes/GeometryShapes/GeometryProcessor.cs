@@ -4,8 +4,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Drawing;
 using DocumentFormat.OpenXml.Drawing;
-using Logging;
-using RallaRen.DocumentConversion.ExceptionManagement;
 
 namespace RallaRen.OpenXmlDrawingShapes.GeometryShapes
 {

@@ -1,3 +1,4 @@
+using RallaRen.CewsFileFilter;
 using RallaRen.FastProxyService;
 
 namespace RallaRen.FastProxyService.Router.Interfaces

@@ -148,8 +148,8 @@ namespace RallaRen.Longitude.PreviewChecker.BLL.ReferenceFinders.DatabaseReferen
                         MatchType = compareResult.MatchType,
                         ReferenceText = record.DocumentUri,
                         Source = documentContainers.Any(a => a.DocumentContainerId == record.PreviewId)
-                                     ? ReferenceSource.ConfigurationDatabase
-                                     : ReferenceSource.ConfigurationDatabaseProcessed,
+                                     ? ReferenceSource.PreviewCacheDatabase
+                                     : ReferenceSource.ConfigurationDatabase,
                         Status = ReferenceStatus.Success,
                         Timestamp = record.LastModified
                     });

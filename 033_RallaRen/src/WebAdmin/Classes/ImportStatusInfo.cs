@@ -3,7 +3,6 @@ using System.Linq;
 using RallaRen.Longitude.Administration;
 using RallaRen.Longitude.LogParsing;
 using RallaRen.Longitude.WebAdmin;
-using RallaRen.Longitude.LogParsing.Filters;
 
 namespace WebAdmin.Classes
 {

@@ -2,8 +2,8 @@ using System;
 using System.Collections.Generic;
 using System.Web.UI;
 using System.Web.UI.WebControls;
-using RallaRen.Longitude.RallaRen.Longitude.Import;
-using Microsoft.Practices.Unity;
+using RallaRen.Longitude.Import;
+using Unity;
 
 namespace WebAdmin.Controls
 {

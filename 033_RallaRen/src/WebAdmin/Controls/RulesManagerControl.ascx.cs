@@ -9,7 +9,7 @@ using System.Web.UI.WebControls;
 using RallaRen.Library.Domain.Services.Interfaces;
 using RallaRen.Library.Entities;
 using log4net;
-using Microsoft.Practices.Unity;
+using Unity;
 
 namespace WebAdmin.Controls
 {

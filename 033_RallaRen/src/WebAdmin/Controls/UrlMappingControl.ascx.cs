@@ -4,7 +4,7 @@ using System.Linq;
 using System.Web.UI;
 using System.Web.UI.WebControls;
 using RallaRen.Longitude.Common.AlternateMapping;
-using Microsoft.Practices.Unity;
+using Unity;
 
 namespace WebAdmin.Controls
 {

@@ -1,6 +1,6 @@
 using RallaRen.Library.ConfigurationStorageDAL;
 using RallaRen.Longitude.Administration;
-using RallaRen.Longitude.RallaRen.Longitude.Import;
+using RallaRen.Longitude.Import;
 using log4net;
 using System;
 using System.ComponentModel;

@@ -15,7 +15,8 @@ namespace RallaRen.DocumentConversion.InMemoryOutput
         FontData,
         FontReference,
         Chart,
-        Hyperlink
+        Hyperlink,
+        Emfp
     }
 
     /// <summary>

@@ -35,6 +35,13 @@ namespace RallaRen.Longitude.Administration
 		/// </summary>
 		Offline = OfflineMode,
 		Online = OnlineMode,
-		Both = CombinedMode
+		Both = CombinedMode,
+		/// <summary>
+		/// The modes the preview generator process planner (068) reads: no generator processes,
+		/// half the process budget, or none started at all.
+		/// </summary>
+		Production,
+		CacheGeneration,
+		Disabled
 	}
 }

@@ -23,5 +23,7 @@ namespace RallaRen.Library.ConfigurationStorageDAL
         List<string> GetOCRSupportingFileTypes();
         void AddOCRFileType(string extension);
         void DeleteOCRFileType(string extension);
+        System.Data.DataSet GetAllAlternateMapping();
+        void UpdateAlternateMapping(System.Data.DataSet dataSet);
     }
 }

@@ -2,7 +2,7 @@ using System;
 using System.Web;
 
 using RallaRen.SmartPreviews.WebAdmin;
-using Microsoft.Practices.Unity;
+using Unity;
 using Unity.Integration.Web;
 
 namespace RallaRen.Longitude.WebAdmin

@@ -1,4 +1,5 @@
 using RallaRen.Longitude.Administration;
+using WebAdmin;
 using System;
 using System.Configuration;
 using System.Web.UI;

@@ -1,4 +1,5 @@
 using System;
+using RallaRen.Longitude.WebAdmin;
 using System.IO;
 using System.Web.UI;
 using System.Web.UI.WebControls;

@@ -1,4 +1,5 @@
 using System;
+using RallaRen.Longitude.WebAdmin;
 using System.Collections.Generic;
 using RallaRen.Library.DAL.Repositories.Configuration;
 using RallaRen.Library.Entities;
@@ -122,7 +123,7 @@ namespace RallaRen.WebAdmin.Tasks
                     string desc = string.Format("Preview cache database [{0}]",
                                         new SqlConnectionStringBuilder(pd.ConnectionString).InitialCatalog);
                     m_Log.Debug(string.Format("Upgrading SQL Server preview database '{0}'.", desc));
-                    VersionManager.UpgradeDatabase(DatabaseType.SmartPreviews, pd.ConnectionString, desc);
+                    VersionManager.UpgradeDatabase(DatabaseType.PreviewCache, pd.ConnectionString, desc);
                 }
             }
         }

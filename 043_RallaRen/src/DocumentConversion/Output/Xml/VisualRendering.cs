@@ -13,7 +13,11 @@ namespace RallaRen.DocumentConversion.Output.Xml
         InsideMargin,
         OutsideMargin,
         None,
-        Cell
+        Cell,
+        Absolute,
+        Char,
+        TextRow,
+        TableCellPosition
     }
     public enum HorizontalRelativeTo
     {
@@ -27,6 +31,13 @@ namespace RallaRen.DocumentConversion.Output.Xml
         InsideMargin,
         OutsideMargin,
         None,
-        Cell
+        Cell,
+        Absolute,
+        Char,
+        Inside,
+        Outside,
+        TableCell,
+        TableCellPosition,
+        TextBoxPosition
     }
 }

@@ -4,7 +4,7 @@ using RallaRen.Longitude.Administration;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.Threading;
-using Microsoft.Practices.Unity;
+using Unity;
 using Microsoft.Practices.Unity.Configuration;
 using System.IO;
 using System.Reflection;
@@ -13,13 +13,12 @@ using Import.Properties;
 using RallaRen.Library.Domain.Services.Interfaces;
 using RallaRen.Library.Domain.Services;
 using System.Linq;
-using RallaRen.Library.Domain.Model;
 using RallaRen.Library.DAL.Interface;
 using RallaRen.Library.DocumentPreviewManager;
 using RallaRen.Longitude.Converter;
 using RallaRen.Longitude.SharepointProvider;
 using RallaRen.Utils;
-using RallaRen.Longitude.RallaRen.Longitude.Import;
+using RallaRen.Longitude.Import;
 
 namespace RallaRen.Longitude.Import
 {
@@ -115,12 +114,13 @@ namespace RallaRen.Longitude.Import
 
                 // Generator and OCR processes left over from an earlier run are stopped before
                 // this importer starts its own.
-                var terminator = new ProcessTerminator(processNamesToLookFor: new[] { "PreviewGeneratorV5"
+                var terminator = new ProcessTerminator(processesNames: new[] { "PreviewGeneratorV5"
                                                                                    , "OCRTessnet2_32"
-                                                                                   , "OCRTessnet2_64" });
+                                                                                   , "OCRTessnet2_64" },
+                                                   ownerName: Environment.UserDomainName + @"\" + Environment.UserName); // the owner as WMI names it; WMI (System.Management) is not on Mono
                 terminator.ProcessTermination += (sender, eventArgs) => LogHelper.WriteInfo(
                               message: $"{eventArgs.ProcessName} process with ID {eventArgs.PID} found running. Recycling process",
-                              importApplicationSwitch: m_ImportApplicationSwitch);
+                              traceSwitch: m_ImportApplicationSwitch);
 
                 try
                 {
@@ -131,8 +131,8 @@ namespace RallaRen.Longitude.Import
                     // A process that cannot be stopped only produces a warning, and startup
                     // carries on.
                     LogHelper.WriteWarning(message: ex.Pid.HasValue ? $"Process with ID {ex.Pid.Value} could not be terminated" : "Error while process termination",
-                                regress: ex.Message,
-                                importApplicationSwitch: m_ImportApplicationSwitch);
+                                comment: ex.Message,
+                                traceSwitch: m_ImportApplicationSwitch);
                 }
 
                 //set the directory environnement variable to where the the executable resides.
@@ -333,13 +333,13 @@ namespace RallaRen.Longitude.Import
             var statisticsService = container.Resolve<IDocumentStatisticsService>();
             var failedFilesProcessingSettings = new FailedFilesProcessingSettings(
                 storeFailedFiles: FailuresManagerSettings.Default.StoreFailedFiles,
-                failuresStorage: FailuresManagerSettings.Default.FailedFilesFolder,
-                failuresStorageSizeLimit: FailuresManagerSettings.Default.FailedFilesFolderSizeLimit,
+                failedFilesStorage: FailuresManagerSettings.Default.FailedFilesFolder,
+                failedFilesStorageSize: FailuresManagerSettings.Default.FailedFilesFolderSizeLimit,
                 resubmitStorage: FailuresManagerSettings.Default.ResubmitFolder,  
-                failuresDescriptorFile: FailuresManagerSettings.Default.FailureTypesFile,
-                failuresToStore: FailuresManagerSettings.Default.FailuresToStore.Cast<string>().ToList(),
-                delayAfterDeleteMs: FailuresManagerSettings.Default.DelayAfterDeleteMs,
-                metadataFileExtension: serverSettings.ImportProcess.ImportMetadataFileExtension);
+                failureTypesFile: FailuresManagerSettings.Default.FailureTypesFile,
+                selectedFailures: FailuresManagerSettings.Default.FailuresToStore.Cast<string>().ToList(),
+                delayAfterDelete: FailuresManagerSettings.Default.DelayAfterDeleteMs,
+                failedFilesExtension: serverSettings.ImportProcess.ImportMetadataFileExtension);
 
             // With 10 ms, files become eligible for import almost as soon as they arrive.
             TimeSpan ageLimit = farm.SearchServiceType == SearchServiceType.GoogleSearchAppliance 
@@ -369,9 +369,9 @@ namespace RallaRen.Longitude.Import
             // CPU usage is sampled over one-second periods and compared with the local import
             // server's CPU limit.
             importer.ProcessManager = new ProcessManager(
-                maxProcessorUsagePercent: server.CpuUsage,
-                cpuUsageMeasurePeriod: TimeSpan.FromSeconds(1),
-                maxMemoryUsage: memoryUsageLimitBytes,
+                cpuUsage: server.CpuUsage,
+                refreshRate: TimeSpan.FromSeconds(1),
+                memoryUsageLimitBytes: memoryUsageLimitBytes,
                 timeoutsProvider: manager,
                 processObjectProvider: new PreviewGeneratorProcessObjectProvider(),
                 serverMode: server.ServerMode);

@@ -2,7 +2,7 @@ using System.Web;
 using System.Web.Mvc;
 using RallaRen.SmartPreviews.DAL.Repositories;
 using log4net;
-using Microsoft.Practices.Unity;
+using Unity;
 using Microsoft.Practices.Unity.Configuration;
 using Unity.Integration.Web;
 using WebAdmin;

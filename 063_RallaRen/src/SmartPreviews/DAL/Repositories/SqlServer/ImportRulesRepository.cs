@@ -3,10 +3,10 @@ namespace RallaRen.SmartPreviews.DAL.Repositories.SqlServer
     using System;
     using System.Collections.Generic;
     using System.Data;
-    using RallaRen.Library.Contracts;
     using RallaRen.Library.DAL.Configuration;
     using RallaRen.Library.DAL.Repositories;
     using RallaRen.Library.Entities;
+    using Rule = RallaRen.Library.Entities.Rule;
     using Microsoft.Data.SqlClient;
     using System.Linq;
     

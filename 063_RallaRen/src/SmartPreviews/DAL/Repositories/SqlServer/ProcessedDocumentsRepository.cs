@@ -7,7 +7,6 @@ namespace RallaRen.SmartPreviews.DAL.Repositories.SqlServer
 
     using System.Data.SqlTypes;
     using System.Text;
-    using RallaRen.Library.Contracts;
     using RallaRen.Library.DAL.Configuration;
     using RallaRen.Library.DAL.Repositories;
     using RallaRen.Library.Entities;

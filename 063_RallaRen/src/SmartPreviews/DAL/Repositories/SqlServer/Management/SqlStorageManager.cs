@@ -1,5 +1,4 @@
 using RallaRen.Library.DAL.Configuration;
-using RallaRen.Library.DAL.Repositories.Upgrade;
 using RallaRen.SmartPreviews.DAL.Repositories.Management;
 using System;
 using Microsoft.Data.SqlClient;

@@ -1,0 +1,5 @@
+// The DOCX, PPTX and XLSX converters use the drawing converters, which are internal.
+[assembly: System.Runtime.CompilerServices.InternalsVisibleTo("RallaRen.DocX")]
+[assembly: System.Runtime.CompilerServices.InternalsVisibleTo("RallaRen.PptX")]
+[assembly: System.Runtime.CompilerServices.InternalsVisibleTo("RallaRen.XlsX")]
+[assembly: System.Runtime.CompilerServices.InternalsVisibleTo("Conversion.Tests")]

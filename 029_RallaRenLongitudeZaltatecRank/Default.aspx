@@ -1,0 +1,1 @@
+<%@ Page Language="C#" Inherits="RallaRen.Longitude.ZaltatecRank.Default" %>

@@ -1,0 +1,8 @@
+using System.Windows;
+
+namespace RallaRen.Longitude.PreviewChecker
+{
+    public partial class App : Application
+    {
+    }
+}

@@ -1,0 +1,12 @@
+using System.Windows;
+
+namespace RallaRen.Longitude.PreviewChecker
+{
+    public partial class LicenseViewWindow : Window
+    {
+        public LicenseViewWindow()
+        {
+            InitializeComponent();
+        }
+    }
+}

@@ -1,0 +1,118 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.Text;
+using ICSharpCode.SharpZipLib.Zip;
+using System.Collections.Generic;
+using RallaRen.DocumentConversion;
+using RallaRen.DocumentConversion.Output.Highlighting;
+using RallaRen.Thumbnails.WPFRenderer;
+using RallaRen.DocumentConversion.PostProcessing;
+using Xunit;
+
+public class DocumentConverterTests
+{
+    static readonly string Dir = Path.GetDirectoryName(typeof(DocumentConverterTests).Assembly.Location);
+
+    // The exe reads its .config files from the working directory, so it runs in its own folder.
+    static string Run(string args, string stdin)
+    {
+        var p = new Process();
+        p.StartInfo = new ProcessStartInfo(Path.Combine(Dir, "DocumentConverter.exe"), args)
+        {
+            WorkingDirectory = Dir, UseShellExecute = false,
+            RedirectStandardInput = true, RedirectStandardOutput = true, RedirectStandardError = true,
+        };
+        p.Start();
+        p.StandardInput.Write(stdin);
+        p.StandardInput.Close();
+        string output = p.StandardOutput.ReadToEnd();
+        p.StandardError.ReadToEnd();
+        p.WaitForExit();
+        return output;
+    }
+
+    static string InputFolder()
+    {
+        string dir = Path.Combine(Path.GetTempPath(), "dc-" + Guid.NewGuid().ToString("N"));
+        Directory.CreateDirectory(Path.Combine(dir, "in"));
+        File.WriteAllText(Path.Combine(dir, "in", "a.txt"), "Hello plain text\r\nSecond line\r\n");
+        File.WriteAllText(Path.Combine(dir, "in", "b.rtf"), @"{\rtf1\ansi{\fonttbl{\f0 Arial;}}\f0 Hello RTF world\par}");
+        File.WriteAllText(Path.Combine(dir, "in", "c.xyz"), "unknown");
+        return dir;
+    }
+
+    [Fact]
+    public void EngineConvertsTextAndGivesPageText()
+    {
+        string dir = InputFolder();
+        string path = Path.Combine(dir, "in", "a.txt");
+        using (var stream = new MemoryStream(File.ReadAllBytes(path)))
+        {
+            var doc = ConversionEngine.ConvertDocument(stream, RequestParameters.FromPath(path)).Document;
+            Assert.Single(doc.Pages);
+            Assert.Equal("Hello plain text Second line", Normalize(doc.Pages[0].GetPageText(doc.Resources)));
+        }
+    }
+
+    [Fact]
+    public void HighlighterWrapsTermOccurrencesOfThePageTextInTheHtml()
+    {
+        string path = Path.Combine(InputFolder(), "in", "a.txt");
+        var doc = ConversionEngine.ConvertDocument(new MemoryStream(File.ReadAllBytes(path)), RequestParameters.FromPath(path)).Document;
+        int start = doc.Pages[0].GetPageText(doc.Resources).IndexOf("plain");
+        var terms = new List<WordEntry> { new WordEntry("plain", new List<WordOccurrence> { new WordOccurrence(start, 5) }, new[] { "Hit" }) };
+        string html = new HtmlHighlighter().TagTerms(doc.Pages[0], terms, "<html><body><p>Hello plain text</p><p>Second line</p></body></html>");
+        Assert.Equal("<html><body><p>Hello <span class=\"Hit\">plain</span> text</p><p>Second line</p></body></html>", html);
+    }
+
+    [Fact]
+    public void BorderProcessorMergesBordersOfAdjacentParagraphs()
+    {
+        const string b = "border-collapse-behavior='true' border-top-width='1' border-bottom-width='1'";
+        string xml = $"<page><para {b}>x</para><para {b}>y</para></page>";
+        string result = new PagePostProcessor(new PostProcesingHandler[] { new BorderProcessor() }).ProcessXml(xml);
+        Assert.Equal("<page><para border-top-width=\"1\">x</para><para border-bottom-width=\"1\">y</para></page>", result);
+    }
+
+    [Fact]
+    public void BatchRunWritesXmlTextXapAndCopiesUnknownFileToFailed()
+    {
+        string dir = InputFolder();
+        Directory.CreateDirectory(Path.Combine(dir, "xap"));
+        File.WriteAllText(Path.Combine(dir, "xap", "AppManifest.xaml"), "<Deployment/>");
+        new FastZip().CreateZip(Path.Combine(dir, "ref.xap"), Path.Combine(dir, "xap"), false, null);
+        string output = Run($"/I:{Path.Combine(dir, "in")} /O:{Path.Combine(dir, "out")} /XML /Text /Metadata /XAP:{Path.Combine(dir, "ref.xap")}", "");
+        string outDir = Path.Combine(dir, "out");
+        using (var xap = new ZipFile(Path.Combine(outDir, "a.txt.xap")))
+        {
+            Assert.NotNull(xap.GetEntry("AppManifest.xaml"));
+            Assert.NotNull(xap.GetEntry("document/page1.xml"));
+        }
+        Assert.Contains("a.txt.xap", File.ReadAllText(Path.Combine(outDir, "a.txt.xap.html")));
+        Assert.Equal("Hello plain text Second line", Normalize(File.ReadAllText(Path.Combine(outDir, "a.txt_text", "page1.txt"))));
+        Assert.Equal("Hello RTF world", Normalize(File.ReadAllText(Path.Combine(outDir, "b.rtf_text", "page1.txt"))));
+        Assert.Contains("Hello RTF world", File.ReadAllText(Path.Combine(outDir, "b.rtf_xml", "page1.xml")));
+        Assert.True(File.Exists(Path.Combine(outDir, "a.txt_xml", "page1.xml")));
+        Assert.True(File.Exists(Path.Combine(outDir, "Failed", "c.xyz")));
+        Assert.False(File.Exists(Path.Combine(outDir, "Failed", "a.txt")));
+        Assert.Contains("c.xyz failed to convert", output);
+    }
+
+    [Fact]
+    public void ServerModeAnswersOverStdin()
+    {
+        string dir = InputFolder();
+        string output = Run("/ServerMode", $"/I:{Path.Combine(dir, "in", "a.txt")}\n/O:{Path.Combine(dir, "out")}\nSTART\n"
+            + $"/I:{Path.Combine(dir, "in", "c.xyz")}\nSTART\n/I:{Path.Combine(dir, "in", "none.txt")}\nSTART\nexit\n");
+        Assert.Contains("OK\nOK\nStarted processing file a.txt.\nSUCCES\n", output);
+        Assert.Contains("FAIL: Conversion failed: Unsupported file format", output);
+        Assert.Contains("FAIL3\nLOG\nFAIL: Input File does not exist.", output);
+        Assert.True(File.Exists(Path.Combine(dir, "out", "Failed", "c.xyz")));
+    }
+
+    static string Normalize(string text)
+    {
+        return string.Join(" ", text.Split(new[] { ' ', '\r', '\n', '\t' }, StringSplitOptions.RemoveEmptyEntries));
+    }
+}
