@@ -155,22 +155,11 @@ namespace RallaRen
                                 {
                                     case ExtendedSegmentType.msopathEllipticalQuadrantX:
                                     case ExtendedSegmentType.msopathEllipticalQuadrantY:
-                                    case ExtendedSegmentType.msopathQuadrantEllipticalTangent:
-                                    case ExtendedSegmentType.msopathQuadrantEllipticalTangentX:
-                                    case ExtendedSegmentType.msopathQuadrantEllipticalTangentY:
-                                    case ExtendedSegmentType.msopathQuadrantEllipticalTangentYX:
-                                    case ExtendedSegmentType.msopathQuadrantEllipticalYXTangent:
                                         {
                                             // These escapes consume vertices without drawing, so
                                             // the point index stays in step with the later
                                             // commands.
                                             currentPoint += (ushort)seg.VertexCode;
-                                        }
-                                        break;
-                                    case ExtendedSegmentType.msopathEllipticalQuadrantAlign:
-                                    case ExtendedSegmentType.msopathQuadrantEllipticalAlign:
-                                        {
-                                            currentPoint++;
                                         }
                                         break;
 

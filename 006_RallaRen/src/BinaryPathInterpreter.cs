@@ -33,7 +33,10 @@ namespace RallaRen
 		SymmetricCurve = 0x13,
 		Freeform = 0x14,
 		FillColor = 0x15,
-		LineColor = 0x16
+		LineColor = 0x16,
+		// The MSOPATHESCAPE names of [MS-ODRAW] 2.2.50 that BinaryCustomShape uses.
+		msopathEllipticalQuadrantX = EllipticalQuadrantX,
+		msopathEllipticalQuadrantY = EllipticalQuadrantY
 	}
 
 	/// <summary>

@@ -248,7 +248,7 @@ namespace RallaRen
 				OpenXmlElement element = base.BuildOpenXmlElement();
 				// Only an exact Shape is placed in the picture; any other element type, including
 				// subclasses, is dropped.
-				if (element.GetType() == typeof(Shape))
+				if (element.GetType() == typeof(DocumentFormat.OpenXml.Vml.Shape))
 				{
 					picture.Append(element);
 				}
@@ -264,7 +264,7 @@ namespace RallaRen
 			else
 			{
 				OpenXmlElement element = base.BuildOpenXmlElement();
-				if (element.GetType() == typeof(Shape))
+				if (element.GetType() == typeof(DocumentFormat.OpenXml.Vml.Shape))
 				{
 					picture.Append(element);
 				}

@@ -46,6 +46,11 @@ namespace RallaRen
         /// </summary>
         public void ExtractPresetShapesInfo()
         {
+            // The factory calls this before every lookup; the map is filled once.
+            if (m_shapesMap.Count > 0)
+            {
+                return;
+            }
             // The resource name must match the embedded file's namespace path; if it does not, the
             // stream is null and XmlReader.Create throws.
             Stream s = Assembly.GetExecutingAssembly().GetManifestResourceStream("RallaRen.Shapes.BinaryPresetShapes.xml");

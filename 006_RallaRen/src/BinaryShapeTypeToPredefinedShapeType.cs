@@ -22,14 +22,14 @@ namespace RallaRen {
 					return PredefinedShapeType.RoundRectangle;
 
 				case ShapeTypes.Ellipse:
-					return PredefinedShapeType.Elipse;
+					return PredefinedShapeType.Oval;
 
 				case ShapeTypes.Line:
 					return PredefinedShapeType.Line;
 
 				default:
 					// unknown shape type
-					return PredefinedShapeType.Unknown;
+					return PredefinedShapeType.Other;
 			}
 		}
 	}

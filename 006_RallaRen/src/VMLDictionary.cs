@@ -1,4 +1,3 @@
-using RallaRen.ExceptionManager;
 using System;
 using System.Drawing;
 

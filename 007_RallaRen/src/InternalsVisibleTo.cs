@@ -3,3 +3,5 @@
 [assembly: System.Runtime.CompilerServices.InternalsVisibleTo("RallaRen.PptX")]
 [assembly: System.Runtime.CompilerServices.InternalsVisibleTo("RallaRen.XlsX")]
 [assembly: System.Runtime.CompilerServices.InternalsVisibleTo("Conversion.Tests")]
+// The binary chart helper lays out charts of .xls files through the chart converter.
+[assembly: System.Runtime.CompilerServices.InternalsVisibleTo("RallaRen.BinaryDrawing")]

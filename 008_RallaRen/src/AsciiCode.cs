@@ -23,6 +23,13 @@ namespace RallaRen
 		public const char NonRequiredHyphen = (Char)0x1F;
 		public const char Space = (Char)0x20;
 		public const char NonBreakingSpace = (Char)0xA0;
+		// Other names the parsers use for the same marks.
+		public const char BEL = CellOrRow;
+		public const char CellMark = CellOrRow;
+		public const char CR = ParagraphEnd;
+		public const char ByteBreak = PageOrSectionBreak;
+		/// <summary>A line feed inside the text (not a Word mark).</summary>
+		public const char LineBreakFromText = '\n';
 
 		public static bool IsHandled(char ch)
 		{

@@ -1,8 +1,6 @@
 namespace RallaRen
 {
-    using RallaRen.OfficeBinaryDrawing;
     using RallaRen.OfficeBinaryRecords;
-    using RallaRen.OfficeDrawing.OpenXmlCompiler;
     using DocumentFormat.OpenXml;
     using DocumentFormat.OpenXml.Wordprocessing;
     using System;
@@ -61,7 +59,7 @@ namespace RallaRen
                 TableInfo ti = new TableInfo(papx);
                 if (ti.m_fInTable)
                 {
-                    Table table = new Table();
+                    DocumentFormat.OpenXml.Wordprocessing.Table table = new DocumentFormat.OpenXml.Wordprocessing.Table();
                     // The table parser advances cp past the table it consumes.
                     table = m_tableParser.ParseTable(ref cp, ti.m_iTap, 0);
                     body.Append(table);

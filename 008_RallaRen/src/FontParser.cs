@@ -25,9 +25,9 @@ namespace RallaRen
 
             font.NotTrueType = new DocumentFormat.OpenXml.Wordprocessing.NotTrueType();
             if (BitmaskParser.GetAsBool(flags, 0x04))
-                font.NotTrueType.Val = OnOffOnlyValues.Off;
+                font.NotTrueType.Val = false;
             else 
-                font.NotTrueType.Val = OnOffOnlyValues.On;
+                font.NotTrueType.Val = true;
 
             short fontFamilyValue = reader.ReadInt16();
             byte wWeight = reader.ReadByte();

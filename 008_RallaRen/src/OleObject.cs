@@ -35,7 +35,7 @@ namespace RallaRen
 			m_objectPath = "\\ObjectPool\\" + m_objectId + "\\";
 			
 			m_streams = new Dictionary<string, InternalFileStream>(10);
-			string[] streamNames = reader.GetAllStreamPaths();
+			string[] streamNames = reader.GetAllStreamPaths().ToArray();
 			foreach (string streamName in streamNames)
 			{
 				if (streamName.StartsWith(m_objectPath))

@@ -296,10 +296,10 @@ namespace RallaRen
         /// Size in points is dxaGoal × mx / 1000 / 20; for example 2880 twips at mx 1000 gives
         /// 144pt.
         /// </summary>
-        protected Shape GetStyle(bool isInline, string ShapeID,
+        protected DocumentFormat.OpenXml.Vml.Shape GetStyle(bool isInline, string ShapeID,
                                                     double x, double y)
         {
-            Shape shape = new Shape();
+            DocumentFormat.OpenXml.Vml.Shape shape = new DocumentFormat.OpenXml.Vml.Shape();
             // Picture does not support size .. embedding an image in a shape conatiner will resize and crop the image
             ImageData imData = new ImageData();
 

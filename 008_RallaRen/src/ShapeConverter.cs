@@ -6,11 +6,7 @@ using System.Linq;
 using System.Text;
 using RallaRen.DocumentConversion.Output;
 using RallaRen.OfficeBinaryRecords;
-using RallaRen.OfficeBinaryRecords.Drawing;
-using RallaRen.OfficeBinaryRecords.DrawingGroup;
-using RallaRen.OfficeBinaryRecords.Drawing.Blip;
 using DocumentFormat.OpenXml.Packaging;
-using RallaRen.OfficeBinaryRecords.DrawingGroup.Blip;
 using DocumentFormat.OpenXml;
 using DocumentFormat.OpenXml.Vml.Wordprocessing;
 using DocumentFormat.OpenXml.Wordprocessing;
@@ -266,7 +262,7 @@ namespace RallaRen
                 case ShapeType.Shape:
                 case ShapeType.TextBox:
                     IHostInfo storyHostInfo = new DocHostInfo(new DocShapeAnchor(m_fspa));
-                    BinaryDrawingConverter binaryDrawingConverter = new BinaryDrawingConverter(GuestType.Doc);
+                    BinaryDrawingConverter binaryDrawingConverter = new BinaryDrawingConverter(GuestType.Word);
                     var drawing = binaryDrawingConverter.ConvertBinaryShapeToOpenXml(container, storyHostInfo);
                     if (drawing != null)
                     {
@@ -391,7 +387,7 @@ namespace RallaRen
 
             // Use universal converter
             IHostInfo storyHostInfo = new DocHostInfo(new DocShapeAnchor( m_fspa) );
-            BinaryDrawingConverter binaryDrawingConverter = new BinaryDrawingConverter(GuestType.Doc);
+            BinaryDrawingConverter binaryDrawingConverter = new BinaryDrawingConverter(GuestType.Word);
 
             var drawing = binaryDrawingConverter.ConvertBinaryShapeToOpenXml(shapeContainer, storyHostInfo);
 

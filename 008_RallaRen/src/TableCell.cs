@@ -1,4 +1,3 @@
-using RallaRen.DocumentConversion.EngineParameters;
 using RallaRen.DocumentConversion.Output;
 
 using System.Collections;

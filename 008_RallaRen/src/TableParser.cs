@@ -398,7 +398,7 @@ namespace RallaRen
                 tableprop = new TablePropertyExceptions(rowPapx, m_docParser.Document.DocumentContext.TableStream);
             }
 
-            CharacterPropertyExceptions chpx = m_docParser.Document.DocumentContext.GetCharacterPropertyExceptions(posRowEndFc, posRowEndFc + 1);
+            List<CharacterPropertyExceptions> chpx = m_docParser.Document.DocumentContext.GetCharacterPropertyExceptions(posRowEndFc, posRowEndFc + 1);
 
             if (tableprop != null)
             {

@@ -2,15 +2,12 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 
-using ConversionParameters= RallaRen.DocumentConversion.EngineParameters.ConversionParameters;
 using SPRMs = RallaRen.SinglePropertyModifier;
 using RallaRen.OfficeBinaryRecords;
 using RallaRen.CFF;
-using RallaRen.DocumentConversion.DevelopmentUtilities;
 
 using DocumentFormat.OpenXml;
 using WdOpenXml = DocumentFormat.OpenXml.Wordprocessing;
-using RallaRen.DocumentConversion.ExceptionManagement;
 
 
 

@@ -4,10 +4,8 @@ using DocumentFormat.OpenXml.Wordprocessing;
 using DocumentFormat.OpenXml;
 using DocumentFormat.OpenXml.Packaging;
 
-using ConversionParameters = RallaRen.DocumentConversion.EngineParameters.ConversionParameters;
 
 using RallaRen.OfficeBinaryRecords;
-using RallaRen.DocumentConversion.ExceptionManagement;
 
 
 namespace RallaRen

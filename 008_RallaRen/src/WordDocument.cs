@@ -6,11 +6,8 @@ using DocumentFormat.OpenXml.Packaging;
 using DocumentFormat.OpenXml.Wordprocessing;
 using DocumentFormat.OpenXml;
 using DocumentFormat.OpenXml.Office2013.Word;
-using RallaRen.DocumentConversion.ExceptionManagement;
-using RallaRen.DocumentConversion.EngineParameters;
 using RallaRen.LayoutEngine;
 using RallaRen.Converters;
-using RallaRen.DocumentConversion.EngineParameters.Extensions;
 using RallaRen;
 
 

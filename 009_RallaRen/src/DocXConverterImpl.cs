@@ -39,18 +39,24 @@ namespace RallaRen
 
             using (package)
             {
-                WordDocument document = new WordDocument(package);
-                document.RemoveStyleInheritance();
-                document.RemoveListStyleLink();
-                document.RemoveListOverride();
-                document.ExpandStyle();
-                document.CascadeProperties();
-                document.CleanupEmptyParagraphsAtTheEndOfTheDocument();
-
-                XmlWriter xmlWriter = XmlWriter.Create(outStm);
-                document.ConvertDocument(xmlWriter);
-                xmlWriter.Flush();
+                Convert(package, outStm);
             }
+        }
+
+        /// <summary>Converts an open package; the caller keeps ownership of it.</summary>
+        internal static void Convert(WordprocessingDocument package, Stream outStm)
+        {
+            WordDocument document = new WordDocument(package);
+            document.RemoveStyleInheritance();
+            document.RemoveListStyleLink();
+            document.RemoveListOverride();
+            document.ExpandStyle();
+            document.CascadeProperties();
+            document.CleanupEmptyParagraphsAtTheEndOfTheDocument();
+
+            XmlWriter xmlWriter = XmlWriter.Create(outStm);
+            document.ConvertDocument(xmlWriter);
+            xmlWriter.Flush();
         }
     }
 }

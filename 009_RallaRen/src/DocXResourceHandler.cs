@@ -43,9 +43,17 @@ namespace RallaRen
             // Headers and footers go first: writing them can add fonts and hyperlinks.
             foreach (KeyValuePair<string, OpenXmlElement> headerOrFooter in m_headersAndFooters)
             {
+                // The part is prepared as the body was: properties extracted, styles expanded, cascaded.
+                OpenXmlElement content = headerOrFooter.Value;
+                contentHandler.ExtractProperties(content);
+                contentHandler.ExpandStyle(content);
+                contentHandler.CascadeTableProperties(content, WordDocument.InitTable());
+                contentHandler.CascadeParaProperties(content, contentHandler.Document.InitParagraph());
+                contentHandler.CascadeRunProperties(content, contentHandler.Document.InitRunCache());
+
                 xmlWriter.WriteStartElement("header-footer-resource");
                 xmlWriter.WriteAttributeString("key", headerOrFooter.Key);
-                if (contentHandler.WriteBody(headerOrFooter.Value, xmlWriter))
+                if (contentHandler.WriteBody(content, xmlWriter))
                     xmlWriter.WriteEndElement();
                 xmlWriter.WriteEndElement();
             }

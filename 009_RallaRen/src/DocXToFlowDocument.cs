@@ -16,5 +16,14 @@ namespace RallaRen
                 DocXConverterImpl.Convert(inStm, outStm);
             }
         }
+
+        /// <summary>Converts a package already open, such as the one the DOC converter builds in memory.</summary>
+        public static void ConvertWordprocessingDocument(DocumentFormat.OpenXml.Packaging.WordprocessingDocument package, Stream outStm)
+        {
+            lock (GlobalConstants.OpenXmlLock)
+            {
+                DocXConverterImpl.Convert(package, outStm);
+            }
+        }
     }
 }

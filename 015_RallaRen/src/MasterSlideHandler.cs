@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Xml;
 using RallaRen.LayoutEngine;
-using RallaRen.ExceptionManagement;
 using RallaRen.DocumentConversion;
 
 namespace RallaRen

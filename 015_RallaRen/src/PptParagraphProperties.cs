@@ -351,7 +351,7 @@ namespace RallaRen
                         {
                             if (this.GetParent<PptTextBoxObject>().ShapeStyle.Fill != null)
                             {
-                                shape0FillColor = OfficeBinaryDrawing.Util.GetRgb(this.GetParent<PptTextBoxObject>().ShapeStyle.Fill.FillValue, (this.GetParent<PptSlide>().SlideReference as SlideRecord));
+                                shape0FillColor = Util.GetRgb(this.GetParent<PptTextBoxObject>().ShapeStyle.Fill.FillValue, (this.GetParent<PptSlide>().SlideReference as SlideRecord));
                             }
                         }
                         catch (Exception ex)
@@ -424,7 +424,7 @@ namespace RallaRen
             }
             if (shapeFill.FillType == FillType.SolidFill)
             {
-                return OfficeBinaryDrawing.Util.GetRgb(shapeFill.FillValue, slide);
+                return Util.GetRgb(shapeFill.FillValue, slide);
             }
             return Background;
         }

@@ -1,7 +1,6 @@
 using System;
 using System.Xml;
 using System.Collections.Generic;
-using RallaRen.DocumentConversion.MSCFBOutput;
 using System.Text;
 using System.Drawing;
 

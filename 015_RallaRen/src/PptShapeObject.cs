@@ -56,7 +56,7 @@ namespace RallaRen
 
         public override void Write(XmlWriter xmlWriter)
         {
-            BinaryDrawingConverter drawingConverter = new BinaryDrawingConverter(GuestType.PPT);
+            BinaryDrawingConverter drawingConverter = new BinaryDrawingConverter(GuestType.PowerPoint);
             IShapeInfo dummyShapeInfo;
             string fixedPart = GetFixedPart(drawingConverter, out dummyShapeInfo);
             
@@ -88,7 +88,7 @@ namespace RallaRen
         /// </summary>
         public IShapeInfo WriteWithoutDrawingTag(XmlWriter xmlWriter)
         {
-            BinaryDrawingConverter drawingConverter = new BinaryDrawingConverter(GuestType.PPT);
+            BinaryDrawingConverter drawingConverter = new BinaryDrawingConverter(GuestType.PowerPoint);
             IShapeInfo shapeInfo = null;
             string fixedPart = GetFixedPart(drawingConverter, out shapeInfo);
 

@@ -2,9 +2,7 @@ using System;
 using System.Globalization;
 using System.Xml;
 using RallaRen.DocumentConversion;
-using RallaRen.ExceptionManagement;
 using RallaRen.LayoutEngine;
-using RallaRen.OfficeBinaryDrawing;
 
 namespace RallaRen
 {

@@ -10,7 +10,10 @@ namespace RallaRen
         Unknown = 0,
         SolidFill = 1,
         Picture = 2,
-        GradientFill = 3
+        GradientFill = 3,
+        // Other names the callers use for a shape with no fill read.
+        Nothing = Unknown,
+        NoFill = Unknown
     }
 
 

@@ -1,5 +1,4 @@
 using System;
-using RallaRen.DocumentConversion.MSCFBOutput;
 using RallaRen.DocumentConversion;
 using System.Drawing;
 

@@ -1,5 +1,4 @@
 using System;
-using DocumentConversion.XmlUtilities;
 
 namespace RallaRen
 {

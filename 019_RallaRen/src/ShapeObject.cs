@@ -36,7 +36,7 @@ namespace RallaRen
             float width = placeHolder.Width;
             float height = placeHolder.Height;
 
-            BinaryDrawingConverter builder = new BinaryDrawingConverter(GuestType.XLS);
+            BinaryDrawingConverter builder = new BinaryDrawingConverter(GuestType.Excel);
 
             IShapeColor shapeColor = new XlsShapeColor();
             // The host anchor takes absolute edges without the delays; here the converter writes

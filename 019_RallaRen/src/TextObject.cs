@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Xml;
-using DocumentConversion.XmlUtilities;
 using RallaRen.DocumentConversion;
 using RallaRen.LayoutEngine;
 
@@ -42,7 +41,7 @@ namespace RallaRen
 
             PlaceHolder placeHolder = PlaceHolder.GetPlaceHolder(this);
 
-            BinaryDrawingConverter builder = new BinaryDrawingConverter(GuestType.XLS);
+            BinaryDrawingConverter builder = new BinaryDrawingConverter(GuestType.Excel);
 
             IShapeColor shapeColor = new XlsShapeColor();
             // Only the left and top edges are shifted by the delays while right and bottom are

@@ -314,7 +314,7 @@ namespace RallaRen
                 if(minRow ==-1 & containsGraphicElement)
                     spreadSheetInfoList.Add(new SpreadSheetInfo(0,0,0,0));
                 else
-                    spreadSheetInfoList.Add(new SpreadSheetInfo(m_xlsSheetParent.GetTableDimension().FirstRow,m_xlsSheetParent.GetTableDimension().LastRow,m_xlsSheetParent.GetTableDimension().FirstCol,m_xlsSheetParent.GetTableDimension().LastCol));
+                    spreadSheetInfoList.Add(new SpreadSheetInfo((int)m_xlsSheetParent.GetTableDimension().FirstRow,(int)m_xlsSheetParent.GetTableDimension().LastRow,m_xlsSheetParent.GetTableDimension().FirstCol,m_xlsSheetParent.GetTableDimension().LastCol));
 
                 xmlWriter.WriteEndElement();
                 xmlWriter.WriteEndElement();

@@ -1,8 +1,7 @@
-using DocumentConversion.Exceptions;
 using System.IO;
-using ZipLib.Zip.Compression.Streams;
+using ICSharpCode.SharpZipLib.Zip.Compression.Streams;
 using System.Xml;
-using ZipLib.Zip.Compression;
+using ICSharpCode.SharpZipLib.Zip.Compression;
 using System;
 using System.Collections.Generic;
 using System.Text;

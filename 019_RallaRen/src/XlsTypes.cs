@@ -24,6 +24,14 @@ namespace RallaRen
         Days = 1, Months, Years
     }
 
+    /// <summary>
+    /// Underline kinds of a cell font; FontConverter writes the number (also for strike-through).
+    /// </summary>
+    enum Underline_type
+    {
+        None, Single, Double
+    }
+
     enum BorderType
     {
         Left = 0, Top=1, Right=2, Bottom=3, Diagonal=4

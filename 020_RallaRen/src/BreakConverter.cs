@@ -50,7 +50,7 @@ namespace RallaRen
             else
             {
                 // Without resources, scheme colours resolve against an empty colour scheme.
-                var handler = new XlsxSchemeColorHandler(new OpenXml.Drawing.ColorScheme());
+                var handler = new SchemeColorHandler(new OpenXml.Drawing.ColorScheme());
                 FlowPropertyTranslator.TranslateProperty(m_runProperties, xmlWriter, handler);
             }
 

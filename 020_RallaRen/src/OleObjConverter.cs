@@ -112,7 +112,7 @@ namespace RallaRen
 
             // Only an absolutely positioned shape gets x and y on the drawing element. Width and
             // height are always written.
-            if (vmlStyle.Position == VMLShapeStylePosition.Absolutly)
+            if (vmlStyle.Position == VMLShapeStylePosition.Absolute)
             {
                 xmlWriter.WriteAttributeString("pos", "absolute");
                 xmlWriter.WriteAttributeString("x", vmlStyle.MarginLeft.ToString());

@@ -1,7 +1,7 @@
 using System.Linq;
 using System.Xml;
 using OpenXml = DocumentFormat.OpenXml;
-using OpenXmlDrawing = DocumentFormat.OpenXml.Drawing;
+using DrawingML = DocumentFormat.OpenXml.Drawing; // OpenXmlDrawing names the namespace RallaRen.OpenXmlDrawing (007)
 
 namespace RallaRen
 {
@@ -19,7 +19,7 @@ namespace RallaRen
                 return;
             }
 
-            m_paragraph = (OpenXmlDrawing.Paragraph)element;
+            m_paragraph = (DrawingML.Paragraph)element;
         }
 
         public override void Convert()
@@ -29,12 +29,12 @@ namespace RallaRen
                 return;
             }
 
-            m_paragraphProperties = m_paragraph.GetFirstChild<OpenXmlDrawing.ParagraphProperties>();
+            m_paragraphProperties = m_paragraph.GetFirstChild<DrawingML.ParagraphProperties>();
 
             // That means the we have a empty run, then the text will be "" in all.
             if (m_paragraph.Elements().Count() == 2 &&
-                m_paragraph.ElementAt(0) is OpenXmlDrawing.ParagraphProperties &&
-                m_paragraph.ElementAt(1) is OpenXmlDrawing.EndParagraphRunProperties)
+                m_paragraph.ElementAt(0) is DrawingML.ParagraphProperties &&
+                m_paragraph.ElementAt(1) is DrawingML.EndParagraphRunProperties)
             {
                 m_valid = false;
                 return;
@@ -64,7 +64,7 @@ namespace RallaRen
             xmlWriter.WriteEndElement();
         }
 
-        private readonly OpenXmlDrawing.Paragraph m_paragraph;
-        private OpenXmlDrawing.ParagraphProperties m_paragraphProperties;
+        private readonly DrawingML.Paragraph m_paragraph;
+        private DrawingML.ParagraphProperties m_paragraphProperties;
     }
 }

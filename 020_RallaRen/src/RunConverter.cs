@@ -1,6 +1,6 @@
 using System.Xml;
 using OpenXml = DocumentFormat.OpenXml;
-using OpenXmlDrawing = DocumentFormat.OpenXml.Drawing;
+using DrawingML = DocumentFormat.OpenXml.Drawing; // OpenXmlDrawing names the namespace RallaRen.OpenXmlDrawing (007)
 
 namespace RallaRen
 {
@@ -17,7 +17,7 @@ namespace RallaRen
                 m_valid = false;
                 return;
             }
-            m_run = (OpenXmlDrawing.Run)element;
+            m_run = (DrawingML.Run)element;
             m_runProperties = m_run.RunProperties;
         }
 
@@ -49,7 +49,7 @@ namespace RallaRen
             else
             {
                 // Without resources, scheme colours resolve against an empty colour scheme.
-                var handler = new XlsxSchemeColorHandler(new OpenXmlDrawing.ColorScheme());
+                var handler = new SchemeColorHandler(new DrawingML.ColorScheme());
                 FlowPropertyTranslator.TranslateProperty(m_runProperties, xmlWriter, handler);
             }
 
@@ -62,7 +62,7 @@ namespace RallaRen
             xmlWriter.WriteEndElement();
         }
 
-        private readonly OpenXmlDrawing.Run m_run;
-        private OpenXmlDrawing.RunProperties m_runProperties;
+        private readonly DrawingML.Run m_run;
+        private DrawingML.RunProperties m_runProperties;
     }
 }

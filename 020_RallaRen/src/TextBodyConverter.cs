@@ -6,7 +6,7 @@ using System.Xml;
 using RallaRen.DocumentConversion;
 using RallaRen.LayoutEngine;
 using OpenXml = DocumentFormat.OpenXml;
-using OpenXmlDrawing = DocumentFormat.OpenXml.Drawing;
+using DrawingML = DocumentFormat.OpenXml.Drawing; // OpenXmlDrawing names the namespace RallaRen.OpenXmlDrawing (007)
 using OpenXmlSpreadsheet = DocumentFormat.OpenXml.Drawing.Spreadsheet;
 
 namespace RallaRen
@@ -40,7 +40,7 @@ namespace RallaRen
                 return;
             }
 
-            m_bodyProperties = m_textBody.GetFirstChild<OpenXmlDrawing.BodyProperties>();
+            m_bodyProperties = m_textBody.GetFirstChild<DrawingML.BodyProperties>();
 
             foreach (var element in m_textBody.Elements())
             {
@@ -57,7 +57,7 @@ namespace RallaRen
             if (m_textBody.HasChildren)
             {
                 var hasChild = false;
-                foreach (var paragraph in m_textBody.Descendants<OpenXmlDrawing.Paragraph>())
+                foreach (var paragraph in m_textBody.Descendants<DrawingML.Paragraph>())
                 {
                     if (paragraph.InnerText != null && paragraph.InnerText.Length > 0)
                     {
@@ -101,7 +101,7 @@ namespace RallaRen
             }
 
             var prop = now?.GetFirstChild<OpenXmlSpreadsheet.ShapeProperties>();
-            var transform = prop?.GetFirstChild<OpenXmlDrawing.Transform2D>();
+            var transform = prop?.GetFirstChild<DrawingML.Transform2D>();
             if (transform != null)
             {
                 // A vertical flip also writes the layout box, so the flip has an area to act on.
@@ -153,25 +153,25 @@ namespace RallaRen
             xmlWriter.WriteEndElement();
         }
 
-        public string BodyAlign(OpenXmlDrawing.BodyProperties bodyProperties)
+        public string BodyAlign(DrawingML.BodyProperties bodyProperties)
         {
             // AnchorCenter takes priority over the Anchor value; anything not centre or bottom,
             // including no anchor, is treated as top.
             if (bodyProperties.AnchorCenter != null && bodyProperties.AnchorCenter.Value ||
                 bodyProperties.Anchor != null && bodyProperties.Anchor.Value ==
-                OpenXmlDrawing.TextAnchoringTypeValues.Center)
+                DrawingML.TextAnchoringTypeValues.Center)
             {
                 return "center";
             }
 
             if (bodyProperties.Anchor != null &&
-                bodyProperties.Anchor.Value == OpenXmlDrawing.TextAnchoringTypeValues.Bottom)
+                bodyProperties.Anchor.Value == DrawingML.TextAnchoringTypeValues.Bottom)
             {
                 return "bottom";
             }
 
             if (bodyProperties.Anchor != null &&
-                bodyProperties.Anchor.Value == OpenXmlDrawing.TextAnchoringTypeValues.Top)
+                bodyProperties.Anchor.Value == DrawingML.TextAnchoringTypeValues.Top)
             {
                 return "top";
             }
@@ -186,7 +186,7 @@ namespace RallaRen
         }
 
         private readonly OpenXmlSpreadsheet.TextBody m_textBody;
-        private OpenXmlDrawing.BodyProperties m_bodyProperties;
+        private DrawingML.BodyProperties m_bodyProperties;
         private LayoutArea m_layoutArea;
 
         private Stream m_fixedDocument = new MemoryStream();

@@ -4,6 +4,7 @@ using System.Linq;
 using DocumentFormat.OpenXml.Packaging;
 using DocumentFormat.OpenXml.Spreadsheet;
 using DocumentFormat.OpenXml;
+using FromMarker = DocumentFormat.OpenXml.Drawing.Spreadsheet.FromMarker;
 using System.Drawing;
 using DocumentFormat.OpenXml.Drawing.Spreadsheet;
 
@@ -155,7 +156,7 @@ namespace RallaRen
         // We can have an implicit height set on the row
         if (row.Height != null || row.Hidden == "1")
         {
-          m_customRowHeight.Add((int)row.RowIndex, IsHidden(row) ? 0d : row.Height.Value * 1.3333333730697632); // Convert in Layout units from DXA
+          m_customRowHeight.Add((int)row.RowIndex.Value, IsHidden(row) ? 0d : row.Height.Value * 1.3333333730697632); // Convert in Layout units from DXA
         }
       }
     }

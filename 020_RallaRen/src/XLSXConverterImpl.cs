@@ -7,8 +7,8 @@ using DocumentFormat.OpenXml.Packaging;
 using DocumentFormat.OpenXml;
 using DocumentFormat.OpenXml.Spreadsheet;
 using System.Diagnostics;
-using ZipLib.Zip.Compression.Streams;
-using ZipLib.Zip.Compression;
+using ICSharpCode.SharpZipLib.Zip.Compression.Streams;
+using ICSharpCode.SharpZipLib.Zip.Compression;
 using RallaRen.LayoutEngine;
 using RallaRen.DocumentConversion;
 

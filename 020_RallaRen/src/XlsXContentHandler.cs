@@ -1,4 +1,3 @@
-using RallaRen.DocumentConversion.EngineParameters;
 using RallaRen.LayoutEngine;
 using RallaRen.OpenXmlDrawing;
 using DocumentFormat.OpenXml;
@@ -99,7 +98,7 @@ namespace RallaRen
     {
       get
       {
-        return HostDocumentContentType.XLSX;
+        return HostDocumentContentType.XlsX;
       }
     }
 

@@ -1,5 +1,4 @@
 using RallaRen.DocumentConversion;
-using RallaRen.DocumentConversion.EngineParameters;
 using System.Collections.Generic;
 using System.IO;
 

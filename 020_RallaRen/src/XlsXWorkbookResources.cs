@@ -3,6 +3,7 @@ using DocumentFormat.OpenXml;
 using DocumentFormat.OpenXml.Drawing;
 using DocumentFormat.OpenXml.Packaging;
 using DocumentFormat.OpenXml.Spreadsheet;
+using Fonts = DocumentFormat.OpenXml.Spreadsheet.Fonts;
 
 namespace RallaRen
 {
@@ -194,7 +195,7 @@ namespace RallaRen
     {
       ColorScheme colorScheme = themePart.Theme.ThemeElements.ColorScheme;
        
-      schemeColorHandler = new XlsxSchemeColorHandler(colorScheme);
+      schemeColorHandler = new SchemeColorHandler(colorScheme);
       OpenXmlElement colorElement = colorScheme;
       foreach (OpenXmlElement item in colorElement.ChildElements)
       {
@@ -207,6 +208,6 @@ namespace RallaRen
       get { return schemeColorHandler; }
     }
 
-    protected XlsxSchemeColorHandler schemeColorHandler;
+    protected SchemeColorHandler schemeColorHandler;
   }
 }

@@ -34,6 +34,7 @@ namespace RallaRen.DocumentConversion
             Normal = ReplaceWithSpace,
             FontName = Remove,
             XmlText = ReplaceWithSpace,
+            PreprocessText = ReplaceWithSpace,
             FullOOXml = Remove
         };
 

@@ -70,7 +70,7 @@ public class Global : HttpApplication
     {
         var security = Application.GetContainer().Resolve<ISecurityManager>();
         if (security.RequestedPageNeedsAuthorization() && !security.CurrentUserIsLongitudeAdmin())
-            Response.Redirect("AccessDenied.aspx");
+            Response.Redirect("~/AccessDenied.aspx");
     }
 
     void Session_Start(object sender, EventArgs e)

@@ -33,8 +33,17 @@ namespace RallaRen.DocumentConversion
 			switch (inputFormat)
 			{	
 				case InputFormat.PDF: return Converters.PDFConverterInfo.Type;
+				case InputFormat.Doc: return Converters.DocConverterInfo.Type;
+				case InputFormat.Xls: return Converters.XlsConverterInfo.Type;
+				case InputFormat.Ppt: return Converters.PptConverterInfo.Type;
+				case InputFormat.DocX: return Converters.DocXConverterInfo.Type;
+				case InputFormat.PptX: return Converters.PptXConverterInfo.Type;
 				case InputFormat.RTF: return Converters.RTFConverterInfo.Type;
+				case InputFormat.HTML: return Converters.HtmlConverterInfo.Type;
+				case InputFormat.Eml: return Converters.EmlConverterInfo.Type;
+				case InputFormat.Msg: return Converters.MsgConverterInfo.Type;
 				case InputFormat.PlainText: return Converters.PlainTextConverterInfo.Type;
+				case InputFormat.ImageFormats: return Converters.ImageConverterInfo.Type;
 				case InputFormat.Zip: return Converters.ZipConverterInfo.Type;
 				case InputFormat.Boom: return Converters.BoomConverterInfo.Type;
 				default: throw new Exception("No converter class has been mapped for input format " + inputFormat);

@@ -5,7 +5,9 @@ namespace RallaRen.Utils.Console
 {
     /// <summary>
     /// Start of a console program: Run fills the switch properties of the derived class from the
-    /// command line, then calls DoWork. A bad switch prints the error and sets exit code 1.
+    /// command line, makes the executable's folder the working directory (the program's .config
+    /// files are read from there, and relative paths resolve against it), then calls DoWork. A bad
+    /// switch prints the error and sets exit code 1.
     /// </summary>
     public abstract class BaseConsoleApplication
     {
@@ -21,6 +23,10 @@ namespace RallaRen.Utils.Console
                 System.Environment.ExitCode = 1;
                 return;
             }
+
+            var directory = System.IO.Path.GetDirectoryName(System.Reflection.Assembly.GetEntryAssembly().Location);
+            if (!string.IsNullOrEmpty(directory))
+                System.Environment.CurrentDirectory = directory;
 
             DoWork();
         }

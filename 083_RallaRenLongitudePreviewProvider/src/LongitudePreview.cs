@@ -148,7 +148,7 @@ namespace RallaRen.Longitude.PreviewProvider
                 using (var outputStream = new MemoryStream())
                 {
                     var buffer = new byte[4096];
-                    StreamUtils.Copy(inflaterInputStream, outputStream, buffer);
+                    ICSharpCode.SharpZipLib.Core.StreamUtils.Copy(inflaterInputStream, outputStream, buffer);
                     decompressedPageXmlData = Encoding.UTF8.GetString(outputStream.ToArray());
                 }
             }

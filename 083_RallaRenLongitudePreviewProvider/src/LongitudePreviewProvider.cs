@@ -5,7 +5,7 @@ using System.Diagnostics;
 using RallaRen.Longitude.Logging;
 using RallaRen.LongitudePreviewServices.LongitudeServiceClientInterface;
 using RallaRen.PreviewConsumption.Common;
-using Microsoft.Practices.Unity;
+using Unity;
 using Microsoft.Practices.Unity.Configuration;
 
 namespace RallaRen.Longitude.PreviewProvider

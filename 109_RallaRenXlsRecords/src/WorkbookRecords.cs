@@ -211,6 +211,8 @@ namespace RallaRen
             : base(reader, id, length)
         {
             FontIdx = UInt16At(0);
+            Ifmt = UInt16At(2);
+            HorizontalAlignment = m_data[6] & 0x7;
             uint borders = UInt32At(10);
             LeftBorder = (int)(borders & 0xF);
             RightBorder = (int)(borders >> 4 & 0xF);
@@ -235,6 +237,10 @@ namespace RallaRen
         /// <summary>The position among the workbook's XF records, set by the reader of the workbook.</summary>
         public int XfIndex { get; set; }
         public int FontIdx { get; private set; }
+        /// <summary>The number format (FORMAT.Ifmt, or a built-in format below 164).</summary>
+        public int Ifmt { get; private set; }
+        /// <summary>alc: 0 general, 1 left, 2 center, 3 right, 4 fill, 5 justify, 6 centered across.</summary>
+        public int HorizontalAlignment { get; private set; }
         public int LeftBorder { get; private set; }
         public int RightBorder { get; private set; }
         public int TopBorder { get; private set; }

@@ -26,7 +26,9 @@ namespace RallaRen
         public int fcMin;
         public uint fcMac;
         public int ccpText, ccpFtn, ccpHdr, ccpAtn, ccpEdn;
+        public uint fcStshf, lcbStshf;
         public uint fcPlcfSed, lcbPlcfSed;
+        public uint fcPlcfBtePapx, lcbPlcfBtePapx;
         public uint fcPlcfBteChpx, lcbPlcfBteChpx;
         public uint fcSttbfFfn, lcbSttbfFfn;
         public uint fcSttbfBkmk, lcbSttbfBkmk;
@@ -61,8 +63,10 @@ namespace RallaRen
             byte[] fcLcb = reader.ReadBytes(pairs * 8);
             Func<int, uint> fc = i => i < pairs ? BitConverter.ToUInt32(fcLcb, i * 8) : 0;
             Func<int, uint> lcb = i => i < pairs ? BitConverter.ToUInt32(fcLcb, i * 8 + 4) : 0;
+            fcStshf = fc(1); lcbStshf = lcb(1);
             fcPlcfSed = fc(6); lcbPlcfSed = lcb(6);
             fcPlcfBteChpx = fc(12); lcbPlcfBteChpx = lcb(12);
+            fcPlcfBtePapx = fc(13); lcbPlcfBtePapx = lcb(13);
             fcSttbfFfn = fc(15); lcbSttbfFfn = lcb(15);
             fcSttbfBkmk = fc(21); lcbSttbfBkmk = lcb(21);
             fcPlcfBkf = fc(22); lcbPlcfBkf = lcb(22);

@@ -100,6 +100,15 @@ namespace RallaRen
             sprmTWidthBefore = 0xF617,
             sprmTWidthAfter = 0xF618,
             sprmTWidthIndent = 0xF661,
+
+            // Section properties
+            sprmSBOrientation = 0x301D,
+            sprmSXaPage = 0xB01F,
+            sprmSYaPage = 0xB020,
+            sprmSDxaLeft = 0xB021,
+            sprmSDxaRight = 0xB022,
+            sprmSDyaTop = 0x9023,
+            sprmSDyaBottom = 0x9024,
         }
 
         public SinglePropertyModifier(ushort sprm, byte[] arguments)

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Drawing;
 using RallaRen.OfficeBinaryRecords;
 
@@ -37,6 +38,27 @@ namespace RallaRen
     [OfficeRecord(0x0FF0)]
     public class SlideListWithTextRecord : Record
     {
+        /// <summary>
+        /// The texts listed after a slide's SlidePersistAtom, up to the next one: each starts
+        /// with a TextHeaderAtom.
+        /// </summary>
+        public List<OutlineTextContainer> GetOutlineTextContainers(SlidePersistAtom persistAtom)
+        {
+            int start = Children.IndexOf(persistAtom);
+            if (start < 0)
+                return null;
+            List<OutlineTextContainer> texts = new List<OutlineTextContainer>();
+            for (int i = start + 1; i < Children.Count && !(Children[i] is SlidePersistAtom); i++)
+            {
+                if (Children[i] is TextHeaderAtom)
+                    texts.Add(new OutlineTextContainer { TextHeader = (TextHeaderAtom)Children[i] });
+                else if (texts.Count > 0 && Children[i] is TextAtomRecord)
+                    texts[texts.Count - 1].TextAtom = (TextAtomRecord)Children[i];
+                else if (texts.Count > 0 && Children[i] is StyleTextPropAtom)
+                    texts[texts.Count - 1].TextStyle = (StyleTextPropAtom)Children[i];
+            }
+            return texts;
+        }
     }
 
     /// <summary>SlidePersistAtom: the persist id and slide id of one slide of a slide list.</summary>

@@ -32,6 +32,8 @@ namespace Conversion.Tests
 				{
 					case InputFormat.PlainText: return PlainTextConverterInfo.Type;
 					case InputFormat.DocX: return DocXConverterInfo.Type;
+					case InputFormat.PptX: return PptXConverterInfo.Type;
+					case InputFormat.XlsX: return XlsXConverterInfo.Type;
 					case InputFormat.RTF: return RTFConverterInfo.Type;
 					case InputFormat.HTML: return HtmlConverterInfo.Type;
 					case InputFormat.Eml: return EmlConverterInfo.Type;
@@ -42,28 +44,15 @@ namespace Conversion.Tests
 			}
 		}
 
-		[DllImport("libX11")]
-		static extern IntPtr XOpenDisplay(string name);
-
 		static Engine()
 		{
 			// Settings.Default reads ConversionEngine.config and FontMapping.config from here.
+			// Image OCR measures glyphs through WinForms, which needs an X display: tests run under xvfb-run.
 			Directory.SetCurrentDirectory(AppDomain.CurrentDomain.BaseDirectory);
-			// Image OCR measures glyphs through WinForms, which needs an X display before its first use.
-			if (string.IsNullOrEmpty(Environment.GetEnvironmentVariable("DISPLAY")))
-			{
-				string display = ":" + (100 + Process.GetCurrentProcess().Id % 800);
-				Process.Start("Xvfb", display + " -terminate -nolisten tcp");
-				for (int i = 0; i < 50 && !File.Exists("/tmp/.X11-unix/X" + display.Substring(1)); i++)
-					Thread.Sleep(100);
-				// Held for the run: the server ends with its last client, so with this process.
-				XOpenDisplay(display);
-				Environment.SetEnvironmentVariable("DISPLAY", display);
-			}
 			if (SettingsScope.Manager.GlobalSettings.FontResolver == null)
 				SettingsScope.Manager.GlobalSettings.FontResolver = new SystemFontResolver();
 			new InfoProvider();
-			foreach (var format in new[] { InputFormat.PlainText, InputFormat.DocX, InputFormat.RTF, InputFormat.HTML, InputFormat.Eml, InputFormat.Msg, InputFormat.ImageFormats })
+			foreach (var format in new[] { InputFormat.PlainText, InputFormat.DocX, InputFormat.PptX, InputFormat.XlsX, InputFormat.RTF, InputFormat.HTML, InputFormat.Eml, InputFormat.Msg, InputFormat.ImageFormats })
 			{
 				Type converterType = ConverterManager.Instance.ConverterInfoProvider.InputFormatToConverterType(format);
 				converterType.GetConstructor(Type.EmptyTypes).Invoke(null);

@@ -5,7 +5,6 @@ using System.Linq;
 using System.Threading;
 using Contracts.Tests;
 using Microsoft.Win32;
-using RallaRen.CewsFileFilter;
 using RallaRen.CewsFileFilter.FileFilters;
 using RallaRen.FastProxyService.FileFilters;
 using RallaRen.FastProxyService.FileMonitor;
@@ -20,9 +19,9 @@ using RallaRen.Longitude.Converter;
 using RallaRen.Longitude.Import;
 using RallaRen.Longitude.MonitoringService.Business;
 using RallaRen.Longitude.MonitoringService.Business.FileShareImpl;
+using RallaRen.Longitude.PreviewChecker.BLL;
 using RallaRen.Longitude.PreviewChecker.BLL.Entities;
 using DocumentStatus = RallaRen.Longitude.PreviewChecker.BLL.Entities.DocumentStatus;
-using RallaRen.Longitude.PreviewChecker.BLL;
 using RallaRen.Longitude.SharepointProvider;
 using Xunit;
 
@@ -112,11 +111,14 @@ namespace LongitudePrograms.Tests
                 "<Configuration xmlns=\"http://www.RallaRen.net/Longitude/Schemas/Configuration.xsd/V2.5\">\n<Database><ConnectionString /></Database>\n" +
                 "<ImportProcess><ImportSourceDirectory>" + m_Dir + "</ImportSourceDirectory><ImportMetadataFileExtension>xml</ImportMetadataFileExtension>" +
                 "<ImportTemporaryDirectory>" + temp + "</ImportTemporaryDirectory></ImportProcess></Configuration>");
-            Registry.LocalMachine.CreateSubKey(@"Software\Rennetec RallaRen\Smart Previews Import Server").SetValue("Install", Path.Combine(m_Dir, "Install"));
+            var key = Registry.LocalMachine.CreateSubKey(@"Software\Rennetec RallaRen\Smart Previews Import Server");
+            var installed = key.GetValue("Install");
+            key.SetValue("Install", Path.Combine(m_Dir, "Install"));
             File.WriteAllText(Path.Combine(temp, "1.xml"), "<Document><DocumentUrl>http://sp/docs/a.docx</DocumentUrl></Document>");
 
             // The search behind the window's command (WPF's dispatcher does not run here).
             var result = new DocumentSearchManager("").GetDocumentStatus(new DocumentSearchRequest("http://sp/docs/a.docx"));
+            if (installed == null) key.DeleteValue("Install"); else key.SetValue("Install", installed);
 
             Assert.Equal(DocumentStatus.StayingInTempFolder, result.Status);
             Assert.Contains(result.References, r => r.Source == ReferenceSource.TempFolder);

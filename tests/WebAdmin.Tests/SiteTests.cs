@@ -44,12 +44,12 @@ namespace WebAdmin.Tests
                 .Replace("mapTo=\"SecurityManager\"", "mapTo=\"NoAuthSecurityManager\""));
             Start(site);
 
-            Assert.Equal("/Administration.aspx", Get("Default.aspx").Headers["Location"]);
+            Assert.Equal("/Administration.aspx", Get("Default.aspx").Item2);
             // Not connected to a farm: the precondition sends the user to database management.
-            Assert.Equal("/ConfigurationDatabaseManagement.aspx", Get("Administration.aspx").Headers["Location"]);
-            Assert.Contains("Database Management", Text(Get("ConfigurationDatabaseManagement.aspx")));
-            Assert.Contains("Test rule", Text(Get("Home/CreateImportRule")));
-            Assert.Contains("<boolean xmlns=\"http://tempuri.org/\">true</boolean>", Text(Get("OCRService.asmx/GetStatus", "extension=pdf")));
+            Assert.Equal("/ConfigurationDatabaseManagement.aspx", Get("Administration.aspx").Item2);
+            Assert.Contains("Database Management", Get("ConfigurationDatabaseManagement.aspx").Item3);
+            Assert.Contains("Test rule", Get("Home/CreateImportRule").Item3);
+            Assert.Contains("<boolean xmlns=\"http://tempuri.org/\">true</boolean>", Get("OCRService.asmx/GetStatus", "extension=pdf").Item3);
         }
 
         [Fact]
@@ -58,10 +58,10 @@ namespace WebAdmin.Tests
             Start(Path.Combine(Repo, "029_RallaRenLongitudeZaltatecRank"));
 
             var response = Get("Links.aspx?s=4&e=9");
-            Assert.Equal(HttpStatusCode.OK, response.StatusCode);
+            Assert.Equal(HttpStatusCode.OK, response.Item1);
             // No database here: the page logs the repository's failure and writes nothing.
-            Assert.Equal("", Text(response));
-            Assert.Equal(HttpStatusCode.OK, Get("Default.aspx").StatusCode);
+            Assert.Equal("", response.Item3);
+            Assert.Equal(HttpStatusCode.OK, Get("Default.aspx").Item1);
             Thread.Sleep(500);
             lock (m_Output)
                 Assert.Contains("KeyConceptsRepository.GetKeyConceptDocumentUrls", m_Output.ToString());
@@ -92,7 +92,7 @@ namespace WebAdmin.Tests
             Assert.True(listening.WaitOne(TimeSpan.FromSeconds(60)), m_Output.ToString());
         }
 
-        private HttpWebResponse Get(string path, string form = null)
+        private Tuple<HttpStatusCode, string, string> Get(string path, string form = null)
         {
             var request = (HttpWebRequest)WebRequest.Create("http://127.0.0.1:" + m_Port + "/" + path);
             request.AllowAutoRedirect = false;
@@ -103,13 +103,12 @@ namespace WebAdmin.Tests
                 request.ContentType = "application/x-www-form-urlencoded";
                 using (var writer = new StreamWriter(request.GetRequestStream())) writer.Write(form);
             }
-            try { return (HttpWebResponse)request.GetResponse(); }
-            catch (WebException e) when (e.Response != null) { return (HttpWebResponse)e.Response; }
-        }
-
-        private static string Text(HttpWebResponse response)
-        {
-            using (var reader = new StreamReader(response.GetResponseStream())) return reader.ReadToEnd();
+            HttpWebResponse response;
+            try { response = (HttpWebResponse)request.GetResponse(); }
+            catch (WebException e) when (e.Response != null) { response = (HttpWebResponse)e.Response; }
+            using (response)
+            using (var reader = new StreamReader(response.GetResponseStream()))
+                return Tuple.Create(response.StatusCode, response.Headers["Location"], reader.ReadToEnd());
         }
 
         private static void Run(string file, string args)

@@ -6,7 +6,6 @@ using DocumentFormat.OpenXml.Packaging;
 using DocumentFormat.OpenXml.Wordprocessing;
 using DocumentFormat.OpenXml;
 using RallaRen.LayoutEngine;
-using RallaRen.DocumentConversion.ExceptionManagement;
 
 namespace RallaRen.Converters
 {
@@ -51,7 +50,7 @@ namespace RallaRen.Converters
                     inStm.Seek(0, SeekOrigin.Begin);
                     if (IsRTF(inStm, true))
                     {
-                        RTF.RTFToFlowDocument.ConvertToFlowDocument(inStm, mdoc, rp.BaseUri, out isHtml);
+                        RallaRen.RTFToFlowDocument.ConvertToFlowDocument(inStm, mdoc, rp.BaseUri, out isHtml);
                     }
                     else
                     {

@@ -2,9 +2,7 @@ using System;
 using System.IO;
 using System.Xml;
 using RallaRen.DocumentConversion;
-using RallaRen.DocumentConversion.ConverterManagement;
 using RallaRen.DocumentConversion.Output;
-using RallaRen.ExceptionManagement;
 using RallaRen.DocumentConversion.InMemoryOutput;
 
 

@@ -1,11 +1,10 @@
 using System;
 using System.IO;
 using System.Collections.Generic;
-using RallaRen.ZipLib.Zip.Compression.Streams;
-using RallaRen.ZipLib.Zip.Compression;
+using ICSharpCode.SharpZipLib.Zip.Compression.Streams;
+using ICSharpCode.SharpZipLib.Zip.Compression;
 using System.Diagnostics;
 using DocNS = RallaRen.DocumentConversion;
-using OutNS = RallaRen.DocumentConversion.OutputLayout;
 
 namespace RallaRen.Converters
 {

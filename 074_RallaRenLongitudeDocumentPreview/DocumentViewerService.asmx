@@ -1,0 +1,1 @@
+<%@ WebService Language="C#" Class="RallaRen.Longitude.DocumentPreviewWebService.DocumentViewerService, RallaRen.Longitude.DocumentPreviewWebService" %>
