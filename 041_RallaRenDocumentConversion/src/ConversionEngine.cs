@@ -37,6 +37,7 @@ namespace RallaRen.DocumentConversion
 				case InputFormat.Xls: return Converters.XlsConverterInfo.Type;
 				case InputFormat.Ppt: return Converters.PptConverterInfo.Type;
 				case InputFormat.DocX: return Converters.DocXConverterInfo.Type;
+				case InputFormat.XlsX: return Converters.XlsXConverterInfo.Type;
 				case InputFormat.PptX: return Converters.PptXConverterInfo.Type;
 				case InputFormat.RTF: return Converters.RTFConverterInfo.Type;
 				case InputFormat.HTML: return Converters.HtmlConverterInfo.Type;
@@ -92,10 +93,8 @@ namespace RallaRen.DocumentConversion
 					// throw and aborts initialization.
 					if (!InputFormatProvider.IsIndefinite(inputFormat) && InputFormatProvider.IsConvertible(inputFormat))
 					{
-						// get the converter class; formats whose converter is not in this build yet are skipped
-						Type converterType;
-						try { converterType = ConverterManager.Instance.ConverterInfoProvider.InputFormatToConverterType(inputFormat); }
-						catch (Exception ex) { Logger.Warn(ex.Message); continue; }
+						// get the converter class
+						Type converterType = ConverterManager.Instance.ConverterInfoProvider.InputFormatToConverterType(inputFormat);
 
 						// make sure we can get an instance (this is the standard check if a converter type is registered)
 						converterType.GetConstructor(Type.EmptyTypes).Invoke(null);
