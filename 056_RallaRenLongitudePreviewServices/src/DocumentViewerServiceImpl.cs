@@ -125,7 +125,7 @@ namespace RallaRen.LongitudePreviewServices.PreviewService
             {
                 try
                 {
-                    using (var stream = new RallaRen.Thumbnails.WPFRenderer.ThumbnailGenerator().MakeThumbnailFromPage(doc.Pages[0], thumbnailXDim, thumbnailYDim, null, true))
+                    using (var stream = new RallaRen.Thumbnails.WPFRenderer.ThumbnailGenerator().MakeThumbnailFromPage(doc.Pages[0], thumbnailXDim, thumbnailYDim, (RallaRen.Silverlight.PageRenderingOptions)null, true))
                     {
                         var bitmap = System.Drawing.Image.FromStream(stream);
                         using (MemoryStream ms = new MemoryStream())

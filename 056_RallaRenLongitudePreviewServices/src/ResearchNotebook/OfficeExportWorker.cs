@@ -160,10 +160,10 @@ namespace RallaRen.LongitudePreviewServices.PreviewService.ResearchNotebook
             switch (type)
             {
                 case OfficeExportType.Word:
-                    return OutputType.Doc;
+                    return OutputType.DocX;
 
                 case OfficeExportType.PowerPoint:
-                    return OutputType.Ppt;
+                    return OutputType.PptX;
 
                 default:
                     throw new System.ArgumentException("Unsupported OfficeExportType value", "type");

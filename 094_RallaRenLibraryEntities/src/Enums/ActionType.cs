@@ -11,6 +11,7 @@ namespace RallaRen.Library.Entities
         GenerateOnTheFly = 2,
         Remove = 3,
         QueuedPreview = 4,
+        SendFile = 5,
         PreGenerate = IndexedStaticDocuments,
         Ignore = Exclude,
         RuntimeConversion = GenerateOnTheFly

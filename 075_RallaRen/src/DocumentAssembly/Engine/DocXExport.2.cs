@@ -8,6 +8,7 @@ using DocumentFormat.OpenXml.Drawing;
 using System.Linq;
 using DocumentFormat.OpenXml.Drawing.Wordprocessing;
 using Wordprocessing = DocumentFormat.OpenXml.Drawing.Wordprocessing;
+using Anchor = DocumentFormat.OpenXml.Drawing.Wordprocessing.Anchor;
 
 namespace RallaRen.DocumentAssembly.Engine {
     internal partial class DocXExport : DocumentExportContext {

@@ -12,14 +12,13 @@ using DocumentFormat.OpenXml.Drawing;
 using DocumentFormat.OpenXml.Drawing.Pictures;
 using DocumentFormat.OpenXml.Drawing.Wordprocessing;
 using DocumentFormat.OpenXml.Wordprocessing;
+using Anchor = DocumentFormat.OpenXml.Drawing.Wordprocessing.Anchor;
+using NonVisualGraphicFrameDrawingProperties = DocumentFormat.OpenXml.Drawing.Wordprocessing.NonVisualGraphicFrameDrawingProperties;
 using O2S.Components.JBIG4NET;
-using RallaRen.DocumentConversion.OutputInternals;
 using RallaRen.DocumentConversion.InMemoryOutput;
-using RallaRen.ImageConversion;
-using RallaRen.DocumentConversion.Interfaces;
 namespace RallaRen.DocumentAssembly.Engine
 {
-    class DocXExport : DocumentExportContext
+    partial class DocXExport : DocumentExportContext
     {
         internal override OpenXmlElement Write(ImageObject img, DocumentFormat.OpenXml.OpenXmlElement parent)
         {
@@ -180,8 +179,8 @@ namespace RallaRen.DocumentAssembly.Engine
                     // When there are no margins, the full page size is the available area.
                     if (pageMargin != null)
                     {
-                        wSum = pageMargin.Left + pageMargin.Right;
-                        hSum = pageMargin.Top + pageMargin.Bottom;
+                        wSum = pageMargin.Left.Value + pageMargin.Right.Value;
+                        hSum = pageMargin.Top.Value + pageMargin.Bottom.Value;
                         
                     }
                     // Page size and margins are in twentieths of a point; dividing by 12 and then

@@ -1,5 +1,3 @@
-using RallaRen.DocumentConversion.Output.Contracts;
-using RallaRen.DocumentConversion.Output.Models;
 using System;
 using System.Drawing;
 using System.IO;
@@ -17,7 +15,6 @@ using P = DocumentFormat.OpenXml.Presentation;
 using DocumentFormat.OpenXml.Packaging;
 using DocumentFormat.OpenXml;
 using System.Diagnostics;
-using RallaRen.DocumentConversion.Output.Enums;
 using System.Reflection;
 using System.Resources;
 using System.Linq.Expressions;

@@ -1,8 +1,5 @@
-using RallaRen.Archives.InMemory;
 using RallaRen.DocumentAssembly.Engine.Objects;
 using RallaRen.DocumentConversion;
-using RallaRen.DocumentConversion.EngineParameters;
-using RallaRen.DocumentConversion.ExceptionManagement;
 using RallaRen.DocumentConversion.InMemoryOutput;
 using DocumentFormat.OpenXml;
 using DocumentFormat.OpenXml.Packaging;

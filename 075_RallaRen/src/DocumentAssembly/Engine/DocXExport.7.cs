@@ -1,10 +1,7 @@
 using System;
 using System.Linq;
 
-using RallaRen.ConversionInternals.LayoutEngine.Utils;
 using RallaRen.DocumentAssembly.Engine.Objects;
-using RallaRen.DocumentConversion.EngineParameters;
-using RallaRen.DocumentConversion.ExceptionManagement;
 
 using DocumentFormat.OpenXml;
 using DocumentFormat.OpenXml.Drawing;
@@ -15,10 +12,10 @@ using DocumentFormat.OpenXml.Wordprocessing;
 using DocumentFormat.OpenXml.Packaging;
 
 using RallaRen.DocumentAssembly.Engine.Objects.Drawings;
-using RallaRen.ConversionInternals.LayoutEngine.OpenXlmExt;
 
 using LockedCanvas = DocumentFormat.OpenXml.Drawing;
 using Run = DocumentFormat.OpenXml.Wordprocessing.Run;
+using Anchor = DocumentFormat.OpenXml.Drawing.Wordprocessing.Anchor;
 
 namespace RallaRen.DocumentAssembly.Engine
 {

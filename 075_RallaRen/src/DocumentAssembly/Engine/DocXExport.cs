@@ -13,7 +13,6 @@ using DocumentFormat.OpenXml.Drawing.LockedCanvas;
 using DocumentFormat.OpenXml.Wordprocessing;
 using RallaRen.DocumentConversion.Output;
 using A = DocumentFormat.OpenXml.Drawing;
-using LineStyleValues = DocumentFormat.OpenXml.Drawing.LineStyleValues;
 using LockedCanvas = DocumentFormat.OpenXml.Drawing.LockedCanvas.LockedCanvas;
 
 namespace RallaRen.DocumentAssembly.Engine
@@ -63,7 +62,7 @@ namespace RallaRen.DocumentAssembly.Engine
             // drawings resolve their r:embed later.
             foreach (string key in m_Resources.Keys)
             {
-                if (m_Resources[key].Type == ResourceType.Image)
+                if (m_Resources[key].Type == RallaRen.DocumentConversion.InMemoryOutput.ResourceType.Image)
                 {
                     //Map doc ids (r:embed) with xapto (m_Resources) ids
                     m_ImageXaptoDocxIds[m_Resources[key].Id] = OpenXmlImageId(m_Resources[key].Id);
@@ -255,7 +254,7 @@ namespace RallaRen.DocumentAssembly.Engine
 
             string color = dd.FillColorString;
             string strokeColor = dd.StrokeColorString;
-            double strokeWidth = dd.StrokeWidth;
+            double strokeWidth = dd.StrokeWidth.GetValueOrDefault();
             double rotation = dd.Rotation;
             double x = dd.X;
             double y = dd.Y;

@@ -8,7 +8,6 @@ using System.Reflection;
 using System.Drawing;
 
 using RallaRen.DocumentConversion;
-using RallaRen.DocumentConversion.Input;
 using RallaRen.DocumentConversion.InMemoryOutput;
 
 using DocumentFormat.OpenXml;
@@ -18,7 +17,7 @@ using X = DocumentFormat.OpenXml.Spreadsheet;
 using CPr = DocumentFormat.OpenXml.CustomProperties;
 using DocumentFormat.OpenXml.Presentation;
 
-using ZipLib=RallaRen.DocumentConversion.ZipLib;
+using ZipLib=ICSharpCode.SharpZipLib;
 
 namespace RallaRen.DocumentAssembly.Engine
 {

@@ -8,7 +8,6 @@ using System.Reflection;
 using System.Text;
 using RallaRen.DocumentAssembly.Engine.Objects;
 using RallaRen.DocumentConversion;
-using RallaRen.DocumentConversion.ExceptionManagement;
 using RallaRen.DocumentConversion.InMemoryOutput;
 using DocumentFormat.OpenXml;
 using DocumentFormat.OpenXml.Drawing;
@@ -56,6 +55,8 @@ namespace RallaRen.DocumentAssembly.Engine
         #region Inherited methods
 
         PresentationDocument m_Document;
+        // Parts and relationships are also written straight to the package.
+        System.IO.Packaging.Package m_Package;
         UInt32 m_SlideId;
 
         Slide m_CrtSlide;
@@ -122,7 +123,8 @@ namespace RallaRen.DocumentAssembly.Engine
             templateStm.Close();
 
             //Open the document using the OpenXml SDK API
-            m_Document = PresentationDocument.Open(ooxmlStm, true);
+            m_Package = System.IO.Packaging.Package.Open(ooxmlStm, FileMode.Open, FileAccess.ReadWrite);
+            m_Document = PresentationDocument.Open(m_Package);
 
             //Preset m_SlideId to 0
             m_SlideId = 0;
@@ -292,7 +294,7 @@ namespace RallaRen.DocumentAssembly.Engine
                 // exactly tcPr plus the new body.
                 var al = tc.ChildElements.ToArray();
                 tc.RemoveAllChildren();
-                foreach (var item in al.Reverse()) {
+                foreach (var item in Enumerable.Reverse(al)) {
                     tc.AppendChild(item);
                 }
 
@@ -312,7 +314,7 @@ namespace RallaRen.DocumentAssembly.Engine
 
                 var imageId = OpenXmlImageId(m_Resources[src].Id);
 
-                if (m_Resources[src].Type == ResourceType.PHOTO)
+                if (m_Resources[src].Type == RallaRen.DocumentConversion.InMemoryOutput.ResourceType.Image)
                 {
                     // Image part names come from the resource id, so repeated uses of the same
                     // resource share one part in the package.
@@ -399,7 +401,7 @@ namespace RallaRen.DocumentAssembly.Engine
             var src = img.Attributes["src"];
             var imageId = OpenXmlImageId(m_Resources[src].Id);
 
-            if(m_Resources[src].Type == ResourceType.PHOTO) {
+            if(m_Resources[src].Type == RallaRen.DocumentConversion.InMemoryOutput.ResourceType.Image) {
                 var partUri = new Uri(string.Format("/ppt/media/image{0}.jpeg", m_Resources[src].Id), UriKind.Relative);
 
                 if (img.Attributes.ContainsKey("type") && img.Attributes["type"].Equals("jbig2", StringComparison.InvariantCultureIgnoreCase))
@@ -718,7 +720,7 @@ namespace RallaRen.DocumentAssembly.Engine
         /// <param name="partUri"></param>
         private void AddImagePartAndRel(string partId, Uri partUri, byte[] bytes)
         {
-            var package = m_Document.Package;
+            var package = m_Package;
             var slidePackagePart = package.GetPart(m_CrtSlidePart.Uri);
 
             // Create image part if it doesn't exist yet
@@ -757,7 +759,7 @@ namespace RallaRen.DocumentAssembly.Engine
                 return;
             }
 
-            var package = m_Document.Package;
+            var package = m_Package;
             var slidePackagePart = package.GetPart(m_CrtSlidePart.Uri);
 
             // Create image part if it doesn't exist yet
@@ -1238,7 +1240,7 @@ namespace RallaRen.DocumentAssembly.Engine
                 // properties, and the reversal assumes the cell holds only tcPr at this point.
                 var al = parent.ChildElements.ToArray();
                 parent.RemoveAllChildren();
-                foreach (var item in al.Reverse()) {
+                foreach (var item in Enumerable.Reverse(al)) {
                     parent.AppendChild(item);
                 }
                 m_CrtCellTextBody.Append(new Drawing.BodyProperties());
@@ -1346,7 +1348,7 @@ namespace RallaRen.DocumentAssembly.Engine
             // save old slide
             if (m_CrtSlide != null)
             {
-                m_CrtSlide.Save(m_CrtSlidePart);
+                m_CrtSlide.Save(this.m_CrtSlidePart);
             }
 
             // Create slide
@@ -2390,7 +2392,7 @@ namespace RallaRen.DocumentAssembly.Engine
             //! Add the object part to the package and connect it with a relationship
             var objectPartUri = new Uri(string.Format("/ppt/embeddings/oleObject-{0}.bin", embeddingId), UriKind.Relative);
 
-            var package = m_Document.Package;
+            var package = m_Package;
             var slidePackagePart = package.GetPart(m_CrtSlidePart.Uri);
 
             if (!package.PartExists(objectPartUri))
@@ -2637,7 +2639,7 @@ namespace RallaRen.DocumentAssembly.Engine
 
         internal override void AddHyperlinkRel(string hyperlinkUrl, string relId)
         {
-            var slidePackagePart = m_Document.Package.GetPart(m_CrtSlidePart.Uri);
+            var slidePackagePart = m_Package.GetPart(m_CrtSlidePart.Uri);
 
             if (!slidePackagePart.RelationshipExists(relId))
             {
