@@ -1,4 +1,3 @@
-using RallaRen.Library.DAL.DB;
 using RallaRen.Library.DAL.Interface;
 using Microsoft.SharePoint;
 using Microsoft.SharePoint.Administration;
@@ -9,7 +8,6 @@ using System.Collections.Generic;
 using System.Configuration;
 using System.Linq;
 using System.Runtime.InteropServices;
-using RallaRen.LongitudePreviewServices.LongitudeService.ApplicationWorker;
 using RallaRen.LongitudePreviewServices.Logger;
 using RallaRen.LongitudePreviewServices.PreviewService;
 using System.Reflection;

@@ -14,7 +14,7 @@ using RallaRen.Longitude;
 using RallaRen.Longitude.Converter;
 using RallaRen.SmartPreviews.DAL.Repositories;
 using Microsoft.Data.SqlClient;
-using ConversionResult = RallaRen.Longitude.RallaRen.Longitude.Import.ConversionResult;
+using ConversionResult = RallaRen.Longitude.Import.ConversionResult;
 using IFileDocument = RallaRen.Longitude.Import.IFileDocument;
 using ProcessedDocument = RallaRen.Library.ConfigurationStorageDAL.Business.ProcessedDocument;
 

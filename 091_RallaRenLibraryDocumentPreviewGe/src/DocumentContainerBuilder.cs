@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Web;
 using RallaRen.DocumentConversion.InMemoryOutput;
-using RallaRen.Library.DocumentPreviewGenerator.Lucene;
+using RallaRen.LongitudePreviewServices.PreviewService;
 using RallaRen.Library.PreviewStorageDAL.Business;
 using LongitudeSearch.LuceneCommon;
 using Document = RallaRen.DocumentConversion.InMemoryOutput.Document;

@@ -1,4 +1,4 @@
-using RallaRen.Library.DocumentPreviewGenerator.Lucene;
+using RallaRen.LongitudePreviewServices.PreviewService;
 using System.IO;
 using System.Text;
 using ICSharpCode.SharpZipLib.Zip.Compression.Streams;

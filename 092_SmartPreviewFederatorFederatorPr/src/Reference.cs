@@ -6,7 +6,6 @@ namespace SmartPreview.Federator.FederatorProxy {
     [System.CodeDom.Compiler.GeneratedCodeAttribute("System.Runtime.Serialization", "4.0.0.0")]
     [System.SerializableAttribute()]
     [System.Diagnostics.DebuggerStepThroughAttribute()]
-    [System.ComponentModel.DesignerCategoryAttribute("code")]
     [System.Runtime.Serialization.DataContractAttribute(Name="RefinementInterval", Namespace="http://schemas.datacontract.org/2004/07/RallaRen.Longitude.Federator.Co" +
         "mmon")]
     [System.Runtime.Serialization.KnownTypeAttribute(typeof(System.DBNull))]

@@ -1,5 +1,4 @@
 using System;
-using RallaRen.Library.Helper.Extensions;
 using Newtonsoft.Json.Linq;
 using Newtonsoft.Json;
 

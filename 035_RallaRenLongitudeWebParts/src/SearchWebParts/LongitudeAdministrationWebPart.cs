@@ -14,10 +14,7 @@ using System.Web.UI.WebControls;
 using RallaRen.Longitude.WebParts.WebControls;
 using RallaRen.Longitude.WebParts.WebPartUtils;
 using System.ComponentModel.Design;
-using RallaRen.Longitude.WebParts.Resources.ResourceFiles;
 using RallaRen.Longitude.Logging.SharePoint;
-using RallaRen.Longitude.UserProfileData;
-using RallaRen.Longitude.Configuration;
 using RallaRen.Longitude.Logging;
 namespace RallaRen.Longitude.WebParts.SearchWebParts
 {

@@ -14,7 +14,7 @@ using RallaRen.Longitude.WebParts.Business.Resources;
 namespace RallaRen.Longitude.WebParts.SearchWebParts
 {
     [XmlRoot(Namespace = "RallaRen.Longitude.WebParts.SearchWebParts")]
-    public class LongitudeWorkspaceWebPart : WebPart
+    public class LongitudeWorkspaceWebPart : Microsoft.SharePoint.WebPartPages.WebPart
     {
         private string m_ResourcesUri;
         private string m_ResourcesUriHTML;

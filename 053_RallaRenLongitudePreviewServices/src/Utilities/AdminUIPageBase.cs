@@ -166,9 +166,9 @@ namespace RallaRen.LongitudePreviewServices.LongitudeService.Utilities
             {
                 bool useConnectionString = ShouldUseConnectionString(connStr, serviceApplication);
                 bool useServerAndDatabase = ShouldUseServerAndDatabase(serverName, dbName, useConnectionString);
-                // If neither source is chosen, the status stays Unknown. That is not OK, so
+                // If neither source is chosen, the status stays Undefined. That is not Valid, so
                 // validation fails.
-                ValidateDatabaseInfo databaseSettingsStatus = new ValidateDatabaseInfo(ValidateDatabaseStatus.Unknown);
+                ValidateDatabaseInfo databaseSettingsStatus = new ValidateDatabaseInfo(ValidateDatabaseStatus.Undefined);
 
                 // We only need to elevate privileges when validating a valid connection string, not when supplying our own
                 // connection string.
@@ -185,7 +185,7 @@ namespace RallaRen.LongitudePreviewServices.LongitudeService.Utilities
                     SPSecurity.RunWithElevatedPrivileges(() => databaseSettingsStatus = ValidateDatabaseSettings.CheckConfigurationDbExists(serverName, dbName));
                 }
 
-                if (databaseSettingsStatus.Status != ValidateDatabaseStatus.OK)
+                if (databaseSettingsStatus.Status != ValidateDatabaseStatus.Valid)
                 {
                     //save entered connection string to viewstate on validation failure to display it again 
                     if (useConnectionString)

@@ -1,6 +1,6 @@
 using System;
 using System.ServiceModel;
-using RallaRen.LongitudePreviewServices.LongitudeFetcherInterface;
+using RallaRen.LongitudePreviewServices.Common.Contracts;
 
 namespace RallaRen.LongitudePreviewServices.LongitudeService.Utilities
 {

@@ -1,5 +1,6 @@
 using System.Collections.Generic;
 using RallaRen.LongitudePreviewServices.LongitudeFetcherInterface;
+using WebSiteFetcher = RallaRen.LongitudePreviewServices.LongitudeSharePointFetcher.SharePointFetcher;
 
 namespace SmartPreviewService.Fetchers
 {

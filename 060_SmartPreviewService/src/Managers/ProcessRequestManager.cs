@@ -11,7 +11,7 @@ using System.Linq;
 using System.ServiceModel;
 using System.Configuration;
 using SmartPreview.Common.Entities;
-using Microsoft.Practices.Unity;
+using Unity;
 using SmartPreviewService.Providers;
 using System.Security.Policy;
 using RallaRen.Library.Entities;
@@ -207,8 +207,8 @@ namespace SmartPreviewService.Managers
                 try
                 {
                     // startDocument keeps the caller's docIndex unless a relevance mode other than
-                    // FIRST_DOC picks another document.
-                    if (startDocTypeInternal != PreviewConsumptionManager.StartDocType.FIRST_DOC)
+                    // FirstDoc picks another document.
+                    if (startDocTypeInternal != PreviewConsumptionManager.StartDocType.FirstDoc)
                     {
                         startDocument = PreviewConsumptionManager.GetRelevantDoc(documentData, new List<string>(searchTerms),
                             startDocTypeInternal, keepStopwords);
@@ -216,7 +216,7 @@ namespace SmartPreviewService.Managers
 
                     // This runs after the document choice because the relevant page is looked up
                     // inside startDocument.
-                    if (startPageTypeInternal != PreviewConsumptionManager.StartPageType.FIRST_PAGE)
+                    if (startPageTypeInternal != PreviewConsumptionManager.StartPageType.FirstPage)
                     {
                         startPage = PreviewConsumptionManager.GetRelevantPage(documentData, startDocument, new List<string>(searchTerms),
                             startPageTypeInternal, keepStopwords);

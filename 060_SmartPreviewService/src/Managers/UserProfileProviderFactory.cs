@@ -1,6 +1,6 @@
 using RallaRen.LongitudePreviewServices.PreviewService.Interfaces;
 using RallaRen.SmartPreviews.DAL.Repositories;
-using Microsoft.Practices.Unity;
+using Unity;
 
 namespace SmartPreviewService.Managers
 {

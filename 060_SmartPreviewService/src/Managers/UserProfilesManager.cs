@@ -1,7 +1,5 @@
 using System;
-using RallaRen.LongitudePreviewServices.PreviewService.Entities;
 using RallaRen.LongitudePreviewServices.PreviewService.Interfaces;
-using RallaRen.SmartPreviews.DAL.Entities;
 using RallaRen.SmartPreviews.DAL.Repositories;
 using SmartPreview.Common.Contracts;
 

@@ -77,7 +77,7 @@ namespace SmartPreviewService.Providers
         {
             // DownloadDocument is the only call here that passes the service URL and the version
             // object.
-            return _documentServiceImpl.DownloadDocument(documentUri, requestedProperties, _previewVersion, GetSetting(ServiceUrlKey));
+            return _documentServiceImpl.DownloadDocument(documentUri, requestedProperties, _previewVersion, GetSetting(ServiceUrlKey), string.Empty);
         }
 
         public DocumentPageData DownloadPage(string documentUri, int luceneDocumentId, int pageNumber, List<string> existingResourceIds)

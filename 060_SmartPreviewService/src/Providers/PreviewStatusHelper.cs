@@ -1,7 +1,7 @@
 using System.Collections.Generic;
 using RallaRen.LongitudePreviewServices.LongitudeServiceClientInterface;
 using RallaRen.Library.Entities;
-using CommonInterfaces;
+using RallaRen.LongitudePreviewServices.CommonInterfaces;
 
 namespace SmartPreviewService.Providers
 {

@@ -12,7 +12,7 @@ namespace SmartPreviewAppWeb.Logging
         private const string TENANTID = "TenantId";
         private static string TenantId
         {
-            get { return ServiceContext.Current[TENANTID].ToString(); }
+            get { return ServiceContext.Current[TENANTID] as string; }
         }
         private const string USERIDENTIFIER = "UserId";
         private static string UserId

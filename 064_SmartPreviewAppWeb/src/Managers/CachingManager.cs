@@ -1,5 +1,5 @@
 using SmartPreviewAppWeb.Caching;
-using Microsoft.Practices.Unity;
+using Unity;
 using Microsoft.Practices.Unity.Configuration;
 using System.Configuration;
 

@@ -24,7 +24,7 @@ namespace SmartPreviewAppWeb.Services
 	/// HttpContext.Current.Response; without it HttpContext.Current would be null under WCF.
 	/// </summary>
 	[AspNetCompatibilityRequirements(RequirementsMode = AspNetCompatibilityRequirementsMode.Required)]
-    public class PreviewProxyService : ErrorHandler, IPreviewService
+    public class PreviewProxyService : ErrorHandler, IPreviewService, IService
     {
 		/// <summary>
 		/// Read once per app domain; a changed setting takes effect only after a restart. Falls

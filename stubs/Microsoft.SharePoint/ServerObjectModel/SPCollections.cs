@@ -77,7 +77,7 @@ namespace Microsoft.SharePoint
         }
     }
 
-    public class SPFile
+    public partial class SPFile
     {
         private readonly byte[] m_Content;
 

@@ -4,7 +4,7 @@ using System;
 
 namespace Microsoft.SharePoint.Utilities
 {
-    public static class SPUtility
+    public static partial class SPUtility
     {
         public const string SiteRelativeUrlPrefix = "~sitecollection/";
 

@@ -12,7 +12,7 @@ using Microsoft.SharePoint;
 
 namespace Microsoft.Office.Server.Search.Administration
 {
-    public class SearchServiceApplicationProxy
+    public partial class SearchServiceApplicationProxy
     {
         private static readonly SearchServiceApplicationProxy s_Proxy = new SearchServiceApplicationProxy();
 

@@ -8,7 +8,6 @@ using Microsoft.SharePoint.Utilities;
 using Microsoft.SharePoint.WebControls;
 using System.Web;
 using RallaRen.LongitudePreviewServices.LongitudeService.Utilities;
-using RallaRen.LongitudePreviewServices.LongitudeService.TraceLogger;
 using RallaRen.LongitudePreviewServices.Logger;
 using System.Web.UI.WebControls;
 

@@ -3,7 +3,6 @@ using System.Linq;
 using RallaRen.LongitudePreviewServices.LongitudeFetcherInterface;
 using RallaRen.LongitudePreviewServices.Logger.ServiceLocation;
 using Microsoft.SharePoint.WebControls;
-using RallaRen.LongitudePreviewServices.LongitudeService.TraceLogger;
 using RallaRen.LongitudePreviewServices.Logger;
 
 namespace RallaRen.LongitudePreviewServices.LongitudeService.Layouts.LongitudeService

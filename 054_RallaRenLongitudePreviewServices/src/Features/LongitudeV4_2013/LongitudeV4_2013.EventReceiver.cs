@@ -7,7 +7,6 @@ using System.Collections.Generic;
 using Microsoft.SharePoint;
 using Microsoft.SharePoint.Administration;
 using Microsoft.SharePoint.Utilities;
-using Microsoft.SharePoint.Workflow;
 using RallaRen.LongitudePreviewServices.LongitudeService.Utilities;
 
 namespace RallaRen.LongitudePreviewServices.LongitudeService.Features.LongitudeV4_2013

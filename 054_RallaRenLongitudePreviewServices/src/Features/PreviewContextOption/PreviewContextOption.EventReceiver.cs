@@ -5,7 +5,6 @@ using System.Security.Permissions;
 using Microsoft.SharePoint;
 using Microsoft.SharePoint.Administration;
 using Microsoft.SharePoint.Utilities;
-using Microsoft.SharePoint.Workflow;
 
 namespace RallaRen.LongitudePreviewServices.LongitudeService.Features.PreviewContextOption
 {

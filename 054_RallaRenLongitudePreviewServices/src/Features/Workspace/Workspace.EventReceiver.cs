@@ -8,7 +8,6 @@ using System.Collections.Generic;
 using Microsoft.SharePoint;
 using Microsoft.SharePoint.Administration;
 using Microsoft.SharePoint.Utilities;
-using Microsoft.SharePoint.Workflow;
 
 namespace RallaRen.LongitudePreviewServices.LongitudeService.Features.Workspace
 {

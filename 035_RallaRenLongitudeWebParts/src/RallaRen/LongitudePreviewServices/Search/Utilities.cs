@@ -1,4 +1,3 @@
-using RallaRen.LongitudePreviewServices.Core;
 using System.Web;
 using System.Web.UI;
 

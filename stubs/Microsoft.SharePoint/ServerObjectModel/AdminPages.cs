@@ -1,0 +1,110 @@
+// Stand-in for the SharePoint server object model (Microsoft.SharePoint.dll): the controls and base
+// pages of Central Administration and the _layouts pages, as plain ASP.NET controls.
+using System;
+using System.Web.UI;
+using System.Web.UI.WebControls;
+using Microsoft.SharePoint.Administration;
+
+namespace Microsoft.SharePoint.WebControls
+{
+    public class InputFormTextBox : TextBox { }
+
+    /// <summary>A password box that can stand for a saved password without showing it.</summary>
+    public class PasswordTextBox : TextBox
+    {
+        public PasswordTextBox()
+        {
+            TextMode = TextBoxMode.Password;
+        }
+
+        public bool EditingPreviouslySavedPassword { get; set; }
+
+        /// <summary>True unless a saved password is being edited and nothing was typed.</summary>
+        public bool PasswordWasChanged => !EditingPreviouslySavedPassword || !string.IsNullOrEmpty(Text);
+
+        public string Password => Text;
+    }
+
+    public class InputFormCustomValidator : CustomValidator { }
+
+    public class InputFormRequiredFieldValidator : RequiredFieldValidator { }
+
+    public class SPLinkButton : LinkButton { }
+
+    public class SPGridView : GridView { }
+
+    public class CssRegistration : Control
+    {
+        public string Name { get; set; }
+    }
+
+    public class FormDigest : Control { }
+
+    /// <summary>The master page of the dialogs: its OK button.</summary>
+    public class DialogMaster : MasterPage
+    {
+        public Button OkButton { get; } = new Button { ID = "OkButton" };
+    }
+
+    /// <summary>Picks an existing application pool by name or creates a new one.</summary>
+    public class IisWebServiceApplicationPoolSection : UserControl
+    {
+        public string NewApplicationPoolName { get; set; }
+
+        public SPIisWebServiceApplicationPool SelectedApplicationPool { get; private set; }
+
+        public SPIisWebServiceApplicationPool GetOrCreateApplicationPool()
+        {
+            if (SelectedApplicationPool == null && !string.IsNullOrEmpty(NewApplicationPoolName))
+                SelectedApplicationPool = new SPIisWebServiceApplicationPool(NewApplicationPoolName);
+            return SelectedApplicationPool;
+        }
+
+        public void SetSelectedApplicationPool(SPIisWebServiceApplicationPool applicationPool) => SelectedApplicationPool = applicationPool;
+    }
+
+    /// <summary>Shows a wait page while a long operation runs; here the operation just runs.</summary>
+    public sealed class SPLongOperation : IDisposable
+    {
+        private readonly Page m_Page;
+
+        public SPLongOperation(Page page)
+        {
+            m_Page = page;
+        }
+
+        public void Begin() { }
+
+        public void End(string strRedirectPage) => m_Page.Response.Redirect(strRedirectPage, false);
+
+        public void Dispose() { }
+    }
+}
+
+namespace Microsoft.SharePoint.ApplicationPages
+{
+    /// <summary>The base page of the Central Administration pages.</summary>
+    public class GlobalAdminPageBase : WebControls.LayoutsPageBase
+    {
+        protected virtual bool AccessibleByDelegatedAdminGroup => false;
+
+        protected void RedirectToErrorPage(string message) => throw new SPException(message);
+
+        protected void RedirectOnOK() => Response.Redirect("/_admin/ServiceApplications.aspx", false);
+    }
+}
+
+namespace Microsoft.SharePoint
+{
+    public class SPException : Exception
+    {
+        public SPException(string message) : base(message) { }
+
+        public SPException(string message, Exception innerException) : base(message, innerException) { }
+    }
+
+    public class SPDuplicateObjectException : SPException
+    {
+        public SPDuplicateObjectException(string message) : base(message) { }
+    }
+}

@@ -1,0 +1,124 @@
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.IO;
+using System.Net;
+using System.Net.Sockets;
+using System.ServiceModel;
+using System.ServiceModel.Channels;
+using System.ServiceModel.Description;
+using System.ServiceModel.Dispatcher;
+using System.ServiceModel.Web;
+using SmartPreview.Common.Contracts;
+using SmartPreview.Common.Utils;
+using SmartPreviewAppWeb.Managers;
+using SmartPreviewAppWeb.Services;
+using SmartPreviewService.Fetchers;
+using SmartPreviewService.Managers;
+using Xunit;
+
+namespace SmartPreview.Tests
+{
+    public class SmartPreviewTests
+    {
+        private static readonly string AppData = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "App_Data");
+
+        [Fact]
+        public void FetcherManagerPicksFileSystemFetcherThatReadsTheFile()
+        {
+            Directory.CreateDirectory(AppData);
+            ConfigureUtils<global::configuration>.Save(Path.Combine(AppData, "FetcherConfiguration.xml"),
+                new global::configuration { Fetchers = Util.CreateDefaultFetchers() });
+            var file = Path.Combine(Path.GetTempPath(), "sp-fetch.txt");
+            File.WriteAllText(file, "hello preview");
+
+            var fetcher = new O365FetcherManager().GetFetcherForUri("file://" + file);
+
+            Assert.IsType<FileSystemFetcher>(fetcher);
+            var item = fetcher.GetSearchItemData(new RallaRen.LongitudePreviewServices.LongitudeFetcherInterface.FetcherRequestItemData { DocumentUri = "file://" + file });
+            using (var reader = new StreamReader(item.FileByteStream))
+                Assert.Equal("hello preview", reader.ReadToEnd());
+        }
+
+        [Fact]
+        public void ProxyForwardsLicenceCheckAndAnswersUnlicensedPage()
+        {
+            var port = FreePort();
+            var recorder = new HeaderRecorder();
+            using (var host = new WebServiceHost(typeof(SmartPreviewService.PreviewService), new Uri($"http://127.0.0.1:{port}/PreviewService.svc")))
+            {
+                host.AddServiceEndpoint(typeof(IPreviewService), new WebHttpBinding(), "").EndpointBehaviors.Add(recorder);
+                host.Open();
+                Directory.CreateDirectory(AppData);
+                ConfigUtil.SaveConfiguration(new CloudConfiguration { previewService = $"http://127.0.0.1:{port}/", previewCertificate = MakeCertificate() });
+
+                var html = AppWeb().GetHtmlPage();
+
+                Assert.Equal(File.ReadAllText(Path.Combine(AppData, "LicenseExpired.html")), html);
+                Assert.Contains("PreviewSecurityHeader", recorder.Headers);
+            }
+        }
+
+        /// <summary>The app web's code in an ASP.NET domain over the test output (its web.config, bin linked to it).</summary>
+        private static AppWebCall AppWeb()
+        {
+            var dir = AppDomain.CurrentDomain.BaseDirectory.TrimEnd('/');
+            if (!Directory.Exists(Path.Combine(dir, "bin")))
+                Run("ln", $"-s . {dir}/bin");
+            return (AppWebCall)System.Web.Hosting.ApplicationHost.CreateApplicationHost(typeof(AppWebCall), "/", dir);
+        }
+
+        public class AppWebCall : MarshalByRefObject
+        {
+            public string GetHtmlPage()
+            {
+                System.Web.HttpContext.Current = new System.Web.HttpContext(new System.Web.Hosting.SimpleWorkerRequest("PreviewService.svc", "", TextWriter.Null));
+                return new PreviewProxyService().GetHtmlPage("file:///tmp/a.txt", 0, 1, "", false, "");
+            }
+        }
+
+        private static int FreePort()
+        {
+            var listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            var port = ((IPEndPoint)listener.LocalEndpoint).Port;
+            listener.Stop();
+            return port;
+        }
+
+        private static string MakeCertificate()
+        {
+            var dir = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(dir);
+            Run("openssl", $"req -x509 -newkey rsa:2048 -nodes -keyout {dir}/k.pem -outform DER -out {dir}/c.cer -subj /CN=preview -days 1");
+            return Convert.ToBase64String(File.ReadAllBytes(Path.Combine(dir, "c.cer")));
+        }
+
+        private static void Run(string file, string args)
+        {
+            using (var p = Process.Start(new ProcessStartInfo(file, args) { UseShellExecute = false, RedirectStandardError = true }))
+            {
+                p.StandardError.ReadToEnd();
+                p.WaitForExit();
+            }
+        }
+
+        private class HeaderRecorder : IEndpointBehavior, IDispatchMessageInspector
+        {
+            public readonly List<string> Headers = new List<string>();
+
+            public object AfterReceiveRequest(ref Message request, IClientChannel channel, InstanceContext instanceContext)
+            {
+                if (request.Properties.TryGetValue(HttpRequestMessageProperty.Name, out var property))
+                    Headers.AddRange(((HttpRequestMessageProperty)property).Headers.AllKeys);
+                return null;
+            }
+
+            public void BeforeSendReply(ref Message reply, object correlationState) { }
+            public void ApplyDispatchBehavior(ServiceEndpoint endpoint, EndpointDispatcher endpointDispatcher) => endpointDispatcher.DispatchRuntime.MessageInspectors.Add(this);
+            public void AddBindingParameters(ServiceEndpoint endpoint, BindingParameterCollection bindingParameters) { }
+            public void ApplyClientBehavior(ServiceEndpoint endpoint, ClientRuntime clientRuntime) { }
+            public void Validate(ServiceEndpoint endpoint) { }
+        }
+    }
+}
