@@ -1,7 +1,7 @@
 using RallaRen.Longitude.Logging;
 using RallaRen.LongitudePreviewServices.PreviewService.Interfaces;
 using RallaRen.SmartPreviews.DAL.Repositories;
-using Microsoft.Practices.Unity;
+using Unity;
 using System;
 using System.Linq;
 using System.Runtime.InteropServices;

@@ -3,7 +3,7 @@ using RallaRen.Longitude.Logging;
 using RallaRen.SmartPreviews.DAL.Repositories;
 using RallaRen.LongitudePreviewServices.PreviewService.Interfaces;
 using RallaRen.Longitude.Logging.SharePoint;
-using Microsoft.Practices.Unity;
+using Unity;
 using Microsoft.SharePoint.Administration;
 using RallaRen.LongitudePreviewServices.Search.DataAccess;
 

@@ -6,7 +6,7 @@ using Microsoft.Office.Server.UserProfiles;
 using Microsoft.SharePoint;
 using RallaRen.LongitudePreviewServices.PreviewService.Interfaces;
 using RallaRen.Longitude.Logging;
-using Microsoft.Practices.Unity;
+using Unity;
 
 namespace RallaRen.LongitudePreviewServices.DocumentPreview
 {

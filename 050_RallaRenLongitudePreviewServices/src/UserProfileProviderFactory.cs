@@ -1,7 +1,7 @@
 using System.Linq;
 using System.Security.Claims;
 using System.Threading;
-using Microsoft.Practices.Unity;
+using Unity;
 using RallaRen.Longitude.Logging;
 using RallaRen.LongitudePreviewServices.DocumentPreview.SharePointApi;
 using RallaRen.LongitudePreviewServices.PreviewService.Interfaces;

@@ -3,8 +3,6 @@ using System.Linq;
 using System.IO;
 using RallaRen.DocumentConversion;
 using RallaRen.Library.PreviewStorageDAL.Business;
-using RallaRen.Longitude.Import.Converter;
-using DocumentPreviewManager;
 using ConversionResult = RallaRen.Longitude.Import.ConversionResult;
 using DocumentContainer = RallaRen.Library.PreviewStorageDAL.Business.DocumentContainer;
 using log4net;
@@ -12,7 +10,6 @@ using Unity;
 using RequestParameters = RallaRen.DocumentConversion.RequestParameters;
 using RallaRen.Library.DocumentPreviewGenerator.Lucene;
 using RallaRen.Library.DocumentPreviewGenerator.Preprocessor;
-using PurchasedThumbnailEngine;
 using RallaRen.SmartPreviews.DAL.Repositories;
 using Page = RallaRen.DocumentConversion.InMemoryOutput.Page;
 

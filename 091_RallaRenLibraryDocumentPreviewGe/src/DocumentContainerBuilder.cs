@@ -5,6 +5,7 @@ using RallaRen.DocumentConversion.InMemoryOutput;
 using RallaRen.LongitudePreviewServices.PreviewService;
 using RallaRen.Library.PreviewStorageDAL.Business;
 using LongitudeSearch.LuceneCommon;
+using RallaRen.Library.DocumentPreviewGenerator.Lucene;
 using Document = RallaRen.DocumentConversion.InMemoryOutput.Document;
 
 namespace RallaRen.Library.DocumentPreviewGenerator
@@ -78,7 +79,7 @@ namespace RallaRen.Library.DocumentPreviewGenerator
                 foreach (var resource in page.PageResources)
                 {
                     var targetResource = new RallaRen.Library.PreviewStorageDAL.Business.Resource(resource.Id, resource.Bytes);
-                    targetResource.Type = resource.Type;
+                    targetResource.Type = (RallaRen.Library.PreviewStorageDAL.Business.ResourceType)resource.Type;
                     targetPage.Resources.Add(targetResource);
                 }
 
@@ -90,7 +91,7 @@ namespace RallaRen.Library.DocumentPreviewGenerator
             {
                 var resource = keyValuePair.Value;
                 var targetResource = new RallaRen.Library.PreviewStorageDAL.Business.Resource(resource.Id, resource.Bytes);
-                targetResource.Type = resource.Type;
+                targetResource.Type = (RallaRen.Library.PreviewStorageDAL.Business.ResourceType)resource.Type;
                 document.Resources.Add(targetResource);
             }
 

@@ -13,8 +13,8 @@ namespace Microsoft.SharePoint.Client
         public ClientContext(string webFullUrl)
         {
             Url = webFullUrl;
-            Web = new Web();
-            Site = new Site();
+            Web = new Web { Context = this };
+            Site = new Site(this);
         }
 
         public string Url { get; }
@@ -38,13 +38,20 @@ namespace Microsoft.SharePoint.Client
 
     public class Web
     {
+        public ClientContext Context { get; internal set; }
         public User CurrentUser { get; set; }
         public string Url { get; set; }
+        public ListCollection Lists { get; } = new ListCollection();
     }
 
     public class Site
     {
-        public Web RootWeb { get; } = new Web();
+        internal Site(ClientContext context) { RootWeb = new Web { Context = context }; }
+
+        public Web RootWeb { get; }
+
+        /// <summary>A site catalog by its list template type (116: the master page gallery).</summary>
+        public List GetCatalog(int typeCatalog) { return new List(); }
     }
 
     public class User

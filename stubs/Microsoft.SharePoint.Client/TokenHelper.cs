@@ -3,6 +3,7 @@
 using System;
 using System.Web;
 using Microsoft.SharePoint.Client;
+using Microsoft.SharePoint.Client.EventReceivers;
 
 namespace SmartPreviewAppWeb
 {
@@ -44,6 +45,17 @@ namespace SmartPreviewAppWeb
         {
             var contextToken = ReadAndValidateContextToken(contextTokenString, appHostUrl);
             return GetClientContextWithAccessToken(targetUrl, GetAccessToken(contextToken, new Uri(targetUrl).Authority).AccessToken);
+        }
+
+        /// <summary>
+        /// A context on the event's host web (or app web); null for an event without app properties. The event's
+        /// token is not checked here (no sign-in service): the context reaches no server anyway.
+        /// </summary>
+        public static ClientContext CreateAppEventClientContext(SPRemoteEventProperties properties, bool useAppWeb)
+        {
+            var app = properties.AppEventProperties;
+            if (app == null) return null;
+            return new ClientContext((useAppWeb ? app.AppWebFullUrl : app.HostWebFullUrl).AbsoluteUri);
         }
 
         public static ClientContext GetClientContextWithAccessToken(string targetUrl, string accessToken)

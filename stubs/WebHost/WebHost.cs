@@ -32,27 +32,50 @@ namespace WebHost
             if (!string.Equals(Path.GetFullPath(self), Path.GetFullPath(copy), StringComparison.Ordinal))
                 File.Copy(self, copy, true);
 
-            var host = (Host)ApplicationHost.CreateApplicationHost(typeof(Host), "/", root);
             string prefix = "http://" + address + ":" + port + "/";
-            host.Start(prefix);
-            Console.WriteLine("Listening on " + prefix + " root " + root);
-            Thread.Sleep(Timeout.Infinite);
-            return 0;
+            // ASP.NET unloads the application's domain when bin/ or web.config change; the listener
+            // lives in that domain, so a new domain is started whenever the old one is gone.
+            while (true)
+            {
+                try
+                {
+                    var host = (Host)ApplicationHost.CreateApplicationHost(typeof(Host), "/", root);
+                    host.Start(prefix);
+                    Console.WriteLine("Listening on " + prefix + " root " + root);
+                    while (host.IsListening()) Thread.Sleep(500);
+                }
+                catch (Exception ex) when (!(ex is ThreadAbortException))
+                {
+                    // The old domain is gone, or still holds the port: try again.
+                    Console.WriteLine("Restarting: " + ex.GetType().Name);
+                }
+                Thread.Sleep(500);
+            }
         }
     }
 
     /// <summary>Lives in the application's domain and hands every request to HttpRuntime.</summary>
-    public class Host : MarshalByRefObject
+    public class Host : MarshalByRefObject, IRegisteredObject
     {
         private HttpListener listener;
 
         public override object InitializeLifetimeService() { return null; }
+
+        public bool IsListening() { return listener.IsListening; }
+
+        /// <summary>The runtime is shutting the application down: free the port for the next domain.</summary>
+        public void Stop(bool immediate)
+        {
+            listener.Close();
+            HostingEnvironment.UnregisterObject(this);
+        }
 
         public void Start(string prefix)
         {
             listener = new HttpListener();
             listener.Prefixes.Add(prefix);
             listener.Start();
+            HostingEnvironment.RegisterObject(this);
             new Thread(Loop) { IsBackground = true }.Start();
         }
 
@@ -60,7 +83,9 @@ namespace WebHost
         {
             while (listener.IsListening)
             {
-                HttpListenerContext ctx = listener.GetContext();
+                HttpListenerContext ctx;
+                try { ctx = listener.GetContext(); }
+                catch (Exception) { return; }
                 ThreadPool.QueueUserWorkItem(_ =>
                 {
                     var wr = new ListenerWorkerRequest(ctx);

@@ -11,6 +11,9 @@ using System.ServiceModel.Dispatcher;
 using System.ServiceModel.Web;
 using SmartPreview.Common.Contracts;
 using SmartPreview.Common.Utils;
+using Microsoft.SharePoint.Client.EventReceivers;
+using RallaRen.SmartPreviewsHybrid.Cloud.Managers;
+using SmartPreviewAppWeb;
 using SmartPreviewAppWeb.Managers;
 using SmartPreviewAppWeb.Services;
 using SmartPreviewService.Fetchers;
@@ -59,6 +62,43 @@ namespace SmartPreview.Tests
             }
         }
 
+        [Fact]
+        public void WorkspaceProxyForwardsToWorkspaceService()
+        {
+            var port = FreePort();
+            var recorder = new HeaderRecorder();
+            using (var host = new WebServiceHost(typeof(SmartPreviewService.WorkspaceService), new Uri($"http://127.0.0.1:{port}/WorkspaceService.svc")))
+            {
+                host.AddServiceEndpoint(typeof(IWorkspaceService), new WebHttpBinding(), "").EndpointBehaviors.Add(recorder);
+                host.Open();
+                Directory.CreateDirectory(AppData);
+                ConfigUtil.SaveConfiguration(new CloudConfiguration { previewService = $"http://127.0.0.1:{port}/", previewCertificate = MakeCertificate() });
+
+                AppWeb().GetAvailableTags();
+
+                Assert.Contains("/WorkspaceService.svc/getAvailableTags", recorder.Headers);
+                Assert.Contains("PreviewSecurityHeader", recorder.Headers);
+            }
+        }
+
+        [Fact]
+        public void LicenceGateRefusesALicenceThatDoesNotValidate()
+        {
+            Assert.True(LicenseUtils.IsLicenseInvlaid(""));
+            Assert.True(LicenseUtils.IsLicenseInvlaid("{\"License\":{\"Products\":[\"SmartPreviews\"],\"Type\":\"Subscription\",\"ActivationState\":\"Registered\"},\"Signature\":\"AAAA\"}"));
+        }
+
+        [Fact]
+        public void AppInstalledEventProvisionsThroughTheHostWebAndFailsWithoutAServer()
+        {
+            var receiver = new AppEventReceiver();
+            var app = new SPRemoteAppEventProperties { HostWebFullUrl = new Uri("https://tenant.example/sites/a/") };
+
+            Assert.NotNull(receiver.ProcessEvent(new SPRemoteEventProperties { EventType = SPRemoteEventType.AppUninstalling, AppEventProperties = app }));
+            var error = Assert.Throws<InvalidOperationException>(() => receiver.ProcessEvent(new SPRemoteEventProperties { EventType = SPRemoteEventType.AppInstalled, AppEventProperties = app }));
+            Assert.Contains("https://tenant.example/sites/a/", error.Message);
+        }
+
         /// <summary>The app web's code in an ASP.NET domain over the test output (its web.config, bin linked to it).</summary>
         private static AppWebCall AppWeb()
         {
@@ -74,6 +114,12 @@ namespace SmartPreview.Tests
             {
                 System.Web.HttpContext.Current = new System.Web.HttpContext(new System.Web.Hosting.SimpleWorkerRequest("PreviewService.svc", "", TextWriter.Null));
                 return new PreviewProxyService().GetHtmlPage("file:///tmp/a.txt", 0, 1, "", false, "");
+            }
+
+            public string GetAvailableTags()
+            {
+                System.Web.HttpContext.Current = new System.Web.HttpContext(new System.Web.Hosting.SimpleWorkerRequest("WorkspaceService.svc", "", TextWriter.Null));
+                return new WorkspaceProxyService().GetAvailableTags("");
             }
         }
 
@@ -109,6 +155,7 @@ namespace SmartPreview.Tests
 
             public object AfterReceiveRequest(ref Message request, IClientChannel channel, InstanceContext instanceContext)
             {
+                Headers.Add(request.Headers.To?.AbsolutePath);
                 if (request.Properties.TryGetValue(HttpRequestMessageProperty.Name, out var property))
                     Headers.AddRange(((HttpRequestMessageProperty)property).Headers.AllKeys);
                 return null;

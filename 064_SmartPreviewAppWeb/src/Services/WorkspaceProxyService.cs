@@ -19,13 +19,13 @@ using System.Web.Script.Serialization;
 
 namespace SmartPreviewAppWeb.Services
 {
-    using RallaRen.SmartPreviewsHybrid.Cloud.Configuration;
-    using RallaRen.SmartPreviewsHybrid.Cloud.SearchEngineClient;
+    using SmartPreview.Common;
+    using SmartPreviewAppWeb.Managers;
     using System.Collections.Generic;
 
     [ErrorBehavior(typeof(GlobalErrorHandler))]
     [AspNetCompatibilityRequirements(RequirementsMode = AspNetCompatibilityRequirementsMode.Allowed)]
-    public class WorkspaceProxyService : ErrorHandler, IWorkspaceService
+    public class WorkspaceProxyService : ErrorHandler, IWorkspaceService, IService
     {
         private Lazy<string> _workspaceCss = new Lazy<string>(() =>
         {
@@ -151,7 +151,7 @@ namespace SmartPreviewAppWeb.Services
             
             // Retrieve and set metadata in exportable objects.
             var securityContextObject = new JavaScriptSerializer().Deserialize<SecurityContext>(securityContext);
-            var metaDataProvider = SearchEngineClientFactory.GetMetadataProvider(securityContextObject);
+            var metaDataProvider = (IMetadataProvider)AccessCheckerFactory.GetInstance(securityContextObject);
             var documents = metaDataProvider.GetMetadataBatch(orderedDocPaths.Distinct().ToArray(), metadataProperties);
             SmartPreviewLogger.Debug("Retrieved document metadata: {0} entries.", documents.Count);
 

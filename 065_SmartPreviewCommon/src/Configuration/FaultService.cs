@@ -1,4 +1,5 @@
 using System;
+using System.Runtime.CompilerServices;
 using System.ServiceModel;
 using log4net;
 using SmartPreview.Common.Contracts;
@@ -24,11 +25,11 @@ namespace SmartPreview.Common.Configuration
             }
             catch (PreviewException ex)
             {
-                throw ex.Fault;
+                throw Fault(ex);
             }
             catch (SerializerException ex)
             {
-                throw ex.Fault;
+                throw Fault(ex);
             }
             catch (FaultException)
             {
@@ -38,8 +39,23 @@ namespace SmartPreview.Common.Configuration
             {
                 var previewException = new PreviewException(ex);
                 Logger.Error("Correlation ID " + previewException.GetCorrelationId(), ex);
-                throw previewException.Fault;
+                throw Fault(previewException);
             }
+        }
+
+        // The faults are WebFaultExceptions, which Mono's System.ServiceModel.Web lacks: naming them
+        // only in these methods keeps HandleExceptions (and so the operation) runnable there, where
+        // reading the fault fails and the client gets the runtime's internal-error fault instead.
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        private static Exception Fault(PreviewException ex)
+        {
+            return ex.Fault;
+        }
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        private static Exception Fault(SerializerException ex)
+        {
+            return ex.Fault;
         }
     }
 }

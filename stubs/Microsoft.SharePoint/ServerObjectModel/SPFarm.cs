@@ -1,5 +1,6 @@
 // Stand-in for the SharePoint server object model (Microsoft.SharePoint.dll): the local farm, its
-// services and service applications, held in memory by this process.
+// services and service applications (the search service application's proxy from the start), held in
+// memory by this process.
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -13,6 +14,9 @@ namespace Microsoft.SharePoint.Administration
         private SPFarm()
         {
             m_Objects.Add(new SPWebService { Parent = this });
+            var search = Microsoft.Office.Server.Search.Administration.SearchServiceApplicationProxy.GetProxy(null);
+            m_Objects.Add(search.ServiceProxy);
+            m_Objects.Add(search);
         }
 
         public static SPFarm Local => s_Local;

@@ -31,21 +31,20 @@ namespace Microsoft.Office.Server.Search.Query
         RelevantResults
     }
 
-    public class KeywordQuery
+    public class KeywordQuery : Query
     {
-        public KeywordQuery(SearchServiceApplicationProxy proxy)
-        {
-            Proxy = proxy;
-        }
+        private static readonly Regex s_Clause = new Regex("(?<name>\\w+)[:=]\"(?<value>[^\"]*)\"");
 
-        internal SearchServiceApplicationProxy Proxy { get; }
-
-        public string QueryText { get; set; }
+        public KeywordQuery(SearchServiceApplicationProxy proxy) : base(proxy) { }
 
         public StringCollection SelectProperties { get; } = new StringCollection();
+
+        /// <summary>The items matching any clause, with the selected properties as columns.</summary>
+        internal override ResultTable Run() => Select(SelectProperties.Cast<string>(),
+            s_Clause.Matches(QueryText).Cast<Match>().Select(c => new KeyValuePair<string, string>(c.Groups["name"].Value, c.Groups["value"].Value)));
     }
 
-    public class ResultTable
+    public partial class ResultTable
     {
         internal ResultTable(DataTable table)
         {
@@ -59,7 +58,7 @@ namespace Microsoft.Office.Server.Search.Query
         public DataRowCollection ResultRows => Table.Rows;
     }
 
-    public class ResultTableCollection : List<ResultTable>
+    public partial class ResultTableCollection : List<ResultTable>
     {
         /// <summary>The tables whose named property equals the value.</summary>
         public IEnumerable<ResultTable> Filter(string propertyName, object value)
@@ -70,21 +69,6 @@ namespace Microsoft.Office.Server.Search.Query
 
     public class SearchExecutor
     {
-        private static readonly Regex s_Clause = new Regex("(?<name>\\w+)[:=]\"(?<value>[^\"]*)\"");
-
-        /// <summary>Returns the items matching any clause, with the selected properties as columns.</summary>
-        public ResultTableCollection ExecuteQuery(KeywordQuery query)
-        {
-            var clauses = s_Clause.Matches(query.QueryText).Cast<Match>().ToList();
-            var table = new DataTable();
-            foreach (string property in query.SelectProperties)
-                table.Columns.Add(property, typeof(object));
-            foreach (var item in query.Proxy.Index.Where(i => clauses.Any(c =>
-                i.TryGetValue(c.Groups["name"].Value, out var v) && string.Equals(Convert.ToString(v), c.Groups["value"].Value, StringComparison.OrdinalIgnoreCase))))
-            {
-                table.Rows.Add(table.Columns.Cast<DataColumn>().Select(c => item.TryGetValue(c.ColumnName, out var v) ? v : null).ToArray());
-            }
-            return new ResultTableCollection { new ResultTable(table) };
-        }
+        public ResultTableCollection ExecuteQuery(KeywordQuery query) => query.Execute();
     }
 }

@@ -3,7 +3,6 @@ using System.Net;
 using System.Collections.Generic;
 using System.Linq;
 using SmartPreview.Common.Utils;
-using SmartPreview.Common.Constants;
 using RallaRen.LongitudePreviewServices.LongitudeFetcherInterface;
 using SmartPreviewService.Logging;
 using System.IO;
@@ -18,7 +17,6 @@ using System.Xml.Serialization;
 using System.Web.UI;
 using System.Diagnostics;
 using System.Dynamic;
-using RallaRen.DocumentConversion.Engine;
 
 namespace SmartPreviewService.Fetchers.Sinequa
 {
@@ -337,6 +335,7 @@ namespace SmartPreviewService.Fetchers.Sinequa
             settings.Add($"ProfileName:{Util.EscapeSpecialCharacters(parameters[SinequaFetcherControl.PROFILE_NAME_TEXTBOX_ID])}");
             settings.Add($"DocUrlPropertyName:{Util.EscapeSpecialCharacters(parameters[SinequaFetcherControl.DOC_URL_PROP_NAME_TEXTBOX_ID])}");
             settings.Add($"PropsToIncludeSettingName:{Util.EscapeSpecialCharacters(parameters[SinequaFetcherControl.PROPS_TO_INCLUDE_TEXTBOX_ID])}");
+            settings.Add($"XslPath:{Util.EscapeSpecialCharacters(parameters[SinequaFetcherControl.XSL_PATH_TEXTBOX_ID])}");
 
             return string.Join(";", settings);
         }

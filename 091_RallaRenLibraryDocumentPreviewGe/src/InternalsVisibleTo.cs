@@ -1,0 +1,2 @@
+// lets the tests build a document container through DocumentContainerBuilder
+[assembly: System.Runtime.CompilerServices.InternalsVisibleTo("SmartPreview.Tests")]
