@@ -41,9 +41,10 @@ namespace RallaRen.DocumentViewer.Service
 		public DocumentViewerService()
 		{
 			m_JsonSerializer = new JavaScriptSerializer { MaxJsonLength = int.MaxValue };
-			var request = HttpContext.Current.Request;
-			m_ServerAddress = request.Url.GetLeftPart(UriPartial.Authority) + request.ApplicationPath.TrimEnd('/');
-			m_ResourcesUri = m_ServerAddress + "/" + SERVICE_NAME + "/getResource/?resourceKey=";
+			// The address of the endpoint taking the call: Mono's WCF sets no HttpContext in operations.
+			var service = System.ServiceModel.OperationContext.Current.EndpointDispatcher.EndpointAddress.Uri;
+			m_ServerAddress = service.GetLeftPart(UriPartial.Authority);
+			m_ResourcesUri = service.AbsoluteUri.TrimEnd('/') + "/getResource/?resourceKey=";
 		}
 
 		public string GetDocumentProfile(string method, string documentPath, int docIndex, int pageIndex, string searchTerm, int startDocType, int startPageType, bool keepStopwords)

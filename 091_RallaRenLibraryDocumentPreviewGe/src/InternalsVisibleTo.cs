@@ -1,2 +1,3 @@
 // lets the tests build a document container through DocumentContainerBuilder
 [assembly: System.Runtime.CompilerServices.InternalsVisibleTo("SmartPreview.Tests")]
+[assembly: System.Runtime.CompilerServices.InternalsVisibleTo("Storage.Tests")]

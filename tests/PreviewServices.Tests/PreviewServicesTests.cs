@@ -64,6 +64,28 @@ namespace PreviewServices.Tests
         }
 
         [Fact]
+        public void HostedViewerServiceAnswersTheDocumentProfileStartingOnTheMostRelevantPage()
+        {
+            var host = new WebServiceHost(typeof(DocumentViewerService), new Uri("http://127.0.0.1:39472/dv"));
+            host.Open();
+            try
+            {
+                var client = new WebClient();
+                client.Headers[HttpRequestHeader.ContentType] = "application/json";
+                var answer = client.UploadString("http://127.0.0.1:39472/dv/documentProfile/?callback=cb&documentPath=report&docIndex=1&pageIndex=1&startDocType=0&startPageType=2&keepStopwords=false",
+                    "{\"searchTerm\":\"[\\\"budget\\\"]\"}");
+                var profile = new JavaScriptSerializer().Deserialize<string>(answer);
+                Assert.StartsWith("cb(", profile);
+                Assert.Contains("\"StartPageNumber\":2", profile);
+                Assert.Contains("\"PageCount\":3", profile);
+            }
+            finally
+            {
+                host.Close();
+            }
+        }
+
+        [Fact]
         public void HostedWorkspaceServiceListsTheNotebookPagesAsWorkspaceObjects()
         {
             var host = new WebServiceHost(typeof(WorkspaceService), new Uri("http://127.0.0.1:39471/ws"));

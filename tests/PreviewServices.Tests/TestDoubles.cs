@@ -53,6 +53,7 @@ namespace PreviewServices.Tests
                     case "FullTextIndex": return Index;
                     case "StemmerMapping": return new Dictionary<int, Stemmer> { { 1, Stemmer.English } };
                     case "AttachmentCount": return 0;
+                    case "PageCount": return Pages.Length;
                     case "FileName": return "report.txt";
                     default: return null;
                 }

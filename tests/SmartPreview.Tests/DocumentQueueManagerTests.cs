@@ -1,0 +1,95 @@
+using System;
+using System.Collections.Generic;
+using System.Net;
+using System.Net.Sockets;
+using System.ServiceModel;
+using RallaRen.Library.DocumentPreviewManager;
+using RallaRen.Library.DocumentPreviewManager.Data;
+using RallaRen.Library.DocumentPreviewManager.Interfaces;
+using RallaRen.Library.Entities.Enums;
+using RallaRen.Longitude;
+using RallaRen.Longitude.Converter;
+using RallaRen.Longitude.Import;
+using Xunit;
+
+namespace SmartPreview.Tests
+{
+    public class DocumentQueueManagerTests
+    {
+        private static FileDocument NewDocument()
+        {
+            // The import folder's file name: session id, document id, original name.
+            var id = Guid.NewGuid();
+            var path = System.IO.Path.Combine(System.IO.Path.GetTempPath(), $"1-{id:B}-budget.txt");
+            System.IO.File.WriteAllText(path, "The quarterly budget was approved.");
+            return new FileDocument(id, "http://site/docs/budget.txt", path, "budget.txt", "Files", DateTime.Now, 1, "text/plain", new byte[] { 1, 2 }, null);
+        }
+
+        [Fact]
+        public void GeneratorTakesTheQueuedDocumentOverWcfAndReportsItsStatus()
+        {
+            var manager = new DocumentPreviewManager();
+            var processed = new List<FileProcessedEventArgs>();
+            manager.FileProcessed += (s, e) => processed.Add(e);
+            var listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            var address = $"http://127.0.0.1:{((IPEndPoint)listener.LocalEndpoint).Port}/DocumentQueueManager";
+            listener.Stop();
+            // As the import server's Importer hosts it, with the endpoint of 087's App.config.
+            var host = new ServiceHost(manager);
+            host.AddServiceEndpoint(typeof(IDocumentQueueManager), new BasicHttpBinding(), address);
+            host.Open();
+            var document = NewDocument();
+            try
+            {
+                manager.Add(document);
+                using (var factory = new ChannelFactory<IDocumentQueueManager>(new BasicHttpBinding(), address))
+                {
+                    var queue = factory.CreateChannel();
+                    var next = queue.GetNextDocument(42);
+
+                    Assert.False(next.Terminate);
+                    Assert.Equal("http://site/docs/budget.txt", next.Document.DocumentUrl);
+                    Assert.Equal(new byte[] { 1, 2 }, next.Document.MD5Hash);
+                    Assert.True(manager.IsProcessing);
+                    Assert.Null(queue.GetNextDocument(42)); // one document per process at a time
+
+                    queue.SetDocumentStatus(42, new ProcessedFileDataContract { ProcessedFileEventArgs = new FileProcessedEventArgs { FileDocument = next.Document, Status = ProcessedFileStatus.Success, DocumentConversionResult = new ConversionResult(7, 100) } });
+
+                    Assert.Equal(1, manager.TotalSuccess);
+                    Assert.False(manager.IsProcessing);
+                    Assert.Equal(7, Assert.Single(processed).DocumentConversionResult.DocumentPreviewId);
+                    Assert.Null(queue.GetNextDocument(42).Document);
+                    manager.Stop(false);
+                    Assert.True(queue.GetNextDocument(42).Terminate);
+                }
+            }
+            finally
+            {
+                host.Close();
+                System.IO.File.Delete(document.FilePath);
+            }
+        }
+
+        [Fact]
+        public void TimedOutProcessIsTerminatedAndItsDocumentCountedAsFailed()
+        {
+            var manager = new DocumentPreviewManager { ConversionTimeout = TimeSpan.Zero };
+            FileProcessedEventArgs reported = null;
+            manager.FileProcessed += (s, e) => reported = e;
+            manager.Add(NewDocument());
+            manager.GetNextDocument(42);
+            System.Threading.Thread.Sleep(20);
+
+            Assert.Equal(new[] { 42 }, manager.GetProcessesToTerminate());
+            manager.ProcessTerminated(this, 42, ProcessedFileStatus.Timeout);
+
+            Assert.Equal(1, manager.TotalFailure);
+            Assert.True(reported.IsTimeout);
+            Assert.Equal("http://site/docs/budget.txt", reported.FileDocument.DocumentUrl);
+            Assert.False(manager.IsProcessing);
+            Assert.Empty(manager.GetProcessesToTerminate());
+            System.IO.File.Delete(reported.FileDocument.FilePath);
+        }
+    }
+}
