@@ -14,7 +14,33 @@ using Xunit;
 
 namespace SmartPreview.Tests
 {
-    public class DocumentQueueManagerTests
+    /// <summary>The import server's setup (README): the registry's Install value naming a folder with Conf/Configuration.xml.</summary>
+    public sealed class ImportServerInstall : IDisposable
+    {
+        private const string Key = @"Software\Rennetec RallaRen\Smart Previews Import Server";
+        private readonly string m_Dir = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "qm-" + Guid.NewGuid().ToString("N"));
+        private readonly object m_Installed;
+
+        public ImportServerInstall()
+        {
+            System.IO.File.WriteAllText(System.IO.Path.Combine(System.IO.Directory.CreateDirectory(System.IO.Path.Combine(m_Dir, "Conf")).FullName, "Configuration.xml"),
+                "<Configuration xmlns=\"http://www.RallaRen.net/Longitude/Schemas/Configuration.xsd/V2.5\">\n<ImportProcess><ImportMetadataFileExtension>xml</ImportMetadataFileExtension></ImportProcess></Configuration>");
+            using (var key = Microsoft.Win32.Registry.LocalMachine.CreateSubKey(Key))
+            {
+                m_Installed = key.GetValue("Install");
+                key.SetValue("Install", m_Dir);
+            }
+        }
+
+        public void Dispose()
+        {
+            using (var key = Microsoft.Win32.Registry.LocalMachine.CreateSubKey(Key))
+                if (m_Installed == null) key.DeleteValue("Install", false); else key.SetValue("Install", m_Installed);
+            System.IO.Directory.Delete(m_Dir, true);
+        }
+    }
+
+    public class DocumentQueueManagerTests : IClassFixture<ImportServerInstall>
     {
         private static FileDocument NewDocument()
         {
