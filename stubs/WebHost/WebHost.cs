@@ -1,12 +1,16 @@
 // Stand-in for xsp4 (Debian's mono-xsp4 4.2 does not start on Mono 6.8: the TLS types it loads are gone
 // from Mono.Security). Serves an ASP.NET application folder through System.Web's own runtime over
 // HttpListener. Same switches as xsp4: --root DIR --port N [--address 127.0.0.1] [--nonstop].
+// A site that asks for <authentication mode="Windows" /> gets what IIS's integrated sign-in gives a browser
+// on the host's own account: every request runs as the account that runs the host.
 using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Net;
+using System.Security.Principal;
 using System.Threading;
 using System.Web;
+using System.Web.Configuration;
 using System.Web.Hosting;
 
 namespace WebHost
@@ -72,6 +76,9 @@ namespace WebHost
 
         public void Start(string prefix)
         {
+            var authentication = (AuthenticationSection)WebConfigurationManager.GetSection("system.web/authentication");
+            if (authentication.Mode == AuthenticationMode.Windows)
+                HttpApplication.RegisterModule(typeof(WindowsSignIn));
             listener = new HttpListener();
             listener.Prefixes.Add(prefix);
             listener.Start();
@@ -94,6 +101,17 @@ namespace WebHost
                 });
             }
         }
+    }
+
+    /// <summary>Windows sign-in: the request's user is the account that runs the host.</summary>
+    public class WindowsSignIn : IHttpModule
+    {
+        public void Init(HttpApplication app)
+        {
+            app.AuthenticateRequest += (s, e) => app.Context.User = new WindowsPrincipal(WindowsIdentity.GetCurrent());
+        }
+
+        public void Dispose() { }
     }
 
     internal class ListenerWorkerRequest : HttpWorkerRequest

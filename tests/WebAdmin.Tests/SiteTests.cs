@@ -36,13 +36,8 @@ namespace WebAdmin.Tests
         [Fact]
         public void WebAdminServesPagesControllerAndServices()
         {
-            // The same site, its security manager mapped to the one that lets everyone in.
-            string site = Path.Combine(m_Dir, "site");
-            Directory.CreateDirectory(site);
-            Run("bash", "-c \"ln -s '" + Repo + "033_RallaRen'/* '" + site + "'/ && rm '" + site + "/web.config'\"");
-            File.WriteAllText(Path.Combine(site, "web.config"), File.ReadAllText(Path.Combine(Repo, "033_RallaRen/web.config"))
-                .Replace("mapTo=\"SecurityManager\"", "mapTo=\"NoAuthSecurityManager\""));
-            Start(site);
+            // Windows authentication: every request runs as the host's own account, which the security manager lets in.
+            Start(Path.Combine(Repo, "033_RallaRen"));
 
             Assert.Equal("/Administration.aspx", Get("Default.aspx").Item2);
             // Not connected to a farm: the precondition sends the user to database management.
@@ -50,6 +45,23 @@ namespace WebAdmin.Tests
             Assert.Contains("Database Management", Get("ConfigurationDatabaseManagement.aspx").Item3);
             Assert.Contains("Test rule", Get("Home/CreateImportRule").Item3);
             Assert.Contains("<boolean xmlns=\"http://tempuri.org/\">true</boolean>", Get("OCRService.asmx/GetStatus", "extension=pdf").Item3);
+        }
+
+        [Fact]
+        public void WebAdminSendsARefusedRequestToAccessDenied()
+        {
+            // The same site without Windows authentication: the request has no user, and the security manager refuses it.
+            string site = Path.Combine(m_Dir, "site");
+            Directory.CreateDirectory(site);
+            Run("bash", "-c \"ln -s '" + Repo + "033_RallaRen'/* '" + site + "'/ && rm '" + site + "/web.config'\"");
+            File.WriteAllText(Path.Combine(site, "web.config"), File.ReadAllText(Path.Combine(Repo, "033_RallaRen/web.config"))
+                .Replace("<authentication mode=\"Windows\" />", "<authentication mode=\"None\" />"));
+            Start(site);
+
+            Assert.Equal("/AccessDenied.aspx", Get("Default.aspx").Item2);
+            var denied = Get("AccessDenied.aspx");
+            Assert.Equal(HttpStatusCode.OK, denied.Item1);
+            Assert.Contains("Access denied", denied.Item3);
         }
 
         [Fact]
