@@ -5,7 +5,8 @@
 <asp:HiddenField ID="AdvanceFieldId" runat="server" />
 <input type="hidden" id="isAdvancedSettings" runat="server" />
 <uc:ErrorControl ID="ctlError" runat="server" />
-<asp:DropDownList ID="StorageTypeListId" runat="server" AutoPostBack="true" OnSelectedIndexChanged="StorageTypeListId_SelectedIndexChanged" />
+<asp:DropDownList ID="StorageTypeListId" runat="server" AutoPostBack="true" OnSelectedIndexChanged="StorageTypeListId_SelectedIndexChanged">
+<asp:ListItem Text="SQL Server" /><asp:ListItem Text="Azure" /><asp:ListItem Text="Amazon" /></asp:DropDownList>
 <asp:Panel ID="settingsId" runat="server">
 <asp:TextBox ID="txtServerNameId" runat="server" />
 <asp:CustomValidator ID="validatorTxtServerNameId" runat="server" ControlToValidate="txtServerNameId" ValidateEmptyText="true" OnServerValidate="validatorTxtServerNameId_ServerValidate" />

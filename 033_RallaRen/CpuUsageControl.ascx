@@ -5,5 +5,5 @@
 <asp:CheckBox ID="chbOfflineMode" runat="server" />
 <asp:CheckBox ID="chbOnlineMode" runat="server" />
 <asp:CustomValidator ID="vSelected" runat="server" OnServerValidate="CheckBoxesOnServerValidate" />
-<asp:RadioButtonList ID="rblCpuValues" runat="server" />
+<asp:RadioButtonList ID="rblCpuValues" runat="server"><asp:ListItem Text="Low" /><asp:ListItem Text="Medium" /><asp:ListItem Text="High" /></asp:RadioButtonList>
 </ContentTemplate></asp:UpdatePanel>

@@ -9,4 +9,4 @@
 <a id="viewLogLink" runat="server" href="#" visible="false">viewLogLink</a>
 </ContentTemplate></asp:UpdatePanel>
 </ContentTemplate></asp:UpdatePanel>
-<asp:UpdateProgress ID="viewUpdateProgress" runat="server" />
+<asp:UpdateProgress ID="viewUpdateProgress" runat="server"><ProgressTemplate>Please wait...</ProgressTemplate></asp:UpdateProgress>

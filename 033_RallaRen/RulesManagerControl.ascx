@@ -24,7 +24,7 @@
 <td><asp:TextBox ID="txtExpression" runat="server" /></td>
 <td><asp:DropDownList ID="ddlComparsionType" runat="server"><asp:ListItem Value="0" Text="Starts with" /><asp:ListItem Value="1" Text="Matches regular expression" /></asp:DropDownList></td>
 <td><asp:DropDownList ID="ddlActionType" runat="server"><asp:ListItem Value="0" Text="Pre-generate at index time" /><asp:ListItem Value="2" Text="Generate at viewing time" /><asp:ListItem Value="1" Text="Ignore document" /></asp:DropDownList></td>
-<td><asp:DropDownList ID="ddlPreviewDatabase" runat="server" AutoPostBack="true" OnSelectedIndexChanged="ddlPreviewDatabase_SelectedIndexChanged" /></td>
+<td><asp:DropDownList ID="ddlPreviewDatabase" runat="server" AutoPostBack="true" OnSelectedIndexChanged="ddlPreviewDatabase_SelectedIndexChanged" DataSource='<%# PreviewDatabases %>' DataValueField="ID" DataTextField="Description" /></td>
 <td><asp:TextBox ID="txtMaxFileSize" runat="server" /></td>
 <td><asp:TextBox ID="txtMinModifiedDate" runat="server" /></td>
 <td><asp:LinkButton ID="lnkAdd" runat="server" CommandName="Add" Text="Add" /></td>

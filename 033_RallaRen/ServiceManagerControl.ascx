@@ -20,5 +20,5 @@
 </ContentTemplate></asp:UpdatePanel>
 <div id="startServiceSection" runat="server"><asp:LinkButton ID="startServiceLinkButton" runat="server" Text="Start" OnClick="startServiceLinkButton_Click" /></div>
 <div id="stopServiceSection" runat="server"><asp:LinkButton ID="stopServiceLinkButton" runat="server" Text="Stop" OnClick="stopServiceLinkButton_Click" /><asp:CheckBox ID="removePendingDocumentsCheckBox" runat="server" /></div>
-<asp:UpdateProgress ID="statusChangeUpdateProgress" runat="server" />
+<asp:UpdateProgress ID="statusChangeUpdateProgress" runat="server"><ProgressTemplate>Please wait...</ProgressTemplate></asp:UpdateProgress>
 </ContentTemplate></asp:UpdatePanel>

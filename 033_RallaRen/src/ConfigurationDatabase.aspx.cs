@@ -91,7 +91,8 @@ public partial class ConfigurationDatabase : PageWithPreCondition
 
 
         }
-        Response.Redirect(AdminPageUrl);
+        // Not ending the response here: that aborts the thread, and the catch below would log it as a failed creation.
+        Response.Redirect(AdminPageUrl, false);
       }
       catch (Exception ex)
       {

@@ -247,9 +247,10 @@ namespace RallaRen.LongitudePreviewServices.LongitudeService
 				modifiedRequestedProperties.Add("escbasecrawlurl");
 			}
 
-			// PreviewServiceUrl must be in the settings. A missing key throws KeyNotFoundException
-			// inside Execute and reaches the client as a fault.
-			return Execute<DocumentPackageData>(() => m_PreviewServiceApplicationInternal.DownloadDocument(documentUri, modifiedRequestedProperties.ToArray(), excludePreviewVersion, m_Settings["PreviewServiceUrl"], applicationProxyName));
+			// WCF creates this instance for the call, without the stored settings: PreviewServiceUrl is read from the
+			// farm's application of the calling proxy's name. A missing key throws KeyNotFoundException inside Execute
+			// and reaches the client as a fault.
+			return Execute<DocumentPackageData>(() => m_PreviewServiceApplicationInternal.DownloadDocument(documentUri, modifiedRequestedProperties.ToArray(), excludePreviewVersion, ServiceHelper.GetServiceApplication(applicationProxyName).m_Settings["PreviewServiceUrl"], applicationProxyName));
 		}
 		public void QueuedGeneration(string queuedData)
 		{

@@ -141,7 +141,7 @@ namespace RallaRen.Library.DocumentPreviewManager
             m_TimerPeriod = refreshRate.TotalMilliseconds;
 			MemoryUsageLimitBytes = memoryUsageLimitBytes;
             m_TimeoutsProvider = timeoutsProvider;
-            m_ProcessTerminator = new ProcessTerminator
+            m_ProcessTerminator = new ProcessTerminator(new string[0], Environment.UserDomainName + @"\" + Environment.UserName) // the owner as WMI names it; WMI (System.Management) is not on Mono
             {
                 ConverterProcessName = processObjectProvider.ExecutableFileName,
             };
@@ -665,7 +665,8 @@ namespace RallaRen.Library.DocumentPreviewManager
 	    {
 			// A new start info is made on every call, so each start reuses the same executable and
 			// arguments.
-			return new ProcessStartInfo(Executable, Arguments);
+			// Windows adds the .exe of a name without extension; Mono does not.
+			return new ProcessStartInfo(Path.HasExtension(Executable) ? Executable : Executable + ".exe", Arguments);
 		}
 	}
 }

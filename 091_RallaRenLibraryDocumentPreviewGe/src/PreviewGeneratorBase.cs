@@ -85,6 +85,11 @@ namespace RallaRen.Library.DocumentPreviewGenerator
             thread.SetApartmentState(ApartmentState.STA);
             thread.Start();
             thread.Join();
+            // Mono has no WPF (PresentationFramework, PresentationCore, WindowsBase): the preview is then kept without this thumbnail.
+            if (renderException is FileNotFoundException missingWpf && (missingWpf.FileName?.StartsWith("Presentation") == true || missingWpf.FileName?.StartsWith("WindowsBase") == true))
+            {
+                return;
+            }
             if (renderException != null)
             {
                 throw renderException;

@@ -25,19 +25,9 @@ namespace RallaRen.Library.ImportRules
         private readonly IDeletePreviewService m_DeletePreviewService;
 
         /// <summary>
-        /// Kept as object so that loading this class needs no workflow rules assembly (Mono has no
-        /// RuleSet).
-        /// </summary>
-        private static object s_ConversionRuleSet;
-
-        /// <summary>
         /// The workflow rule set the conversion runs with, shared by every processor.
         /// </summary>
-        public static RuleSet ConversionRuleSet
-        {
-            get { return (RuleSet)s_ConversionRuleSet; }
-            set { s_ConversionRuleSet = value; }
-        }
+        public static RuleSet ConversionRuleSet { get; set; }
 
         public RuleProcessor(IImportRuleService importRuleService, IPreviewDatabaseService previewDatabaseService,
             IProcessedDocumentsRepository processedDocumentsRepository, IDeletePreviewService deletePreviewService,

@@ -1,7 +1,7 @@
 // Stand-in for Unity's XML configuration section (Microsoft.Practices.Unity.Configuration), which no
 // registry serves for Unity 5. Reads the <unity> section's aliases, assemblies, namespaces and
-// containers, and registers each <register type mapTo name> (with an optional singleton lifetime)
-// in a Unity 5 container.
+// containers, and registers each <register type mapTo name> (with an optional singleton lifetime and an
+// optional <constructor> whose <param name> elements name a <dependency name type>) in a Unity 5 container.
 using System;
 using System.Collections.Generic;
 using System.Configuration;
@@ -9,6 +9,7 @@ using System.Linq;
 using System.Xml;
 using System.Xml.Linq;
 using Unity;
+using Unity.Injection;
 using Unity.Lifetime;
 
 namespace Microsoft.Practices.Unity.Configuration
@@ -48,9 +49,26 @@ namespace Microsoft.Practices.Unity.Configuration
                     || lifetime == typeof(ContainerControlledLifetimeManager).Name
                     ? new ContainerControlledLifetimeManager()
                     : null;
-                container.RegisterType(from, to, (string)register.Attribute("name"), manager);
+                container.RegisterType(from, to, (string)register.Attribute("name"), manager,
+                    Elements(register, "constructor").Select(c => InjectionConstructor(to, c)).ToArray());
             }
             return container;
+        }
+
+        /// <summary>The constructor whose parameters are the listed ones, each resolved as its dependency says.</summary>
+        private InjectionMember InjectionConstructor(Type type, XElement constructor)
+        {
+            var parameters = Elements(constructor, "param").ToList();
+            var target = type.GetConstructors().FirstOrDefault(c => c.GetParameters().Select(p => p.Name)
+                .SequenceEqual(parameters.Select(p => (string)p.Attribute("name"))));
+            if (target == null)
+                throw new ConfigurationErrorsException("Type " + type + " has no constructor with the configured parameters.");
+            return new InjectionConstructor(target.GetParameters().Zip(parameters, (p, e) =>
+            {
+                var dependency = Elements(e, "dependency").FirstOrDefault();
+                var dependencyType = (string)dependency?.Attribute("type");
+                return (object)new ResolvedParameter(dependencyType == null ? p.ParameterType : ResolveType(dependencyType), (string)dependency?.Attribute("name"));
+            }).ToArray());
         }
 
         private Type ResolveType(string name)

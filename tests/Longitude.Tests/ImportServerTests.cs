@@ -3,12 +3,15 @@ using System.Collections.Generic;
 using System.Data;
 using System.IO;
 using System.Linq;
+using Microsoft.Office.Server.Search.Administration;
 using RallaRen.Data;
+using RallaRen.Library.DAL.Interface;
 using RallaRen.Longitude.Administration;
 using RallaRen.Longitude.Import;
 using RallaRen.Longitude.Import.HashCalculation;
 using RallaRen.Longitude.LogParsing;
 using RallaRen.Longitude.SharepointProvider;
+using Tests.Shared;
 using Xunit;
 
 namespace Longitude.Tests
@@ -116,6 +119,46 @@ namespace Longitude.Tests
             Assert.Equal("5d41402abc4b2a76b9719d911017c592", Md5HashCalculator.ToHexString(doc.MD5Hash).ToLowerInvariant());
             Assert.Equal(new[] { files[2] }, result.FilesNotFound);
             Assert.False(System.IO.File.Exists(files[1]));
+        }
+
+        [Fact]
+        public void SsaModeMatchesAPendingFileWithSharePointsSearchDatabases()
+        {
+            using (var sql = new SqlServerStandIn())
+            {
+                string configuration = sql.ConnectionString("LongitudeConfiguration");
+                new DatabaseCreationHelper(DatabaseScripts.CreateConfigurationDatabaseInstance, DatabaseScripts.CreateConfigurationDatabase,
+                    DatabaseScripts.CreateUserProfileDatabaseInstance, DatabaseScripts.CreateUserProfileDatabase, DatabaseScripts.CreatePreviewCacheDatabase,
+                    DatabaseScripts.DeleteConfigurationDatabase, DatabaseScripts.DeletePreviewCacheDatabase, DatabaseScripts.RegisterPreviewCacheDatabase,
+                    DatabaseScripts.RegisterUserProfilesDatabase).CreateDatabases(configuration, sql.ConnectionString("LongitudeUserProfiles"), "Documents");
+                Load("<Database><ConnectionString>" + configuration + "</ConnectionString></Database>\n<ImportProcess><ImportSourceDirectory>" + m_Dir + "</ImportSourceDirectory></ImportProcess>");
+                // SharePoint's crawl of one document, in its search service application's databases.
+                Guid id = Guid.NewGuid();
+                var search = SearchServiceApplicationProxy.GetProxy(null);
+                search.Index.Clear();
+                search.Index.Add(new Dictionary<string, object> { { "Path", "http://sp/docs/a.txt" }, { "LongitudeIdentifier", "{" + id + "}" }, { "SessionIdentifier", 3 },
+                    { "Size", 5 }, { "LastModifiedTime", new DateTime(2024, 3, 15, 0, 0, 0, DateTimeKind.Utc) }, { "LngContentType", "text/plain" }, { "LngContentClass", "STS_ListItem_DocumentLibrary" } });
+                search.CreateSearchDatabases(sql.ConnectionString("master"), "SearchAdmin", "SearchPropertyStore");
+
+                // The search service page's settings, saved as UpdateFarmSettingsTask saves them.
+                FarmManager.ReloadCurrentFarm();
+                var settings = FarmManager.GetFarm(ServerSettings.Current.Database);
+                settings.LoadConfiguration(SearchServiceType.Ssa);
+                ((SsaConfigurationSection)settings.Sharepoint).SetSsaDbSettings(sql.DataSource, "SearchAdmin", "SearchPropertyStore");
+                settings.Sharepoint.SharedFolder = new List<string> { m_Dir };
+                settings.Sharepoint.LongitudeAdministratorsGroup = "Longitude Administrators";
+                FarmManager.CurrentFarm.LoadConfiguration(SearchServiceType.Ssa);
+                FarmManager.CurrentFarm.UpdateSettings(settings);
+
+                string file = Path.Combine(m_Dir, "3-{" + id + "}-a.txt");
+                File.WriteAllText(file, "hello");
+                var factory = new FileDocumentFactory { SharePointIndexReader = FarmManager.GetFarm(ServerSettings.Current.Database).GetIndexReader() };
+                IFileDocument doc = Assert.Single(factory.Load(new[] { file }).MatchingFiles);
+
+                Assert.Equal("http://sp/docs/a.txt", doc.DocumentUrl);
+                Assert.Equal(new DateTime(2024, 3, 15), doc.LastModifiedDateTime.ToUniversalTime().Date);
+                Assert.Equal("text/plain", doc.ContentType);
+            }
         }
     }
 }

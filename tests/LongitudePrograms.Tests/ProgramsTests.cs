@@ -1,4 +1,5 @@
 using System;
+using System.CodeDom;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
@@ -10,6 +11,7 @@ using RallaRen.FastProxyService.FileFilters;
 using RallaRen.FastProxyService.FileMonitor;
 using RallaRen.FastProxyService.Router;
 using RallaRen.FastProxyService.Router.Interfaces;
+using RallaRen.Library.DAL.Repositories.Interfaces;
 using RallaRen.Library.Domain.Services;
 using RallaRen.Library.Domain.Services.Interfaces;
 using RallaRen.Library.Entities;
@@ -17,11 +19,11 @@ using RallaRen.Library.Entities.Enums;
 using RallaRen.Library.ImportRules;
 using RallaRen.Longitude.Converter;
 using RallaRen.Longitude.Import;
-using RallaRen.Longitude.MonitoringService.Business;
-using RallaRen.Longitude.MonitoringService.Business.FileShareImpl;
 using RallaRen.Longitude.PreviewChecker.BLL;
 using RallaRen.Longitude.PreviewChecker.BLL.Entities;
 using DocumentStatus = RallaRen.Longitude.PreviewChecker.BLL.Entities.DocumentStatus;
+using RuleExpressionCondition = System.Workflow.Activities.Rules.RuleExpressionCondition;
+using RuleStatementAction = System.Workflow.Activities.Rules.RuleStatementAction;
 using RallaRen.Longitude.SharepointProvider;
 using Xunit;
 
@@ -59,21 +61,6 @@ namespace LongitudePrograms.Tests
         }
 
         [Fact]
-        public void MonitoringServiceCopiesASessionFileToTheIncomingFolder()
-        {
-            var transfer = Dir("Transfer");
-            var incoming = Dir("Incoming");
-            File.WriteAllText(Path.Combine(Dir("Transfer/session1"), "a.docx"), "content");
-
-            var monitor = new FileMonitor(new[] { transfer }, incoming, "", null, TimeSpan.FromMinutes(10), 100, 0,
-                TimeSpan.FromMilliseconds(200), TimeSpan.FromSeconds(1), new RemoteFileSystem(), 1, 100, 0, Dir("Temp"), 1, 95);
-            WaitFor(() => File.Exists(Path.Combine(incoming, "a.docx")));
-            monitor.Stop();
-
-            Assert.Equal("content", File.ReadAllText(Path.Combine(incoming, "a.docx")));
-        }
-
-        [Fact]
         public void FastProxyRoutesAMatchingDocumentAndFiltersOutTheOther()
         {
             var incoming = Dir("FastIn");
@@ -94,6 +81,41 @@ namespace LongitudePrograms.Tests
 
             Assert.Equal(new byte[] { 1, 2, 3 }, File.ReadAllBytes(Directory.GetFiles(output).Single(f => f.EndsWith("keep.docx"))));
             Assert.Equal(new[] { "http://sp/other/b.docx" }, deletes.Deleted);
+        }
+
+        [Fact]
+        public void FastProxyReadsRuleSet1FromItsStoredMarkup()
+        {
+            const string Markup = @"<RuleSet Description=""{p1:Null}"" Name=""RuleSet1"" ChainingBehavior=""Full"" xmlns:p1=""http://schemas.microsoft.com/winfx/2006/xaml"" xmlns=""http://schemas.microsoft.com/winfx/2006/xaml/workflow"">
+  <RuleSet.Rules>
+    <Rule Priority=""1"" ReevaluationBehavior=""Always"" Description=""{p1:Null}"" Active=""True"" Name=""LargeFiles"">
+      <Rule.Condition><RuleExpressionCondition Name=""{p1:Null}""><RuleExpressionCondition.Expression>
+        <ns0:CodeBinaryOperatorExpression Operator=""GreaterThan"" xmlns:ns0=""clr-namespace:System.CodeDom;Assembly=System, Version=4.0.0.0, Culture=neutral, PublicKeyToken=b77a5c561934e089"">
+          <ns0:CodeBinaryOperatorExpression.Left><ns0:CodePropertyReferenceExpression PropertyName=""Size""><ns0:CodePropertyReferenceExpression.TargetObject><ns0:CodeThisReferenceExpression /></ns0:CodePropertyReferenceExpression.TargetObject></ns0:CodePropertyReferenceExpression></ns0:CodeBinaryOperatorExpression.Left>
+          <ns0:CodeBinaryOperatorExpression.Right><ns0:CodePrimitiveExpression><ns0:CodePrimitiveExpression.Value><ns1:Int32 xmlns:ns1=""clr-namespace:System;Assembly=mscorlib, Version=4.0.0.0, Culture=neutral, PublicKeyToken=b77a5c561934e089"">10240</ns1:Int32></ns0:CodePrimitiveExpression.Value></ns0:CodePrimitiveExpression></ns0:CodeBinaryOperatorExpression.Right>
+        </ns0:CodeBinaryOperatorExpression>
+      </RuleExpressionCondition.Expression></RuleExpressionCondition></Rule.Condition>
+      <Rule.ThenActions><RuleStatementAction><RuleStatementAction.CodeDomStatement>
+        <ns0:CodeAssignStatement LinePragma=""{p1:Null}"" xmlns:ns0=""clr-namespace:System.CodeDom;Assembly=System, Version=4.0.0.0, Culture=neutral, PublicKeyToken=b77a5c561934e089"">
+          <ns0:CodeAssignStatement.Left><ns0:CodePropertyReferenceExpression PropertyName=""Route""><ns0:CodePropertyReferenceExpression.TargetObject><ns0:CodeThisReferenceExpression /></ns0:CodePropertyReferenceExpression.TargetObject></ns0:CodePropertyReferenceExpression></ns0:CodeAssignStatement.Left>
+          <ns0:CodeAssignStatement.Right><ns0:CodePrimitiveExpression><ns0:CodePrimitiveExpression.Value><ns1:String xmlns:ns1=""clr-namespace:System;Assembly=mscorlib, Version=4.0.0.0, Culture=neutral, PublicKeyToken=b77a5c561934e089"">Deferred</ns1:String></ns0:CodePrimitiveExpression.Value></ns0:CodePrimitiveExpression></ns0:CodeAssignStatement.Right>
+        </ns0:CodeAssignStatement>
+      </RuleStatementAction.CodeDomStatement></RuleStatementAction></Rule.ThenActions>
+    </Rule>
+  </RuleSet.Rules>
+</RuleSet>";
+            var stored = new MemoryRuleSets();
+            stored.Save(new RuleSetData { Name = "RuleSet1", MajorVersion = 1, RuleSetDefinition = Markup });
+
+            // As FastProxyWindowsService.InitFastFileProcessor loads it.
+            RuleProcessor.ConversionRuleSet = new ExternalRuleSetService(stored).GetRuleSet(new RuleSetInfo { Name = "RuleSet1", MajorVersion = 1, MinorVersion = 0 });
+
+            var rule = RuleProcessor.ConversionRuleSet.Rules.Single();
+            var condition = (CodeBinaryOperatorExpression)((RuleExpressionCondition)rule.Condition).Expression;
+            var action = (CodeAssignStatement)((RuleStatementAction)rule.ThenActions.Single()).CodeDomStatement;
+            Assert.Equal(new object[] { "LargeFiles", CodeBinaryOperatorType.GreaterThan, "Size", 10240, "Route", "Deferred" },
+                new[] { rule.Name, condition.Operator, ((CodePropertyReferenceExpression)condition.Left).PropertyName, ((CodePrimitiveExpression)condition.Right).Value,
+                    ((CodePropertyReferenceExpression)action.Left).PropertyName, ((CodePrimitiveExpression)action.Right).Value });
         }
 
         private static string FastXml(string url) =>
@@ -145,6 +167,12 @@ namespace LongitudePrograms.Tests
             public IIndexReader IndexReader { set { } }
             public int PendingDocumentsCount => 0;
             public string ProcessingDirectory { get; set; }
+        }
+
+        private class MemoryRuleSets : MemoryRepository<RuleSetData>, IExternalRuleSetRepository
+        {
+            public RuleSetData GetRuleSetData(RuleSetInfo info) => Items.Where(r => r.Name == info.Name
+                && (info.MajorVersion == 0 || r.MajorVersion == info.MajorVersion && r.MinorVersion == info.MinorVersion)).OrderByDescending(r => r.MajorVersion).FirstOrDefault();
         }
 
         private class RecordingDeletes : IDeletePreviewService

@@ -1,80 +1,193 @@
 using System;
 using System.IO;
+using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.ServiceModel;
+using System.ServiceModel.Web;
+using System.Web.Script.Serialization;
+using Microsoft.SharePoint;
 using Microsoft.SharePoint.Administration;
-using RallaRen.Longitude.DocumentPreviewWebService;
+using RallaRen.DocumentPreview.WebServices.DTO;
+using RallaRen.DocumentViewer.Service;
 using RallaRen.LongitudePreviewServices.Common;
 using RallaRen.LongitudePreviewServices.Common.Contracts;
 using RallaRen.LongitudePreviewServices.LongitudeService;
 using RallaRen.LongitudePreviewServices.LongitudeServiceClient;
+using RallaRen.PreviewConsumption.Common;
+using RallaRen.PreviewConsumption.Processing;
+using Tests.Shared;
 using Xunit;
+using AsmxViewerService = RallaRen.Longitude.DocumentPreviewWebService.DocumentViewerService;
 
 namespace PreviewServices.Tests
 {
-    public class ServiceClientTests
+    public class ServiceClientTests : IClassFixture<SqlServerStandIn>
     {
+        private const string Text = "The quarterly budget was approved.";
+        private readonly SqlServerStandIn m_Sql;
+
+        public ServiceClientTests(SqlServerStandIn sql) => m_Sql = sql;
+
+        /// <summary>
+        /// The site's domain, configured by its web.config, with a document whose preview is stored in the preview database,
+        /// and the Smart Previews service application serving in a domain of its own.
+        /// </summary>
+        private AppDomain SiteDomain(string webConfig, out AppDomain serviceApplication)
+        {
+            var preview = new StoredPreview(m_Sql.DataSource, Text);
+            serviceApplication = ServiceApplicationDomain(preview.Configuration);
+            var domain = AppDomain.CreateDomain(webConfig, null, new AppDomainSetup
+            {
+                ApplicationBase = AppDomain.CurrentDomain.BaseDirectory,
+                ConfigurationFile = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, webConfig)
+            });
+            domain.SetData("uri", preview.DocumentUri);
+            domain.SetData("previewId", preview.PreviewId);
+            domain.SetData("address", serviceApplication.GetData("address"));
+            domain.DoCallBack(AddTheFarmsProxy);
+            return domain;
+        }
+
+        /// <summary>
+        /// The service application (053) as in its IIS site, whose web.config is the one of its setup folder
+        /// (hive/WebServices/ZaltatecCache): Mono reads that file only in an ASP.NET-hosted domain. The farm's Smart Previews
+        /// service holds the application, with the configuration database as its setting; a WCF ServiceHost serves it on 127.0.0.1.
+        /// </summary>
+        private static AppDomain ServiceApplicationDomain(string configurationDatabase)
+        {
+            string site = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "hive", "WebServices", "ZaltatecCache");
+            var domain = AppDomain.CreateDomain("ZaltatecCache", null, new AppDomainSetup
+            {
+                ApplicationBase = AppDomain.CurrentDomain.BaseDirectory,
+                ConfigurationFile = Path.Combine(site, "web.config")
+            });
+            domain.SetData(".:!MonoAspNetHostedApp!:.", "yes");
+            domain.SetData(".appPath", site + Path.DirectorySeparatorChar);
+            domain.SetData(".appVPath", "/");
+            domain.SetData("configuration", configurationDatabase);
+            domain.DoCallBack(HostServiceApplication);
+            return domain;
+        }
+
+        private static ServiceHost s_ServiceApplicationHost;
+
+        private static void HostServiceApplication()
+        {
+            var service = new LongitudePreviewService(SPFarm.Local);
+            service.Update();
+            var context = new SPServiceProvisioningContext(new SPIisWebServiceApplicationPool("SharePoint Web Services Default"));
+            var application = (LongitudePreviewServiceApplication)service.CreateApplication("Smart Previews Service Application", typeof(LongitudePreviewServiceApplication), context);
+            // The settings the installer stores: no on-demand preview generation service, and the configuration database.
+            application.Settings["PreviewServiceUrl"] = "";
+            application.Settings["DatabaseConnectionString"] = (string)AppDomain.CurrentDomain.GetData("configuration");
+
+            var address = new Uri(FreeAddress() + "/SmartPreviewsService.svc");
+            // As the application's host factory makes it for its .svc, with SharePoint's claims authentication (Mono's
+            // ServiceHostFactory.CreateServiceHost(string, Uri[]), which that factory calls first, is not implemented).
+            s_ServiceApplicationHost = new ServiceHost(typeof(LongitudePreviewServiceApplication), address);
+            SPServiceHostOperations.Configure(s_ServiceApplicationHost, SPServiceAuthenticationMode.Claims);
+            s_ServiceApplicationHost.AddServiceEndpoint(typeof(ILongitudePreviewServiceApplication), new BasicHttpBinding { MaxReceivedMessageSize = int.MaxValue }, "");
+            s_ServiceApplicationHost.Open();
+            AppDomain.CurrentDomain.SetData("address", address.AbsoluteUri);
+        }
+
+        /// <summary>The farm's proxy of the service application, in the default proxy group, as the installer makes it.</summary>
+        private static void AddTheFarmsProxy()
+        {
+            var serviceProxy = new LongitudePreviewServiceProxy(SPFarm.Local);
+            serviceProxy.Update();
+            var proxy = new LongitudePreviewServiceApplicationProxy("Smart Previews Service Application", serviceProxy, new Uri((string)AppDomain.CurrentDomain.GetData("address")));
+            proxy.Update();
+            SPServiceApplicationProxyGroup.Default.Add(proxy);
+        }
+
         [Fact]
         public void ViewerWebMethodsAnswerThroughTheServiceApplicationClient()
         {
-            // The asmx builds its Unity container from its own web.config, so it runs in a domain that loads that file.
-            var domain = AppDomain.CreateDomain("asmx", null, new AppDomainSetup
-            {
-                ApplicationBase = AppDomain.CurrentDomain.BaseDirectory,
-                ConfigurationFile = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "DocumentViewerService.web.config")
-            });
-            // The application opens the web.config of its setup folder (hive/WebServices/ZaltatecCache) as a mapped
-            // web configuration, which Mono reads only in an ASP.NET-hosted domain (as the .svc runs in production).
-            domain.SetData(".:!MonoAspNetHostedApp!:.", "yes");
+            var domain = SiteDomain("DocumentViewerService.web.config", out var serviceApplication);
             try
             {
-                domain.DoCallBack(CallViewerServiceOverTheFarmsProxy);
-                // The application's fault came back over the channel and the asmx answers with its own error data: its
-                // container loaded from the setup folder's web.config and stopped in a constructor, where the user-profile
-                // database's connection string is read from the SQL Server configuration database (not running here).
-                Assert.Equal("False", domain.GetData("success"));
-                Assert.Contains("The Smart Previews service failed: Unity.ResolutionFailedException: Resolution failed with error: Exception has been thrown by the target of an invocation",
-                    (string)domain.GetData("error"));
+                domain.DoCallBack(CallViewerService);
+                // The application's container loaded from its setup folder's web.config, read the user-profile database's
+                // connection string from the configuration database, and found the stored container in the preview database.
+                Assert.Equal("True", domain.GetData("success"));
+                Assert.Equal("1 page, the stored version", domain.GetData("document"));
             }
             finally
             {
-                AppDomain.Unload(domain);
+                // The domains stay loaded: under Mono, unloading a domain that used HTTP makes a later HttpListener abort the process.
+                serviceApplication.DoCallBack(() => s_ServiceApplicationHost.Close());
             }
         }
 
-        private static void CallViewerServiceOverTheFarmsProxy()
+        private static void CallViewerService()
         {
-            var listener = new TcpListener(IPAddress.Loopback, 0);
-            listener.Start();
-            var address = new Uri($"http://127.0.0.1:{((IPEndPoint)listener.LocalEndpoint).Port}/SmartPreviewsService.svc");
-            listener.Stop();
-            var host = new ServiceHost(typeof(LongitudePreviewServiceApplication), address);
-            host.AddServiceEndpoint(typeof(ILongitudePreviewServiceApplication), new BasicHttpBinding(), "");
-            host.Open();
+            var answer = new AsmxViewerService().DownloadDocument((string)AppDomain.CurrentDomain.GetData("uri"), new string[0], new PreviewVersionData());
+            AppDomain.CurrentDomain.SetData("success", answer.ErrorData.IsSuccess + answer.ErrorData.ErrorId);
+            var document = answer.ResultData?.ChildDocuments.Single();
+            AppDomain.CurrentDomain.SetData("document", $"{document?.PageCount} page, " +
+                (answer.ResultData?.PreviewVersion.VersionId == (int)AppDomain.CurrentDomain.GetData("previewId") ? "the stored version" : "another version"));
+        }
+
+        [Fact]
+        public void ViewerAndWorkspaceServicesAnswerFromThePreviewDatabase()
+        {
+            var domain = SiteDomain("DocumentViewer.web.config", out var serviceApplication);
             try
             {
-                // The farm's service and application; the configuration database is the application's setting.
-                var service = new LongitudePreviewService(SPFarm.Local);
-                service.Update();
-                var context = new SPServiceProvisioningContext(new SPIisWebServiceApplicationPool("SharePoint Web Services Default"));
-                var application = (LongitudePreviewServiceApplication)service.CreateApplication("Smart Previews Service Application", typeof(LongitudePreviewServiceApplication), context);
-                application.Settings["DatabaseConnectionString"] = "Data Source=127.0.0.1;Initial Catalog=SmartPreviews;Integrated Security=True;Connect Timeout=2";
-
-                var serviceProxy = new LongitudePreviewServiceProxy(SPFarm.Local);
-                serviceProxy.Update();
-                var proxy = new LongitudePreviewServiceApplicationProxy("Smart Previews Service Application", serviceProxy, address);
-                proxy.Update();
-                SPServiceApplicationProxyGroup.Default.Add(proxy);
-
-                var answer = new DocumentViewerService().DownloadDocument("file:///tmp/report.txt", new string[0], null);
-                AppDomain.CurrentDomain.SetData("success", answer.ErrorData.IsSuccess.ToString());
-                AppDomain.CurrentDomain.SetData("error", answer.ErrorData.ErrorId);
+                domain.DoCallBack(CallViewerAndWorkspaceServices);
+                var serializer = new JavaScriptSerializer();
+                Assert.Contains("\"PageCount\":1", serializer.Deserialize<string>((string)domain.GetData("profile")));
+                Assert.Contains("budget", (string)domain.GetData("page"));
+                var page = new WorkspacePageValue(serializer.Deserialize<WorkspaceObject[]>(serializer.Deserialize<string>((string)domain.GetData("workspace"))).Single().value);
+                Assert.Equal(new[] { (string)domain.GetData("uri"), "1", "1" }, new[] { page.documentPath, page.docIndex, page.pageNumber });
             }
             finally
             {
-                host.Close();
+                serviceApplication.DoCallBack(() => s_ServiceApplicationHost.Close());
             }
+        }
+
+        /// <summary>
+        /// The viewer's profile and page, and the workspace list, over HTTP as a browser calls them; adding to the workspace
+        /// takes three wrapped JSON parameters, which Mono's WCF does not read, so that call goes through the service class.
+        /// </summary>
+        private static void CallViewerAndWorkspaceServices()
+        {
+            string uri = (string)AppDomain.CurrentDomain.GetData("uri");
+            string address = FreeAddress();
+            var viewer = new WebServiceHost(typeof(DocumentViewerService), new Uri(address + "/DocumentViewerService.svc"));
+            var workspace = new WebServiceHost(typeof(WorkspaceService), new Uri(address + "/WorkspaceService.svc"));
+            viewer.Open();
+            workspace.Open();
+            try
+            {
+                var client = new WebClient();
+                string document = "&documentPath=" + Uri.EscapeDataString(uri) + "&docIndex=1";
+                client.Headers[HttpRequestHeader.ContentType] = "application/json";
+                AppDomain.CurrentDomain.SetData("profile", client.UploadString(address + "/DocumentViewerService.svc/documentProfile/?callback=" + document +
+                    "&pageIndex=1&startDocType=0&startPageType=2&keepStopwords=false", "{\"searchTerm\":\"[\\\"budget\\\"]\"}"));
+                // The page as the viewer's preview provider downloads it (pageHtml renders it through 042, which needs WPF).
+                AppDomain.CurrentDomain.SetData("page", PreviewConsumptionManager.GetIPreview(uri, 1).GetPageText(0));
+
+                new WorkspaceService().AddWorkspaceObject("", "Page", new WorkspacePageValue(uri, "1", "Budget", "1", null, null, null).GetSerializedValue());
+                AppDomain.CurrentDomain.SetData("workspace", new WebClient().DownloadString(address + "/WorkspaceService.svc/workspaceObjects/?searchTerm="));
+            }
+            finally
+            {
+                viewer.Close();
+                workspace.Close();
+            }
+        }
+
+        private static string FreeAddress()
+        {
+            var listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            int port = ((IPEndPoint)listener.LocalEndpoint).Port;
+            listener.Stop();
+            return "http://127.0.0.1:" + port;
         }
 
         [Fact]

@@ -5,7 +5,19 @@ using System.IO;
 using System.Net;
 using System.Net.Sockets;
 using System.Text;
+using System.Text.RegularExpressions;
 using System.Threading;
+using System.Web;
+using System.Linq;
+using RallaRen.DocumentConversion;
+using RallaRen.Library.DAL.Repositories.Configuration;
+using RallaRen.Library.DocumentPreviewGenerator;
+using RallaRen.Library.Entities;
+using RallaRen.Library.Entities.Enums;
+using RallaRen.SmartPreviews.DAL.Repositories.SqlServer;
+using RallaRen.SmartPreviews.Logging;
+using SmartPreviewService;
+using Tests.Shared;
 using RallaRen.LongitudePreviewServices.LongitudeFetcherInterface;
 using SmartPreviewService.Fetchers.Sinequa;
 using SmartPreviewService.Managers;
@@ -21,23 +33,58 @@ namespace SmartPreview.Tests
         public SmartPreviewServiceSiteTests(Site site) { _site = site; }
 
         [Fact]
-        public void PreviewServiceSvcAnswersPreflightAndStopsGetLicenseAtTheConfigurationDatabase()
+        public void PreviewServiceSvcAnswersPreflightAndTheLicenceFromTheConfigurationDatabase()
         {
-            var logFile = Path.Combine(Site.Folder, "App_Data", "SmartPreviewService.log");
-            var logLength = File.Exists(logFile) ? new FileInfo(logFile).Length : 0;
-
             Assert.Equal(200, Call("OPTIONS", "/PreviewService.svc/isLicenseValid", null).Item1);
             var license = Call("POST", "/PreviewService.svc/isLicenseValid", "{\"securityContext\":\"\"}");
 
-            Assert.NotEqual(200, license.Item1);
-            string log;
-            using (var reader = new StreamReader(new FileStream(logFile, FileMode.Open, FileAccess.Read, FileShare.ReadWrite)))
+            // The storage type (ConfigurationSettingsRepository) and the licence come from the configuration database: none is stored.
+            Assert.Equal(Tuple.Create(200, "\"\""), license);
+        }
+
+        [Fact]
+        public void ConfigurePageSavesAConnectionStringOnlyWhenItReachesTheDatabase()
+        {
+            var form = Form(Call("GET", "/Pages/Configure.aspx", null).Item2);
+            form["DataBaseConnectionString"] = "Data Source=127.0.0.1,1;Initial Catalog=SmartPreviews;Integrated Security=True;Connect Timeout=2";
+            form["loadCertificate"] = "Save";
+            Assert.Contains("Invalid DataBase Connection string", Post("/Pages/Configure.aspx", form));
+
+            form["DataBaseConnectionString"] = _site.Configuration;
+            var page = Post("/Pages/Configure.aspx", form);
+
+            Assert.Contains("Configuration saved successfully", page);
+            Assert.Equal(_site.Configuration, WebUtility.HtmlDecode(Form(page)["DataBaseConnectionString"]));
+        }
+
+        [Fact]
+        public void PreviewOfAFetchedFileStoredInSqlServerAnswersStatusAndProfileAndItsPageUpToTheWpfRenderer()
+        {
+            var file = Path.Combine(Path.GetTempPath(), "sp-" + Guid.NewGuid().ToString("N") + ".txt");
+            File.WriteAllText(file, "The quarterly budget was approved.");
+            var uri = "file://" + file;
+
+            var site = _site.InSite();
+
+            // Stored as the preview generator stores a preview: converted, put in the preview database, recorded as processed.
+            var fetched = site.Fetch(uri);
+            var converted = new ConverterWrapper().Convert(new MemoryStream(fetched.Item2), RequestParameters.FromPath(fetched.Item1));
+            var logs = new SmartPreviewsLogManager();
+            int id = new PreviewStorageFactory(logs).GetInstance(_site.Sql.ConnectionString("SmartPreviewsCache")).InsertDocument(DocumentContainerBuilder.CreateInstance(uri, converted.Document));
+            new ProcessedDocumentsRepository(new SimpleConnectionStringProvider(_site.Configuration), logs).InsertProcessedDocument(new ProcessedDocument
             {
-                reader.BaseStream.Seek(logLength, SeekOrigin.Begin);
-                log = reader.ReadToEnd();
-            }
-            Assert.Contains("An error occurred while getting the status", log);
-            Assert.Contains("ConfigurationSettingsRepository.GetStorageType", log);
+                DocumentUri = uri, ContentSourceId = 1, PreviewId = id, Hash = new byte[16], LastModifiedTime = DateTime.UtcNow, DocumentStatus = (short)DocumentStatus.OK
+            });
+            var answers = site.Answer(uri);
+
+            Assert.Equal("[{\"k\":\"" + Uri.EscapeDataString(uri) + "\",\"v\":5}]", answers[0]);
+            Assert.Contains("\"PageCount\":1", answers[1]);
+            // The page is read from the preview database; its HTML is drawn through WPF, which Mono lacks.
+            Assert.Contains("GetDocumentPage", answers[2]);
+            Assert.Contains("An error occurred while converting the page", answers[2]);
+            Assert.Contains("PresentationFramework", answers[2]);
+            // A document with no stored preview: the code's own error, logged with its correlation id.
+            Assert.Contains("An error occurred while retrieving the document information", answers[2]);
         }
 
         [Fact]
@@ -140,16 +187,59 @@ namespace SmartPreview.Tests
             public void Dispose() { _listener.Close(); }
         }
 
-        /// <summary>The stand-in web host serving 060_SmartPreviewService on a free port.</summary>
+        /// <summary>The named inputs of a WebForms page (view state, fields) with their values.</summary>
+        private static Dictionary<string, string> Form(string page)
+        {
+            var form = new Dictionary<string, string>();
+            foreach (Match input in Regex.Matches(page, "<input[^>]*>"))
+            {
+                var name = Regex.Match(input.Value, "name=\"([^\"]*)\"");
+                if (name.Success && !Regex.IsMatch(input.Value, "type=\"(submit|button)\""))
+                    form[name.Groups[1].Value] = Regex.Match(input.Value, "value=\"([^\"]*)\"").Groups[1].Value;
+            }
+            return form;
+        }
+
+        private string Post(string path, Dictionary<string, string> form)
+        {
+            var request = (HttpWebRequest)WebRequest.Create(_site.Url + path);
+            request.Method = "POST";
+            request.ContentType = "application/x-www-form-urlencoded";
+            using (var writer = new StreamWriter(request.GetRequestStream()))
+                writer.Write(string.Join("&", form.Select(f => f.Key + "=" + Uri.EscapeDataString(WebUtility.HtmlDecode(f.Value)))));
+            using (var response = request.GetResponse())
+            using (var reader = new StreamReader(response.GetResponseStream()))
+                return reader.ReadToEnd();
+        }
+
+        /// <summary>
+        /// The stand-in web host serving a copy of 060_SmartPreviewService on a free port: its web.config's connection
+        /// strings name the SQL Server stand-in, whose databases the web administration's creation path made.
+        /// </summary>
         public sealed class Site : IDisposable
         {
             public static readonly string Root = FindRoot();
-            public static readonly string Folder = Path.Combine(Root, "060_SmartPreviewService");
+            public readonly SqlServerStandIn Sql = new SqlServerStandIn();
+            public readonly string Folder = Path.Combine(Path.GetTempPath(), "site060-" + Guid.NewGuid().ToString("N"));
             public readonly string Url = $"http://127.0.0.1:{FreePort()}";
             private readonly Process _host;
 
+            public string Configuration => Sql.ConnectionString("SmartPreviews");
+
             public Site()
             {
+                ImportServerInstall.CreateDatabases(Configuration, Sql.ConnectionString("SmartPreviewsProfiles"), Sql.ConnectionString("SmartPreviewsCache"));
+
+                // The site's files linked, its settings copied: the databases on the stand-in's port, the service on this host's.
+                var site = Path.Combine(Root, "060_SmartPreviewService");
+                Process.Start("cp", $"-rs {site}/. {Folder}").WaitForExit();
+                foreach (var name in new[] { "web.config", "App_Data/FetcherConfiguration.xml" })
+                    File.Delete(Path.Combine(Folder, name));
+                File.Copy(Path.Combine(site, "App_Data/FetcherConfiguration.xml"), Path.Combine(Folder, "App_Data/FetcherConfiguration.xml"));
+                File.WriteAllText(Path.Combine(Folder, "web.config"), File.ReadAllText(Path.Combine(site, "web.config"))
+                    .Replace("Data Source=127.0.0.1;", $"Data Source={Sql.DataSource};").Replace("127.0.0.1:8080", new Uri(Url).Authority));
+                File.Copy(typeof(Site).Assembly.Location, Path.Combine(Folder, "bin", Path.GetFileName(typeof(Site).Assembly.Location)));
+
                 var start = new ProcessStartInfo("mono", $"{Root}/stubs/WebHost/bin/Debug/net48/WebHost.exe --root {Folder} --port {new Uri(Url).Port}")
                 {
                     UseShellExecute = false,
@@ -162,6 +252,8 @@ namespace SmartPreview.Tests
                 new Thread(() => _host.StandardOutput.ReadToEnd()) { IsBackground = true }.Start();
             }
 
+            public SiteCall InSite() => (SiteCall)System.Web.Hosting.ApplicationHost.CreateApplicationHost(typeof(SiteCall), "/", Folder);
+
             private static string FindRoot()
             {
                 var dir = AppDomain.CurrentDomain.BaseDirectory;
@@ -173,6 +265,49 @@ namespace SmartPreview.Tests
             {
                 _host.Kill();
                 _host.WaitForExit();
+                Sql.Dispose();
+                Directory.Delete(Folder, true);
+            }
+        }
+    }
+
+    /// <summary>
+    /// Runs in an ASP.NET domain over the site's folder (its web.config, bin/), as the service class runs in the site:
+    /// Mono's WCF does not read the JSON requests of these operations, whose wrapped bodies have several parameters.
+    /// </summary>
+    public class SiteCall : MarshalByRefObject
+    {
+        /// <summary>The file's name and content as the site's fetcher for its address reads them.</summary>
+        public Tuple<string, byte[]> Fetch(string uri)
+        {
+            var item = new O365FetcherManager().GetFetcherForUri(uri).GetSearchItemData(new FetcherRequestItemData { DocumentUri = uri });
+            using (var content = new MemoryStream())
+            {
+                item.FileByteStream.CopyTo(content);
+                item.FileByteStream.Close();
+                return Tuple.Create(item.MetaData.FileName, content.ToArray());
+            }
+        }
+
+        /// <summary>
+        /// The document's preview status and profile, then what the service logged while asked for its first page and for
+        /// the profile of a file with no stored preview (operations that fail answer a fault, which Mono's WCF cannot build).
+        /// </summary>
+        public string[] Answer(string uri)
+        {
+            var service = new PreviewService();
+            var status = service.GetPreviewStatus(new[] { "{\"Url\":\"" + uri + "\"}" });
+            var profile = service.GetDocumentProfile(uri, 1, 1, null, 0, 0, false);
+            var log = Path.Combine(HttpRuntime.AppDomainAppPath, "App_Data", "SmartPreviewService.log");
+            var logged = new FileInfo(log).Length;
+            try { service.GetHtmlPage(uri, 1, 1, null, false); }
+            catch (Exception) { }
+            try { service.GetDocumentProfile(uri + ".missing", 1, 1, null, 0, 0, false); }
+            catch (Exception) { }
+            using (var reader = new StreamReader(new FileStream(log, FileMode.Open, FileAccess.Read, FileShare.ReadWrite)))
+            {
+                reader.BaseStream.Seek(logged, SeekOrigin.Begin);
+                return new[] { status, profile, reader.ReadToEnd() };
             }
         }
     }

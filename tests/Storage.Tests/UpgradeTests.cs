@@ -3,25 +3,41 @@ using System.IO;
 using System.Linq;
 using System.Text.RegularExpressions;
 using RallaRen.Library.DAL.Repositories.Configuration;
+using RallaRen.Longitude.Administration;
+using Tests.Shared;
 using Xunit;
 
 namespace Storage.Tests
 {
-    public class UpgradeTests
+    public class UpgradeTests : IClassFixture<SqlServerStandIn>
     {
+        private readonly SqlServerStandIn _sql;
+
+        public UpgradeTests(SqlServerStandIn sql) { _sql = sql; }
+
         [Fact]
-        public void UpgradeIsRequiredOnlyForVersionFoldersAfterTheDatabaseVersion()
+        public void UpgradeRunsTheStepsAfterTheVersionThatTheCreatedDatabaseRecords()
         {
+            // Created as the web administration creates it: at the shipped scripts' version, 8.3.
+            string configuration = _sql.ConnectionString("Configuration"), profiles = _sql.ConnectionString("Profiles");
+            new DatabaseCreationHelper(DatabaseScripts.CreateConfigurationDatabaseInstance, DatabaseScripts.CreateConfigurationDatabase,
+                DatabaseScripts.CreateUserProfileDatabaseInstance, DatabaseScripts.CreateUserProfileDatabase, DatabaseScripts.CreatePreviewCacheDatabase,
+                DatabaseScripts.DeleteConfigurationDatabase, DatabaseScripts.DeletePreviewCacheDatabase, DatabaseScripts.RegisterPreviewCacheDatabase,
+                DatabaseScripts.RegisterUserProfilesDatabase).CreateDatabases(configuration, profiles, "Files");
             string root = Path.Combine(Path.GetTempPath(), "upgrades-" + Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(Path.Combine(root, "8.2"));
             Directory.CreateDirectory(Path.Combine(root, "8.3"));
-            // No SQL Server answers here, so the database counts as the default version 8.3.
-            const string noServer = "Server=127.0.0.1,1;Database=Configuration;Connect Timeout=1";
             VersionManager.Initialize(root);
+            Assert.False(VersionManager.IsUpgradeRequired(configuration));
 
-            Assert.False(VersionManager.IsUpgradeRequired(noServer));
-            Directory.CreateDirectory(Path.Combine(root, "8.3.1"));
-            Assert.True(VersionManager.IsUpgradeRequired(noServer));
+            // A later post-minor step: its script runs on the configuration database and records its version.
+            File.WriteAllText(Path.Combine(Directory.CreateDirectory(Path.Combine(root, "8.3.1", "Configuration")).FullName, "UpgradeScript.sql"),
+                "CREATE OR ALTER FUNCTION dbo.fn_GetDatabaseVersion() RETURNS varchar(20) AS BEGIN RETURN '8.3.1' END\nGO\n");
+            Assert.True(VersionManager.IsUpgradeRequired(configuration));
+            VersionManager.UpgradeDatabase(DatabaseType.Configuration, configuration, "Configuration database");
+
+            Assert.Equal("8.3.1", VersionManager.GetCurrentVersion(configuration));
+            Assert.False(VersionManager.IsUpgradeRequired(configuration));
         }
 
         [Fact]

@@ -4,25 +4,33 @@ using System.IO;
 using System.Net;
 using System.Net.Sockets;
 using System.Text;
+using System.Text.RegularExpressions;
 using System.Threading;
+using Tests.Shared;
 using Xunit;
 
 namespace WebAdmin.Tests
 {
     /// <summary>
     /// Serves each site with the stand-in host. The Longitude server settings come from a registry
-    /// and install folder made here: a server not yet connected to a farm (no configuration database).
+    /// and install folder made here: a server not yet connected to a farm (no configuration database),
+    /// with the SQL Server stand-in on 127.0.0.1 for the databases the pages create.
     /// </summary>
-    public class SiteTests : IDisposable
+    public class SiteTests : IDisposable, IClassFixture<SqlServerStandIn>
     {
+        private const string Field = "ctl00$MainPanePlaceHolder$";
         private static readonly string Repo = FindRepo();
         private readonly string m_Dir = Path.Combine(Path.GetTempPath(), "webadmin-" + Guid.NewGuid().ToString("N"));
         private readonly StringBuilder m_Output = new StringBuilder();
+        private readonly CookieContainer m_Cookies = new CookieContainer();
+        private readonly SqlServerStandIn m_Sql;
         private Process m_Host;
         private int m_Port;
+        private string m_LastPage, m_LastPath;
 
-        public SiteTests()
+        public SiteTests(SqlServerStandIn sql)
         {
+            m_Sql = sql;
             string key = Path.Combine(m_Dir, "reg/LocalMachine/software/rennetec rallaren/smart previews import server");
             Directory.CreateDirectory(key);
             Directory.CreateDirectory(Path.Combine(m_Dir, "Install/Conf"));
@@ -30,11 +38,67 @@ namespace WebAdmin.Tests
                 "<values><value name=\"Install\" type=\"string\">" + Path.Combine(m_Dir, "Install") + "</value></values>");
             File.WriteAllText(Path.Combine(m_Dir, "Install/Conf/Configuration.xml"),
                 "<Configuration xmlns=\"http://www.RallaRen.net/Longitude/Schemas/Configuration.xsd/V2.5\">\n" +
-                "<Database><ConnectionString /></Database>\n</Configuration>");
+                "<Database><ConnectionString /></Database>\n" +
+                "<ImportProcess><ImportSourceDirectory>" + Path.Combine(m_Dir, "Install/in") + "</ImportSourceDirectory>" +
+                "<ImportTemporaryDirectory>" + Path.Combine(m_Dir, "Install/tmp") + "</ImportTemporaryDirectory></ImportProcess>\n</Configuration>");
+            Directory.CreateDirectory(Path.Combine(m_Dir, "Install/in"));
+            Directory.CreateDirectory(Path.Combine(m_Dir, "Install/tmp"));
+            // the installed administration site's log settings, where the farm's log level is kept
+            Directory.CreateDirectory(Path.Combine(m_Dir, "Install/WebAdmin"));
+            File.Copy(Path.Combine(Repo, "033_RallaRen/Logging.config"), Path.Combine(m_Dir, "Install/WebAdmin/Logging.config"));
         }
 
         [Fact]
-        public void WebAdminServesPagesControllerAndServices()
+        public void ConfigurationDatabasePageCreatesTheDatabasesAndConnectsTheFarm()
+        {
+            Start(Path.Combine(Repo, "033_RallaRen"));
+
+            CreateDatabases("New");
+
+            Assert.Contains("Data Source=" + m_Sql.DataSource + ";Initial Catalog=NewConfig", File.ReadAllText(Path.Combine(m_Dir, "Install/Conf/Configuration.xml")));
+            Assert.Contains("m_ManageServiceLink", Get("Administration.aspx").Item3);
+            // the user profiles and preview databases, as the configuration database registers them
+            string databases = Get("Home/ManageDatabasesInFarm").Item3;
+            Assert.Contains("Initial Catalog=NewProfiles;", databases);
+            Assert.Contains("Initial Catalog=NewPreviews;", databases);
+            Assert.Contains("Test rule", Get("Home/CreateImportRule").Item3);
+        }
+
+        [Fact]
+        public void FarmSettingsSavedOnTheirPageAreReadBack()
+        {
+            Start(Path.Combine(Repo, "033_RallaRen"));
+            CreateDatabases("Farm");
+            string folders = Path.Combine(m_Dir, "transfer1") + ";" + Path.Combine(m_Dir, "transfer2");
+            Directory.CreateDirectory(Path.Combine(m_Dir, "transfer1"));
+            Directory.CreateDirectory(Path.Combine(m_Dir, "transfer2"));
+
+            Assert.Equal("/EditProfile.aspx", Post("EditProfile.aspx", "rblServiceType=2", "indexingPathTextBox=" + folders,
+                "_logLevelDropdown=INFO", "okButton=OK").Item2);
+            WaitForTask();
+
+            string page = Get("EditProfile.aspx").Item3;
+            Assert.Contains("value=\"" + folders + "\"", page);
+            Assert.Contains("value=\"2\" checked=\"checked\"", page);
+        }
+
+        [Fact]
+        public void ConfigurationDatabasePageShowsTheMistakesItChecks()
+        {
+            Start(Path.Combine(Repo, "033_RallaRen"));
+
+            Assert.Contains("Server Name required", Post("ConfigurationDatabase.aspx", "txtServerNameId=", "txtConfigurationDBId=A",
+                "txtCachePreviewDBId=B", "txtUserProfileDBId=C", "createDatabases=Create").Item3);
+            // advanced mode takes connection strings, and asks the server whether the databases exist
+            Post("ConfigurationDatabase.aspx", "__EVENTTARGET=" + Field + "btnAdvancedSettings");
+            string page = Post(null, "txtConnConfigurationDBId=" + m_Sql.ConnectionString("master"),
+                "txtConnCachePreviewDBId=" + m_Sql.ConnectionString("P"), "txtConnUserProfileDBId=" + m_Sql.ConnectionString("U"), "createDatabases=Create").Item3;
+            Assert.Contains("Configuration database with specified name already exists", page);
+            Assert.Contains("<Database><ConnectionString /></Database>", File.ReadAllText(Path.Combine(m_Dir, "Install/Conf/Configuration.xml")));
+        }
+
+        [Fact]
+        public void WebAdminServesPagesAndServices()
         {
             // Windows authentication: every request runs as the host's own account, which the security manager lets in.
             Start(Path.Combine(Repo, "033_RallaRen"));
@@ -43,7 +107,6 @@ namespace WebAdmin.Tests
             // Not connected to a farm: the precondition sends the user to database management.
             Assert.Equal("/ConfigurationDatabaseManagement.aspx", Get("Administration.aspx").Item2);
             Assert.Contains("Database Management", Get("ConfigurationDatabaseManagement.aspx").Item3);
-            Assert.Contains("Test rule", Get("Home/CreateImportRule").Item3);
             Assert.Contains("<boolean xmlns=\"http://tempuri.org/\">true</boolean>", Get("OCRService.asmx/GetStatus", "extension=pdf").Item3);
         }
 
@@ -67,20 +130,46 @@ namespace WebAdmin.Tests
         [Fact]
         public void ZaltatecRankPagesAskTheKeyConceptsService()
         {
+            Start(Path.Combine(Repo, "033_RallaRen"));
+            CreateDatabases("Rank");
             Start(Path.Combine(Repo, "029_RallaRenLongitudeZaltatecRank"));
 
+            // A new farm: no document has ranked concepts yet, so the pages link nothing.
             var response = Get("Links.aspx?s=4&e=9");
             Assert.Equal(HttpStatusCode.OK, response.Item1);
-            // No database here: the page logs the repository's failure and writes nothing.
-            Assert.Equal("", response.Item3);
-            Assert.Equal(HttpStatusCode.OK, Get("Default.aspx").Item1);
+            Assert.Equal("<html> <head id=\"Head1\" runat=\"server\"> <META NAME=\"ROBOTS\" CONTENT=\"NOINDEX\"> </head></html>", response.Item3);
+            Assert.EndsWith("</head></html>", Get("Default.aspx").Item3);
             Thread.Sleep(500);
             lock (m_Output)
-                Assert.Contains("KeyConceptsRepository.GetKeyConceptDocumentUrls", m_Output.ToString());
+                Assert.Contains("No results returned from key Concept Table", m_Output.ToString());
+        }
+
+        /// <summary>Creates the farm's databases on the stand-in from the configuration database page, as a user does.</summary>
+        private void CreateDatabases(string prefix)
+        {
+            Assert.Equal("/Administration.aspx", Post("ConfigurationDatabase.aspx", "txtServerNameId=" + m_Sql.DataSource,
+                "txtConfigurationDBId=" + prefix + "Config", "txtUserProfileDBId=" + prefix + "Profiles",
+                "txtCachePreviewDBId=" + prefix + "Previews", "createDatabases=Create").Item2);
+            WaitForTask();
+        }
+
+        /// <summary>The long-running task page sends the user back to the page that started the task once it succeeded.</summary>
+        private void WaitForTask()
+        {
+            for (int i = 0; i < 120; i++)
+            {
+                var page = Get("TaskIsRunning.aspx");
+                Assert.False(page.Item3.Contains("Long-running task failed"), page.Item3);
+                if (page.Item1 == HttpStatusCode.Found)
+                    return;
+                Thread.Sleep(500);
+            }
+            throw new TimeoutException("The long-running task did not end.");
         }
 
         private void Start(string root)
         {
+            if (m_Host != null) { m_Host.Kill(); m_Host.WaitForExit(); }
             var probe = new TcpListener(IPAddress.Loopback, 0);
             probe.Start();
             m_Port = ((IPEndPoint)probe.LocalEndpoint).Port;
@@ -104,9 +193,36 @@ namespace WebAdmin.Tests
             Assert.True(listening.WaitOne(TimeSpan.FromSeconds(60)), m_Output.ToString());
         }
 
+        /// <summary>
+        /// Posts a page's form back with the given fields of its content (name=value) and its hidden fields, as a browser does:
+        /// the page is got first, or with no path the last page posted is posted again.
+        /// </summary>
+        private Tuple<HttpStatusCode, string, string> Post(string path, params string[] fields)
+        {
+            string page = path == null ? m_LastPage : Get(path).Item3;
+            path = path ?? m_LastPath;
+            var values = new System.Collections.Generic.Dictionary<string, string>();
+            foreach (Match hidden in Regex.Matches(page, "<input type=\"hidden\"[^>]*>"))
+                values[WebUtility.HtmlDecode(Regex.Match(hidden.Value, "name=\"([^\"]*)\"").Groups[1].Value)] =
+                    WebUtility.HtmlDecode(Regex.Match(hidden.Value, "value=\"([^\"]*)\"").Groups[1].Value);
+            foreach (string field in fields)
+            {
+                int equals = field.IndexOf('=');
+                values[(field.StartsWith("__") ? "" : Field) + field.Substring(0, equals)] = field.Substring(equals + 1);
+            }
+            var form = new StringBuilder();
+            foreach (var value in values)
+                form.Append(Uri.EscapeDataString(value.Key)).Append('=').Append(Uri.EscapeDataString(value.Value)).Append('&');
+            var response = Get(path, form.ToString());
+            m_LastPage = response.Item3;
+            m_LastPath = path;
+            return response;
+        }
+
         private Tuple<HttpStatusCode, string, string> Get(string path, string form = null)
         {
             var request = (HttpWebRequest)WebRequest.Create("http://127.0.0.1:" + m_Port + "/" + path);
+            request.CookieContainer = m_Cookies;
             request.AllowAutoRedirect = false;
             request.Timeout = 120000;
             if (form != null)

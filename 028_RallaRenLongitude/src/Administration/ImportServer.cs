@@ -33,6 +33,13 @@ namespace RallaRen.Longitude.Administration
         /// </summary>
         private const long ServiceLatency = 200000000;
 
+        /// <summary>
+        /// The services and the import task run under Windows' service control manager and task scheduler.
+        /// Elsewhere (Mono on Linux, where ServiceController and TaskService throw) none of them is installed:
+        /// they count as stopped and are left alone, as a missing task is.
+        /// </summary>
+        private static bool HostHasServices => Environment.OSVersion.Platform == PlatformID.Win32NT;
+
         public ImportServer(string name, int order, string adminUrl, float cpuUsage, ImportServerMode mode) : base(name, order, adminUrl, cpuUsage, mode)
         {}
 
@@ -202,6 +209,7 @@ namespace RallaRen.Longitude.Administration
 
         private void EnableTasks(bool enable)
         {
+            if (!HostHasServices) return;
             using (TaskService tasks = new TaskService())
             {
                 EnableTask(tasks, ImportTaskName, enable);
@@ -223,6 +231,7 @@ namespace RallaRen.Longitude.Administration
 
         private void TerminateRunningTasks()
         {
+            if (!HostHasServices) return;
             using (TaskService tasks = new TaskService())
             {
                 TerminateTask(tasks, ImportTaskName);
@@ -297,6 +306,7 @@ namespace RallaRen.Longitude.Administration
 
         private void StartService(string serviceName)
         {
+            if (!HostHasServices) return;
             using (ServiceControllerEx svc = new ServiceControllerEx(serviceName))
             {
                 // The start mode is set to Automatic before starting because StopService leaves
@@ -323,6 +333,7 @@ namespace RallaRen.Longitude.Administration
 
         private void StopService(string serviceName)
         {
+            if (!HostHasServices) return;
             using (ServiceControllerEx svc = new ServiceControllerEx(serviceName))
             {
                 // Disabling the service stops the service control manager or a reboot from
@@ -362,6 +373,7 @@ namespace RallaRen.Longitude.Administration
 
         private ServiceControllerStatus GetServiceStatus(string serviceName)
         {
+            if (!HostHasServices) return ServiceControllerStatus.Stopped;
             using (ServiceController controller = new ServiceController(serviceName))
             {
                 m_Log.Debug("GetStatus. serviceStatus = " + controller.Status);
@@ -390,6 +402,7 @@ namespace RallaRen.Longitude.Administration
         private ServerStatus GetStatus()
         {
             m_Log.Debug("GetStatus. Start.");
+            if (!HostHasServices) return ServerStatus.Stopped;
 
             ServerStatus status = ServerStatus.Stopped;
 

@@ -473,14 +473,57 @@ namespace Microsoft.SharePoint.Administration
 
 namespace Microsoft.SharePoint
 {
+    using System.Collections.ObjectModel;
+    using System.Security.Claims;
+    using System.Security.Principal;
     using System.ServiceModel;
+    using System.ServiceModel.Channels;
+    using System.ServiceModel.Description;
+    using System.ServiceModel.Dispatcher;
+    using System.Threading;
 
     public enum SPServiceAuthenticationMode { Claims, Windows }
 
     public static class SPServiceHostOperations
     {
-        /// <summary>The host sets up the claims authentication of the service; nothing to do here.</summary>
-        public static void Configure(ServiceHostBase serviceHost, SPServiceAuthenticationMode authenticationMode) { }
+        /// <summary>
+        /// Claims mode: each operation runs with the SharePoint Windows claims (identity provider "windows", user id
+        /// "0#.w|DOMAIN\user") of the account that runs the host, as the web host stand-in runs each request as that
+        /// account; no caller's token is passed on.
+        /// </summary>
+        public static void Configure(ServiceHostBase serviceHost, SPServiceAuthenticationMode authenticationMode)
+        {
+            if (authenticationMode == SPServiceAuthenticationMode.Claims)
+                serviceHost.Description.Behaviors.Add(new HostAccountClaims());
+        }
+
+        private sealed class HostAccountClaims : IServiceBehavior, ICallContextInitializer
+        {
+            public void AddBindingParameters(ServiceDescription description, ServiceHostBase host, Collection<ServiceEndpoint> endpoints, BindingParameterCollection parameters) { }
+
+            public void Validate(ServiceDescription description, ServiceHostBase host) { }
+
+            public void ApplyDispatchBehavior(ServiceDescription description, ServiceHostBase host)
+            {
+                foreach (ChannelDispatcher channel in host.ChannelDispatchers)
+                    foreach (EndpointDispatcher endpoint in channel.Endpoints)
+                        foreach (DispatchOperation operation in endpoint.DispatchRuntime.Operations)
+                            operation.CallContextInitializers.Add(this);
+            }
+
+            public object BeforeInvoke(InstanceContext instanceContext, IClientChannel channel, Message message)
+            {
+                IPrincipal caller = Thread.CurrentPrincipal;
+                Thread.CurrentPrincipal = new ClaimsPrincipal(new ClaimsIdentity(new[]
+                {
+                    new Claim("http://schemas.microsoft.com/sharepoint/2009/08/claims/userid", "0#.w|" + System.Environment.UserDomainName + "\\" + System.Environment.UserName),
+                    new Claim("http://schemas.microsoft.com/sharepoint/2009/08/claims/identityprovider", "windows")
+                }, "Windows"));
+                return caller;
+            }
+
+            public void AfterInvoke(object correlationState) => Thread.CurrentPrincipal = (IPrincipal)correlationState;
+        }
     }
 }
 

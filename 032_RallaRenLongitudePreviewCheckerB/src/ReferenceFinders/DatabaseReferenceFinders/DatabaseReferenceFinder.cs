@@ -140,7 +140,7 @@ namespace RallaRen.Longitude.PreviewChecker.BLL.ReferenceFinders.DatabaseReferen
 
                 UriCompareResult compareResult = UriComparer.GetMatch(request.DocumentUri, record.DocumentUri, m_AlternateUrlMappingsContainer);
 
-                if (record.GetStatus() == ProcessedFileStatus.NotProcessed)
+                if (record.GetStatus() == ProcessedFileStatus.Success)
                 {
                     references.Add(new DocumentReference
                     {

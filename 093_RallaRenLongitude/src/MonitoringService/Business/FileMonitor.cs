@@ -492,11 +492,13 @@ namespace RallaRen.Longitude.MonitoringService.Business
         }
 
         /// <summary>
-        /// Only halts timer re-arming and processing. Copy workers are not stopped here.
+        /// Halts timer re-arming and processing, and stops the copy workers, whose threads would otherwise keep the
+        /// service's process alive.
         /// </summary>
         public void Stop()
         {
             m_Stop = true;
+            foreach (var worker in m_CopyWorkers) worker.Stop();
         }
 
 

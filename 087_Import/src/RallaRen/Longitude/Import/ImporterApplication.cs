@@ -373,7 +373,7 @@ namespace RallaRen.Longitude.Import
                 refreshRate: TimeSpan.FromSeconds(1),
                 memoryUsageLimitBytes: memoryUsageLimitBytes,
                 timeoutsProvider: manager,
-                processObjectProvider: new PreviewGeneratorProcessObjectProvider(),
+                processObjectProvider: new AdaptivPreviewGeneratorProcessObjectProvider(), // ZaltatecCachePreviewGenerator (091), the generator that asks this server's queue
                 serverMode: server.ServerMode);
 
             if (!Directory.Exists(serverSettings.ImportProcess.ImportTemporaryDirectory))
