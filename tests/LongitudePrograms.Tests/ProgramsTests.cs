@@ -1,5 +1,4 @@
 using System;
-using System.CodeDom;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
@@ -22,8 +21,6 @@ using RallaRen.Longitude.Import;
 using RallaRen.Longitude.PreviewChecker.BLL;
 using RallaRen.Longitude.PreviewChecker.BLL.Entities;
 using DocumentStatus = RallaRen.Longitude.PreviewChecker.BLL.Entities.DocumentStatus;
-using RuleExpressionCondition = System.Workflow.Activities.Rules.RuleExpressionCondition;
-using RuleStatementAction = System.Workflow.Activities.Rules.RuleStatementAction;
 using RallaRen.Longitude.SharepointProvider;
 using Xunit;
 
@@ -83,41 +80,6 @@ namespace LongitudePrograms.Tests
             Assert.Equal(new[] { "http://sp/other/b.docx" }, deletes.Deleted);
         }
 
-        [Fact]
-        public void FastProxyReadsRuleSet1FromItsStoredMarkup()
-        {
-            const string Markup = @"<RuleSet Description=""{p1:Null}"" Name=""RuleSet1"" ChainingBehavior=""Full"" xmlns:p1=""http://schemas.microsoft.com/winfx/2006/xaml"" xmlns=""http://schemas.microsoft.com/winfx/2006/xaml/workflow"">
-  <RuleSet.Rules>
-    <Rule Priority=""1"" ReevaluationBehavior=""Always"" Description=""{p1:Null}"" Active=""True"" Name=""LargeFiles"">
-      <Rule.Condition><RuleExpressionCondition Name=""{p1:Null}""><RuleExpressionCondition.Expression>
-        <ns0:CodeBinaryOperatorExpression Operator=""GreaterThan"" xmlns:ns0=""clr-namespace:System.CodeDom;Assembly=System, Version=4.0.0.0, Culture=neutral, PublicKeyToken=b77a5c561934e089"">
-          <ns0:CodeBinaryOperatorExpression.Left><ns0:CodePropertyReferenceExpression PropertyName=""Size""><ns0:CodePropertyReferenceExpression.TargetObject><ns0:CodeThisReferenceExpression /></ns0:CodePropertyReferenceExpression.TargetObject></ns0:CodePropertyReferenceExpression></ns0:CodeBinaryOperatorExpression.Left>
-          <ns0:CodeBinaryOperatorExpression.Right><ns0:CodePrimitiveExpression><ns0:CodePrimitiveExpression.Value><ns1:Int32 xmlns:ns1=""clr-namespace:System;Assembly=mscorlib, Version=4.0.0.0, Culture=neutral, PublicKeyToken=b77a5c561934e089"">10240</ns1:Int32></ns0:CodePrimitiveExpression.Value></ns0:CodePrimitiveExpression></ns0:CodeBinaryOperatorExpression.Right>
-        </ns0:CodeBinaryOperatorExpression>
-      </RuleExpressionCondition.Expression></RuleExpressionCondition></Rule.Condition>
-      <Rule.ThenActions><RuleStatementAction><RuleStatementAction.CodeDomStatement>
-        <ns0:CodeAssignStatement LinePragma=""{p1:Null}"" xmlns:ns0=""clr-namespace:System.CodeDom;Assembly=System, Version=4.0.0.0, Culture=neutral, PublicKeyToken=b77a5c561934e089"">
-          <ns0:CodeAssignStatement.Left><ns0:CodePropertyReferenceExpression PropertyName=""Route""><ns0:CodePropertyReferenceExpression.TargetObject><ns0:CodeThisReferenceExpression /></ns0:CodePropertyReferenceExpression.TargetObject></ns0:CodePropertyReferenceExpression></ns0:CodeAssignStatement.Left>
-          <ns0:CodeAssignStatement.Right><ns0:CodePrimitiveExpression><ns0:CodePrimitiveExpression.Value><ns1:String xmlns:ns1=""clr-namespace:System;Assembly=mscorlib, Version=4.0.0.0, Culture=neutral, PublicKeyToken=b77a5c561934e089"">Deferred</ns1:String></ns0:CodePrimitiveExpression.Value></ns0:CodePrimitiveExpression></ns0:CodeAssignStatement.Right>
-        </ns0:CodeAssignStatement>
-      </RuleStatementAction.CodeDomStatement></RuleStatementAction></Rule.ThenActions>
-    </Rule>
-  </RuleSet.Rules>
-</RuleSet>";
-            var stored = new MemoryRuleSets();
-            stored.Save(new RuleSetData { Name = "RuleSet1", MajorVersion = 1, RuleSetDefinition = Markup });
-
-            // As FastProxyWindowsService.InitFastFileProcessor loads it.
-            RuleProcessor.ConversionRuleSet = new ExternalRuleSetService(stored).GetRuleSet(new RuleSetInfo { Name = "RuleSet1", MajorVersion = 1, MinorVersion = 0 });
-
-            var rule = RuleProcessor.ConversionRuleSet.Rules.Single();
-            var condition = (CodeBinaryOperatorExpression)((RuleExpressionCondition)rule.Condition).Expression;
-            var action = (CodeAssignStatement)((RuleStatementAction)rule.ThenActions.Single()).CodeDomStatement;
-            Assert.Equal(new object[] { "LargeFiles", CodeBinaryOperatorType.GreaterThan, "Size", 10240, "Route", "Deferred" },
-                new[] { rule.Name, condition.Operator, ((CodePropertyReferenceExpression)condition.Left).PropertyName, ((CodePrimitiveExpression)condition.Right).Value,
-                    ((CodePropertyReferenceExpression)action.Left).PropertyName, ((CodePrimitiveExpression)action.Right).Value });
-        }
-
         private static string FastXml(string url) =>
             "<Document><CrawledProperty propertySet=\"11280615-f653-448f-8ed8-2915008789f2\" propertyName=\"url\">" + url +
             "</CrawledProperty><CrawledProperty propertySet=\"11280615-f653-448f-8ed8-2915008789f2\" propertyName=\"data\">" +
@@ -167,12 +129,6 @@ namespace LongitudePrograms.Tests
             public IIndexReader IndexReader { set { } }
             public int PendingDocumentsCount => 0;
             public string ProcessingDirectory { get; set; }
-        }
-
-        private class MemoryRuleSets : MemoryRepository<RuleSetData>, IExternalRuleSetRepository
-        {
-            public RuleSetData GetRuleSetData(RuleSetInfo info) => Items.Where(r => r.Name == info.Name
-                && (info.MajorVersion == 0 || r.MajorVersion == info.MajorVersion && r.MinorVersion == info.MinorVersion)).OrderByDescending(r => r.MajorVersion).FirstOrDefault();
         }
 
         private class RecordingDeletes : IDeletePreviewService

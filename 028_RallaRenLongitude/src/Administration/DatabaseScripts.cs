@@ -10,10 +10,11 @@ namespace RallaRen.Longitude.Administration
     public static class DatabaseScripts
     {
         public static string CreateConfigurationDatabaseInstance { get { return Read("CreateConfigurationDatabaseInstance"); } }
-        public static string CreateConfigurationDatabase { get { return Read("CreateConfigurationDatabase"); } }
+        // Each creation script holds only what its database's 8.3 upgrade script (063, embedded here) does not do; that script follows it.
+        public static string CreateConfigurationDatabase { get { return Read("CreateConfigurationDatabase") + "\nGO\n" + Read("Upgrade.Configuration"); } }
         public static string CreateUserProfileDatabaseInstance { get { return Read("CreateUserProfileDatabaseInstance"); } }
-        public static string CreateUserProfileDatabase { get { return Read("CreateUserProfileDatabase"); } }
-        public static string CreatePreviewCacheDatabase { get { return Read("CreatePreviewCacheDatabase"); } }
+        public static string CreateUserProfileDatabase { get { return Read("CreateUserProfileDatabase") + "\nGO\n" + Read("Upgrade.UserProfiles"); } }
+        public static string CreatePreviewCacheDatabase { get { return Read("CreatePreviewCacheDatabase") + "\nGO\n" + Read("Upgrade.PreviewCache"); } }
         public static string DeleteConfigurationDatabase { get { return Read("DeleteConfigurationDatabase"); } }
         public static string DeletePreviewCacheDatabase { get { return Read("DeletePreviewCacheDatabase"); } }
         public static string RegisterPreviewCacheDatabase { get { return Read("RegisterPreviewCacheDatabase"); } }

@@ -1,6 +1,7 @@
--- Upgrade of the configuration database to 8.3 (run by VersionManager after the V_8_3 step): the
--- tables and procedures of 028's CreateConfigurationDatabase.sql (the same text), each created only
--- when missing or replaced. Batches are separated by lines holding only the batch word.
+-- Upgrade of the configuration database to 8.3 (run by VersionManager after the V_8_3 step), also
+-- appended by 028's DatabaseScripts to CreateConfigurationDatabase.sql: the tables and procedures, each
+-- created only when missing or replaced. Batches are separated by lines holding only the batch word.
+-- XML parameters are read with CHARINDEX/SUBSTRING loops; URIs are matched on UriHash = HASHBYTES('MD5', uri).
 IF OBJECT_ID(N'dbo.LongitudeConfigurations') IS NULL
 CREATE TABLE dbo.LongitudeConfigurations (
 	ParameterName varchar(100) NOT NULL PRIMARY KEY,

@@ -1,6 +1,7 @@
--- Upgrade of a preview cache database to 8.3: the tables and procedures of 028's
--- CreatePreviewCacheDatabase.sql (the same text from its third batch on), each created only when
--- missing or replaced. Batches are separated by lines holding only the batch word.
+-- Upgrade of a preview cache database to 8.3, also appended by 028's DatabaseScripts to
+-- CreatePreviewCacheDatabase.sql (after its USE batch): the tables and procedures the SQL preview
+-- storage calls, each created only when missing or replaced. Batches are separated by lines holding
+-- only the batch word.
 IF OBJECT_ID(N'dbo.DocumentContainer') IS NULL
 CREATE TABLE dbo.DocumentContainer (
 	DocumentContainerId int IDENTITY(1,1) NOT NULL PRIMARY KEY,

@@ -1,6 +1,7 @@
--- Upgrade of the user profiles database to 8.3: the tables and procedures of 028's
--- CreateUserProfileDatabase.sql (the same text), each created only when missing or replaced.
--- Batches are separated by lines holding only the batch word.
+-- Upgrade of the user profiles database to 8.3, also appended by 028's DatabaseScripts to
+-- CreateUserProfileDatabase.sql: the reviews and research notebook tables and the procedures
+-- DocumentReviewRepository and ResearchNotebookRepository call, each created only when missing or
+-- replaced. Batches are separated by lines holding only the batch word.
 IF OBJECT_ID(N'dbo.DocumentReview') IS NULL
 CREATE TABLE dbo.DocumentReview (
 	ProcessedDocumentId int NOT NULL,
