@@ -1,6 +1,6 @@
 // Stand-in for SQL Server (stubs/SqlServer): the SQL engine. Each database is a SQLite file in the data
-// folder (Mono.Data.Sqlite over libsqlite3); master keeps the catalog of databases, the logins that
-// connected and the server-role members. T-SQL is parsed (EngineParser.cs), rewritten (EngineTranslator.cs)
+// folder (Mono.Data.Sqlite over libsqlite3); master keeps the catalog of databases and the server-role
+// members. T-SQL is parsed (EngineParser.cs), rewritten (EngineTranslator.cs)
 // and stepped through (EngineProcedures.cs).
 using System;
 using System.Collections.Generic;
@@ -25,7 +25,6 @@ namespace SqlServerStandIn
         public SqliteConnection Conn;
         public DbInfo Db;
         public readonly Dictionary<string, string> Attached = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
-        public object Identity;
         public int RowCount;
         public bool NoCount;
         public int TranCount;
@@ -33,10 +32,6 @@ namespace SqlServerStandIn
         public bool FmtOnly;
         public bool BrowseMode;
         public int Spid;
-        public int Error;
-        /// <summary>sp_prepare / sp_prepexec handles of this session: the statement and its parameter definitions.</summary>
-        public readonly Dictionary<int, ArgValue[]> Prepared = new Dictionary<int, ArgValue[]>();
-        public int LastHandle;
     }
 
     public sealed partial class Engine : ISqlEngine
@@ -63,7 +58,6 @@ namespace SqlServerStandIn
             {
                 Exec(m, "PRAGMA journal_mode = WAL");
                 Exec(m, "CREATE TABLE IF NOT EXISTS __databases (database_id INTEGER PRIMARY KEY, name TEXT COLLATE NOCASE NOT NULL UNIQUE, file TEXT NOT NULL, create_date TEXT NOT NULL)");
-                Exec(m, "CREATE TABLE IF NOT EXISTS __logins (name TEXT COLLATE NOCASE PRIMARY KEY, create_date TEXT NOT NULL)");
                 Exec(m, "CREATE TABLE IF NOT EXISTS __srvrolemembers (role TEXT COLLATE NOCASE NOT NULL, member TEXT COLLATE NOCASE NOT NULL, PRIMARY KEY (role, member))");
                 Exec(m, "INSERT OR IGNORE INTO __databases (database_id, name, file, create_date) VALUES (1, 'master', @f, @d)", "@f", MasterFile, "@d", Now());
                 EnsureMeta(m, "main");
@@ -77,7 +71,6 @@ namespace SqlServerStandIn
         {
             using (var m = OpenFile(MasterFile))
             {
-                Exec(m, "INSERT OR IGNORE INTO __logins (name, create_date) VALUES (@n, @d)", "@n", login, "@d", Now());
                 Exec(m, "INSERT OR IGNORE INTO __srvrolemembers (role, member) VALUES ('sysadmin', @n)", "@n", login);
                 Exec(m, "INSERT OR IGNORE INTO __srvrolemembers (role, member) VALUES ('dbcreator', @n)", "@n", login);
             }
@@ -150,21 +143,6 @@ namespace SqlServerStandIn
             }
         }
 
-        internal DbInfo FindDatabase(int id)
-        {
-            using (var m = OpenFile(MasterFile))
-            {
-                var rows = Query(m, "SELECT database_id, name, file, create_date FROM __databases WHERE database_id = @n", "@n", id);
-                return rows.Count == 0 ? null : ToDb(rows[0]);
-            }
-        }
-
-        internal List<DbInfo> Databases()
-        {
-            using (var m = OpenFile(MasterFile))
-                return Query(m, "SELECT database_id, name, file, create_date FROM __databases ORDER BY database_id").Select(ToDb).ToList();
-        }
-
         private static DbInfo ToDb(object[] r)
         {
             return new DbInfo { Id = Convert.ToInt32(r[0]), Name = (string)r[1], File = (string)r[2], Created = Convert.ToString(r[3], CultureInfo.InvariantCulture) };
@@ -175,18 +153,6 @@ namespace SqlServerStandIn
             using (var m = OpenFile(MasterFile))
                 return Query(m, "SELECT role, member FROM __srvrolemembers WHERE (@r IS NULL OR role = @r) ORDER BY role, member", "@r", role)
                     .Select(r => new[] { (string)r[0], (string)r[1] }).ToList();
-        }
-
-        internal void AddRoleMember(string role, string login)
-        {
-            using (var m = OpenFile(MasterFile))
-                Exec(m, "INSERT OR IGNORE INTO __srvrolemembers (role, member) VALUES (@r, @n)", "@r", role, "@n", login);
-        }
-
-        internal List<string[]> Logins()
-        {
-            using (var m = OpenFile(MasterFile))
-                return Query(m, "SELECT name, create_date FROM __logins ORDER BY name").Select(r => new[] { (string)r[0], Convert.ToString(r[1], CultureInfo.InvariantCulture) }).ToList();
         }
 
         internal bool IsRoleMember(string login, string role)
@@ -283,8 +249,6 @@ namespace SqlServerStandIn
             var db = FindDatabase(database);
             if (db == null)
                 throw new SqlError(4060, "Cannot open database \"" + database + "\" requested by the login. The login failed.", 11);
-            using (var m = OpenFile(MasterFile))
-                Exec(m, "INSERT OR IGNORE INTO __logins (name, create_date) VALUES (@n, @d)", "@n", login ?? "", "@d", Now());
             var st = new SessionState { Db = db, Conn = OpenFile(db.File) };
             var session = new Session { Login = login ?? "", Database = db.Name, State = st };
             lock (sync)
@@ -425,57 +389,17 @@ namespace SqlServerStandIn
             switch (n)
             {
                 case "sysobjects":
-                case "sys.objects":
-                case "sys.all_objects":
-                case "sys.tables":
-                case "sys.views":
-                case "sys.procedures":
-                    {
-                        string objects =
-                            "SELECT m.name || '' AS name, TSQL_OBJID(m.name) AS object_id, TSQL_OBJID(m.name) AS id, CASE m.type WHEN 'table' THEN 'U' ELSE 'V' END AS type, " +
-                            "CASE m.type WHEN 'table' THEN 'U' ELSE 'V' END AS xtype, CASE m.type WHEN 'table' THEN 'USER_TABLE' ELSE 'VIEW' END AS type_desc, " +
-                            "1 AS schema_id, 1 AS uid, 0 AS parent_obj, 0 AS parent_object_id, 0 AS is_ms_shipped, NULL AS crdate, NULL AS create_date, NULL AS modify_date " +
-                            "FROM " + s + ".sqlite_master m WHERE " + userObjects +
-                            " UNION ALL SELECT p.name || '', TSQL_OBJID(p.name), TSQL_OBJID(p.name), p.type || '', p.type || '', CASE p.type WHEN 'P' THEN 'SQL_STORED_PROCEDURE' ELSE 'SQL_SCALAR_FUNCTION' END, " +
-                            "1, 1, 0, 0, 0, p.create_date, p.create_date, p.modify_date FROM " + s + ".__procedures p";
-                        if (n == "sys.tables") return "SELECT * FROM (" + objects + ") WHERE type = 'U'";
-                        if (n == "sys.views") return "SELECT * FROM (" + objects + ") WHERE type = 'V'";
-                        if (n == "sys.procedures") return "SELECT * FROM (" + objects + ") WHERE type = 'P'";
-                        return objects;
-                    }
-                case "sys.databases":
-                case "sysdatabases":
-                case "master.dbo.sysdatabases":
-                    return ValuesTable(new[] { "name", "database_id", "dbid", "create_date", "crdate", "state", "state_desc", "user_access", "user_access_desc", "is_read_only", "recovery_model_desc", "collation_name", "compatibility_level", "filename" },
-                        Databases().Select(d => new object[] { d.Name, d.Id, d.Id, d.Created, d.Created, 0, "ONLINE", 0, "MULTI_USER", 0, "SIMPLE", "SQL_Latin1_General_CP1_CI_AS", 130, d.File }));
+                    return "SELECT m.name || '' AS name, TSQL_OBJID(m.name) AS id, CASE m.type WHEN 'table' THEN 'U' ELSE 'V' END AS type, " +
+                           "CASE m.type WHEN 'table' THEN 'U' ELSE 'V' END AS xtype, 1 AS uid, 0 AS parent_obj, NULL AS crdate " +
+                           "FROM " + s + ".sqlite_master m WHERE " + userObjects +
+                           " UNION ALL SELECT p.name || '', TSQL_OBJID(p.name), p.type || '', p.type || '', 1, 0, p.create_date FROM " + s + ".__procedures p";
                 case "sys.database_files":
-                case "sysfiles":
                     {
                         var db = FindDatabase(database);
                         long size = File.Exists(db.File) ? new FileInfo(db.File).Length / 8192 : 0;
-                        return ValuesTable(new[] { "file_id", "fileid", "type", "type_desc", "name", "physical_name", "filename", "state", "state_desc", "size", "max_size", "growth" },
-                            new[] { new object[] { 1, 1, 0, "ROWS", db.Name, db.File, db.File, 0, "ONLINE", size, -1, 128 } });
+                        return ValuesTable(new[] { "file_id", "type", "type_desc", "name", "physical_name", "state", "state_desc", "size", "max_size", "growth" },
+                            new[] { new object[] { 1, 0, "ROWS", db.Name, db.File, 0, "ONLINE", size, -1, 128 } });
                     }
-                case "information_schema.tables":
-                    return "SELECT " + Translator.Literal(database) + " AS TABLE_CATALOG, 'dbo' AS TABLE_SCHEMA, m.name || '' AS TABLE_NAME, CASE m.type WHEN 'table' THEN 'BASE TABLE' ELSE 'VIEW' END AS TABLE_TYPE FROM " + s + ".sqlite_master m WHERE " + userObjects;
-                case "information_schema.columns":
-                    return "SELECT " + Translator.Literal(database) + " AS TABLE_CATALOG, 'dbo' AS TABLE_SCHEMA, m.name || '' AS TABLE_NAME, c.name || '' AS COLUMN_NAME, c.cid + 1 AS ORDINAL_POSITION, c.dflt_value AS COLUMN_DEFAULT, " +
-                           "CASE WHEN c.\"notnull\" THEN 'NO' ELSE 'YES' END AS IS_NULLABLE, TSQL_TYPENAME(c.type) AS DATA_TYPE, TSQL_TYPELENGTH(c.type) AS CHARACTER_MAXIMUM_LENGTH " +
-                           "FROM " + s + ".sqlite_master m JOIN pragma_table_info(m.name, " + Translator.Literal(schema) + ") c WHERE m.type = 'table' AND m.name NOT LIKE 'sqlite!_%' ESCAPE '!' AND m.name NOT LIKE '!_!_%' ESCAPE '!'";
-                case "sys.columns":
-                case "syscolumns":
-                    return "SELECT TSQL_OBJID(m.name) AS object_id, TSQL_OBJID(m.name) AS id, c.name || '' AS name, c.cid + 1 AS column_id, c.cid + 1 AS colid, CASE WHEN c.\"notnull\" THEN 0 ELSE 1 END AS is_nullable, TSQL_TYPELENGTH(c.type) AS max_length " +
-                           "FROM " + s + ".sqlite_master m JOIN pragma_table_info(m.name, " + Translator.Literal(schema) + ") c WHERE m.type IN ('table','view')";
-                case "information_schema.routines":
-                    return "SELECT " + Translator.Literal(database) + " AS ROUTINE_CATALOG, 'dbo' AS ROUTINE_SCHEMA, p.name || '' AS ROUTINE_NAME, CASE p.type WHEN 'P' THEN 'PROCEDURE' ELSE 'FUNCTION' END AS ROUTINE_TYPE, p.definition AS ROUTINE_DEFINITION, p.create_date AS CREATED, p.modify_date AS LAST_ALTERED FROM " + s + ".__procedures p";
-                case "sys.schemas":
-                    return ValuesTable(new[] { "name", "schema_id", "principal_id" }, new[] { new object[] { "dbo", 1, 1 }, new object[] { "sys", 4, 4 } });
-                case "sys.server_principals":
-                case "sys.sql_logins":
-                case "syslogins":
-                case "sys.syslogins":
-                    return ValuesTable(new[] { "name", "loginname", "type", "type_desc", "create_date", "is_disabled" },
-                        Logins().Select(l => new object[] { l[0], l[0], l[0].Contains("\\") ? "U" : "S", l[0].Contains("\\") ? "WINDOWS_LOGIN" : "SQL_LOGIN", l[1], 0 }));
             }
             return null;
         }

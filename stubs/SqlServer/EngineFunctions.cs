@@ -1,11 +1,9 @@
 // Stand-in for SQL Server (stubs/SqlServer): T-SQL built-ins that SQLite lacks, registered as SQLite
-// functions (CHARINDEX, DATALENGTH, NEWID, HASHBYTES, DATEADD/DATEDIFF/DATEPART, CONVERT styles,
-// STRING_SPLIT and the XML nodes()/value() helpers).
+// functions (CHARINDEX, DATALENGTH, NEWID, HASHBYTES, DATEADD/DATEDIFF/DATEPART, CONVERT styles).
 using System;
 using System.Globalization;
 using System.Security.Cryptography;
 using System.Text;
-using System.Xml;
 using Mono.Data.Sqlite;
 
 namespace SqlServerStandIn
@@ -47,52 +45,10 @@ namespace SqlServerStandIn
             throw new SqliteException("Conversion failed when converting date and/or time from character string.");
         }
 
-        private static string Json(string s)
-        {
-            var sb = new StringBuilder("\"");
-            foreach (char c in s)
-            {
-                switch (c)
-                {
-                    case '"': sb.Append("\\\""); break;
-                    case '\\': sb.Append("\\\\"); break;
-                    case '\n': sb.Append("\\n"); break;
-                    case '\r': sb.Append("\\r"); break;
-                    case '\t': sb.Append("\\t"); break;
-                    default:
-                        if (c < 0x20) sb.Append("\\u").Append(((int)c).ToString("x4")); else sb.Append(c);
-                        break;
-                }
-            }
-            return sb.Append('"').ToString();
-        }
-
         [SqliteFunction(Name = "TSQL_OBJID", Arguments = 1, FuncType = FunctionType.Scalar)]
         public sealed class ObjId : SqliteFunction
         {
             public override object Invoke(object[] a) { return IsNull(a[0]) ? null : (object)(long)Engine.ObjectId(Text(a[0])); }
-        }
-
-        [SqliteFunction(Name = "TSQL_TYPENAME", Arguments = 1, FuncType = FunctionType.Scalar)]
-        public sealed class TypeName : SqliteFunction
-        {
-            public override object Invoke(object[] a)
-            {
-                var t = TypeInfo.Parse(Text(a[0]));
-                if (t == null) return null;
-                return t.Name == "integer" ? "int" : t.Name;
-            }
-        }
-
-        [SqliteFunction(Name = "TSQL_TYPELENGTH", Arguments = 1, FuncType = FunctionType.Scalar)]
-        public sealed class TypeLength : SqliteFunction
-        {
-            public override object Invoke(object[] a)
-            {
-                var t = TypeInfo.Parse(Text(a[0]));
-                if (t == null || !(t.IsText || t.Kind == SqlKind.VarBinary || t.Kind == SqlKind.Binary)) return null;
-                return (long)t.Length;
-            }
         }
 
         [SqliteFunction(Name = "TSQL_RIGHT", Arguments = 2, FuncType = FunctionType.Scalar)]
@@ -117,17 +73,6 @@ namespace SqlServerStandIn
                 string hay = Text(a[1]);
                 if (start > hay.Length) return 0L;
                 return (long)(hay.IndexOf(Text(a[0]), start - 1, StringComparison.OrdinalIgnoreCase) + 1);
-            }
-        }
-
-        [SqliteFunction(Name = "PATINDEX", Arguments = 2, FuncType = FunctionType.Scalar)]
-        public sealed class PatIndex : SqliteFunction
-        {
-            public override object Invoke(object[] a)
-            {
-                if (IsNull(a[0]) || IsNull(a[1])) return null;
-                string pattern = Text(a[0]).Trim('%');
-                return (long)(Text(a[1]).IndexOf(pattern, StringComparison.OrdinalIgnoreCase) + 1);
             }
         }
 
@@ -318,178 +263,6 @@ namespace SqlServerStandIn
                     default: return (long)d.Millisecond;
                 }
             }
-        }
-
-        [SqliteFunction(Name = "TSQL_DATENAME", Arguments = 2, FuncType = FunctionType.Scalar)]
-        public sealed class DateName : SqliteFunction
-        {
-            public override object Invoke(object[] a)
-            {
-                if (IsNull(a[1])) return null;
-                var d = Date(a[1]).Value;
-                switch (Part(a[0]))
-                {
-                    case "month": return d.ToString("MMMM", CultureInfo.InvariantCulture);
-                    case "weekday": return d.DayOfWeek.ToString();
-                    default: return Convert.ToString(new DatePart().Invoke(a), CultureInfo.InvariantCulture);
-                }
-            }
-        }
-
-        [SqliteFunction(Name = "TSQL_SPLIT", Arguments = 2, FuncType = FunctionType.Scalar)]
-        public sealed class Split : SqliteFunction
-        {
-            public override object Invoke(object[] a)
-            {
-                if (IsNull(a[0])) return "[]";
-                var parts = Text(a[0]).Split(new[] { Text(a[1]) }, StringSplitOptions.None);
-                var sb = new StringBuilder("[");
-                for (int i = 0; i < parts.Length; i++) { if (i > 0) sb.Append(','); sb.Append(Json(parts[i])); }
-                return sb.Append(']').ToString();
-            }
-        }
-
-        private static XmlDocument Load(string xml)
-        {
-            var doc = new XmlDocument();
-            doc.LoadXml(xml);
-            return doc;
-        }
-
-        private static XmlNode Context(XmlDocument doc, string xpath)
-        {
-            string x = xpath.TrimStart('(');
-            return x.StartsWith("/") ? (XmlNode)doc : doc.DocumentElement;
-        }
-
-        /// <summary>nodes(): a JSON array of the outer XML of each node, for json_each.</summary>
-        [SqliteFunction(Name = "TSQL_NODES", Arguments = 2, FuncType = FunctionType.Scalar)]
-        public sealed class Nodes : SqliteFunction
-        {
-            public override object Invoke(object[] a)
-            {
-                if (IsNull(a[0]) || Text(a[0]).Trim().Length == 0) return "[]";
-                var doc = Load(Text(a[0]));
-                string xpath = Text(a[1]);
-                var sb = new StringBuilder("[");
-                bool first = true;
-                foreach (XmlNode n in Context(doc, xpath).SelectNodes(xpath))
-                {
-                    if (!first) sb.Append(',');
-                    sb.Append(Json(n.OuterXml));
-                    first = false;
-                }
-                return sb.Append(']').ToString();
-            }
-        }
-
-        /// <summary>value(): the text of the first node an XPath selects (relative to the node).</summary>
-        [SqliteFunction(Name = "TSQL_XMLVALUE", Arguments = 2, FuncType = FunctionType.Scalar)]
-        public sealed class XmlValue : SqliteFunction
-        {
-            public override object Invoke(object[] a)
-            {
-                if (IsNull(a[0])) return null;
-                var doc = Load(Text(a[0]));
-                string xpath = Text(a[1]);
-                var node = Context(doc, xpath).SelectSingleNode(xpath);
-                if (node == null) return null;
-                return node is XmlAttribute ? node.Value : node.InnerText;
-            }
-        }
-
-        [SqliteFunction(Name = "TSQL_XMLEXIST", Arguments = 2, FuncType = FunctionType.Scalar)]
-        public sealed class XmlExist : SqliteFunction
-        {
-            public override object Invoke(object[] a)
-            {
-                if (IsNull(a[0])) return null;
-                var doc = Load(Text(a[0]));
-                string xpath = Text(a[1]);
-                return Context(doc, xpath).SelectSingleNode(xpath) == null ? 0L : 1L;
-            }
-        }
-
-        [SqliteFunction(Name = "TSQL_XMLQUERY", Arguments = 2, FuncType = FunctionType.Scalar)]
-        public sealed class XmlQuery : SqliteFunction
-        {
-            public override object Invoke(object[] a)
-            {
-                if (IsNull(a[0])) return null;
-                var doc = Load(Text(a[0]));
-                string xpath = Text(a[1]);
-                var sb = new StringBuilder();
-                foreach (XmlNode n in Context(doc, xpath).SelectNodes(xpath)) sb.Append(n.OuterXml);
-                return sb.ToString();
-            }
-        }
-
-        [SqliteFunction(Name = "REPLICATE", Arguments = 2, FuncType = FunctionType.Scalar)]
-        public sealed class Replicate : SqliteFunction
-        {
-            public override object Invoke(object[] a)
-            {
-                if (IsNull(a[0]) || IsNull(a[1])) return null;
-                var sb = new StringBuilder();
-                int n = Convert.ToInt32(a[1], CultureInfo.InvariantCulture);
-                for (int i = 0; i < n; i++) sb.Append(Text(a[0]));
-                return sb.ToString();
-            }
-        }
-
-        [SqliteFunction(Name = "SPACE", Arguments = 1, FuncType = FunctionType.Scalar)]
-        public sealed class Space : SqliteFunction
-        {
-            public override object Invoke(object[] a) { return IsNull(a[0]) ? null : new string(' ', Math.Max(0, Convert.ToInt32(a[0], CultureInfo.InvariantCulture))); }
-        }
-
-        [SqliteFunction(Name = "REVERSE", Arguments = 1, FuncType = FunctionType.Scalar)]
-        public sealed class Reverse : SqliteFunction
-        {
-            public override object Invoke(object[] a)
-            {
-                if (IsNull(a[0])) return null;
-                var c = Text(a[0]).ToCharArray();
-                Array.Reverse(c);
-                return new string(c);
-            }
-        }
-
-        [SqliteFunction(Name = "CONCAT", Arguments = -1, FuncType = FunctionType.Scalar)]
-        public sealed class Concat : SqliteFunction
-        {
-            public override object Invoke(object[] a)
-            {
-                var sb = new StringBuilder();
-                foreach (var x in a) if (!IsNull(x)) sb.Append(Text(x));
-                return sb.ToString();
-            }
-        }
-
-        [SqliteFunction(Name = "STUFF", Arguments = 4, FuncType = FunctionType.Scalar)]
-        public sealed class Stuff : SqliteFunction
-        {
-            public override object Invoke(object[] a)
-            {
-                if (IsNull(a[0]) || IsNull(a[1]) || IsNull(a[2])) return null;
-                string s = Text(a[0]);
-                int start = Convert.ToInt32(a[1], CultureInfo.InvariantCulture), len = Convert.ToInt32(a[2], CultureInfo.InvariantCulture);
-                if (start < 1 || start > s.Length) return null;
-                len = Math.Min(len, s.Length - start + 1);
-                return s.Substring(0, start - 1) + (Text(a[3]) ?? "") + s.Substring(start - 1 + len);
-            }
-        }
-
-        [SqliteFunction(Name = "FLOOR", Arguments = 1, FuncType = FunctionType.Scalar)]
-        public sealed class Floor : SqliteFunction
-        {
-            public override object Invoke(object[] a) { return IsNull(a[0]) ? null : (object)Math.Floor(Convert.ToDouble(a[0], CultureInfo.InvariantCulture)); }
-        }
-
-        [SqliteFunction(Name = "CEILING", Arguments = 1, FuncType = FunctionType.Scalar)]
-        public sealed class Ceiling : SqliteFunction
-        {
-            public override object Invoke(object[] a) { return IsNull(a[0]) ? null : (object)Math.Ceiling(Convert.ToDouble(a[0], CultureInfo.InvariantCulture)); }
         }
     }
 }

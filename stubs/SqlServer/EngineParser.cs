@@ -25,9 +25,6 @@ namespace SqlServerStandIn
         public string Schema;
         /// <summary>Translator: the qualifier of alias.column.</summary>
         public string Prefix;
-        /// <summary>Translator: the target of an XML method (x.nodes(), @x.value()).</summary>
-        public List<Tok> Target;
-        public bool Method;
         /// <summary>Translator: dbo.fn(...) calls a user function of this database.</summary>
         public string UserFunctionDb;
 
@@ -197,22 +194,18 @@ namespace SqlServerStandIn
     internal sealed class BlockStmt : Stmt { public List<Stmt> Body = new List<Stmt>(); }
     internal sealed class IfStmt : Stmt { public List<Tok> Cond; public Stmt Then, Else; }
     internal sealed class WhileStmt : Stmt { public List<Tok> Cond; public Stmt Body; }
-    internal sealed class BreakStmt : Stmt { public bool Continue; }
     internal sealed class VarDecl { public string Name; public TypeInfo Type; public List<Tok> Init; public List<Tok> TableDef; }
     internal sealed class DeclareStmt : Stmt { public List<VarDecl> Vars = new List<VarDecl>(); }
     internal sealed class SetVarStmt : Stmt { public string Name; public string Op; public List<Tok> Expr; }
     internal sealed class SetOptionStmt : Stmt { public List<Tok> Toks; }
     internal sealed class ReturnStmt : Stmt { public List<Tok> Expr; }
     internal sealed class ExecArg { public string Name; public List<Tok> Expr; public bool Output; public bool Default; }
-    internal sealed class ExecStmt : Stmt { public string ReturnVar; public List<string> ProcName; public List<Tok> ProcVar; public List<ExecArg> Args = new List<ExecArg>(); public List<Tok> Dynamic; }
+    internal sealed class ExecStmt : Stmt { public List<string> ProcName; public List<ExecArg> Args = new List<ExecArg>(); }
     internal sealed class TranStmt : Stmt { public string Kind; }
     internal sealed class UseStmt : Stmt { public string Database; }
     internal sealed class RoutineStmt : Stmt { public string Verb; public bool IsFunction; public List<string> Name; public string Text; }
     internal sealed class DropRoutineStmt : Stmt { public bool IsFunction; public bool IfExists; public List<List<string>> Names = new List<List<string>>(); }
     internal sealed class DatabaseStmt : Stmt { public string Verb; public string Name; public bool IfExists; public List<Tok> Rest; }
-    internal sealed class PrintStmt : Stmt { public List<Tok> Expr; }
-    internal sealed class RaiserrorStmt : Stmt { public List<List<Tok>> Args; }
-    internal sealed class TryStmt : Stmt { public BlockStmt Try, Catch; }
 
     /// <summary>A declared T-SQL type.</summary>
     internal sealed class TypeInfo
@@ -368,16 +361,6 @@ namespace SqlServerStandIn
                             SkipTranName();
                             return new TranStmt { Kind = "BEGIN" };
                         }
-                        if (PeekIs("TRY", 1))
-                        {
-                            p += 2;
-                            var tryBlock = BlockUntil("END");
-                            Expect("END"); Expect("TRY");
-                            Expect("BEGIN"); Expect("CATCH");
-                            var catchBlock = BlockUntil("END");
-                            Expect("END"); Expect("CATCH");
-                            return new TryStmt { Try = tryBlock, Catch = catchBlock };
-                        }
                         {
                             p++;
                             var block = BlockUntil("END");
@@ -399,8 +382,6 @@ namespace SqlServerStandIn
                             var cond = ReadExpression(true);
                             return new WhileStmt { Cond = cond, Body = Statement() };
                         }
-                    case "BREAK": p++; return new BreakStmt();
-                    case "CONTINUE": p++; return new BreakStmt { Continue = true };
                     case "DECLARE": return Declare();
                     case "SET":
                         if (Peek(1) != null && Peek(1).Kind == TokKind.Var)
@@ -439,17 +420,6 @@ namespace SqlServerStandIn
                     case "SAVE":
                         p++; p++; SkipTranName();
                         return new SetOptionStmt { Toks = new List<Tok>() };
-                    case "PRINT":
-                        p++;
-                        return new PrintStmt { Expr = ReadExpression(false) };
-                    case "RAISERROR":
-                        {
-                            p++;
-                            if (Peek() == null || Peek().Kind != TokKind.LParen) throw Syntax();
-                            var args = Arguments();
-                            if (PeekIs("WITH")) { p++; while (Peek() != null && Peek().Kind == TokKind.Word && !StatementWords.Contains(Peek().Text)) { p++; if (Peek() != null && Peek().Kind == TokKind.Comma) p++; } }
-                            return new RaiserrorStmt { Args = args };
-                        }
                     case "CREATE":
                     case "ALTER":
                         return CreateOrAlter();
@@ -574,23 +544,7 @@ namespace SqlServerStandIn
         {
             if (!implied) p++;
             var st = new ExecStmt();
-            if (Peek() != null && Peek().Kind == TokKind.LParen)
-            {
-                // EXEC (@sql) / EXEC ('...' + ...)
-                int s = p;
-                SkipParens();
-                st.Dynamic = t.GetRange(s + 1, p - s - 2);
-                return st;
-            }
-            if (Peek() != null && Peek().Kind == TokKind.Var && Peek(1) != null && Peek(1).IsOp("="))
-            {
-                st.ReturnVar = Next().Text;
-                p++;
-            }
-            if (Peek() != null && Peek().Kind == TokKind.Var)
-                st.ProcVar = new List<Tok> { Next() };
-            else
-                st.ProcName = ReadMultiPartName();
+            st.ProcName = ReadMultiPartName();
             // arguments
             var nx = Peek();
             if (nx == null || nx.Kind == TokKind.Semi || (nx.Kind == TokKind.Word && StatementWords.Contains(nx.Text))) return st;

@@ -1,6 +1,6 @@
 // Stand-in for SQL Server (stubs/SqlServer): steps through batches and stored procedures statement by
-// statement (variables, IF/ELSE, WHILE, EXEC, RETURN, OUTPUT parameters, @@ROWCOUNT, SCOPE_IDENTITY,
-// TRY/CATCH), keeps procedures and functions in a table of each database, and runs the RPCs
+// statement (variables, IF/ELSE, WHILE, EXEC, RETURN, OUTPUT parameters, @@ROWCOUNT, SCOPE_IDENTITY),
+// keeps procedures and functions in a table of each database, and runs the RPCs
 // (procedures, sp_executesql, the system procedures the project calls).
 using System;
 using System.Collections.Concurrent;
@@ -8,7 +8,6 @@ using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
 using System.Text;
-using System.Xml;
 using Mono.Data.Sqlite;
 
 namespace SqlServerStandIn
@@ -19,7 +18,6 @@ namespace SqlServerStandIn
     {
         public readonly Dictionary<string, Variable> Vars = new Dictionary<string, Variable>(StringComparer.OrdinalIgnoreCase);
         public object ScopeIdentity;
-        public SqlError Caught;
         public string Procedure;
         public int Depth;
         /// <summary>#tables this procedure made: dropped when it ends, as SQL Server does.</summary>
@@ -27,7 +25,6 @@ namespace SqlServerStandIn
     }
 
     internal sealed class ReturnSignal : Exception { public object Value; public ReturnSignal(object v) { Value = v; } }
-    internal sealed class BreakSignal : Exception { public bool Continue; }
 
     internal sealed class ArgValue { public string Name; public object Value; public bool Output; public bool Default; }
 
@@ -89,12 +86,10 @@ namespace SqlServerStandIn
                 while (Condition(ws.Cond, f))
                 {
                     if (++guard > 1000000) throw new SqlError(50000, "WHILE loop ran too long.");
-                    try { Run(ws.Body, f); }
-                    catch (BreakSignal b) { if (!b.Continue) break; }
+                    Run(ws.Body, f);
                 }
                 return;
             }
-            if (s is BreakStmt) throw new BreakSignal { Continue = ((BreakStmt)s).Continue };
             var ds = s as DeclareStmt;
             if (ds != null)
             {
@@ -131,23 +126,6 @@ namespace SqlServerStandIn
             if (dr != null) { DropRoutine(dr); return; }
             var db = s as DatabaseStmt;
             if (db != null) { Database(db); return; }
-            var ps = s as PrintStmt;
-            if (ps != null) { sink.Info(0, Values.ToText(Eval(ps.Expr, f)) ?? ""); return; }
-            var re = s as RaiserrorStmt;
-            if (re != null) { Raiserror(re, f); return; }
-            var tc = s as TryStmt;
-            if (tc != null)
-            {
-                try { Run(tc.Try, f); }
-                catch (SqlError e)
-                {
-                    var prev = f.Caught;
-                    f.Caught = e;
-                    try { Run(tc.Catch, f); }
-                    finally { f.Caught = prev; }
-                }
-                return;
-            }
             throw new SqlError(102, "Incorrect syntax.", 15);
         }
 
@@ -167,16 +145,11 @@ namespace SqlServerStandIn
             var e = sv.Expr;
             if (e.Count > 2 && e[0].Kind == TokKind.LParen && e[1].Is("SELECT") && e[e.Count - 1].Kind == TokKind.RParen)
             {
-                // SET @v = (SELECT ...): a scalar subquery, FOR XML included
+                // SET @v = (SELECT ...): a scalar subquery
                 var inner = e.GetRange(1, e.Count - 2);
-                var t = Translate(inner, f);
-                if (t.ForXml != null) value = ForXml(t, Query(t, f));
-                else
-                {
-                    var r = Query(t, f);
-                    if (r.Rows.Count > 1) throw new SqlError(512, "Subquery returned more than 1 value. This is not permitted when the subquery follows =, !=, <, <= , >, >= or when the subquery is used as an expression.");
-                    value = r.Rows.Count == 0 ? null : r.Rows[0][0];
-                }
+                var r = Query(Translate(inner, f), f);
+                if (r.Rows.Count > 1) throw new SqlError(512, "Subquery returned more than 1 value. This is not permitted when the subquery follows =, !=, <, <= , >, >= or when the subquery is used as an expression.");
+                value = r.Rows.Count == 0 ? null : r.Rows[0][0];
             }
             else value = Eval(e, f);
             if (sv.Op != "=")
@@ -200,35 +173,6 @@ namespace SqlServerStandIn
             Variable v;
             if (!f.Vars.TryGetValue(name, out v)) throw new SqlError(137, "Must declare the scalar variable \"" + name + "\".", 15);
             return v;
-        }
-
-        private void Raiserror(RaiserrorStmt re, Frame f)
-        {
-            object first = Eval(re.Args[0], f);
-            int severity = re.Args.Count > 1 ? Convert.ToInt32(Eval(re.Args[1], f), CultureInfo.InvariantCulture) : 16;
-            string message;
-            int number = 50000;
-            if (first is string)
-            {
-                var fmt = (string)first;
-                var args = re.Args.Skip(3).Select(a => Eval(a, f)).ToList();
-                var sb = new StringBuilder();
-                int ai = 0;
-                for (int i = 0; i < fmt.Length; i++)
-                {
-                    if (fmt[i] == '%' && i + 1 < fmt.Length)
-                    {
-                        int j = i + 1;
-                        while (j < fmt.Length && !char.IsLetter(fmt[j])) j++;
-                        if (j < fmt.Length && "dDiIsSuUxXoO".IndexOf(fmt[j]) >= 0) { sb.Append(ai < args.Count ? Values.ToText(args[ai++]) ?? "(null)" : ""); i = j; continue; }
-                    }
-                    sb.Append(fmt[i]);
-                }
-                message = sb.ToString();
-            }
-            else { number = Convert.ToInt32(first, CultureInfo.InvariantCulture); message = "Error " + number; }
-            if (severity > 10) throw new SqlError(number, message, (byte)Math.Min(severity, 25));
-            sink.Info(number, message);
         }
 
         private bool Condition(List<Tok> cond, Frame f)
@@ -294,15 +238,6 @@ namespace SqlServerStandIn
                         }
                         if (t.AssignVars != null) { RunAssign(t, f); return; }
                         var r = Query(t, f);
-                        if (t.ForXml != null)
-                        {
-                            string xml = ForXml(t, r);
-                            sink.BeginResultSet(new List<ColumnInfo> { new ColumnInfo { Name = "XML_F52E2B61-18A1-11d1-B105-00805F49916B", Kind = SqlKind.NText } });
-                            sink.Row(new object[] { xml });
-                            st.RowCount = 1;
-                            Done(1);
-                            return;
-                        }
                         sink.BeginResultSet(r.Columns);
                         foreach (var row in r.Rows) sink.Row(row);
                         st.RowCount = r.Rows.Count;
@@ -322,7 +257,6 @@ namespace SqlServerStandIn
                             {
                                 long id = Convert.ToInt64(Engine.Query(st.Conn, "SELECT last_insert_rowid()")[0][0], CultureInfo.InvariantCulture);
                                 f.ScopeIdentity = (decimal)id;
-                                st.Identity = (decimal)id;
                             }
                         }
                         st.RowCount = n;
@@ -576,38 +510,6 @@ namespace SqlServerStandIn
             return new SqlError(2627, "Violation of PRIMARY KEY constraint 'PK_" + table + "'. Cannot insert duplicate key in object 'dbo." + table + "'.", 14);
         }
 
-        private string ForXml(Translation t, Result r)
-        {
-            var sb = new StringBuilder();
-            var settings = new XmlWriterSettings { OmitXmlDeclaration = true, ConformanceLevel = ConformanceLevel.Fragment };
-            using (var w = XmlWriter.Create(sb, settings))
-            {
-                if (t.ForXmlRoot) w.WriteStartElement(t.ForXmlRootName);
-                foreach (var row in r.Rows)
-                {
-                    if (!string.IsNullOrEmpty(t.ForXml)) w.WriteStartElement(t.ForXml);
-                    for (int i = 0; i < row.Length; i++)
-                    {
-                        if (row[i] == null) continue;
-                        string v = XmlText(row[i]);
-                        string name = r.Columns[i].Name;
-                        if (t.ForXmlElements || string.IsNullOrEmpty(name)) { if (string.IsNullOrEmpty(name)) w.WriteString(v); else w.WriteElementString(name, v); }
-                        else w.WriteAttributeString(name, v);
-                    }
-                    if (!string.IsNullOrEmpty(t.ForXml)) w.WriteEndElement();
-                }
-                if (t.ForXmlRoot) w.WriteEndElement();
-            }
-            return sb.Length == 0 && !t.ForXmlRoot ? null : sb.ToString();
-        }
-
-        private static string XmlText(object v)
-        {
-            if (v is DateTime) return ((DateTime)v).ToString("yyyy-MM-ddTHH:mm:ss.fff", CultureInfo.InvariantCulture);
-            if (v is byte[]) return Convert.ToBase64String((byte[])v);
-            return Values.ToText(v);
-        }
-
         // ---------------- routines ----------------
 
         private void SaveRoutine(RoutineStmt rt)
@@ -681,15 +583,7 @@ namespace SqlServerStandIn
 
         private void Exec(ExecStmt es, Frame f)
         {
-            if (es.Dynamic != null)
-            {
-                string sql = Values.ToText(Eval(es.Dynamic, f));
-                RunBatch(Parser.ParseBatch(sql ?? ""), new Frame { Depth = f.Depth + 1 });
-                frame = f;
-                return;
-            }
             List<string> name = es.ProcName;
-            if (es.ProcVar != null) name = SplitName(Values.ToText(Eval(es.ProcVar, f)));
             var args = new List<ArgValue>();
             foreach (var a in es.Args)
             {
@@ -715,7 +609,6 @@ namespace SqlServerStandIn
                     target.Value = Values.Coerce(v, target.Type, true);
                 }
             }
-            if (es.ReturnVar != null) Lookup(es.ReturnVar, f).Value = Values.Coerce(status, Lookup(es.ReturnVar, f).Type);
         }
 
         public void Rpc(string procedure, IList<RpcParameter> parameters)
@@ -763,14 +656,8 @@ namespace SqlServerStandIn
             {
                 case "sp_executesql": return ExecuteSql(args, depth, outputs);
                 case "sp_helpsrvrolemember": return HelpSrvRoleMember(args);
-                case "sp_addsrvrolemember": return AddSrvRoleMember(args);
                 case "sp_helpserver": return HelpServer(args);
-                case "sp_reset_connection": return 0;
                 case "sp_spaceused": return SpaceUsed();
-                case "sp_prepare": Prepare(args, outputs); return 0;
-                case "sp_prepexec": return ExecutePrepared(Prepare(args, outputs), args.Skip(3), depth, outputs);
-                case "sp_execute": return ExecutePrepared(args.Count == 0 ? -1 : Convert.ToInt32(args[0].Value, CultureInfo.InvariantCulture), args.Skip(1), depth, outputs);
-                case "sp_unprepare": if (args.Count > 0 && args[0].Value != null) st.Prepared.Remove(Convert.ToInt32(args[0].Value, CultureInfo.InvariantCulture)); return 0;
             }
             string previousDb = null;
             if (db != null && !string.Equals(db, st.Db.Name, StringComparison.OrdinalIgnoreCase))
@@ -870,26 +757,6 @@ namespace SqlServerStandIn
             return 0;
         }
 
-        /// <summary>sp_prepare / sp_prepexec: @handle OUTPUT, @params, @stmt; the session keeps the statement under a new handle.</summary>
-        private int Prepare(List<ArgValue> args, Dictionary<string, object> outputs)
-        {
-            if (args.Count < 3) throw new SqlError(201, "Procedure or function 'sp_prepare' expects parameter '@stmt', which was not supplied.");
-            int handle = ++st.LastHandle;
-            st.Prepared[handle] = new[] { new ArgValue { Value = args[2].Value }, new ArgValue { Value = args[1].Value } };
-            outputs[args[0].Name ?? "#0"] = handle;
-            return handle;
-        }
-
-        /// <summary>sp_execute (and the run of sp_prepexec): the prepared statement with these values, as sp_executesql runs it.</summary>
-        private int ExecutePrepared(int handle, IEnumerable<ArgValue> values, int depth, Dictionary<string, object> outputs)
-        {
-            ArgValue[] prepared;
-            if (!st.Prepared.TryGetValue(handle, out prepared))
-                throw new SqlError(8179, "Could not find prepared statement with handle " + handle + ".");
-            ExecuteSql(prepared.Concat(values).ToList(), depth, outputs);
-            return 0;
-        }
-
         private string ArgText(List<ArgValue> args, string name, int position)
         {
             var a = args.FirstOrDefault(x => x.Name != null && string.Equals(x.Name, name, StringComparison.OrdinalIgnoreCase));
@@ -913,16 +780,6 @@ namespace SqlServerStandIn
             foreach (var r in rows) sink.Row(new object[] { r[0], r[1], Encoding.Unicode.GetBytes(r[1]) });
             st.RowCount = rows.Count;
             Done(rows.Count);
-            return 0;
-        }
-
-        private int AddSrvRoleMember(List<ArgValue> args)
-        {
-            string login = ArgText(args, "@loginame", 0), role = ArgText(args, "@rolename", 1);
-            if (role == null || !FixedServerRoles.Contains(role)) throw new SqlError(15412, "'" + role + "' is not a known fixed role.", 11);
-            if (!engine.IsRoleMember(session.Login, "securityadmin") && !engine.IsRoleMember(session.Login, "sysadmin"))
-                throw new SqlError(15247, "User does not have permission to perform this action.", 16);
-            engine.AddRoleMember(role, login);
             return 0;
         }
 
@@ -1056,19 +913,7 @@ namespace SqlServerStandIn
             switch (name)
             {
                 case "@@ROWCOUNT": return st.RowCount;
-                case "@@IDENTITY": return st.Identity;
                 case "SCOPE_IDENTITY": return frame.ScopeIdentity;
-                case "@@ERROR": return st.Error;
-                case "@@TRANCOUNT": return st.TranCount;
-                case "@@SPID": return st.Spid;
-                case "@@VERSION": return "Microsoft SQL Server 2016 (SP2) - " + Engine.ProductVersion + " (X64) stand-in on SQLite " + Engine.Query(st.Conn, "SELECT sqlite_version()")[0][0];
-                case "@@SERVERNAME": return Environment.MachineName;
-                case "@@SERVICENAME": return "MSSQLSERVER";
-                case "@@LANGUAGE": return "us_english";
-                case "@@FETCH_STATUS": return -1;
-                case "@@NESTLEVEL": return frame.Depth;
-                case "@@MAX_PRECISION": return 38;
-                case "@@PROCID": return frame.Procedure == null ? 0 : Engine.ObjectId(frame.Procedure);
             }
             throw new SqlError(137, "Must declare the scalar variable \"" + name + "\".", 15);
         }
@@ -1085,15 +930,6 @@ namespace SqlServerStandIn
                         value = db == null ? (object)null : (short)db.Id;
                         return true;
                     }
-                case "DB_NAME":
-                    {
-                        var db = a0 == null ? st.Db : engine.FindDatabase(Convert.ToInt32(args[0], CultureInfo.InvariantCulture));
-                        value = db == null ? null : db.Name;
-                        return true;
-                    }
-                case "HAS_DBACCESS":
-                    value = engine.FindDatabase(a0) == null ? (object)null : 1;
-                    return true;
                 case "OBJECT_ID":
                     {
                         if (a0 == null) return true;
@@ -1112,103 +948,10 @@ namespace SqlServerStandIn
                         value = exists ? (object)Engine.ObjectId(obj) : null;
                         return true;
                     }
-                case "OBJECT_NAME":
-                    {
-                        int id = Convert.ToInt32(args[0], CultureInfo.InvariantCulture);
-                        var names = Engine.Query(st.Conn, "SELECT name FROM sqlite_master WHERE type IN ('table','view') UNION ALL SELECT name FROM __procedures").Select(r => (string)r[0]);
-                        value = names.FirstOrDefault(n => Engine.ObjectId(n) == id);
-                        return true;
-                    }
-                case "OBJECTPROPERTY":
-                    {
-                        int id = Convert.ToInt32(args[0], CultureInfo.InvariantCulture);
-                        string prop = Values.ToText(args[1]).ToLowerInvariant();
-                        var objs = Engine.Query(st.Conn, "SELECT name, CASE type WHEN 'table' THEN 'U' ELSE 'V' END FROM sqlite_master WHERE type IN ('table','view') UNION ALL SELECT name, type FROM __procedures");
-                        var o = objs.FirstOrDefault(r => Engine.ObjectId((string)r[0]) == id);
-                        if (o == null) return true;
-                        string t = (string)o[1];
-                        value = (prop == "isprocedure" && t == "P") || (prop == "isusertable" && t == "U") || (prop == "isview" && t == "V") || (prop == "isscalarfunction" && t == "FN") || (prop == "istable" && t == "U") ? 1 : 0;
-                        return true;
-                    }
-                case "SUSER_SNAME":
-                case "SUSER_NAME":
-                case "ORIGINAL_LOGIN":
-                    value = session.Login;
-                    return true;
-                case "USER_NAME":
-                    value = "dbo";
-                    return true;
-                case "SUSER_ID":
-                case "USER_ID":
-                    value = 1;
-                    return true;
-                case "SCHEMA_NAME":
-                    value = "dbo";
-                    return true;
-                case "SCHEMA_ID":
-                    value = 1;
-                    return true;
                 case "IS_MEMBER":
                     // every login here owns the databases it reaches
                     value = a0 != null && (a0.StartsWith("db_", StringComparison.OrdinalIgnoreCase) || a0.Equals("public", StringComparison.OrdinalIgnoreCase)) ? 1 : 0;
                     return true;
-                case "IS_SRVROLEMEMBER":
-                    {
-                        if (a0 == null || !FixedServerRoles.Contains(a0)) return true;
-                        string login = args.Count > 1 ? Values.ToText(args[1]) : session.Login;
-                        value = engine.IsRoleMember(login, a0) ? 1 : 0;
-                        return true;
-                    }
-                case "SERVERPROPERTY":
-                    switch ((a0 ?? "").ToLowerInvariant())
-                    {
-                        case "productversion": value = Engine.ProductVersion; break;
-                        case "productlevel": value = "SP2"; break;
-                        case "edition": value = "Developer Edition (64-bit)"; break;
-                        case "engineedition": value = 3; break;
-                        case "machinename": case "servername": value = Environment.MachineName; break;
-                        case "collation": value = "SQL_Latin1_General_CP1_CI_AS"; break;
-                        case "isintegratedsecurityonly": value = 0; break;
-                        case "isclustered": value = 0; break;
-                    }
-                    return true;
-                case "DATABASEPROPERTYEX":
-                    {
-                        var db = engine.FindDatabase(a0);
-                        if (db == null) return true;
-                        switch (Values.ToText(args[1]).ToLowerInvariant())
-                        {
-                            case "status": value = "ONLINE"; break;
-                            case "collation": value = "SQL_Latin1_General_CP1_CI_AS"; break;
-                            case "recovery": value = "SIMPLE"; break;
-                            case "useraccess": value = "MULTI_USER"; break;
-                            case "updateability": value = "READ_WRITE"; break;
-                            case "version": value = 852; break;
-                        }
-                        return true;
-                    }
-                case "HOST_NAME":
-                    value = Environment.MachineName;
-                    return true;
-                case "APP_NAME":
-                    value = "";
-                    return true;
-                case "IDENT_CURRENT":
-                    {
-                        try
-                        {
-                            var rows = Engine.Query(st.Conn, "SELECT seq FROM sqlite_sequence WHERE name = @n COLLATE NOCASE", "@n", SplitName(a0).Last());
-                            value = rows.Count == 0 ? (object)null : Convert.ToDecimal(rows[0][0], CultureInfo.InvariantCulture);
-                        }
-                        catch (SqliteException) { }
-                        return true;
-                    }
-                case "ERROR_MESSAGE": value = frame.Caught == null ? null : frame.Caught.Message; return true;
-                case "ERROR_NUMBER": value = frame.Caught == null ? (object)null : frame.Caught.Number; return true;
-                case "ERROR_SEVERITY": value = frame.Caught == null ? (object)null : (int)frame.Caught.Severity; return true;
-                case "ERROR_STATE": value = frame.Caught == null ? (object)null : 1; return true;
-                case "ERROR_LINE": value = frame.Caught == null ? (object)null : 1; return true;
-                case "ERROR_PROCEDURE": value = frame.Caught == null ? null : frame.Procedure; return true;
             }
             return false;
         }

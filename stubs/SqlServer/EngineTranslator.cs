@@ -1,6 +1,6 @@
 // Stand-in for SQL Server (stubs/SqlServer): rewrites one T-SQL DML/DDL statement into SQLite text.
 // Names ([x], db.dbo.t, db..t, dbo.t), system views, TOP/OFFSET, T-SQL functions, string '+',
-// CAST/CONVERT, CREATE TABLE types and IDENTITY, XML nodes()/value() and STRING_SPLIT.
+// CAST/CONVERT, CREATE TABLE types and IDENTITY.
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -50,36 +50,26 @@ namespace SqlServerStandIn
         public string InsertSchema, InsertTable;
         /// <summary>CREATE TABLE: the IDENTITY column and its declared type.</summary>
         public string IdentityColumn, IdentityType;
-        /// <summary>FOR XML RAW/PATH element name (null: not FOR XML).</summary>
-        public string ForXml;
-        public bool ForXmlRoot;
-        public string ForXmlRootName;
-        public bool ForXmlElements;
     }
 
     internal sealed class Translator
     {
         private readonly ITranslationContext ctx;
         private readonly List<KeyValuePair<string, string>> tables = new List<KeyValuePair<string, string>>();
-        private readonly Dictionary<string, string> nodeAliases = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
         private Translation tr;
 
         private static readonly HashSet<string> AliasStop = new HashSet<string>(StringComparer.OrdinalIgnoreCase)
         {
             "WHERE", "JOIN", "INNER", "LEFT", "RIGHT", "FULL", "CROSS", "OUTER", "ON", "ORDER", "GROUP", "HAVING", "UNION",
-            "EXCEPT", "INTERSECT", "SET", "VALUES", "SELECT", "FROM", "OPTION", "FOR", "WITH", "LIMIT", "OFFSET", "AS", "INTO", "OUTPUT", "APPLY", "USING", "WHEN", "THEN", "END", "ELSE", "AND", "OR", "NOT", "IS", "IN", "LIKE", "BETWEEN"
+            "EXCEPT", "INTERSECT", "SET", "VALUES", "SELECT", "FROM", "OPTION", "FOR", "WITH", "LIMIT", "OFFSET", "AS", "INTO", "OUTPUT", "USING", "WHEN", "THEN", "END", "ELSE", "AND", "OR", "NOT", "IS", "IN", "LIKE", "BETWEEN"
         };
 
         private static readonly HashSet<string> StringFunctions = new HashSet<string>(StringComparer.OrdinalIgnoreCase)
         {
-            "REPLACE", "SUBSTRING", "LEFT", "RIGHT", "LTRIM", "RTRIM", "TRIM", "UPPER", "LOWER", "STR", "CONCAT", "REPLICATE", "STUFF", "DB_NAME", "SUSER_SNAME", "SUSER_NAME", "NEWID", "REVERSE", "SPACE", "QUOTENAME", "FORMAT", "HOST_NAME", "APP_NAME", "OBJECT_NAME", "ERROR_MESSAGE", "CHAR", "NCHAR"
+            "REPLACE", "SUBSTRING", "LEFT", "RIGHT", "LTRIM", "RTRIM", "TRIM", "UPPER", "LOWER", "NEWID", "CHAR"
         };
 
-        private static readonly HashSet<string> ServerFunctions = new HashSet<string>(StringComparer.OrdinalIgnoreCase)
-        {
-            "DB_ID", "DB_NAME", "OBJECT_ID", "OBJECT_NAME", "SUSER_SNAME", "SUSER_NAME", "USER_NAME", "SUSER_ID", "USER_ID", "IS_MEMBER", "IS_SRVROLEMEMBER",
-            "SERVERPROPERTY", "DATABASEPROPERTYEX", "HOST_NAME", "APP_NAME", "ORIGINAL_LOGIN", "IDENT_CURRENT", "ERROR_MESSAGE", "ERROR_NUMBER", "ERROR_SEVERITY", "ERROR_STATE", "ERROR_LINE", "ERROR_PROCEDURE", "HAS_DBACCESS", "OBJECTPROPERTY", "SCHEMA_NAME", "SCHEMA_ID"
-        };
+        private static readonly HashSet<string> ServerFunctions = new HashSet<string>(StringComparer.OrdinalIgnoreCase) { "DB_ID", "OBJECT_ID", "IS_MEMBER" };
 
         public Translator(ITranslationContext context) { ctx = context; }
 
@@ -123,9 +113,7 @@ namespace SqlServerStandIn
             }
 
             toks = ResolveNames(toks);
-            NodeAliases(toks);
             toks = StripHints(toks);
-            ForXmlClause(toks);
             toks = RewriteTopAndOffset(toks);
 
             if (tr.Kind == StmtKind.Select)
@@ -168,17 +156,6 @@ namespace SqlServerStandIn
             for (int i = 0; i < toks.Count; i++)
             {
                 var x = toks[i];
-                if (x.Kind == TokKind.Var && i + 2 < toks.Count && toks[i + 1].Kind == TokKind.Dot && toks[i + 2].IsName)
-                {
-                    // @xml.nodes('path') / @xml.value('xpath', 'type')
-                    var method = toks[i + 2];
-                    if (i + 3 < toks.Count && toks[i + 3].Kind == TokKind.LParen)
-                    {
-                        o.Add(new Tok(TokKind.Word, method.Value, method.Value, -1) { Target = new List<Tok> { x }, Method = true });
-                        i += 2;
-                        continue;
-                    }
-                }
                 if (!x.IsName || (x.Kind == TokKind.Word && i > 0 && toks[i - 1].Kind == TokKind.Dot))
                 {
                     o.Add(x);
@@ -194,7 +171,7 @@ namespace SqlServerStandIn
                 }
                 bool call = j + 1 < toks.Count && toks[j + 1].Kind == TokKind.LParen;
                 bool fromContext = o.Count > 0 && !(x.Kind == TokKind.Word && Keywords.Contains(x.Text)) &&
-                    (o[o.Count - 1].Is("FROM") || o[o.Count - 1].Is("JOIN") || o[o.Count - 1].Is("INTO") || o[o.Count - 1].Is("INSERT") || o[o.Count - 1].Is("MERGE") || o[o.Count - 1].Is("UPDATE") || o[o.Count - 1].Is("APPLY") || o[o.Count - 1].Is("TABLE") || (o[o.Count - 1].Kind == TokKind.Comma && InFromList(o)) || o[o.Count - 1].Is("DELETE") || o[o.Count - 1].Is("REFERENCES"));
+                    (o[o.Count - 1].Is("FROM") || o[o.Count - 1].Is("JOIN") || o[o.Count - 1].Is("INTO") || o[o.Count - 1].Is("INSERT") || o[o.Count - 1].Is("MERGE") || o[o.Count - 1].Is("UPDATE") || o[o.Count - 1].Is("TABLE") || (o[o.Count - 1].Kind == TokKind.Comma && InFromList(o)) || o[o.Count - 1].Is("DELETE") || o[o.Count - 1].Is("REFERENCES"));
                 if (parts.Count == 1)
                 {
                     if (fromContext)
@@ -210,14 +187,6 @@ namespace SqlServerStandIn
                     continue;
                 }
                 string last = parts[parts.Count - 1].Value;
-                if (call && (last.Equals("nodes", StringComparison.OrdinalIgnoreCase) || last.Equals("value", StringComparison.OrdinalIgnoreCase) || last.Equals("query", StringComparison.OrdinalIgnoreCase) || last.Equals("exist", StringComparison.OrdinalIgnoreCase)) && !IsSchemaWord(parts[0].Value))
-                {
-                    var target = new List<Tok>();
-                    for (int k = 0; k < parts.Count - 1; k++) { if (k > 0) target.Add(Tok.Dot()); target.Add(parts[k]); }
-                    o.Add(new Tok(TokKind.Word, last, last, -1) { Target = target, Method = true });
-                    i = j;
-                    continue;
-                }
                 string db = null, schemaWord = null, obj;
                 List<Tok> rest = null;
                 if (parts.Count >= 3 && (IsSchemaWord(parts[1].Value) || parts[1].Value == ""))
@@ -275,23 +244,11 @@ namespace SqlServerStandIn
             return o;
         }
 
-        /// <summary>Finds x.nodes('...') AS t(c) first, so that c.value(...) before it in the text knows its row alias.</summary>
-        private void NodeAliases(List<Tok> toks)
-        {
-            for (int i = 0; i < toks.Count; i++)
-            {
-                if (!toks[i].Method || !toks[i].Is("nodes") || i + 1 >= toks.Count || toks[i + 1].Kind != TokKind.LParen) continue;
-                int c = MatchParen(toks, i + 1);
-                if (c + 4 < toks.Count && toks[c + 1].Is("AS") && toks[c + 3].Kind == TokKind.LParen)
-                    nodeAliases[toks[c + 4].Value] = toks[c + 2].Value;
-            }
-        }
-
         private static readonly HashSet<string> Keywords = new HashSet<string>(StringComparer.OrdinalIgnoreCase)
         {
             "FROM", "WHERE", "SELECT", "NULL", "NOT", "AND", "OR", "ON", "AS", "SET", "VALUES", "DEFAULT", "TOP", "DISTINCT", "ALL", "CASE", "WHEN", "THEN",
             "ELSE", "END", "JOIN", "INNER", "LEFT", "RIGHT", "OUTER", "CROSS", "FULL", "GROUP", "ORDER", "BY", "HAVING", "UNION", "EXISTS", "IN", "IS",
-            "LIKE", "BETWEEN", "INTO", "TABLE", "OUTPUT", "WITH", "APPLY", "INSERT", "UPDATE", "DELETE", "EXEC", "EXECUTE", "IF", "BEGIN"
+            "LIKE", "BETWEEN", "INTO", "TABLE", "OUTPUT", "WITH", "INSERT", "UPDATE", "DELETE", "EXEC", "EXECUTE", "IF", "BEGIN"
         };
 
         /// <summary>Whether the output so far is inside a FROM list (after FROM, before WHERE/ON/...).</summary>
@@ -363,41 +320,6 @@ namespace SqlServerStandIn
                 o.Add(toks[i]);
             }
             return o;
-        }
-
-        private void ForXmlClause(List<Tok> toks)
-        {
-            int depth = 0;
-            for (int i = 0; i < toks.Count; i++)
-            {
-                if (toks[i].Kind == TokKind.LParen) depth++;
-                else if (toks[i].Kind == TokKind.RParen) depth--;
-                else if (depth == 0 && toks[i].Is("FOR") && i + 1 < toks.Count && toks[i + 1].Is("XML"))
-                {
-                    int j = i + 2;
-                    string mode = j < toks.Count ? toks[j].Text.ToUpperInvariant() : "RAW";
-                    j++;
-                    string element = mode == "PATH" ? "row" : "row";
-                    if (j < toks.Count && toks[j].Kind == TokKind.LParen) { element = toks[j + 1].Value; j += 3; }
-                    tr.ForXml = element;
-                    while (j < toks.Count)
-                    {
-                        if (toks[j].Kind == TokKind.Comma) { j++; continue; }
-                        if (toks[j].Is("ROOT"))
-                        {
-                            tr.ForXmlRoot = true; tr.ForXmlRootName = "root"; j++;
-                            if (j < toks.Count && toks[j].Kind == TokKind.LParen) { tr.ForXmlRootName = toks[j + 1].Value; j += 3; }
-                            continue;
-                        }
-                        if (toks[j].Is("ELEMENTS")) tr.ForXmlElements = true;
-                        if (mode == "PATH") tr.ForXmlElements = true;
-                        j++;
-                    }
-                    if (mode == "PATH") tr.ForXmlElements = true;
-                    toks.RemoveRange(i, toks.Count - i);
-                    return;
-                }
-            }
         }
 
         private static int FindTopLevel(List<Tok> toks, int from, string word)
@@ -1179,8 +1101,6 @@ namespace SqlServerStandIn
             var x = toks[i];
             string w = x.Text.ToUpperInvariant();
             bool call = i + 1 < to && toks[i + 1].Kind == TokKind.LParen;
-            if (x.Method)
-                return XmlMethod(toks, i, out consumed);
             if (x.UserFunctionDb != null && call)
             {
                 int close;
@@ -1196,21 +1116,7 @@ namespace SqlServerStandIn
             {
                 switch (w)
                 {
-                    case "CURRENT_TIMESTAMP": return "(strftime('%Y-%m-%d %H:%M:%f','now','localtime'))";
-                    case "SYSTEM_USER":
-                    case "CURRENT_USER":
-                    case "SESSION_USER":
-                        {
-                            object v; ctx.TryServerFunction(w == "SYSTEM_USER" ? "SUSER_SNAME" : "USER_NAME", new object[0], out v);
-                            return Literal(v);
-                        }
                     case "NOLOCK": return "";
-                    case "CROSS":
-                        if (i + 1 < to && toks[i + 1].Is("APPLY")) { consumed = 1; return "JOIN"; }
-                        break;
-                    case "OUTER":
-                        if (i + 1 < to && toks[i + 1].Is("APPLY")) { consumed = 1; return "LEFT JOIN"; }
-                        break;
                 }
                 return x.Kind == TokKind.Word && x.Text.StartsWith("#") ? Quote(x.Text) : x.Text;
             }
@@ -1275,7 +1181,6 @@ namespace SqlServerStandIn
                 case "DATEADD":
                 case "DATEDIFF":
                 case "DATEPART":
-                case "DATENAME":
                     {
                         var a = Args(toks, i + 1, out c);
                         consumed = c - i;
@@ -1300,14 +1205,6 @@ namespace SqlServerStandIn
                         bool ansi = t != null && (t.Kind == SqlKind.VarChar || t.Kind == SqlKind.Char || t.Kind == SqlKind.Text);
                         return "HASHBYTES(" + EmitList(a[0]) + ", " + (ansi ? "TSQL_ANSI(" + EmitList(a[1]) + ")" : EmitList(a[1])) + ")";
                     }
-                case "STRING_SPLIT":
-                    {
-                        var a = Args(toks, i + 1, out c);
-                        consumed = c - i;
-                        return "json_each(TSQL_SPLIT(" + EmitList(a[0]) + ", " + EmitList(a[1]) + "))";
-                    }
-                case "APPLY":
-                    break;
             }
             if (ServerFunctions.Contains(w))
             {
@@ -1394,41 +1291,6 @@ namespace SqlServerStandIn
                     if (type.Length > 0) return "substr(TSQL_TEXT(" + expr + "), 1, " + type.Length + ")";
                     return "TSQL_TEXT(" + expr + ")";
             }
-        }
-
-        /// <summary>x.nodes('path') AS t(c) → json_each(TSQL_NODES(x, 'path')) AS t; c.value('xpath', 'type') → TSQL_XMLVALUE(t.value, ...).</summary>
-        private string XmlMethod(List<Tok> toks, int i, out int consumed)
-        {
-            var x = toks[i];
-            int c;
-            var a = Args(toks, i + 1, out c);
-            consumed = c - i;
-            string m = x.Value.ToLowerInvariant();
-            // the target: a nodes() row alias, or an expression (variable / column)
-            string target = null;
-            var tg = x.Target;
-            string lastName = tg[tg.Count - 1].Value;
-            if (tg[tg.Count - 1].Kind != TokKind.Var && nodeAliases.ContainsKey(lastName)) target = Quote(nodeAliases[lastName]) + ".value";
-            if (target == null) target = Emit(ResolveNames(tg), 0, ResolveNames(tg).Count);
-            if (m == "nodes")
-            {
-                // AS alias(column)
-                if (c + 3 < toks.Count && toks[c + 1].Is("AS") && toks[c + 3].Kind == TokKind.LParen)
-                {
-                    string alias = toks[c + 2].Value, column = toks[c + 4].Value;
-                    nodeAliases[column] = alias;
-                    consumed = c + 5 - i;
-                    return "json_each(TSQL_NODES(" + target + ", " + EmitList(a[0]) + ")) AS " + Quote(alias);
-                }
-                return "json_each(TSQL_NODES(" + target + ", " + EmitList(a[0]) + "))";
-            }
-            if (m == "value")
-            {
-                var type = TypeInfo.Parse((string)EvalConstant(a[1]));
-                return CastTo("TSQL_XMLVALUE(" + target + ", " + EmitList(a[0]) + ")", type, -1);
-            }
-            if (m == "exist") return "TSQL_XMLEXIST(" + target + ", " + EmitList(a[0]) + ")";
-            return "TSQL_XMLQUERY(" + target + ", " + EmitList(a[0]) + ")";
         }
 
         // ---------------- string '+' and type inference ----------------
@@ -1533,15 +1395,6 @@ namespace SqlServerStandIn
             {
                 int close = MatchParen(toks, s + 1);
                 string w = x.Text.ToUpperInvariant();
-                if (x.Method)
-                {
-                    if (w == "VALUE")
-                    {
-                        var a = SplitTopLevel(toks, s + 2, close);
-                        if (a.Count == 2 && a[1].Count == 1 && a[1][0].Kind == TokKind.Str) return TypeInfo.Parse(a[1][0].Value);
-                    }
-                    return null;
-                }
                 if (close == e - 1)
                 {
                     var args = SplitTopLevel(toks, s + 2, close);
@@ -1582,14 +1435,13 @@ namespace SqlServerStandIn
                                 return t;
                             }
                         case "LEN": case "CHARINDEX": case "DATALENGTH": case "DATEDIFF": case "DATEPART": case "YEAR": case "MONTH": case "DAY": case "DB_ID": case "OBJECT_ID":
-                        case "ROW_NUMBER": case "RANK": case "DENSE_RANK": case "ERROR_NUMBER": case "IS_MEMBER": case "IS_SRVROLEMEMBER": case "ABS":
+                        case "ROW_NUMBER": case "RANK": case "DENSE_RANK": case "IS_MEMBER": case "ABS":
                             return TypeInfo.Of(SqlKind.Int);
                         case "GETDATE": case "GETUTCDATE": case "SYSDATETIME": case "SYSUTCDATETIME": case "DATEADD":
                             return TypeInfo.Of(SqlKind.DateTime);
                         case "NEWID": return TypeInfo.Of(SqlKind.UniqueIdentifier);
                         case "HASHBYTES": return TypeInfo.Parse("varbinary(8000)");
-                        case "SCOPE_IDENTITY": case "IDENT_CURRENT": return TypeInfo.Parse("numeric(38,0)");
-                        case "SERVERPROPERTY": return TypeInfo.Parse("nvarchar(128)");
+                        case "SCOPE_IDENTITY": return TypeInfo.Parse("numeric(38,0)");
                     }
                     if (StringFunctions.Contains(w))
                     {
