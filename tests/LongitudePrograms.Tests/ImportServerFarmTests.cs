@@ -26,12 +26,11 @@ using Xunit;
 namespace LongitudePrograms.Tests
 {
     /// <summary>
-    /// An import server's farm on the SQL Server stand-in, set up as the web administration sets it up: the databases made by
-    /// DatabaseCreationHelper with the shipped scripts, the server's registry value and Conf/Configuration.xml, the search
-    /// service application's settings (its databases made by the SharePoint stand-in from its crawled index), this machine as
-    /// the farm's import server, and two import rules.
+    /// An import server installed as the web administration sets it up: the databases made by DatabaseCreationHelper with the
+    /// shipped scripts, the server's registry value and Conf/Configuration.xml naming the configuration database, and the
+    /// installed web administration's log settings. Each search mode's farm adds its search settings and import rules.
     /// </summary>
-    public sealed class ImportServerFarm : IDisposable
+    public abstract class ImportServerInstallation : IDisposable
     {
         private const string Key = @"Software\Rennetec RallaRen\Smart Previews Import Server";
         public readonly SqlServerStandIn Sql = new SqlServerStandIn();
@@ -39,24 +38,9 @@ namespace LongitudePrograms.Tests
         public readonly string Source, Transfer;
         public readonly SimpleConnectionStringProvider Configuration;
         public readonly PreviewDatabase PreviewDatabase;
-        public readonly Crawled Report = new Crawled("http://sp/docs/report.txt", "The quarterly budget was approved.");
-        public readonly Crawled Salary = new Crawled("http://sp/private/salary.txt", "Salaries of the board.");
         private readonly object m_Installed;
 
-        public sealed class Crawled
-        {
-            public readonly string Url, Text, FileName;
-            public readonly Guid Id = Guid.NewGuid();
-
-            public Crawled(string url, string text)
-            {
-                Url = url;
-                Text = text;
-                FileName = "7-{" + Id + "}-" + url.Substring(url.LastIndexOf('/') + 1);
-            }
-        }
-
-        public ImportServerFarm()
+        protected ImportServerInstallation()
         {
             Configuration = new SimpleConnectionStringProvider(Sql.ConnectionString("LongitudeConfiguration"));
             new DatabaseCreationHelper(DatabaseScripts.CreateConfigurationDatabaseInstance, DatabaseScripts.CreateConfigurationDatabase,
@@ -64,6 +48,7 @@ namespace LongitudePrograms.Tests
                 DatabaseScripts.DeleteConfigurationDatabase, DatabaseScripts.DeletePreviewCacheDatabase, DatabaseScripts.RegisterPreviewCacheDatabase,
                 DatabaseScripts.RegisterUserProfilesDatabase).CreateDatabases(Configuration.GetConnectionString(), Sql.ConnectionString("LongitudeUserProfiles"),
                 Sql.ConnectionString("LongitudePreviews"), "Documents");
+            PreviewDatabase = new PreviewDatabasesRepository(Configuration).GetAll().Single();
 
             Source = Directory.CreateDirectory(Path.Combine(Install, "Incoming")).FullName;
             Transfer = Directory.CreateDirectory(Path.Combine(Install, "Transfer")).FullName;
@@ -81,34 +66,11 @@ namespace LongitudePrograms.Tests
                 key.SetValue("Install", Install);
             }
             ServerSettings.Reset();
-
-            // SharePoint's crawl of the two documents, in its search service application's databases.
-            var search = SearchServiceApplicationProxy.GetProxy(null);
-            search.Index.Clear();
-            foreach (var document in new[] { Report, Salary })
-                search.Index.Add(new Dictionary<string, object> { { "Path", document.Url }, { "LongitudeIdentifier", "{" + document.Id + "}" }, { "SessionIdentifier", 7 },
-                    { "Size", document.Text.Length }, { "LastModifiedTime", DateTime.UtcNow }, { "LngContentType", "text/plain" }, { "LngContentClass", "STS_ListItem_DocumentLibrary" } });
-            search.CreateSearchDatabases(Sql.ConnectionString("master"), "SearchAdmin", "SearchPropertyStore");
-
-            // The search service page (EditProfile) and the import servers page.
-            var farm = FarmManager.GetFarm(ServerSettings.Current.Database);
-            farm.LoadConfiguration(SearchServiceType.Ssa);
-            ((SsaConfigurationSection)farm.Sharepoint).SetSsaDbSettings(Sql.DataSource, "SearchAdmin", "SearchPropertyStore");
-            farm.Sharepoint.SharedFolder = new List<string> { Transfer };
-            farm.Sharepoint.LongitudeAdministratorsGroup = "Longitude Administrators";
-            farm.AddServer(new LocalImportServerCreator("http://127.0.0.1/").CreateLocalImportServer());
-
-            // The import rules page: private documents are excluded, the others previewed into the preview database.
-            PreviewDatabase = new PreviewDatabasesRepository(Configuration).GetAll().Single();
-            var rules = new ImportRuleService(new ImportRulesRepository(Configuration));
-            rules.Save(new Rule { IsActive = true, Order = 1, Description = "Private", Expression = "http://sp/private/*", Action = ActionType.Exclude });
-            rules.Save(new Rule { IsActive = true, Order = 2, Description = "Documents", Expression = "http://sp/*", Action = ActionType.PreGenerate, PreviewDatabaseId = PreviewDatabase.ID });
         }
 
-        /// <summary>Puts the crawled document where the server picks up work and runs the server as the README does, to its end.</summary>
-        public void RunImport(Crawled document)
+        /// <summary>Runs the server as the README does, to its end.</summary>
+        public void RunImport()
         {
-            File.WriteAllText(Path.Combine(Source, document.FileName), document.Text);
             var info = new ProcessStartInfo("mono", "Import.exe") { WorkingDirectory = SqlServerStandIn.Repo + "087_Import/bin/Debug/net48", UseShellExecute = false };
             info.EnvironmentVariables["MONO_IOMAP"] = "all";
             using (var import = Process.Start(info))
@@ -126,6 +88,67 @@ namespace LongitudePrograms.Tests
             ServerSettings.Reset();
             Sql.Dispose();
             Directory.Delete(Install, true);
+        }
+    }
+
+    /// <summary>The monitoring service, started and stopped as the service control manager does.</summary>
+    internal class MonitoringService : SPSMonitoringService
+    {
+        public void Start() => OnStart(new string[0]);
+        public void Halt() => OnStop();
+    }
+
+    /// <summary>
+    /// An SSA-mode farm: the search service application's settings (its databases made by the SharePoint stand-in from its
+    /// crawled index), this machine as the farm's import server, and two import rules.
+    /// </summary>
+    public sealed class ImportServerFarm : ImportServerInstallation
+    {
+        public readonly Crawled Report = new Crawled("http://sp/docs/report.txt", "The quarterly budget was approved.");
+        public readonly Crawled Salary = new Crawled("http://sp/private/salary.txt", "Salaries of the board.");
+
+        public sealed class Crawled
+        {
+            public readonly string Url, Text, FileName;
+            public readonly Guid Id = Guid.NewGuid();
+
+            public Crawled(string url, string text)
+            {
+                Url = url;
+                Text = text;
+                FileName = "7-{" + Id + "}-" + url.Substring(url.LastIndexOf('/') + 1);
+            }
+        }
+
+        public ImportServerFarm()
+        {
+            // SharePoint's crawl of the two documents, in its search service application's databases.
+            var search = SearchServiceApplicationProxy.GetProxy(null);
+            search.Index.Clear();
+            foreach (var document in new[] { Report, Salary })
+                search.Index.Add(new Dictionary<string, object> { { "Path", document.Url }, { "LongitudeIdentifier", "{" + document.Id + "}" }, { "SessionIdentifier", 7 },
+                    { "Size", document.Text.Length }, { "LastModifiedTime", DateTime.UtcNow }, { "LngContentType", "text/plain" }, { "LngContentClass", "STS_ListItem_DocumentLibrary" } });
+            search.CreateSearchDatabases(Sql.ConnectionString("master"), "SearchAdmin", "SearchPropertyStore");
+
+            // The search service page (EditProfile) and the import servers page.
+            var farm = FarmManager.GetFarm(ServerSettings.Current.Database);
+            farm.LoadConfiguration(SearchServiceType.Ssa);
+            ((SsaConfigurationSection)farm.Sharepoint).SetSsaDbSettings(Sql.DataSource, "SearchAdmin", "SearchPropertyStore");
+            farm.Sharepoint.SharedFolder = new List<string> { Transfer };
+            farm.Sharepoint.LongitudeAdministratorsGroup = "Longitude Administrators";
+            farm.AddServer(new LocalImportServerCreator("http://127.0.0.1/").CreateLocalImportServer());
+
+            // The import rules page: private documents are excluded, the others previewed into the preview database.
+            var rules = new ImportRuleService(new ImportRulesRepository(Configuration));
+            rules.Save(new Rule { IsActive = true, Order = 1, Description = "Private", Expression = "http://sp/private/*", Action = ActionType.Exclude });
+            rules.Save(new Rule { IsActive = true, Order = 2, Description = "Documents", Expression = "http://sp/*", Action = ActionType.PreGenerate, PreviewDatabaseId = PreviewDatabase.ID });
+        }
+
+        /// <summary>Puts the crawled document where the server picks up work and runs the server.</summary>
+        public void RunImport(Crawled document)
+        {
+            File.WriteAllText(Path.Combine(Source, document.FileName), document.Text);
+            RunImport();
         }
     }
 
@@ -163,12 +186,6 @@ namespace LongitudePrograms.Tests
                 Assert.Equal((int)ProcessedFileStatus.FilterRuleFailed, row["FailureType"]);
                 Assert.Equal("Document 'http://sp/private/salary.txt' was excluded by rule 'Private'", row["Error"]);
             }
-        }
-
-        private class MonitoringService : SPSMonitoringService
-        {
-            public void Start() => OnStart(new string[0]);
-            public void Halt() => OnStop();
         }
 
         [Fact]
