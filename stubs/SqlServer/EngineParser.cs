@@ -83,25 +83,15 @@ namespace SqlServerStandIn
                     continue;
                 }
                 if (c == '\'') { list.Add(ReadString(sql, ref i, start)); continue; }
-                if (c == '[')
+                if (c == '[' || c == '"')
                 {
+                    // [name] or "name"; a doubled closing character stands for itself.
+                    char close = c == '[' ? ']' : '"';
                     var sb = new StringBuilder();
                     i++;
                     while (i < n)
                     {
-                        if (sql[i] == ']') { if (i + 1 < n && sql[i + 1] == ']') { sb.Append(']'); i += 2; continue; } i++; break; }
-                        sb.Append(sql[i++]);
-                    }
-                    list.Add(new Tok(TokKind.Quoted, sql.Substring(start, i - start), sb.ToString(), start));
-                    continue;
-                }
-                if (c == '"')
-                {
-                    var sb = new StringBuilder();
-                    i++;
-                    while (i < n)
-                    {
-                        if (sql[i] == '"') { if (i + 1 < n && sql[i + 1] == '"') { sb.Append('"'); i += 2; continue; } i++; break; }
+                        if (sql[i] == close) { if (i + 1 < n && sql[i + 1] == close) { sb.Append(close); i += 2; continue; } i++; break; }
                         sb.Append(sql[i++]);
                     }
                     list.Add(new Tok(TokKind.Quoted, sql.Substring(start, i - start), sb.ToString(), start));
