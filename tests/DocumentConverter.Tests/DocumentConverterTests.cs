@@ -5,6 +5,8 @@ using System.Text;
 using ICSharpCode.SharpZipLib.Zip;
 using System.Collections.Generic;
 using RallaRen.DocumentConversion;
+using RallaRen.DocumentConversion.HtmlOutput;
+using RallaRen.DocumentConversion.HtmlOutput.Objects.SVG;
 using RallaRen.DocumentConversion.Output.Highlighting;
 using RallaRen.Thumbnails.WPFRenderer;
 using RallaRen.DocumentConversion.PostProcessing;
@@ -64,6 +66,29 @@ public class DocumentConverterTests
         var terms = new List<WordEntry> { new WordEntry("plain", new List<WordOccurrence> { new WordOccurrence(start, 5) }, new[] { "Hit" }) };
         string html = new HtmlHighlighter().TagTerms(doc.Pages[0], terms, "<html><body><p>Hello plain text</p><p>Second line</p></body></html>");
         Assert.Equal("<html><body><p>Hello <span class=\"Hit\">plain</span> text</p><p>Second line</p></body></html>", html);
+    }
+
+    [Fact]
+    public void HtmlOutputWritesTheEmbeddedPageResourcesIntoThePagesFolder()
+    {
+        string path = Path.Combine(InputFolder(), "in", "a.txt");
+        var doc = ConversionEngine.ConvertDocument(new MemoryStream(File.ReadAllBytes(path)), RequestParameters.FromPath(path)).Document;
+        string htmlDir = Path.Combine(Path.GetDirectoryName(path), "a.txt_html");
+        HtmlConverter.GenerateHtmlPreview(doc, htmlDir, null);
+        string resources = Path.Combine(htmlDir, "pages", "resources");
+        Assert.Contains("function loadPages(", File.ReadAllText(Path.Combine(resources, "PageJs.js")));
+        Assert.Contains("jQuery", File.ReadAllText(Path.Combine(resources, "jquery.min.js")));
+        Assert.Contains("kendoChart", File.ReadAllText(Path.Combine(resources, "kendo.all.min.js")));
+        foreach (string css in new[] { "kendo.common.min.css", "kendo.dataviz.default.min.css", "kendo.dataviz.min.css", "kendo.default.min.css" })
+            Assert.True(File.Exists(Path.Combine(resources, css)), css);
+        Assert.Contains("src=\"./resources/kendo.all.min.js\"", File.ReadAllText(Path.Combine(htmlDir, "pages", "page1.html")));
+    }
+
+    [Fact]
+    public void PatternLibraryFallsBackToTheShippedDefaultPattern()
+    {
+        var pattern = new PptxPredefinedPatternLibrary().PatternByName("dkDnDiag");
+        Assert.Contains(pattern.Defs.Pattern.Attributes, a => a.Name == "id" && a.Value == "default");
     }
 
     [Fact]
