@@ -8,5 +8,5 @@
 <asp:TextBox ID="tbQuery" runat="server" />
 <asp:Button ID="btnSearch" runat="server" Text="Search" OnClick="btnSearch_Click" />
 <asp:Button ID="btnCancel" runat="server" Text="Cancel" />
-<uc:ReviewControl ID="ctrlReviews" runat="server" />
+<uc:ReviewControl ID="ctrlReviews" runat="server" OnButtonDeleteClick="DeleteButton_Click" OnPagerLinkClick="pagerLink_Click" />
 </asp:Content>

@@ -1,7 +1,7 @@
 // Stand-in for SQL Server (stubs/SqlServer): the TDS 7.4 server side. A TCP listener on 127.0.0.1 with a thread
-// per connection: PRELOGIN (no encryption, MARS off), LOGIN7 (SQL login, or integrated security through
-// SspiAuthenticator), then SQL batches, RPC calls, transaction-manager requests and Attention, each handed on
-// to the engine and its answer sent back as tokens.
+// per connection: PRELOGIN (no encryption, MARS off), LOGIN7 (SQL login checked against its password, or
+// integrated security through SspiAuthenticator), then SQL batches, RPC calls, transaction-manager requests
+// and Attention, each handed on to the engine and its answer sent back as tokens.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -16,14 +16,17 @@ namespace SqlServerStandIn
     {
         private readonly ISqlEngine engine;
         private readonly TcpListener listener;
+        private readonly IDictionary<string, string> sqlLogins;
         private int nextSpid = 51;
 
         /// <summary>The version that PRELOGIN and LOGINACK report (the engine's @@VERSION).</summary>
         public static Version ServerVersion = new Version(13, 0, 5026, 0);
 
-        public TdsServer(ISqlEngine engine, IPAddress address, int port)
+        /// <param name="sqlLogins">The SQL logins and their passwords.</param>
+        public TdsServer(ISqlEngine engine, IPAddress address, int port, IDictionary<string, string> sqlLogins)
         {
             this.engine = engine;
+            this.sqlLogins = sqlLogins;
             listener = new TcpListener(address, port);
         }
 
@@ -49,7 +52,7 @@ namespace SqlServerStandIn
                 catch (SocketException) { return; }
                 catch (ObjectDisposedException) { return; }
                 socket.NoDelay = true;
-                var connection = new TdsConnection(engine, socket, Interlocked.Increment(ref nextSpid));
+                var connection = new TdsConnection(engine, socket, Interlocked.Increment(ref nextSpid), sqlLogins);
                 new Thread(connection.Run) { IsBackground = true, Name = "TDS connection" }.Start();
             }
         }
@@ -72,6 +75,7 @@ namespace SqlServerStandIn
         private static long nextTransaction;
 
         private readonly ISqlEngine engine;
+        private readonly IDictionary<string, string> sqlLogins;
         private readonly Socket socket;
         private readonly TdsStream stream;
         private Session session;
@@ -79,9 +83,10 @@ namespace SqlServerStandIn
         private string loginDatabase;
         private byte[] transaction = new byte[8];
 
-        public TdsConnection(ISqlEngine engine, Socket socket, int spid)
+        public TdsConnection(ISqlEngine engine, Socket socket, int spid, IDictionary<string, string> sqlLogins)
         {
             this.engine = engine;
+            this.sqlLogins = sqlLogins;
             this.socket = socket;
             stream = new TdsStream(socket) { Spid = spid };
         }
@@ -173,7 +178,7 @@ namespace SqlServerStandIn
             int packetSize = reader.ReadInt32();
             byte optionFlags2 = data[25];
             string user = LoginString(data, 40);
-            string password = DecodePassword(data, 44); // not checked: ISqlEngine.Open takes no password
+            string password = DecodePassword(data, 44);
             string database = LoginString(data, 68);
             login = user;
 
@@ -187,9 +192,11 @@ namespace SqlServerStandIn
                 login = Authenticate(token);
                 if (login == null) return false;
             }
-            else if (string.IsNullOrEmpty(user))
+            else
             {
-                return RefuseLogin(new SqlError(18456, "Login failed for user ''.", 14));
+                string expected;
+                if (!sqlLogins.TryGetValue(user, out expected) || expected != password)
+                    return RefuseLogin(new SqlError(18456, "Login failed for user '" + user + "'.", 14));
             }
 
             loginDatabase = string.IsNullOrEmpty(database) ? "master" : database;

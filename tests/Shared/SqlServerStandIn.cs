@@ -15,6 +15,8 @@ namespace Tests.Shared
     public sealed class SqlServerStandIn : IDisposable
     {
         public const string Login = @"STANDIN\tester";
+        /// <summary>A SQL login of the server (in its dbcreator role), for connection strings with a user and password.</summary>
+        public const string SqlLogin = "webadmin", SqlPassword = "Secret-1";
         public readonly int Port;
         public readonly string DataDirectory = Path.Combine(Path.GetTempPath(), "sql-" + Guid.NewGuid().ToString("N"));
         private readonly Process m_Process;
@@ -35,7 +37,7 @@ namespace Tests.Shared
             listener.Start();
             Port = ((IPEndPoint)listener.LocalEndpoint).Port;
             listener.Stop();
-            var info = new ProcessStartInfo("mono", $"\"{Repo}stubs/SqlServer/bin/Debug/net48/SqlServer.exe\" --port {Port} --data \"{DataDirectory}\" --admin \"{Login}\"")
+            var info = new ProcessStartInfo("mono", $"\"{Repo}stubs/SqlServer/bin/Debug/net48/SqlServer.exe\" --port {Port} --data \"{DataDirectory}\" --admin \"{Login}\" --login \"{SqlLogin}:{SqlPassword}\" --admin {SqlLogin}")
             { UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true };
             m_Process = Process.Start(info);
             m_Process.OutputDataReceived += (s, e) => { };

@@ -16,7 +16,7 @@ namespace WebAdmin.Tests
     /// and install folder made here: a server not yet connected to a farm (no configuration database),
     /// with the SQL Server stand-in on 127.0.0.1 for the databases the pages create.
     /// </summary>
-    public class SiteTests : IDisposable, IClassFixture<SqlServerStandIn>
+    public partial class SiteTests : IDisposable, IClassFixture<SqlServerStandIn>
     {
         private const string Field = "ctl00$MainPanePlaceHolder$";
         private static readonly string Repo = FindRepo();

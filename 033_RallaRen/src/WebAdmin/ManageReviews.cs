@@ -81,7 +81,7 @@ namespace WebAdmin
                 {
                     int totalRecords;
                     // Search errors are only logged, so the user sees no result and no message.
-                    List<DocumentReview> result = m_ReviewRepository.SearchReviews(tbQuery.Text, tbDocumentUrl.Text, 1, PageSize, out totalRecords);
+                    List<DocumentReview> result = m_ReviewRepository.SearchReviews(tbQuery.Text, tbDocumentUrl.Text, 0, PageSize, out totalRecords);
                     // For example, 23 records with a page size of 10 give 3 pages.
                     ctrlReviews.PagesCount = (int)Math.Ceiling(totalRecords / (double)PageSize);
                     BindControl(result);
@@ -117,7 +117,7 @@ namespace WebAdmin
             {
                 int totalRecords;
                 // The link text is the page number counted from 1. Page 3 starts at offset 20,
-                // while LoadData passes 1 for the first page.
+                // as LoadData starts the first page at 0.
                 var result = m_ReviewRepository.SearchReviews(
                     tbQuery.Text, tbDocumentUrl.Text,
                     (int.Parse(linkControl.Text) - 1) * PageSize, PageSize, out totalRecords);

@@ -150,11 +150,12 @@ namespace WebAdmin
 
         /// <summary>
         /// Handles a successful upgrade only once, because the flag is removed from session before
-        /// the rejoin starts. The farm is then rejoined using the same mode the upgrade used.
+        /// the rejoin starts. The flag counts only when this page started the last task (another
+        /// page's task sets it too). The farm is then rejoined using the same mode the upgrade used.
         /// </summary>
         private void DisplayTaskStatus()
         {
-            if (Session["TaskSuccess"] != null && (bool)Session["TaskSuccess"])
+            if (Session["TaskSuccess"] != null && (bool)Session["TaskSuccess"] && LongRunningTask.Instance.OriginatorUrl == Request.RawUrl)
             {
                 message.Text = "Upgrade successfully completed.";
                 message.Visible = true;

@@ -120,17 +120,16 @@ namespace RallaRen.Library.DAL.Repositories.Configuration
                 throw new ApplicationException("ServerBaseFilePath is not initialized");
             }
 
-            // The wildcard matches "Major.Minor.*" folders. Only names with exactly three
-            // dot-parts and a post-minor above the current one are kept. The Split applies to the
-            // full path, so a dot anywhere else in the path breaks the count. These steps run
-            // before any minor or major step.
+            // The wildcard matches "Major.Minor.*" folders (the "Major.Minor" folder too). Only
+            // folder names with exactly three dot-parts and a post-minor above the current one are
+            // kept. These steps run before any minor or major step.
             var postMinorVersions =
                 Directory.GetDirectories(ServerBaseFilePath,
                                          GetVersionDirectoryName(
                                              new LongitudeDatabaseVersion { Major = currentVersion.Major, Minor = currentVersion.Minor }) + ".*")
-                    .Where(i => (i.Split('.').Length == 3 && int.Parse(i.Split('.')[2]) > currentVersion.PostMinor));
+                    .Where(i => (Path.GetFileName(i).Split('.').Length == 3 && int.Parse(Path.GetFileName(i).Split('.')[2]) > currentVersion.PostMinor));
 
-            result.AddRange(postMinorVersions.OrderBy(i => int.Parse(i.Split('.')[2])).ToList());
+            result.AddRange(postMinorVersions.OrderBy(i => int.Parse(Path.GetFileName(i).Split('.')[2])).ToList());
 
             // This walks forward one minor at a time and recurses. If the next minor is missing,
             // it tries Major+1.0. The first gap in the chain stops the upgrade path. For example,
