@@ -21,14 +21,24 @@ public class Global : HttpApplication
         routes.IgnoreRoute("{resource}.axd/{*pathInfo}");
         routes.IgnoreRoute("{resource}.aspx/{*pathInfo}");
         routes.IgnoreRoute("favicon.ico");
-        routes.MapPageRoute("DefaultUrl", "", "~/Default.aspx");
-
         routes.MapRoute("Default", "{controller}/{action}", new { controller = "Home" });
+        // After the MVC route, so that MVC's links are not generated as "/?action=...".
+        routes.MapPageRoute("DefaultUrl", "", "~/Default.aspx");
     }
 
     void Application_Start(object sender, EventArgs e)
     {
         RegisterRoutes(RouteTable.Routes);
+        // Logging.config's %property{LogPath}: the server's log folder, where the access logs read WebAdminLogs-yyMMdd.log;
+        // while the server settings can't be read (their pages say so), the Log folder beside the site, as installed in <Install>/WebAdmin.
+        try
+        {
+            GlobalContext.Properties["LogPath"] = RallaRen.Longitude.Administration.ServerSettings.Current.LogDirectory;
+        }
+        catch (Exception)
+        {
+            GlobalContext.Properties["LogPath"] = HttpRuntime.AppDomainAppPath + "../Log";
+        }
         XmlConfigurator.ConfigureAndWatch(new System.IO.FileInfo(HttpRuntime.AppDomainAppPath + "Logging.config"));
         var logger = LogManager.GetLogger(typeof(Global));
         System.Web.Mvc.ValueProviderFactories.Factories.Add(new RallaRen.Longitude.WebAdmin.Mvc.Infrastructure.JsonValueProviderFactory());

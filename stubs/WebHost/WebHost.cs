@@ -152,7 +152,8 @@ namespace WebHost
 
         public override string MapPath(string virtualPath)
         {
-            string rel = (virtualPath ?? "/").TrimStart('/');
+            // IIS takes '\' as '/' (Server.MapPath("~\\Resource\\file")).
+            string rel = (virtualPath ?? "/").Replace('\\', '/').TrimStart('/');
             string app = HttpRuntime.AppDomainAppVirtualPath.TrimStart('/');
             if (app.Length > 0 && rel.StartsWith(app)) rel = rel.Substring(app.Length).TrimStart('/');
             return Path.Combine(HttpRuntime.AppDomainAppPath, rel);

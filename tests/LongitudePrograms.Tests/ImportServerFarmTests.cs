@@ -15,6 +15,7 @@ using RallaRen.Library.Entities;
 using RallaRen.Library.Entities.Enums;
 using Rule = RallaRen.Library.Entities.Rule;
 using RallaRen.Longitude.Administration;
+using RallaRen.Longitude.LogParsing;
 using RallaRen.Longitude.MonitoringService;
 using RallaRen.LongitudePreviewServices.PreviewService;
 using RallaRen.SmartPreviews.DAL.Repositories.SqlServer;
@@ -106,6 +107,7 @@ namespace LongitudePrograms.Tests
     {
         public readonly Crawled Report = new Crawled("http://sp/docs/report.txt", "The quarterly budget was approved.");
         public readonly Crawled Salary = new Crawled("http://sp/private/salary.txt", "Salaries of the board.");
+        public readonly Crawled Broken = new Crawled("http://sp/docs/broken.docx", "Not a Word document.");
 
         public sealed class Crawled
         {
@@ -122,10 +124,10 @@ namespace LongitudePrograms.Tests
 
         public ImportServerFarm()
         {
-            // SharePoint's crawl of the two documents, in its search service application's databases.
+            // SharePoint's crawl of the documents, in its search service application's databases.
             var search = SearchServiceApplicationProxy.GetProxy(null);
             search.Index.Clear();
-            foreach (var document in new[] { Report, Salary })
+            foreach (var document in new[] { Report, Salary, Broken })
                 search.Index.Add(new Dictionary<string, object> { { "Path", document.Url }, { "LongitudeIdentifier", "{" + document.Id + "}" }, { "SessionIdentifier", 7 },
                     { "Size", document.Text.Length }, { "LastModifiedTime", DateTime.UtcNow }, { "LngContentType", "text/plain" }, { "LngContentClass", "STS_ListItem_DocumentLibrary" } });
             search.CreateSearchDatabases(Sql.ConnectionString("master"), "SearchAdmin", "SearchPropertyStore");
@@ -186,6 +188,28 @@ namespace LongitudePrograms.Tests
                 Assert.Equal((int)ProcessedFileStatus.FilterRuleFailed, row["FailureType"]);
                 Assert.Equal("Document 'http://sp/private/salary.txt' was excluded by rule 'Private'", row["Error"]);
             }
+        }
+
+        private class LogSummaries : ILogSummaryCache
+        {
+            public void AddLogSummary(string filePath, LogSummary logSummary) { }
+            public LogSummary GetLogSummary(string filePath) => null;
+        }
+
+        [Fact]
+        public void DocumentThatFailsConversionIsKeptByItsFailureTypeAndCountedInTheImportLog()
+        {
+            m_Farm.RunImport(m_Farm.Broken);
+
+            // The failures manager's folder (FailedFilesFolder, ..\Failed from the program's folder), by FailureTypes.xml's type.
+            var stored = Directory.GetFiles(SqlServerStandIn.Repo + "087_Import/bin/Debug/Failed/OtherError", "*" + m_Farm.Broken.Id.ToString().ToUpper() + "*");
+            stored.ToList().ForEach(File.Delete);
+            Assert.Contains(stored, f => f.EndsWith(".docx"));
+            // The day's Conversion log in the server's log folder, as the web administration's access logs read it.
+            var logs = new ImportLogFileProvider(ServerSettings.Current);
+            Assert.Contains(DateTime.Today, logs.GetLatestLogDates(5));
+            Assert.Equal(1, LogSummaryCalculator.GetLogSummary(DateTime.Today, logs, new LogSummaries()).FailedDocsCount);
+            Assert.DoesNotContain("Failure types file", File.ReadAllText(logs.GetLogFilePath(DateTime.Today)));
         }
 
         [Fact]

@@ -603,6 +603,8 @@ namespace RallaRen.Longitude.Import
                 case ProcessedFileStatus.Imported:
                 // ImportedWithIssues is logged as a success.
                 case ProcessedFileStatus.ImportedWithIssues:
+                // Success and the failures below are what the preview generator (091) and the process manager report.
+                case ProcessedFileStatus.Success:
                     LogHelper.WriteInfo(string.Format("{0} imported", documentUrl), m_TraceLevel);
                     break;
                 case ProcessedFileStatus.FileTooLarge:
@@ -616,6 +618,15 @@ namespace RallaRen.Longitude.Import
                 case ProcessedFileStatus.ContentMissing:
                 // Resumed is logged as a failure as well.
                 case ProcessedFileStatus.Resumed:
+                case ProcessedFileStatus.ConverterFailure:
+                case ProcessedFileStatus.CorruptedData:
+                case ProcessedFileStatus.UnsupportedFormata:
+                case ProcessedFileStatus.UnexpectedError:
+                case ProcessedFileStatus.InitilizationError:
+                case ProcessedFileStatus.DatabaseError:
+                case ProcessedFileStatus.ProcessTimedOut:
+                case ProcessedFileStatus.MemoryLimitExceeded:
+                case ProcessedFileStatus.ProcessFreed:
                     LogHelper.WriteInfo(string.Format("{0} failed", documentUrl), args.ErrorMessage, m_TraceLevel);
                     break;
 

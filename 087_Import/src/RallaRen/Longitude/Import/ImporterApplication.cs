@@ -112,6 +112,9 @@ namespace RallaRen.Longitude.Import
                     return (int)AppErrorCode.AlreadyRunning;
                 }
 
+                // The import log (App.config's %property{LogPath}) goes to the server's log folder; set before anything is logged.
+                log4net.GlobalContext.Properties["LogPath"] = ServerSettings.Current.LogDirectory;
+
                 // Generator and OCR processes left over from an earlier run are stopped before
                 // this importer starts its own.
                 var terminator = new ProcessTerminator(processesNames: new[] { "PreviewGeneratorV5"
