@@ -43,8 +43,8 @@ namespace RallaRen.LongitudePreviewServices.LongitudeFileSystemFetcher
 
                 throw ex;
             }
-            var pathName = requestItem.DocumentUri.ToLowerInvariant();
-            pathName = pathName.Replace("file:", string.Empty);
+            // The path keeps its case (case-sensitive file systems); the scheme checked above is dropped.
+            var pathName = requestItem.DocumentUri.Substring("file:".Length);
             if (pathName.Contains(":"))
             {
                 pathName = pathName.Replace("///", string.Empty);

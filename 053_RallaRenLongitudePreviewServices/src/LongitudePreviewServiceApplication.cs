@@ -554,10 +554,10 @@ namespace RallaRen.LongitudePreviewServices.LongitudeService
 			// The trailing separator keeps a sibling folder that only shares the root's name
 			// prefix from passing the StartsWith check.
 			string rootPath = Path.GetFullPath(SPUtility.GetGenericSetupPath(string.Empty)).TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar;
-			// The leading backslash is removed so the template is combined under the setup path.
-			// Forward slashes become backslashes. GetFullPath resolves ".." segments before the
-			// root check.
-			string templatePath = Path.GetFullPath(GetWebSiteInstallPath(templateUri.TrimStart('\\').Replace("/", @"\")));
+			// Forward slashes become backslashes, then the leading backslash is removed so the
+			// template is combined under the setup path. GetFullPath resolves ".." segments before
+			// the root check.
+			string templatePath = Path.GetFullPath(GetWebSiteInstallPath(templateUri.Replace("/", @"\").TrimStart('\\')));
 			if (!templatePath.StartsWith(rootPath, StringComparison.OrdinalIgnoreCase))
 			{
 				throw new ArgumentException("Template path is outside the setup folder.", "templateUri");

@@ -62,7 +62,8 @@ namespace RallaRen.LongitudePreviewServices.LongitudeFetcherInterface
         }
     }
 
-    public class NameValuePair<TName, TValue>
+    /// <summary>A name and its value; a value type, so FirstOrDefault over none gives one with null name and value.</summary>
+    public struct NameValuePair<TName, TValue>
     {
         public NameValuePair()
         {

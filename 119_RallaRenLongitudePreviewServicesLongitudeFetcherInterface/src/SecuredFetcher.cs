@@ -33,7 +33,7 @@ namespace RallaRen.LongitudePreviewServices.LongitudeFetcherInterface
         private string GetParameter(string key)
         {
             var parameter = Parameters.FirstOrDefault(p => p.Key.Equals(key, StringComparison.InvariantCultureIgnoreCase));
-            return parameter == null ? null : Convert.ToString(parameter.Value);
+            return parameter.Value == null ? null : Convert.ToString(parameter.Value);
         }
 
         /// <summary>

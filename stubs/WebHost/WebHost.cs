@@ -180,6 +180,8 @@ namespace WebHost
             {
                 case "HTTPS": return "off";
                 case "SERVER_SOFTWARE": return "WebHost";
+                // The host sends each response whole, with its length: ASP.NET then chunks no flushed response itself.
+                case "GATEWAY_INTERFACE": return "CGI/1.1";
                 case "AUTH_TYPE": case "LOGON_USER": case "REMOTE_USER": return string.Empty;
                 default: return null;
             }

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Net;
@@ -6,12 +7,17 @@ using System.Net.Sockets;
 using System.ServiceModel;
 using System.ServiceModel.Web;
 using System.Web.Script.Serialization;
+using DocumentFormat.OpenXml.Packaging;
+using DocumentFormat.OpenXml.Spreadsheet;
 using Microsoft.SharePoint;
 using Microsoft.SharePoint.Administration;
 using RallaRen.DocumentPreview.WebServices.DTO;
 using RallaRen.DocumentViewer.Service;
 using RallaRen.LongitudePreviewServices.Common;
 using RallaRen.LongitudePreviewServices.Common.Contracts;
+using RallaRen.LongitudePreviewServices.Logger.ServiceLocation;
+using RallaRen.LongitudePreviewServices.LongitudeFetcherInterface;
+using RallaRen.LongitudePreviewServices.LongitudeFileSystemFetcher;
 using RallaRen.LongitudePreviewServices.LongitudeService;
 using RallaRen.LongitudePreviewServices.LongitudeServiceClient;
 using RallaRen.PreviewConsumption.Common;
@@ -179,6 +185,41 @@ namespace PreviewServices.Tests
                 viewer.Close();
                 workspace.Close();
             }
+        }
+
+        [Fact]
+        public void WorkspaceExportsItsObjectsIntoTheExcelTemplate()
+        {
+            var domain = SiteDomain("DocumentViewer.web.config", out var serviceApplication);
+            try
+            {
+                // the template is read through the farm's fetcher for file:// addresses, as the Smart Previews feature registers it
+                serviceApplication.DoCallBack(() => SharePointServiceLocator.GetCurrent().GetInstance<ILongitudeServiceLocatorConfig>().RegisterTypeMapping<Fetcher, FileSystemFetcher>("file://*"));
+                domain.DoCallBack(ExportWorkspaceToExcel);
+                string uri = (string)domain.GetData("uri");
+                using (var workbook = SpreadsheetDocument.Open(new MemoryStream((byte[])domain.GetData("xlsx")), false))
+                {
+                    var rows = workbook.WorkbookPart.WorksheetParts.Last().Worksheet.GetFirstChild<SheetData>().Elements<Row>().Select(r => r.InnerText).ToList();
+                    Assert.StartsWith("Document URIFile NamePage Number", rows[2]);
+                    Assert.StartsWith(uri + "Budget1", rows[3]);
+                    Assert.StartsWith(uri + "BudgetFull Document", rows[4]);
+                }
+            }
+            finally
+            {
+                serviceApplication.DoCallBack(() => s_ServiceApplicationHost.Close());
+            }
+        }
+
+        /// <summary>A page and the whole document in the workspace, exported as the workspace service exports them, with the web part's template.</summary>
+        private static void ExportWorkspaceToExcel()
+        {
+            string uri = (string)AppDomain.CurrentDomain.GetData("uri");
+            var workspace = new WorkspaceService();
+            workspace.AddWorkspaceObject("", "Page", new WorkspacePageValue(uri, "1", "Budget", "1", null, null, null).GetSerializedValue());
+            workspace.AddWorkspaceObject("", "Page", new WorkspacePageValue(uri, "1", "Budget", "-1", null, null, null).GetSerializedValue());
+            var items = PreviewConsumptionManager.GetWorkspaceObjects("").Select(o => new ExcelExportableWorkspaceObject(int.Parse(o.order), new Dictionary<string, string>())).ToArray();
+            AppDomain.CurrentDomain.SetData("xlsx", PreviewConsumptionManager.ExportToExcel("/WebServices/ZaltatecCache/Resources/ExportTemplate.xlsx", items));
         }
 
         private static string FreeAddress()

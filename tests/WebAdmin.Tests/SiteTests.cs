@@ -1,6 +1,7 @@
 using System;
 using System.Diagnostics;
 using System.IO;
+using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Text;
@@ -18,8 +19,11 @@ namespace WebAdmin.Tests
     /// </summary>
     public class SiteTests : IDisposable, IClassFixture<SqlServerStandIn>
     {
-        private const string Field = "ctl00$MainPanePlaceHolder$";
+        /// <summary>The names of a page's content fields start so (the web administration's master page).</summary>
+        private string m_Field = "ctl00$MainPanePlaceHolder$";
         private static readonly string Repo = FindRepo();
+        /// <summary>053's Central Administration and _layouts pages with SharePoint's own, as its build lays them out.</summary>
+        private static readonly string CentralAdministration = Repo + "053_RallaRenLongitudePreviewServices/bin/Debug/net48/CentralAdministration";
         private readonly string m_Dir = Path.Combine(Path.GetTempPath(), "webadmin-" + Guid.NewGuid().ToString("N"));
         private readonly StringBuilder m_Output = new StringBuilder();
         private readonly CookieContainer m_Cookies = new CookieContainer();
@@ -90,7 +94,7 @@ namespace WebAdmin.Tests
             Assert.Contains("Server Name required", Post("ConfigurationDatabase.aspx", "txtServerNameId=", "txtConfigurationDBId=A",
                 "txtCachePreviewDBId=B", "txtUserProfileDBId=C", "createDatabases=Create").Item3);
             // advanced mode takes connection strings, and asks the server whether the databases exist
-            Post("ConfigurationDatabase.aspx", "__EVENTTARGET=" + Field + "btnAdvancedSettings");
+            Post("ConfigurationDatabase.aspx", "__EVENTTARGET=" + m_Field + "btnAdvancedSettings");
             string page = Post(null, "txtConnConfigurationDBId=" + m_Sql.ConnectionString("master"),
                 "txtConnCachePreviewDBId=" + m_Sql.ConnectionString("P"), "txtConnUserProfileDBId=" + m_Sql.ConnectionString("U"), "createDatabases=Create").Item3;
             Assert.Contains("Configuration database with specified name already exists", page);
@@ -142,6 +146,47 @@ namespace WebAdmin.Tests
             Thread.Sleep(500);
             lock (m_Output)
                 Assert.Contains("No results returned from key Concept Table", m_Output.ToString());
+        }
+
+        [Fact]
+        public void CentralAdministrationCreatesTheSmartPreviewsServiceApplicationAndManagesItsSettings()
+        {
+            Start(Path.Combine(Repo, "033_RallaRen"));
+            CreateDatabases("Previews");
+            Start(CentralAdministration);
+            const string create = "_admin/ZaltatecCache/CreateServiceApplication.aspx";
+            // the preview generation service must answer at its address: a page of this site does
+            string generator = "http://127.0.0.1:" + m_Port + "/_layouts/AdaptivPreview/TestPage.aspx";
+            m_Field = "ctl00$PlaceHolderDialogBodySection$";
+            string[] settings = { "__EVENTTARGET=ctl00$OkButton", "ApplicationPoolSection$Name=SmartPreviewsPool", "PreviewGenerationUrlTextBox=" + generator,
+                "DatabaseServerTextBox=" + m_Sql.DataSource, "DatabaseNameTextBox=PreviewsConfig" };
+
+            Assert.Contains("<li>Missing service application name value</li>", Post(create, settings).Item3);
+            Assert.Contains("commitPopup", Post(create, settings.Concat(new[] { "ServiceApplicationNameTextBox=Smart Previews" }).ToArray()).Item3);
+            string manage = WebUtility.HtmlDecode(Regex.Match(Get("_admin/ServiceApplications.aspx").Item3, "href=\"/([^\"]*ManageServiceApplication[^\"]*)\"").Groups[1].Value);
+            Assert.Contains("value=\"PreviewsConfig\"", Get(manage).Item3);
+            m_Field = "";
+            Assert.Equal("/_admin/ServiceApplications.aspx", Post(manage, "PreviewGenerationUrlTextBox=" + generator + "?saved", "OkButton=OK").Item2);
+            Assert.Contains("value=\"" + generator + "?saved\"", Get(manage).Item3);
+        }
+
+        [Fact]
+        public void FetchersPageListsDeletesAndAddsTheRegisteredFetchers()
+        {
+            Start(CentralAdministration);
+            m_Field = "";
+            const string fetchers = "_layouts/LongitudeService/Fetchers.aspx", add = "_layouts/LongitudeService/AddNewFetcher.aspx";
+            string[] fileFetcher = { "TxtClass=RallaRen.LongitudePreviewServices.LongitudeFileSystemFetcher.FileSystemFetcher",
+                "TxtAssembly=RallaRen.LongitudePreviewServices.LongitudeFileSystemFetcher", "BtnAdd=Save" };
+
+            // the fetchers that the Smart Previews feature registers in the farm
+            string list = Get(fetchers).Item3;
+            Assert.Contains("<td>http://*</td>", list);
+            string delete = Regex.Match(list, "__doPostBack\\(&#39;([^&]*)&#39;,&#39;&#39;\\)\">Delete</a>\\s*</td><td>[^<]*</td><td>[^<]*</td><td>file://\\*</td>").Groups[1].Value;
+            Assert.DoesNotContain("<td>file://*</td>", Post(fetchers, "__EVENTTARGET=" + delete).Item3);
+            Assert.Contains("Enter the URL template.", Post(add, fileFetcher).Item3);
+            Assert.Equal("/" + fetchers, Post(add, fileFetcher.Concat(new[] { "TxtScheme=file://*" }).ToArray()).Item2);
+            Assert.Contains("<td>file://*</td>", Get(fetchers).Item3);
         }
 
         /// <summary>Creates the farm's databases on the stand-in from the configuration database page, as a user does.</summary>
@@ -208,7 +253,7 @@ namespace WebAdmin.Tests
             foreach (string field in fields)
             {
                 int equals = field.IndexOf('=');
-                values[(field.StartsWith("__") ? "" : Field) + field.Substring(0, equals)] = field.Substring(equals + 1);
+                values[(field.StartsWith("__") ? "" : m_Field) + field.Substring(0, equals)] = field.Substring(equals + 1);
             }
             var form = new StringBuilder();
             foreach (var value in values)

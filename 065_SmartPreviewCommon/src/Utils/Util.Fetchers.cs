@@ -33,7 +33,7 @@ namespace SmartPreview.Common.Utils
         /// </summary>
         public static string GetSpecificParameter(List<NameValuePair<string, object>> parameters, string key)
         {
-            return parameters.FirstOrDefault(p => string.Equals(p.Key, key, StringComparison.OrdinalIgnoreCase))?.Value?.ToString();
+            return parameters.FirstOrDefault(p => string.Equals(p.Key, key, StringComparison.OrdinalIgnoreCase)).Value?.ToString();
         }
 
         /// <summary>

@@ -57,8 +57,8 @@ namespace RallaRen.Longitude.Common.FileDownload
             if (proxy != null)
                 return proxy.Download(uri);
 
-            var fetcher = m_FetcherManager.GetFetcherForUri(uri.OriginalString);
-            var response = fetcher.GetSearchItemData(new FetcherRequestItemData { DocumentUri = uri.OriginalString, SearchUri = uri.OriginalString });
+            var fetcher = m_FetcherManager.GetFetcherForUri(uri.AbsoluteUri);
+            var response = fetcher.GetSearchItemData(new FetcherRequestItemData { DocumentUri = uri.AbsoluteUri, SearchUri = uri.AbsoluteUri });
             return new FileDescriptor { FileName = response.MetaData.FileName, Stream = response.FileByteStream };
         }
 

@@ -40,16 +40,42 @@ namespace Microsoft.SharePoint.WebControls
 
     public class FormDigest : Control { }
 
-    /// <summary>The master page of the dialogs: its OK button.</summary>
+    /// <summary>The master page of the dialogs (_layouts/dialog.master): its OK button, which posts back through __doPostBack.</summary>
     public class DialogMaster : MasterPage
     {
-        public Button OkButton { get; } = new Button { ID = "OkButton" };
+        /// <summary>Set from dialog.master's markup.</summary>
+        public Button OkButton;
     }
 
-    /// <summary>Picks an existing application pool by name or creates a new one.</summary>
+    /// <summary>A section of a form: its controls, in an element that carries the section's client id.</summary>
+    [ParseChildren(false)]
+    public class InputFormSection : UserControl
+    {
+        protected override void Render(HtmlTextWriter writer)
+        {
+            writer.AddAttribute(HtmlTextWriterAttribute.Id, ClientID);
+            writer.RenderBeginTag(HtmlTextWriterTag.Div);
+            base.Render(writer);
+            writer.RenderEndTag();
+        }
+    }
+
+    /// <summary>Creates a new application pool with the name typed in its box, or holds the one selected.</summary>
     public class IisWebServiceApplicationPoolSection : UserControl
     {
-        public string NewApplicationPoolName { get; set; }
+        private readonly TextBox m_Name = new TextBox { ID = "Name" };
+
+        protected override void OnInit(EventArgs e)
+        {
+            base.OnInit(e);
+            Controls.Add(m_Name);
+        }
+
+        public string NewApplicationPoolName
+        {
+            get => m_Name.Text;
+            set => m_Name.Text = value;
+        }
 
         public SPIisWebServiceApplicationPool SelectedApplicationPool { get; private set; }
 
