@@ -71,7 +71,7 @@ namespace WebAdmin.Tests
         /// <summary>The configuration database page's advanced mode, with connection strings that log in as a SQL login.</summary>
         private void CreateDatabasesAs(string login, string password)
         {
-            Post("ConfigurationDatabase.aspx", "__EVENTTARGET=" + Field + "btnAdvancedSettings");
+            Post("ConfigurationDatabase.aspx", "__EVENTTARGET=" + m_Field + "btnAdvancedSettings");
             string server = "Data Source=" + m_Sql.DataSource + ";User ID=" + login + ";Password=" + password + ";Initial Catalog=";
             Assert.Equal("/Administration.aspx", Post(null, "txtConnConfigurationDBId=" + server + "SqlConfig",
                 "txtConnCachePreviewDBId=" + server + "SqlPreviews", "txtConnUserProfileDBId=" + server + "SqlProfiles", "createDatabases=Create").Item2);
