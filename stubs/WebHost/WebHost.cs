@@ -6,6 +6,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using System.Net;
 using System.Security.Principal;
 using System.Threading;
@@ -17,6 +18,9 @@ namespace WebHost
 {
     public static class Program
     {
+        [System.Runtime.InteropServices.DllImport("libc")]
+        private static extern int execv(string path, string[] argv);
+
         public static int Main(string[] args)
         {
             string root = ".", address = "127.0.0.1";
@@ -38,7 +42,7 @@ namespace WebHost
 
             string prefix = "http://" + address + ":" + port + "/";
             // ASP.NET unloads the application's domain when bin/ or web.config change; the listener
-            // lives in that domain, so a new domain is started whenever the old one is gone.
+            // lives in that domain, so the host starts again whenever the old one is gone.
             while (true)
             {
                 try
@@ -52,6 +56,16 @@ namespace WebHost
                 {
                     // The old domain is gone, or still holds the port: try again.
                     Console.WriteLine("Restarting: " + ex.GetType().Name);
+                    // Mono 6.8 does not run a site's WCF services in a second domain of one process: it never
+                    // closes the service hosts that its .svc handler opened, so their threads are still waiting
+                    // in the old domain while it unloads, and it keeps data that shared generic code (WCF's
+                    // channel listener) made in the old domain's memory, which the next domain reads after it is
+                    // freed (SIGSEGV). So the host starts afresh in the same process (same id and arguments).
+                    if (ex is AppDomainUnloadedException)
+                    {
+                        var argv = File.ReadAllText("/proc/self/cmdline").TrimEnd('\0').Split('\0');
+                        execv("/proc/self/exe", argv.Concat(new string[] { null }).ToArray());
+                    }
                 }
                 Thread.Sleep(500);
             }

@@ -3,12 +3,14 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Net;
+using System.Net.Http;
 using System.Net.Sockets;
 using System.ServiceModel;
 using System.ServiceModel.Channels;
 using System.ServiceModel.Description;
 using System.ServiceModel.Dispatcher;
 using System.ServiceModel.Web;
+using System.Text.RegularExpressions;
 using SmartPreview.Common.Contracts;
 using SmartPreview.Common.Utils;
 using Microsoft.SharePoint.Client.EventReceivers;
@@ -82,6 +84,79 @@ namespace SmartPreview.Tests
         }
 
         [Fact]
+        public void WorkspaceProxyStylesASnippetPageAndHandsItToTheServiceClient()
+        {
+            Directory.CreateDirectory(AppData);
+            ConfigUtil.SaveConfiguration(new CloudConfiguration { previewService = $"http://127.0.0.1:{FreePort()}/", previewCertificate = MakeCertificate() });
+
+            // The snippet page takes workspace.css; Mono's WCF client then refuses the operation's four wrapped parameters.
+            var error = Assert.Throws<NotImplementedException>(() => AppWeb().AddWorkspaceObject("{\"pageNumber\":\"1\",\"snippetHtml\":\"<p>budget</p>\"}"));
+            Assert.Contains("addWorkspaceObject", error.Message);
+        }
+
+        [Fact]
+        public void ConfigurePageOnTheWebHostSavesTheSettingsWhoseServiceTheLicenceGateAsks()
+        {
+            var recorder = new HeaderRecorder();
+            var service = $"http://127.0.0.1:{FreePort()}/";
+            var url = $"http://127.0.0.1:{FreePort()}/Pages/Configure.aspx";
+            var root = SmartPreviewServiceSiteTests.Site.Root;
+            var site = Path.Combine(Path.GetTempPath(), "site064-" + Guid.NewGuid().ToString("N"));
+            Run("cp", $"-rs {root}/064_SmartPreviewAppWeb/. {site}");
+            File.Delete(Path.Combine(site, "web.config"));
+            File.WriteAllText(Path.Combine(site, "web.config"), File.ReadAllText($"{root}/064_SmartPreviewAppWeb/web.config").Replace("\"Sharepoint\"", "\"Public\""));
+            var certificate = Convert.FromBase64String(MakeCertificate());
+            using (var host = new WebServiceHost(typeof(SmartPreviewService.PreviewService), new Uri(service + "PreviewService.svc")))
+            using (var web = Process.Start(new ProcessStartInfo("mono", $"{root}/stubs/WebHost/bin/Debug/net48/WebHost.exe --root {site} --port {new Uri(url).Port}") { UseShellExecute = false, RedirectStandardOutput = true }))
+            {
+                host.AddServiceEndpoint(typeof(IPreviewService), new WebHttpBinding(), "").EndpointBehaviors.Add(recorder);
+                host.Open();
+                while (!web.StandardOutput.ReadLine().StartsWith("Listening on")) { }
+                try
+                {
+                    Assert.Contains("You didn't provide a valid certificate", Save(url, service, null, ""));
+                    // Mono's WCF client cannot send previewStatus's two wrapped parameters: the service check ends in the page's alert.
+                    Assert.Contains("Preview service cannot be reached", Save(url, service, certificate, ""));
+
+                    // With the certificate stored as before, Save keeps the address and writes RedisCache into web.config.
+                    ConfigureUtils<CloudConfiguration>.Save(Path.Combine(site, "App_Data/CloudConfiguration.xml"), new CloudConfiguration { previewCertificate = Convert.ToBase64String(certificate) });
+                    Assert.Contains("Configuration saved successfully", Save(url, service, null, "127.0.0.1:6379"));
+                    Assert.Contains("value=\"127.0.0.1:6379\"", File.ReadAllText(Path.Combine(site, "web.config")));
+                    Assert.Contains($"value=\"{service}\"", new WebClient().DownloadString(url));
+
+                    // The licence gate asks the service that the page saved (it holds no licence).
+                    File.Copy(Path.Combine(site, "App_Data/CloudConfiguration.xml"), Path.Combine(AppData, "CloudConfiguration.xml"), true);
+                    AppWeb().GetHtmlPage();
+                    Assert.Contains("/PreviewService.svc/isLicenseValid", recorder.Headers);
+                }
+                finally
+                {
+                    web.Kill();
+                    web.WaitForExit();
+                    Directory.Delete(site, true);
+                }
+            }
+        }
+
+        /// <summary>Posts the configuration page's form with the service address, certificate file (if any) and Redis connection.</summary>
+        private static string Save(string url, string service, byte[] certificate, string redis)
+        {
+            using (var client = new HttpClient())
+            {
+                var form = new MultipartFormDataContent();
+                foreach (Match hidden in Regex.Matches(client.GetStringAsync(url).Result, "type=\"hidden\" name=\"([^\"]*)\" id=\"[^\"]*\" value=\"([^\"]*)\""))
+                    form.Add(new StringContent(WebUtility.HtmlDecode(hidden.Groups[2].Value)), hidden.Groups[1].Value);
+                form.Add(new StringContent(service), "TServiceAddress");
+                form.Add(new StringContent("Ssa"), "DDLevel");
+                form.Add(new StringContent(redis), "TRedisConnectionString");
+                form.Add(new StringContent("Save"), "BSaveSettings");
+                if (certificate != null)
+                    form.Add(new ByteArrayContent(certificate), "FUCertificate", "preview.cer");
+                return client.PostAsync(url, form).Result.Content.ReadAsStringAsync().Result;
+            }
+        }
+
+        [Fact]
         public void LicenceGateRefusesALicenceThatDoesNotValidate()
         {
             Assert.True(LicenseUtils.IsLicenseInvlaid(""));
@@ -114,6 +189,12 @@ namespace SmartPreview.Tests
             {
                 System.Web.HttpContext.Current = new System.Web.HttpContext(new System.Web.Hosting.SimpleWorkerRequest("PreviewService.svc", "", TextWriter.Null));
                 return new PreviewProxyService().GetHtmlPage("file:///tmp/a.txt", 0, 1, "", false, "");
+            }
+
+            public string AddWorkspaceObject(string value)
+            {
+                System.Web.HttpContext.Current = new System.Web.HttpContext(new System.Web.Hosting.SimpleWorkerRequest("WorkspaceService.svc", "", TextWriter.Null));
+                return new WorkspaceProxyService().AddWorkspaceObject("2024-01-01", "page", value, "");
             }
 
             public string GetAvailableTags()
