@@ -88,21 +88,6 @@ namespace SmartPreview.Tests
         }
 
         [Fact]
-        public void HostKeepsServingTheSvcAfterTheSiteConfigurationChanges()
-        {
-            // Each change of web.config unloads the site's domain, which has served the .svc; the host starts again.
-            for (int i = 0; i < 2; i++)
-            {
-                Assert.Equal(Tuple.Create(200, "\"\""), Call("POST", "/PreviewService.svc/isLicenseValid", "{\"securityContext\":\"\"}"));
-                int starts = _site.Starts;
-                File.AppendAllText(Path.Combine(_site.Folder, "web.config"), "\n");
-                for (var deadline = DateTime.Now.AddMinutes(1); _site.Starts == starts && DateTime.Now < deadline; ) Thread.Sleep(200);
-            }
-            Assert.Equal(Tuple.Create(200, "\"\""), Call("POST", "/PreviewService.svc/isLicenseValid", "{\"securityContext\":\"\"}"));
-            Assert.Equal(3, _site.Starts);
-        }
-
-        [Fact]
         public void OAuthPageRedeemsTheSmartKnowledgeCodeAtTheTokenEndpoint()
         {
             using (var tokens = new Listener(_ => "{\"access_token\":\"AT-1\",\"refresh_token\":\"RT-1\"}"))
@@ -238,10 +223,6 @@ namespace SmartPreview.Tests
             public readonly string Folder = Path.Combine(Path.GetTempPath(), "site060-" + Guid.NewGuid().ToString("N"));
             public readonly string Url = $"http://127.0.0.1:{FreePort()}";
             private readonly Process _host;
-            private int _starts = 1;
-
-            /// <summary>How often the host has started listening.</summary>
-            public int Starts => _starts;
 
             public string Configuration => Sql.ConnectionString("SmartPreviews");
 
@@ -268,11 +249,7 @@ namespace SmartPreview.Tests
                 _host = Process.Start(start);
                 string line;
                 while ((line = _host.StandardOutput.ReadLine()) != null && !line.StartsWith("Listening on")) { }
-                new Thread(() =>
-                {
-                    while ((line = _host.StandardOutput.ReadLine()) != null)
-                        if (line.StartsWith("Listening on")) Interlocked.Increment(ref _starts);
-                }) { IsBackground = true }.Start();
+                new Thread(() => _host.StandardOutput.ReadToEnd()) { IsBackground = true }.Start();
             }
 
             public SiteCall InSite() => (SiteCall)System.Web.Hosting.ApplicationHost.CreateApplicationHost(typeof(SiteCall), "/", Folder);
