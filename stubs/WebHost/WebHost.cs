@@ -21,6 +21,9 @@ namespace WebHost
         [System.Runtime.InteropServices.DllImport("libc")]
         private static extern int execv(string path, string[] argv);
 
+        [System.Runtime.InteropServices.DllImport("libc")]
+        private static extern int fcntl(int fd, int command, int argument);
+
         public static int Main(string[] args)
         {
             string root = ".", address = "127.0.0.1";
@@ -64,6 +67,10 @@ namespace WebHost
                     if (ex is AppDomainUnloadedException)
                     {
                         var argv = File.ReadAllText("/proc/self/cmdline").TrimEnd('\0').Split('\0');
+                        // The old domain's sockets (its listener among them) close at exec (F_SETFD, FD_CLOEXEC).
+                        foreach (string fd in Directory.GetFileSystemEntries("/proc/self/fd").Select(Path.GetFileName).Where(fd => int.Parse(fd) > 2))
+                            fcntl(int.Parse(fd), 2, 1);
+                        Console.Out.Flush();
                         execv("/proc/self/exe", argv.Concat(new string[] { null }).ToArray());
                     }
                 }
