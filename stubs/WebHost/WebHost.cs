@@ -68,8 +68,8 @@ namespace WebHost
                     {
                         var argv = File.ReadAllText("/proc/self/cmdline").TrimEnd('\0').Split('\0');
                         // The old domain's sockets (its listener among them) close at exec (F_SETFD, FD_CLOEXEC).
-                        foreach (string fd in Directory.GetFileSystemEntries("/proc/self/fd").Select(Path.GetFileName).Where(fd => int.Parse(fd) > 2))
-                            fcntl(int.Parse(fd), 2, 1);
+                        foreach (int fd in Directory.GetFileSystemEntries("/proc/self/fd").Select(f => int.Parse(Path.GetFileName(f))).Where(fd => fd > 2))
+                            fcntl(fd, 2, 1);
                         Console.Out.Flush();
                         execv("/proc/self/exe", argv.Concat(new string[] { null }).ToArray());
                     }

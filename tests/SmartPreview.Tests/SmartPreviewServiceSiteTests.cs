@@ -240,16 +240,23 @@ namespace SmartPreview.Tests
                     .Replace("Data Source=127.0.0.1;", $"Data Source={Sql.DataSource};").Replace("127.0.0.1:8080", new Uri(Url).Authority));
                 File.Copy(typeof(Site).Assembly.Location, Path.Combine(Folder, "bin", Path.GetFileName(typeof(Site).Assembly.Location)));
 
-                var start = new ProcessStartInfo("mono", $"{Root}/stubs/WebHost/bin/Debug/net48/WebHost.exe --root {Folder} --port {new Uri(Url).Port}")
+                _host = Serve(Folder, new Uri(Url).Port);
+            }
+
+            /// <summary>Serves a site folder with the stand-in host; returns once the host listens.</summary>
+            public static Process Serve(string folder, int port)
+            {
+                var start = new ProcessStartInfo("mono", $"{Root}/stubs/WebHost/bin/Debug/net48/WebHost.exe --root {folder} --port {port}")
                 {
                     UseShellExecute = false,
                     RedirectStandardOutput = true
                 };
                 start.EnvironmentVariables["MONO_IOMAP"] = "all";
-                _host = Process.Start(start);
+                var host = Process.Start(start);
                 string line;
-                while ((line = _host.StandardOutput.ReadLine()) != null && !line.StartsWith("Listening on")) { }
-                new Thread(() => _host.StandardOutput.ReadToEnd()) { IsBackground = true }.Start();
+                while ((line = host.StandardOutput.ReadLine()) != null && !line.StartsWith("Listening on")) { }
+                new Thread(() => host.StandardOutput.ReadToEnd()) { IsBackground = true }.Start();
+                return host;
             }
 
             public SiteCall InSite() => (SiteCall)System.Web.Hosting.ApplicationHost.CreateApplicationHost(typeof(SiteCall), "/", Folder);

@@ -107,11 +107,10 @@ namespace SmartPreview.Tests
             File.WriteAllText(Path.Combine(site, "web.config"), File.ReadAllText($"{root}/064_SmartPreviewAppWeb/web.config").Replace("\"Sharepoint\"", "\"Public\""));
             var certificate = Convert.FromBase64String(MakeCertificate());
             using (var host = new WebServiceHost(typeof(SmartPreviewService.PreviewService), new Uri(service + "PreviewService.svc")))
-            using (var web = Process.Start(new ProcessStartInfo("mono", $"{root}/stubs/WebHost/bin/Debug/net48/WebHost.exe --root {site} --port {new Uri(url).Port}") { UseShellExecute = false, RedirectStandardOutput = true }))
+            using (var web = SmartPreviewServiceSiteTests.Site.Serve(site, new Uri(url).Port))
             {
                 host.AddServiceEndpoint(typeof(IPreviewService), new WebHttpBinding(), "").EndpointBehaviors.Add(recorder);
                 host.Open();
-                while (!web.StandardOutput.ReadLine().StartsWith("Listening on")) { }
                 try
                 {
                     Assert.Contains("You didn't provide a valid certificate", Save(url, service, null, ""));
