@@ -25,6 +25,7 @@ using RallaRen.PreviewConsumption.Processing;
 using Tests.Shared;
 using Xunit;
 using AsmxViewerService = RallaRen.Longitude.DocumentPreviewWebService.DocumentViewerService;
+using DocumentLibraryPluginSettings = RallaRen.Longitude.DocumentPreviewWebService.DocumentLibraryPluginSettings;
 
 namespace PreviewServices.Tests
 {
@@ -119,6 +120,8 @@ namespace PreviewServices.Tests
                 // connection string from the configuration database, and found the stored container in the preview database.
                 Assert.Equal("True", domain.GetData("success"));
                 Assert.Equal("1 page, the stored version", domain.GetData("document"));
+                // the site's plug-in settings service resolves its viewer property handler from the same web.config
+                Assert.Equal("de-DE", domain.GetData("culture"));
             }
             finally
             {
@@ -134,6 +137,7 @@ namespace PreviewServices.Tests
             var document = answer.ResultData?.ChildDocuments.Single();
             AppDomain.CurrentDomain.SetData("document", $"{document?.PageCount} page, " +
                 (answer.ResultData?.PreviewVersion.VersionId == (int)AppDomain.CurrentDomain.GetData("previewId") ? "the stored version" : "another version"));
+            AppDomain.CurrentDomain.SetData("culture", new DocumentLibraryPluginSettings().GetCultureNameFromLcid(1031));
         }
 
         [Fact]

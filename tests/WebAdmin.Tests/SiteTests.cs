@@ -168,6 +168,11 @@ namespace WebAdmin.Tests
             m_Field = "";
             Assert.Equal("/_admin/ServiceApplications.aspx", Post(manage, "PreviewGenerationUrlTextBox=" + generator + "?saved", "OkButton=OK").Item2);
             Assert.Contains("value=\"" + generator + "?saved\"", Get(manage).Item3);
+            // its Properties page (the create page in edit mode) keeps the application's pool across the postback and saves
+            m_Field = "ctl00$PlaceHolderDialogBodySection$";
+            string properties = manage.Replace("ManageServiceApplication", "CreateServiceApplication");
+            Assert.Contains("commitPopup", Post(properties, settings[0], "PreviewGenerationUrlTextBox=" + generator + "?edited", settings[3], settings[4]).Item3);
+            Assert.Contains("value=\"" + generator + "?edited\"", Get(manage).Item3);
         }
 
         [Fact]

@@ -1,6 +1,7 @@
 // Stand-in for the SharePoint server object model (Microsoft.SharePoint.dll): the controls and base
 // pages of Central Administration and the _layouts pages, as plain ASP.NET controls.
 using System;
+using System.Linq;
 using System.Web.UI;
 using System.Web.UI.WebControls;
 using Microsoft.SharePoint.Administration;
@@ -77,7 +78,20 @@ namespace Microsoft.SharePoint.WebControls
             set => m_Name.Text = value;
         }
 
-        public SPIisWebServiceApplicationPool SelectedApplicationPool { get; private set; }
+        private SPIisWebServiceApplicationPool m_SelectedApplicationPool;
+
+        /// <summary>The selected existing pool, kept across postbacks by its id (a pool of one of the farm's applications).</summary>
+        public SPIisWebServiceApplicationPool SelectedApplicationPool
+        {
+            get
+            {
+                if (m_SelectedApplicationPool == null && ViewState["SelectedApplicationPool"] is string id)
+                    m_SelectedApplicationPool = SPFarm.Local.Stored<SPIisWebServiceApplication>().Select(a => a.ApplicationPool)
+                        .FirstOrDefault(p => p != null && p.Id.ToString() == id);
+                return m_SelectedApplicationPool;
+            }
+            private set => m_SelectedApplicationPool = value;
+        }
 
         public SPIisWebServiceApplicationPool GetOrCreateApplicationPool()
         {
@@ -86,7 +100,11 @@ namespace Microsoft.SharePoint.WebControls
             return SelectedApplicationPool;
         }
 
-        public void SetSelectedApplicationPool(SPIisWebServiceApplicationPool applicationPool) => SelectedApplicationPool = applicationPool;
+        public void SetSelectedApplicationPool(SPIisWebServiceApplicationPool applicationPool)
+        {
+            SelectedApplicationPool = applicationPool;
+            ViewState["SelectedApplicationPool"] = applicationPool?.Id.ToString();
+        }
     }
 
     /// <summary>Shows a wait page while a long operation runs; here the operation just runs.</summary>
