@@ -102,10 +102,9 @@ namespace RallaRen
 					*/
 
 					BitmapData bitmapdata = ((Bitmap) drawImage).LockBits(new Rectangle(new Point(0, 0), ((Bitmap) drawImage).Size), ImageLockMode.ReadWrite, PixelFormat.Format32bppArgb);
-					// This reads the bytes per pixel from the target format, while the lock always
-					// asks for 32bpp ARGB, so the offset x + 3 is the alpha byte only when the
-					// target is a 32-bit format.
-					int pixelSize = (Image.GetPixelFormatSize(((Bitmap) drawImage).PixelFormat)/8);
+					// The lock always asks for 32bpp ARGB, so the bytes per pixel are taken from
+					// that format and the offset x + 3 is always the alpha byte.
+					int pixelSize = (Image.GetPixelFormatSize(PixelFormat.Format32bppArgb)/8);
 					int height = bitmapdata.Height;
 					int width = bitmapdata.Width*pixelSize;
 					byte* pPixel = (byte*) (void*) bitmapdata.Scan0;
