@@ -27,9 +27,8 @@ namespace RallaRen
 						break;
 					case PixelFormat.Format8bppIndexed:
 
-						// GrayscaleValues is bit value 1, so this comparison works only because
-						// the mask is 1; palettes with grey levels stay lossless PNG.
-						if ((image.Palette.Flags & (int) ColorPaletteFlag.GrayscaleValues) == 1)
+						// Palettes flagged with GrayscaleValues stay lossless PNG.
+						if ((image.Palette.Flags & (1 << (int) ColorPaletteFlag.GrayscaleValues)) != 0)
 							image.Save(outStm, ImageFormat.Png);
 						else
 							SaveJpeg(image, outStm);
