@@ -1552,6 +1552,9 @@ namespace RallaRen.LayoutEngine
 
                 if (remainingElements.Count == 0)
                 {
+                    // Reverse items for ordering.
+                    tree.Reverse();
+
                     // Set-up the new page
                     this.NextPage(tree);
                 }
