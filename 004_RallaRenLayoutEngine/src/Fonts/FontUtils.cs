@@ -18,7 +18,7 @@ namespace RallaRen.LayoutEngine.Fonts
 
         static FontUtils()
         {
-            _installedFonts = new Dictionary<string, string>();
+            _installedFonts = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
             _diskFonts = new Dictionary<string, string>();
 
             using (InstalledFontCollection installedFontsCollection = new InstalledFontCollection())
@@ -40,7 +40,14 @@ namespace RallaRen.LayoutEngine.Fonts
                 // This fails for Type1 fonts
                 using (PrivateFontCollection privateFonts = new PrivateFontCollection())
                 {
-                    privateFonts.AddFontFile(file.FullName);
+                    try
+                    {
+                        privateFonts.AddFontFile(file.FullName);
+                    }
+                    catch (Exception)
+                    {
+                        continue;
+                    }
                     string fontFamily = (privateFonts.Families.Any()) ? privateFonts.Families.FirstOrDefault().Name : string.Empty;
                     if (!string.IsNullOrEmpty(fontFamily))
                     {
