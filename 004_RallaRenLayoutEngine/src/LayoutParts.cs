@@ -2,6 +2,7 @@ using System;
 using System.Drawing;
 using System.Collections.Generic;
 using System.Xml;
+using System.Globalization;
 using RallaRen.DocumentConversion;
 
 namespace RallaRen.LayoutEngine
@@ -103,7 +104,7 @@ namespace RallaRen.LayoutEngine
                     float val = 0;
                     if (drawing.Attributes.ContainsKey("x"))
                     {
-                        this.Position.X = float.TryParse(drawing.Attributes["x"], out val) ? val : 0;
+                        this.Position.X = float.TryParse(drawing.Attributes["x"], NumberStyles.Float, CultureInfo.InvariantCulture, out val) ? val : 0;
                     }
                 }
                 if (this.Position.Y == 0)
@@ -111,12 +112,11 @@ namespace RallaRen.LayoutEngine
                     float val = 0;
                     if (drawing.Attributes.ContainsKey("y"))
                     {
-                        this.Position.Y = float.TryParse(drawing.Attributes["y"], out val) ? val : 0;
+                        this.Position.Y = float.TryParse(drawing.Attributes["y"], NumberStyles.Float, CultureInfo.InvariantCulture, out val) ? val : 0;
                     }
                 }
 
-                // Position values use the current culture's format, as ParseTabStops parses them.
-                drawing.Attributes.Add("transform", string.Format("1, 0, 0, 1, {0}, {1}", Position.X, Position.Y));
+                drawing.Attributes.Add("transform", string.Format(CultureInfo.InvariantCulture, "1, 0, 0, 1, {0}, {1}", Position.X, Position.Y));
             }
             else
             {

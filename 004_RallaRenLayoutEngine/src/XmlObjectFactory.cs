@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Drawing.Drawing2D;
+using System.Globalization;
 using System.Linq;
 
 namespace RallaRen.LayoutEngine
@@ -73,11 +74,11 @@ namespace RallaRen.LayoutEngine
 
                     if (elementAttributes.ContainsKey("x"))
                     {
-                        drawingObject.X = (float)Convert.ToDouble(elementAttributes["x"]);
+                        drawingObject.X = (float)Convert.ToDouble(elementAttributes["x"], CultureInfo.InvariantCulture);
                     }
                     if (elementAttributes.ContainsKey("y"))
                     {
-                        drawingObject.Y = (float)Convert.ToDouble(elementAttributes["y"]);
+                        drawingObject.Y = (float)Convert.ToDouble(elementAttributes["y"], CultureInfo.InvariantCulture);
                     }
                     if (elementAttributes.ContainsKey("width"))
                     {
