@@ -33,8 +33,8 @@ namespace RallaRen.LayoutEngine
 			overridePolicy = null;
 			m_wrap = wrap;
 			m_collapseAdjacentSpaces = collapseAdjacentSpaces;
-			m_metrics = new InlineMetrics(LayoutInfo.GetFontAscent(font, null),
-										  LayoutInfo.GetFontDescent(font, null));
+			m_metrics = new InlineMetrics(LayoutInfo.GetFontAscent(_layoutFont.Font, null),
+										  LayoutInfo.GetFontDescent(_layoutFont.Font, null));
 
 			m_spaceSize = spaceSize;
 			m_wordTailWidth = wordTailWidth;
