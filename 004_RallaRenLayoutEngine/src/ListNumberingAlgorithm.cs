@@ -182,7 +182,7 @@ namespace RallaRen.LayoutEngine
                // decimal is read as arabic and letter as alpha so the raw format names match the
                // enum names, e.g. lowerLetter with a closing parenthesis matches
                // AlphaLowerCharacterParenR.
-               if (listFormat.ToLower().Replace("decimal", "arabic").Replace("letter", "alpha").Contains(keyWord) && format.ToString().ToLower().Contains(keyWord))
+               if ((listFormat ?? string.Empty).ToLower().Replace("decimal", "arabic").Replace("letter", "alpha").Contains(keyWord) && format.ToString().ToLower().Contains(keyWord))
                {
                   thisMatch++;
                }
