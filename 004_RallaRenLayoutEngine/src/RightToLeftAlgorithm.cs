@@ -28,14 +28,11 @@ namespace RallaRen.LayoutEngine
          }
 
          double leftSpacing = paragraph.GetLeftSpacing();
-         // The right spacing result is not used; only the left spacing enters the calculation.
-         paragraph.GetRightSpacing();
+         // Both spacings enter the calculation.
+         double rightSpacing = paragraph.GetRightSpacing();
 
          // The total width of the line
-         double xDiff = pageWidth - leftSpacing;
-
-         // Sets position to contents within line
-         xDiff -= leftSpacing;
+         double xDiff = pageWidth - leftSpacing - rightSpacing;
 
          foreach (var layPart in lineObjects)
          {
@@ -44,8 +41,8 @@ namespace RallaRen.LayoutEngine
             xDiff -= layPart.Size.Width;
             if (layPart.GeneratingObject.Parent is Bullet)
             {
-               // Bullet parts reserve the bullet width instead of their own measured width.
-               xDiff += ((Bullet)layPart.GeneratingObject.Parent).Width;
+               // Bullet parts reserve at least the bullet width.
+               xDiff -= System.Math.Max(0, ((Bullet)layPart.GeneratingObject.Parent).Width - layPart.Size.Width);
             }
             else if (layPart.Position.X < 0)
             {
@@ -56,7 +53,7 @@ namespace RallaRen.LayoutEngine
 
             if (layPart.GeneratingObject.Parent is Bullet)
             {
-               xDiff -= ((Bullet)layPart.GeneratingObject.Parent).Width - layPart.Size.Width;
+               layPart.Position.X += (float)System.Math.Max(0, ((Bullet)layPart.GeneratingObject.Parent).Width - layPart.Size.Width);
             }
          }
 
