@@ -199,7 +199,10 @@ namespace RallaRen.LayoutEngine
                                 child.Parent = main;
                                 child.Process(xmlIter, hfBuilder);
                                 if (builder.PageHeight < hfBuilder.ContentHeight)
+                                {
+                                    result.ProcessedContentHeight = hfBuilder.ContentHeight;
                                     return;
+                                }
                             } while (xmlIter.MoveToNextElement());
                         }
                     }
