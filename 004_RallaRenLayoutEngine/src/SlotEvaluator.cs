@@ -142,9 +142,9 @@ namespace RallaRen.LayoutEngine
                slots.Add(new LayoutSlot(slotStart, availWidth));
             }
 
-            // Overlapping regions with a smaller right edge would move slotStart backwards, since
+            // Overlapping regions with a smaller right edge must not move slotStart backwards, since
             // regions are ordered by X and not by Right.
-            slotStart = deniedRegion.Region.Right;
+            slotStart = Math.Max(slotStart, deniedRegion.Region.Right);
          }
 
          if (bFoundDeniedIntersection)
