@@ -1,4 +1,5 @@
 using System.Drawing;
+using System.Globalization;
 using System.Text;
 using System.Xml;
 
@@ -60,7 +61,7 @@ namespace RallaRen.LayoutEngine
             var strFontSize = tab.GetProperty("font-size", true);
             if (strFontSize != string.Empty)
             {
-                fontSize = (float) System.Convert.ToDouble(strFontSize);
+                fontSize = (float) System.Convert.ToDouble(strFontSize, CultureInfo.InvariantCulture);
             }
 
             var fr = new FontResource(lfData.FontFamily, lfData.IsBold, lfData.IsItalic, _fontResolver);
@@ -76,8 +77,8 @@ namespace RallaRen.LayoutEngine
                 res.AddChild(fr);
             }
             pen.WriteAttributeString("font", fr.Key);
-            pen.WriteAttributeString("transform", string.Format("1, 0, 0, 1, {0}, {1}", Position.X, Position.Y));
-            pen.WriteAttributeString("font-size", (fontSize*fr.SizeAdjust).ToString());
+            pen.WriteAttributeString("transform", string.Format(CultureInfo.InvariantCulture, "1, 0, 0, 1, {0}, {1}", Position.X, Position.Y));
+            pen.WriteAttributeString("font-size", (fontSize*fr.SizeAdjust).ToString(CultureInfo.InvariantCulture));
             var parent = tab.Parent;
 
             // Each style property falls back to the parent's value only when the tab has none of
@@ -113,13 +114,11 @@ namespace RallaRen.LayoutEngine
 
             // The pattern is repeated a whole number of times and the remainder is dropped. For
             // example, a width of 50 with a pattern width of 12 and ScaleX 1 gives 4 copies. A
-            // zero pattern width gives an infinite quotient, and the int cast of that is
-            // undefined.
-            var lengthCount = (int) System.Math.Floor(Size.Width/m_PatternTextWidth/fr.ScaleX);
+            // zero or negative pattern width gives no copies.
+            var lengthCount = m_PatternTextWidth > 0 ? (int) System.Math.Floor(Size.Width/m_PatternTextWidth/fr.ScaleX) : 0;
             var sb = new StringBuilder();
-            // The != test relies on lengthCount never being negative; a negative count would not
-            // end the loop.
-            for (var i = 0; i != lengthCount; i++)
+            // A negative count writes no copies.
+            for (var i = 0; i < lengthCount; i++)
                 sb.Append(m_PatternText);
 
             string data = sb.ToString();
