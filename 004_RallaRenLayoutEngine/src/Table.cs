@@ -121,7 +121,7 @@ namespace RallaRen.LayoutEngine
 					tableDrawingObject.Height = contentHeight;
 					tableDrawingObject.ExtendedWidth = tableDrawingObject.Width;
 					tableDrawingObject.ExtendedHeight = tableDrawingObject.Height;
-					tableDrawingObject.Attributes.Add( "z-index", "1" );
+					tableDrawingObject.Attributes["z-index"] = "1";
 
 					var wrapValue = Properties.GetProperty( "wrap" );
 					// When no wrap property is given, the drawing wraps square.
@@ -400,11 +400,12 @@ namespace RallaRen.LayoutEngine
                         repeat = 0;
 
                 // Clamps the repeat count so that no column beyond lastColId is added.
-                if (tempNumberOfCols + repeat > lastColId)
-                    if (tempNumberOfCols == lastColId)
+                int firstAddedCol = Math.Max(tempNumberOfCols, firstColId);
+                if (firstAddedCol + repeat > lastColId)
+                    if (firstAddedCol == lastColId)
                         repeat = 1;
                     else
-                        repeat = lastColId - tempNumberOfCols + 1;
+                        repeat = lastColId - firstAddedCol + 1;
                 
 
                 if (repeat > 0)
