@@ -31,7 +31,11 @@ namespace RallaRen.LayoutEngine
                     "margin-top", "margin-right", "margin-bottom", "margin-left",
                 };
             foreach (var prop in tableProps)
+            {
+                if (prop == "margin-top" && ContainerExtraOffset - (float) _table.GetTopSpacing() > 0)
+                    continue;
                 _table.Properties.WriteProperty(prop, pen);
+            }
 
             //the margin.top of the container cannot be written if a top floating element is bigger than the table
             //will calculate the necessar top offset manually
