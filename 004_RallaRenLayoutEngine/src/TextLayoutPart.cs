@@ -1,5 +1,6 @@
 using System;
 using System.Drawing;
+using System.Globalization;
 using System.Security.Principal;
 using System.Xml;
 using RallaRen.DocumentConversion;
@@ -62,7 +63,7 @@ namespace RallaRen.LayoutEngine
             string strFontSize = obj.GetProperty("font-size", true);
             if (strFontSize != String.Empty)
             {
-                fontSize = (float)Convert.ToDouble(strFontSize);
+                fontSize = (float)Convert.ToDouble(strFontSize, CultureInfo.InvariantCulture);
             }
             var fr = new FontResource(name, isBold, isItalic, SettingsScope.Manager.GlobalSettings.FontResolver);
 
@@ -111,11 +112,11 @@ namespace RallaRen.LayoutEngine
             }
 
             pen.WriteAttributeString("transform",
-               string.Format("1, 0, 0, 1, {0}, {1}", Position.X, Position.Y));             
+               string.Format(CultureInfo.InvariantCulture, "1, 0, 0, 1, {0}, {1}", Position.X, Position.Y));             
 
             // The written size is the point size times the font resource's SizeAdjust. For
             // example, 10 with an adjust of 1.2 gives 12.
-            pen.WriteAttributeString("font-size", (fontSize / 1 * fr.SizeAdjust).ToString());
+            pen.WriteAttributeString("font-size", (fontSize / 1 * fr.SizeAdjust).ToString(CultureInfo.InvariantCulture));
             var parent = obj.Parent;
             // Each style attribute comes from the text first, and from the parent only when the
             // text does not have it.
