@@ -218,7 +218,7 @@ namespace RallaRen.LayoutEngine
             float[] Elements = new float[6];
             string[] Trimmers = new string[] { ")", "(", ",", " " };
 
-            string[] Values = matrixAttribute.Split(Trimmers, StringSplitOptions.RemoveEmptyEntries);
+            string[] Values = matrixAttribute.Split(Trimmers, StringSplitOptions.RemoveEmptyEntries).Where(v => !char.IsLetter(v[0])).ToArray();
 
             Elements[0] = (float)Convert.ToDouble(Values[0]);
             Elements[1] = (float)Convert.ToDouble(Values[1]);
