@@ -150,7 +150,8 @@ namespace RallaRen.LayoutEngine
         /// </summary>
         public string ReadCurrentElementInnerXml()
         {
-            MoveToFirstChild();
+            if (!MoveToFirstChild())
+                return "";
             int depth = m_reader.Depth;
             string returnVal = "";
 
