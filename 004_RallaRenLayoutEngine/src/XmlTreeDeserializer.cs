@@ -47,9 +47,9 @@ namespace RallaRen.LayoutEngine
 
                         break;
                     case XmlNodeType.EndElement:
-                        // The qualified Name is used here, while start tags use LocalName. A
-                        // prefixed element name would not match the factory names.
-                        string elementName = xmlReader.Name;
+                        // LocalName is used here, as for start tags, so prefixed element
+                        // names match the factory names.
+                        string elementName = xmlReader.LocalName;
 
                         OnEndElement(elementName);
                         break;
