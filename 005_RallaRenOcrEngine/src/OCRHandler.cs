@@ -102,6 +102,8 @@ namespace RallaRen.OcrEngine
             {
                 try
                 {
+                    System.Threading.Tasks.Task<string> errTask = proc.StandardError.ReadToEndAsync();
+
                     // With debug logging the whole output is buffered as a string so it can be
                     // logged and then parsed.
                     if (Logger.IsDebugEnabled)
@@ -124,7 +126,8 @@ namespace RallaRen.OcrEngine
 
                     // Only the last stderr line is kept; long.Parse throws if it is not a number,
                     // which marks the parse as failed.
-                    while ((line = proc.StandardError.ReadLine()) != null)
+                    StringReader errReader = new StringReader(errTask.Result);
+                    while ((line = errReader.ReadLine()) != null)
                     {
                         errOut = line;
                     }
