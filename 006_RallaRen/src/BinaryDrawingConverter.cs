@@ -48,6 +48,10 @@ namespace RallaRen
         {
             // Replaces the current shape. If creation fails, this stores null.
             m_currentBinaryShape = m_factory.GetBinaryShape(shapeContainer, hostInfo);//will take care of creating various object based on shape type
+            if (m_currentBinaryShape != null)
+            {
+                m_boundingBox = new System.Drawing.RectangleF(m_currentBinaryShape.Anchor.Left, m_currentBinaryShape.Anchor.Top, m_currentBinaryShape.Anchor.Right - m_currentBinaryShape.Anchor.Left, m_currentBinaryShape.Anchor.Bottom - m_currentBinaryShape.Anchor.Top);
+            }
         }
 
         /// <summary>
