@@ -86,9 +86,9 @@ namespace RallaRen
 				case "shapetype":
 					if (attributes.ContainsKey("adj"))
 					{
-						// Empty entries are dropped, so "10800,,5400" gives two adjustments, and a
-						// later index shifts down by one.
-						m_adjustments = new List<string>(attributes["adj"].Split(new[] { ',' }, StringSplitOptions.RemoveEmptyEntries));
+						// Empty entries are kept, so "10800,,5400" gives three adjustments and each
+						// value stays at its own index.
+						m_adjustments = new List<string>(attributes["adj"].Split(new[] { ',' }, StringSplitOptions.None));
 					}
 					if (attributes.ContainsKey("path"))
 					{
