@@ -283,7 +283,7 @@ namespace RallaRen
 			}
 
 			// vShape may be null here, in which case id and flips keep their defaults; the metro
-			// blob check further down still dereferences it.
+			// blob check further down also tests it for null.
 			Shape vShape = shapeContainer.GetChild<Shape>();
 			if (vShape != null)
 			{
@@ -464,8 +464,8 @@ namespace RallaRen
 			// Rotation attribute
 			this.m_rotation = this.m_properties.GeometryInfo.Rotation;
 
-			// vShape is not null-checked here.
-			if (this.m_properties.HasMetroBlob && vShape.Instance != 100)
+			// vShape is null-checked here.
+			if (this.m_properties.HasMetroBlob && vShape != null && vShape.Instance != 100)
 			{
 				this.m_officeVersion = ShapeOfficeVersion.Version2007;
 			}
