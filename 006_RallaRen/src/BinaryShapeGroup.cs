@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using DocumentFormat.OpenXml;
 using DocumentFormat.OpenXml.Wordprocessing;
 
@@ -147,24 +148,24 @@ namespace RallaRen
             float shapeWidth = (float)((m_anchor.Right - m_anchor.Left) / BinaryDrawingConverter.PtToPx);
             if (shapeWidth > 0)
             {
-                style += "width:" + shapeWidth.ToString() + "pt;";
+                style += "width:" + shapeWidth.ToString(CultureInfo.InvariantCulture) + "pt;";
             }
 
             float shapeHeight = (float)((m_anchor.Bottom - m_anchor.Top) / BinaryDrawingConverter.PtToPx);
             if (shapeHeight > 0)
             {
-                style += "height:" + shapeHeight.ToString() + "pt;";
+                style += "height:" + shapeHeight.ToString(CultureInfo.InvariantCulture) + "pt;";
             }
 
             float marginLeft = (float)(m_anchor.Left / BinaryDrawingConverter.PtToPx);
-            style += "margin-left:" + marginLeft.ToString() + "pt;";
+            style += "margin-left:" + marginLeft.ToString(CultureInfo.InvariantCulture) + "pt;";
 
             float marginTop = (float)(m_anchor.Top / BinaryDrawingConverter.PtToPx);
-            style += "margin-top:" + marginTop.ToString() + "pt;";
+            style += "margin-top:" + marginTop.ToString(CultureInfo.InvariantCulture) + "pt;";
 
             if (m_rotation != 0)
             {
-                style += "rotation:" + m_rotation + ";";
+                style += "rotation:" + m_rotation.ToString(CultureInfo.InvariantCulture) + ";";
             }
 
             if (m_flipX == true || m_flipY == true)
