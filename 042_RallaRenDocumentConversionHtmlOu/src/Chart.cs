@@ -108,7 +108,7 @@ namespace RallaRen.DocumentConversion.HtmlOutput
             if (CheckAttributeKey("legendBoundingBox"))
             {
                 var legendBounds = GetAttributeValue("legendBoundingBox").Split(',');
-                _legendBoundingBox = new RectangleF(Convert.ToSingle(legendBounds[0]), Convert.ToSingle(legendBounds[1]), Convert.ToSingle(legendBounds[2]), Convert.ToSingle(legendBounds[3]));
+                _legendBoundingBox = new RectangleF((float)HtmlUtils.ParseDouble(legendBounds[0]), (float)HtmlUtils.ParseDouble(legendBounds[1]), (float)HtmlUtils.ParseDouble(legendBounds[2]), (float)HtmlUtils.ParseDouble(legendBounds[3]));
             }
             if (CheckAttributeKey("legendTextColor"))
             {

@@ -171,7 +171,7 @@ namespace RallaRen.Charts
             // An empty legend box is treated as no legend box, and the attribute is omitted.
             if (!_legendBoundingBox.IsEmpty)
             {
-                xmlWriter.WriteAttributeString("legendBoundingBox", $"{_legendBoundingBox.X},{_legendBoundingBox.Y},{_legendBoundingBox.Width},{_legendBoundingBox.Height}");
+                xmlWriter.WriteAttributeString("legendBoundingBox", System.FormattableString.Invariant($"{_legendBoundingBox.X},{_legendBoundingBox.Y},{_legendBoundingBox.Width},{_legendBoundingBox.Height}"));
             }
             if (!string.IsNullOrEmpty(_legendTextColor))
             {
@@ -264,7 +264,7 @@ namespace RallaRen.Charts
             var excelNumberFormat = new NumberFormat(numberingFormat);
             // Min and max are reformatted only for percent number formats. With format "0%" and
             // max "0.5", the formatter gives "50%", the sign is stripped, and "0.5" becomes "50".
-            // Replace swaps every occurrence of the raw text, not just the one after the anchor.
+            // Only the value right after its anchor is replaced.
             if (maxValue.Length != 0 && numberingFormat.Contains("%"))
             {
                 // A max that does not parse returns the source untouched, so the min is then left
@@ -273,7 +273,7 @@ namespace RallaRen.Charts
                     return source;
 
                 string formattedMaxNumber = excelNumberFormat.Format(maxValueNumber, CultureInfo.InvariantCulture);
-                source = source.Replace(maxValue, (formattedMaxNumber.Replace("%", "")));
+                source = ReplaceAxisTitleValue("max: ", source, (formattedMaxNumber.Replace("%", "")));
             }
 
             if (minValue.Length != 0 && numberingFormat.Contains("%"))
@@ -282,10 +282,20 @@ namespace RallaRen.Charts
                     return source;
 
                 string formattedMinNumber = excelNumberFormat.Format(minValueNumber, CultureInfo.InvariantCulture);
-                source = source.Replace(minValue, (formattedMinNumber.Replace("%", "")));
+                source = ReplaceAxisTitleValue("min: ", source, (formattedMinNumber.Replace("%", "")));
             }
 
             return source;
+        }
+
+        private string ReplaceAxisTitleValue(string anchor, string value, string replacement)
+        {
+            string oldValue = GetAxisTitleValue(anchor, value);
+            if (oldValue.Length == 0)
+                return value;
+
+            int start = value.IndexOf(anchor) + anchor.Length;
+            return value.Substring(0, start) + replacement + value.Substring(start + oldValue.Length);
         }
 
         private string GetAxisTitleValue(string anchor, string value)
