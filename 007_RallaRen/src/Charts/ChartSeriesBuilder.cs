@@ -214,12 +214,12 @@ namespace RallaRen.Charts
                 return result;
             }
 
-            // The mapping is shifted by one: a Marker scatter style yields Smooth and a Smooth
-            // style yields SmoothMarker. Any other style value falls through to the outline check
-            // below, which inspects only the first series.
+            // A Marker scatter style yields Marker and a Smooth style yields SmoothMarker, which
+            // the HTML output draws as a smooth line without markers. Any other style value falls
+            // through to the outline check below, which inspects only the first series.
             if (scatterStyle.Val == ScatterStyleValues.Marker)
             {
-                return ChartScatterStyle.Smooth;
+                return ChartScatterStyle.Marker;
             }
 
             if (scatterStyle.Val == ScatterStyleValues.Smooth)
@@ -320,7 +320,7 @@ namespace RallaRen.Charts
                     // deciding whether values are percentages.
                     if (ChartUtils.IsPercentageFormatCode(dataLabelFormatCode == "" ? figFormatCode.Text : dataLabelFormatCode))
                     {
-                        float percentageValue = Convert.ToSingle(number.Value.NumericValue.Text);
+                        float percentageValue = Convert.ToSingle(number.Value.NumericValue.Text, System.Globalization.CultureInfo.InvariantCulture);
                         valuesIdx[number.Key] = new NumericPoint()
                         {
                             Index = number.Value.Index,
@@ -417,10 +417,9 @@ namespace RallaRen.Charts
 
                 if (!flaggedAttribute)
                 {
-                    // The attribute comes from the first cache only and is written before its
-                    // format code is checked for null, so a first cache without a format code
-                    // throws here.
-                    xmlWriter.WriteAttributeString("format-code", formatCode.InnerText);
+                    // The attribute comes from the first cache only; a first cache without a
+                    // format code writes an empty attribute.
+                    xmlWriter.WriteAttributeString("format-code", formatCode?.InnerText);
                     flaggedAttribute = true;
                 }
 
@@ -438,12 +437,12 @@ namespace RallaRen.Charts
                         if (parent is CategoryAxisData)
                         {
                             names = ChartUtils.GetNumberingCacheMapping(cache);
-                            if (ChartUtils.IsPercentageFormatCode(formatCode.Text))
+                            if (formatCode != null && ChartUtils.IsPercentageFormatCode(formatCode.Text))
                             {
                                 var newPercentageNames = new Dictionary<int, NumericPoint>(names.Count);
                                 foreach (var number in names)
                                 {
-                                    float percentageValue = Convert.ToSingle(number.Value.NumericValue.Text);
+                                    float percentageValue = Convert.ToSingle(number.Value.NumericValue.Text, System.Globalization.CultureInfo.InvariantCulture);
 
                                     newPercentageNames[number.Key] = new NumericPoint()
                                     {
@@ -461,12 +460,12 @@ namespace RallaRen.Charts
                         if (parent is Values)
                         {
                             values = ChartUtils.GetNumberingCacheMapping(cache);
-                            if (ChartUtils.IsPercentageFormatCode(formatCode.Text))
+                            if (formatCode != null && ChartUtils.IsPercentageFormatCode(formatCode.Text))
                             {
                                 var newPercentageValues = new Dictionary<int, NumericPoint>(values.Count);
                                 foreach (var number in values)
                                 {
-                                    float percentageValue = Convert.ToSingle(number.Value.NumericValue.Text);
+                                    float percentageValue = Convert.ToSingle(number.Value.NumericValue.Text, System.Globalization.CultureInfo.InvariantCulture);
 
                                     newPercentageValues[number.Key] = new NumericPoint()
                                     {
@@ -492,7 +491,7 @@ namespace RallaRen.Charts
                             double timestampSeries = 0;
                             // A value that fails to parse leaves the serial at 0, so the point
                             // shows the base date itself instead of being dropped.
-                            double.TryParse(np.NumericValue.Text, out timestampSeries);
+                            double.TryParse(np.NumericValue.Text, System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out timestampSeries);
                             
                             DateTime baseDate;
                             
@@ -582,9 +581,8 @@ namespace RallaRen.Charts
             var yCaches = yValues.Descendants<NumberingCache>();
             var yCache = yCaches.Count() == 0 ? null : yCaches.First();
 
-            // This assumes a bubble size element is present; bSizes is dereferenced without a null
-            // check.
-            var bSizeCaches = bSizes.Descendants<NumberingCache>();
+            // A missing bubble size element is treated as having no caches.
+            var bSizeCaches = bSizes?.Descendants<NumberingCache>() ?? Enumerable.Empty<NumberingCache>();
             var bSizeCache = bSizeCaches.Count() == 0 ? null : bSizeCaches.First();
             
             if (xCache == null || yCache == null)
@@ -598,7 +596,7 @@ namespace RallaRen.Charts
             // missing the sizes fall back to 1 per point.
             if (bSzValuesIdx.Count == 0)
             {
-                var numLits = bSizes.Descendants<NumberLiteral>();
+                var numLits = bSizes?.Descendants<NumberLiteral>() ?? Enumerable.Empty<NumberLiteral>();
                 bSzValuesIdx = ChartUtils.GetNumberLiteralMapping(numLits.Count() == 0 ? null : numLits.First());
             }
 
@@ -757,9 +755,8 @@ namespace RallaRen.Charts
         /// <returns>Double represented as string.</returns>
         private string DefaultRounding(string value)
         {
-            // The parse uses the current culture, while the output always uses the invariant
-            // culture.
-            if (!double.TryParse(value, out double doubleValue))
+            // Both the parse and the output use the invariant culture.
+            if (!double.TryParse(value, System.Globalization.NumberStyles.Float | System.Globalization.NumberStyles.AllowThousands, System.Globalization.CultureInfo.InvariantCulture, out double doubleValue))
             {
                 return value;
             }

@@ -1017,7 +1017,7 @@ namespace RallaRen.Charts
                         bool isOn = tickLabePosition != null && (string)tickLabePosition.Val != "none";
                         if (maxAxisVal != null)
                         {
-                            maximumValue = "max: " + (IsPercentageAxis(axis) && numFormat != null && numFormat.SourceLinked ? Convert.ToInt32(Convert.ToSingle(maxAxisVal.Val.InnerText) * 100).ToString() : maxAxisVal.Val.InnerText);
+                            maximumValue = "max: " + (IsPercentageAxis(axis) && numFormat != null && numFormat.SourceLinked ? Convert.ToInt32(Convert.ToSingle(maxAxisVal.Val.InnerText, System.Globalization.CultureInfo.InvariantCulture) * 100).ToString() : maxAxisVal.Val.InnerText);
                             axisValueSettingsList.Add(maximumValue);
                             if (checkAxisCount && axis == axes[0])
                             {
@@ -1030,7 +1030,7 @@ namespace RallaRen.Charts
                         }
                         if (minAxisVal != null)
                         {
-                            minimumValue = "min: " + (IsPercentageAxis(axis) && numFormat != null && numFormat.SourceLinked ? Convert.ToInt32(Convert.ToSingle(minAxisVal.Val.InnerText) * 100).ToString() : minAxisVal.Val.InnerText);
+                            minimumValue = "min: " + (IsPercentageAxis(axis) && numFormat != null && numFormat.SourceLinked ? Convert.ToInt32(Convert.ToSingle(minAxisVal.Val.InnerText, System.Globalization.CultureInfo.InvariantCulture) * 100).ToString() : minAxisVal.Val.InnerText);
                             axisValueSettingsList.Add(minimumValue);
                             if (checkAxisCount && axis == axes[0])
                             {
@@ -1113,14 +1113,14 @@ namespace RallaRen.Charts
 
                     if (maxAxisVal != null)
                     {
-                        maximumValue = "max: " + (IsPercentageAxis(axis) && numFormat != null && numFormat.SourceLinked ? Convert.ToInt32(Convert.ToSingle(maxAxisVal.Val.InnerText) * 100).ToString() : maxAxisVal.Val.InnerText);
+                        maximumValue = "max: " + (IsPercentageAxis(axis) && numFormat != null && numFormat.SourceLinked ? Convert.ToInt32(Convert.ToSingle(maxAxisVal.Val.InnerText, System.Globalization.CultureInfo.InvariantCulture) * 100).ToString() : maxAxisVal.Val.InnerText);
                         axisValueSettingsList.Add(maximumValue);
                         tempFontvalue = tempFontvalue + maximumValue + ",";
                         
                     }
                     if (minAxisVal != null)
                     {
-                        minimumValue = "min: " + (IsPercentageAxis(axis) && numFormat != null && numFormat.SourceLinked ? Convert.ToInt32(Convert.ToSingle(minAxisVal.Val.InnerText) * 100).ToString() : minAxisVal.Val.InnerText);
+                        minimumValue = "min: " + (IsPercentageAxis(axis) && numFormat != null && numFormat.SourceLinked ? Convert.ToInt32(Convert.ToSingle(minAxisVal.Val.InnerText, System.Globalization.CultureInfo.InvariantCulture) * 100).ToString() : minAxisVal.Val.InnerText);
                         axisValueSettingsList.Add(minimumValue);
                         tempFontvalue = tempFontvalue + minimumValue + ",";
                     }
@@ -1360,7 +1360,7 @@ namespace RallaRen.Charts
                 return number;
             }
             double doubleNum;
-            if (double.TryParse(value, out doubleNum))
+            if (double.TryParse(value, System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out doubleNum))
             {
                 return doubleNum;
             }
