@@ -24,7 +24,7 @@ namespace RallaRen.Charts
 			// yields one builder.
 			if (result.Count == 0 && firstEmptyDummySeries != null)
 				result.Add(firstEmptyDummySeries);
-			else
+			else if (result.Count == 0)
 				result.Add(new ChartSeriesBuilder(null, ChartType.Unsupported, schemeColorHandler));
 
 			return result;
