@@ -864,7 +864,7 @@ namespace RallaRen.Charts
                     }
                     else
                     {
-                        title = scatterChart.GetFirstChild<DocumentFormat.OpenXml.Drawing.Charts.ScatterChartSeries>().GetFirstChild<DocumentFormat.OpenXml.Drawing.Charts.SeriesText>().GetFirstChild<DocumentFormat.OpenXml.Drawing.Charts.StringReference>().GetFirstChild<DocumentFormat.OpenXml.Drawing.Charts.StringCache>().InnerText;
+                        title = scatterChart.GetFirstChild<DocumentFormat.OpenXml.Drawing.Charts.ScatterChartSeries>()?.GetFirstChild<DocumentFormat.OpenXml.Drawing.Charts.SeriesText>()?.GetFirstChild<DocumentFormat.OpenXml.Drawing.Charts.StringReference>()?.GetFirstChild<DocumentFormat.OpenXml.Drawing.Charts.StringCache>()?.InnerText;
                     }
                 }
                 else
@@ -912,7 +912,7 @@ namespace RallaRen.Charts
                 legendPosition = chart.Legend.LegendPosition;
             }
 
-            if (legendPosition.Val == null)
+            if (legendPosition == null || legendPosition.Val == null)
             {
                 return string.Empty;
             }
@@ -965,12 +965,12 @@ namespace RallaRen.Charts
 
                         if (axis.Title != null && axis.Title.ChartText != null)
                         {
-                            DocumentFormat.OpenXml.Drawing.RunProperties RunElem = axis.Title.ChartText.FirstChild.GetFirstChild<DocumentFormat.OpenXml.Drawing.Paragraph>().GetFirstChild<DocumentFormat.OpenXml.Drawing.Run>().GetFirstChild<DocumentFormat.OpenXml.Drawing.RunProperties>();
-                            if (RunElem.Italic != null && RunElem.Italic == true)
+                            DocumentFormat.OpenXml.Drawing.RunProperties RunElem = axis.Title.ChartText.FirstChild?.GetFirstChild<DocumentFormat.OpenXml.Drawing.Paragraph>()?.GetFirstChild<DocumentFormat.OpenXml.Drawing.Run>()?.GetFirstChild<DocumentFormat.OpenXml.Drawing.RunProperties>();
+                            if (RunElem?.Italic != null && RunElem.Italic == true)
                             {
                                 fontStyle = "italic";
                             }
-                            if (RunElem.FontSize != null)
+                            if (RunElem?.FontSize != null)
                             {
                                 ftSize = DrawingUtil.PointsToPixels((float)RunElem.FontSize.Value / 100 + 3).ToString() + "px";
                             }
@@ -1064,15 +1064,15 @@ namespace RallaRen.Charts
                         }
                         else
                         {
-                            var destnatedFormat = numFormat.FormatCode.Value;
+                            var destnatedFormat = numFormat?.FormatCode?.Value ?? "{0}";
                             if (destnatedFormat.Contains("\""))
                             {
                                 destnatedFormat = destnatedFormat.Replace("\"","");
-                                destnatedFormat = destnatedFormat.Replace("{0}%", "\\\"%\\\"");
+                                destnatedFormat = EncodeJsString(destnatedFormat).Replace("{0}%", "\\\"%\\\"");
                             }
                             else
                             {
-                                destnatedFormat = destnatedFormat.Replace("0%","{0}%");
+                                destnatedFormat = EncodeJsString(destnatedFormat).Replace("0%","{0}%");
                             }
                             axisValueSettingsList.Add("labels:{format:\" " + destnatedFormat + " \", padding: 8,font:\" 16px Arial,Helvetica,sans-serif \", " + useTemplate + " }");
                         }
@@ -1389,7 +1389,7 @@ namespace RallaRen.Charts
 
         public static string FormatPercentageValue(float value, string formatCode)
         {
-            var formattedValue = Convert.ToInt32(value * 100).ToString(formatCode.TrimEnd('%'));
+            var formattedValue = (value * 100).ToString(formatCode.TrimEnd('%'));
             return formattedValue;
         }
 
