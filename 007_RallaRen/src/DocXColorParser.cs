@@ -62,6 +62,7 @@ namespace RallaRen
             m_result.IgnoreShapeStyle = ignoreShapeStyle;
             ExtractThemeOutline(element);
             m_useSchClr = false;
+            m_styleschClr = null;
             m_hasStroke = true;
             m_hasFill = true;
             Extract(element);
@@ -99,9 +100,9 @@ namespace RallaRen
             {
                 foreach (SolidFill fill in element.Descendants<SolidFill>())
                 {
-                    // Only a solid fill directly under presentation ShapeProperties counts; other
+                    // Only a solid fill directly under presentation or drawing ShapeProperties counts; other
                     // solid fills, such as inside outlines, are skipped.
-                    if (fill.Parent.GetType() == typeof(DocumentFormat.OpenXml.Presentation.ShapeProperties))
+                    if (fill.Parent is DocumentFormat.OpenXml.Presentation.ShapeProperties || fill.Parent is DocumentFormat.OpenXml.Drawing.ShapeProperties)
                     {
                         m_result.FillType = PathFillModeValues.None;
                         m_result.FillColor = ExtractColorInformation(fill, false, out m_fillFound);
@@ -197,9 +198,9 @@ namespace RallaRen
                                 }
                                 if (fillReference.RgbColorModelHex != null)
                                 {
-                                    // The hex colour XML is wrapped in a SchemeColor element, so
-                                    // it is read by the scheme branch of ExtractColorInformation.
-                                    solidFill.AppendChild<SchemeColor>(new SchemeColor(fillReference.RgbColorModelHex.OuterXml));
+                                    // The hex colour XML is copied into an RGB colour element, so
+                                    // it is read by the RGB branch of ExtractColorInformation.
+                                    solidFill.AppendChild<RgbColorModelHex>(new RgbColorModelHex(fillReference.RgbColorModelHex.OuterXml));
                                 }
                                 m_result.FillColor = ExtractColorInformation(solidFill, false, out flag);
                             }
@@ -210,9 +211,16 @@ namespace RallaRen
                                 // style reference.
                                 if (m_useSchClr) // meaning not able to extract color because sch color is phClr
                                 {
-                                    m_schColor.Val = m_styleschClr.Val;
                                     SolidFill solidFill = new SolidFill();
-                                    solidFill.AppendChild<SchemeColor>(m_schColor);
+                                    if (m_styleschClr != null)
+                                    {
+                                        m_schColor.Val = m_styleschClr.Val;
+                                        solidFill.AppendChild<SchemeColor>(m_schColor);
+                                    }
+                                    else if (fillReference.RgbColorModelHex != null)
+                                    {
+                                        solidFill.AppendChild<RgbColorModelHex>(new RgbColorModelHex(fillReference.RgbColorModelHex.OuterXml));
+                                    }
                                     m_result.FillColor = ExtractColorInformation(solidFill, false, out flag);
                                     m_useSchClr = false;
                                 }
@@ -236,6 +244,10 @@ namespace RallaRen
         private void ExtractThemeOutline(OpenXmlElement element)
         {
             var themePart = OOXmlUtil.GetMainDocumentPart(element).ThemePart;
+            if (themePart == null)
+            {
+                return;
+            }
             foreach (var lineStyleList in (themePart as OpenXmlPart).RootElement.Descendants<LineStyleList>())
             {
                 foreach (Outline lnInLineStyleList in lineStyleList.Descendants<Outline>())
@@ -283,11 +295,10 @@ namespace RallaRen
                 {
                     bool flag;
                     m_result.StrokeColor = ExtractColorInformation(solidfill, false, out flag);
-                    if (m_useSchClr) // meaning not able to extract color because sch color is phClr
+                    if (m_useSchClr && m_styleschClr != null) // meaning not able to extract color because sch color is phClr
                     {
                         // A phClr placeholder takes its value and modifiers from the style's
-                        // scheme colour. That colour must have been set by a line reference, or
-                        // this dereferences null.
+                        // scheme colour, when a line reference has set one.
                         m_schColor.Val = m_styleschClr.Val;
                         foreach (OpenXmlElement element in m_styleschClr.ChildElements)
                         {
