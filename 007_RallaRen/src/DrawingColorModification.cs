@@ -35,22 +35,22 @@ namespace RallaRen
             if (alphaOffset == null || alphaOffset.Val == null)
                 return;
 
-            // The offset is applied relative to the current byte, not added as an absolute amount:
-            // -50000 on 200 gives 100. Results are clamped to 0..255 before the byte cast so it
+            // The offset is added as an absolute amount of the full range:
+            // -50000 on 200 gives 72. Results are clamped to 0..255 before the byte cast so it
             // cannot wrap.
-            if ((alphaByte + (alphaByte * ((double)alphaOffset.Val.Value / 100000.0d))) < 0.0d)
+            if ((alphaByte + (255.0d * ((double)alphaOffset.Val.Value / 100000.0d))) < 0.0d)
             {
                 alphaByte = 0;
                 return;
             }
 
-            if ((alphaByte + (alphaByte * ((double)alphaOffset.Val.Value / 100000.0d))) > 255.0d)
+            if ((alphaByte + (255.0d * ((double)alphaOffset.Val.Value / 100000.0d))) > 255.0d)
             {
                 alphaByte = 255;
                 return;
             }
 
-            alphaByte = (byte)(alphaByte + ((double)alphaOffset.Val.Value / 100000.0d) * alphaByte);
+            alphaByte = (byte)(alphaByte + ((double)alphaOffset.Val.Value / 100000.0d) * 255.0d);
         }
 
         public static void ApplyRed(ref byte redByte, Red red)
@@ -74,19 +74,19 @@ namespace RallaRen
             if (redOffset == null || redOffset.Val == null)
                 return;
 
-            if ((redByte + (redByte * ((double)redOffset.Val.Value / 100000.0d))) < 0.0d)
+            if ((redByte + (255.0d * ((double)redOffset.Val.Value / 100000.0d))) < 0.0d)
             {
                 redByte = 0;
                 return;
             }
 
-            if ((redByte + (redByte * ((double)redOffset.Val.Value / 100000.0d))) > 255.0d)
+            if ((redByte + (255.0d * ((double)redOffset.Val.Value / 100000.0d))) > 255.0d)
             {
                 redByte = 255;
                 return;
             }
 
-            redByte = (byte)(redByte + ((double)redOffset.Val.Value / 100000.0d) * redByte);
+            redByte = (byte)(redByte + ((double)redOffset.Val.Value / 100000.0d) * 255.0d);
         }
 
         public static void ApplyBlue(ref byte blueByte, Blue blue)
@@ -111,19 +111,19 @@ namespace RallaRen
                 return;
 
 
-            if ((blueByte + (blueByte * ((double)blueOffset.Val.Value / 100000.0d))) < 0.0d)
+            if ((blueByte + (255.0d * ((double)blueOffset.Val.Value / 100000.0d))) < 0.0d)
             {
                 blueByte = 0;
                 return;
             }
 
-            if ((blueByte + (blueByte * ((double)blueOffset.Val.Value / 100000.0d))) > 255.0d)
+            if ((blueByte + (255.0d * ((double)blueOffset.Val.Value / 100000.0d))) > 255.0d)
             {
                 blueByte = 255;
                 return;
             }
 
-            blueByte = (byte)(blueByte + ((double)blueOffset.Val.Value / 100000.0d) * blueByte);
+            blueByte = (byte)(blueByte + ((double)blueOffset.Val.Value / 100000.0d) * 255.0d);
         }
 
         public static void ApplyGreen(ref byte greenByte, Green green)
@@ -147,19 +147,19 @@ namespace RallaRen
             if (greenOffset == null || greenOffset.Val == null)
                 return;
 
-            if ((greenByte + (greenByte * ((double)greenOffset.Val.Value / 100000.0d))) < 0.0d)
+            if ((greenByte + (255.0d * ((double)greenOffset.Val.Value / 100000.0d))) < 0.0d)
             {
                 greenByte = 0;
                 return;
             }
 
-            if ((greenByte + (greenByte * ((double)greenOffset.Val.Value / 100000.0d))) > 255.0d)
+            if ((greenByte + (255.0d * ((double)greenOffset.Val.Value / 100000.0d))) > 255.0d)
             {
                 greenByte = 255;
                 return;
             }
 
-            greenByte = (byte)(greenByte + ((double)greenOffset.Val.Value / 100000.0d) * greenByte);
+            greenByte = (byte)(greenByte + ((double)greenOffset.Val.Value / 100000.0d) * 255.0d);
         }
 
         public static void ApplyHue(ref double hueValue, Hue hue)
@@ -186,7 +186,7 @@ namespace RallaRen
             if (hueOffset == null || hueOffset.Val == null)
                 return;
 
-            // Unlike the channel offsets, this adds an absolute angle and clamps to 0..1 rather
+            // Like the channel offsets, this adds an absolute amount (an angle) and clamps to 0..1 rather
             // than wrapping around the circle.
             if ((hueValue + (((double)hueOffset.Val.Value / 60000.0d) / 360.0d)) < 0.0d)
             {
