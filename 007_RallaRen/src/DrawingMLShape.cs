@@ -308,9 +308,9 @@ namespace RallaRen
                 pen.WriteEndElement();
 
                 pen.WriteStartElement("weight");
-                // Formatted with the current culture, so a fractional weight may be written with a
-                // comma as the decimal separator.
-                pen.WriteAttributeString("val", m_strokeWidth.ToString());
+                // Formatted with the invariant culture, so a fractional weight is always written with
+                // a dot as the decimal separator.
+                pen.WriteAttributeString("val", m_strokeWidth.ToString(System.Globalization.CultureInfo.InvariantCulture));
                 pen.WriteEndElement();
 
                 pen.WriteEndElement();

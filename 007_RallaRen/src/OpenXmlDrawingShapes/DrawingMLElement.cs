@@ -377,7 +377,7 @@ namespace RallaRen.OpenXmlDrawingShapes
                 pen.WriteAttributeString("b", m_strokeColor.B.ToString());
                 pen.WriteEndElement();
                 pen.WriteStartElement("weight");
-                pen.WriteAttributeString("val", m_strokeWidth.ToString());
+                pen.WriteAttributeString("val", m_strokeWidth.ToString(System.Globalization.CultureInfo.InvariantCulture));
                 pen.WriteEndElement();
                 pen.WriteEndElement();
             }
