@@ -56,8 +56,8 @@ namespace RallaRen
                         m_presetGeometry = element as PresetGeometry;
                         HasPresetGeometry = true;
                         break;
-                    // Only an element named exactly "hasNoFill" sets this flag.
-                    case "hasNoFill":
+                    // Only an element named exactly "noFill" sets this flag.
+                    case "noFill":
                         HasNoFill = true;
                         break;
                     case "solidFill":
