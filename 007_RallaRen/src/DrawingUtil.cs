@@ -1,5 +1,6 @@
 using System;
 using System.Linq;
+using System.Globalization;
 using System.Drawing;
 using System.Xml;
 using System.Text.RegularExpressions;
@@ -254,7 +255,7 @@ namespace RallaRen
             // Takes the first run of digits, '-' and '.', which must be at the start of the value;
             // otherwise the match is empty and float.Parse throws.
             string sValueRegex = @"[-0-9.]*";
-            retVal = float.Parse(Regex.Match(value, sValueRegex).Value);
+            retVal = float.Parse(Regex.Match(value, sValueRegex).Value, CultureInfo.InvariantCulture);
             string sUnitRegex = @"[a-z]+";
             // Units are matched in lower case only; "PT" is not a match and gives an empty unit,
             // so the number is kept as is.
@@ -442,11 +443,11 @@ namespace RallaRen
             else
                 pen.WriteAttributeString("arc-dir", "CounterClockWise");
 
-            // Numbers use the current culture, so a comma decimal separator would clash with the
+            // Coordinates use the invariant culture, so the decimal separator cannot clash with the
             // comma list separator.
-            pen.WriteAttributeString("bb", string.Format("{0}, {1}, {2}, {3}", ci.BoundingBox.X, ci.BoundingBox.Y, ci.BoundingBox.Width, ci.BoundingBox.Height));
-            pen.WriteAttributeString("end-point", ci.EndPoint.X.ToString() + "," + ci.EndPoint.Y.ToString());
-            pen.WriteAttributeString("angle-length", ci.AngleLength.ToString());
+            pen.WriteAttributeString("bb", string.Format(CultureInfo.InvariantCulture, "{0}, {1}, {2}, {3}", ci.BoundingBox.X, ci.BoundingBox.Y, ci.BoundingBox.Width, ci.BoundingBox.Height));
+            pen.WriteAttributeString("end-point", ci.EndPoint.X.ToString(CultureInfo.InvariantCulture) + "," + ci.EndPoint.Y.ToString(CultureInfo.InvariantCulture));
+            pen.WriteAttributeString("angle-length", ci.AngleLength.ToString(CultureInfo.InvariantCulture));
 
             pen.WriteEndElement();
         }
