@@ -1,4 +1,5 @@
 using System.Xml;
+using System.Globalization;
 using DocumentFormat.OpenXml;
 using System.Drawing;
 
@@ -29,10 +30,10 @@ namespace RallaRen
 			pen.WriteStartElement("line-to");
 
 			// The point is in EMU. It is converted to pixels, then scaled; ToString uses the
-			// current culture's number format. long.Parse throws if the coordinate is not an
+			// invariant number format. long.Parse throws if the coordinate is not an
 			// integer.
-			pen.WriteAttributeString("x2", (m_scaleX * DrawingUtil.EMUToPixel(long.Parse(m_point.X))).ToString());
-			pen.WriteAttributeString("y2", (m_scaleY * DrawingUtil.EMUToPixel(long.Parse(m_point.Y))).ToString());
+			pen.WriteAttributeString("x2", (m_scaleX * DrawingUtil.EMUToPixel(long.Parse(m_point.X))).ToString(CultureInfo.InvariantCulture));
+			pen.WriteAttributeString("y2", (m_scaleY * DrawingUtil.EMUToPixel(long.Parse(m_point.Y))).ToString(CultureInfo.InvariantCulture));
 
 			pen.WriteEndElement();
 		}
