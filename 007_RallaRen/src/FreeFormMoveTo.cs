@@ -30,8 +30,8 @@ namespace RallaRen
 
 			// The point is in EMU, converted to pixels, then scaled. long.Parse throws if the
 			// coordinate is not an integer.
-			pen.WriteAttributeString("x", (m_scaleX * DrawingUtil.EMUToPixel(long.Parse(m_point.X))).ToString());
-			pen.WriteAttributeString("y", (m_scaleY * DrawingUtil.EMUToPixel(long.Parse(m_point.Y))).ToString());
+			pen.WriteAttributeString("x", (m_scaleX * DrawingUtil.EMUToPixel(long.Parse(m_point.X))).ToString(System.Globalization.CultureInfo.InvariantCulture));
+			pen.WriteAttributeString("y", (m_scaleY * DrawingUtil.EMUToPixel(long.Parse(m_point.Y))).ToString(System.Globalization.CultureInfo.InvariantCulture));
 
 			pen.WriteEndElement();
 
