@@ -175,7 +175,7 @@ namespace RallaRen
                             // gives 0.5.
                             position = position / (2 << 15);
                         }
-                        else if (position > 1000)
+                        else if ((position = Convert.ToDouble(sb.ToString().TrimEnd('%'))) > 1000)
                         {
                             position = position / 1000 / 100.0;
                         }
