@@ -150,9 +150,9 @@ namespace RallaRen
             if (graphicData.FirstChild is ChartReference)
             {
                 // A chart reference holds only a relationship id, so the chart part is looked up
-                // from the main document part. This needs the base element to be a Document and
-                // the id to point at a ChartPart, or the casts throw.
-                if (((ChartPart)((Document)OOXmlUtil.GetBaseElement(graphicData)).MainDocumentPart.GetPartById((graphicData.FirstChild as ChartReference).Id)).RootElement is ChartSpace chartSpace)
+                // from the part owning the base element (document body, header or footer). This
+                // needs the id to point at a ChartPart, or the casts throw.
+                if (((ChartPart)OOXmlUtil.GetPart((OpenXmlPartRootElement)OOXmlUtil.GetBaseElement(graphicData)).GetPartById((graphicData.FirstChild as ChartReference).Id)).RootElement is ChartSpace chartSpace)
                 {
                     m_data = new ChartConverter(chartSpace, _foreignDocumentHandler);
                 }
