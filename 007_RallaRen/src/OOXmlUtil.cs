@@ -5,6 +5,7 @@ using DocumentFormat.OpenXml.Presentation;
 using DocumentFormat.OpenXml.Wordprocessing;
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using Path = System.IO.Path;
@@ -186,9 +187,13 @@ namespace RallaRen
 
                         // Restarts the scan from the first child because the sibling list changed;
                         // already resolved children are visited again, but they no longer contain
-                        // wrappers. With no fallback the wrapper is dropped and the loop moves on,
-                        // so the next sibling at the same index is skipped for this pass.
+                        // wrappers. With no fallback the wrapper is dropped and the index is stepped
+                        // back, so the next sibling at the same index is still visited.
                         idx = -1;
+                    }
+                    else
+                    {
+                        idx--;
                     }
                 }
                 else if (child is SdtElement sdtElement)//// for wordprocessingml documents whose child element is SdtElement like Document.Sdt
@@ -232,6 +237,10 @@ namespace RallaRen
                         // Restarts the scan after the sibling list changed, the same way as for
                         // alternate content.
                         idx = -1;
+                    }
+                    else
+                    {
+                        idx--;
                     }
                 }
             }
@@ -395,24 +404,25 @@ namespace RallaRen
             {
                 case PresetLineDashValues.Dot:
                     {
-                        // string.Format uses the current culture, so the decimal separator of
-                        // fractional widths depends on the thread culture.
-                        return string.Format("{0},{1}", 1 * sw, 3 * sw);
+                        // string.Format uses the invariant culture, so fractional widths always
+                        // use a period as the decimal separator.
+                        return string.Format(CultureInfo.InvariantCulture, "{0},{1}", 1 * sw, 3 * sw);
                     }
 
                 case PresetLineDashValues.Dash:
                     {
-                        return string.Format("{0},{1}", 4 * sw, 3 * sw);
+                        return string.Format(CultureInfo.InvariantCulture, "{0},{1}", 4 * sw, 3 * sw);
                     }
 
                 case PresetLineDashValues.LargeDash:
                     {
-                        return string.Format("{0},{1}", 8 * sw, 3 * sw);
+                        return string.Format(CultureInfo.InvariantCulture, "{0},{1}", 8 * sw, 3 * sw);
                     }
 
                 case PresetLineDashValues.DashDot:
                     {
                         return string.Format(
+                            CultureInfo.InvariantCulture,
                             "{0},{1},{2},{3}",
                             4 * sw,
                             3 * sw,
@@ -423,6 +433,7 @@ namespace RallaRen
                 case PresetLineDashValues.LargeDashDot:
                     {
                         return string.Format(
+                            CultureInfo.InvariantCulture,
                             "{0},{1},{2},{3}",
                             8 * sw,
                             3 * sw,
@@ -433,6 +444,7 @@ namespace RallaRen
                 case PresetLineDashValues.LargeDashDotDot:
                     {
                         return string.Format(
+                            CultureInfo.InvariantCulture,
                             "{0},{1},{2},{3},{4},{5}",
                             8 * sw,
                             3 * sw,
@@ -444,17 +456,18 @@ namespace RallaRen
 
                 case PresetLineDashValues.SystemDash:
                     {
-                        return string.Format("{0},{1}", 3 * sw, 1 * sw);
+                        return string.Format(CultureInfo.InvariantCulture, "{0},{1}", 3 * sw, 1 * sw);
                     }
 
                 case PresetLineDashValues.SystemDot:
                     {
-                        return string.Format("{0},{1}", 1 * sw, 1 * sw);
+                        return string.Format(CultureInfo.InvariantCulture, "{0},{1}", 1 * sw, 1 * sw);
                     }
 
                 case PresetLineDashValues.SystemDashDot:
                     {
                         return string.Format(
+                            CultureInfo.InvariantCulture,
                             "{0},{1},{2},{3}",
                             3 * sw,
                             1 * sw,
@@ -465,6 +478,7 @@ namespace RallaRen
                 case PresetLineDashValues.SystemDashDotDot:
                     {
                         return string.Format(
+                            CultureInfo.InvariantCulture,
                             "{0},{1},{2},{3},{4},{5}",
                             3 * sw,
                             1 * sw,
