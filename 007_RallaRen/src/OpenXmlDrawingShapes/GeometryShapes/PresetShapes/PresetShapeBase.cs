@@ -1,4 +1,5 @@
 using System.Drawing;
+using System.Globalization;
 using System.Windows;
 using System.Xml;
 using DocumentFormat.OpenXml.Drawing;
@@ -117,8 +118,8 @@ namespace RallaRen.OpenXmlDrawingShapes.GeometryShapes.PresetShapes
                             }
 
                             pen.WriteStartElement("move-to");
-                            pen.WriteAttributeString("x", currentPoint.X.ToString());
-                            pen.WriteAttributeString("y", currentPoint.Y.ToString());
+                            pen.WriteAttributeString("x", currentPoint.X.ToString(CultureInfo.InvariantCulture));
+                            pen.WriteAttributeString("y", currentPoint.Y.ToString(CultureInfo.InvariantCulture));
                             pen.WriteEndElement();
                         }
                         break;
@@ -131,8 +132,8 @@ namespace RallaRen.OpenXmlDrawingShapes.GeometryShapes.PresetShapes
                         currentPoint.X = (float)x;
                         currentPoint.Y = (float)y;
 
-                        pen.WriteAttributeString("x2", currentPoint.X.ToString());
-                        pen.WriteAttributeString("y2", currentPoint.Y.ToString());
+                        pen.WriteAttributeString("x2", currentPoint.X.ToString(CultureInfo.InvariantCulture));
+                        pen.WriteAttributeString("y2", currentPoint.Y.ToString(CultureInfo.InvariantCulture));
 
                         if (pss.PathCommands.Count >= 2)
                         {
@@ -168,12 +169,12 @@ namespace RallaRen.OpenXmlDrawingShapes.GeometryShapes.PresetShapes
                         point1 = FlipPoint(point1);
                         point2 = FlipPoint(point2);
 
-                        pen.WriteAttributeString("cp1-x", point1.X.ToString());
-                        pen.WriteAttributeString("cp1-y", point1.Y.ToString());
-                        pen.WriteAttributeString("cp2-x", point2.X.ToString());
-                        pen.WriteAttributeString("cp2-y", point2.Y.ToString());
-                        pen.WriteAttributeString("x2", currentPoint.X.ToString());
-                        pen.WriteAttributeString("y2", currentPoint.Y.ToString());
+                        pen.WriteAttributeString("cp1-x", point1.X.ToString(CultureInfo.InvariantCulture));
+                        pen.WriteAttributeString("cp1-y", point1.Y.ToString(CultureInfo.InvariantCulture));
+                        pen.WriteAttributeString("cp2-x", point2.X.ToString(CultureInfo.InvariantCulture));
+                        pen.WriteAttributeString("cp2-y", point2.Y.ToString(CultureInfo.InvariantCulture));
+                        pen.WriteAttributeString("x2", currentPoint.X.ToString(CultureInfo.InvariantCulture));
+                        pen.WriteAttributeString("y2", currentPoint.Y.ToString(CultureInfo.InvariantCulture));
                         pen.WriteEndElement();
                         break;
                     case LineType.ArcTo:
@@ -199,8 +200,8 @@ namespace RallaRen.OpenXmlDrawingShapes.GeometryShapes.PresetShapes
                         pen.WriteStartElement("line-to");
                         // Close draws an explicit line back to the last move-to point and ends the
                         // sub-path. is-closed stays false.
-                        pen.WriteAttributeString("x2", startPoint.X.ToString());
-                        pen.WriteAttributeString("y2", startPoint.Y.ToString());
+                        pen.WriteAttributeString("x2", startPoint.X.ToString(CultureInfo.InvariantCulture));
+                        pen.WriteAttributeString("y2", startPoint.Y.ToString(CultureInfo.InvariantCulture));
                         pen.WriteEndElement();
                         pen.WriteEndElement();
                         isSubPathOpen = false;
@@ -222,10 +223,10 @@ namespace RallaRen.OpenXmlDrawingShapes.GeometryShapes.PresetShapes
 
                         point1 = FlipPoint(point1);
 
-                        pen.WriteAttributeString("x1", point1.X.ToString());
-                        pen.WriteAttributeString("y1", point1.Y.ToString());
-                        pen.WriteAttributeString("x2", currentPoint.X.ToString());
-                        pen.WriteAttributeString("y2", currentPoint.Y.ToString());
+                        pen.WriteAttributeString("x1", point1.X.ToString(CultureInfo.InvariantCulture));
+                        pen.WriteAttributeString("y1", point1.Y.ToString(CultureInfo.InvariantCulture));
+                        pen.WriteAttributeString("x2", currentPoint.X.ToString(CultureInfo.InvariantCulture));
+                        pen.WriteAttributeString("y2", currentPoint.Y.ToString(CultureInfo.InvariantCulture));
                         pen.WriteEndElement();
                         break;
                 }
