@@ -63,9 +63,8 @@ namespace RallaRen
 		{
 			m_result = new ColorParserResult();
 			m_result.IgnoreShapeStyle = ignoreShapeStyle;
-			// The theme's line and fill styles are appended to the reference lists and never
-			// cleared, so parsing more than one shape with the same parser makes the lists grow
-			// and repeat.
+			// The theme's line and fill styles are reloaded into the reference lists for each
+			// shape, so they follow the master of the shape being parsed.
 			ExtractThemeOutline(element);
 			m_useSchClr = false;
 			m_hasStroke = true;
@@ -97,6 +96,8 @@ namespace RallaRen
 			themePart = null;
 			if (master == null)
 				return;
+			lnReferenceList.Clear();
+			fillReferenceList.Clear();
 			foreach (var pp in master.SlideMasterPart.Parts)
 			{
 				if (pp.OpenXmlPart.GetType() == typeof(ThemePart))
@@ -243,10 +244,12 @@ namespace RallaRen
 		}
 
 		/// <summary>
-		/// Throws when shppr is null, since Descendants is called on it directly.
+		/// Does nothing when shppr is null.
 		/// </summary>
 		private void ExtractStrokeFromShapeProperties(OpenXmlCompositeElement shppr)
 		{
+			if (shppr == null)
+				return;
 			foreach (Drawing.Outline outline in shppr.Descendants<Drawing.Outline>())
 			{
 				ExtractOutlineInformation(outline);
@@ -281,7 +284,8 @@ namespace RallaRen
 				if (hasGroupFill)
 					return parenttype == typeof(DocumentFormat.OpenXml.Presentation.GroupShapeProperties);
 				else
-					return parenttype == typeof(DocumentFormat.OpenXml.Presentation.ShapeProperties);
+					return parenttype == typeof(DocumentFormat.OpenXml.Presentation.ShapeProperties)
+						|| parenttype == typeof(DocumentFormat.OpenXml.Drawing.ChartDrawing.ShapeProperties);
 		}
 		}
 
@@ -365,7 +369,7 @@ namespace RallaRen
 							}
 							if (l.RgbColorModelHex != null)
 							{
-								result.AppendChild<Drawing.SchemeColor>(new Drawing.SchemeColor(((OpenXmlElement)l.RgbColorModelHex).OuterXml));
+								result.AppendChild<Drawing.RgbColorModelHex>((Drawing.RgbColorModelHex)l.RgbColorModelHex.CloneNode(true));
 							}
 							m_result.GradientFillColors.AddRange(ExtractColorInformation((Drawing.GradientFill)result, false, out flag));
 							m_result.GradientOffsets = ExtractGradientOffsets((Drawing.GradientFill)result);
@@ -621,6 +625,12 @@ namespace RallaRen
 							{
 								DrawingSchemeColor schemeColor = new DrawingSchemeColor(schColor, m_schemeColorHandler);
 								color = DrawingUtil.ParseColor("#" + schemeColor.RGBColor);
+								result.Add(color);
+								flag = true;
+							}
+							else if (gradient.LastChild is Drawing.RgbColorModelHex)
+							{
+								color = DrawingUtil.ParseColor("#" + new DrawingRgbColorHex((Drawing.RgbColorModelHex)gradient.LastChild).RGBColor);
 								result.Add(color);
 								flag = true;
 							}
