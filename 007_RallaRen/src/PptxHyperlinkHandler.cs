@@ -127,17 +127,21 @@ namespace RallaRen
         }
 
         /// <summary>
-        /// The show id is read after the first "=" in the query part. When there is no "=", IndexOf
-        /// returns -1 and the whole part is used.
+        /// The show id is read after the first "=" in the query part, up to any "&amp;". When there is
+        /// no "=", IndexOf returns -1 and the part is read from its start.
         /// </summary>
         private void HandleCustomShowAction(string[] actionParts, IDocumentResourceHandler resourceHandler)
         {
             var indexOf = actionParts[1].IndexOf('=') ;
-            var showId = actionParts[1].Substring(indexOf + 1);
+            var showId = actionParts[1].Substring(indexOf + 1).Split('&')[0];
             var customShowList = _presentation.CustomShowList;
             if (customShowList != null)
             {
                 var customShow = (CustomShow)customShowList.FirstOrDefault(show=> IsShowWithTheId(showId, show));
+                if (customShow == null)
+                {
+                    return;
+                }
                 var customShowSlideList = customShow.SlideList;
                 var firstSlideInShow = customShowSlideList.FirstChild as SlideListEntry;
                 if (firstSlideInShow != null)
