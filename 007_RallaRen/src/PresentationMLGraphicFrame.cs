@@ -178,14 +178,14 @@ namespace RallaRen
                 layoutXmlWriter.WriteAttributeString("pos", "absolute");
                 // The Anchor and BoundingBox values are written as already adjusted to enclosing
                 // groups in ExtractProperties.
-                layoutXmlWriter.WriteAttributeString("x", Anchor.X.ToString());
-                layoutXmlWriter.WriteAttributeString("y", Anchor.Y.ToString());
+                layoutXmlWriter.WriteAttributeString("x", Anchor.X.ToString(System.Globalization.CultureInfo.InvariantCulture));
+                layoutXmlWriter.WriteAttributeString("y", Anchor.Y.ToString(System.Globalization.CultureInfo.InvariantCulture));
 
                 // Unconditionally write the shape dimensions as the layout engine XML expects them to be
                 // always present.
                 // Coordinates of the center of the Diagram in a SmartArt
-                layoutXmlWriter.WriteAttributeString("center-x", (BoundingBox.Width / 2f).ToString());
-                layoutXmlWriter.WriteAttributeString("center-y", (BoundingBox.Height / 2f).ToString());
+                layoutXmlWriter.WriteAttributeString("center-x", (BoundingBox.Width / 2f).ToString(System.Globalization.CultureInfo.InvariantCulture));
+                layoutXmlWriter.WriteAttributeString("center-y", (BoundingBox.Height / 2f).ToString(System.Globalization.CultureInfo.InvariantCulture));
 
                 if (m_data.DataType == GraphicDataType.GraphicFrameChildren)
                 {

@@ -385,18 +385,18 @@ namespace RallaRen
         {
             bool hyperlinkPresent = false;
 
-            // Position values are written with the current culture's number format.
+            // Position values are written with the invariant culture's number format.
             penDrAttr.WriteAttributeString("pos", "absolute");
 
             if (this.m_shape != null && this.m_shape.IsValid)
             {
-                penDrAttr.WriteAttributeString("x", this.m_shape.OffsetX.ToString());
-                penDrAttr.WriteAttributeString("y", this.m_shape.OffsetY.ToString());
-                penDrAttr.WriteAttributeString("center-x", (this.m_shape.Width / 2).ToString());
-                penDrAttr.WriteAttributeString("center-y", (this.m_shape.Height / 2).ToString());
+                penDrAttr.WriteAttributeString("x", this.m_shape.OffsetX.ToString(System.Globalization.CultureInfo.InvariantCulture));
+                penDrAttr.WriteAttributeString("y", this.m_shape.OffsetY.ToString(System.Globalization.CultureInfo.InvariantCulture));
+                penDrAttr.WriteAttributeString("center-x", (this.m_shape.Width / 2).ToString(System.Globalization.CultureInfo.InvariantCulture));
+                penDrAttr.WriteAttributeString("center-y", (this.m_shape.Height / 2).ToString(System.Globalization.CultureInfo.InvariantCulture));
                 // A vertical flip combined with a 180 degree rotation is written as rotation 0,
                 // since the flip attribute written below already expresses the turn.
-                penDrAttr.WriteAttributeString("rot", (this.m_shape.FlipV && this.m_shape.Rotation == 180.0f) ? "0" : this.m_shape.Rotation.ToString());
+                penDrAttr.WriteAttributeString("rot", (this.m_shape.FlipV && this.m_shape.Rotation == 180.0f) ? "0" : this.m_shape.Rotation.ToString(System.Globalization.CultureInfo.InvariantCulture));
                 penDrAttr.WriteAttributeString("dml-id", this.m_shape.ShapeName);
                 if (m_shape.NonVisualShapeProperties != null && m_shape.NonVisualShapeProperties.HasHyperlink)
                 {
@@ -415,11 +415,11 @@ namespace RallaRen
             }
             else
             {
-                penDrAttr.WriteAttributeString("x", this.m_defaultShape.OffsetX.ToString());
-                penDrAttr.WriteAttributeString("y", this.m_defaultShape.OffsetY.ToString());
-                penDrAttr.WriteAttributeString("center-x", (this.m_defaultShape.Width / 2).ToString());
-                penDrAttr.WriteAttributeString("center-y", (this.m_defaultShape.Height / 2).ToString());
-                penDrAttr.WriteAttributeString("rot", (this.m_defaultShape.Rotation).ToString());
+                penDrAttr.WriteAttributeString("x", this.m_defaultShape.OffsetX.ToString(System.Globalization.CultureInfo.InvariantCulture));
+                penDrAttr.WriteAttributeString("y", this.m_defaultShape.OffsetY.ToString(System.Globalization.CultureInfo.InvariantCulture));
+                penDrAttr.WriteAttributeString("center-x", (this.m_defaultShape.Width / 2).ToString(System.Globalization.CultureInfo.InvariantCulture));
+                penDrAttr.WriteAttributeString("center-y", (this.m_defaultShape.Height / 2).ToString(System.Globalization.CultureInfo.InvariantCulture));
+                penDrAttr.WriteAttributeString("rot", (this.m_defaultShape.Rotation).ToString(System.Globalization.CultureInfo.InvariantCulture));
                 penDrAttr.WriteAttributeString("dml-id", this.m_defaultShape.ShapeName);
             }
 

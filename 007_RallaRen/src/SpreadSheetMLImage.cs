@@ -156,14 +156,14 @@ namespace RallaRen
 
             pen.WriteAttributeString("pos", "absolute");
 
-            pen.WriteAttributeString("x", m_picture.OffsetX.ToString());
-            pen.WriteAttributeString("y", m_picture.OffsetY.ToString());
+            pen.WriteAttributeString("x", m_picture.OffsetX.ToString(System.Globalization.CultureInfo.InvariantCulture));
+            pen.WriteAttributeString("y", m_picture.OffsetY.ToString(System.Globalization.CultureInfo.InvariantCulture));
 
             // The rotation centre is half the size. For example, width 200 gives center-x 100.
-            pen.WriteAttributeString("center-x", (m_picture.Width / 2).ToString());
-            pen.WriteAttributeString("center-y", (m_picture.Height / 2).ToString());
+            pen.WriteAttributeString("center-x", (m_picture.Width / 2).ToString(System.Globalization.CultureInfo.InvariantCulture));
+            pen.WriteAttributeString("center-y", (m_picture.Height / 2).ToString(System.Globalization.CultureInfo.InvariantCulture));
 
-            pen.WriteAttributeString("rot", m_picture.Rotation.ToString());
+            pen.WriteAttributeString("rot", m_picture.Rotation.ToString(System.Globalization.CultureInfo.InvariantCulture));
             pen.WriteAttributeString("dml-id", m_picture.ShapeName);
 
             if (m_picture.NonVisualShapeProperties != null)

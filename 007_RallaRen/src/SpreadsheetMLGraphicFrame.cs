@@ -80,12 +80,12 @@ namespace RallaRen
 			if(m_data.IsValid)
 			{
 				xmlWriter.WriteAttributeString("pos", "absolute");
-				xmlWriter.WriteAttributeString("x", Anchor.X.ToString());
-				xmlWriter.WriteAttributeString("y", Anchor.Y.ToString());
+				xmlWriter.WriteAttributeString("x", Anchor.X.ToString(System.Globalization.CultureInfo.InvariantCulture));
+				xmlWriter.WriteAttributeString("y", Anchor.Y.ToString(System.Globalization.CultureInfo.InvariantCulture));
 				// The centre is relative to the frame's own box, so it is half the width and
 				// height, for example 200 px wide gives center-x 100.
-				xmlWriter.WriteAttributeString("center-x", (BoundingBox.Width / 2).ToString());
-				xmlWriter.WriteAttributeString("center-y", (BoundingBox.Height / 2).ToString());
+				xmlWriter.WriteAttributeString("center-x", (BoundingBox.Width / 2).ToString(System.Globalization.CultureInfo.InvariantCulture));
+				xmlWriter.WriteAttributeString("center-y", (BoundingBox.Height / 2).ToString(System.Globalization.CultureInfo.InvariantCulture));
 
 				if(m_data.DataType == GraphicDataType.GraphicFrameChildren)
 				{

@@ -50,13 +50,13 @@ namespace RallaRen
 			xmlWriter.WriteStartElement("drawing-attributes");
 			xmlWriter.WriteAttributeString("pos", "absolute");
           
-			xmlWriter.WriteAttributeString("x", m_shape.OffsetX.ToString());
-			xmlWriter.WriteAttributeString("y", m_shape.OffsetY.ToString());
+			xmlWriter.WriteAttributeString("x", m_shape.OffsetX.ToString(System.Globalization.CultureInfo.InvariantCulture));
+			xmlWriter.WriteAttributeString("y", m_shape.OffsetY.ToString(System.Globalization.CultureInfo.InvariantCulture));
 
-			xmlWriter.WriteAttributeString("center-x", (m_shape.Width / 2).ToString());
-			xmlWriter.WriteAttributeString("center-y", (m_shape.Height / 2).ToString());
+			xmlWriter.WriteAttributeString("center-x", (m_shape.Width / 2).ToString(System.Globalization.CultureInfo.InvariantCulture));
+			xmlWriter.WriteAttributeString("center-y", (m_shape.Height / 2).ToString(System.Globalization.CultureInfo.InvariantCulture));
 			
-			xmlWriter.WriteAttributeString("rot", m_shape.Rotation.ToString());
+			xmlWriter.WriteAttributeString("rot", m_shape.Rotation.ToString(System.Globalization.CultureInfo.InvariantCulture));
 			
 			xmlWriter.WriteAttributeString("dml-id", m_shape.ShapeName);
 			
