@@ -217,13 +217,13 @@ namespace RallaRen
         private void WriteDrawingAttributes(System.Xml.XmlWriter penDrAttr)
         {
             penDrAttr.WriteAttributeString("pos", "absolute");
-            penDrAttr.WriteAttributeString("x", m_picture.OffsetX.ToString());
-            penDrAttr.WriteAttributeString("y", m_picture.OffsetY.ToString());
-            penDrAttr.WriteAttributeString("center-x", (m_picture.Width / 2f).ToString());
-            penDrAttr.WriteAttributeString("center-y", (m_picture.Height / 2f).ToString());
+            penDrAttr.WriteAttributeString("x", m_picture.OffsetX.ToString(System.Globalization.CultureInfo.InvariantCulture));
+            penDrAttr.WriteAttributeString("y", m_picture.OffsetY.ToString(System.Globalization.CultureInfo.InvariantCulture));
+            penDrAttr.WriteAttributeString("center-x", (m_picture.Width / 2f).ToString(System.Globalization.CultureInfo.InvariantCulture));
+            penDrAttr.WriteAttributeString("center-y", (m_picture.Height / 2f).ToString(System.Globalization.CultureInfo.InvariantCulture));
             // Rotation and flips are written from the picture, with the flips in lowercase, as
             // "true" or "false".
-            penDrAttr.WriteAttributeString("rot", m_picture.Rotation.ToString());
+            penDrAttr.WriteAttributeString("rot", m_picture.Rotation.ToString(System.Globalization.CultureInfo.InvariantCulture));
             penDrAttr.WriteAttributeString("dml-id", m_picture.ShapeName);
             penDrAttr.WriteAttributeString("flip-h", m_picture.FlipH.ToString().ToLowerInvariant());
             penDrAttr.WriteAttributeString("flip-v", m_picture.FlipV.ToString().ToLowerInvariant());
