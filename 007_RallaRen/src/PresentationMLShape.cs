@@ -285,8 +285,8 @@ namespace RallaRen
         {
             bool foreignDocumentWritten = false;
 
-            // Draw is a no-op when no DrawingML shape was created.
-            if (this.m_shape == null)
+            // Draw is a no-op when no DrawingML shape was created, or when Convert abandoned it.
+            if (this.m_shape == null || (!this.m_shape.IsValid && this.m_defaultShape == null))
                 return;
 
             // Write drawing-attributes
@@ -514,7 +514,7 @@ namespace RallaRen
             }
 
             // Check idx is specified in layout parent placeholder
-            if (m_shapeId.placeHolder.Index != null)
+            if (m_shapeId.placeHolder != null && m_shapeId.placeHolder.Index != null)
             {
                 foreach (P.Shape shape in m_baseSlideLayout.Descendants<P.Shape>())
                 {
@@ -540,8 +540,8 @@ namespace RallaRen
          
             retainDrawingPlaceHolderType = false;
             // The type is always set a few lines above when a placeholder exists, so this branch
-            // runs only if that type was later removed.
-            if (m_shapeId.placeHolder.Type == null)
+            // runs only if there is no placeholder or that type was later removed.
+            if (m_shapeId.placeHolder == null || m_shapeId.placeHolder.Type == null)
             {
                 string shapeName = this.m_shapeId.name;
                 m_shapeId.placeHolder = new P.PlaceholderShape();
