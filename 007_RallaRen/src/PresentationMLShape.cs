@@ -241,14 +241,12 @@ namespace RallaRen
                         }
                     }
                 }
-                // Only the presence of the flip attribute is tested, not its value, so flipH="0"
-                // still marks the brush as flipped.
-                if (XFrms.HorizontalFlip != null )
+                if (XFrms.HorizontalFlip != null && XFrms.HorizontalFlip.Value)
                 {
                     m_shape.GradientBrush.SetRotationWithShape("flipH");
                 }
 
-                if (XFrms.VerticalFlip != null)
+                if (XFrms.VerticalFlip != null && XFrms.VerticalFlip.Value)
                 {
                     m_shape.GradientBrush.SetRotationWithShape("flipV");
                 }

@@ -175,15 +175,15 @@ namespace RallaRen
                     bool flipH = false;
                     bool flipV = false;
 
-                    // Any present flip attribute counts as flipped, even one whose value is false.
+                    // A present flip attribute counts as flipped only when its value is true.
                     if (xfrm2d.HorizontalFlip != null)
                     {
-                        flipH = true;
+                        flipH = xfrm2d.HorizontalFlip.Value;
                     }
 
                     if (xfrm2d.VerticalFlip != null)
                     {
-                        flipV = true;
+                        flipV = xfrm2d.VerticalFlip.Value;
                     }
                     // Flips must be set on the decoder that Draw will use, so the shape's own
                     // decoder replaces this one first.

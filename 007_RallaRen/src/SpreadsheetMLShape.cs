@@ -166,12 +166,12 @@ namespace RallaRen
 						}
 
 						//Check if flip operation was used is used
-						if (transform2D.HorizontalFlip != null)
+						if (transform2D.HorizontalFlip != null && transform2D.HorizontalFlip.Value)
 						{
 							m_shape.GradientBrush.SetRotationWithShape("flipH");
 						}
 
-						if (transform2D.VerticalFlip != null)
+						if (transform2D.VerticalFlip != null && transform2D.VerticalFlip.Value)
 						{
 							m_shape.GradientBrush.SetRotationWithShape("flipV");
 						}
