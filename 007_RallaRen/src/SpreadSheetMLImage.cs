@@ -56,7 +56,7 @@ namespace RallaRen
 
             if (m_picture.NonVisualShapeProperties != null)
             {
-                if (m_picture.NonVisualShapeProperties.HasHyperlink)
+                if (m_picture.NonVisualShapeProperties.HasHyperlink && HyperlinkHandler != null)
                 {
                     // HyperlinkHandler comes only from the host handler, so it is null when the
                     // host handler is null.
@@ -168,7 +168,7 @@ namespace RallaRen
 
             if (m_picture.NonVisualShapeProperties != null)
             {
-                if (m_picture.NonVisualShapeProperties.HasHyperlink)
+                if (m_picture.NonVisualShapeProperties.HasHyperlink && HyperlinkHandler != null)
                 {
                     HyperlinkHandler.WriteHrefAttributeAsKey(pen);
                 }
