@@ -207,7 +207,7 @@ namespace RallaRen
                 // Linear gradient angles are stored in 60000ths of a degree; the division is
                 // integer division before the decimal cast, so 5400000 gives 90 and 5430000 gives
                 // 90 as well, dropping any fraction.
-                m_shape.GradientBrush.SetAngle((decimal)(LinearGradient.Angle/60000));
+                m_shape.GradientBrush.SetAngle((decimal)((LinearGradient.Angle ?? 0)/60000));
             }
             else
             {
@@ -215,6 +215,8 @@ namespace RallaRen
                 if(radialGradient!=null)
                 {
                     D.FillToRectangle radialGradientRect = radialGradient.GetFirstChild<D.FillToRectangle>();
+                    if (radialGradientRect == null)
+                        radialGradientRect = new D.FillToRectangle();
                     m_shape.GradientBrush.AddRadialGradient(radialGradient.Path.InnerText, radialGradientRect.Left, radialGradientRect.Right, radialGradientRect.Top, radialGradientRect.Bottom);
                 }
             }
@@ -233,7 +235,7 @@ namespace RallaRen
                             // rotation is subtracted so the fill keeps its page orientation, for
                             // example angle 5400000 minus rotation 1800000 gives 3600000, which
                             // sets 60 degrees.
-                            m_shape.GradientBrush.SetAngle((decimal)((LinearGradient.Angle - XFrms.Rotation.Value) / 60000));
+                            m_shape.GradientBrush.SetAngle((decimal)(((LinearGradient.Angle ?? 0) - XFrms.Rotation.Value) / 60000));
                         }
                         else
                         {

@@ -142,7 +142,8 @@ namespace RallaRen
 					if (linearGradientFill != null)
 					{
 						//Defines angle in case the gradient is Linear
-						m_shape.GradientBrush.SetAngle((int)linearGradientFill.Angle / 60000);
+						if (linearGradientFill.Angle != null)
+							m_shape.GradientBrush.SetAngle((int)linearGradientFill.Angle / 60000);
 					}
 					else
 					{
@@ -150,8 +151,10 @@ namespace RallaRen
 						if(path != null)
 						{
 							FillToRectangle fillToRectangle = path.GetFirstChild<FillToRectangle>();
-							// Reading FillToRectangle fails if the path gradient has no such
-							// child.
+							// A path gradient without a FillToRectangle child takes its default,
+							// all edges zero.
+							if (fillToRectangle == null)
+								fillToRectangle = new FillToRectangle();
 							m_shape.GradientBrush.AddRadialGradient(path.Path.InnerText,fillToRectangle.Left,fillToRectangle.Right,fillToRectangle.Top,fillToRectangle.Bottom);
 						}
 					}
@@ -162,7 +165,7 @@ namespace RallaRen
 						//Check rotation in respect to the shape bounding box
 						if (linearGradientFill != null && gradientFill.RotateWithShape != null && gradientFill.RotateWithShape.Value && transform2D.Rotation != null)
 						{
-							m_shape.GradientBrush.SetAngle((linearGradientFill.Angle - transform2D.Rotation.Value) / 60000);
+							m_shape.GradientBrush.SetAngle(((linearGradientFill.Angle ?? 0) - transform2D.Rotation.Value) / 60000);
 						}
 
 						//Check if flip operation was used is used
