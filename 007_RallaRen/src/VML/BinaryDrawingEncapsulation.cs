@@ -143,7 +143,7 @@ namespace RallaRen.VML
                             splitString[i] = "1";
                             break;
                         case "pixelLineWidth":
-                            splitString[i] = m_stroke.Weight.ToString();
+                            splitString[i] = ((long)Math.Round(m_stroke.Weight)).ToString();
                             break;
                         case "pixelWidth":
                             splitString[i] = CoordinateSize.X.ToString();
@@ -169,7 +169,7 @@ namespace RallaRen.VML
             // If the operation name is not in the decoder's map, tmpFormula stays null and the
             // call below throws.
             PathDecoder.FormulaMap.TryGetValue(splitString[0], out tmpFormula);
-            // The operands must be integers. A fractional width or stroke weight written by
+            // The operands must be integers. A fractional width written by
             // ToString makes long.Parse throw.
             long param1 = long.Parse(splitString[1]);
             long param2;

@@ -187,7 +187,7 @@ namespace RallaRen.VML
 								break;
 
 							case "pixelLineWidth":
-								tokens[i] = this.Stroke.Weight.ToString();
+								tokens[i] = ((long)Math.Round(this.Stroke.Weight)).ToString();
 								break;
 
 							case "pixelWidth":
