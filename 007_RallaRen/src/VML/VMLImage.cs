@@ -119,9 +119,12 @@ namespace RallaRen.VML
                 }
                 else if (element is TAB_VML.Group)
                 {
-                    // For a group, the first child shape is used, which may be null, and a null
-                    // here throws at AddAnnotation.
+                    // For a group, the first child shape is used, and a group without one is skipped.
                     shape = element.GetFirstChild<TAB_VML.Shape>();
+                    if (shape == null)
+                    {
+                        continue;
+                    }
                 }
                 else
                 {
@@ -209,8 +212,8 @@ namespace RallaRen.VML
 
                 }
             }
-            // If no imagedata was found, image is still null and this throws.
-            if (image.ShapeStyle != null)
+            // If no imagedata was found, image is still null and the z-index stays 0.
+            if (image != null && image.ShapeStyle != null)
             {
                 this.ZIndex = image.ShapeStyle.ZIndex;
             }
