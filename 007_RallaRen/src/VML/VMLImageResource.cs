@@ -103,7 +103,9 @@ namespace RallaRen.VML
                 }
             }
             byte[] data = new byte[imageStream.Length];
-            imageStream.Read(data, 0, data.Length);
+            int offset = 0, count;
+            while (offset < data.Length && (count = imageStream.Read(data, offset, data.Length - offset)) > 0)
+                offset += count;
             pen.WriteAttributeString("src", "data:," +
                 Convert.ToBase64String(data));
             pen.WriteEndElement();
@@ -131,8 +133,7 @@ namespace RallaRen.VML
             RefId = Shape.Id;
             Href = Shape.Href;
 
-            if (imageDataStyle != null)
-                ParseStyle(imageDataStyle);
+            ParseStyle(imageDataStyle ?? string.Empty);
             float left = 0, right = 0, top = 0, bottom = 0;
             if (ImgInfo.CropBottom != null)
                 bottom = DrawingUtil.ParseValue(ImgInfo.CropBottom.InnerText);
