@@ -120,9 +120,9 @@ namespace RallaRen.VML
                 case PredefinedShapeType.Line:
                     pen.WriteStartElement("path");
                     pen.WriteAttributeString("pos", "absolute");
-                    pen.WriteAttributeString("x", m_boundingBox.X.ToString());
-                    pen.WriteAttributeString("y", m_boundingBox.Y.ToString());
-                    pen.WriteAttributeString("bb", m_boundingBox.X.ToString() + ", " + m_boundingBox.Y.ToString() + ", " + m_boundingBox.Width.ToString() + ", " + m_boundingBox.Height.ToString());
+                    pen.WriteAttributeString("x", m_boundingBox.X.ToString(System.Globalization.CultureInfo.InvariantCulture));
+                    pen.WriteAttributeString("y", m_boundingBox.Y.ToString(System.Globalization.CultureInfo.InvariantCulture));
+                    pen.WriteAttributeString("bb", m_boundingBox.X.ToString(System.Globalization.CultureInfo.InvariantCulture) + ", " + m_boundingBox.Y.ToString(System.Globalization.CultureInfo.InvariantCulture) + ", " + m_boundingBox.Width.ToString(System.Globalization.CultureInfo.InvariantCulture) + ", " + m_boundingBox.Height.ToString(System.Globalization.CultureInfo.InvariantCulture));
                     pen.WriteStartElement("sub-path");
                     pen.WriteAttributeString("is-closed", System.Boolean.FalseString);
                     pen.WriteStartElement("move-to");
@@ -130,8 +130,8 @@ namespace RallaRen.VML
                     pen.WriteAttributeString("y", "0");
                     pen.WriteEndElement();
                     pen.WriteStartElement("line-to");
-                    pen.WriteAttributeString("x2", m_boundingBox.Width.ToString());
-                    pen.WriteAttributeString("y2", m_boundingBox.Height.ToString());
+                    pen.WriteAttributeString("x2", m_boundingBox.Width.ToString(System.Globalization.CultureInfo.InvariantCulture));
+                    pen.WriteAttributeString("y2", m_boundingBox.Height.ToString(System.Globalization.CultureInfo.InvariantCulture));
                     pen.WriteEndElement();
                     pen.WriteEndElement();
                     break;
@@ -141,11 +141,11 @@ namespace RallaRen.VML
             if (m_type != PredefinedShapeType.Line)
             {
                 pen.WriteAttributeString("pos", "absolute");
-                pen.WriteAttributeString("x", m_boundingBox.X.ToString());
-                pen.WriteAttributeString("y", m_boundingBox.Y.ToString());
-                pen.WriteAttributeString("center-x", (m_boundingBox.Width / 2).ToString());
-                pen.WriteAttributeString("center-y", (m_boundingBox.Height / 2).ToString());
-                pen.WriteAttributeString("bb", m_boundingBox.X.ToString() + ", " + m_boundingBox.Y.ToString() + ", " + m_boundingBox.Width.ToString() + ", " + m_boundingBox.Height.ToString());
+                pen.WriteAttributeString("x", m_boundingBox.X.ToString(System.Globalization.CultureInfo.InvariantCulture));
+                pen.WriteAttributeString("y", m_boundingBox.Y.ToString(System.Globalization.CultureInfo.InvariantCulture));
+                pen.WriteAttributeString("center-x", (m_boundingBox.Width / 2).ToString(System.Globalization.CultureInfo.InvariantCulture));
+                pen.WriteAttributeString("center-y", (m_boundingBox.Height / 2).ToString(System.Globalization.CultureInfo.InvariantCulture));
+                pen.WriteAttributeString("bb", m_boundingBox.X.ToString(System.Globalization.CultureInfo.InvariantCulture) + ", " + m_boundingBox.Y.ToString(System.Globalization.CultureInfo.InvariantCulture) + ", " + m_boundingBox.Width.ToString(System.Globalization.CultureInfo.InvariantCulture) + ", " + m_boundingBox.Height.ToString(System.Globalization.CultureInfo.InvariantCulture));
             }
             WriteDrawings(pen);
             // This closes the element opened in the switch. For a line, the sub-path was already

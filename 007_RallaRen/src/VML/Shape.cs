@@ -94,8 +94,8 @@ namespace RallaRen.VML
             m_drawingAttributes = XmlReader.Create(stream);
 
             pen.WriteStartElement("img");
-            pen.WriteAttributeString("width", this.BoundingBox.Width.ToString());
-            pen.WriteAttributeString("height", this.BoundingBox.Height.ToString());
+            pen.WriteAttributeString("width", this.BoundingBox.Width.ToString(System.Globalization.CultureInfo.InvariantCulture));
+            pen.WriteAttributeString("height", this.BoundingBox.Height.ToString(System.Globalization.CultureInfo.InvariantCulture));
             pen.WriteAttributeString("src", "");
             pen.WriteEndElement();
 

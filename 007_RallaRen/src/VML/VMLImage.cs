@@ -44,9 +44,9 @@ namespace RallaRen.VML
             {
                 case VMLShapeStylePosition.Absolute:
                     rdrNewWriter.WriteAttributeString("pos", "absolute");          
-                    rdrNewWriter.WriteAttributeString("x", image.BoundingBox.X.ToString());
-                    rdrNewWriter.WriteAttributeString("y", image.BoundingBox.Y.ToString());
-                    rdrNewWriter.WriteAttributeString("rot", image.ShapeStyle.Angle.ToString());
+                    rdrNewWriter.WriteAttributeString("x", image.BoundingBox.X.ToString(System.Globalization.CultureInfo.InvariantCulture));
+                    rdrNewWriter.WriteAttributeString("y", image.BoundingBox.Y.ToString(System.Globalization.CultureInfo.InvariantCulture));
+                    rdrNewWriter.WriteAttributeString("rot", image.ShapeStyle.Angle.ToString(System.Globalization.CultureInfo.InvariantCulture));
                     break;
                 case VMLShapeStylePosition.Static:
                 case VMLShapeStylePosition.Relative:
@@ -56,8 +56,8 @@ namespace RallaRen.VML
                     rdrNewWriter.WriteAttributeString("use-transform", "true");
                     break;
             }
-            rdrNewWriter.WriteAttributeString("center-x", (image.BoundingBox.Width / 2).ToString());
-            rdrNewWriter.WriteAttributeString("center-y", (image.BoundingBox.Height / 2).ToString());
+            rdrNewWriter.WriteAttributeString("center-x", (image.BoundingBox.Width / 2).ToString(System.Globalization.CultureInfo.InvariantCulture));
+            rdrNewWriter.WriteAttributeString("center-y", (image.BoundingBox.Height / 2).ToString(System.Globalization.CultureInfo.InvariantCulture));
 
             rdrNewWriter.WriteAttributeString("z-index", ZIndex.ToString());
             if (image.ShapeStyle != null && image.ShapeStyle.ActualPosition == VMLShapeStylePosition.TopAndBottom)

@@ -37,8 +37,8 @@ namespace RallaRen.VML
         public override void Draw(XmlWriter pen)
         {
             pen.WriteStartElement("img");
-            pen.WriteAttributeString("width", base.BoundingBox.Width.ToString());
-            pen.WriteAttributeString("height", base.BoundingBox.Height.ToString());
+            pen.WriteAttributeString("width", base.BoundingBox.Width.ToString(System.Globalization.CultureInfo.InvariantCulture));
+            pen.WriteAttributeString("height", base.BoundingBox.Height.ToString(System.Globalization.CultureInfo.InvariantCulture));
             // Clip and offset are written only when ExtractImageInformation found a nonzero crop;
             // it must run before Draw or ShapeStyle is unset here.
             if (IsCroped == true)
@@ -56,8 +56,8 @@ namespace RallaRen.VML
                 // amount so the visible part lands at the shape's origin.
                 if (ShapeStyle.Position != VMLShapeStylePosition.Absolute)
                 {
-                    pen.WriteAttributeString("x", (-ClipPath.X).ToString());
-                    pen.WriteAttributeString("y", (-ClipPath.Y).ToString());
+                    pen.WriteAttributeString("x", (-ClipPath.X).ToString(System.Globalization.CultureInfo.InvariantCulture));
+                    pen.WriteAttributeString("y", (-ClipPath.Y).ToString(System.Globalization.CultureInfo.InvariantCulture));
                 }
             }
             foreach (var item in this.ShapeStyle.PositionAttributes)

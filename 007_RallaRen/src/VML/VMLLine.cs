@@ -3,6 +3,7 @@ using DocumentFormat.OpenXml;
 using DocumentFormat.OpenXml.Vml;
 using System.Xml;
 using System.Drawing;
+using System.Globalization;
 
 namespace RallaRen.VML
 {
@@ -101,8 +102,8 @@ namespace RallaRen.VML
 
             pen.WriteStartElement("path");
             pen.WriteAttributeString("pos", "absolute");
-            pen.WriteAttributeString("x", PosX.ToString());
-            pen.WriteAttributeString("y", PosY.ToString());
+            pen.WriteAttributeString("x", PosX.ToString(CultureInfo.InvariantCulture));
+            pen.WriteAttributeString("y", PosY.ToString(CultureInfo.InvariantCulture));
             pen.WriteStartElement("sub-path");
             pen.WriteAttributeString("is-closed", bool.FalseString);
             if (isFlipped == false)
@@ -113,8 +114,8 @@ namespace RallaRen.VML
                 pen.WriteEndElement();
 
                 pen.WriteStartElement("line-to");
-                pen.WriteAttributeString("x2", W.ToString());
-                pen.WriteAttributeString("y2", H.ToString());
+                pen.WriteAttributeString("x2", W.ToString(CultureInfo.InvariantCulture));
+                pen.WriteAttributeString("y2", H.ToString(CultureInfo.InvariantCulture));
                 if (this.LineCapStyle.HasStartArrow == true)
                 {
                     pen.WriteAttributeString("start-line-cap-style", "arrow");
@@ -130,13 +131,13 @@ namespace RallaRen.VML
             {
                 // Flipped case: draw from (W,0) to (0,H) inside the same box.
                 pen.WriteStartElement("move-to");
-                pen.WriteAttributeString("x", W.ToString());
+                pen.WriteAttributeString("x", W.ToString(CultureInfo.InvariantCulture));
                 pen.WriteAttributeString("y", "0");
                 pen.WriteEndElement();
 
                 pen.WriteStartElement("line-to");
                 pen.WriteAttributeString("x2", "0");
-                pen.WriteAttributeString("y2", H.ToString());
+                pen.WriteAttributeString("y2", H.ToString(CultureInfo.InvariantCulture));
 
                 if (this.LineCapStyle.HasStartArrow == true)
                 {

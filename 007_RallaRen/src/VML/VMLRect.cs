@@ -112,7 +112,7 @@ namespace RallaRen.VML
             // Write the bounding box.
             // Not part of the MS-DOC specification.
             pen.WriteStartElement("rect");
-            pen.WriteAttributeString("bb", BoundingBox.X.ToString() + ", " + BoundingBox.Y.ToString() + ", " + BoundingBox.Width.ToString() + ", " + BoundingBox.Height.ToString());
+            pen.WriteAttributeString("bb", BoundingBox.X.ToString(System.Globalization.CultureInfo.InvariantCulture) + ", " + BoundingBox.Y.ToString(System.Globalization.CultureInfo.InvariantCulture) + ", " + BoundingBox.Width.ToString(System.Globalization.CultureInfo.InvariantCulture) + ", " + BoundingBox.Height.ToString(System.Globalization.CultureInfo.InvariantCulture));
 
             WriteTransform(pen);
 

@@ -107,17 +107,17 @@ namespace RallaRen.VML
                     
                     writer.WriteAttributeString("pos", "inline");
                     writer.WriteAttributeString("use-transform", "true");
-                    writer.WriteAttributeString("x", m_drawing.BoundingBox.X.ToString());
-                    writer.WriteAttributeString("y", m_drawing.BoundingBox.Y.ToString());
+                    writer.WriteAttributeString("x", m_drawing.BoundingBox.X.ToString(System.Globalization.CultureInfo.InvariantCulture));
+                    writer.WriteAttributeString("y", m_drawing.BoundingBox.Y.ToString(System.Globalization.CultureInfo.InvariantCulture));
                 }
                 else
                 {
                     writer.WriteAttributeString("pos", "absolute");
-                    writer.WriteAttributeString("x", m_drawing.BoundingBox.X.ToString());
-                    writer.WriteAttributeString("y", m_drawing.BoundingBox.Y.ToString());
-                    writer.WriteAttributeString("rot", m_drawing.Style.Angle.ToString());
-                    writer.WriteAttributeString("center-x", (m_drawing.BoundingBox.Width / 2).ToString());
-                    writer.WriteAttributeString("center-y", (m_drawing.BoundingBox.Height / 2).ToString());
+                    writer.WriteAttributeString("x", m_drawing.BoundingBox.X.ToString(System.Globalization.CultureInfo.InvariantCulture));
+                    writer.WriteAttributeString("y", m_drawing.BoundingBox.Y.ToString(System.Globalization.CultureInfo.InvariantCulture));
+                    writer.WriteAttributeString("rot", m_drawing.Style.Angle.ToString(System.Globalization.CultureInfo.InvariantCulture));
+                    writer.WriteAttributeString("center-x", (m_drawing.BoundingBox.Width / 2).ToString(System.Globalization.CultureInfo.InvariantCulture));
+                    writer.WriteAttributeString("center-y", (m_drawing.BoundingBox.Height / 2).ToString(System.Globalization.CultureInfo.InvariantCulture));
                 }
 
                 if (m_drawing.Style.FlipX)

@@ -775,8 +775,8 @@ namespace RallaRen.VML
 			pen.WriteAttributeString("is-stroked", m_isStroked.ToString());
 						
 			pen.WriteStartElement("move-to");
-			pen.WriteAttributeString("x", m_startPoint.X.ToString());
-			pen.WriteAttributeString("y", m_startPoint.Y.ToString());
+			pen.WriteAttributeString("x", m_startPoint.X.ToString(System.Globalization.CultureInfo.InvariantCulture));
+			pen.WriteAttributeString("y", m_startPoint.Y.ToString(System.Globalization.CultureInfo.InvariantCulture));
 			pen.WriteEndElement();
 
 		// now the segments
@@ -787,8 +787,8 @@ namespace RallaRen.VML
 					case (VMLLineType.Line):
 					{
 						pen.WriteStartElement("line-to");
-						pen.WriteAttributeString("x2", elem.EndPoint.X.ToString());
-						pen.WriteAttributeString("y2", elem.EndPoint.Y.ToString());
+						pen.WriteAttributeString("x2", elem.EndPoint.X.ToString(System.Globalization.CultureInfo.InvariantCulture));
+						pen.WriteAttributeString("y2", elem.EndPoint.Y.ToString(System.Globalization.CultureInfo.InvariantCulture));
 						
 						// Arrow caps are only attached to line segments. If the first or last
 						// segment is a curve or arc, no cap is written for that end.
@@ -812,14 +812,14 @@ namespace RallaRen.VML
 						VMLPathArcTo pelem = (VMLPathArcTo) elem;
 						pen.WriteStartElement("arc-to");
 
-						pen.WriteAttributeString("bb", pelem.BoundingBox.X.ToString() + ", " + pelem.BoundingBox.Y.ToString() + ", " + pelem.BoundingBox.Width.ToString() + ", " + pelem.BoundingBox.Height.ToString());
-						pen.WriteAttributeString("end-point", pelem.EndPoint.X.ToString() + "," + pelem.EndPoint.Y.ToString());
+						pen.WriteAttributeString("bb", pelem.BoundingBox.X.ToString(System.Globalization.CultureInfo.InvariantCulture) + ", " + pelem.BoundingBox.Y.ToString(System.Globalization.CultureInfo.InvariantCulture) + ", " + pelem.BoundingBox.Width.ToString(System.Globalization.CultureInfo.InvariantCulture) + ", " + pelem.BoundingBox.Height.ToString(System.Globalization.CultureInfo.InvariantCulture));
+						pen.WriteAttributeString("end-point", pelem.EndPoint.X.ToString(System.Globalization.CultureInfo.InvariantCulture) + "," + pelem.EndPoint.Y.ToString(System.Globalization.CultureInfo.InvariantCulture));
 
 						float length = pelem.AngleLength;
 						length -= (float)(length/System.Math.PI/2 * System.Math.PI * 2);
 						pelem.AngleLength = length;
 
-						pen.WriteAttributeString("angle-length", pelem.AngleLength.ToString());
+						pen.WriteAttributeString("angle-length", pelem.AngleLength.ToString(System.Globalization.CultureInfo.InvariantCulture));
 	
 						// The direction is written only when it is clockwise, so a reader must
 						// treat a missing arc-dir as counter-clockwise.
@@ -835,10 +835,10 @@ namespace RallaRen.VML
 						VMLPathQuarterEllipse pelem = (VMLPathQuarterEllipse) elem;
 						pen.WriteStartElement("arc-to");
 						
-						pen.WriteAttributeString("bb", pelem.EllipseRect.X.ToString() + ", " + pelem.EllipseRect.Y.ToString() + ", " + pelem.EllipseRect.Width.ToString() + ", " + pelem.EllipseRect.Height.ToString());
-						pen.WriteAttributeString("end-point", pelem.EndPoint.X.ToString() + "," + pelem.EndPoint.Y.ToString());
+						pen.WriteAttributeString("bb", pelem.EllipseRect.X.ToString(System.Globalization.CultureInfo.InvariantCulture) + ", " + pelem.EllipseRect.Y.ToString(System.Globalization.CultureInfo.InvariantCulture) + ", " + pelem.EllipseRect.Width.ToString(System.Globalization.CultureInfo.InvariantCulture) + ", " + pelem.EllipseRect.Height.ToString(System.Globalization.CultureInfo.InvariantCulture));
+						pen.WriteAttributeString("end-point", pelem.EndPoint.X.ToString(System.Globalization.CultureInfo.InvariantCulture) + "," + pelem.EndPoint.Y.ToString(System.Globalization.CultureInfo.InvariantCulture));
 
-						pen.WriteAttributeString("angle-length", pelem.AngleLength.ToString());
+						pen.WriteAttributeString("angle-length", pelem.AngleLength.ToString(System.Globalization.CultureInfo.InvariantCulture));
 						pen.WriteAttributeString("arc-dir", pelem.ArcDirection.ToString());
 
 						pen.WriteEndElement();
@@ -852,16 +852,16 @@ namespace RallaRen.VML
 						VMLPathCurve pelem = (VMLPathCurve) elem;
 						pen.WriteStartElement("curve-to");
 
-						pen.WriteAttributeString("cp1-x", pelem.ControlPoints[0].X.ToString());
-						pen.WriteAttributeString("cp1-y", pelem.ControlPoints[0].Y.ToString());
+						pen.WriteAttributeString("cp1-x", pelem.ControlPoints[0].X.ToString(System.Globalization.CultureInfo.InvariantCulture));
+						pen.WriteAttributeString("cp1-y", pelem.ControlPoints[0].Y.ToString(System.Globalization.CultureInfo.InvariantCulture));
 
-						pen.WriteAttributeString("cp2-x", pelem.ControlPoints[1].X.ToString());
-						pen.WriteAttributeString("cp2-y", pelem.ControlPoints[1].Y.ToString());
+						pen.WriteAttributeString("cp2-x", pelem.ControlPoints[1].X.ToString(System.Globalization.CultureInfo.InvariantCulture));
+						pen.WriteAttributeString("cp2-y", pelem.ControlPoints[1].Y.ToString(System.Globalization.CultureInfo.InvariantCulture));
 
 						
 
-						pen.WriteAttributeString("x2", elem.EndPoint.X.ToString());
-						pen.WriteAttributeString("y2", elem.EndPoint.Y.ToString());
+						pen.WriteAttributeString("x2", elem.EndPoint.X.ToString(System.Globalization.CultureInfo.InvariantCulture));
+						pen.WriteAttributeString("y2", elem.EndPoint.Y.ToString(System.Globalization.CultureInfo.InvariantCulture));
 
 						pen.WriteEndElement();
 					}
