@@ -81,10 +81,10 @@ namespace RallaRen.VML
                 BeginAngle = 270;
             }
             // A positive sweep is turned into the same arc drawn the other way, so AngleLength
-            // always ends as -90. Example: BeginAngle 270 with sweep 90 becomes 180 with -90.
+            // always ends as -90. Example: BeginAngle 270 with sweep 90 becomes 360 with -90.
             if (AngleLength == 90)
             {
-                BeginAngle = BeginAngle - AngleLength;
+                BeginAngle = BeginAngle + AngleLength;
                 AngleLength = -90;
             }
         }
