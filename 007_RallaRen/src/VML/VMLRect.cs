@@ -69,15 +69,15 @@ namespace RallaRen.VML
                     {
                         byte alpha;
                         // A trailing "f" marks a 16.16 fixed value scaled to 0-255. Example:
-                        // "32768f" gives 127. Otherwise the text must parse as a byte, or
-                        // conversion throws.
+                        // "32768f" gives 127. Otherwise the text is a fraction from 0 to 1,
+                        // scaled to 0-255.
                         if (fill.Opacity.Value.EndsWith("f"))
                         {
                             alpha = (byte)(255 * System.Convert.ToInt32(fill.Opacity.Value.TrimEnd(new char[] { 'f' })) / 65536);
                         }
                         else
                         {
-                            alpha = System.Convert.ToByte(fill.Opacity.Value);
+                            alpha = (byte)(255 * double.Parse(fill.Opacity.Value, System.Globalization.CultureInfo.InvariantCulture));
                         }
                         Brush.FillColor = System.Drawing.Color.FromArgb(alpha, Brush.FillColor.R, Brush.FillColor.G, Brush.FillColor.B);
                     }
