@@ -42,7 +42,7 @@ namespace RallaRen.VML
                     break;
                 case PredefinedShapeType.RoundRectangle:
                     shape = new VMLRoundRect();
-                    ((VMLRoundRect)shape).ArcSize = m_binaryDrawingEncapsulation.EdgeAngle / 20000f;
+                    ((VMLRoundRect)shape).ArcSize = m_binaryDrawingEncapsulation.EdgeAngle / 10000f;
                     break;
                 // Any type not listed here writes nothing, and the line created below is
                 // discarded.

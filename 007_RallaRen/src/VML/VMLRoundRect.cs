@@ -2,6 +2,7 @@ using System;
 using System.Linq;
 using System.Drawing;
 using System.Drawing.Drawing2D;
+using System.Globalization;
 using System.Xml;
 using DocumentFormat.OpenXml;
 using DocumentFormat.OpenXml.Packaging;
@@ -10,7 +11,7 @@ using DocumentFormat.OpenXml.Drawing;
 namespace RallaRen.VML
 {
     /// <summary>
-    /// Rounded rectangle; ArcSize is the corner radius as a fraction of the shorter side.
+    /// Rounded rectangle; ArcSize is the corner radius as a fraction of half the shorter side.
     /// </summary>
     class VMLRoundRect : VMLPredefShape
     {
@@ -39,12 +40,15 @@ namespace RallaRen.VML
 
             ArcSize = DrawingUtil.ParseValue(RoundRect.ArcSize);
 
-            if (RoundRect.StrokeWeight != null)
+            if (RoundRect.StrokeWeight != null || RoundRect.StrokeColor != null)
             {
                 Stroke.SetVisible();
-                // The colour is read only when a weight is present, so a colour on its own is not
-                // extracted here.
-                Stroke.ExtractWeight(RoundRect.StrokeWeight);
+                // The weight is read only when present; the colour is read whenever a weight or a
+                // colour is present.
+                if (RoundRect.StrokeWeight != null)
+                {
+                    Stroke.ExtractWeight(RoundRect.StrokeWeight);
+                }
                 Stroke.ExtractColor(RoundRect.StrokeColor);
             }
 
@@ -56,8 +60,8 @@ namespace RallaRen.VML
             else
             {
                 // Without filled="true" the brush is made transparent rather than hidden.
-                // RoundRect.FillColor must be set when filled is true.
-                var fillColor = RoundRect.Filled != null && RoundRect.Filled.Value ? RoundRect.FillColor.ToString() : "transparent";
+                // When filled is true and no fill colour is set, the default white is used.
+                var fillColor = RoundRect.Filled != null && RoundRect.Filled.Value ? (RoundRect.FillColor != null ? RoundRect.FillColor.ToString() : "white") : "transparent";
                 Brush.SetVisible();
                 Brush.ExtractColor(fillColor);
             }
@@ -91,12 +95,12 @@ namespace RallaRen.VML
             // Not part of the MS-DOC specification.
             float minValue = Math.Min(BoundingBox.Width, BoundingBox.Height);
             float maxValue = Math.Max(BoundingBox.Width, BoundingBox.Height);
-            // Example: a 100 by 40 box with ArcSize 0.25 gives radius 10.
-            float radius = (minValue * ArcSize);
+            // Example: a 100 by 40 box with ArcSize 0.25 gives radius 5.
+            float radius = (minValue / 2 * ArcSize);
 
             pen.WriteStartElement("round-rect");
-            pen.WriteAttributeString("bb", BoundingBox.X.ToString() + "," + BoundingBox.Y.ToString() + "," + BoundingBox.Width.ToString() + "," + BoundingBox.Height.ToString());
-            pen.WriteAttributeString("radius", radius.ToString());
+            pen.WriteAttributeString("bb", BoundingBox.X.ToString(CultureInfo.InvariantCulture) + "," + BoundingBox.Y.ToString(CultureInfo.InvariantCulture) + "," + BoundingBox.Width.ToString(CultureInfo.InvariantCulture) + "," + BoundingBox.Height.ToString(CultureInfo.InvariantCulture));
+            pen.WriteAttributeString("radius", radius.ToString(CultureInfo.InvariantCulture));
             WriteTransform(pen);
 
             if (GradBrush != null)
