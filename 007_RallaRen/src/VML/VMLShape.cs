@@ -183,9 +183,8 @@ namespace RallaRen.VML
             }
             m_drawing = VMLShapeFactory.CreateVMLShape(RootDrawingElement, this);
 
-            // The annotation is read before the null check on m_drawing, so a null factory result
-            // here would throw.
-            if (RootDrawingElement.Annotation<GradientBrush>() != null)
+            // The annotation is only applied when the factory returned a drawing.
+            if (m_drawing != null && RootDrawingElement.Annotation<GradientBrush>() != null)
             {
                 m_drawing.GradBrush = RootDrawingElement.Annotation<GradientBrush>();
                 m_drawing.Brush = null;
