@@ -470,14 +470,16 @@ namespace RallaRen.VML
 		}
 
 		/// <summary>
-		/// Stroke, brush and arrow state are handed to the decoder again for each shape, and the
-		/// shape's own stroked or filled flags are then re-applied on the decoder.
+		/// Stroke, brush and arrow state are handed to the decoder for this resource's own shape,
+		/// and that shape's stroked or filled flags are then re-applied on the decoder.
 		/// </summary>
 		public override void ExtractShapeInformation(OpenXmlElement drawingElement)
 		{
 			IEnumerable<Vml.Shape> Shapes = drawingElement.Descendants<Vml.Shape>();
 			foreach (Vml.Shape shape in Shapes)
 			{
+				if (shape != m_shape)
+					continue;
 				AsignAttributtesValue();
 				//colors and fills are different from shape to shape
 
@@ -500,9 +502,9 @@ namespace RallaRen.VML
 
 		private Vml.Shapetype GetShapeType(String RefId, OpenXmlElement drawingElement)
 		{
-			// A shapetype that is a direct child of the parent takes precedence over any
+			// A matching shapetype that is a direct child of the parent takes precedence over any
 			// document-wide search.
-			Vml.Shapetype shapeType = drawingElement.GetFirstChild<Vml.Shapetype>();
+			Vml.Shapetype shapeType = drawingElement.Elements<Vml.Shapetype>().FirstOrDefault(t => t.Id != null && RefId.Contains((String)t.Id));
 			if (shapeType != null)
 				return shapeType;
 			OpenXmlElement baseElement = OOXmlUtil.GetBaseElement(drawingElement);
@@ -544,12 +546,12 @@ namespace RallaRen.VML
 					// Converts the group's logical units to its styled size. For example, a group
 					// width of 200 over a coordsize of 1000 from origin 0 gives a factor of 0.2,
 					// so a width of 500 becomes 100. Width and height use the absolute span, while
-					// left and top keep the sign.
-					width *= style.Width / Math.Abs(csize.X - corigen.X);
-					left *=  style.Width / (csize.X - corigen.X);
+					// left and top keep the sign and are measured from the origin.
+					width *= style.Width / Math.Abs(csize.X);
+					left = (left - corigen.X) * style.Width / csize.X;
 
-					height *= style.Height / Math.Abs(csize.Y - corigen.Y);
-					top *= style.Height / (csize.Y - corigen.Y);
+					height *= style.Height / Math.Abs(csize.Y);
+					top = (top - corigen.Y) * style.Height / csize.Y;
 					textBoxBoundingBox = new RectangleF(left, top, width, height);
 					// Only the first group that parses is used. A group that throws is reported
 					// and the next one is tried.
@@ -816,7 +818,7 @@ namespace RallaRen.VML
 						pen.WriteAttributeString("end-point", pelem.EndPoint.X.ToString(System.Globalization.CultureInfo.InvariantCulture) + "," + pelem.EndPoint.Y.ToString(System.Globalization.CultureInfo.InvariantCulture));
 
 						float length = pelem.AngleLength;
-						length -= (float)(length/System.Math.PI/2 * System.Math.PI * 2);
+						length -= (float)(System.Math.Truncate(length/360) * 360);
 						pelem.AngleLength = length;
 
 						pen.WriteAttributeString("angle-length", pelem.AngleLength.ToString(System.Globalization.CultureInfo.InvariantCulture));
