@@ -107,9 +107,9 @@ namespace RallaRen
         //sumangle <formula>
         public static Int64 vmlsumangle(Int64 v, Int64 P1, Int64 P2)
         {
-            // The parameters are whole degrees, scaled to the 65536-per-degree unit before being
-            // added to v.
-            return v + P1*65536 + P2*65536;
+            // The parameters are whole degrees, scaled to the 65536-per-degree unit before P1 is
+            // added to v and P2 subtracted from it.
+            return v + P1*65536 - P2*65536;
         }
         
         //ellipse <formula>
