@@ -226,9 +226,9 @@ namespace RallaRen
                     pen.WriteAttributeString("v-relative-to", vRelativeTo.ToString().ToLower());
                 }
 
-                // Offsets are written with the current culture's float formatting.
-                pen.WriteAttributeString("x", offsetX.ToString());
-                pen.WriteAttributeString("y", offsetY.ToString());
+                // Offsets are written with invariant-culture float formatting.
+                pen.WriteAttributeString("x", offsetX.ToString(System.Globalization.CultureInfo.InvariantCulture));
+                pen.WriteAttributeString("y", offsetY.ToString(System.Globalization.CultureInfo.InvariantCulture));
             }
 
             if (HyperlinkHandler != null)
