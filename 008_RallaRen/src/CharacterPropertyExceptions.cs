@@ -87,6 +87,7 @@ namespace RallaRen
 					case SinglePropertyModifier.OperationCode.sprmCFStrike:
 						{
 							run.Strike = new Strike();
+							SetPropertyFromSprm(run.Strike, sprm, currentStyle);
 							break;
 						}
 					case SinglePropertyModifier.OperationCode.sprmCFVanish:
