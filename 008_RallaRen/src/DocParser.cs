@@ -329,16 +329,14 @@ namespace RallaRen
             List<int> startMarks = bookmarkStartPlex.FindAllIndexesFor(cp);
             List<int> endMarks = bookmarkEndPlex.FindAllIndexesFor(cp);
 
-            // Ids that both start and end here are separated out. Starts are emitted first, then
-            // zero-length start/end pairs, then ends, so a bookmark never closes before it opens
-            // at the same spot.
+            // Starts are emitted first, then ends, so a bookmark never closes before it opens at
+            // the same spot. Start and end plex indexes at one spot name different bookmarks.
             HashSet<int> startsOnly = new HashSet<int>(startMarks);
             HashSet<int> endsOnly = new HashSet<int>(endMarks);
 
             HashSet<int> both = new HashSet<int>(startsOnly);
             both.IntersectWith(endsOnly);
             startsOnly.ExceptWith(both);
-            endsOnly.ExceptWith(both);
 
 
             foreach (int startOnly in startsOnly)
@@ -352,21 +350,15 @@ namespace RallaRen
             foreach (int bothElem in both)
             {
                 BookmarkStart bookmarkStart = GetOpenXmlBookmarkStart(bookmarkStartPlex, bothElem);
-                // The end is built from the start plex descriptor, so the end's Id matches the
-                // start's Id for the same bookmark.
-                BookmarkEnd bookmarkEnd = GetOpenXmlBookmarkEnd(bookmarkStartPlex, bothElem);
-                if (bookmarkStart != null && bookmarkEnd != null)
-                {
+                if (bookmarkStart != null)
                     para.Append(bookmarkStart);
-                    para.Append(bookmarkEnd);
-                }
             }
 
             foreach (int endOnly in endsOnly)
             {
-                // Ends are also built from the start plex at the same index, taking their Id from
-                // that descriptor.
-                BookmarkEnd bookmarkEnd = GetOpenXmlBookmarkEnd(bookmarkStartPlex, endOnly);
+                // A start's Id is its ibkl, which is the index in the end plex, so an end's Id is
+                // its own end plex index.
+                BookmarkEnd bookmarkEnd = new BookmarkEnd() { Id = endOnly.ToString() };
 
                 if (bookmarkEnd != null)
                     para.Append(bookmarkEnd);
@@ -382,7 +374,13 @@ namespace RallaRen
         private BookmarkStart GetOpenXmlBookmarkStart(OfficeDrawingPlex bookmarkStartPlex, int idx)
         {
             var bookmarkFirst = (BookmarkFirstDescriptor)bookmarkStartPlex.ElementAt(idx);
-            return NewBookmarkStart(bookmarkFirst);
+            BookmarkStart bookmarkStart = NewBookmarkStart(bookmarkFirst);
+            if (bookmarkStart != null)
+            {
+                // The name table is ordered like the start plex.
+                bookmarkStart.Name = m_wordDocument.DocumentContext.BookmarkNames.Strings[idx];
+            }
+            return bookmarkStart;
         }
 
         /// <summary>
@@ -397,13 +395,10 @@ namespace RallaRen
                 return null;
             }
 
-            var stringTable = m_wordDocument.DocumentContext.BookmarkNames;
-            // The bookmark Id and the name lookup both use ibkl. The name table index must
-            // therefore be in range for every descriptor reached.
+            // The bookmark Id uses ibkl. The name is set by the caller from the start plex index.
             return new BookmarkStart()
             {
-                Id = firstPlexElement.ibkl.ToString(),
-                Name = stringTable.Strings[(int)firstPlexElement.ibkl]
+                Id = firstPlexElement.ibkl.ToString()
             };
         }
 
@@ -627,6 +622,7 @@ namespace RallaRen
                 {
                     m_currentText = new Text();
                 }
+                m_currentText.Space = SpaceProcessingModeValues.Preserve;
                 m_currentText.Text += " ";
             }
 
