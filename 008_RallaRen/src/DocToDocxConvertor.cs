@@ -22,6 +22,12 @@ namespace RallaRen
                 case 0x00:
                     just.Val = DocumentFormat.OpenXml.Wordprocessing.JustificationValues.Left;
                     break;
+                case 0x03:
+                    just.Val = DocumentFormat.OpenXml.Wordprocessing.JustificationValues.Both;
+                    break;
+                case 0x04:
+                    just.Val = DocumentFormat.OpenXml.Wordprocessing.JustificationValues.Distribute;
+                    break;
             }
             return just;
         }
