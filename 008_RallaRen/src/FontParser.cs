@@ -15,11 +15,13 @@ namespace RallaRen
             byte flags = reader.ReadByte();            
             Int32 flagsInt = flags;
             
-            flagsInt <<= 6;
+            flagsInt = (byte)(flagsInt << 6);
             flagsInt >>= 6;
             font.Pitch = new DocumentFormat.OpenXml.Wordprocessing.Pitch();
-            if (flagsInt >= 0 && flagsInt < 3)
-                font.Pitch.Val = (FontPitchValues)flagsInt;
+            if (flagsInt == 1)
+                font.Pitch.Val = FontPitchValues.Fixed;
+            else if (flagsInt == 2)
+                font.Pitch.Val = FontPitchValues.Variable;
             else //default value
                 font.Pitch.Val = FontPitchValues.Default;
 
