@@ -119,7 +119,7 @@ namespace RallaRen
 
         public int GetElementCount()
         {
-            return _elements.Length;
+            return _elements == null ? 0 : _elements.Length;
         }
     }
 }
