@@ -9,7 +9,7 @@ namespace RallaRen
     {
         private List<NumElement> m_numList;
         private const Int32 LFO_LENGTH = 16;
-        private const Int32 LFOLVL_LENGTH = 6;
+        private const Int32 LFOLVL_LENGTH = 8;
 
         public List<NumElement> ChildrenElements { get { return m_numList; } }
 
@@ -28,8 +28,9 @@ namespace RallaRen
                 }
                 for (int i = 0; i < lfoCount; i++)
                 {
+                    reader.ReadInt32(); // LFOData.cp
                     for (int j = 0; j < m_numList[i].clfolvl; j++)
-                        m_numList[i].rgLfoLvl[j] = new OverrideLevelList(reader, 6);
+                        m_numList[i].rgLfoLvl[j] = new OverrideLevelList(reader, LFOLVL_LENGTH);
                 }
             }
             else

@@ -13,7 +13,7 @@ namespace RallaRen
         public byte ilvl;
         public bool fStartAt;
         public bool fFormatting;
-        private const int LFOLVL_LENGTH = 6;
+        private const int LFOLVL_LENGTH = 8;
         public OverrideLevelList(InternalFileReader reader, int length)
         {
             long startPos = reader.BaseStream.Position;
@@ -22,6 +22,9 @@ namespace RallaRen
             ilvl = (byte)(flags & 0x0F);
             fStartAt = BitmaskParser.GetAsBool(flags, 0x10);
             fFormatting = BitmaskParser.GetAsBool(flags, 0x20);
+            reader.BaseStream.Position = startPos + length;
+            if (fFormatting)
+                new ListLevel(reader, 0); // the LVL that follows, not used
         }
     }
 }
