@@ -381,20 +381,22 @@ namespace RallaRen
                         }
                     case SinglePropertyModifier.OperationCode.sprmPChgTabsPapx:
                         {
-                            byte delCount = sprm.Arguments[1];
-                            int posStartIdx = 2;
-                            int posTab = posStartIdx + delCount * 2;
+                            byte delCount = sprm.Arguments[0];
+                            int addCountIdx = 1 + delCount * 2;
+                            byte addCount = sprm.Arguments[addCountIdx];
+                            int posStartIdx = addCountIdx + 1;
+                            int posTab = posStartIdx + addCount * 2;
                             // 3 is size of byte and short
-                            if (sprm.Arguments.Length != posStartIdx + delCount * 3)
+                            if (sprm.Arguments.Length != posStartIdx + addCount * 3)
                             {
                                 ErrorHandler.ReportError(new CorruptedDataException("Parsed tab stop data",
                                     new IndexOutOfRangeException(string.Format(
                                         "sprm.Arguments.Length != posStartIdx + count * 3; {0} != {1} + {2} * 3",
-                                        sprm.Arguments.Length, posStartIdx, delCount))));
+                                        sprm.Arguments.Length, posStartIdx, addCount))));
                                 break;
                             }
-                            var tabs = new TabStop[delCount];
-                            for (int i = 0; i != delCount; i++)
+                            var tabs = new TabStop[addCount];
+                            for (int i = 0; i != addCount; i++)
                             {
                                 var pos = BitConverter.ToInt16(sprm.Arguments, 2 * i + posStartIdx);
                                 var val = sprm.Arguments[posTab + i];
