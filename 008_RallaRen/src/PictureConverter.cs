@@ -358,24 +358,24 @@ namespace RallaRen
             }
             if (isOverlap)    //  PIC is a shape
             {
-                styleString.Append("x:" + x + "pt;");
-                styleString.Append("y:" + y + "pt;");
+                styleString.Append("x:" + Convert.ToString(x, CultureInfo.InvariantCulture) + "pt;");
+                styleString.Append("y:" + Convert.ToString(y, CultureInfo.InvariantCulture) + "pt;");
                 // The centre is half the size in points, w / 20 / 2.
-                styleString.Append("center-x:" + (w / 40.0) + "pt;");
-                styleString.Append("center-y:" + (h / 40.0) + "pt;");
+                styleString.Append("center-x:" + Convert.ToString(w / 40.0, CultureInfo.InvariantCulture) + "pt;");
+                styleString.Append("center-y:" + Convert.ToString(h / 40.0, CultureInfo.InvariantCulture) + "pt;");
                 if (isPositionPageMargin)
                 {
                     styleString.Append("pos:absolute;");
                     // Example: dxaGoal 2880 and mx 1000 give 216 − 72 = 144pt.
-                    styleString.Append("margin-left:" + ((216.0 - m_mx / 1000.0 * m_dxaGoal / 40.0)) + "pt;");
-                    styleString.Append("margin-top:" + (y / 20.0) + "pt;");
+                    styleString.Append("margin-left:" + Convert.ToString(216.0 - m_mx / 1000.0 * m_dxaGoal / 40.0, CultureInfo.InvariantCulture) + "pt;");
+                    styleString.Append("margin-top:" + Convert.ToString(y / 20.0, CultureInfo.InvariantCulture) + "pt;");
                 }
                 else if (isPositionPageRight)
                 {
                     styleString.Append("pos:absolute;");
                     // This divides by 20, not 40: dxaGoal 2880 and mx 1000 give 422 − 144 = 278pt.
-                    styleString.Append("margin-left:" + ((422.0 - m_mx / 1000.0 * m_dxaGoal / 20.0)) + "pt;");
-                    styleString.Append("margin-top:" + (y / 20.0) + "pt;");
+                    styleString.Append("margin-left:" + Convert.ToString(422.0 - m_mx / 1000.0 * m_dxaGoal / 20.0, CultureInfo.InvariantCulture) + "pt;");
+                    styleString.Append("margin-top:" + Convert.ToString(y / 20.0, CultureInfo.InvariantCulture) + "pt;");
                 }
                 else
                 {
@@ -385,8 +385,8 @@ namespace RallaRen
             else if (!isInline)   //PICT
             {
                 styleString.Append("pos:absolute;");
-                styleString.Append("margin-left:" + (x / 20.0) + "pt;");
-                styleString.Append("margin-top:" + (y / 20.0) + "pt;");
+                styleString.Append("margin-left:" + Convert.ToString(x / 20.0, CultureInfo.InvariantCulture) + "pt;");
+                styleString.Append("margin-top:" + Convert.ToString(y / 20.0, CultureInfo.InvariantCulture) + "pt;");
             }
             else
             {
@@ -425,7 +425,7 @@ namespace RallaRen
             ImagePart ip = null;
             if (bse != null)
             {
-                if (bse.m_blip.GetType() != typeof(OfficeBlip) &&
+                if (bse.m_blip != null && bse.m_blip.GetType() != typeof(OfficeBlip) &&
                     bse.m_blip.GetType() != typeof(MetaFileBlip))
                 {
                     ErrorHandler.ReportError(new Exception("Invalid Picture"));

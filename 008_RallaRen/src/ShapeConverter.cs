@@ -75,10 +75,10 @@ namespace RallaRen
                 }
                 else
                 {
-                    style.Append("margin-left:" + (x / 20.0).ToString() + "pt;");
-                    style.Append("margin-top:" + (y / 20.0).ToString() + "pt;");
-                    style.Append("width:" + (width/20.0).ToString() + "pt;");
-                    style.Append("height:" + (height/20.0).ToString() + "pt;");
+                    style.Append("margin-left:" + (x / 20.0).ToString(System.Globalization.CultureInfo.InvariantCulture) + "pt;");
+                    style.Append("margin-top:" + (y / 20.0).ToString(System.Globalization.CultureInfo.InvariantCulture) + "pt;");
+                    style.Append("width:" + (width/20.0).ToString(System.Globalization.CultureInfo.InvariantCulture) + "pt;");
+                    style.Append("height:" + (height/20.0).ToString(System.Globalization.CultureInfo.InvariantCulture) + "pt;");
                 }
 
                 int zindex;
