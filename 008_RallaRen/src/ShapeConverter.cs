@@ -484,6 +484,7 @@ namespace RallaRen
 
             DocumentFormat.OpenXml.Vml.Shape vShape = new DocumentFormat.OpenXml.Vml.Shape();
             vShape.Id = CreateShapeId(shape);
+            m_hyperlinkObject = null;
             vShape.Style = CreateStyle(anchor, shapeContainer.ExtractProperties(), shapeContainer.Z_Index);
             if (m_hyperlinkObject != null && !String.IsNullOrEmpty(m_hyperlinkObject.LinkTo))
             {
