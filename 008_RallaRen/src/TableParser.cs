@@ -168,6 +168,7 @@ namespace RallaRen
 
                     if (charInfo.m_sprmPFInnerTtp & isCellMarker && nestingLevel == charInfo.m_iTap)
                     {
+                        currentPosCp++;
                         break;
                     }
                     currentPosCp++;
