@@ -234,7 +234,7 @@ namespace RallaRen
                 {
                     case SPRMs.OperationCode.sprmTTableHeader:
                         WdOpenXml.TableHeader tableHeader = new WdOpenXml.TableHeader();
-                        tableHeader.Val = (WdOpenXml.OnOffOnlyValues)(sprm.Arguments[0]);
+                        tableHeader.Val = sprm.Arguments[0] != 0 ? WdOpenXml.OnOffOnlyValues.On : WdOpenXml.OnOffOnlyValues.Off;
                         trpr.Append(tableHeader);
                         break;
                     
@@ -280,7 +280,7 @@ namespace RallaRen
                     case SPRMs.OperationCode.sprmTFCantSplit:
                     case SPRMs.OperationCode.sprmTFCantSplit90:
                         WdOpenXml.CantSplit cantSplit = new WdOpenXml.CantSplit();
-                        cantSplit.Val = (WdOpenXml.OnOffOnlyValues)(sprm.Arguments[0]);
+                        cantSplit.Val = sprm.Arguments[0] != 0 ? WdOpenXml.OnOffOnlyValues.On : WdOpenXml.OnOffOnlyValues.Off;
                         trpr.Append(cantSplit);
                         break;
 
