@@ -3643,10 +3643,10 @@ namespace RallaRen
                         writer.WriteAttributeString("h-align", "outside");
                         break;
                     case (HorizontalAlignmentValues.Left):
-                        writer.WriteAttributeString("h-align", "top");
+                        writer.WriteAttributeString("h-align", "left");
                         break;
                     case (HorizontalAlignmentValues.Right):
-                        writer.WriteAttributeString("h-align", "top");
+                        writer.WriteAttributeString("h-align", "right");
                         break;
                     default:
                         writer.WriteAttributeString("h-align", "absolute");
