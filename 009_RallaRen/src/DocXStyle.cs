@@ -318,7 +318,7 @@ namespace RallaRen
 
         public string GetName()
         {
-            return m_style.LocalName;
+            return m_style.StyleName?.Val?.Value;
         }
 
         public OpenXmlElement GetBasedOn()
