@@ -75,9 +75,9 @@ namespace RallaRen
                     // starts with no levels.
                     DocumentFormat.OpenXml.Wordprocessing.AbstractNum baseList = FindListStyleDef(list);
                     DocumentFormat.OpenXml.Wordprocessing.AbstractNum newList = new DocumentFormat.OpenXml.Wordprocessing.AbstractNum();
-                    // The id is the current definition count, e.g. 3 existing definitions give id
-                    // 3; it is only unique when existing ids run 0 to count-1.
-                    int listsSize = m_numbering.Elements<DocumentFormat.OpenXml.Wordprocessing.AbstractNum>().ToList().Count;
+                    // The id is one above the highest existing definition id, e.g. existing ids
+                    // 0, 2 and 5 give id 6.
+                    int listsSize = m_numbering.Elements<DocumentFormat.OpenXml.Wordprocessing.AbstractNum>().Select(a => a.AbstractNumberId != null && a.AbstractNumberId.HasValue ? a.AbstractNumberId.Value + 1 : 0).DefaultIfEmpty(0).Max();
 
                     newList.AbstractNumberId = listsSize;
 
