@@ -17,6 +17,7 @@ namespace RallaRen
         private string name = String.Empty;
         private string content_disposition = String.Empty;
         private string charset = String.Empty;
+        private byte[] attachmentBytes;
 
         public EMLAttachment(EMLDocument parentDoc,string data)
             :base(parentDoc,data)
@@ -48,6 +49,7 @@ namespace RallaRen
                     // is ignored.
                     byte[] decbuffer = Convert.FromBase64String(attachmentData);
                     attachmentData = encoding.GetString(decbuffer);
+                    attachmentBytes = decbuffer;
                     break;
                 case "quoted-printable":
                     attachmentData = EMLExtractor.GetQuotedPrintableHandleData(this.attachmentData,this.charset);
@@ -72,7 +74,7 @@ namespace RallaRen
                 return;
             
             Stream stream = null;            
-            stream = new MemoryStream(Encoding.GetEncoding(this.charset).GetBytes(this.attachmentData));
+            stream = new MemoryStream(this.attachmentBytes ?? Encoding.GetEncoding(this.charset).GetBytes(this.attachmentData));
             Converter converter = ConverterManager.Instance.GetConverter(ConverterManager.Instance.ConverterInfoProvider.InputFormatToConverterType(rp.InputFormat));            
             Logger.Debug("Converting e-mail attachment");
             try
