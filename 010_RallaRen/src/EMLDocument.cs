@@ -95,10 +95,10 @@ namespace RallaRen {
         while (lastContentTypeIndex != m_emlString.Length)
         {
             EmlObjectInfo emlObj    = EMLExtractor.GetNextContentTypeData(m_emlString, lastContentTypeIndex);
+            if (emlObj == null) break;
             var eml                 = emlObj.textData;
-            // This reads emlObj before the null check on its text, so a header that is neither
-            // multipart nor a known text, image or application type makes GetNextContentTypeData
-            // return null and this line throws.
+            // A header that is neither multipart nor a known text, image or application type makes
+            // GetNextContentTypeData return null, which ends the loop above.
             lastContentTypeIndex    = (int)emlObj.intData;
 
             if (eml != null)
@@ -310,7 +310,7 @@ namespace RallaRen {
     private void QuotedPrintableHandle(ref string data)
     {
         if ( ! ( m_transferEncoding.Equals("quoted-printable") && ! string.IsNullOrEmpty(data) )) return;
-        if (!data.Contains(m_charset)) return;
+        if (string.IsNullOrEmpty(m_charset) || !data.Contains(m_charset)) return;
         data = data.Replace("=?", "");
         data = data.Replace("?Q?", "");
         data = data.Replace("?=", "");
