@@ -53,7 +53,12 @@ namespace RallaRen {
           //Name extracting
           int i;
           for (i = searchingIndex; i < data.Length; i++) { 
-            temp += data[i];
+            if (data[i] == '\n' && (i + 1 >= data.Length || (data[i + 1] != ' ' && data[i + 1] != '\t'))) {
+              searchingIndex = i;
+              break;
+            }
+            // Line breaks of a folded value are dropped, which unfolds it.
+            if (data[i] != '\r' && data[i] != '\n') temp += data[i];
             // Each address runs up to and including its closing '>', and a following ',' continues
             // the list.
             if(data[i] == '>') {
@@ -81,13 +86,19 @@ namespace RallaRen {
         string subjectString = string.Empty;
         int searchingIndex = match.Index + (infoName + ": ").Length;
         attrString = string.Empty;
+        int firstEncoded = match.Value.IndexOf("=?");
+        if (firstEncoded > (infoName + ": ").Length)
+        {
+          attrString = match.Value.Substring((infoName + ": ").Length, firstEncoded - (infoName + ": ").Length);
+          searchingIndex = match.Index + firstEncoded;
+        }
 
         while (true)
         {
           string temp = string.Empty;
           // Line breaks and tabs between folded encoded words are skipped; a window of two
           // characters lets a CR LF pair be passed one step at a time.
-          while (searchingIndex + 2 <= data.Length && (data.Substring(searchingIndex,2).Contains("\n") || data.Substring(searchingIndex, 2).Contains("\r") || data.Substring(searchingIndex, 2).Contains("\t")))
+          while (searchingIndex + 2 <= data.Length && (data.Substring(searchingIndex,2).Contains("\n") || data.Substring(searchingIndex, 2).Contains("\r") || data.Substring(searchingIndex, 2).Contains("\t") || data[searchingIndex] == ' '))
           {
             searchingIndex++;
           }
@@ -100,6 +111,8 @@ namespace RallaRen {
           bool blockEnded = false;
           for (i = searchingIndex; i < data.Length; i++)
           {
+            // The value ends at a line break that no folding whitespace follows.
+            if (data[i] == '\n' && (i + 1 >= data.Length || (data[i + 1] != ' ' && data[i + 1] != '\t'))) break;
             temp += data[i];
             // A block ends at "?=" when the character three places after it, the one following the
             // usual CR of a fold, is whitespace; the "=" is appended here because the loop stops
@@ -114,7 +127,7 @@ namespace RallaRen {
           }
           attrString += ParseEncodedString(temp);
           // A final encoded word that is not followed by a fold never meets the end test, so it
-          // takes the rest of the data and parsing stops there.
+          // takes the rest of its line and parsing stops there.
           if (!blockEnded) return attrString;
         }
 
@@ -262,10 +275,9 @@ namespace RallaRen {
         return new EmlObjectInfo(eml, endIndex);
       }
       else if (header.Contains("text/plain") || header.Contains("text/html") || header.Contains("application") || header.Contains("image") || header.Contains("image") || header.Contains("text")) {
-        // This pattern has no Multiline option and leaves out the "C", so it matches "Content-"
-        // headers anywhere after this part's header, and the part ends at the second character of
-        // that line.
-        Regex regex4 = new Regex("^ontent-.*");
+        // The part ends at the start of the next line beginning with "Content-" after this part's
+        // header.
+        Regex regex4 = new Regex("^Content-.*", RegexOptions.Multiline);
         Match match3 = regex4.Match(data, Math.Min(match.Index + header.Length, data.Length));
         if (!match3.Success) {
           endIndex = data.Length;
@@ -358,8 +370,8 @@ namespace RallaRen {
         ms.Seek(0, SeekOrigin.Begin);
 
         StreamReader sr;
-        // Every ISO-8859 charset is read as code page 1252.
-        if (charset.Contains("ISO-8859-"))
+        // ISO-8859-1 is read as code page 1252.
+        if (charset.Equals("ISO-8859-1", StringComparison.OrdinalIgnoreCase))
             sr = new StreamReader(ms, Encoding.GetEncoding(1252));
         else
             sr = new StreamReader(ms, Encoding.GetEncoding(charset));
