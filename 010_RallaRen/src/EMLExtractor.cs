@@ -374,7 +374,11 @@ namespace RallaRen {
         if (charset.Equals("ISO-8859-1", StringComparison.OrdinalIgnoreCase))
             sr = new StreamReader(ms, Encoding.GetEncoding(1252));
         else
-            sr = new StreamReader(ms, Encoding.GetEncoding(charset));
+        {
+            // An empty or unknown charset falls back to the default encoding.
+            try { sr = new StreamReader(ms, Encoding.GetEncoding(charset)); }
+            catch (ArgumentException) { sr = new StreamReader(ms, GlobalConstants.DefaultEncoding); }
+        }
         string parsed = sr.ReadToEnd();
 
         return parsed;

@@ -63,9 +63,16 @@ namespace RallaRen {
     public override void ConvertToInMemoryDocument(RequestParameters rp)
     {
       htmlData = EmailHelper.ResolveCIDImages(htmlData, m_parentDoc.Images);    
-      // This call uses the charset without the fallback that ParseBase64 has, so an unknown or
-      // empty name throws here.
-      Stream inputStream                    = new MemoryStream(Encoding.GetEncoding(charset).GetBytes(htmlData));
+      // This call uses the charset with the same fallback that ParseBase64 has, so an unknown or
+      // empty name falls back to the default encoding.
+      Encoding htmlEncoding;
+      try {
+        htmlEncoding = Encoding.GetEncoding(charset);
+      }
+      catch (System.ArgumentException) {
+        htmlEncoding = GlobalConstants.DefaultEncoding;
+      }
+      Stream inputStream                    = new MemoryStream(htmlEncoding.GetBytes(htmlData));
       // Once the header table is written, the HTML converter renders the body alone.
       if (m_parentDoc.InfoIsWritten) //Prevent the writing of the Infos in textpage
       {
@@ -88,17 +95,17 @@ namespace RallaRen {
         writer.Flush();
 
         navigator.MoveToFirstChild();
-        navigator.MoveToFirstChild();
+        bool pending = navigator.MoveToFirstChild();
 
-        if (navigator.Name.Equals("resources"))
+        if (pending && navigator.Name.Equals("resources"))
         {
           string resources                    = navigator.OuterXml;
           Byte[] rBytes                       = Encoding.UTF8.GetBytes(resources);
           resultFlowDocument.Write(rBytes, 0, rBytes.Length);
           // The resources element is copied through unchanged, and then the section's content is
           // wrapped in a new section that carries the header table.
-          navigator.MoveToNext();
-          if (navigator.Name.Equals("section"))
+          pending = navigator.MoveToNext();
+          if (pending && navigator.Name.Equals("section"))
           {
             writer.WriteStartElement("section");
             writer.WriteAttributeString("file-type", "eml");
@@ -158,8 +165,13 @@ namespace RallaRen {
             resultFlowDocument.Write(pBytes, 0, pBytes.Length);
             writer.WriteEndElement(); // section
             writer.Flush();
+            pending = false;
           }
 
+        }
+        if (pending) {
+          Byte[] cBytes                 = Encoding.UTF8.GetBytes(navigator.OuterXml);
+          resultFlowDocument.Write(cBytes, 0, cBytes.Length);
         }
         while (navigator.MoveToNext()) {
           string outerXML               = navigator.OuterXml;
