@@ -53,7 +53,13 @@ namespace RallaRen
         {
             // The body is re-encoded with the charset from the header; Encoding.GetEncoding throws
             // on an empty or unknown name, and nothing here catches it.
-            Stream rtfStm = new MemoryStream(Encoding.GetEncoding(charset).GetBytes(rtfData));
+            byte[] rtfBytes = Encoding.GetEncoding(charset).GetBytes(rtfData);
+            string encodingName = transferEncoding ?? string.Empty;
+            if (encodingName.IndexOf("base64", System.StringComparison.OrdinalIgnoreCase) >= 0)
+                rtfBytes = System.Convert.FromBase64String(rtfData);
+            else if (encodingName.IndexOf("quoted-printable", System.StringComparison.OrdinalIgnoreCase) >= 0)
+                rtfBytes = DecodeQuotedPrintable(rtfBytes);
+            Stream rtfStm = new MemoryStream(rtfBytes);
 
             // Once the subject and header table have been written by an earlier part, the RTF goes
             // through the normal RTF converter with no header. Otherwise it is built by hand so
@@ -88,6 +94,25 @@ namespace RallaRen
                 //Mark that the info of this document has already been written
                 m_parentDoc.InfoIsWritten = true;
             }
+        }
+
+        private static byte[] DecodeQuotedPrintable(byte[] input)
+        {
+            var output = new MemoryStream();
+            for (int i = 0; i < input.Length; i++)
+            {
+                byte b = input[i];
+                if (b == (byte)'=' && i + 1 < input.Length && input[i + 1] == (byte)'\n') { i += 1; continue; }
+                if (b == (byte)'=' && i + 2 < input.Length && input[i + 1] == (byte)'\r' && input[i + 2] == (byte)'\n') { i += 2; continue; }
+                if (b == (byte)'=' && i + 2 < input.Length && System.Uri.IsHexDigit((char)input[i + 1]) && System.Uri.IsHexDigit((char)input[i + 2]))
+                {
+                    output.WriteByte(System.Convert.ToByte(new string(new[] { (char)input[i + 1], (char)input[i + 2] }), 16));
+                    i += 2;
+                    continue;
+                }
+                output.WriteByte(b);
+            }
+            return output.ToArray();
         }
 
         /// <summary>
