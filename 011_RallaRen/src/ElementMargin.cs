@@ -50,16 +50,21 @@ namespace RallaRen
             if (marginList.Count == 1)
             {
                 // set all the four sides of the margins with the same px
-                m_topMargin = m_bottomMargin = m_leftMargin = m_rightMargin = new Margin(marginList[0].Value);
+                m_topMargin = new Margin(marginList[0].Value);
+                m_bottomMargin = new Margin(marginList[0].Value);
+                m_leftMargin = new Margin(marginList[0].Value);
+                m_rightMargin = new Margin(marginList[0].Value);
             }
             else if (marginList.Count == 2)
             {
                 // the first value represents top and bottom margins
                 // the second value represents right and left margins
-                m_topMargin = m_bottomMargin = new Margin(marginList[0].Value);
-                // Left and right share one instance, so merging into one side also moves the
-                // other.
-                m_leftMargin = m_rightMargin = new Margin(marginList[1].Value);
+                m_topMargin = new Margin(marginList[0].Value);
+                m_bottomMargin = new Margin(marginList[0].Value);
+                // Left and right get their own instances, so merging into one side leaves the
+                // other alone.
+                m_leftMargin = new Margin(marginList[1].Value);
+                m_rightMargin = new Margin(marginList[1].Value);
             }
             else if (marginList.Count == 3)
             {
@@ -67,7 +72,8 @@ namespace RallaRen
                 // the second value represents right and left margins
                 // the third value represents the bottom margin
                 m_topMargin = new Margin(marginList[0].Value);
-                m_leftMargin = m_rightMargin = new Margin(marginList[1].Value);
+                m_leftMargin = new Margin(marginList[1].Value);
+                m_rightMargin = new Margin(marginList[1].Value);
                 m_bottomMargin = new Margin(marginList[2].Value);
             }
             else if (marginList.Count == 4)
