@@ -39,10 +39,9 @@ namespace RallaRen
 
         public ElementMargin(string value)
         {
-            // Each number needs at least one digit and a two-letter unit or a percent sign;
-            // unitless numbers such as "0" are not matched, so "0 10px" yields one value and sets
-            // all four sides to 10px.
-            MatchCollection marginList = Regex.Matches(value, @"([0-9]+(\.[0-9]*)?(%|([a-z][a-z])))|auto", RegexOptions.Singleline);
+            // Each number needs at least one digit and its unit is optional, so a unitless number
+            // such as "0" still counts as a side.
+            MatchCollection marginList = Regex.Matches(value, @"([0-9]+(\.[0-9]*)?(%|([a-z][a-z]))?)|auto", RegexOptions.Singleline);
             // With no match every side stays null; Update fills nulls with zero margins before
             // merging.
             if (marginList.Count == 0)

@@ -46,9 +46,9 @@ namespace RallaRen
         {
             if (String.IsNullOrEmpty(value))
                 return;
-            // Digits are optional here, so a bare two-letter word or a lone "%" also matches; a
-            // unitless number does not.
-            MatchCollection paddingList = Regex.Matches(value, @"[0-9]*(\.[0-9]*)?(%|([a-z][a-z]))", RegexOptions.Singleline);
+            // A number is required and its unit is optional, so keywords are skipped and a
+            // unitless number such as 0 still counts as a side.
+            MatchCollection paddingList = Regex.Matches(value, @"([0-9]+(\.[0-9]*)?|\.[0-9]+)(%|([a-z][a-z]))?", RegexOptions.Singleline);
             // No match leaves every side null, which Update treats as "keep the parent's value".
             if (paddingList.Count == 0)
                 return;
