@@ -44,14 +44,14 @@ namespace RallaRen
         {
             // Only the first match is used. The quoted, single-quoted or bare value follows
             // "attr=". The greedy ".*" lets the attribute appear anywhere in the tag.
-            Regex r = new Regex("<[a-z]+.*\\s+" + attr + "\\s*=\\s*(\"[^\"]*\"|'[^']*'|[^\\s >]*)", System.Text.RegularExpressions.RegexOptions.Singleline | System.Text.RegularExpressions.RegexOptions.IgnoreCase);
+            Regex r = new Regex("<[a-z]+.*\\s+(" + attr + ")\\s*=\\s*(\"[^\"]*\"|'[^']*'|[^\\s >]*)", System.Text.RegularExpressions.RegexOptions.Singleline | System.Text.RegularExpressions.RegexOptions.IgnoreCase);
             MatchCollection mc = r.Matches(partText);
 
             if (mc.Count == 0) return null;
 
-            // The match is cut at the first occurrence of the attribute name, so the text starts
+            // The match is cut where the matched attribute name starts, so the text starts
             // at "attr=".
-            string val = mc[0].Value.Substring(mc[0].Value.IndexOf(attr, StringComparison.InvariantCultureIgnoreCase));
+            string val = mc[0].Value.Substring(mc[0].Groups[1].Index - mc[0].Index);
 
             int eq = val.IndexOf("=");
             if (eq == -1) return null;
