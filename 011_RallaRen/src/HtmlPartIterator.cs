@@ -77,9 +77,9 @@ namespace RallaRen
 
                 if (m_current.Name == "link")
                 {
-                    // This throws if rel is missing, because Trim is called on whatever
+                    // A missing rel is treated as empty before Trim is called on the value
                     // GetAttributeValue returns.
-                    string rel = HtmlPart.GetAttributeValue(m_crtPart.Current, "rel").Trim();
+                    string rel = (HtmlPart.GetAttributeValue(m_crtPart.Current, "rel") ?? String.Empty).Trim();
                     if (rel == "text/css" || rel == "stylesheet")
                     {
                         string href = HtmlPart.GetAttributeValue(m_crtPart.Current, "href");
