@@ -608,9 +608,10 @@ namespace RallaRen
             if (this.m_borders.LeftBorder != null)
                 destination.m_borders.LeftBorder = this.m_borders.LeftBorder;
 
-            // Width is always copied, even when it is 0, so an override with no width clears the
+            // Width is copied only when it is not 0, so an override with no width keeps the
             // width of the destination.
-            destination.m_width = m_width;
+            if (m_width != 0)
+                destination.m_width = m_width;
        }
 
         /// <summary>
