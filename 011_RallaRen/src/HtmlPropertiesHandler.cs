@@ -33,6 +33,7 @@ namespace RallaRen
                         case "dd":
                         case "tr":
                         case "td":
+                        case "th":
                         case "p":
                         case "h1":
                         case "h2":
