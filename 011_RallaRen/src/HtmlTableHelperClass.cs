@@ -345,6 +345,7 @@ namespace RallaRen
                                                                 content = m_tableCellWidths[0][m];
                                                                 content.Width = content.Width + MaxColumnWidth(k, 0);
                                                                 m_tableCellWidths[0][m] = content;
+                                                                break;
                                                             }
                                                         }
                                                     }
@@ -454,6 +455,7 @@ namespace RallaRen
                                     #region calculate total width of colspan group in below rows
 
                                     index = 0;
+                                    hasColSpan = false;
                                     foreach (TableCell var in m_tableCellWidths[startrow])
                                     {
                                         if (index >= k)
@@ -481,7 +483,7 @@ namespace RallaRen
                                         }
                                     #endregion
                                         #region changing width of that colspan group in those rows to have a same width with that row whose colspan declared
-                                        if (thatColumnsMaxWidth <= m_tableCellWidths[j][k].Width)
+                                        if (thatColumnsMaxWidth > 0 && thatColumnsMaxWidth <= m_tableCellWidths[j][k].Width)
                                         {
                                             for (index = k; index < k + m_tableCellWidths[j][k].ColSpan; index++)
                                             {
