@@ -124,7 +124,7 @@ namespace RallaRen
             // The order of these checks matters: td carries both Cell and Container, so Cell must
             // be tested before Container.
             if (IsKindOf(ElementType.Paragraph)) {
-                return nextTag.IsKindOf(ElementType.Break);
+                return nextTag.IsKindOf(ElementType.Break) && nextTag.Name != "br";
             }
             else if (IsKindOf(ElementType.Cell)) {
                 // A new cell or row ends the open cell, as in unclosed td markup.
@@ -142,6 +142,9 @@ namespace RallaRen
             }
             else if (IsKindOf(ElementType.Container)) {
                 return false;
+            }
+            else if (IsKindOf(ElementType.Body)) {
+                return nextTag.IsKindOf(ElementType.Body);
             }
             else if (IsKindOf(ElementType.Break)) {
                 return true;
