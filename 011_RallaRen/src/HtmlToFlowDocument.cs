@@ -64,6 +64,10 @@ namespace RallaRen
                         // The value ends at the first quote, '>', ';' or line break. For example,
                         // content="text/html; charset=utf-8" yields "utf-8", and <meta
                         // charset="utf-8"> stops at its own closing quote.
+                        if (tag[c1] == '\"')
+                        {
+                            ++c1;
+                        }
                         while (tag[c1] != '\"' && tag[c1] != '>' && tag[c1] != ';' && tag[c1] != '\n' && tag[c1] != '\r')
                         {
                             foundEncoding = foundEncoding + tag[c1].ToString();
@@ -134,9 +138,9 @@ namespace RallaRen
                             {
                                 imagePart += " alt=\"" + alt +"\"";
                             }
-                            // The value stored for the content id is placed directly after
-                            // "data:,". The dictionary value must therefore already be the
-                            // data-URI payload, for example "image/png;base64,iVBOR...".
+                            // The value stored for the content id is the bare base64 image data
+                            // (EMLImage, MsgConverterImpl), so it goes after "data:,", the form
+                            // that the flow writer and the layout engine decode.
                             imagePart += " src=\"data:," + images[cid] + "\"";
 
                             if (!string.IsNullOrEmpty(width))
