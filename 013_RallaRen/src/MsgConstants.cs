@@ -27,6 +27,7 @@ namespace RallaRen
                     case 0x0006:
                     case 0x0007:
                     case 0x000A:
+                    case 0x000B:
                     case 0x0014:
                     case 0x0040:
                         return true;
@@ -117,7 +118,7 @@ namespace RallaRen
             public const string Name = "__nameid_version1.0";
             public const string GUIDStream = "__substg1.0_00020102";
             public const string EntryStream = "__substg1.0_00030102";
-            public const string StringStream = "__sutstg1.0_00040102";
+            public const string StringStream = "__substg1.0_00040102";
         }
 
         public static class Properties
