@@ -227,12 +227,7 @@ namespace RallaRen
                     break;
                 case MsgConstants.Properties.PropertyStorage.Recipient:
                 case MsgConstants.Properties.PropertyStorage.Attachment:
-                    if (type == MsgConstants.Properties.PropertyStorage.Attachment)
-                    {
-                        m_isUnicode = false;
-                    }
-
-                    headerSize = 24;
+                    headerSize = 8;
                     propertyStm.Read(new byte[8], 8);
                     break;
             }
@@ -240,7 +235,7 @@ namespace RallaRen
             int numEntries = ((int)propertyStm.Length - headerSize) / 16;
 
             byte[] tmp = new byte[16];
-            for (int i = 0; i <= numEntries; i++)
+            for (int i = 0; i < numEntries; i++)
             {
                 // Get existing entry.
                 propertyStm.Read(tmp, 16);
