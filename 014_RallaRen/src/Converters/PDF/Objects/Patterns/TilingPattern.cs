@@ -41,10 +41,12 @@ namespace RallaRen.Converters.PDF.Objects.Patterns
                     // height then becomes 0 below.
                     _patternBBox = ParseRectangle(patternStream.StreamDictionary.GetValueOfType<ArrayObject>(PDFConstants.ColorSpaces.TilingPattern.BBox));
 
-                    // A missing Matrix gives null here, so Select throws. A matrix with fewer than
+                    // A missing Matrix gives null here, and the identity matrix is used. A matrix with fewer than
                     // six entries fails the index 5 write below.
                     var matrix = (PDFObject[])patternStream.StreamDictionary.GetValueOfType<ArrayObject>(PDFConstants.ColorSpaces.TilingPattern.Matrix);
-                    _patternTransformMatrixValues = matrix.Select(x => Convert.ToSingle(((NumericObject)x).Val)).ToArray();
+                    _patternTransformMatrixValues = matrix == null
+                        ? new float[] { 1, 0, 0, 1, 0, 0 }
+                        : matrix.Select(x => Convert.ToSingle(((NumericObject)x).Val)).ToArray();
                     // The y translation is flipped to measure from the top of the bounding box;
                     // for example BBox height 20 and f = 5 give 15.
                     _patternTransformMatrixValues[5] = _patternBBox.Height - _patternTransformMatrixValues[5];
