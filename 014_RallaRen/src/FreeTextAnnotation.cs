@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Globalization;
 using System.Xml;
 using System.Text.RegularExpressions;
 using System.Drawing.Drawing2D;
@@ -129,7 +130,7 @@ namespace RallaRen
             pen.WriteAttributeString("transform", string.Format("{0}, {1}, {2}, {3}, {4}, {5}", m_transformMatrix.Elements[0], m_transformMatrix.Elements[1], m_transformMatrix.Elements[2], m_transformMatrix.Elements[3], m_transformMatrix.Elements[4], m_transformMatrix.Elements[5]));
             // Removes control characters except tab, CR and LF, which XmlWriter would reject or
             // which would corrupt the text.
-            string final = Regex.Replace(text, @"[\p{C}-[\t\r\n]]+", string.Empty);
+            string final = Regex.Replace(text, @"[\p{Cc}-[\t\r\n]]+", string.Empty);
             pen.WriteString(final);
             pen.WriteEndElement();
             pen.WriteEndElement();
@@ -245,8 +246,12 @@ namespace RallaRen
                 if (!string.IsNullOrEmpty(value))
                 {
                     value = value.Replace("pt", string.Empty);
-                    // On a failed parse TryParse sets Size to 0.
-                    float.TryParse(value, out Size);
+                    // On a failed parse the previous Size is kept.
+                    float parsedSize;
+                    if (float.TryParse(value, NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out parsedSize))
+                    {
+                        Size = parsedSize;
+                    }
                 }
                 this.SetValue(attributes.FirstOrDefault(i => i.Contains("text-align")), ref TextAling);
                 this.SetValue(attributes.FirstOrDefault(i => i.Contains("color")), ref Color);
