@@ -68,7 +68,7 @@ namespace RallaRen
             pen.WriteAttributeString("height", height.ToString());
             pen.WriteAttributeString("pos", "absolute");
             pen.WriteAttributeString("use-transform", true.ToString());
-            pen.WriteAttributeString("transform", string.Format("{0}, {1}, {2}, {3}, {4}, {5}", m_transformMatrix.Elements[0], m_transformMatrix.Elements[1], m_transformMatrix.Elements[2], m_transformMatrix.Elements[3], m_transformMatrix.Elements[4], m_transformMatrix.Elements[5]));
+            pen.WriteAttributeString("transform", string.Format(CultureInfo.InvariantCulture, "{0}, {1}, {2}, {3}, {4}, {5}", m_transformMatrix.Elements[0], m_transformMatrix.Elements[1], m_transformMatrix.Elements[2], m_transformMatrix.Elements[3], m_transformMatrix.Elements[4], m_transformMatrix.Elements[5]));
             pen.WriteStartElement("path");
 
             path.DrawRectangle(m_Rect.X.ToString(), m_Rect.Y.ToString(), width.ToString(), height.ToString(), pen);
@@ -127,7 +127,7 @@ namespace RallaRen
                 pen.WriteAttributeString("text-decoration", Font.TextDecoration);
             }
             pen.WriteAttributeString("use-transform", true.ToString());
-            pen.WriteAttributeString("transform", string.Format("{0}, {1}, {2}, {3}, {4}, {5}", m_transformMatrix.Elements[0], m_transformMatrix.Elements[1], m_transformMatrix.Elements[2], m_transformMatrix.Elements[3], m_transformMatrix.Elements[4], m_transformMatrix.Elements[5]));
+            pen.WriteAttributeString("transform", string.Format(CultureInfo.InvariantCulture, "{0}, {1}, {2}, {3}, {4}, {5}", m_transformMatrix.Elements[0], m_transformMatrix.Elements[1], m_transformMatrix.Elements[2], m_transformMatrix.Elements[3], m_transformMatrix.Elements[4], m_transformMatrix.Elements[5]));
             // Removes control characters except tab, CR and LF, which XmlWriter would reject or
             // which would corrupt the text.
             string final = Regex.Replace(text, @"[\p{Cc}-[\t\r\n]]+", string.Empty);

@@ -190,12 +190,12 @@ namespace RallaRen
             pen.WriteAttributeString("href", m_href.ToString());
             // The six matrix elements are written in the order m11, m12, m21, m22, dx, dy.
             pen.WriteAttributeString("transform",
-                string.Format("{0}, {1}, {2}, {3}, {4}, {5}", m_transformMatrix.Elements[0].ToString(),
-                                                              m_transformMatrix.Elements[1].ToString(),
-                                                              m_transformMatrix.Elements[2].ToString(),
-                                                              m_transformMatrix.Elements[3].ToString(),
-                                                              m_transformMatrix.Elements[4].ToString(),
-                                                              m_transformMatrix.Elements[5].ToString()));
+                string.Format("{0}, {1}, {2}, {3}, {4}, {5}", m_transformMatrix.Elements[0].ToString(System.Globalization.CultureInfo.InvariantCulture),
+                                                              m_transformMatrix.Elements[1].ToString(System.Globalization.CultureInfo.InvariantCulture),
+                                                              m_transformMatrix.Elements[2].ToString(System.Globalization.CultureInfo.InvariantCulture),
+                                                              m_transformMatrix.Elements[3].ToString(System.Globalization.CultureInfo.InvariantCulture),
+                                                              m_transformMatrix.Elements[4].ToString(System.Globalization.CultureInfo.InvariantCulture),
+                                                              m_transformMatrix.Elements[5].ToString(System.Globalization.CultureInfo.InvariantCulture)));
             pen.WriteStartElement("path");
 
             p.DrawRectangle(m_Rect.X.ToString(), m_Rect.Y.ToString(), width.ToString(), height.ToString(), pen);
