@@ -186,7 +186,7 @@ namespace RallaRen
         /// </summary>
         private static System.Drawing.Rectangle ParseRectangle(ArrayObject rectObj)
         {
-            if (rectObj != null && rectObj.Count == 4)
+            if (rectObj != null && rectObj.Count == 4 && rectObj[0] is NumericObject && rectObj[1] is NumericObject && rectObj[2] is NumericObject && rectObj[3] is NumericObject)
             {
                 int x1 = (int)(rectObj[0] as NumericObject).Val;
                 int y1 = (int)(rectObj[1] as NumericObject).Val;

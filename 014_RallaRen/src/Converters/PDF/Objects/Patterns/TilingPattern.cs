@@ -130,7 +130,7 @@ namespace RallaRen.Converters.PDF.Objects.Patterns
         /// <returns>The computed rectangle or <see cref="Rectangle.Empty"/> in case the rectangle object could not be parsed.</returns>
         private static Rectangle ParseRectangle(ArrayObject rectObj)
         {
-            if (rectObj != null && rectObj.Count == 4)
+            if (rectObj != null && rectObj.Count == 4 && rectObj.All(x => x is NumericObject))
             {
                 // The corners are truncated to int, so fractional BBox coordinates lose precision.
                 var l = (int)((NumericObject)rectObj[0]).Val;
