@@ -334,21 +334,20 @@ namespace RallaRen
             {
                 case ColorSpaceValue.DeviceRGB:
                     {
-                        // Maps an n-bit sample to 0..255 as ((v + 1) / 2^n * 256) - 1, so the top
-                        // code reaches 255 exactly; for 4 bits, v = 15 gives 16/16*256 - 1 = 255
-                        // and v = 0 gives 16 - 1 = 15, never 0. Samples are read MSB-first at
+                        // Maps an n-bit sample to 0..255 as v * 255 / (2^n - 1), so the top
+                        // code reaches 255 exactly; for 4 bits, v = 15 gives 255
+                        // and v = 0 gives 0. Samples are read MSB-first at
                         // offsets 0, n and 2n, so bits must hold at least 3n characters or
                         // Substring throws.
-                        int red = (int)((Convert.ToInt32(bits.Substring(0, (int)bitsPerComponent), 2) + 1) / maxValue * 0x100) - 1;
-                        int green = (int)((Convert.ToInt32(bits.Substring((int)bitsPerComponent, (int)bitsPerComponent), 2) + 1) / maxValue * 0x100) - 1;
-                        int blue = (int)((Convert.ToInt32(bits.Substring((int)(2 * bitsPerComponent), (int)bitsPerComponent), 2) + 1) / maxValue * 0x100) - 1;
+                        int red = (int)(Convert.ToInt32(bits.Substring(0, (int)bitsPerComponent), 2) * 255 / (maxValue - 1));
+                        int green = (int)(Convert.ToInt32(bits.Substring((int)bitsPerComponent, (int)bitsPerComponent), 2) * 255 / (maxValue - 1));
+                        int blue = (int)(Convert.ToInt32(bits.Substring((int)(2 * bitsPerComponent), (int)bitsPerComponent), 2) * 255 / (maxValue - 1));
                         return Color.FromArgb(red, green, blue);
                     }
                 case ColorSpaceValue.DeviceGray:
                     {
                         string gray = bits.Substring(0, (int)bitsPerComponent);
-                        // With one bit the general formula would give (0+1)/2*256 - 1 = 127 for a
-                        // clear bit, so the 1-bit case is mapped directly to black or white.
+                        // The 1-bit case is mapped directly to black or white.
                         if (bitsPerComponent == 1)
                         {
                             int grayValue = 0;
@@ -357,9 +356,9 @@ namespace RallaRen
 
                             return Color.FromArgb(grayValue, grayValue, grayValue);
                         }
-                        // Same mapping as the RGB branch; for 8 bits, v = 0 gives 1/256*256 - 1 =
+                        // Same mapping as the RGB branch; for 8 bits, v = 0 gives
                         // 0 and v = 255 gives 255.
-                        int grayComponent = (int)((Convert.ToInt32(gray, 2) + 1) / maxValue * 0x100) - 1;
+                        int grayComponent = (int)(Convert.ToInt32(gray, 2) * 255 / (maxValue - 1));
                         return Color.FromArgb(grayComponent, grayComponent, grayComponent);
                     }
 
