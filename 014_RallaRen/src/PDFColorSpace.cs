@@ -596,7 +596,7 @@ namespace RallaRen
                     int i = 0;
                     // Extra bytes past hival still become entries. A short last entry gets fewer
                     // components.
-                    while (i < b.Length - 1)
+                    while (i < b.Length)
                     {
                         ArrayList a = new ArrayList(componentCount);
                         for (int j = 0; j < componentCount; j++)
@@ -631,8 +631,8 @@ namespace RallaRen
                     int length = sObject.value.Length / ((hival + 1) * componentCount);
                     for (int j = 0; j < componentCount; j++)
                     {
-                        // If the next slice would run past the end, i is not advanced, but the
-                        // loop still stops because i already reached the end on a full slice.
+                        // If the next slice would run past the end, i moves to the end so the
+                        // loop stops after this entry.
                         if (i + length <= sObject.value.Length)
                         {
                             if (length == 1)
@@ -642,6 +642,8 @@ namespace RallaRen
 
                             i = i + length;
                         }
+                        else
+                            i = sObject.value.Length;
                     }
                     lookUpTable.Add(a);
                 }
