@@ -211,7 +211,7 @@ namespace RallaRen
                             break;
                         case "AESV3":
                             {
-                                m_encRevision = AES_256;
+                                m_encRevision = Math.Max(m_encRevision, AES_256);
                                 m_encLength = 32 * 8; // 32 bytes, 256 bits
                             }
                             break;
@@ -325,7 +325,7 @@ namespace RallaRen
 
         private bool IsAES()
         {
-            return ((m_encRevision == AES_128) || (m_encRevision == AES_256));
+            return ((m_encRevision == AES_128) || (m_encRevision >= AES_256));
         }
 
         private byte[] DecryptUsingRC4(byte[] data)
@@ -560,6 +560,8 @@ namespace RallaRen
                     emptyPassword
                     .Concat(userKeyValidationSalt) // input string for hash is the empty password concatenated with the user key salt
                     .ToArray());
+                if (m_encRevision > AES_256)
+                    hashIntermediate2 = ComputeHashR6(hashIntermediate2, emptyPassword);
             }
 
             // AES-256 with a zero IV
@@ -581,6 +583,34 @@ namespace RallaRen
 
                     return fileEncryptionKey;
                 }
+            }
+        }
+
+        private static byte[] ComputeHashR6(byte[] k, byte[] password)
+        {
+            // see ISO 32000-2, Algorithm 2.B (user key, no additional data)
+            for (int round = 0; ; round++)
+            {
+                byte[] k1Unit = password.Concat(k).ToArray();
+                byte[] k1 = new byte[k1Unit.Length * 64];
+                for (int i = 0; i < 64; i++)
+                    Array.Copy(k1Unit, 0, k1, i * k1Unit.Length, k1Unit.Length);
+                byte[] e;
+                using (AesManaged aes = new AesManaged())
+                {
+                    aes.Mode = CipherMode.CBC;
+                    aes.Padding = PaddingMode.None;
+                    aes.Key = k.Take(16).ToArray();
+                    aes.IV = k.Skip(16).Take(16).ToArray();
+                    using (ICryptoTransform encryptor = aes.CreateEncryptor())
+                        e = encryptor.TransformFinalBlock(k1, 0, k1.Length);
+                }
+                int mod = e.Take(16).Sum(b => (int)b) % 3;
+                HashAlgorithm h = mod == 0 ? (HashAlgorithm)new SHA256Managed() : mod == 1 ? (HashAlgorithm)new SHA384Managed() : new SHA512Managed();
+                using (h)
+                    k = h.ComputeHash(e);
+                if (round >= 63 && e[e.Length - 1] <= round - 31)
+                    return k.Take(32).ToArray();
             }
         }
         #endregion
