@@ -48,7 +48,7 @@ namespace RallaRen
                     output[0] = 0;
                     output[1] = 0;
                     output[2] = 0;
-                    output[3] = (1 - blackRatio) * (RangeHigh[3] - RangeLow[3]) + RangeLow[3];
+                    output[3] = blackRatio * (RangeHigh[3] - RangeLow[3]) + RangeLow[3];
                     break;
             }
 
