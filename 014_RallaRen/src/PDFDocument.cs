@@ -89,28 +89,39 @@ namespace RallaRen
         /// <param name="destValue"></param>
         public void ProcessDefinedNames(PDFObject destValue)
         {
-            if (destValue != null)
+            ProcessDefinedNames(destValue, new HashSet<int>());
+        }
+
+        private void ProcessDefinedNames(PDFObject destValue, HashSet<int> visited)
+        {
+            if (destValue != null && (!(destValue is IndirectRef destRef) || visited.Add(destRef.ObjNo)))
             {
                 PDFObject currObj = GetPdfObject(destValue);
                 if (currObj != null && currObj.ObjType == PDFObject.ObjectType.Dictionary)
                 {
                     ArrayObject objKids = (ArrayObject)((DictionaryObject)currObj).GetValue("Kids");
-                    if (objKids != null && objKids.Count > 0)
+                    PDFObject[] nodes = (objKids != null && objKids.Count > 0) ? (PDFObject[])objKids : new PDFObject[] { currObj };
+                    if (nodes.Length > 0)
                     {
-                        foreach (PDFObject nm in (PDFObject[])objKids)
+                        foreach (PDFObject nm in nodes)
                         {
                             PDFObject objNm = GetPdfObject(nm);
                             if (objNm != null && objNm.ObjType == PDFObject.ObjectType.Dictionary)
                             {
+                                if (!ReferenceEquals(objNm, currObj) && ((DictionaryObject)objNm).GetValue("Kids") != null)
+                                {
+                                    ProcessDefinedNames(nm, visited);
+                                    continue;
+                                }
                                 ArrayObject curObj = (ArrayObject)((DictionaryObject)objNm).GetValue("Names");
                                 ArrayObject limits = (ArrayObject)((DictionaryObject)objNm).GetValue("Limits");
 
-                                if (curObj != null && limits != null)
+                                if (curObj != null)
                                 {
                                     int i = 0;
                                     int last = curObj.Count - 2;
 
-                                    if (limits.ObjType == PDFObject.ObjectType.Array && limits.Count == 2)
+                                    if (limits != null && limits.ObjType == PDFObject.ObjectType.Array && limits.Count == 2)
                                     { // Spec doesn't mandate this to be an array, but it can't hurt
                                         StringObject first = (StringObject)limits[0];
                                         StringObject lastK = (StringObject)limits[1];
@@ -162,6 +173,10 @@ namespace RallaRen
                                                     strVal = ((ArrayObject)destArrayObj)[0];
                                                 }
                                             }
+                                        }
+                                        else if (strVal != null && strVal.ObjType == PDFObject.ObjectType.Array && ((ArrayObject)strVal).Count > 0)
+                                        {
+                                            strVal = ((ArrayObject)strVal)[0];
                                         }
                                         if (!string.IsNullOrEmpty(strKey) && strVal.ObjType == PDFObject.ObjectType.IndirectReference)
                                         {
