@@ -405,7 +405,7 @@ namespace RallaRen
                     double b = m_imagePixels[i][j].B / 255.0;
                     double a = m_imagePixels[i][j].A / 255.0;
                     r = (1 - r) * m_decodeArray[0] + r * m_decodeArray[1];
-                    if (m_colorSpace.Value == ColorSpaceValue.DeviceGray)
+                    if (m_colorSpace.Value == ColorSpaceValue.DeviceGray || m_decodeArray.Length == 2)
                     {
                         g = b = r;
                         a = 1;
@@ -638,7 +638,7 @@ namespace RallaRen
 
                 Array.Resize<Pixel32>(ref m_imagePixels[i], maxWidth);
 
-                for (int j = m_width; j < maxWidth; j++)
+                for (int j = (i < m_height) ? m_width : 0; j < maxWidth; j++)
                 {
                     int jTemp = j % m_width;
                     m_imagePixels[i][j] = m_imagePixels[iTemp][jTemp];
@@ -652,13 +652,13 @@ namespace RallaRen
                 {
                     if (isSoftMask)
                     {
-                        if (maskTemp.m_imagePixels[i][j].R != 255)
-                            m_imagePixels[i][j].A = maskTemp.m_imagePixels[i][j].R;
+                        if (maskTemp.m_imagePixels[i % maskTemp.m_height][j % maskTemp.m_width].R != 255)
+                            m_imagePixels[i][j].A = maskTemp.m_imagePixels[i % maskTemp.m_height][j % maskTemp.m_width].R;
                     }
                     else
                     {
-                        if (maskTemp.m_imagePixels[i][j].R != 0x0)
-                            m_imagePixels[i][j].A = (byte)(255 - maskTemp.m_imagePixels[i][j].R);
+                        if (maskTemp.m_imagePixels[i % maskTemp.m_height][j % maskTemp.m_width].R != 0x0)
+                            m_imagePixels[i][j].A = (byte)(255 - maskTemp.m_imagePixels[i % maskTemp.m_height][j % maskTemp.m_width].R);
                     }
                 }
         }
@@ -1099,7 +1099,7 @@ namespace RallaRen
                         {
                             case 4:
                                 outComps[k] = m_imageBytes[sptr + ((numColorComponents * j + k) / 2)];
-                                if (j % 2 == 0)
+                                if ((numColorComponents * j + k) % 2 == 0)
                                     outComps[k] >>= 4;
                                 else
                                     outComps[k] &= 0x0F;
@@ -1111,6 +1111,8 @@ namespace RallaRen
                                 outComps[k] = m_imageBytes[sptr + ((numColorComponents * j + k) / 8)];
                                 int offset = 7 - ((numColorComponents * j + k) % 8);
                                 outComps[k] = ((outComps[k] & ((byte)(1 << offset))) != 0) ? (byte)1 : (byte)0;
+                                if (m_colorSpace.Value != ColorSpaceValue.Indexed && m_colorSpace.Value != ColorSpaceValue.DeviceGray)
+                                    outComps[k] *= 255;
                                 continue;
                             case 8:
                                 outComps[k] = m_imageBytes[sptr + numColorComponents * j + k];
