@@ -6,6 +6,7 @@ using RallaRen.DocumentConversion;
 using System.Drawing;
 using System.Xml;
 using System.Drawing.Drawing2D;
+using System.Globalization;
 
 namespace RallaRen
 {
@@ -116,8 +117,8 @@ namespace RallaRen
         /// <param name="y">y-cooordinate</param>
          public void SetCurrentPoint(string x, string y, XmlWriter pen )
          {
-             m_currentPoint.X = float.Parse(x);
-             m_currentPoint.Y = float.Parse(y);
+             m_currentPoint.X = float.Parse(x, CultureInfo.InvariantCulture);
+             m_currentPoint.Y = float.Parse(y, CultureInfo.InvariantCulture);
              m_startingPoint = m_currentPoint;
 
              if (subPathOpen == true)
@@ -140,8 +141,8 @@ namespace RallaRen
          {
              if (subPathOpen == false)
                  return;
-             m_currentPoint.X = float.Parse(x);
-             m_currentPoint.Y = float.Parse(y);
+             m_currentPoint.X = float.Parse(x, CultureInfo.InvariantCulture);
+             m_currentPoint.Y = float.Parse(y, CultureInfo.InvariantCulture);
              pen.WriteStartElement("line-to");
              pen.WriteAttributeString("x2", x);
              pen.WriteAttributeString("y2", y);
@@ -156,7 +157,7 @@ namespace RallaRen
          /// </summary>
          public void ClosePath(XmlWriter pen)
          {
-             DrawLine( m_startingPoint.X.ToString(), m_startingPoint.Y.ToString(), pen);
+             DrawLine( m_startingPoint.X.ToString(CultureInfo.InvariantCulture), m_startingPoint.Y.ToString(CultureInfo.InvariantCulture), pen);
          
              m_currentPoint = m_startingPoint;
              if (subPathOpen == true)
@@ -171,11 +172,11 @@ namespace RallaRen
          /// <param name="height">the height of the rectangle</param>
          public void DrawRectangle(string x, string y, string width, string height, XmlWriter pen)
          {
-             float fx = float.Parse(x);
-             float fy = float.Parse(y);
+             float fx = float.Parse(x, CultureInfo.InvariantCulture);
+             float fy = float.Parse(y, CultureInfo.InvariantCulture);
 
-             float fwidth = float.Parse(width);
-             float fheight = float.Parse(height);
+             float fwidth = float.Parse(width, CultureInfo.InvariantCulture);
+             float fheight = float.Parse(height, CultureInfo.InvariantCulture);
              if (subPathOpen == true)
                  EndSubPath(pen);
              StartSubPath(pen);
@@ -185,18 +186,18 @@ namespace RallaRen
              pen.WriteEndElement();
 
              pen.WriteStartElement("line-to");
-             pen.WriteAttributeString("x2", (fx + fwidth).ToString());
+             pen.WriteAttributeString("x2", (fx + fwidth).ToString(CultureInfo.InvariantCulture));
              pen.WriteAttributeString("y2", y);
              pen.WriteEndElement();
 
              pen.WriteStartElement("line-to");
-             pen.WriteAttributeString("x2", (fx + fwidth).ToString());
-             pen.WriteAttributeString("y2", (fy + fheight).ToString());
+             pen.WriteAttributeString("x2", (fx + fwidth).ToString(CultureInfo.InvariantCulture));
+             pen.WriteAttributeString("y2", (fy + fheight).ToString(CultureInfo.InvariantCulture));
              pen.WriteEndElement();
 
              pen.WriteStartElement("line-to");
              pen.WriteAttributeString("x2", (x));
-             pen.WriteAttributeString("y2", (fy + fheight).ToString());
+             pen.WriteAttributeString("y2", (fy + fheight).ToString(CultureInfo.InvariantCulture));
              pen.WriteEndElement();
 
              pen.WriteStartElement("line-to");
@@ -222,8 +223,8 @@ namespace RallaRen
              if (subPathOpen == false)
                  return;
 
-             m_currentPoint.X = float.Parse (x3);
-             m_currentPoint.Y = float.Parse (y3);
+             m_currentPoint.X = float.Parse (x3, CultureInfo.InvariantCulture);
+             m_currentPoint.Y = float.Parse (y3, CultureInfo.InvariantCulture);
              pen.WriteStartElement("curve-to");
              pen.WriteAttributeString("x2", x3);
              pen.WriteAttributeString("y2", y3);
@@ -248,7 +249,7 @@ namespace RallaRen
          {
              if (subPathOpen == false)
                  return;
-             DrawBezierCurve(m_currentPoint.X.ToString(), m_currentPoint.Y.ToString(), x2, y2, x3, y3, pen);
+             DrawBezierCurve(m_currentPoint.X.ToString(CultureInfo.InvariantCulture), m_currentPoint.Y.ToString(CultureInfo.InvariantCulture), x2, y2, x3, y3, pen);
          }
          /// <summary>
          /// Draws Bezier from the current point of the path to the point (x3, y3)
@@ -308,7 +309,7 @@ namespace RallaRen
                      pen.WriteAttributeString("b", currentStrokeColor.B.ToString());
                      pen.WriteEndElement();
                      pen.WriteStartElement("weight");
-                     pen.WriteAttributeString("val", currentLineWidth.ToString());
+                     pen.WriteAttributeString("val", currentLineWidth.ToString(CultureInfo.InvariantCulture));
                      pen.WriteEndElement();
                      pen.WriteEndElement();
                  }
@@ -362,11 +363,14 @@ namespace RallaRen
                 pen.WriteAttributeString("intersection", "non-zero-winding-number-rule");
             else
                 pen.WriteAttributeString("intersection", "even-odd-rule");
-            pen.WriteAttributeString("miter-limit", states.Peek().MiterLimit.ToString());
+            if (states.Count > 0)
+            {
+            pen.WriteAttributeString("miter-limit", states.Peek().MiterLimit.ToString(CultureInfo.InvariantCulture));
             pen.WriteAttributeString("line-cap", states.Peek().LineCapStyle.ToString());
             pen.WriteAttributeString("line-join", states.Peek().LineJoinStyle.ToString());
             if (!string.IsNullOrEmpty(states.Peek().DashArray))
                 pen.WriteAttributeString("dash-array", states.Peek().DashArray);
+            }
 
 
             pen.WriteAttributeString("pos", "absolute");
@@ -378,15 +382,16 @@ namespace RallaRen
 
                 m.Multiply(PDFConstants.GraphicStateOperators.DpiAdjustmentMatrix, MatrixOrder.Append);
 
-                m.Scale(1, states.Peek().Scaling, MatrixOrder.Prepend);
+                if (states.Count > 0)
+                    m.Scale(1, states.Peek().Scaling, MatrixOrder.Prepend);
 
                 pen.WriteAttributeString("transform", string.Format("{0}, {1}, {2}, {3}, {4}, {5}",
-                m.Elements[0].ToString(),
-                m.Elements[1].ToString(),
-                m.Elements[2].ToString(),
-                m.Elements[3].ToString(),
-                 m.Elements[4].ToString(),
-                 m.Elements[5].ToString()
+                m.Elements[0].ToString(CultureInfo.InvariantCulture),
+                m.Elements[1].ToString(CultureInfo.InvariantCulture),
+                m.Elements[2].ToString(CultureInfo.InvariantCulture),
+                m.Elements[3].ToString(CultureInfo.InvariantCulture),
+                 m.Elements[4].ToString(CultureInfo.InvariantCulture),
+                 m.Elements[5].ToString(CultureInfo.InvariantCulture)
 
                   ));
             }
