@@ -4,6 +4,7 @@ using System.Collections.Generic;
 using System.Text;
 using System.IO;
 using System.Linq;
+using System.Globalization;
 
 
 namespace RallaRen
@@ -214,7 +215,7 @@ namespace RallaRen
                 long pos = m_stm.Position;
 
                 PDFObject item = null;
-                for (int i = 0; i < m_document.Xref.Length && item == null; i += 2)
+                for (int i = 0; m_document.Xref != null && i < m_document.Xref.Length && item == null; i += 2)
                 {
                     int offset = m_document.Xref[i];
                     if (offset > 0 && ((m_document.Xref[i + 1]) <= 0))
@@ -882,10 +883,9 @@ namespace RallaRen
                                 {
                                     NameObject subtype = (NameObject)((DictionaryObject)po).GetValue("Subtype");
                                     NameObject baseFont = (NameObject)GetPossibleIndirectObject(((DictionaryObject)po).GetValue("BaseFont"));
-                                    int fontDescriptorGeneration = ((DictionaryObject)po).ValueString["FontDescriptor"] != null ? ((IndirectRef)((DictionaryObject)po).ValueString["FontDescriptor"]).GenerationNo : -1;
                                     if (subtype != null && baseFont != null)
                                     {
-                                        m_document.FontMap.Add(PDFFont.GenerateKey(objNumber[k], fontDescriptorGeneration), po);
+                                        m_document.FontMap.Add(PDFFont.GenerateKey(objNumber[k], 0), po);
                                     }
                                 }
                             }
@@ -1373,7 +1373,7 @@ namespace RallaRen
 
             double value = 0;
 
-            if (!double.TryParse(str.ToString(), out value))
+            if (!double.TryParse(str.ToString(), NumberStyles.Float, CultureInfo.InvariantCulture, out value))
             {
                 return null;
             }
