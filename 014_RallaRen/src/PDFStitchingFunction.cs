@@ -8,7 +8,7 @@ namespace RallaRen
     class PDFStitchingFunction : PDFFunction
     {
         double[] m_encode;
-        int[] m_bounds;
+        double[] m_bounds;
         PDFFunction[] m_functions;
 
         public PDFStitchingFunction(DictionaryObject functionDictionary, PDFDocument pdfDocument)
@@ -39,10 +39,10 @@ namespace RallaRen
             if (k == null) 
                 { throw new CorruptedDataException("Bounds parameter from functiontype3", new Exception("Missing Bounds parameter from functiontype3")); }
 
-            m_bounds = new int[k.Count];
+            m_bounds = new double[k.Count];
             for (int i = 0; i < k.Count; i++)
             {
-                 m_bounds[i] =(int) ((NumericObject)k[i]).Val;
+                 m_bounds[i] = ((NumericObject)k[i]).Val;
             }
             
             ArrayObject e = pdfDocument.GetPdfObject(functionDictionary.GetValue("Encode")) as ArrayObject;
@@ -73,9 +73,9 @@ namespace RallaRen
         double ApplyEncoding(double value, int domainNumber)
         {
             if (domainNumber == 0)
-                return interpolate(value, DomainLow[0], DomainHigh[0], m_encode[2 * domainNumber], m_encode[2 * domainNumber + 1]);
+                return interpolate(value, DomainLow[0], m_bounds.Length == 0 ? DomainHigh[0] : m_bounds[0], m_encode[2 * domainNumber], m_encode[2 * domainNumber + 1]);
             else if (domainNumber == 1)
-                return interpolate(value, DomainLow[0], DomainHigh[0], m_encode[2 * domainNumber], m_encode[2 * domainNumber + 1]);
+                return interpolate(value, m_bounds[0], m_bounds.Length == 1 ? DomainHigh[0] : m_bounds[1], m_encode[2 * domainNumber], m_encode[2 * domainNumber + 1]);
             else if (domainNumber == m_bounds.Length)
                 return interpolate(value, m_bounds[domainNumber - 1], DomainHigh[0], m_encode[2 * domainNumber], m_encode[2 * domainNumber + 1]);
             else
@@ -86,9 +86,10 @@ namespace RallaRen
         double interpolate(double x, double xmin, double xmax, double ymin, double ymax)
         {
             if (xmax < xmin)
+            {
                 Swap(ref xmin, ref xmax);
-            if (ymax < ymin)
                 Swap(ref ymin, ref ymax);
+            }
             return ((ymax - ymin) / (xmax - xmin)) * (x - xmin) + ymin;
 
         }
@@ -104,12 +105,8 @@ namespace RallaRen
             double[] value;
             int domainNumber = GetDomainNumber(inputValue);
 
-            value = m_functions[domainNumber].GetFunctionValue(inputValue);
+            value = m_functions[domainNumber].GetFunctionValue(ApplyEncoding(inputValue, domainNumber));
 
-            for (int i = 0; i < value.Length; i++)
-            {
-                value[i] = ApplyEncoding(value[i], domainNumber);
-            }
             return value;
         }
         protected override double[] GetFunctionValueSpecific(double[] inputValues)
