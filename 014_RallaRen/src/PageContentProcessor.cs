@@ -697,6 +697,7 @@ namespace RallaRen
                             PropertyList = markedContentProperties,
                         };
                         accumulatedText.Clear();
+                        markedContentProperties = new Dictionary<string, object>();
 
                         // MCID is used only when it indexes the logical-parent array; the first
                         // dictionary entry of the parent's K array supplies the Obj reference.
@@ -831,6 +832,7 @@ namespace RallaRen
                     var result = ((char)hexaValue.HexaToDec()).ConvertToUTF8();
                     accumulatedText.Append(result);
                     crtChar = content[crtPos];
+                    continue;
                 }
 
                 accumulatedText.Append(crtChar);
@@ -864,7 +866,7 @@ namespace RallaRen
 
         /// <summary>
         /// Returns the text between balanced parentheses, with escapes resolved, and leaves crtPos
-        /// on the closing ')'. Nested pairs stay in the result; an octal escape takes three digits.
+        /// on the closing ')'. Nested pairs stay in the result; an octal escape takes up to three digits.
         /// </summary>
         string GetLiteralString(string text, ref int crtPos)
         {
@@ -886,6 +888,7 @@ namespace RallaRen
                 }
                 else if (text[crtPos] == '\\')
                 { // the following character is processed literally unless it's a number
+                    int octalLength = 1;
                     switch (text[crtPos + 1])
                     {
                         case 'n':
@@ -910,7 +913,11 @@ namespace RallaRen
                             if (Char.IsDigit(text[crtPos + 1]))
                             {
                                 int val;
-                                string numStr = $"{text[crtPos + 1]}{text[crtPos + 2]}{text[crtPos + 3]}";
+                                while (octalLength < 3 && crtPos + 1 + octalLength < text.Length && text[crtPos + 1 + octalLength] >= '0' && text[crtPos + 1 + octalLength] <= '7')
+                                {
+                                    octalLength++;
+                                }
+                                string numStr = text.Substring(crtPos + 1, octalLength);
                                 if (Int32.TryParse(numStr, out val))
                                 {
                                     try
@@ -935,7 +942,7 @@ namespace RallaRen
                             break;
                     }
 
-                    // An octal escape uses three characters after the backslash, while any other
+                    // An octal escape uses up to three characters after the backslash, while any other
                     // escape uses one.
                     if (!Char.IsDigit(text[crtPos + 1]))
                     {
@@ -943,7 +950,7 @@ namespace RallaRen
                     }
                     else
                     {
-                        crtPos += 3;
+                        crtPos += octalLength;
                     }
                 }
 
