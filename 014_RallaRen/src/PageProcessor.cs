@@ -263,8 +263,8 @@ namespace RallaRen
 
             // Output the content stream information
             PageStats stats = pageProcessor.Process(writer, m_pageHeight, m_pageWidth, document, resourceHandler, profile, m_ss, pageIndex);
-            // An annotation processed later can overwrite this value, so the pre-OCR flag reflects
-            // the last processor run, not an OR across all of them.
+            // An annotation processed later can only add to this value, so the pre-OCR flag is an
+            // OR across all processor runs.
             m_isPreOCR = pageProcessor.IsPreOCR;
 
             #endregion
@@ -283,7 +283,7 @@ namespace RallaRen
                         apResources, m_fontInfo, null, null);
                     apProcessor.RotationAngle = m_rotate;
                     annotation.Paint(writer, apProcessor, document, resourceHandler, profile, m_ss, pageIndex);
-                    m_isPreOCR = apProcessor.IsPreOCR;
+                    m_isPreOCR = m_isPreOCR || apProcessor.IsPreOCR;
                 }
                 else
                 {
