@@ -88,7 +88,7 @@ namespace RallaRen
                 for (int i = 0; i < coordinates.Length - 1; i++)
                 {
                     if (!char.IsWhiteSpace(coordinates[i]) || !char.IsWhiteSpace(coordinates[i + 1]))
-                        str.Append(coordinates[i]);
+                        str.Append(char.IsWhiteSpace(coordinates[i]) ? ' ' : coordinates[i]);
                 }
                 if (!char.IsWhiteSpace(coordinates[coordinates.Length - 1]))
                     str.Append(coordinates[coordinates.Length - 1]);
@@ -163,7 +163,6 @@ namespace RallaRen
                 // a fill and "s" closes the path before stroking.
                 if (temp[temp.Length - 1][0].ToString() == "s")
                 {
-                    _path.ClosePath(pen);
                     _path = new PDFPath(false, true, false);
                 }
                 if (temp[temp.Length - 1][0].ToString() == "S")
@@ -224,6 +223,8 @@ namespace RallaRen
                         path.DrawRectangle(path.Info[i - 4], path.Info[i - 3], path.Info[i - 2], path.Info[i - 1], pen);
                         continue;
                     }
+                    if (path.Info[i] == "cs")
+                        continue;
                     // Dispatching on the first character lets any token starting with m, l, h, c,
                     // v or y act as that operator. Operands are the tokens immediately before it.
                     switch (path.Info[i][0].ToString())
@@ -255,6 +256,8 @@ namespace RallaRen
                             break;
                     }
                 }
+                if (path.Info.Length != 0 && path.Info[path.Info.Length - 1] == "s")
+                    path.ClosePath(pen);
                 // An "n" ending means the path ends without painting, which is passed on to
                 // WriteEndDrawing.
                 if (path.Info.Length!=0 && path.Info[path.Info.Length - 1] == "n")
