@@ -107,7 +107,7 @@ namespace RallaRen
             // The strip data starts right after the header, so this must match the header size
             // (8-byte file header plus the IFD built here); adding or removing a tag changes that
             // size.
-            int stripOffsets = 194;
+            int stripOffsets = 194 - 12 * ((width == 0 ? 1 : 0) + (height == 0 ? 1 : 0) + (bitsPerComponent == 0 ? 1 : 0));
             //StripOffsets (LONG)
             ifd.AddTag(273, 4, 1, stripOffsets);
 
@@ -125,9 +125,9 @@ namespace RallaRen
             //StripByteCounts (LONG) - number of bytes in the strip (compressed)
             ifd.AddTag(279, 4, 1, length);
 
-            int t6Options = 0;
-            //T6Options (LONG)
-            ifd.AddTag(293, 4, 1, t6Options);
+            int t6Options = K > 0 ? 1 : 0;
+            //T4Options for Group 3, T6Options for Group 4 (LONG)
+            ifd.AddTag((short)(compression == 3 ? 292 : 293), 4, 1, t6Options);
 
             int resolutionUnit = 2;
             //ResolutionUnit (SHORT)
