@@ -122,6 +122,7 @@ namespace RallaRen
 						int key = 0;
 						string @value = null;
 						StringUtils.SkipWhitespaces(StreamContent, ref i);
+						int num13 = i;
 						if (StreamContent[i] == '<')
 						{
 							i++;
@@ -150,6 +151,11 @@ namespace RallaRen
 							@value = StreamContent.Substring(i, num5 - i);
 							i = num5;
 							i++;
+						}
+						//Wrong stream content section can cause a infinite loop. This way break the loop and don't add partially parsed map.
+						if (i == num13)
+						{
+							break;
 						}
 						AddToParsedTable(key, @value);
 						StringUtils.SkipWhitespaces(StreamContent, ref i);
