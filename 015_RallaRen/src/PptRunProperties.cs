@@ -163,7 +163,7 @@ namespace RallaRen
             // of zero or less writes no attribute.
             if (m_fontSize > 0)
             {
-                xmlWriter.WriteAttributeString("font-size", (m_fontSize * (double)PptDocument.PtToPx).ToString());
+                xmlWriter.WriteAttributeString("font-size", (m_fontSize * (double)PptDocument.PtToPx).ToString(System.Globalization.CultureInfo.InvariantCulture));
             }
 
             if (m_color != null)
