@@ -3,6 +3,7 @@ using System.Linq;
 using System.Collections.Generic;
 using System.Xml;
 using System.IO;
+using System.Globalization;
 
 namespace RallaRen
 {
@@ -293,8 +294,8 @@ namespace RallaRen
 			xmlWriter.WriteStartElement("canvas");
 			xmlWriter.WriteStartElement("container");
 			xmlWriter.WriteAttributeString("preventClipping", "true");
-            xmlWriter.WriteAttributeString("x", Convert.ToString(m_x));
-            xmlWriter.WriteAttributeString("y", Convert.ToString(m_y));
+            xmlWriter.WriteAttributeString("x", Convert.ToString(m_x, CultureInfo.InvariantCulture));
+            xmlWriter.WriteAttributeString("y", Convert.ToString(m_y, CultureInfo.InvariantCulture));
 			
 			// The table is written as flow XML into memory, laid out as a fixed fragment of the
 			// table's size, then pasted raw into the container.
@@ -308,7 +309,7 @@ namespace RallaRen
 			foreach(float lWidth in m_columnWidthList)
 			{
 				tableWriter.WriteStartElement("table-column");
-				tableWriter.WriteAttributeString("width",Convert.ToString(lWidth));
+				tableWriter.WriteAttributeString("width",Convert.ToString(lWidth, CultureInfo.InvariantCulture));
 				tableWriter.WriteEndElement();
 			}
 			tableWriter.WriteStartElement("table-body");
@@ -319,7 +320,7 @@ namespace RallaRen
 			for(int i = 0; i < m_rowHeightList.Count; i++)
 			{
 				tableWriter.WriteStartElement("table-row");
-				tableWriter.WriteAttributeString("height", Convert.ToString(m_rowHeightList[i]));
+				tableWriter.WriteAttributeString("height", Convert.ToString(m_rowHeightList[i], CultureInfo.InvariantCulture));
 				
 				List<PptCellObject> lCellList = GetCellFromRow(i);
 				
