@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Xml;
+using System.Globalization;
 using RallaRen.DocumentConversion;
 using RallaRen.LayoutEngine;
 using RallaRen.PreviewGen.Common;
@@ -329,15 +330,15 @@ namespace RallaRen
                 rotAngle = 90;
                 if (height >= width)
                 {
-                    xmlWriter.WriteAttributeString("center-x", (x + height / 2).ToString());
-                    xmlWriter.WriteAttributeString("center-y", (y + height / 2).ToString());
+                    xmlWriter.WriteAttributeString("center-x", (x + height / 2).ToString(CultureInfo.InvariantCulture));
+                    xmlWriter.WriteAttributeString("center-y", (y + height / 2).ToString(CultureInfo.InvariantCulture));
                 }
                 else
                 {
                     x += height;
 
-                    xmlWriter.WriteAttributeString("center-x", x.ToString());
-                    xmlWriter.WriteAttributeString("center-y", y.ToString());
+                    xmlWriter.WriteAttributeString("center-x", x.ToString(CultureInfo.InvariantCulture));
+                    xmlWriter.WriteAttributeString("center-y", y.ToString(CultureInfo.InvariantCulture));
                 }
             }
             else if (m_shapeStyles.TextFlow == TextFlowEnum.BottomToTop)
@@ -349,13 +350,13 @@ namespace RallaRen
                 if (height >= width)
                 {
                     y += width;
-                    xmlWriter.WriteAttributeString("center-x", x.ToString());
-                    xmlWriter.WriteAttributeString("center-y", y.ToString());
+                    xmlWriter.WriteAttributeString("center-x", x.ToString(CultureInfo.InvariantCulture));
+                    xmlWriter.WriteAttributeString("center-y", y.ToString(CultureInfo.InvariantCulture));
                 }
                 else
                 {
-                    xmlWriter.WriteAttributeString("center-x", (x + width / 2).ToString());
-                    xmlWriter.WriteAttributeString("center-y", (y + width / 2).ToString());
+                    xmlWriter.WriteAttributeString("center-x", (x + width / 2).ToString(CultureInfo.InvariantCulture));
+                    xmlWriter.WriteAttributeString("center-y", (y + width / 2).ToString(CultureInfo.InvariantCulture));
                 }
             }
 
@@ -382,15 +383,15 @@ namespace RallaRen
                 }
             }
 
-            // The numbers are written with the current culture's ToString, so the decimal
-            // separator follows the thread culture.
-            xmlWriter.WriteAttributeString("x", x.ToString());
-            xmlWriter.WriteAttributeString("y", y.ToString());
-            xmlWriter.WriteAttributeString("width", width.ToString());
-            xmlWriter.WriteAttributeString("height", height.ToString());
+            // The numbers are written with the invariant culture, so the decimal separator does
+            // not follow the thread culture.
+            xmlWriter.WriteAttributeString("x", x.ToString(CultureInfo.InvariantCulture));
+            xmlWriter.WriteAttributeString("y", y.ToString(CultureInfo.InvariantCulture));
+            xmlWriter.WriteAttributeString("width", width.ToString(CultureInfo.InvariantCulture));
+            xmlWriter.WriteAttributeString("height", height.ToString(CultureInfo.InvariantCulture));
             if (rotAngle != 0)
             {
-                xmlWriter.WriteAttributeString("rot", rotAngle.ToString());
+                xmlWriter.WriteAttributeString("rot", rotAngle.ToString(CultureInfo.InvariantCulture));
             }
             
             System.IO.Stream fragmentStream = new MemoryStream();
