@@ -48,13 +48,13 @@ namespace RallaRen
             // written before the rect child is started.
             xmlWriter.WriteAttributeString("z-index", m_zIndex.ToString());
             xmlWriter.WriteAttributeString("pos", "absolute");
-            xmlWriter.WriteAttributeString("x", m_x.ToString());
-            xmlWriter.WriteAttributeString("y", m_y.ToString());
-            xmlWriter.WriteAttributeString("center-x", (m_width / 2f).ToString());
-            xmlWriter.WriteAttributeString("center-y", (m_height / 2f).ToString());
+            xmlWriter.WriteAttributeString("x", m_x.ToString(CultureInfo.InvariantCulture));
+            xmlWriter.WriteAttributeString("y", m_y.ToString(CultureInfo.InvariantCulture));
+            xmlWriter.WriteAttributeString("center-x", (m_width / 2f).ToString(CultureInfo.InvariantCulture));
+            xmlWriter.WriteAttributeString("center-y", (m_height / 2f).ToString(CultureInfo.InvariantCulture));
 
             xmlWriter.WriteStartElement("rect");
-            xmlWriter.WriteAttributeString("bb", m_x + ", " + m_y + ", " + m_width + ", " + m_height);
+            xmlWriter.WriteAttributeString("bb", m_x.ToString(CultureInfo.InvariantCulture) + ", " + m_y.ToString(CultureInfo.InvariantCulture) + ", " + m_width.ToString(CultureInfo.InvariantCulture) + ", " + m_height.ToString(CultureInfo.InvariantCulture));
 
             // Only 6-digit RRGGBB or 8-digit AARRGGBB hex strings produce a fill; any other length
             // writes no fill at all.
