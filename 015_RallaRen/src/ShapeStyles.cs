@@ -171,9 +171,9 @@ namespace RallaRen
                             break;
 
                         case ShapePropertyId.Fill_Opacity:
-                            // The operand is taken less 0x8000; a value below 0x8000 wraps to a
-                            // very large unsigned number.
-                            uint fillOpacity = shapeProperty.op - 0x00008000;
+                            // The operand is 16.16 fixed point, scaled to 0..255 like the 0xFF
+                            // default; 0x4000 (a quarter) gives 63.
+                            uint fillOpacity = (uint)((ulong)shapeProperty.op * 0xFF / 0x10000);
                             if (this.fill != null)
                             {
                                 this.fill.FillOpacity = fillOpacity;
