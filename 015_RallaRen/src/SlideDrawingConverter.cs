@@ -38,7 +38,11 @@ namespace RallaRen
         public override void Write(System.Xml.XmlWriter xmlWriter)
         {
             // Z-order is assigned just before writing, using depth-first order across nested
-            // groups. Write needs Parse to have created the main group first.
+            // groups. Nothing is written when Parse found no main group.
+            if (m_mainPptGroup == null)
+            {
+                return;
+            }
             long zIndex = 0;
             AddZIndexInformation(m_mainPptGroup, ref zIndex);
             m_mainPptGroup.Write(xmlWriter);
