@@ -44,7 +44,7 @@ namespace RallaRen
             xmlWriter.WriteAttributeString("xml", "space", "", "preserve");
             // The slide number comes from the presentation converter's running page counter, not
             // from the field's cached text, so it matches the slide currently being written.
-            if ((m_field.Type).ToString() == "slidenum")
+            if (m_field.Type != null && (m_field.Type).ToString() == "slidenum")
             {
                 xmlWriter.WriteString(GetParent<PresentationConverter>().SlideNumber.ToString());
             }
