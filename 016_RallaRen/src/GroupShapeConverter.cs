@@ -251,11 +251,11 @@ namespace RallaRen
                     bbox.Y -= scale.Y * shapeOffset.Y;
                 }
 
-                // Considering scale X is enough for calc width and height
+                // Width uses the X scale
                 bbox.Width *= scale.X;
-                // Height uses the X scale as well, so groups whose two axes scale differently keep
-                // their width-to-height ratio.
-                bbox.Height *= scale.X;
+                // Height uses the Y scale, so groups whose two axes scale differently get the
+                // correct height.
+                bbox.Height *= scale.Y;
 
                 // Negative positions are clamped to zero after each step, so nothing is placed
                 // beyond the top-left edge.
