@@ -255,9 +255,11 @@ namespace RallaRen
 
                     // convert the image to a base-64 string
                     byte[] imgBytes = new byte[inStm.Length];
-                    // A single Read call is assumed to fill the whole buffer; the count it returns
-                    // is not checked.
-                    int retVal = inStm.Read(imgBytes, 0, (int)inStm.Length);
+                    // Reads repeatedly until the buffer is full or the stream ends.
+                    int offset = 0;
+                    int retVal;
+                    while (offset < imgBytes.Length && (retVal = inStm.Read(imgBytes, offset, imgBytes.Length - offset)) > 0)
+                        offset += retVal;
 
                     imageBytesStr = Convert.ToBase64String(imgBytes);
                     
