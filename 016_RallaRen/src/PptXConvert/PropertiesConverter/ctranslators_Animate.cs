@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Linq;
 using DocumentFormat.OpenXml.Presentation;
 
@@ -42,7 +43,7 @@ namespace PptXConvert.PropertiesConverter
                     // Tokens that fail to parse are skipped. The first number fills X, the second
                     // Y, and any further numbers for the same command are dropped, so "M 0.5 0.25
                     // L 1 0" gives MoveTo(0.5, 0.25) then LineTo(1, 0).
-                    if (double.TryParse(vector, out double parsedDouble))
+                    if (double.TryParse(vector, NumberStyles.Float, CultureInfo.InvariantCulture, out double parsedDouble))
                     {
                         if(!lastAction.X.HasValue)
                         {
