@@ -619,8 +619,14 @@ namespace RallaRen
         {
             Stream imageStream = imagePart.GetStream();
             byte[] rawData = new byte[imageStream.Length];
-            // The image is read with a single Read call into a buffer sized to the stream length.
-            imageStream.Read(rawData, 0, rawData.Length);
+            // The image is read into a buffer sized to the stream length, repeating Read until full.
+            int offset = 0;
+            int read;
+            while (offset < rawData.Length &&
+                   (read = imageStream.Read(rawData, offset, rawData.Length - offset)) > 0)
+            {
+                offset += read;
+            }
 
             // Read the signature bytes of the image
             string chars = "%";
