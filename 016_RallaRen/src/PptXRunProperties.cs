@@ -1,6 +1,7 @@
 using DocumentFormat.OpenXml;
 using DocumentFormat.OpenXml.Drawing;
 using System;
+using System.Globalization;
 using System.Linq;
 using System.Xml;
 
@@ -296,7 +297,7 @@ namespace RallaRen
     {
       // Hundredths of a point become points, then pixels through the 1.33 factor. For example,
       // 1800 becomes 18 × 1.33 = 23.94.
-      xmlWriter.WriteAttributeString("font-size", ((m_fontSize / 100.0) * 1.33).ToString());
+      xmlWriter.WriteAttributeString("font-size", ((m_fontSize / 100.0) * 1.33).ToString(CultureInfo.InvariantCulture));
       xmlWriter.WriteAttributeString("font-style", m_italic ? "italic" : "normal");
       xmlWriter.WriteAttributeString("font-weight", m_bold ? "bold" : "normal");
 
@@ -379,7 +380,7 @@ namespace RallaRen
       if (Spacing != 0)
       {
         // Spacing is in hundredths of a point. For example, 150 is written as 1.5.
-        xmlWriter.WriteAttributeString("letter-spacing", (Spacing / 100.0f).ToString());
+        xmlWriter.WriteAttributeString("letter-spacing", (Spacing / 100.0f).ToString(CultureInfo.InvariantCulture));
       }
     }
 
