@@ -22,6 +22,7 @@ namespace RallaRen
         int m_rightInset = 45720; // Defaults
         int m_topInset = 45720; // Defaults
         int m_bottomInset = 45720; // Defaults
+        bool m_tableCellInsetsApplied = false;
         bool m_wrap = true;
         /// <summary>
         /// Autofit values are in thousandths of a percent, so 100000 means 100% (no scaling) and
@@ -47,24 +48,25 @@ namespace RallaRen
         public void UpdateProperties(DrawingML.BodyProperties properties)
         {
             // If the parent is a table cell, then use the table's cell margins
-            if (Parent.GetParent<TableCellConverter>() is TableCellConverter tableCellConverter)
+            if (!m_tableCellInsetsApplied && Parent.GetParent<TableCellConverter>() is TableCellConverter tableCellConverter)
             {
+                m_tableCellInsetsApplied = true;
                 // Table cell margins are applied before the bodyPr attributes below, so an
                 // explicit inset on the body properties still overrides the cell margin.
                 var tableCell = (DrawingML.TableCell)tableCellConverter.OpenXmlElement;
-                if (tableCell.TableCellProperties.LeftMargin != null)
+                if (tableCell.TableCellProperties?.LeftMargin != null)
                 {
                     m_leftInset = tableCell.TableCellProperties.LeftMargin;
                 }
-                if (tableCell.TableCellProperties.RightMargin != null)
+                if (tableCell.TableCellProperties?.RightMargin != null)
                 {
                     m_rightInset = tableCell.TableCellProperties.RightMargin;
                 }
-                if (tableCell.TableCellProperties.TopMargin != null)
+                if (tableCell.TableCellProperties?.TopMargin != null)
                 {
                     m_topInset = tableCell.TableCellProperties.TopMargin;
                 }
-                if (tableCell.TableCellProperties.BottomMargin != null)
+                if (tableCell.TableCellProperties?.BottomMargin != null)
                 {
                     m_bottomInset = tableCell.TableCellProperties.BottomMargin;
                 }
