@@ -244,9 +244,13 @@ namespace RallaRen
                 using (Stream ImgStream = imagePart.GetStream(FileMode.Open, FileAccess.Read))
                 {
                     byte[] data = new byte[ImgStream.Length];
-                    // A single Read is assumed to fill the buffer; images over int.MaxValue bytes
-                    // would overflow the cast.
-                    ImgStream.Read(data, 0, (int)ImgStream.Length);
+                    // Reads repeat until the buffer is full; images over int.MaxValue bytes
+                    // would not fit the buffer.
+                    int total = 0, count;
+                    while (total < data.Length && (count = ImgStream.Read(data, total, data.Length - total)) > 0)
+                    {
+                        total += count;
+                    }
                     String imageData = System.Convert.ToBase64String(data);
                     string imagePath = pptxResHandler.AddPicture(imageData, imagePart.Uri.OriginalString);
                     xmlWriter.WriteAttributeString("background-image", imagePath);
