@@ -119,14 +119,14 @@ namespace RallaRen
         {
             m_slideMasterHandler.ExtractProperties(bodyProperties);
 
-            if (m_layoutShape == null)
+            if (m_layoutShape == null || m_layoutShape.TextBody == null)
             {
                 return;
             }
 
 
-            // Assumes the matched layout shape has a text body; a layout shape without one throws
-            // here.
+            // A matched layout shape without a text body has already returned above, leaving only
+            // the master's properties.
             bodyProperties.UpdateProperties(m_layoutShape.TextBody.Descendants<DrawingML.BodyProperties>().GetFirstElementFromEnum());
         }
 

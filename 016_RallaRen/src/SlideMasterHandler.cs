@@ -66,7 +66,7 @@ namespace RallaRen
 
         public void ExtractProperties(PptXTextBodyProperties bodyProperties)
         {
-            if (m_masterShape == null)
+            if (m_masterShape == null || m_masterShape.TextBody == null)
             {
                 return;
             }
