@@ -88,9 +88,9 @@ namespace RallaRen
                 return;
             }
             m_table = (Table)element;
-            // Holds the table's own properties; Convert reads it without a null check, so a table
-            // with no tblPr is assumed never to reach it.
-            m_tableProperties = m_table.GetFirstChild<TableProperties>();
+            // Holds the table's own properties; a table with no tblPr gets an empty set, so
+            // Convert can read it without a null check.
+            m_tableProperties = m_table.GetFirstChild<TableProperties>() ?? new TableProperties();
         }
 
         /// <summary>
