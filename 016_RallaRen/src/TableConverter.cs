@@ -218,7 +218,7 @@ namespace RallaRen
             foreach (double width in m_columnWidthList)
             {
                 xmlWriter.WriteStartElement("table-column");
-                xmlWriter.WriteAttributeString("width", ($"{width}"));
+                xmlWriter.WriteAttributeString("width", width.ToString(System.Globalization.CultureInfo.InvariantCulture));
                 xmlWriter.WriteEndElement();
             }
             xmlWriter.WriteStartElement("table-body");

@@ -85,9 +85,9 @@ namespace RallaRen
                 return;
             }
             xmlWriter.WriteStartElement("table-row");
-            // Height is written with the current culture's number format, unlike the column
+            // Height is written with the invariant number format, like the column
             // widths.
-            xmlWriter.WriteAttributeString("height", (m_height).ToString());
+            xmlWriter.WriteAttributeString("height", (m_height).ToString(System.Globalization.CultureInfo.InvariantCulture));
             foreach (TableCellConverter child in m_cells)
             {
                 child.Write(xmlWriter);
