@@ -179,14 +179,14 @@ namespace RallaRen
                 rotation = 90;
                 if ( containerHeight >= containerWidth )
                 {
-                    xmlWriter.WriteAttributeString( "center-x", ( x + containerHeight / 2 ).ToString() );
-                    xmlWriter.WriteAttributeString( "center-y", ( y + containerHeight / 2 ).ToString() );
+                    xmlWriter.WriteAttributeString( "center-x", ( x + containerHeight / 2 ).ToString( CultureInfo.InvariantCulture ) );
+                    xmlWriter.WriteAttributeString( "center-y", ( y + containerHeight / 2 ).ToString( CultureInfo.InvariantCulture ) );
                 }
                 else
                 {
                     x = x + containerHeight;
-                    xmlWriter.WriteAttributeString( "center-x", ( x ).ToString() );
-                    xmlWriter.WriteAttributeString( "center-y", y.ToString() );
+                    xmlWriter.WriteAttributeString( "center-x", ( x ).ToString( CultureInfo.InvariantCulture ) );
+                    xmlWriter.WriteAttributeString( "center-y", y.ToString( CultureInfo.InvariantCulture ) );
                 }
             }
             else if ( m_bodyProperties.Vertical == TextVerticalValues.Vertical270 )
@@ -198,13 +198,13 @@ namespace RallaRen
                 if ( containerHeight >= containerWidth )
                 {
                     y = y + containerWidth;
-                    xmlWriter.WriteAttributeString( "center-x", ( x ).ToString() );
-                    xmlWriter.WriteAttributeString( "center-y", y.ToString() );
+                    xmlWriter.WriteAttributeString( "center-x", ( x ).ToString( CultureInfo.InvariantCulture ) );
+                    xmlWriter.WriteAttributeString( "center-y", y.ToString( CultureInfo.InvariantCulture ) );
                 }
                 else
                 {
-                    xmlWriter.WriteAttributeString( "center-x", ( x + containerWidth / 2 ).ToString() );
-                    xmlWriter.WriteAttributeString( "center-y", ( y + containerWidth / 2 ).ToString() );
+                    xmlWriter.WriteAttributeString( "center-x", ( x + containerWidth / 2 ).ToString( CultureInfo.InvariantCulture ) );
+                    xmlWriter.WriteAttributeString( "center-y", ( y + containerWidth / 2 ).ToString( CultureInfo.InvariantCulture ) );
                 }
             } 
 
@@ -212,25 +212,25 @@ namespace RallaRen
             // the y value.
             if ( m_bodyProperties.Vertical == TextVerticalValues.Vertical270 )
             {
-                xmlWriter.WriteAttributeString( "x", y.ToString() );
-                xmlWriter.WriteAttributeString( "y", ( x + offsetX ).ToString() );
+                xmlWriter.WriteAttributeString( "x", y.ToString( CultureInfo.InvariantCulture ) );
+                xmlWriter.WriteAttributeString( "y", ( x + offsetX ).ToString( CultureInfo.InvariantCulture ) );
             }
             else
             {
-                xmlWriter.WriteAttributeString( "x", ( x + offsetX ).ToString() );
-                xmlWriter.WriteAttributeString( "y", y.ToString() );
+                xmlWriter.WriteAttributeString( "x", ( x + offsetX ).ToString( CultureInfo.InvariantCulture ) );
+                xmlWriter.WriteAttributeString( "y", y.ToString( CultureInfo.InvariantCulture ) );
             }
-            xmlWriter.WriteAttributeString( "width", containerWidth.ToString() );
-            xmlWriter.WriteAttributeString( "height", containerHeight.ToString() );
+            xmlWriter.WriteAttributeString( "width", containerWidth.ToString( CultureInfo.InvariantCulture ) );
+            xmlWriter.WriteAttributeString( "height", containerHeight.ToString( CultureInfo.InvariantCulture ) );
             // A rotation from vertical text takes precedence over the body's own rotation. The
             // body rotation is converted from OOXML angle units to degrees.
             if (rotation != 0)
             {
-                xmlWriter.WriteAttributeString("rot", rotation.ToString());
+                xmlWriter.WriteAttributeString("rot", rotation.ToString(CultureInfo.InvariantCulture));
             }
             else if (m_bodyProperties.Rotation != 0)
             {
-                xmlWriter.WriteAttributeString("rot", (m_bodyProperties.Rotation / PptXConverterImpl.OOST_ANGLE_TO_DEGREES).ToString());
+                xmlWriter.WriteAttributeString("rot", (m_bodyProperties.Rotation / PptXConverterImpl.OOST_ANGLE_TO_DEGREES).ToString(CultureInfo.InvariantCulture));
             }
         }
 
@@ -597,7 +597,7 @@ namespace RallaRen
                                     if ( matrix.Length == 6 )
                                     {
                                         // substitute the value of x position of the left edge of the fixed element
-                                        textNode.SetAttributeValue( "transform", string.Join( ",", matrix[0], matrix[1], matrix[2], matrix[3], offset.ToString(), matrix[5] ) );
+                                        textNode.SetAttributeValue( "transform", string.Join( ",", matrix[0], matrix[1], matrix[2], matrix[3], offset.ToString( CultureInfo.InvariantCulture ), matrix[5] ) );
                                     }                                    
                                 }
                             }
@@ -721,10 +721,11 @@ namespace RallaRen
             if (pptPart == null || !(m_element is P.TextBody textBody)) return;
 
             OpenXmlElement pptFill = Find<P.Slide>()?.CommonSlideData.Background?.BackgroundProperties?.SingleOrDefault(x => x.GetType() == typeof(AI.PatternFill));
-            var newsch = (pptFill as AI.PatternFill)?.BackgroundColor.SchemeColor.Val;
-            if (newsch != null && textBody.ListStyle.Level1ParagraphProperties == null)
+            var newsch = (pptFill as AI.PatternFill)?.BackgroundColor?.SchemeColor?.Val;
+            if (newsch != null && textBody.ListStyle?.Level1ParagraphProperties == null)
             {
-                textBody.ListStyle.Level1ParagraphProperties = (AI.Level1ParagraphProperties)pptPart.Level1ParagraphProperties.CloneNode(true);
+                textBody.ListStyle = textBody.ListStyle ?? new AI.ListStyle();
+                textBody.ListStyle.Level1ParagraphProperties = (AI.Level1ParagraphProperties)pptPart.Level1ParagraphProperties?.CloneNode(true);
                 var oldsch = textBody.ListStyle.Level1ParagraphProperties?.FirstChild?.FirstChild?.FirstChild;
                 if ((oldsch as SchemeColor) != null)
                 {
