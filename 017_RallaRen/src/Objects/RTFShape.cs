@@ -219,8 +219,8 @@ namespace RallaRen.Objects
             if (Attributes.ContainsKey("fillopacity"))
             {
                 int.TryParse(Attributes["fillopacity"], out num);
-                // Keeps opacity in 0..255; 65536 % 256 = 0, and a negative input stays negative.
-                fillOpacity = num % 256;
+                // Scales the 16.16 fixed-point opacity to 0..255; 65536 gives 255, and a negative input stays negative.
+                fillOpacity = (int)((long)num * 255 / 65536);
             }
             if (Attributes.ContainsKey("fbehinddocument"))
             {
