@@ -130,6 +130,11 @@ namespace RallaRen
                 case 186: return 1257; //BATTIC_CHARSET 
                 case 163: return 1258; //VIETNAMESE_CHARSET
                 case 222: return 874; //THAI_CHARSET
+                case 204: return 1251; //RUSSIAN_CHARSET
+                case 238: return 1250; //EASTEUROPE_CHARSET
+                case 134: return 936; //GB2312_CHARSET
+                case 136: return 950; //CHINESEBIG5_CHARSET
+                case 129: return 949; //HANGUL_CHARSET
                 default: return m_document.CodePage;
             }
         }
@@ -397,6 +402,8 @@ namespace RallaRen
                             while ( counter > -1 )
                             {
                                 b = m_stm.ReadByte();
+                                if ( b == -1 )
+                                    break;
                                 if ( (UInt16) b == '{')
                                     counter++;
                                 else if ( (UInt16)b == '}')
@@ -797,11 +804,17 @@ namespace RallaRen
                         do
                         {
                             c = m_stm.ReadByte();
-                        } while ( c != '>' );
+                        } while ( c != '>' && c != -1 );
+                        continue;
                     }
-                    else
-                        m_stm.Seek( 0, SeekOrigin.Current );
-                    continue;
+                    if ( c != -1 )
+                        m_stm.Seek( -1, SeekOrigin.Current );
+                    if ( skipText || ( currentStackState.Count != 0 && currentStackState.Peek() ) )
+                    {
+                        if ( currentStackState.Count != 0 )
+                            currentStackState.Pop();
+                        continue;
+                    }
                 }
                 else
                 {
@@ -1141,11 +1154,13 @@ namespace RallaRen
                                 {
                                     RTFTableCell x = tr[ ci ] as RTFTableCell;
                                     xo = x.Cellx;
-                                    while ( xo > (int) cellxs[ cNo++ ] )
+                                    while ( cellxs.Count > cNo && xo > (int) cellxs[ cNo++ ] )
                                         x.ColSpan++;
                                     int yo = ri;
                                     while ( x.IsVMerged )
                                     {
+                                        if ( yo == 0 )
+                                            break;
                                         RTFTableRow tu = pt[ --yo ] as RTFTableRow;
                                         for ( int xi = 0; xi < tu.CellCount; xi++ )
                                         {
@@ -1329,8 +1344,7 @@ namespace RallaRen
                                         }
                                         else
                                         {
-                                            ch = int.Parse( ch.ToString(), System.Globalization.NumberStyles.HexNumber);
-                                            hexChar = Char.ConvertFromUtf32 ( (int) ch );
+                                            hexChar = ((char) ch).ToString();
                                         }
                                         
                                     }
@@ -1351,6 +1365,8 @@ namespace RallaRen
                                 if ( prev != null && prev.Text.Equals( hexChar ) && prev.Attributes.Count == attrs.Count &&
                                      prev.Attributes[ "font-name" ] != attrs[ "font-name" ] )
                                     prev.Attributes[ "font-name" ] = attrs[ "font-name" ];
+                                else if ( prev != null && Char.IsLowSurrogate( hexChar[ 0 ] ) && prev.Text.Length == 1 && Char.IsHighSurrogate( prev.Text[ 0 ] ) )
+                                    currentParagraphObj.TextList[ currentParagraphObj.TextList.Count - 1 ] = new TextObj( prev.Text + hexChar ) { Attributes = prev.Attributes };
                                 else
                                     currentParagraphObj.TextList.Add( new TextObj( hexChar ) { Attributes = attrs } );
 
