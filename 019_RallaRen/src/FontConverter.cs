@@ -13,7 +13,9 @@ namespace RallaRen
             if (xf.FontIdx - 1 >= xlsDocument.DocumentFontList.Count)
                 return;
             
-            int actualFontIndex = xf.FontIdx == 0 ? xf.FontIdx : (xf.FontIdx - 1);
+            int actualFontIndex = xf.FontIdx > 4 ? (xf.FontIdx - 1) : xf.FontIdx;
+            if (actualFontIndex >= xlsDocument.DocumentFontList.Count)
+                return;
 
             FONT font = xlsDocument.DocumentFontList[actualFontIndex];
                 

@@ -126,9 +126,8 @@ namespace RallaRen
                 {
                     int fontIndex = textFontPair[textRun];
 
-                    // Font indexes are 1-based and are converted to list positions; an index of 0
-                    // is used as position 0.
-                    if (fontIndex > 0)
+                    // Font index 4 is never used, so only indexes above 4 are shifted down by one.
+                    if (fontIndex > 4)
                     {
                         fontIndex--;
                     }
