@@ -90,7 +90,7 @@ namespace RallaRen
         public XlsObjectAnchor CoordinateSystem { get { return m_coordinateSystem; } set { m_coordinateSystem = value; } }
 
         /// <summary>
-        /// Recursively finds all chart objects within group object and returns them
+        /// Recursively finds all objects of type T within group object and returns them
         /// </summary>
         public List<T> GetChildren<T>() where T : IXlsDrawingObject
         {
@@ -98,11 +98,12 @@ namespace RallaRen
 
             foreach (IXlsDrawingObject child in m_children)
             {
-                if (child is ChartObject)
+                if (child is T)
                 {
                     results.Add((T)child);
                 }
-                else if (child is GroupObject)
+
+                if (child is GroupObject)
                 {
                     results.AddRange((child as GroupObject).GetChildren<T>());
                 }
