@@ -44,11 +44,10 @@ namespace RallaRen
             BinaryDrawingConverter builder = new BinaryDrawingConverter(GuestType.Excel);
 
             IShapeColor shapeColor = new XlsShapeColor();
-            // Only the left and top edges are shifted by the delays while right and bottom are
-            // not, so the anchor's size grows by the delay amounts.
+            // All edges are shifted by the delays, so the anchor keeps the size of the place holder.
             IHostInfo hostInfo = new XlsHostInfo(new XlsShapeAnchor(placeHolder.X - (float)xDelay, placeHolder.Y - (float)yDelay,
-                                                                    placeHolder.X + placeHolder.Width,
-                                                                    placeHolder.Y + placeHolder.Height),
+                                                                    placeHolder.X - (float)xDelay + placeHolder.Width,
+                                                                    placeHolder.Y - (float)yDelay + placeHolder.Height),
                                                                     shapeColor);
 
             builder.BuildShape(shapeContainer, hostInfo);
