@@ -247,7 +247,7 @@ namespace RallaRen
 					f = f.Replace("?", " ");
 				if (IsDate(f))
 				{
-					return GetDateTime(doubleVal).ToString(f.Replace('m', 'M'));
+					return GetDateTime(doubleVal).ToString(Regex.Replace(f, "(?<![hH][^a-zA-Z]*|m)m+(?![^a-zA-Z]*[sS]|m)", match => match.Value.ToUpper()));
 				}
 				if (sections.Length > 1)
 					return Math.Abs(doubleVal).ToString(f);
@@ -273,7 +273,7 @@ namespace RallaRen
 			if (b == true)
 			{
 				int intDigits = cellValue.IndexOf('.');
-				int rddigits = MAX_DECIMAL_PLACES - intDigits;
+				int rddigits = Math.Max(0, MAX_DECIMAL_PLACES - intDigits);
 				cellValueDouble = Math.Round(cellValueDouble, rddigits, MidpointRounding.AwayFromZero);
 				string newValue = cellValueDouble.ToString();
 				int E = newValue.IndexOf('E');
