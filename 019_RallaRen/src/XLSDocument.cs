@@ -397,6 +397,8 @@ namespace RallaRen
 			if (index < 0 || index >= m_externSheet.XTICount)
 				return string.Empty;
 			XTI xti = m_externSheet.XTIList[index];
+			if (xti.ITabFirst < 0 || xti.ITabFirst >= m_boundsheets.Count || xti.ITabLast < 0 || xti.ITabLast >= m_boundsheets.Count)
+				return string.Empty;
 			string firstSheet = m_boundsheets[xti.ITabFirst].SheetName;
 			string lastSheet = m_boundsheets[xti.ITabLast].SheetName;
 			if (firstSheet == lastSheet)
