@@ -168,7 +168,7 @@ namespace RallaRen
                         }
                     }
                 }
-                if( currentColumn < m_xlsSheetParent.GetTableDimension().LastCol)                
+                if( columnIdxList[columnIdxList.Count - 1] < m_xlsSheetParent.GetTableDimension().LastCol)                
                     columnIdxList.Add(m_xlsSheetParent.GetTableDimension().LastCol);                
             }            
             return columnIdxList;
@@ -192,7 +192,7 @@ namespace RallaRen
                 REF sectionRefStructure = null;
                 
                 if (m_rowIdxList[lastProcessedRowIndex] <= m_xlsSheetParent.GetTableDimension().LastRow || i == (sectionColumnIdx.Count - 2))
-                    sectionRefStructure = new REF(m_rowIdxList[0], (System.Math.Max(MaxRowNumber, m_rowIdxList[lastProcessedRowIndex]) + 1), 0,MaxColumnNumber);
+                    sectionRefStructure = new REF(m_rowIdxList[0], (System.Math.Max(MaxRowNumber, m_rowIdxList[lastProcessedRowIndex]) + 1), sectionColumnIdx[i], sectionColumnIdx[i+1]);
                 else
                     sectionRefStructure = new REF(m_rowIdxList[0], m_rowIdxList[lastProcessedRowIndex], sectionColumnIdx[i], sectionColumnIdx[i+1]);
                 
@@ -323,12 +323,12 @@ namespace RallaRen
 
         private void ClearProcessedData(int lastProcessedRowIndex)
         {
-            m_rowIdxList.RemoveRange(0,lastProcessedRowIndex + 1);
             for(int i=0;i <= lastProcessedRowIndex;i++)
             {
-                if(m_cells.ContainsKey(i)) 
-                    m_cells.Remove(i);
+                if(m_cells.ContainsKey(m_rowIdxList[i])) 
+                    m_cells.Remove(m_rowIdxList[i]);
             }
+            m_rowIdxList.RemoveRange(0,lastProcessedRowIndex + 1);
         }
 
         private void SetCellsSpans()
