@@ -454,7 +454,7 @@ namespace RallaRen
                 catch (Exception exception)
                 {
                     ErrorHandler.ReportError(new UnexpectedErrorException("BIFF Record reader", exception));
-                    return;
+                    break;
                 }
                 switch (record.BiffRecordId)
                 {
@@ -490,7 +490,6 @@ namespace RallaRen
                             TXO txoRecord = (TXO)record;
                             if (txoRecord.CchText == 0)
                             {
-                                this.m_txoList.Add(txoRecord);
 
                             }
                             else
