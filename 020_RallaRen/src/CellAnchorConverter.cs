@@ -45,11 +45,15 @@ namespace RallaRen
 
             m_resources = GetResources();
 
-            // One drawing is produced per graphic element, but every one is created from the
-            // anchor itself rather than from the element.
+            // One drawing is produced per graphic element, each created from that element.
             foreach (var element in GetGraphicElements(m_cellAnchor)) // From XLSX
             {
-                var converter = DrawingConverter.Create(m_cellAnchor, new XlsXContentHandler(m_cellAnchor, m_resources));
+                var converter = DrawingConverter.Create(element, new XlsXContentHandler(element, m_resources));
+                if (converter == null)
+                {
+                    continue;
+                }
+
                 var drawingData = converter.Convert(0);
                 m_drawingDataList.Add(drawingData);
             }
@@ -141,15 +145,15 @@ namespace RallaRen
                     var prop = e.GetFirstChild<ShapeProperties>();
                     if (prop.Transform2D == null)
                     {
-                        // A shape with no transform gets one sized from the anchor's extent, which
-                        // must then exist; the offset starts at zero and is replaced below.
+                        // A shape with no transform gets one sized from the anchor's extent, or zero
+                        // when the anchor has none; the offset starts at zero and is replaced below.
                         var cellAnchorExtent = cellAnchor.GetFirstChild<Extent>();
                         prop.Transform2D = new Transform2D
                         {
                             Extents = new Extents
                             {
-                                Cx = cellAnchorExtent.Cx,
-                                Cy = cellAnchorExtent.Cy,
+                                Cx = cellAnchorExtent?.Cx ?? 0L,
+                                Cy = cellAnchorExtent?.Cy ?? 0L,
                             },
                             Offset = new Offset(),
                         };
