@@ -260,8 +260,8 @@ namespace RallaRen
                     return;
                 }
 
-                LeftBorder lb = bdr.LeftBorder;
-                TopBorder tb = bdr.TopBorder;
+                LeftBorder lb = bdr != null ? bdr.LeftBorder : null;
+                TopBorder tb = bdr != null ? bdr.TopBorder : null;
                 // With a merged range, the right and bottom borders come from the last cell of the
                 // range, while the left and top borders come from this cell.
                 RightBorder rb = bdrTransparent != null ? bdrTransparent.RightBorder : bdr.RightBorder;
@@ -486,7 +486,7 @@ namespace RallaRen
                     {
                         // Values that are not shared strings pass through the cell's number format
                         // before they are written.
-                        value = XlsXUtil.FormatValue(value, cf, (WorkbookResources)m_resources.WorkbookResources);
+                        value = XlsXUtil.FormatValue(lineBreaks[i], cf, (WorkbookResources)m_resources.WorkbookResources);
                     }
                     else
                     {
