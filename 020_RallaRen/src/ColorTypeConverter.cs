@@ -70,10 +70,18 @@ namespace RallaRen
 			// example, lum 0.4 with tint 0.5 gives 0.4*0.5+0.5=0.7, and with tint -0.5 gives 0.2.
 			if ((colorType.Tint != null) && (colorType.Tint.HasValue))
 			{
+				if (!((colorType.Theme != null) && (colorType.Theme.HasValue)))
+				{
+					DrawingColor2Type colorRgb = new DrawingColor2Type(new DocumentFormat.OpenXml.Drawing.Dark1Color(new DocumentFormat.OpenXml.Drawing.RgbColorModelHex() { Val = RGBColor.ToUpperInvariant() }));
+					m_hue = colorRgb.HSL.Hue;
+					m_sat = colorRgb.HSL.Sat;
+					m_lum = colorRgb.HSL.Lum;
+				}
+
 				if (colorType.Tint.Value > 0)
 				{
-					// Hue and saturation are set only from a theme colour. For a tinted Rgb or
-					// Indexed colour they stay 0, so the result is grey.
+					// Hue and saturation come from the theme colour, or from the Rgb or Indexed
+					// colour when no theme is given.
 					m_lum = m_lum * (1 - colorType.Tint.Value) + colorType.Tint.Value;
 				}
 				else
