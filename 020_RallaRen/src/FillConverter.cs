@@ -25,9 +25,10 @@ namespace RallaRen
 		{
 			if (fill == null) { return string.Empty; }
 			if (fill.PatternFill == null) { return string.Empty; }
-			// A pattern fill with no pattern type set gets past this check and uses its foreground
-			// colour.
-			if (fill.PatternFill.PatternType == PatternValues.None) { return string.Empty; }
+			// A pattern fill with no pattern type set is treated as no fill, as is one without a
+			// foreground colour.
+			if (fill.PatternFill.PatternType == null || fill.PatternFill.PatternType == PatternValues.None) { return string.Empty; }
+			if (fill.PatternFill.ForegroundColor == null) { return string.Empty; }
 
 			ColorTypeConverter colorConverter = new ColorTypeConverter(fill.PatternFill.ForegroundColor, resources);
 			return colorConverter.RGBColor;
