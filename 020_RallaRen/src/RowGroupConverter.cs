@@ -463,14 +463,14 @@ namespace RallaRen
                     firstRowUsed,
                     columNumber
                 );
-                // Page margins are scaled by POINTS_TO_PX. When a side is missing, 96 is used for
-                // it.
+                // Page margins are stored in inches, converted to points and scaled by
+                // POINTS_TO_PX. When a side is missing, 96 is used for it.
                 if (pageMargins != null)
                 {
-                    spreadSheetInfo.MarginLeft   = pageMargins.Left   != null ? (float)pageMargins.Left.Value   * FlowPropertyTranslator.POINTS_TO_PX : 96.0F;
-                    spreadSheetInfo.MarginRight  = pageMargins.Right  != null ? (float)pageMargins.Right.Value  * FlowPropertyTranslator.POINTS_TO_PX : 96.0F;
-                    spreadSheetInfo.MarginTop    = pageMargins.Top    != null ? (float)pageMargins.Top.Value    * FlowPropertyTranslator.POINTS_TO_PX : 96.0F;
-                    spreadSheetInfo.MarginBottom = pageMargins.Bottom != null ? (float)pageMargins.Bottom.Value * FlowPropertyTranslator.POINTS_TO_PX : 96.0F;
+                    spreadSheetInfo.MarginLeft   = pageMargins.Left   != null ? (float)pageMargins.Left.Value   * 72.0F * FlowPropertyTranslator.POINTS_TO_PX : 96.0F;
+                    spreadSheetInfo.MarginRight  = pageMargins.Right  != null ? (float)pageMargins.Right.Value  * 72.0F * FlowPropertyTranslator.POINTS_TO_PX : 96.0F;
+                    spreadSheetInfo.MarginTop    = pageMargins.Top    != null ? (float)pageMargins.Top.Value    * 72.0F * FlowPropertyTranslator.POINTS_TO_PX : 96.0F;
+                    spreadSheetInfo.MarginBottom = pageMargins.Bottom != null ? (float)pageMargins.Bottom.Value * 72.0F * FlowPropertyTranslator.POINTS_TO_PX : 96.0F;
                 }
                 else
                 {
@@ -876,9 +876,8 @@ namespace RallaRen
             }
 
             // This closes the last band at ColumnNumber. With 60 or fewer columns the list is only
-            // {0, ColumnNumber}. The list holds just {0} only when ColumnNumber is zero or colIdx
-            // has already reached it.
-            if (colIdx < GetResources().WorksheetResources.ColumnNumber)
+            // {0, ColumnNumber}. The list holds just {0} only when ColumnNumber is zero.
+            if (columnIndexList[columnIndexList.Count - 1] < GetResources().WorksheetResources.ColumnNumber)
                 columnIndexList.Add((ushort)GetResources().WorksheetResources.ColumnNumber);
 
             return columnIndexList;
@@ -889,12 +888,16 @@ namespace RallaRen
         {
             bool isValid = false;
             // An object belongs to this group only when its top row lies between the group's first
-            // and last row index. If its bottom reaches past the last row, the overflow becomes
+            // and last row index and its left column lies in the band at index (the last band
+            // takes every column from its start). If its bottom reaches past the last row, the
+            // overflow becomes
             // m_rowCorrection, and later writes pad the table by that many default-height rows.
             // The overflow is overwritten, not maximised, so the last matching object decides the
             // value.
             if ((rect.Top <= m_rowIdx[m_rowIdx.Count - 1])
-             && (rect.Top >= m_rowIdx[0]))
+             && (rect.Top >= m_rowIdx[0])
+             && (rect.Left >= columnIndexList[index])
+             && (index + 2 >= columnIndexList.Count || rect.Left < columnIndexList[index + 1]))
             {
                 isValid = true;
                 if (rect.Bottom > m_rowIdx[m_rowIdx.Count - 1])
