@@ -195,7 +195,7 @@ namespace RallaRen
                 }
                 // Hidden rows produce no output but still advance lastRow, so the hidden index is
                 // not refilled as an empty gap row.
-                if (row.Hidden != "1")
+                if (row.Hidden == null || !row.Hidden.Value)
                 {
                     blank = false;
                     if (row.RowIndex > lastRow + 1)

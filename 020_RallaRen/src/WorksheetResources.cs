@@ -154,7 +154,7 @@ namespace RallaRen
       foreach (Row row in rows)
       {
         // We can have an implicit height set on the row
-        if (row.Height != null || row.Hidden == "1")
+        if (row.Height != null || IsHidden(row))
         {
           m_customRowHeight.Add((int)row.RowIndex.Value, IsHidden(row) ? 0d : row.Height.Value * 1.3333333730697632); // Convert in Layout units from DXA
         }
