@@ -93,7 +93,7 @@ namespace RallaRen
         Column column = (Column)element;
         for (uint index = column.Min; index <= column.Max; index++)
         {
-          double width = (256.0f * column.Width.Value + Math.Floor(17.27395439147949f)) / 256f * 7.41f;
+          double width = column.Width != null ? (256.0f * column.Width.Value + Math.Floor(17.27395439147949f)) / 256f * 7.41f : 64.78f;
           m_customColumnWidth.Add((int)index, IsHidden(column) ? 0d : width);
         }
       }
