@@ -377,13 +377,18 @@ namespace RallaRen.DocumentConversion
 
         public Font Find(string fontName, bool bold = false, bool italic = false)
         {
-            if (m_FontCache == null)
-                InitializeFontLookupCache();
+            Dictionary<string, Font> cache;
+            lock (_syncRoot)
+            {
+                if (m_FontCache == null)
+                    InitializeFontLookupCache();
+                cache = m_FontCache;
+            }
 
             var key = MakeLookupKey(fontName, bold, italic);
 
             Font result = null;
-            m_FontCache.TryGetValue(key, out result);
+            cache.TryGetValue(key, out result);
 
             return result;
         }
@@ -547,7 +552,8 @@ namespace RallaRen.DocumentConversion
                 return;
 
             foreach (var suffix in FontNameTokens.TypographySuffixes)
-                fontName.Replace(suffix, string.Empty, fontName.Length - suffix.Length, suffix.Length);
+                if (fontName.Length >= suffix.Length)
+                    fontName.Replace(suffix, string.Empty, fontName.Length - suffix.Length, suffix.Length);
         }
 
         private DerivedFontInfo GetDerivedFontInfo(string fontName)
