@@ -60,7 +60,7 @@ namespace RallaRen.DocumentConversion
 			{
 				return new RequestParameters();
 			}
-			return new RequestParameters(Path.Combine(@base.AbsolutePath, name));
+			return new RequestParameters(Path.Combine(@base.LocalPath, name));
 		}
 
 		public static RequestParameters FromBasePathAndFileName(string path, string name)
@@ -91,9 +91,9 @@ namespace RallaRen.DocumentConversion
 			{
 				if (_isUri)
 				{
-					// The URI form has no trailing separator, so relative names resolve against
-					// its parent; the path form below appends one.
-					return new Uri(Path.GetDirectoryName(_inputUri.LocalPath), UriKind.Absolute);
+					// Resolving "." keeps the scheme and host and ends the URI form with a
+					// separator, as the path form below does.
+					return new Uri(_inputUri, ".");
 				}
 				string directoryName = DirectoryName;
 				if (directoryName == null)
