@@ -40,5 +40,15 @@ namespace BinaryFormats.Tests
 
             Assert.Matches("transform=\"1, 0, 0, 1, 200, 0\"[^>]*>(Mid|End)<", xml);
         }
+
+        [Fact]
+        public void NestedTableRowsOfOtherWidthsAllShapeTheGrid()
+        {
+            // nested.doc: a table inside a cell; its first row splits 1500/1500 twips, its second
+            // 1000/2000, so the first row's first cell spans the columns at 1000 and 1500.
+            string xml = Pages("nested.doc");
+
+            Assert.Matches("columnspan=\"2\"[^>]*>(<[^>]+>)+a1<", xml);
+        }
     }
 }
