@@ -60,23 +60,44 @@ namespace Conversion.Tests
 		}
 
 		/// <summary>
-		/// A version 3 compound file of root-level streams, one chain of whole sectors each; its
-		/// mini stream cutoff of 0 keeps every stream out of the mini stream.
+		/// A version 3 compound file of streams, one chain of whole sectors each; a name
+		/// "storage\stream" puts the stream in a storage under the root. Its mini stream cutoff of
+		/// 0 keeps every stream out of the mini stream.
 		/// </summary>
 		static byte[] CompoundFile(params (string Name, byte[] Data)[] streams)
 		{
-			int dirSectors = (streams.Length + 4) / 4, next = 1 + dirSectors;
+			var entries = new List<(string Name, byte Type, byte[] Data, List<int> Children)> { ("Root Entry", 5, null, new List<int>()) };
+			foreach (var (name, data) in streams)
+			{
+				int parent = 0, cut = name.IndexOf('\\');
+				if (cut > 0 && (parent = entries.FindIndex(e => e.Name == name.Substring(0, cut))) < 0)
+				{
+					entries.Add((name.Substring(0, cut), 1, null, new List<int>()));
+					entries[0].Children.Add(parent = entries.Count - 1);
+				}
+				entries.Add((name.Substring(cut + 1), 2, data, new List<int>()));
+				entries[parent].Children.Add(entries.Count - 1);
+			}
+			var right = Enumerable.Repeat(uint.MaxValue, entries.Count).ToArray();
+			foreach (var entry in entries)
+				for (int i = 0; i + 1 < entry.Children.Count; i++) right[entry.Children[i]] = (uint)entry.Children[i + 1];
+			int dirSectors = (entries.Count + 3) / 4, next = 1 + dirSectors;
 			var fat = new List<uint> { 0xFFFFFFFD };
 			for (int i = 1; i < dirSectors; i++) fat.Add((uint)i + 1);
 			fat.Add(0xFFFFFFFE);
 			var dir = new byte[dirSectors * 512];
 			var body = new MemoryStream();
-			WriteEntry(dir, 0, "Root Entry", 5, streams.Length > 0 ? 1u : uint.MaxValue, 0xFFFFFFFE, 0);
-			for (int i = 0; i < streams.Length; i++)
+			for (int i = 0; i < entries.Count; i++)
 			{
-				byte[] data = streams[i].Data;
+				var (name, type, data, children) = entries[i];
+				uint child = children.Count > 0 ? (uint)children[0] : uint.MaxValue;
+				if (type != 2)
+				{
+					WriteEntry(dir, i, name, type, child, type == 5 ? 0xFFFFFFFE : 0, 0, right[i]);
+					continue;
+				}
 				int count = Math.Max(1, (data.Length + 511) / 512);
-				WriteEntry(dir, i + 1, streams[i].Name, 2, uint.MaxValue, (uint)next, data.Length, i + 1 < streams.Length ? (uint)i + 2 : uint.MaxValue);
+				WriteEntry(dir, i, name, type, child, (uint)next, data.Length, right[i]);
 				for (int j = 1; j < count; j++) fat.Add((uint)(next + j));
 				fat.Add(0xFFFFFFFE);
 				next += count;
@@ -125,6 +146,36 @@ namespace Conversion.Tests
 			Assert.Contains("Budget meeting", text);
 			Assert.Contains("Ann Sender", text);
 			Assert.Contains("Outlook body words", text);
+		}
+
+		[Fact]
+		public void UnicodeMsgAttachmentIsConvertedUnderItsName()
+		{
+			// Tag, flags, then a 4-byte value (fixed length) or size (variable length), reserved.
+			byte[] Props(int header, params (uint Tag, int Value)[] entries)
+			{
+				var props = new MemoryStream();
+				props.Write(new byte[header], 0, header);
+				foreach (var (tag, value) in entries)
+					props.Write(BitConverter.GetBytes(tag).Concat(new byte[4]).Concat(BitConverter.GetBytes(value)).Concat(new byte[4]).ToArray(), 0, 16);
+				return props.ToArray();
+			}
+			byte[] subject = Encoding.Unicode.GetBytes("Notes attached"), name = Encoding.Unicode.GetBytes("notes.txt"), notes = Encoding.ASCII.GetBytes("Attached notes words");
+			const string attach = "__attach_version1.0_#00000000\\";
+			byte[] msg = CompoundFile(
+				// The store support mask marks the message as Unicode.
+				("__properties_version1.0", Props(32, (0x340D0003, 0x00040000), (0x0E1D001F, subject.Length + 2))),
+				("__substg1.0_0E1D001F", subject),
+				(attach + "__properties_version1.0", Props(8, (0x37010102, notes.Length), (0x3707001F, name.Length + 2))),
+				(attach + "__substg1.0_37010102", notes),
+				(attach + "__substg1.0_3707001F", name));
+
+			Document doc = Engine.Convert("mail.msg", msg);
+
+			Assert.Contains("Notes attached", AllText(doc));
+			Document attachment = Assert.Single(doc.Attachments);
+			Assert.Equal("notes.txt", attachment.FileName);
+			Assert.Contains("Attached notes words", AllText(attachment));
 		}
 
 		[Fact]
