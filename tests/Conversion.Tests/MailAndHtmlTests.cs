@@ -55,12 +55,12 @@ namespace Conversion.Tests
 		public void EmlHeadersAreDecodedAndEndAtTheirLine()
 		{
 			string eml = "From: Ann <ann@example.com>\r\nTo: =?UTF-8?Q?B=C3=B6b?= bob@example.com,\r\n carl@example.com\r\n"
-				+ "Subject: Re: =?ISO-8859-2?Q?Za=B9lete?=\r\n =?ISO-8859-2?Q?_p=F8=EDlohu?=\r\n"
+				+ "Subject: Re: =?ISO-8859-2?Q?Za=B9lete?=\r\n =?ISO-8859-2?Q?_p=F8=EDlohu?= now\r\n"
 				+ "MIME-Version: 1.0\r\nContent-Type: text/plain; charset=\"utf-8\"\r\n\r\nPlain body words\r\n";
 
 			string text = AllText(Engine.Convert("mail.eml", Encoding.UTF8.GetBytes(eml)));
 
-			Assert.Contains("Re: Zašlete přílohu", text);
+			Assert.Contains("Re: Zašlete přílohu now", text);
 			Assert.Contains("Böb bob@example.com, carl@example.com", text);
 			Assert.DoesNotContain("MIME-Version", text);
 		}
