@@ -66,7 +66,7 @@ namespace Conversion.Tests
 		}
 
 		[Fact]
-		public void EmlWithoutACharsetIsConverted()
+		public void EmlWithoutACharsetOrOfAnUnknownTypeIsConverted()
 		{
 			string eml = "From: Ann <ann@example.com>\r\nSubject: No charset\r\nMIME-Version: 1.0\r\n"
 				+ "Content-Type: multipart/alternative; boundary=\"b1\"\r\n\r\n"
@@ -77,6 +77,8 @@ namespace Conversion.Tests
 
 			Assert.Contains("No charset", text);
 			Assert.Contains("Html body words", text);
+			string voice = "From: Ann <ann@example.com>\r\nSubject: Voice note\r\nMIME-Version: 1.0\r\nContent-Type: audio/basic\r\n\r\nAAAA\r\n";
+			Assert.Contains("Voice note", AllText(Engine.Convert("voice.eml", Encoding.UTF8.GetBytes(voice))));
 		}
 	}
 }
