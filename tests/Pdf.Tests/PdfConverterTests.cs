@@ -13,7 +13,7 @@ namespace Pdf.Tests
 {
     public class PdfConverterTests
     {
-        private static readonly Lazy<Converter> PdfConverter = new Lazy<Converter>(() =>
+        internal static readonly Lazy<Converter> PdfConverter = new Lazy<Converter>(() =>
         {
             // Registered the way the conversion engine registers each converter type.
             PDFConverterInfo.Type.GetConstructor(Type.EmptyTypes).Invoke(null);
