@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Drawing;
 using System.IO;
 using System.Text;
 using System.Text.RegularExpressions;
@@ -57,6 +58,17 @@ namespace Pdf.Tests
             return "<< " + dictionary + " /Length " + data.Length + " >>\nstream\n" + data + "\nendstream";
         }
 
+        /// <summary>
+        /// Converts a page painting one image (object 4, with any helper objects after it) and
+        /// returns that image as the converter wrote it.
+        /// </summary>
+        private static Bitmap ConvertImage(params string[] objects)
+        {
+            Page page = Convert(BuildPdf("q 100 0 0 100 50 50 cm /Im1 Do Q", "/XObject << /Im1 4 0 R >>", "", objects));
+            Resource image = Assert.Single(page.PageResources, r => r.Type == ResourceType.Image);
+            return new Bitmap(new MemoryStream(image.Bytes));
+        }
+
         [Fact]
         public void Aes256Revision6DocumentIsDecrypted()
         {
@@ -104,6 +116,42 @@ namespace Pdf.Tests
 
             Assert.Equal(0.5, function.GetFunctionValue(0.25)[0], 6);
             Assert.Equal(0.8, function.GetFunctionValue(0.6)[0], 6);
+        }
+
+        [Fact]
+        public void RawRgbImagesWithFourAndOneBitSamplesKeepTheirColours()
+        {
+            // 4 bits: red then blue, the samples F 0 0 | 0 0 F packed as F0 00 0F.
+            Bitmap fourBit = ConvertImage(StreamObject("/Type /XObject /Subtype /Image /Width 2 /Height 1 /ColorSpace /DeviceRGB /BitsPerComponent 4", "\xF0\x00\x0F"));
+            Assert.Equal(Color.FromArgb(255, 0, 0).ToArgb(), fourBit.GetPixel(0, 0).ToArgb());
+            Assert.Equal(Color.FromArgb(0, 0, 255).ToArgb(), fourBit.GetPixel(1, 0).ToArgb());
+
+            // 1 bit: white then green, the bits 111 010 packed as E8.
+            Bitmap oneBit = ConvertImage(StreamObject("/Type /XObject /Subtype /Image /Width 2 /Height 1 /ColorSpace /DeviceRGB /BitsPerComponent 1", "\xE8"));
+            Assert.Equal(Color.FromArgb(255, 255, 255).ToArgb(), oneBit.GetPixel(0, 0).ToArgb());
+            Assert.Equal(Color.FromArgb(0, 255, 0).ToArgb(), oneBit.GetPixel(1, 0).ToArgb());
+        }
+
+        [Fact]
+        public void ImageWithSmallerSoftMaskIsPainted()
+        {
+            Bitmap image = ConvertImage(
+                StreamObject("/Type /XObject /Subtype /Image /Width 2 /Height 2 /ColorSpace /DeviceRGB /BitsPerComponent 8 /SMask 5 0 R", new string('\xFF', 12)),
+                StreamObject("/Type /XObject /Subtype /Image /Width 1 /Height 1 /ColorSpace /DeviceGray /BitsPerComponent 8", "\x80"));
+
+            Assert.Equal(2, image.Width);
+            Assert.Equal(0x80, image.GetPixel(1, 1).A);
+        }
+
+        [Fact]
+        public void IndexedGrayImageUsesTheLastPaletteEntry()
+        {
+            Bitmap image = ConvertImage(
+                StreamObject("/Type /XObject /Subtype /Image /Width 2 /Height 1 /ColorSpace [/Indexed /DeviceGray 1 5 0 R] /BitsPerComponent 8", "\x00\x01"),
+                StreamObject("", "\xFF\x00"));
+
+            Assert.Equal(Color.White.ToArgb(), image.GetPixel(0, 0).ToArgb());
+            Assert.Equal(Color.Black.ToArgb(), image.GetPixel(1, 0).ToArgb());
         }
     }
 }
