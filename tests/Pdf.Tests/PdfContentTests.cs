@@ -153,5 +153,16 @@ namespace Pdf.Tests
             Assert.Equal(Color.White.ToArgb(), image.GetPixel(0, 0).ToArgb());
             Assert.Equal(Color.Black.ToArgb(), image.GetPixel(1, 0).ToArgb());
         }
+
+        [Fact]
+        public void CcittImageWithoutBitsPerComponentIsDecoded()
+        {
+            // Group 4 data of a 16 x 8 image whose left half is black, then EOFB.
+            Bitmap image = ConvertImage(StreamObject("/Type /XObject /Subtype /Image /Width 16 /Height 8 /ColorSpace /DeviceGray /Filter /CCITTFaxDecode /DecodeParms << /K -1 /Columns 16 /Rows 8 >>",
+                "\u0026\u00A2\u00FF\u00FF\u00FE\u0000\u0020\u0002"));
+
+            Assert.Equal(16, image.Width);
+            Assert.NotEqual(image.GetPixel(0, 4).ToArgb(), image.GetPixel(15, 4).ToArgb());
+        }
     }
 }
