@@ -164,5 +164,14 @@ namespace Pdf.Tests
             Assert.Equal(16, image.Width);
             Assert.NotEqual(image.GetPixel(0, 4).ToArgb(), image.GetPixel(15, 4).ToArgb());
         }
+
+        [Fact]
+        public void TilingPatternWithoutMatrixFillsThePath()
+        {
+            byte[] pdf = BuildPdf("/Pattern cs /P0 scn 10 10 100 100 re f\n", "/Pattern << /P0 4 0 R >>", "",
+                StreamObject("/Type /Pattern /PatternType 1 /PaintType 1 /TilingType 1 /BBox [0 0 10 10] /XStep 10 /YStep 10 /Resources << >>", "0 0 1 rg 0 0 5 5 re f\n"));
+
+            Assert.Contains("<pattern", Convert(pdf).PageXml);
+        }
     }
 }
