@@ -173,5 +173,15 @@ namespace Pdf.Tests
 
             Assert.Contains("<pattern", Convert(pdf).PageXml);
         }
+
+        [Fact]
+        public void ToUnicodeBfcharWithNameValueEndsParsing()
+        {
+            var parse = System.Threading.Tasks.Task.Run(() => new ToUnicodeMap(new StringReader(
+                "1 begincodespacerange <00> <FF> endcodespacerange\n2 beginbfchar\n<01> <0041>\n<02> /space\nendbfchar\n")));
+
+            Assert.True(parse.Wait(10000));
+            Assert.Equal("0041", parse.Result.ParsedTable[1]);
+        }
     }
 }
