@@ -26,6 +26,16 @@ namespace RallaRen
     public static class OOXmlUtil
     {
         /// <summary>
+        /// Reads from the stream until the buffer is full or the stream ends.
+        /// </summary>
+        public static void ReadFully(Stream stream, byte[] buffer)
+        {
+            int offset = 0, read;
+            while (offset < buffer.Length && (read = stream.Read(buffer, offset, buffer.Length - offset)) > 0)
+                offset += read;
+        }
+
+        /// <summary>
         /// Gets the root element of the element tree the given element belongs to.
         /// </summary>
         /// <param name="child">Element.</param>

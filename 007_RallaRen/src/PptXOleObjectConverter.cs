@@ -125,16 +125,7 @@ namespace RallaRen
             if (imagestream != null)
             {
                 byte[] data = new byte[imagestream.Length];
-                int total = 0;
-                while (total < data.Length)
-                {
-                    int n = imagestream.Read(data, total, data.Length - total);
-                    if (n <= 0)
-                    {
-                        break;
-                    }
-                    total += n;
-                }
+                OOXmlUtil.ReadFully(imagestream, data);
                 // The image bytes are embedded inline as base64 in a data URI.
                 xmlWriter.WriteAttributeString("src", "data:," + System.Convert.ToBase64String(data));
             }

@@ -256,10 +256,7 @@ namespace RallaRen
                     // convert the image to a base-64 string
                     byte[] imgBytes = new byte[inStm.Length];
                     // Reads repeatedly until the buffer is full or the stream ends.
-                    int offset = 0;
-                    int retVal;
-                    while (offset < imgBytes.Length && (retVal = inStm.Read(imgBytes, offset, imgBytes.Length - offset)) > 0)
-                        offset += retVal;
+                    OOXmlUtil.ReadFully(inStm, imgBytes);
 
                     imageBytesStr = Convert.ToBase64String(imgBytes);
                     

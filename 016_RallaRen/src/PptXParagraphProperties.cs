@@ -620,13 +620,7 @@ namespace RallaRen
             Stream imageStream = imagePart.GetStream();
             byte[] rawData = new byte[imageStream.Length];
             // The image is read into a buffer sized to the stream length, repeating Read until full.
-            int offset = 0;
-            int read;
-            while (offset < rawData.Length &&
-                   (read = imageStream.Read(rawData, offset, rawData.Length - offset)) > 0)
-            {
-                offset += read;
-            }
+            OOXmlUtil.ReadFully(imageStream, rawData);
 
             // Read the signature bytes of the image
             string chars = "%";

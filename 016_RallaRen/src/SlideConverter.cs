@@ -246,11 +246,7 @@ namespace RallaRen
                     byte[] data = new byte[ImgStream.Length];
                     // Reads repeat until the buffer is full; images over int.MaxValue bytes
                     // would not fit the buffer.
-                    int total = 0, count;
-                    while (total < data.Length && (count = ImgStream.Read(data, total, data.Length - total)) > 0)
-                    {
-                        total += count;
-                    }
+                    OOXmlUtil.ReadFully(ImgStream, data);
                     String imageData = System.Convert.ToBase64String(data);
                     string imagePath = pptxResHandler.AddPicture(imageData, imagePart.Uri.OriginalString);
                     xmlWriter.WriteAttributeString("background-image", imagePath);

@@ -279,18 +279,6 @@ namespace RallaRen.OpenXmlDrawingShapes
             Height = expHeight;
         }
 
-        private static void ReadFully(Stream stream, byte[] buffer)
-        {
-            int offset = 0;
-            while (offset < buffer.Length)
-            {
-                int read = stream.Read(buffer, offset, buffer.Length - offset);
-                if (read <= 0)
-                    break;
-                offset += read;
-            }
-        }
-
         /// <summary>
         /// Get the data from the ImagePart and write it to the writer
         /// </summary>
@@ -336,7 +324,7 @@ namespace RallaRen.OpenXmlDrawingShapes
                     // later pictures reuse the stored reference.
                     if (string.IsNullOrEmpty(imageKey))
                     {
-                        ReadFully(pictureStream, byteStreamData);
+                        OOXmlUtil.ReadFully(pictureStream, byteStreamData);
                         //Put the name of the image, as encoded within the file
                         //this is guaranteed to be unique within a pptx document
                         imageKey = pptxHandler.AddPicture(System.Convert.ToBase64String(byteStreamData), imageName);
@@ -350,7 +338,7 @@ namespace RallaRen.OpenXmlDrawingShapes
             }
             else
             {
-                ReadFully(pictureStream, byteStreamData);
+                OOXmlUtil.ReadFully(pictureStream, byteStreamData);
 
                 //Find out the file type
                 string fileType = "%";

@@ -103,9 +103,7 @@ namespace RallaRen.VML
                 }
             }
             byte[] data = new byte[imageStream.Length];
-            int offset = 0, count;
-            while (offset < data.Length && (count = imageStream.Read(data, offset, data.Length - offset)) > 0)
-                offset += count;
+            OOXmlUtil.ReadFully(imageStream, data);
             pen.WriteAttributeString("src", "data:," +
                 Convert.ToBase64String(data));
             pen.WriteEndElement();
