@@ -62,6 +62,7 @@ namespace RallaRen.DocumentConversion
 		private Queue<T> m_ItemQueue;
 		private System.Threading.ManualResetEvent m_ThreadWaitHandle;
 		private bool m_IsAborting = false;
+		private bool m_IsActionRunning = false;
 		private object m_TimeoutMarker = new object();
 		private object m_CurrentItemSyncRoot = new object();
 
@@ -105,10 +106,25 @@ namespace RallaRen.DocumentConversion
 					{
 						DateTime startTime = DateTime.Now;
 						CurrentActionStartTime = startTime;
-						this.DoAction(CurrentItem);
+						m_IsActionRunning = true;
+						Exception error = null;
+						try
+						{
+							this.DoAction(CurrentItem);
+						}
+						catch (Exception ex)
+						{
+							error = ex;
+						}
 						DateTime endTime = DateTime.Now;
+						// Past this point the item no longer times out, so its finished or error
+						// event is the only one raised.
+						lock (m_CurrentItemSyncRoot)
+						{
+							m_IsActionRunning = false;
+						}
 
-						this.OnActionFinished(new ActionFinishedEventArgs<T>(CurrentItem, endTime - startTime));
+						this.OnActionFinished(error == null ? new ActionFinishedEventArgs<T>(CurrentItem, endTime - startTime) : new ActionFinishedEventArgs<T>(CurrentItem, error));
 					}
 					catch (Exception ex)
 					{
@@ -179,7 +195,7 @@ namespace RallaRen.DocumentConversion
 			{
 				// The lock keeps the worker from moving to the next item while the time check and
 				// abort happen.
-				if (CurrentItem == null || DateTime.Now - CurrentActionStartTime <= timeout)
+				if (CurrentItem == null || m_IsActionRunning == false || DateTime.Now - CurrentActionStartTime <= timeout)
 				{
 					return;
 				}
