@@ -110,10 +110,12 @@ namespace RallaRen.DocumentConversion
         {
             try
             {
-                FileStream stream = File.OpenRead(FontMappingFile);
-                XmlSerializer deserializer = new XmlSerializer(typeof(FontMapping));
+                using (FileStream stream = File.OpenRead(FontMappingFile))
+                {
+                    XmlSerializer deserializer = new XmlSerializer(typeof(FontMapping));
 
-                _fontMapping = (FontMapping)deserializer.Deserialize(stream);
+                    _fontMapping = (FontMapping)deserializer.Deserialize(stream);
+                }
                 Console.WriteLine("Loaded font mapping from file: {0}", Path.GetFullPath(FontMappingFile));
             }
             catch (Exception)
@@ -155,10 +157,12 @@ namespace RallaRen.DocumentConversion
         {
             try
             {
-                FileStream stream = File.OpenRead(ConversionEngineFile);
-                XmlSerializer deserializer = new XmlSerializer(typeof(Configuration));
+                using (FileStream stream = File.OpenRead(ConversionEngineFile))
+                {
+                    XmlSerializer deserializer = new XmlSerializer(typeof(Configuration));
 
-                _configuration = (Configuration)deserializer.Deserialize(stream);
+                    _configuration = (Configuration)deserializer.Deserialize(stream);
+                }
                 Console.WriteLine("Loaded configuration file: {0}", Path.GetFullPath(ConversionEngineFile));
 
             }
@@ -175,10 +179,12 @@ namespace RallaRen.DocumentConversion
         {
             try
             {
-                FileStream stream = File.OpenRead(file);
-                XmlSerializer deserializer = new XmlSerializer(typeof(Configuration));
+                using (FileStream stream = File.OpenRead(file))
+                {
+                    XmlSerializer deserializer = new XmlSerializer(typeof(Configuration));
 
-                _configuration = (Configuration)deserializer.Deserialize(stream);
+                    _configuration = (Configuration)deserializer.Deserialize(stream);
+                }
                 Console.WriteLine("Loaded configuration file: {0}", Path.GetFullPath(file));
 
             }
