@@ -127,6 +127,8 @@ namespace RallaRen.DocumentConversion
 		/// </summary>
 		public SettingsScope(ISettings xmlSettings)
 		{
+			checkDPI = Settings.Default.Configuration.GlobalSettings.CheckDPI;
+
 			dateTimeFormat = Settings.Default.Configuration.Get(InputFormat.Msg).DateTimeFormat;
 
 			dateTimeOffset = Settings.Default.Configuration.Get(InputFormat.Msg).DateTimeOffset;
