@@ -42,8 +42,8 @@ namespace RallaRen.DocumentConversion
         static private Char[] unsupportedXmlChars;
 
         /// <summary>
-        /// Builds the lookup for IndexOfAny once: control characters below 0x20 plus 0xFFFE and
-        /// 0xFFFF.
+        /// Builds the lookup for IndexOfAny once: control characters below 0x20 other than tab,
+        /// line feed and carriage return, plus 0xFFFE and 0xFFFF.
         /// </summary>
         static Utils()
         {
@@ -80,15 +80,15 @@ namespace RallaRen.DocumentConversion
         #endregion internal methods
 
         /// <summary>
-        /// Tab, line feed and carriage return are below 0x20 as well, so this check also flags
-        /// them.
+        /// Tab, line feed and carriage return are below 0x20 as well, but this check does not
+        /// flag them.
         /// </summary>
         private static bool CheckUnsupportedXmlChar(Char c)
         {
             // any unicode character greater then 65533 is not supported
-            // range 0x00 - 0x1F is unsupported
+            // range 0x00 - 0x1F is unsupported, except tab, line feed and carriage return
 
-            if ((c < 0x20 || c > 65533))
+            if (((c < 0x20 && c != '\t' && c != '\n' && c != '\r') || c > 65533))
             {
                 return true;
             }
