@@ -38,6 +38,12 @@ namespace Microsoft.SharePoint
             return AllWebs.Where(w => IsUnder(m_RequestUrl ?? Url, w.Url)).OrderByDescending(w => w.Url.Length).First();
         }
 
+        /// <summary>The web of this site collection with the given id.</summary>
+        public SPWeb OpenWeb(Guid gWebId)
+        {
+            return AllWebs.First(w => w.ID == gWebId);
+        }
+
         internal static bool IsUnder(string url, string baseUrl)
         {
             return url.StartsWith(baseUrl.TrimEnd('/'), StringComparison.OrdinalIgnoreCase);
@@ -53,6 +59,8 @@ namespace Microsoft.SharePoint
             Webs = new SPWebCollection(this);
             Features = new SPFeatureCollection(this);
         }
+
+        public Guid ID { get; } = Guid.NewGuid();
 
         public string Url { get; set; }
 

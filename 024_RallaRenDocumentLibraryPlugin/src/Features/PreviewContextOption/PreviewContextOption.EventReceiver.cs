@@ -38,7 +38,10 @@ namespace RallaRen.DocumentLibraryPlugin.Features.PreviewContextOption
                           "Preview context option feature is activated for web site. Web site:'{0}'.",
                           web.Url);
 
-                      SPSite siteCol = web.Site;
+                      // Opened again inside the elevated block, so that its writes run with the
+                      // elevated rights rather than the activating user's.
+                      using (SPSite siteCol = new SPSite(web.Site.ID))
+                      {
 
                       // Runs on every activation and overwrites the stored URLs with the current
                       // values from the config file.
@@ -51,6 +54,7 @@ namespace RallaRen.DocumentLibraryPlugin.Features.PreviewContextOption
                           configManager.SetStoredDeploymentType(
                               siteCol, 
                               DefinedConfigParameters.DefaultDeploymentType);
+                      }
                       }
                   });
             }

@@ -35,8 +35,10 @@ namespace RallaRen.DocumentLibraryPlugin.Features.PreviewContextOptionNewWebConf
 
                     // The parent here is the web that has just been created. The stored settings
                     // belong to its site collection.
-                    var newWeb = (SPWeb)properties.Feature.Parent;
-                    SPSite siteCol = newWeb.Site;
+                    var parentWeb = (SPWeb)properties.Feature.Parent;
+                    using (SPSite siteCol = new SPSite(parentWeb.Site.ID))
+                    using (SPWeb newWeb = siteCol.OpenWeb(parentWeb.ID))
+                    {
                     
 
                     // A missing deployment type, or a name that is not a valid enum name, reads as
@@ -52,14 +54,14 @@ namespace RallaRen.DocumentLibraryPlugin.Features.PreviewContextOptionNewWebConf
                     // Never null at this point, because the branch above fills it in.
                     switch (storedDeploymentType.GetValueOrDefault())
                     {
-                        // The per-site modes reset the whole site collection. The EnableAll and
+                        // The per-site modes give the new web its default state. The EnableAll and
                         // DisableAll cases change only the new web.
                         case DeploymentType.PerSite:
                             //2013 Default Active
-                            configManager.SetFeatureActiveStatus(siteCol, true);
+                            configManager.SetFeatureActiveStatus(newWeb, true);
                             break;
                         case DeploymentType.PerSiteDefaultDisabled:
-                            configManager.SetFeatureActiveStatus(siteCol, false);
+                            configManager.SetFeatureActiveStatus(newWeb, false);
                             break;
                         case DeploymentType.EnableAll:
                             configManager.SetFeatureActiveStatus(newWeb, true);
@@ -67,6 +69,7 @@ namespace RallaRen.DocumentLibraryPlugin.Features.PreviewContextOptionNewWebConf
                         case DeploymentType.DisableAll:
                             configManager.SetFeatureActiveStatus(newWeb,false);
                             break;
+                    }
                     }
 
                     
