@@ -160,6 +160,7 @@ namespace RallaRen.DocumentLibraryPlugin.Layouts.PreviewContextOption.Configurat
             SetFeatureActiveStatus(web, isActive);
 
             foreach (SPWeb child in web.Webs)
+            using (child)
             {
                 SetFeatureStatusForWebSiteAndDescendants(child, isActive);
             }
@@ -295,12 +296,14 @@ namespace RallaRen.DocumentLibraryPlugin.Layouts.PreviewContextOption.Configurat
             {
                 case DeploymentType.EnableAll:
                     foreach (SPWeb web in site.AllWebs)
+                    using (web)
                     {
                         SetFeatureStatusForWebSiteAndDescendants(web, isActive: true);
                     }
                     break;
                 case DeploymentType.DisableAll:
                     foreach (SPWeb web in site.AllWebs)
+                    using (web)
                     {
                         SetFeatureStatusForWebSiteAndDescendants(web, isActive: false);
                     }
@@ -332,6 +335,7 @@ namespace RallaRen.DocumentLibraryPlugin.Layouts.PreviewContextOption.Configurat
             webApplication.Update();
             
             foreach (SPSite siteCol in webApplication.Sites)
+            using (siteCol)
             {
                 logger.InfoFormat("Site collection: '{0}'", siteCol.Url);
                 // A local copy is captured by the elevated delegate.
@@ -355,6 +359,7 @@ namespace RallaRen.DocumentLibraryPlugin.Layouts.PreviewContextOption.Configurat
                             this.SetStoredDeploymentType(siteCol1, siteColDeploymentType);
 
                             foreach (SPWeb web in siteCol1.AllWebs)
+                            using (web)
                             {
                                 logger.InfoFormat(
                                     "!!!! Check  feature status on web site : {0} - FeatureStatus: {1}",
