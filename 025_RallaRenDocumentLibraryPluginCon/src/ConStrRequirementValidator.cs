@@ -49,6 +49,8 @@ namespace RallaRen.DocumentLibraryPlugin.ConStrRequirementValidator
         {
             bool result = false;
             SPSecurity.CodeToRunElevated codeToRun = null;
+            try
+            {
             using (SqlConnection con = new SqlConnection(connString))
             {
                 if (codeToRun == null)
@@ -69,6 +71,11 @@ namespace RallaRen.DocumentLibraryPlugin.ConStrRequirementValidator
                     };
                 }
                 SPSecurity.RunWithElevatedPrivileges(codeToRun);
+            }
+            }
+            catch (ArgumentException)
+            {
+                result = false;
             }
             return result;
         }
