@@ -307,8 +307,9 @@ namespace RallaRen.FastProxyService.FileMonitor
                                 }
                             }
                         }
-                        catch (Microsoft.Data.SqlClient.SqlException)
+                        catch (Microsoft.Data.SqlClient.SqlException sqlEx)
                         {
+                            m_Logger.Error(string.Format("Thread {0} captured SQL exception while processing file {1} containing document {2}", Thread.CurrentThread.Name, file, documentUrl), sqlEx);
                             // A SQL failure re-checks the connection. If the database is down, the
                             // finally block keeps the file on disk for a retry after the
                             // connection is back.
@@ -372,17 +373,20 @@ namespace RallaRen.FastProxyService.FileMonitor
             else if ((filterResult.DeletePreviewAction & DeletePreviewAction.MarkDeletedInChunk) == DeletePreviewAction.MarkDeletedInChunk
                 && m_DeletePreviewService.MarkPreviewsAsDeleted(fileItem.Url, fileItem.MD5Hash, out deleteError))
             {
-                m_PreviewsMarkedForDeleteList.Add(fileItem.Url);
-                m_Logger.DebugFormat("Buffered for removal: {0} files", m_PreviewsMarkedForDeleteList.Count);
-                
-                // Cache entries are flushed in batches. With a limit of 50, every 50th marked
-                // document triggers one bulk cache delete. Any remainder below the limit stays
-                // buffered.
-                if (m_PreviewsMarkedForDeleteList.Count >= m_PreviewMarkedForDeleteLimit)
+                lock (m_PreviewsMarkedForDeleteList)
                 {
-                    deleteError = m_DeletePreviewService.DeletePreviewsFromPreviewCache(m_PreviewsMarkedForDeleteList);
-                    m_PreviewsMarkedForDeleteList.Clear();
-                    m_Logger.Debug("Buffered for removal list was cleaned up");
+                    m_PreviewsMarkedForDeleteList.Add(fileItem.Url);
+                    m_Logger.DebugFormat("Buffered for removal: {0} files", m_PreviewsMarkedForDeleteList.Count);
+                    
+                    // Cache entries are flushed in batches. With a limit of 50, every 50th marked
+                    // document triggers one bulk cache delete. Any remainder below the limit stays
+                    // buffered.
+                    if (m_PreviewsMarkedForDeleteList.Count >= m_PreviewMarkedForDeleteLimit)
+                    {
+                        deleteError = m_DeletePreviewService.DeletePreviewsFromPreviewCache(m_PreviewsMarkedForDeleteList);
+                        m_PreviewsMarkedForDeleteList.Clear();
+                        m_Logger.Debug("Buffered for removal list was cleaned up");
+                    }
                 }
             }
 
