@@ -42,10 +42,10 @@ namespace RallaRen.Longitude.Administration
         private static readonly log4net.ILog m_Log = log4net.LogManager.GetLogger(typeof(Farm));
 
         /// <summary>
-        /// Static, so every Farm shares it and each new Farm replaces it. GetIndexReader and
-        /// ReloadSettings read the search-service type from whichever farm was built last.
+        /// Held per farm. GetIndexReader and ReloadSettings read the search-service type from
+        /// this farm's own database.
         /// </summary>
-        private static IConfigurationStorage m_ConfigurationStorage;
+        private IConfigurationStorage m_ConfigurationStorage;
 
         /// <summary>
         /// Initializes a new instance of the <see cref="Farm" /> class.
@@ -236,6 +236,8 @@ namespace RallaRen.Longitude.Administration
             // The section object and connection string are kept so the linked-server registration
             // can be restored if Save fails.
             string previousConnectionString = m_ConnectionString;
+            IConfigurationStorage previousConfigurationStorage = m_ConfigurationStorage;
+            string previousLinkedServerAlias = this.Sharepoint.LinkedServerAlias;
 
             // Update the registration of the linked server used by the search service.
             this.UpdateLinkedServerRegistration(newSettings);
@@ -249,6 +251,7 @@ namespace RallaRen.Longitude.Administration
 
                 // switch data sources
                 m_ConnectionString = newSettings.ConnectionString;
+                m_ConfigurationStorage = newSettings.m_ConfigurationStorage;
 
                 // Only DbException is wrapped here, in CannotSaveFarmSettingsException. Any
                 // exception still leads to the rollback below and is rethrown.
@@ -257,13 +260,14 @@ namespace RallaRen.Longitude.Administration
             catch
             {
                 // Revert to the original settings
-                newSettings.m_Sections[SearchServiceSectionName] = previousSection;
-                // The previous values are written into newSettings, so the following registration
-                // call compares against the old alias and puts it back.
-                newSettings.m_ConnectionString = previousConnectionString;
+                m_Sections[SearchServiceSectionName] = previousSection;
+                // The previous section and connection string are put back on this farm, and the
+                // old alias is restored on the previous section.
+                m_ConnectionString = previousConnectionString;
+                m_ConfigurationStorage = previousConfigurationStorage;
 
                 // Server restore the prior linked server registration.
-                this.UpdateLinkedServerRegistration(newSettings);
+                this.Sharepoint.LinkedServerAlias = previousLinkedServerAlias;
 
                 // On failure the servers stopped above are not restarted.
                 throw;
@@ -390,8 +394,8 @@ namespace RallaRen.Longitude.Administration
             {
                 // To update the order, the stored server object is changed, not the parameter passed.
                 BaseImportServer importServer = m_ImportServers.FirstOrDefault(item => item.Name == server.Name);
-                // Throws NullReferenceException when no server has this name. The catch below only
-                // logs it, so an unknown name is silently ignored.
+                // Throws NullReferenceException when no server has this name. The catch below logs
+                // it and rethrows.
                 importServer.CpuUsage = server.CpuUsage;
                 importServer.AdminUrl = server.AdminUrl;
                 importServer.Name = server.Name;
@@ -403,6 +407,7 @@ namespace RallaRen.Longitude.Administration
             catch (Exception ex)
             {
                 m_Log.Error("Update server operation failed.", ex);
+                throw;
             }
         }
 
