@@ -97,13 +97,13 @@ namespace RallaRen.Longitude.Administration
         }
 
         /// <summary>
-        /// In offline mode only the generation service is stopped, and the task and the pending
-        /// documents are left alone. In every other mode, the task, the monitoring service and any
-        /// running import are stopped, but the generation service keeps running.
+        /// In online mode only the generation service is stopped, and the task and the pending
+        /// documents are left alone. In offline and combined modes, the task, the monitoring service
+        /// and any running import are stopped; in combined mode the generation service is stopped too.
         /// </summary>
         public void StopBasedOnState(bool removePendingDocuments)
         {
-            if (ServerMode != ImportServerMode.OfflineMode)
+            if (ServerMode != ImportServerMode.OnlineMode)
             {
                 EnableTasks(false);
 
@@ -117,7 +117,7 @@ namespace RallaRen.Longitude.Administration
                 }
             }
 
-            if (ServerMode == ImportServerMode.OfflineMode)
+            if (ServerMode != ImportServerMode.OfflineMode)
             {
                 StopService(GenerationServiceName);
             }
@@ -134,11 +134,12 @@ namespace RallaRen.Longitude.Administration
         {
             m_Log.Info("Recycle. Called.");
 
-            var monitoringStatus = GetServiceStatus(MonitoringServiceName);
+            var monitoringStatus = GetServiceStatus(ServerMode == ImportServerMode.OnlineMode ? GenerationServiceName : MonitoringServiceName);
 
             m_Log.Info("Recycle. Monitoring service status = " + monitoringStatus);
 
-            // A monitoring service that is stopped or stopping means the server was already
+            // A checked service (the generation service in online mode, otherwise the monitoring
+            // service) that is stopped or stopping means the server was already
             // stopped on purpose. Recycling it then would start it again against the operator's
             // intent.
             switch (monitoringStatus)
