@@ -253,8 +253,10 @@ namespace RallaRen.Longitude.Administration
 			bool foundRootElement = false;
 			// The first element must be the root "Configuration". ReadOuterXml consumes each child
 			// element whole, so only direct children are treated as sections.
-			while (reader.Read())
+			bool readNext = true;
+			while (!readNext || reader.Read())
 			{
+				readNext = true;
 				if (reader.NodeType == XmlNodeType.Element)
 				{
 					if (!foundRootElement)
@@ -269,6 +271,8 @@ namespace RallaRen.Longitude.Administration
 					{
 						string name = reader.Name;
 						string xml = reader.ReadOuterXml();
+						// ReadOuterXml already moved to the node after the section.
+						readNext = false;
 
 						// A repeated section name overwrites the earlier one.
 						if (m_SectionNamesToSectionTypes[name] != null)
