@@ -224,6 +224,10 @@ namespace RallaRen.Longitude.Administration
             }
           
 			// Only the first shared folder is checked.
+			if (this.SharedFolder.Count == 0)
+			{
+				throw new ConfigurationException("the configuration contains no transfer folder");
+			}
 			this.ValidateDirectory(this.SharedFolder[0]);
 		}
 
