@@ -304,6 +304,7 @@ namespace RallaRen.Longitude.Import
                 try
                 {
                     m_Converter.AddRange(nextFilesChunk, out List<IFileDocument> fdToDeleteToCleanUp, isPrior);
+                    TryDelete(fdToDeleteToCleanUp);
 
                     LogHelper.WriteVerbose($"Chunk of {nextFilesChunk.Count} loaded", m_TraceLevel);
                     // The list is cleared only after a successful AddRange. After a failure its
