@@ -286,7 +286,7 @@ namespace RallaRen.Data
 				DateTime dt = DateTime.Now.Subtract(ts);
 				// The result is a point in time measured back from the current clock, so the same
 				// rule produces different text on each call.
-				return string.Format("#{0}#", dt.ToUniversalTime());
+				return string.Format(System.Globalization.CultureInfo.InvariantCulture, "#{0}#", dt.ToUniversalTime());
 			}	
 			if (tp == typeof(bool)) return System.Convert.ToBoolean(value).ToString();
 				
