@@ -541,9 +541,9 @@ namespace RallaRen.Longitude.Administration.ReportGenerator
             }
 
             // Excel stores dates as OLE Automation serial numbers, and the date style makes it
-            // display as a date. ToString uses the current culture, so a decimal comma can appear
-            // when a time part is present.
-            cell.CellValue = new CellValue(date.ToOADate().ToString());
+            // display as a date. ToString uses the invariant culture, so a time part is always
+            // written with a decimal point.
+            cell.CellValue = new CellValue(date.ToOADate().ToString(System.Globalization.CultureInfo.InvariantCulture));
             cell.DataType = new EnumValue<CellValues>(CellValues.Number);
             cell.StyleIndex = GetCellStyleIndex(StyleDate);
         }

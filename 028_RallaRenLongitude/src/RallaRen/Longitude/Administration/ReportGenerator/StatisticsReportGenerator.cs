@@ -164,14 +164,14 @@ namespace RallaRen.Longitude.Administration.ReportGenerator
             else // 5*10^X
                 megabytes = sizeLog10 * 5;
 
-            var cell = m_ExcelHelper.GetNewCell(col, row, megabytes.ToString(), CellValues.Number);
+            var cell = m_ExcelHelper.GetNewCell(col, row, megabytes.ToString(System.Globalization.CultureInfo.InvariantCulture), CellValues.Number);
             if (cell != null)
                 writer.WriteElement(cell);
         }
 
         private void WriteSpecialCellImpactRatio(OpenXmlWriter writer, string col, uint row)
         {
-            var cell = m_ExcelHelper.GetNewCell(col, row, m_DocumentPart.ToString(), CellValues.Number);
+            var cell = m_ExcelHelper.GetNewCell(col, row, m_DocumentPart.ToString(System.Globalization.CultureInfo.InvariantCulture), CellValues.Number);
             if (cell != null)
                 writer.WriteElement(cell);
         }
@@ -220,11 +220,11 @@ namespace RallaRen.Longitude.Administration.ReportGenerator
             var anchor = IntroDataRow;
 
             var row = m_ExcelHelper.GetRow(anchor);
-            var cell = m_ExcelHelper.GetNewCell(IntroDataCol, anchor++, m_StartDate.ToOADate().ToString(), CellValues.Number, "date");
+            var cell = m_ExcelHelper.GetNewCell(IntroDataCol, anchor++, m_StartDate.ToOADate().ToString(System.Globalization.CultureInfo.InvariantCulture), CellValues.Number, "date");
             row.AppendChild(cell);
 
             row = m_ExcelHelper.GetRow(anchor);
-            cell = m_ExcelHelper.GetNewCell(IntroDataCol, anchor++, m_EndDate.ToOADate().ToString(), CellValues.Number, "date");
+            cell = m_ExcelHelper.GetNewCell(IntroDataCol, anchor++, m_EndDate.ToOADate().ToString(System.Globalization.CultureInfo.InvariantCulture), CellValues.Number, "date");
             row.AppendChild(cell);
 
             row = m_ExcelHelper.GetRow(anchor);
@@ -448,15 +448,15 @@ namespace RallaRen.Longitude.Administration.ReportGenerator
                             break;
                         case 7: // Performance per type - part #2.
                             cell = m_ExcelHelper.GetNewCell(m_Alphabet[i], rowIterator,
-                                m_ExcelHelper.ValidatedString(m_DataReader.GetValue(p++).ToString()), CellValues.Number, "percentage");
+                                m_ExcelHelper.ValidatedString(Convert.ToString(m_DataReader.GetValue(p++), System.Globalization.CultureInfo.InvariantCulture)), CellValues.Number, "percentage");
                             break;
                         case 9: // Performance per type - part #4.
                             cell = m_ExcelHelper.GetNewCell(m_Alphabet[i], rowIterator,
-                                m_ExcelHelper.ValidatedString(m_DataReader.GetValue(p++).ToString()), CellValues.Number, "percentage+2dec");
+                                m_ExcelHelper.ValidatedString(Convert.ToString(m_DataReader.GetValue(p++), System.Globalization.CultureInfo.InvariantCulture)), CellValues.Number, "percentage+2dec");
                             break;
                         default: // The rest numeric.
                             cell = m_ExcelHelper.GetNewCell(m_Alphabet[i], rowIterator,
-                                m_ExcelHelper.ValidatedString(m_DataReader.GetValue(p++).ToString()), CellValues.Number, "number");
+                                m_ExcelHelper.ValidatedString(Convert.ToString(m_DataReader.GetValue(p++), System.Globalization.CultureInfo.InvariantCulture)), CellValues.Number, "number");
                             break;
                     }
                     if (cell != null)
@@ -733,7 +733,7 @@ namespace RallaRen.Longitude.Administration.ReportGenerator
                                         // date style makes Excel show them as dates. The round
                                         // trip through a string uses the current culture.
                                         value = DateTime.Parse(value.ToString()).ToOADate();
-                                        var cell = m_ExcelHelper.GetNewCell(alphabet[i], row, value.ToString(), cellValueType);
+                                        var cell = m_ExcelHelper.GetNewCell(alphabet[i], row, Convert.ToString(value, System.Globalization.CultureInfo.InvariantCulture), cellValueType);
                                         if (cell != null)
                                         {
                                             cell.StyleIndex = m_ExcelHelper.GetCellStyleIndex(m_DataReader.GetName(i) == DRFieldNameTimestamp ? "date+time" : "date");
@@ -746,7 +746,7 @@ namespace RallaRen.Longitude.Administration.ReportGenerator
                                     }
                                     else
                                     {
-                                        var cell = m_ExcelHelper.GetNewCell(alphabet[i], row, value.ToString(), cellValueType);
+                                        var cell = m_ExcelHelper.GetNewCell(alphabet[i], row, Convert.ToString(value, System.Globalization.CultureInfo.InvariantCulture), cellValueType);
                                         if (cell != null)
                                             openXmlWriter.WriteElement(cell);
                                     }
