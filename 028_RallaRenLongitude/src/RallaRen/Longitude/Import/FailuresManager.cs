@@ -450,10 +450,15 @@ namespace RallaRen.Longitude.Import
 
         protected virtual void Dispose(bool disposing)
         {
-            // Only the timer is released here.
+            // The file watcher and the timer are released here.
             if (disposing)
             {
                 // free managed resources
+                if (m_FileWatcher != null)
+                {
+                    m_FileWatcher.EnableRaisingEvents = false;
+                    m_FileWatcher.Dispose();
+                }
                 if (m_Timer != null)
                 {
                     m_Timer.Dispose();
