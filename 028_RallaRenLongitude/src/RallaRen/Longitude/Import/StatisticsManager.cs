@@ -67,7 +67,7 @@ namespace RallaRen.Longitude.Import
                 }
                 catch (Exception ex)
                 {
-                    LogHelper.WriteWarning(string.Format("Cannot save statistics for the document {0}. Error message: {1}", args.FileDocument.DocumentUrl, ex.Message), ex.ToString(), m_TraceLevel);
+                    LogHelper.WriteWarning(string.Format("Cannot save statistics for the document {0}. Error message: {1}", args.FileDocument != null ? args.FileDocument.DocumentUrl : null, ex.Message), ex.ToString(), m_TraceLevel);
                 }
             }
         }        
