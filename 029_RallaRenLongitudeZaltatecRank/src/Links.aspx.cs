@@ -37,7 +37,7 @@ namespace RallaRen.Longitude.ZaltatecRank
                 {
                     int documentId = Convert.ToInt32(links[0].KeyConcept.ProcessedDocumentId);
                     s.Append("<a href = \"");
-                    s.Append(links[0].Url);
+                    s.Append(HttpUtility.HtmlEncode(links[0].Url));
                     s.Append("\">");
 
                     // Rows must arrive grouped by processed document id; a document whose rows are
@@ -50,7 +50,7 @@ namespace RallaRen.Longitude.ZaltatecRank
                             // Insert with a count repeats the concept text, with a trailing space,
                             // ZaltatecRank times, so a concept of rank 3 shows up three times in the
                             // anchor text.
-                            s.Insert(s.Length, item.KeyConcept.Concept + " ", item.KeyConcept.ZaltatecRank);
+                            s.Insert(s.Length, HttpUtility.HtmlEncode(item.KeyConcept.Concept + " "), item.KeyConcept.ZaltatecRank);
                             
                         }
                         else
@@ -60,9 +60,9 @@ namespace RallaRen.Longitude.ZaltatecRank
                             s.Append("</a> <BR/>");
                             Response.Write(s.ToString());
                             s = new System.Text.StringBuilder("<a href = \"");
-                            s.Append(item.Url);
+                            s.Append(HttpUtility.HtmlEncode(item.Url));
                             s.Append("\">");
-                            s.Insert(s.Length, item.KeyConcept.Concept + " ", item.KeyConcept.ZaltatecRank); 
+                            s.Insert(s.Length, HttpUtility.HtmlEncode(item.KeyConcept.Concept + " "), item.KeyConcept.ZaltatecRank); 
                             documentId = itemId;
                         }
                     }
