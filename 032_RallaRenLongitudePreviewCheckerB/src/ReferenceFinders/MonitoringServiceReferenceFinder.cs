@@ -122,6 +122,16 @@ namespace RallaRen.Longitude.PreviewChecker.BLL.ReferenceFinders
                         }
                     }
                 }
+                else
+                {
+                    //no path restored, so use the full previewing algorithm on the log text
+                    UriCompareResult compareResult = UriComparer.GetMatch(request.DocumentUri, textToSearch, m_UrlMappingsContainer);
+
+                    if (compareResult.MatchType != UriMatchType.None)
+                    {
+                        result = CreateDocumentReference(textToSearch, compareResult);
+                    }
+                }
 
                 if (result != null)
                 {
