@@ -390,7 +390,7 @@ public partial class ConfigurationDatabase : PageWithPreCondition
 
       var connectionString = new SqlConnectionStringBuilder(args.Value);
 
-      if (DatabaseExists(connectionString.DataSource, connectionString.InitialCatalog))
+      if (DatabaseCreationHelper.DatabaseExists(connectionString.ConnectionString))
       {
         args.IsValid = false;
         customValidator.ErrorMessage = dbExistsMessage;
