@@ -47,9 +47,10 @@ public class MasterPage : System.Web.UI.MasterPage
         string color = message.Item2;
         System.IO.File.Delete(fileName);
 
-        // This overwrites any subtitle set earlier. Content pages set their own subtitle in their
+        // This sets a default subtitle only when none was set earlier. Content pages set their own subtitle in their
         // Page_Load.
-        SubTitle = "Database Management";
+        if (string.IsNullOrEmpty(SubTitle))
+            SubTitle = "Database Management";
         LicenseMessage = licenseText;
         LicenseTextColor = color;
     }
