@@ -89,9 +89,9 @@ namespace WebAdmin.Controls
 
         protected void Page_PreRender(object sender, EventArgs e)
         {
-            // The message label doubles as the empty-list notice when no rows are visible, so an
-            // error text set earlier is hidden again when rows exist.
-            lblMessage.Visible = MappingsDataSet.Tables[0].DefaultView.Count == 0;
+            // The message label doubles as the empty-list notice when no rows are visible; an
+            // error text set earlier stays shown.
+            lblMessage.Visible = lblMessage.Visible || MappingsDataSet.Tables[0].DefaultView.Count == 0;
         }
 
 		private void UpdateOrdering()
