@@ -62,8 +62,8 @@ namespace WebAdmin {
                 {
                     this.okButton.Text = "UPDATE";
                 }
-                // Always resets the service-type list to FASTP, whatever type the farm has.
-                this.UpdateSearchServiceControls(SearchServiceType.FASTP);
+                // Shows the farm's own service type; an unconfigured farm starts at FASTP.
+                this.UpdateSearchServiceControls(farm.SearchServiceType != SearchServiceType.NoType ? farm.SearchServiceType : SearchServiceType.FASTP);
                 // Exceptions from here and below are logged and swallowed; the form is left partly
                 // filled.
                 farm.EnsureMinimalConfiguration();
