@@ -27,8 +27,8 @@ namespace RallaRen.Longitude.WebParts.SearchWebParts
         /// </summary>
         private const string WebServiceUrlDefaultValue = "~SiteCollection/_vti_bin/Longitude4/DocumentViewerService.asmx";
         /// <summary>
-        /// The preview service address is fixed here and is not exposed as a web part setting; only
-        /// WebServiceUrl can be changed by an editor.
+        /// The preview service address is fixed here and is not exposed as a web part setting,
+        /// unlike WebServiceUrl, which can be changed by an editor.
         /// </summary>
         private const string PreviewServiceDefaultValue = "~SiteCollection/_vti_bin/Longitude5";
         private const bool IsQueuedGenerationEnabledDefaultValue = false;
@@ -195,18 +195,18 @@ namespace RallaRen.Longitude.WebParts.SearchWebParts
         [WebPartStorage(Storage.Shared)]
         [Browsable(true)]
         [FriendlyName("CEWS URL")]
-        string CewsUrl { get; set; }
+        public string CewsUrl { get; set; }
 
         [Category("Queued Preview Generation")]
         [DefaultValue(IsQueuedGenerationEnabledDefaultValue)]
         [WebBrowsable(true), WebDisplayName("Enable queued preview generation"), WebDescription("Files that don't have preivews and are set for Offline Preview generation will be queued for preview generation at search time.")]
         [WebPartStorage(Storage.Shared)]
-        bool IsLowPriorityPreviewGenerationEnabled { get; set; }
+        public bool IsLowPriorityPreviewGenerationEnabled { get; set; }
 
         [Category("Queued Preview Generation")]
         [DefaultValue(UsageLevel.Normal)]
         [WebBrowsable(true), WebDisplayName("Processor usage level"), WebDescription(".")]
         [WebPartStorage(Storage.Shared)]
-        UsageLevel ProcessorUsage { get; set; }
+        public UsageLevel ProcessorUsage { get; set; }
     }
 }
