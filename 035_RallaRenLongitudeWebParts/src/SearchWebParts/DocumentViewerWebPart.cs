@@ -139,9 +139,8 @@ namespace RallaRen.Longitude.WebParts.SearchWebParts
             thumbnailOptions.Options.Add(OptionNameAttribute.Get(ThumbnailAPIOptions.ServiceUri), m_DocumentViewerControl.HTMLPreviewServiceUrl + "/DocumentViewerService.svc");
             thumbnailOptions.Options.Add(OptionNameAttribute.Get(ThumbnailAPIOptions.ResourcePath), m_DocumentViewerControl.JSResourcePath);
             m_DocumentViewerControl.StartupScript = thumbnailOptions.ToString();
-            // The value is placed inside single quotes in the script as it stands, with no
-            // escaping.
-            m_DocumentViewerControl.StartupScript += string.Format("RallaRen_CewsUrl='{0}';", CewsUrl);
+            // The value is JavaScript-encoded before it is placed inside single quotes in the script.
+            m_DocumentViewerControl.StartupScript += string.Format("RallaRen_CewsUrl='{0}';", HttpUtility.JavaScriptStringEncode(CewsUrl));
             // Lowercased so the script gets the JavaScript literal true or false, not True or
             // False.
             m_DocumentViewerControl.StartupScript += string.Format("RallaRen_IsLowPriorityPreviewGenerationEnabled={0};", IsLowPriorityPreviewGenerationEnabled.ToString().ToLower());

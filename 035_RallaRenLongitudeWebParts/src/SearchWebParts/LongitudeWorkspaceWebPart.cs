@@ -90,9 +90,8 @@ namespace RallaRen.Longitude.WebParts.SearchWebParts
 
                 HtmlGenericControl configLinks = new HtmlGenericControl("script");
                 configLinks.Attributes.Add("type", "text/javascript");
-                // TemplatePath is written into the script literal without escaping, so a quote in
-                // it would break the script.
-                configLinks.InnerHtml = string.Format("RallaRen_ExcelExportTemplate='{0}';", TemplatePath);
+                // TemplatePath is JavaScript-encoded before it is written into the script literal.
+                configLinks.InnerHtml = string.Format("RallaRen_ExcelExportTemplate='{0}';", System.Web.HttpUtility.JavaScriptStringEncode(TemplatePath));
 
                 Page.Header.Controls.Add(configLinks);
 
