@@ -153,11 +153,13 @@ namespace RallaRen.Preprocessing.Plugins
 			}
 			// Ignore skips a DOCTYPE instead of failing on it; with Namespaces off, names are read
 			// as written, prefix included, with no namespace URI.
-			var reader = new System.Xml.XmlTextReader(InputFile.FilePath) as System.Xml.XmlReader;
-			(reader as System.Xml.XmlTextReader).DtdProcessing = System.Xml.DtdProcessing.Ignore;
-			(reader as System.Xml.XmlTextReader).Namespaces = false;
-			// No argument list is passed, so ExtensionObject is not available on this path.
-			exslt.Transform(reader, null, memory);
+			using (var reader = new System.Xml.XmlTextReader(InputFile.FilePath) as System.Xml.XmlReader)
+			{
+				(reader as System.Xml.XmlTextReader).DtdProcessing = System.Xml.DtdProcessing.Ignore;
+				(reader as System.Xml.XmlTextReader).Namespaces = false;
+				// No argument list is passed, so ExtensionObject is not available on this path.
+				exslt.Transform(reader, null, memory);
+			}
 			// rewind
 			memory.Seek(0, SeekOrigin.Begin);
 
