@@ -141,7 +141,7 @@ namespace RallaRen.ContentProcessing.AutoClassifier
                                             // A self-closing InputProperty has no end tag, so
                                             // without this break the loop would read on into the
                                             // next elements.
-                                            if (xmlReader.IsEmptyElement)
+                                            if (xmlReader.IsEmptyElement && xmlReader.Name == "InputProperty")
                                                 break;
                                             if (xmlReader.NodeType == XmlNodeType.Text)
                                                 if (!String.IsNullOrEmpty(xmlReader.Value))
