@@ -13,6 +13,11 @@ namespace RallaRen.ContentProcessing.V1
     {
         public override Item ReadJson(JsonReader reader, Type objectType, Item existingValue, bool hasExistingValue, JsonSerializer serializer)
         {
+            if (reader.TokenType == JsonToken.Null)
+            {
+                return null;
+            }
+
             JObject jsonObject = JObject.Load(reader);
 
             // Any failure while building the item, such as a bad Guid, bad base64 or an unknown

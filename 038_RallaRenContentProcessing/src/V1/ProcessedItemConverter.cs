@@ -13,6 +13,11 @@ namespace RallaRen.ContentProcessing.V1
     {
         public override ProcessedItem ReadJson(JsonReader reader, Type objectType, ProcessedItem existingValue, bool hasExistingValue, JsonSerializer serializer)
         {
+            if (reader.TokenType == JsonToken.Null)
+            {
+                return null;
+            }
+
             // Loads the whole object first so fields can be looked up by name in any order.
             var jsonObject = Newtonsoft.Json.Linq.JObject.Load(reader);
 
