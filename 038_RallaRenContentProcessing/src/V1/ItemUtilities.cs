@@ -4,6 +4,7 @@ using Newtonsoft.Json.Linq;
 using System;
 using System.Collections;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using System.Text;
 using System.Text.RegularExpressions;
@@ -269,11 +270,10 @@ namespace RallaRen.ContentProcessing.V1
                                     // Every non-empty text node inside becomes one list entry.
                                     while ((reader.Name != "InputProperty") || (reader.NodeType != XmlNodeType.EndElement))
                                     {
-                                        // A self-closing element has no end tag, so the loop would
-                                        // otherwise read past it. This check also stops at an
-                                        // empty Item element, which ends the loop early and leaves
-                                        // later items to the outer loop.
-                                        if (reader.IsEmptyElement == true)
+                                        // A self-closing InputProperty has no end tag, so the loop would
+                                        // otherwise read past it. An empty Item element is passed over
+                                        // and the loop goes on to later items.
+                                        if ((reader.IsEmptyElement == true) && (reader.Name == "InputProperty"))
                                         {
                                             break;
                                         }
@@ -510,7 +510,7 @@ namespace RallaRen.ContentProcessing.V1
                         {
                             if (tkn != null && String.IsNullOrEmpty(tkn.Value<string>()) == false)
                             {
-                                doubleValues.Add(double.Parse(tkn.Value<string>()));
+                                doubleValues.Add(double.Parse(tkn.Value<string>(), CultureInfo.InvariantCulture));
                             }
                         }
 
@@ -553,7 +553,7 @@ namespace RallaRen.ContentProcessing.V1
                         {
                             if (tkn != null && String.IsNullOrEmpty(tkn.Value<string>()) == false)
                             {
-                                decValues.Add(decimal.Parse(tkn.Value<string>()));
+                                decValues.Add(decimal.Parse(tkn.Value<string>(), CultureInfo.InvariantCulture));
                             }
                         }
 
@@ -617,16 +617,15 @@ namespace RallaRen.ContentProcessing.V1
                     return new Property<byte[]> { Name = name, Value = Convert.FromBase64String(value) };
 
                 case "datetime":
-                    // DateTime.Parse and the numeric Parse calls use the current culture. For
-                    // example "1,5" parses as 1.5 only under a culture whose decimal separator is
-                    // a comma.
+                    // DateTime.Parse and the integer Parse calls use the current culture; double and
+                    // decimal text is read as invariant, so "1.5" is 1.5 under any culture.
                     return new Property<DateTime> { Name = name, Value = DateTime.Parse(value) };
 
                 case "double":
-                    return new Property<double> { Name = name, Value = double.Parse(value) };
+                    return new Property<double> { Name = name, Value = double.Parse(value, CultureInfo.InvariantCulture) };
 
                 case "decimal":
-                    return new Property<decimal> { Name = name, Value = decimal.Parse(value) };
+                    return new Property<decimal> { Name = name, Value = decimal.Parse(value, CultureInfo.InvariantCulture) };
 
                 default:
                     throw new NotSupportedException("Type '" + typeName + "' not supported.");
