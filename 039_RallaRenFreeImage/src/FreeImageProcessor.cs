@@ -152,7 +152,7 @@ namespace RallaRen.FreeImage
             {
                 string base64 = reader.ReadLine();
                 //Convert the text to a bitmap.
-                using (MemoryStream memStream = new MemoryStream(System.Convert.FromBase64String(base64)))
+                MemoryStream memStream = new MemoryStream(System.Convert.FromBase64String(base64));
                 {
                     // Disposing the stream while the Bitmap is still used can break GDI+, so each
                     // Bitmap belongs to the caller, who must dispose it.
