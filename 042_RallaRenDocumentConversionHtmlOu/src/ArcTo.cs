@@ -43,7 +43,7 @@ namespace RallaRen.DocumentConversion.HtmlOutput
         var val = HtmlUtils.ParseDouble(attributes["angle-length"]);
         // A full 360° sweep cannot be drawn by one SVG arc whose end equals its start, as that arc
         // renders as nothing. Nudging the end point 0.1 up leaves a nearly closed large arc.
-        if (val == 360)
+        if (Math.Abs(val) == 360)
         {
           m_IsLargeArc = 1;
           m_isClockWise = 0;
@@ -73,7 +73,7 @@ namespace RallaRen.DocumentConversion.HtmlOutput
     {
       // The second number is the x-axis rotation, always written as 0, so any "rot" attribute has
       // no effect on the arc.
-      instruction.AppendFormat("A{0},{1} 0 {2},{3} {4},{5} ", m_width, m_height, m_IsLargeArc, m_isClockWise, m_endPointX, m_endPointY);
+      instruction.AppendFormat(CultureInfo.InvariantCulture, "A{0},{1} 0 {2},{3} {4},{5} ", m_width, m_height, m_IsLargeArc, m_isClockWise, m_endPointX, m_endPointY);
     }
 
     public override Point GetEndPoint()
