@@ -41,11 +41,11 @@ namespace RallaRen.DocumentConversion.HtmlOutput
         {
             StringBuilder style = new StringBuilder();
             if (CheckAttributeKey("margin-left"))
-                style.AppendFormat("margin-left : {0}px ; ", HtmlUtils.ParseDouble(GetAttributeValue("margin-left")));
+                style.AppendFormat(CultureInfo.InvariantCulture, "margin-left : {0}px ; ", HtmlUtils.ParseDouble(GetAttributeValue("margin-left")));
             if (CheckAttributeKey("width"))
-                style.AppendFormat("width : {0}px ; ", HtmlUtils.ParseDouble(GetAttributeValue("width")));
+                style.AppendFormat(CultureInfo.InvariantCulture, "width : {0}px ; ", HtmlUtils.ParseDouble(GetAttributeValue("width")));
             if (CheckAttributeKey("height"))
-                style.AppendFormat("height : {0}px ; ", HtmlUtils.ParseDouble(GetAttributeValue("height")));
+                style.AppendFormat(CultureInfo.InvariantCulture, "height : {0}px ; ", HtmlUtils.ParseDouble(GetAttributeValue("height")));
 
             style.Append(DimensionsToString());
 
