@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Drawing;
+using System.Globalization;
 using System.Linq;
 using System.Text;
 using System.Xml;
@@ -432,10 +433,10 @@ namespace RallaRen.DocumentConversion.HtmlOutput
                 values.Add("position", "\""+ (_legendBoundingBox.IsEmpty ? legendPosition : "custom") + "\"");
                 if (!_legendBoundingBox.IsEmpty)
                 {
-                    values.Add("offsetX", _legendBoundingBox.X.ToString());
-                    values.Add("offsetY", _legendBoundingBox.Y.ToString());
-                    values.Add("width", _legendBoundingBox.Width.ToString());
-                    values.Add("height", _legendBoundingBox.Height.ToString());
+                    values.Add("offsetX", _legendBoundingBox.X.ToString(CultureInfo.InvariantCulture));
+                    values.Add("offsetY", _legendBoundingBox.Y.ToString(CultureInfo.InvariantCulture));
+                    values.Add("width", _legendBoundingBox.Width.ToString(CultureInfo.InvariantCulture));
+                    values.Add("height", _legendBoundingBox.Height.ToString(CultureInfo.InvariantCulture));
                     values.Add("orientation", "\"horizontal\"");
                 } 
                 if(!string.IsNullOrEmpty(_legendTextColor))
