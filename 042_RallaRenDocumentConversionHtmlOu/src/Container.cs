@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Text;
 using System.Xml;
 
@@ -53,7 +54,7 @@ namespace RallaRen.DocumentConversion.HtmlOutput
             {
                 double cx = 0;
                 double cy = 0;
-                double angle = Double.Parse(GetAttributeValue("rot"));
+                double angle = Double.Parse(GetAttributeValue("rot"), CultureInfo.InvariantCulture);
                 style.Append(XmlWriterHelper.RotateToString(angle));
                 if (CheckAttributeKey("center-x"))
                     cx = HtmlUtils.ParseDouble(GetAttributeValue("center-x"));
