@@ -233,10 +233,10 @@ namespace RallaRen.DocumentConversion.HtmlOutput
         public static void WritePageCssStyle(string outputPath)
         {
             // GetDirectoryName returns null for a root path, and then no directory is created. For
-            // a bare file name it returns an empty string, and Directory.Exists on an empty string
-            // is false, so CreateDirectory would then throw.
+            // a bare file name it returns an empty string, and then no directory is created
+            // either.
             string directory = Path.GetDirectoryName(outputPath);
-            if (directory != null && !Directory.Exists(directory)) Directory.CreateDirectory(directory);
+            if (!string.IsNullOrEmpty(directory) && !Directory.Exists(directory)) Directory.CreateDirectory(directory);
             // FileMode.Create truncates any existing file. The using block disposes the writer,
             // which flushes the text and closes the stream, even when writing throws.
             using (StreamWriter cssWriter = new StreamWriter(new FileStream(outputPath, FileMode.Create)))
