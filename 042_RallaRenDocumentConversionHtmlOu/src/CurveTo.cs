@@ -47,7 +47,7 @@ namespace RallaRen.DocumentConversion.HtmlOutput
 
     public override void Write(StringBuilder instruction)
     {
-      instruction.AppendFormat("C{0},{1} {2},{3} {4},{5} ", m_cp1X, m_cp1Y, m_cp2X, m_cp2Y, m_x2, m_y2);
+      instruction.AppendFormat(System.Globalization.CultureInfo.InvariantCulture, "C{0},{1} {2},{3} {4},{5} ", m_cp1X, m_cp1Y, m_cp2X, m_cp2Y, m_x2, m_y2);
     }
 
     /// <summary>
