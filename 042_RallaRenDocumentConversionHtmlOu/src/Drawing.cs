@@ -291,7 +291,7 @@ namespace RallaRen.DocumentConversion.HtmlOutput
             // Only unanchored drawings get explicit left/top.
             if (ParentId == 0)
             {
-                style.AppendFormat("left:{0}px;top:{1}px;", m_x, m_y);
+                style.AppendFormat(CultureInfo.InvariantCulture, "left:{0}px;top:{1}px;", m_x, m_y);
             }
 
             if (CheckAttributeKey("href"))
