@@ -451,6 +451,8 @@ namespace RallaRen.DocumentConversion.HtmlOutput
 
             for (int p = 0; p < doc.Pages.Count; ++p)
             {
+                DateTime startConvTime = DateTime.Now;
+                bool hasFailed = false;
                 using (Stream outputStream = File.Open(Path.Combine(outputPath, String.Format("page{0}.html", p + 1)), FileMode.Create, FileAccess.Write))
                 {
                     
@@ -460,8 +462,6 @@ namespace RallaRen.DocumentConversion.HtmlOutput
                     {
                         using (XmlWriter tmpWriter = XmlWriter.Create(outputStream))
                         {
-                            DateTime startConvTime = DateTime.Now;
-                            bool hasFailed = false;
                             try
                             {
                                 string jsRelativePath = ResourcePrefix + @"/pageJs.js";
@@ -492,14 +492,14 @@ namespace RallaRen.DocumentConversion.HtmlOutput
             
                             TimeSpan pageRenderingTime = DateTime.Now - startConvTime;
                             Console.WriteLine("Page {0} converted in {1} ms", p + 1, pageRenderingTime.TotalMilliseconds);
-
-                            if (htmlPerformancePoints != null)
-                            {
-                                CollectPageDataPoints(p, outputPath, startConvTime, hasFailed, htmlPerformancePoints);
-                            }
                         }
                     }
 
+                }
+                // The page file is measured once it is written and closed.
+                if (htmlPerformancePoints != null)
+                {
+                    CollectPageDataPoints(p, outputPath, startConvTime, hasFailed, htmlPerformancePoints);
                 }
             }
 
@@ -569,7 +569,7 @@ namespace RallaRen.DocumentConversion.HtmlOutput
             htmlPerfPt.Failed = hasFailed;
             if (!hasFailed)
             {
-                string pageFilePath = Path.Combine(outputPath, "page" + pageNumber.ToString() + ".html");
+                string pageFilePath = Path.Combine(outputPath, "page" + (pageNumber + 1).ToString() + ".html");
                 if (File.Exists(pageFilePath))
                 {
                     using (Stream pageFile = new FileStream(pageFilePath, FileMode.Open))
