@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Text;
 using System.Windows;
 
@@ -50,8 +51,8 @@ namespace RallaRen.DocumentConversion.HtmlOutput
 
     public override void Write(StringBuilder instruction)
     {
-      // Numbers are formatted with the current culture, as in the other segments.
-      instruction.AppendFormat("L{0} {1} ",        m_x2, m_y2);
+      // Numbers are formatted with the invariant culture, as SVG path data requires.
+      instruction.AppendFormat(CultureInfo.InvariantCulture, "L{0} {1} ",        m_x2, m_y2);
     }
 
     public override Point GetEndPoint()
