@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Text;
 using System.Windows;
 
@@ -38,9 +39,8 @@ namespace RallaRen.DocumentConversion.HtmlOutput
 
     public override void Write(StringBuilder instruction)
     {
-      // AppendFormat uses the current culture, so a comma decimal separator would corrupt the path
-      // data.
-      instruction.AppendFormat("M{0} {1} ", m_x, m_y);
+      // Numbers are formatted with the invariant culture, as SVG path data requires.
+      instruction.AppendFormat(CultureInfo.InvariantCulture, "M{0} {1} ", m_x, m_y);
     }
 
     public override Point GetEndPoint()
