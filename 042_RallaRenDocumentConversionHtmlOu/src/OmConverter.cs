@@ -447,7 +447,7 @@ namespace RallaRen.DocumentConversion.HtmlOutput
                     }
                     // Once it is non-zero, the callers skip adding this drawing under its parent,
                     // because it has already been placed on the page below.
-                    drawing.ParentId = this.elementId;
+                    drawing.ParentId = parent != null ? parent.ElementId : this.elementId;
 
                     // With z-index data, zero stays in the flow, positive values go to the front
                     // layer and negative ones to the back layer; without it, everything stays in
