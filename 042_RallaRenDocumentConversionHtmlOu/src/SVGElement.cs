@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using System.Globalization;
 using System.Text;
 using System.Windows;
 using System.Xml;
@@ -65,7 +66,7 @@ namespace RallaRen.DocumentConversion.HtmlOutput
       {
         if (GradientFill == null)
         {
-          style.AppendFormat("fill-opacity:{0};", FillOpacity);
+          style.AppendFormat(CultureInfo.InvariantCulture, "fill-opacity:{0};", FillOpacity);
           style.AppendFormat("fill:{0};", Fill);
         }
       }
@@ -75,8 +76,8 @@ namespace RallaRen.DocumentConversion.HtmlOutput
       }
       if (Stroke != null)
       {
-        style.AppendFormat("stroke:{0}; stroke-width: {1}; ", Stroke, StrokeWidth);
-        style.AppendFormat("stroke-opacity:{0};", StrokeOpacity);
+        style.AppendFormat(CultureInfo.InvariantCulture, "stroke:{0}; stroke-width: {1}; ", Stroke, StrokeWidth);
+        style.AppendFormat(CultureInfo.InvariantCulture, "stroke-opacity:{0};", StrokeOpacity);
         if (!(string.IsNullOrEmpty(StrokeDashArray)))
         {
           style.AppendFormat("stroke-dasharray:{0};", StrokeDashArray);
@@ -90,9 +91,9 @@ namespace RallaRen.DocumentConversion.HtmlOutput
       {
         double centerx = 0;
         double centery = 0;                
-        // The rotation is parsed with the current culture, unlike the other values, which go
-        // through HtmlUtils.ParseDouble.
-        style.Append(XmlWriterHelper.RotateToString(double.Parse(m_attributes["rot"])));
+        // The rotation is parsed with the invariant culture, independent of the machine's
+        // culture settings.
+        style.Append(XmlWriterHelper.RotateToString(double.Parse(m_attributes["rot"], CultureInfo.InvariantCulture)));
         if (CheckAttributeKey("center-x"))
         {
           centerx = HtmlUtils.ParseDouble(m_attributes["center-x"]);
