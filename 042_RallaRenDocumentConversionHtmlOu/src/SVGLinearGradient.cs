@@ -13,7 +13,7 @@ namespace RallaRen.DocumentConversion.HtmlOutput
     private readonly double m_y2;
 
     /// <summary>
-    /// Points are "x,y". Values that fail to parse become 0, and the parse uses the current
+    /// Points are "x,y". Values that fail to parse become 0, and the parse uses the invariant
     /// culture.
     /// </summary>
     public SVGLinearGradient(Dictionary<string, string> attributes)
@@ -21,14 +21,14 @@ namespace RallaRen.DocumentConversion.HtmlOutput
       if (attributes.ContainsKey("StartPoint"))
       {
         var startPoints = attributes["StartPoint"].Split(',');
-        double.TryParse(startPoints[0], out m_x1);
-        double.TryParse(startPoints[1], out m_y1);
+        double.TryParse(startPoints[0], NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out m_x1);
+        double.TryParse(startPoints[1], NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out m_y1);
       }
       if (attributes.ContainsKey("EndPoint"))
       {
         var endPoints = attributes["EndPoint"].Split(',');
-        double.TryParse(endPoints[0], out m_x2);
-        double.TryParse(endPoints[1], out m_y2);
+        double.TryParse(endPoints[0], NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out m_x2);
+        double.TryParse(endPoints[1], NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out m_y2);
       }
     }
 
