@@ -104,12 +104,12 @@ namespace RallaRen.DocumentConversion.HtmlOutput
       if (m_subPaths.Exists(x => x.HasStartMarker || x.HasEndMarker))
       {
         gTag.AddAttribute("transform",
-          $"translate({Math.Abs(Math.Min(m_boundingBox.X, 0)) + (Math.Max(6, (Multiplier + 1) * StrokeWidth))},{Math.Abs(Math.Min(m_boundingBox.Y, 0)) + (Math.Max(6, (Multiplier + 1) * StrokeWidth))})");
+          FormattableString.Invariant($"translate({Math.Abs(Math.Min(m_boundingBox.X, 0)) + (Math.Max(6, (Multiplier + 1) * StrokeWidth))},{Math.Abs(Math.Min(m_boundingBox.Y, 0)) + (Math.Max(6, (Multiplier + 1) * StrokeWidth))})"));
       }
       else
       {
         gTag.AddAttribute("transform",
-          $"translate({Math.Abs(Math.Min(m_boundingBox.X, 0)) + StrokeWidth},{Math.Abs(Math.Min(m_boundingBox.Y, 0)) + StrokeWidth})");
+          FormattableString.Invariant($"translate({Math.Abs(Math.Min(m_boundingBox.X, 0)) + StrokeWidth},{Math.Abs(Math.Min(m_boundingBox.Y, 0)) + StrokeWidth})"));
       }
       gTag.StartTag(xmlWriter);
       HtmlTag pathTag = new HtmlTag("g");
@@ -151,9 +151,7 @@ namespace RallaRen.DocumentConversion.HtmlOutput
         var backup = pathTag.Attributes["fill"];
         pathTag.Attributes["fill"] = Fill;
         pathTag.StartTag(xmlWriter);
-        gTag.StartTag(xmlWriter);
         WriteSvgContent(xmlWriter, hctx);
-        gTag.EndTag(xmlWriter);
         pathTag.EndTag(xmlWriter);
         pathTag.Attributes["fill"] = backup;
       }
