@@ -71,7 +71,7 @@ namespace RallaRen.DocumentConversion.HtmlOutput
       }
       if (attributes.ContainsKey("opacity"))
       {
-        Opacity = GetColor(attributes["opacity"]);
+        Opacity = attributes["opacity"];
       }
       if (attributes.ContainsKey("scatter-style"))
       {
@@ -173,8 +173,9 @@ namespace RallaRen.DocumentConversion.HtmlOutput
     }
 
     /// <summary>
-    /// Turns a spreadsheet number format into a template around "{0}": "$#,##0.00 USD" gives "${0}
-    /// USD", since the lazy prefix stops at the first digit symbol.
+    /// Turns a spreadsheet number format into a template around "{0}": "0.00 USD" gives "{0} USD".
+    /// A grouped "$#,##0.00" gives "${0},##0.00", which the chart's labels read as the number
+    /// format "$##0.00".
     /// </summary>
     public static string GetFormatCode(string formatCode)
     {
