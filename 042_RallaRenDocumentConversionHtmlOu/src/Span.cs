@@ -60,7 +60,7 @@ namespace RallaRen.DocumentConversion.HtmlOutput
             // The horizontal font scale is folded into the transform's M11 before the transform is
             // serialised. GetTSpanStyle applies the scale again afterwards, so calling Write twice
             // compounds it.
-            if (m_fontResource.ScaleX != 1)
+            if (m_transform != null && m_fontResource.ScaleX != 1)
             {
                 m_transform.Matrix = new Matrix(
                     m_transform.Matrix.M11 * m_fontResource.ScaleX, 
@@ -71,7 +71,10 @@ namespace RallaRen.DocumentConversion.HtmlOutput
                     m_transform.Matrix.OffsetY);
             }
 
-            sb.Append(XmlWriterHelper.MatrixToString(m_transform.Matrix));
+            if (m_transform != null)
+            {
+                sb.Append(XmlWriterHelper.MatrixToString(m_transform.Matrix));
+            }
             if (CheckAttributeKey("href"))
             {
                 string resourceId = GetAttributeValue("href");
@@ -117,15 +120,14 @@ namespace RallaRen.DocumentConversion.HtmlOutput
                 sb.AppendFormat("background-color : {0};",
                                 ColorHelper.GetHtmlHexColorString(GetAttributeValue("background")));
             }
-            // These two declarations have no trailing semicolon, so any declaration appended after
-            // them runs into them.
+            // These two declarations end with a semicolon, so later declarations stay separate.
             if (CheckAttributeKey("capital") && GetAttributeValue("capital").Equals("allcaps", StringComparison.OrdinalIgnoreCase))
             {
-                sb.AppendFormat("text-transform : uppercase");
+                sb.AppendFormat("text-transform : uppercase;");
             }
             if (CheckAttributeKey("capital") && GetAttributeValue("capital").Equals("SmallCaps", StringComparison.OrdinalIgnoreCase))
             {
-                sb.AppendFormat("font-variant: smallcaps");
+                sb.AppendFormat("font-variant: smallcaps;");
             }
             // With both attributes present, "None" and "NoStrike" are the off values; when only
             // one is present, lowercase "none" is the off value.
@@ -133,9 +135,19 @@ namespace RallaRen.DocumentConversion.HtmlOutput
             {
                 var underlineStyle = GetAttributeValue("underline");
                 var strikeStyle = GetAttributeValue("strike");
-                if (underlineStyle != "None" && strikeStyle != "NoStrike" && !string.IsNullOrEmpty(underlineStyle) && !string.IsNullOrEmpty(strikeStyle))
+                bool underlineOn = underlineStyle != "None" && !string.IsNullOrEmpty(underlineStyle);
+                bool strikeOn = strikeStyle != "NoStrike" && !string.IsNullOrEmpty(strikeStyle);
+                if (underlineOn && strikeOn)
                 {
                     sb.Append("text-decoration:underline line-through;");
+                }
+                else if (underlineOn)
+                {
+                    sb.Append("text-decoration:underline;");
+                }
+                else if (strikeOn)
+                {
+                    sb.Append("text-decoration:line-through;");
                 }
             }
             else
@@ -170,7 +182,7 @@ namespace RallaRen.DocumentConversion.HtmlOutput
             }
             // This second scaling happens after the style is built and only affects later uses of
             // the transform.
-            if (m_fontResource.ScaleX != 1)
+            if (m_transform != null && m_fontResource.ScaleX != 1)
             {
                 m_transform.Matrix = new Matrix(
                     m_transform.Matrix.M11 * m_fontResource.ScaleX,
