@@ -89,9 +89,9 @@ namespace RallaRen.DocumentConversion.HtmlOutput
             }
             if(CheckAttributeKey("margin-top"))
             {
-                // Parsed with the current culture, unlike the invariant parsing used elsewhere.
-                float marginTop = Convert.ToSingle(GetAttributeValue("margin-top"));
-                sb.AppendFormat("margin-top:{0}px;", marginTop);
+                // Parsed with the invariant culture, like the parsing used elsewhere.
+                float marginTop = Convert.ToSingle(GetAttributeValue("margin-top"), CultureInfo.InvariantCulture);
+                sb.AppendFormat(CultureInfo.InvariantCulture, "margin-top:{0}px;", marginTop);
             }
             sb.Append(BorderInfoToString());
             sb.Append(MarginInfoToString(0));
