@@ -55,9 +55,6 @@ namespace RallaRen.DocumentConversion.HtmlOutput
             for(int i = 0; i < TableCells.Count; i++)
             {
                 TableCell cell = TableCells[i];
-                // The column index is captured before AdjustColumnSpan advances i past any
-                // absorbed cells.
-                int cellNumber = i;
                 var r = new HtmlTag("td");
                 r.AddAttribute("class", "tdPG");
 
@@ -74,8 +71,9 @@ namespace RallaRen.DocumentConversion.HtmlOutput
 
 
                 r.AddAttribute("colspan", cell.ColumnSpan.ToString(System.Globalization.CultureInfo.InvariantCulture));
-                // The cell is marked from the pre-adjustment column, using the final span.
-                parent.TagCells(cellNumber, cell.RowSpan, cell.ColumnSpan);
+                // AdjustColumnSpan leaves poz just past the cell's last column, so the cell starts
+                // ColumnSpan columns before it.
+                parent.TagCells(poz - cell.ColumnSpan, cell.RowSpan, cell.ColumnSpan);
                  r.AddAttribute("style", style.ToString());
 
                 r.StartTag(xmlWriter);
