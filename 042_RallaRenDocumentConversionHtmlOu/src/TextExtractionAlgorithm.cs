@@ -114,7 +114,7 @@ namespace RallaRen.DocumentConversion.HtmlOutput
                 textBlock.FontWeight);
             styleBuilder.AppendFormat("font-style:{0};",
                 textBlock.FontStyle);
-            styleBuilder.AppendFormat("font-size:{0}px;",
+            styleBuilder.AppendFormat(CultureInfo.InvariantCulture, "font-size:{0}px;",
                 fontSize);
 
             return styleBuilder.ToString();
