@@ -37,6 +37,9 @@ namespace RallaRen.DocumentConversion.HtmlOutput
             Exception error = null;
             WPFUtils.RunActionInWpfContext(() =>
             {
+                // The page is written on a thread of its own: with the invariant culture, the
+                // numbers in its CSS, SVG and chart script keep a decimal point.
+                System.Threading.Thread.CurrentThread.CurrentCulture = System.Globalization.CultureInfo.InvariantCulture;
                 try
                 {
                     var pgInfo = new FixedDocumentPageInfo();

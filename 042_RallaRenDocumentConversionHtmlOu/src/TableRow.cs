@@ -46,8 +46,6 @@ namespace RallaRen.DocumentConversion.HtmlOutput
         public override void Write(XmlWriter xmlWriter, HtmlRenderingContext hctx)
         {
             var row = new HtmlTag("tr");
-            // Height is concatenated with the current culture, so a decimal comma can appear in
-            // the CSS.
             row.AddAttribute("style", "height :" + Height + "px;");
             row.StartTag(xmlWriter);
             var parent = Parent as Table;

@@ -274,8 +274,8 @@ namespace RallaRen.DocumentConversion.HtmlOutput
         }
 
         /// <summary>
-        /// Returns null for null attributes. Uses double.Parse with the current culture, unlike the
-        /// helpers above, and rounds up, so 10.2 becomes 11px.
+        /// Returns null for null attributes. Parses values the same way as the helpers above, and
+        /// rounds up, so 10.2 becomes 11px.
         /// </summary>
         public static string DimensionsToString(Dictionary<string, string> attributes)
         {
@@ -285,12 +285,12 @@ namespace RallaRen.DocumentConversion.HtmlOutput
 
             if (attributes.ContainsKey("width"))
             {
-                sb.AppendFormat("width:{0}px;", Math.Ceiling(double.Parse(attributes["width"])));
+                sb.AppendFormat("width:{0}px;", Math.Ceiling(HtmlUtils.ParseDouble(attributes["width"])));
             }
 
             if (attributes.ContainsKey("height"))
             {
-                sb.AppendFormat("height:{0}px;", Math.Ceiling(double.Parse(attributes["height"])));
+                sb.AppendFormat("height:{0}px;", Math.Ceiling(HtmlUtils.ParseDouble(attributes["height"])));
             }
 
             return sb.ToString();
