@@ -305,7 +305,7 @@ namespace RallaRen
         {
             System.Drawing.Color color = ColorHelper.ParseColorString(clr);
             // Alpha is scaled to the 0..1 range, so an alpha of 128 gives about 0.502.
-            return string.Format("rgba({0},{1},{2},{3})", color.R, color.G, color.B, (color.A / 255.0d));
+            return string.Format(CultureInfo.InvariantCulture, "rgba({0},{1},{2},{3})", color.R, color.G, color.B, (color.A / 255.0d));
         }
 
         /// <summary>
