@@ -145,9 +145,11 @@ namespace RallaRen.DocumentConversion
                 else if(xmlReader.LocalName.ToLower() == "document")
                 {
                     string fileName = (xmlReader.GetAttribute("file-name") == null ? string.Empty : xmlReader.GetAttribute("file-name"));
-                    // Runs after the outer document's id map has been replaced; any outer pages or
-                    // resources read after an attachments block get ids from the attachment's map.
+                    // The outer document's id map is restored afterwards, so outer pages or
+                    // resources read after an attachments block keep using the outer map.
+                    Dictionary<string, int> outerIdMap = this.m_numericIdMap;
                     Document attachment = ProcessDocumentNode(xmlReader.ReadSubtree(), fileName, ss);
+                    this.m_numericIdMap = outerIdMap;
                     doc.Attachments.Add(attachment);
                 }
             }
@@ -573,10 +575,10 @@ namespace RallaRen.DocumentConversion
                     AddSrcBasedResource(doc, writer, localName, attributes, ref crtPageResources, ref crtPageResourcesIds, ResourceType.Image, ref fileType);
                     break;
                 case "drawing":
-                    // The duplicate count is read before the src handling below, which may add
-                    // duplicates; the href id is then based on that earlier count.
-                    int duplicatedImageResources = doc.ImageResourceInfo.DuplicatedResourcesCount;
+                    // The duplicate count is read after the src handling, which may add
+                    // duplicates; the href id is then based on the updated count.
                     this.AddSrcBasedResource(doc, writer, localName, attributes, ref crtPageResources, ref crtPageResourcesIds, ResourceType.Chart, ref fileType);
+                    int duplicatedImageResources = doc.ImageResourceInfo.DuplicatedResourcesCount;
                     string attributeName = "href";
                     UpdateResourceIdAndReference(attributes, crtPageResourcesIds, duplicatedImageResources, attributeName);
                     break;
