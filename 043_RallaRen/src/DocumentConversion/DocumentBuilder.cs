@@ -4,6 +4,7 @@ using System.IO;
 using System.Text;
 using System.Xml;
 using System.Drawing;
+using System.Globalization;
 using RallaRen.DocumentConversion.InMemoryOutput;
 using ICSharpCode.SharpZipLib.Zip.Compression.Streams;
 using ICSharpCode.SharpZipLib.Zip.Compression;
@@ -695,7 +696,7 @@ namespace RallaRen.DocumentConversion
 				strWidth = attributes ["page-width"];
 			}
 
-			float.TryParse (strWidth, out fWidth);
+			float.TryParse (strWidth, NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out fWidth);
 			width = (int)fWidth;
 
 			string strHeight = string.Empty;
@@ -707,7 +708,7 @@ namespace RallaRen.DocumentConversion
 				strHeight = attributes ["page-height"];
 			}
 
-			float.TryParse (strHeight, out fHeight);
+			float.TryParse (strHeight, NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out fHeight);
 			height = (int)fHeight;
 
 			string strClip = string.Empty;
@@ -730,14 +731,14 @@ namespace RallaRen.DocumentConversion
 
 			if (clip != RectangleF.Empty) {
 				if (attributes.ContainsKey ("x")) {
-					float.TryParse (attributes ["x"], out x);
+					float.TryParse (attributes ["x"], NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out x);
 				} else {
 					// A missing x or y is added as 0 before the clip offset is applied.
 					attributes.Add ("x", "0");
 				}
 
 				if (attributes.ContainsKey ("y")) {
-					float.TryParse (attributes ["y"], out y);
+					float.TryParse (attributes ["y"], NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out y);
 				} else {
 					attributes.Add ("y", "0");
 				}

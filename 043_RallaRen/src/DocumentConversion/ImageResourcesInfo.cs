@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Drawing;
+using System.Globalization;
 
 namespace RallaRen.DocumentConversion
 {
@@ -184,13 +185,13 @@ namespace RallaRen.DocumentConversion
             }
 
             float left = 0;
-            float.TryParse(clipVal[0], out left);
+            float.TryParse(clipVal[0], NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out left);
             float top = 0;
-            float.TryParse(clipVal[1], out top);
+            float.TryParse(clipVal[1], NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out top);
             float width = 0;
-            float.TryParse(clipVal[2], out width);
+            float.TryParse(clipVal[2], NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out width);
             float height = 0;
-            float.TryParse(clipVal[3], out height);
+            float.TryParse(clipVal[3], NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out height);
 
 
             return new Rectangle((int)left, (int)top, (int)width, (int)height);
