@@ -61,7 +61,7 @@ namespace RallaRen.DocumentConversion.InMemoryOutput
 
             document.Attachments.ForEach(a => m_attachments.Add(a));
 
-            this.m_pages[targetPageIndex] = UpdatePageResources(oldToNewIdMap, document.Pages[sourcePageIndex]);
+            this.m_pages[targetPageIndex] = PlaceAtIndex(UpdatePageResources(oldToNewIdMap, document.Pages[sourcePageIndex]), targetPageIndex);
         }
 
         public void WriteToStreamImpl(Stream _outStm, string currentDirectory)
@@ -186,6 +186,7 @@ namespace RallaRen.DocumentConversion.InMemoryOutput
             attachmentCount = 0;
 
             XmlReader reader = XmlReader.Create(infoXmlZipStream);
+            reader.MoveToContent();
             originalFileName = reader.GetAttribute("name");
             // The name attribute is read from the root before moving into its children; a count
             // that is missing or not a number stays 0.
@@ -406,6 +407,29 @@ namespace RallaRen.DocumentConversion.InMemoryOutput
         }
 
 
+        private Page PlaceAtIndex(Page page, int pageIndex)
+        {
+            if (page == null)
+                return null;
+
+            var placedPage = new Page(pageIndex, page.PageXml);
+            foreach (var resourceRef in page.PageResourcesRef)
+            {
+                if (this.m_resources.ContainsKey(resourceRef))
+                {
+                    placedPage.AddResourceRef(resourceRef);
+                    placedPage.AddResource(this.m_resources[resourceRef]);
+                }
+            }
+            return placedPage;
+        }
+
+        private static void DisposeIfReplaced(System.Drawing.Image oldImage, System.Drawing.Image newImage)
+        {
+            if (oldImage != null && !ReferenceEquals(oldImage, newImage))
+                oldImage.Dispose();
+        }
+
         public Dictionary<string, string> MergeResources(ResourceMap resources)
         {
             Dictionary<string, string> oldToNewIdMap = new Dictionary<string, string>(10);
@@ -521,6 +545,7 @@ namespace RallaRen.DocumentConversion.InMemoryOutput
                         var outputImage = new System.Drawing.Bitmap(image, newWidth, newHeight);
                         outputImage.SetResolution(standardRes, standardRes);
 
+                        image.Dispose();
                         image = outputImage;
                     }
                 }
@@ -567,11 +592,17 @@ namespace RallaRen.DocumentConversion.InMemoryOutput
                             markedCropped = false;
                         }
 
-                        image = ImageCropping.Crop(resizedImage, resourceUsedToAddClipInfo);
+                        var croppedImage = ImageCropping.Crop(resizedImage, resourceUsedToAddClipInfo);
+                        DisposeIfReplaced(resizedImage, croppedImage);
+                        if (!ReferenceEquals(image, resizedImage))
+                            DisposeIfReplaced(image, croppedImage);
+                        image = croppedImage;
                     }
                     else
                     {
-                        image = ImageCropping.Crop(image, resourceUsedToAddClipInfo);
+                        var croppedImage = ImageCropping.Crop(image, resourceUsedToAddClipInfo);
+                        DisposeIfReplaced(image, croppedImage);
+                        image = croppedImage;
                     }
                 }
 
@@ -594,7 +625,9 @@ namespace RallaRen.DocumentConversion.InMemoryOutput
                     var ubSize = ImageUtil.GetNewImageSize(image, image.PixelFormat, ss);
 
                     //image was resized, now we need to resize as per renderer engine
-                    image = ImageResizing.Resize(image, supportedSize.Width > ubSize.Width ? ubSize : supportedSize);
+                    var optimumImage = ImageResizing.Resize(image, supportedSize.Width > ubSize.Width ? ubSize : supportedSize);
+                    DisposeIfReplaced(image, optimumImage);
+                    image = optimumImage;
                 }
 
                 MemoryStream strmStream = new MemoryStream();
