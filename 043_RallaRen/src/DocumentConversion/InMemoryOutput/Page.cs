@@ -139,12 +139,12 @@ namespace RallaRen.DocumentConversion.InMemoryOutput
         }
 
         /// <summary>
-        /// The stream is not rewound here, so the reader starts wherever the last read left the
-        /// position.
+        /// The stream is rewound first, so the reader starts at the beginning of the compressed
+        /// data.
         /// </summary>
         public StreamReader GetPageStream()
         {
-            return new StreamReader(new InflaterInputStream(m_compressedPageStream, new Inflater()));
+            return new StreamReader(new InflaterInputStream(GetCompressedPageStream(), new Inflater()));
         }
 
         private string DecopressData()
@@ -266,8 +266,8 @@ namespace RallaRen.DocumentConversion.InMemoryOutput
             }
 
             var resultPage = new Page(oldPage.PageIndex, oldPageDoc.OuterXml);
-            // Resources from both pages are concatenated without removing duplicates; a shared ID
-            // makes CleanupResources throw.
+            // Resources from both pages are combined; a resource or ID already present is not
+            // added again.
             resultPage.MergeResources(newPage);
             resultPage.MergeResources(oldPage);
             CleanupResources(resultPage);
@@ -336,7 +336,7 @@ namespace RallaRen.DocumentConversion.InMemoryOutput
             }
 
             // Create copies of resources that will be used - from the original xml.
-            var resultResources = page.PageResources.Except(unusedResources).ToList();
+            var resultResources = page.PageResources.Where(r => !unusedResources.Any(u => ReferenceEquals(u, r))).ToList();
 
             // Creates a copy of Ids for resources that will be used - from the original xml.
             var resultResourceIds = page.PageResourcesRef.Except(unusedResources.Select(r => r.Id)).ToList();
@@ -350,12 +350,15 @@ namespace RallaRen.DocumentConversion.InMemoryOutput
         }
 
         /// <summary>
-        /// Appends without de-duplication, bypassing the checks in AddResource and AddResourceRef.
+        /// Appends resources whose ID is not yet present, and resource IDs not yet listed.
         /// </summary>
         public void MergeResources(Page oldPage)
         {
-            m_pageResources.AddRange(oldPage.PageResources);
-            m_pageResourcesRef.AddRange(oldPage.PageResourcesRef);
+            foreach (var res in oldPage.PageResources)
+                if (!m_pageResources.Any(r => r.Id == res.Id))
+                    m_pageResources.Add(res);
+            foreach (var resRef in oldPage.PageResourcesRef)
+                AddResourceRef(resRef);
         }
     }
 
