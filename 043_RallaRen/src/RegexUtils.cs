@@ -22,7 +22,7 @@ namespace RallaRen
        {
             bool isValid = false;
             //modified to now allow for "mailto:" sub-scheme
-            const string pattern = @"^(mailto:)|(?("")(""[^""]+?""@)|(([0-9a-z]((\.(?!\.))|[-!#\$%&'\*\+/=\?\^`\{\}\|~\w])*)(?<=[0-9a-z])@))(?(\[)(\[(\d{1,3}\.){3}\d{1,3}\])|(([0-9a-z][-\w]*[0-9a-z]*\.)+[a-z0-9]{2,17}))$";
+            const string pattern = @"^(mailto:)|^(?("")(""[^""]+?""@)|(([0-9a-z]((\.(?!\.))|[-!#\$%&'\*\+/=\?\^`\{\}\|~\w])*)(?<=[0-9a-z])@))(?(\[)(\[(\d{1,3}\.){3}\d{1,3}\])|(([0-9a-z][-\w]*[0-9a-z]*\.)+[a-z0-9]{2,17}))$";
 
             if (string.IsNullOrEmpty(strIn))
             {
@@ -57,7 +57,7 @@ namespace RallaRen
         public static bool IsValidUrl(string strIn)
         {
             bool isValid = false;
-            const string pattern = @"(http:|https:\/\/([\w.]+\/?)\S*)";
+            const string pattern = @"^(https?:\/\/([\w.]+\/?)\S*)$";
 
             if (string.IsNullOrEmpty(strIn))
             {
