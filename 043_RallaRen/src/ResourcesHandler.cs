@@ -42,9 +42,12 @@ namespace RallaRen
         /// </summary>
         public int GetResourceKey(string key)
         {
-            if (m_resourcesKeyMap.ContainsKey(key))
-                return m_resourcesKeyMap[key];
-            return -1;
+            lock (_lock)
+            {
+                if (m_resourcesKeyMap.ContainsKey(key))
+                    return m_resourcesKeyMap[key];
+                return -1;
+            }
         }
 
         public ConcurrentDictionary<int, object> Locks
