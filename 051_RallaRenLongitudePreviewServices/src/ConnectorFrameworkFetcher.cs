@@ -145,18 +145,18 @@ namespace RallaRen.LongitudePreviewServices.LongitudeConnectorFrameworkFetcher
                 Uri sourceUri = null;
                 if (_version.Equals("v2", StringComparison.OrdinalIgnoreCase)) {
                     // The newer address format URL-encodes the document URI and wraps it in
-                    // literal double quotes. The older format below passes it raw inside the same
-                    // quotes, so any characters in it that need escaping are not escaped.
+                    // literal double quotes. The older format below encodes it the same way inside
+                    // the same quotes.
                     sourceUri = new Uri(_site + _cHubDocLoaderService + "\"" + HttpUtility.UrlEncode(requestItem.DocumentUri) + "\"");
                 }
                 else {
-                    sourceUri = new Uri(_site + _cFwkDocLoaderService + "\"" + requestItem.DocumentUri + "\"");
+                    sourceUri = new Uri(_site + _cFwkDocLoaderService + "\"" + HttpUtility.UrlEncode(requestItem.DocumentUri) + "\"");
                 }
                 m_Logger.Debug("[ConnectorFrameworkFetcher][GetSearchItemDataUsingDocLoader] Request file from: ", sourceUri.ToString());
 
                 HttpWebRequest request = WebRequest.Create(sourceUri) as HttpWebRequest;
                 request.Method = "GET";
-                request.Credentials = new NetworkCredential(_userName, _password);
+                request.Credentials = new NetworkCredential(_userName, _password, _domain);
 
                 HttpWebResponse fileStream = request.GetResponse() as HttpWebResponse;
                 return GetFetcherItemResponseForFile(fileStream);
