@@ -216,13 +216,19 @@ namespace RallaRen.LongitudePreviewServices.LongitudeService.Admin
                 return null;
             }
 
-            // Only one proxy of this type is looked up, and it is returned only when its name
-            // matches the application's name exactly, including case.
-            LongitudePreviewServiceApplicationProxy proxy = SPFarm.Local.ServiceProxies
-                .GetValue<LongitudePreviewServiceApplicationProxy>();
-            if (proxy != null && proxy.Name == app.Name)
+            // Every application proxy of this type, under each of the farm's service proxies, is
+            // checked, and one is returned only when its name matches the application's name
+            // exactly, including case.
+            foreach (SPServiceProxy serviceProxy in SPFarm.Local.ServiceProxies)
             {
-                return proxy;
+                foreach (SPServiceApplicationProxy applicationProxy in serviceProxy.ApplicationProxies)
+                {
+                    LongitudePreviewServiceApplicationProxy proxy = applicationProxy as LongitudePreviewServiceApplicationProxy;
+                    if (proxy != null && proxy.Name == app.Name)
+                    {
+                        return proxy;
+                    }
+                }
             }
 
             return null;
