@@ -194,7 +194,7 @@ namespace RallaRen.LongitudePreviewServices.LongitudeService.Admin
                 }
             }
 
-            LongitudePreviewServiceApplication smartPreviewsServiceApp = LongitudePreviewServiceApplication.Create(name, service, appPool);
+            LongitudePreviewServiceApplication smartPreviewsServiceApp = CreateLongitudePreviewServiceApplication(appPool, name, false);
             if (smartPreviewsServiceApp == null)
             {
                 return null;
