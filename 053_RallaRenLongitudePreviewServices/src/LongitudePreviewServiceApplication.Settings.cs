@@ -12,20 +12,35 @@ namespace RallaRen.LongitudePreviewServices.LongitudeService
 		private static String previewServiceUrl;
 
 		/// <summary>
-		/// Each public static field gets its Key set to the field name. It is registered only when
+		/// Each public static field, or static field exposed by a public static property, gets its Key
+		/// set to its public name. It is registered only when
 		/// its type name is Setting`1, so any Setting&lt;T&gt; qualifies.
 		/// </summary>
 		static LongitudePreviewServiceSettings()
 		{
-			System.Reflection.FieldInfo[] settings = typeof(LongitudePreviewServiceSettings).GetFields(System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.Static);
+			System.Reflection.FieldInfo[] settings = typeof(LongitudePreviewServiceSettings).GetFields(System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static);
+			System.Reflection.PropertyInfo[] properties = typeof(LongitudePreviewServiceSettings).GetProperties(System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.Static);
 			Settings = new Dictionary<String, System.Reflection.FieldInfo>();
 			foreach (System.Reflection.FieldInfo setting in settings)
 			{
-				setting.FieldType.GetProperty("Key").SetValue(setting.GetValue(null), setting.Name, null);
-
-				if (setting.FieldType.Name == typeof(Setting<>).Name && !Settings.ContainsKey(setting.Name))
+				if (setting.FieldType.Name != typeof(Setting<>).Name)
 				{
-					Settings.Add(setting.Name, setting);
+					continue;
+				}
+
+				String name = setting.IsPublic ? setting.Name : null;
+				foreach (System.Reflection.PropertyInfo property in properties)
+				{
+					if (property.PropertyType == setting.FieldType && Object.ReferenceEquals(property.GetValue(null, null), setting.GetValue(null)))
+					{
+						name = property.Name;
+					}
+				}
+
+				if (name != null && !Settings.ContainsKey(name))
+				{
+					setting.FieldType.GetProperty("Key").SetValue(setting.GetValue(null), name, null);
+					Settings.Add(name, setting);
 				}
 			}
 		}
