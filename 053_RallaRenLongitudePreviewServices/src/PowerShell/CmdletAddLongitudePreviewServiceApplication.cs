@@ -139,7 +139,7 @@ namespace RallaRen.LongitudePreviewServices.LongitudeService.PowerShell
                     // leaves a half-configured application.
                     SetRemainingParameters(app);
                     // Persists the settings just written. The argument true is passed to Update
-                    // here, and the path without a proxy makes no Update call.
+                    // here, as on the path without a proxy.
                     app.Update(true);
                     
                     WriteHost("Smart Previews Service Application and an attached Smart Previews Service Application Proxy were created successfully.", ConsoleColor.Green);
@@ -161,6 +161,7 @@ namespace RallaRen.LongitudePreviewServices.LongitudeService.PowerShell
                     }
 
                     SetRemainingParameters(app);
+                    app.Update(true);
                     
                     WriteHost("Smart Previews Service Application was created successfully.", ConsoleColor.Green);
                 }
