@@ -26,6 +26,9 @@ namespace RallaRen.LongitudePreviewServices.LongitudeService.PowerShell
             // The state is printed before removal, so the output records what existed.
             ShowInstallationStatus();
 
+            if (!ShouldProcess("Longitude Preview Service", "Uninstall"))
+                return;
+
             WriteHost("Attempting to uninstall the Longitude Preview Service from the farm and Service Instances from application servers...", ConsoleColor.Yellow);
 
             try
