@@ -40,12 +40,15 @@ namespace RallaRen.LongitudePreviewServices.LongitudeService.Utilities
             DisplayTemplateType displayTemplateType)
         {
             var resultsWeb = Site.RootWeb;
+            SPSite elevatedSite = null;
             try
             {
                 // Elevation lets the gallery be changed by callers without design rights; the web
-                // object itself was opened before elevation.
+                // object is reopened under elevation.
                 Microsoft.SharePoint.SPSecurity.RunWithElevatedPrivileges(delegate()
                 {
+                    elevatedSite = new SPSite(Site.ID, Site.Zone);
+                    resultsWeb = elevatedSite.RootWeb;
                     resultsWeb.AllowUnsafeUpdates = true;
 
                     // The gallery title is localised, so it is resolved in the root web's language
@@ -80,6 +83,10 @@ namespace RallaRen.LongitudePreviewServices.LongitudeService.Utilities
                 // Reset in finally so the root web never stays open to unsafe updates after a
                 // failure.
                 resultsWeb.AllowUnsafeUpdates = false;
+                if (elevatedSite != null)
+                {
+                    elevatedSite.Dispose();
+                }
             }
         }
 
@@ -202,10 +209,13 @@ namespace RallaRen.LongitudePreviewServices.LongitudeService.Utilities
             DisplayTemplateType displayTemplateType)
         {
             var resultsWeb = Site.RootWeb;
+            SPSite elevatedSite = null;
             try
             {
                 Microsoft.SharePoint.SPSecurity.RunWithElevatedPrivileges(delegate()
                 {
+                    elevatedSite = new SPSite(Site.ID, Site.Zone);
+                    resultsWeb = elevatedSite.RootWeb;
                     resultsWeb.AllowUnsafeUpdates = true;
 
                     var masterPageGalleryUrl = SPUtility.GetLocalizedString(MasterPageGallerySource,
@@ -235,6 +245,10 @@ namespace RallaRen.LongitudePreviewServices.LongitudeService.Utilities
             finally
             {
                 resultsWeb.AllowUnsafeUpdates = false;
+                if (elevatedSite != null)
+                {
+                    elevatedSite.Dispose();
+                }
             }
         }
     }

@@ -55,12 +55,16 @@ namespace RallaRen.LongitudePreviewServices.LongitudeService.Utilities
         public void UpdateDisplayTemplate(DisplayTemplateType displayTemplateType)
         {
             var site = Site.RootWeb;
+            SPSite elevatedSite = null;
             try
             {
                 SPSecurity.RunWithElevatedPrivileges(() =>
                 {
-                    // Set inside the elevated block but reset in finally on the same web object,
-                    // so the flag is cleared even when the lookup throws.
+                    // The web is opened again under elevation, as a web opened before runs as the
+                    // caller. The flag is set here but reset in finally on the same web object, so
+                    // it is cleared even when the lookup throws.
+                    elevatedSite = new SPSite(Site.ID);
+                    site = elevatedSite.RootWeb;
                     site.AllowUnsafeUpdates = true;
                     var masterPageGalleryResource = SPUtility.GetLocalizedString(MasterPageGallerySource, DefaultDisplayTemplateResourceFile, site.Language);
                     var masterPageGallery = site.Lists[masterPageGalleryResource];
@@ -88,6 +92,10 @@ namespace RallaRen.LongitudePreviewServices.LongitudeService.Utilities
             finally
             {
                 site.AllowUnsafeUpdates = false;
+                if (elevatedSite != null)
+                {
+                    elevatedSite.Dispose();
+                }
             }
         }
 
@@ -187,10 +195,13 @@ namespace RallaRen.LongitudePreviewServices.LongitudeService.Utilities
         public void RemoveDisplayTemplate(DisplayTemplateType displayTemplateType)
         {
             var site = Site.RootWeb;
+            SPSite elevatedSite = null;
             try
             {
                 SPSecurity.RunWithElevatedPrivileges((() =>
                 {
+                    elevatedSite = new SPSite(Site.ID);
+                    site = elevatedSite.RootWeb;
                     site.AllowUnsafeUpdates = true;
                     var masterPageGalleryResource = SPUtility.GetLocalizedString(MasterPageGallerySource, DefaultDisplayTemplateResourceFile, site.Language);
                     var masterPageGallery = site.Lists[masterPageGalleryResource];
@@ -213,6 +224,10 @@ namespace RallaRen.LongitudePreviewServices.LongitudeService.Utilities
             finally
             {
                 site.AllowUnsafeUpdates = false;
+                if (elevatedSite != null)
+                {
+                    elevatedSite.Dispose();
+                }
             }
         }
 
