@@ -163,6 +163,7 @@ namespace RallaRen.LongitudePreviewServices.LongitudeService.Utilities
                 }
 
                 RemoveService(service);
+                throw;
             }
 
             return service;
