@@ -15,6 +15,8 @@ namespace Microsoft.SharePoint
 
     public enum SPModerationStatusType { Approved, Denied, Pending, Draft, Scheduled }
 
+    public enum SPListTemplateType { WebPartCatalog = 113 }
+
     public class SPModerationInformation
     {
         public SPModerationStatusType Status { get; set; } = SPModerationStatusType.Approved;
@@ -211,7 +213,13 @@ namespace Microsoft.SharePoint
 
     public partial class SPWeb
     {
+        private readonly Dictionary<SPListTemplateType, SPList> m_Catalogs = new Dictionary<SPListTemplateType, SPList>();
+
         public SPListCollection Lists { get; } = new SPListCollection();
+
+        /// <summary>The web's catalog of this type, whatever its title in the web's language (made empty at first use).</summary>
+        public SPList GetCatalog(SPListTemplateType typeCatalog) =>
+            m_Catalogs.TryGetValue(typeCatalog, out var catalog) ? catalog : m_Catalogs[typeCatalog] = new SPList(typeCatalog.ToString());
 
         public uint Language { get; set; } = 1033;
     }

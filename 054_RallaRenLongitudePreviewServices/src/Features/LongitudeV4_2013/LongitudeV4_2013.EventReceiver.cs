@@ -79,7 +79,7 @@ namespace RallaRen.LongitudePreviewServices.LongitudeService.Features.LongitudeV
                     {
                         web.AllowUnsafeUpdates = true;
                         List<SPFile> deleted = new List<SPFile>();
-                        foreach (SPListItem item in web.Lists["Web Part Gallery"].Items)
+                        foreach (SPListItem item in web.GetCatalog(SPListTemplateType.WebPartCatalog).Items)
                         {
                             if (item.File.Name.Contains("SmartPreviewsFlyoutDocumentViewer"))
                                 deleted.Add(item.File);

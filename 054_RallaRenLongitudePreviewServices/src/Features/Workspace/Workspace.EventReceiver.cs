@@ -81,7 +81,7 @@ namespace RallaRen.LongitudePreviewServices.LongitudeService.Features.Workspace
                         // Files are gathered first and deleted after the loop so the gallery's
                         // item collection is not changed while being enumerated.
                         List<SPFile> deleted = new List<SPFile>();
-                        foreach (SPListItem item in web.Lists["Web Part Gallery"].Items)
+                        foreach (SPListItem item in web.GetCatalog(SPListTemplateType.WebPartCatalog).Items)
                         {
                             if (item.File.Name.Contains("SmartPreviewsWorkspace"))
                                 deleted.Add(item.File);
