@@ -158,8 +158,10 @@ namespace RallaRen.LongitudePreviewServices.LongitudeConnectorFrameworkFetcher
                 request.Method = "GET";
                 request.Credentials = new NetworkCredential(_userName, _password, _domain);
 
-                HttpWebResponse fileStream = request.GetResponse() as HttpWebResponse;
-                return GetFetcherItemResponseForFile(fileStream);
+                using (HttpWebResponse fileStream = request.GetResponse() as HttpWebResponse)
+                {
+                    return GetFetcherItemResponseForFile(fileStream);
+                }
             }
             catch (UnauthorizedAccessException ex)
             {
@@ -190,7 +192,7 @@ namespace RallaRen.LongitudePreviewServices.LongitudeConnectorFrameworkFetcher
             MemoryStream ms = new MemoryStream();
             byte[] buffer = new byte[8192];
             // Copies the whole body into memory in 8 KB chunks and rewinds it so the caller reads
-            // from the start. The response and its stream are not disposed here.
+            // from the start. The caller disposes the response and its stream.
             int bytesRead = responseStream.Read(buffer, 0, 8192);
             while (bytesRead > 0)
             {

@@ -149,12 +149,13 @@ namespace RallaRen.LongitudePreviewServices.LongitudeSharePointFetcher
                         client.Credentials = new NetworkCredential(m_UserName, m_Password);
                     }
 
-                    var responseStream = client.OpenRead(requestItem.DocumentUri);
-
-                    var searchResponseItem = GetFetcherItemResponseForFile(requestItem.DocumentUri, responseStream);
-                    m_Logger.Debug("Document uri: " + requestItem.DocumentUri);
-                    m_Logger.Debug("Response metadata: " + searchResponseItem.MetaData.FileName);
-                    return searchResponseItem;
+                    using (var responseStream = client.OpenRead(requestItem.DocumentUri))
+                    {
+                        var searchResponseItem = GetFetcherItemResponseForFile(requestItem.DocumentUri, responseStream);
+                        m_Logger.Debug("Document uri: " + requestItem.DocumentUri);
+                        m_Logger.Debug("Response metadata: " + searchResponseItem.MetaData.FileName);
+                        return searchResponseItem;
+                    }
                 }
             }
             catch (Exception ex)
