@@ -1222,7 +1222,7 @@ namespace RallaRen.LongitudePreviewServices.PreviewService
             if (!templateUrl.StartsWith(AbsolutUrlToken) && HttpContext.Current != null)
                 templateUrl = HttpContext.Current.Server.MapPath(templateUrl);
 
-            if (!File.Exists(templateUrl))
+            if (!templateUrl.StartsWith(AbsolutUrlToken) && !File.Exists(templateUrl))
                 throw new FileNotFoundException("File doesn't exists with specified path");
             return templateUrl;
         }
