@@ -163,8 +163,11 @@ namespace RallaRen.LongitudePreviewServices.PreviewService.ResearchNotebook
                 var exportResult = data.ExportWorker.Export(pages, m_DownloadProxy);
                 m_SecurityProvider.RunWithElevatedPrivileges(() => m_Storage.SaveFile(data.Id, exportResult));
 
-                // This Remove runs outside the lock on m_Workers, which the watchdog uses.
-                m_Workers.Remove(data);
+                // This Remove runs under the lock on m_Workers, which the watchdog uses.
+                lock (m_Workers)
+                {
+                    m_Workers.Remove(data);
+                }
 
                 m_Logger.Debug($"ExportCallback successfully finished for token {data.Id}");
             }
@@ -172,7 +175,10 @@ namespace RallaRen.LongitudePreviewServices.PreviewService.ResearchNotebook
             {
                 m_Logger.Error("Unhandled exception in ExportCallback", ex);
 
-                m_Workers.Remove(data);
+                lock (m_Workers)
+                {
+                    m_Workers.Remove(data);
+                }
 
                 var abortException = ex as ThreadAbortException;
                 // Errors are reported unless this is the watchdog's timeout abort, which has
