@@ -42,6 +42,7 @@ namespace RallaRen.LongitudePreviewServices.Search.Data
             // throws here.
             InitializeEnhancedDocuments(documents);
             m_Documents = new ReadOnlyCollection<EnhancedDocument>(documents);
+            m_Rating = new DocumentRatingStatistics();
 
         }
 
@@ -68,10 +69,10 @@ namespace RallaRen.LongitudePreviewServices.Search.Data
             m_KeyConcepts = new ReadOnlyCollection<string>(SharePointItemState.ReadArrayResult<string>(requestXml, "/Root/All_Results/Result/LongitudeResults/KeyConcepts"));
             m_SharePointItemId = SharePointItemState.ReadSimpleResult<long>(requestXml, "/Root/All_Results/Result/LongitudeResults/SharePointItemId");
             m_DownloadProxyUrlBuilder = downloadProxyUrlBuilder;
-            // Rating is stored as an int in the XML, so a written average like 3.5 would not parse
-            // back through Convert.ChangeType to int.
+            // Rating is read back as a double, so a written average like 3.5 parses back
+            // through Convert.ChangeType.
             m_Rating = new DocumentRatingStatistics();
-            m_Rating.AverageRating = SharePointItemState.ReadSimpleResult<int>(requestXml, "/Root/All_Results/Result/LongitudeResults/Rating");
+            m_Rating.AverageRating = SharePointItemState.ReadSimpleResult<double>(requestXml, "/Root/All_Results/Result/LongitudeResults/Rating");
             m_Rating.ReviewsCount = SharePointItemState.ReadSimpleResult<int>(requestXml, "/Root/All_Results/Result/LongitudeResults/ReviewsCount");
         }
      
@@ -81,8 +82,8 @@ namespace RallaRen.LongitudePreviewServices.Search.Data
         public int Popularity { get { return m_Popularity; } }
 
         /// <summary>
-        /// m_Rating stays null when the constructor without a rating is used, so these getters
-        /// throw in that case.
+        /// m_Rating holds empty statistics when the constructor without a rating is used, so these
+        /// getters return empty values in that case.
         /// </summary>
         public double Rating { get { return m_Rating.AverageRating; } }
 
