@@ -40,7 +40,7 @@ namespace RallaRen.LongitudePreviewServices.Search.Data
         public SharePointItemState(QueryRow row)
         {
             // Longitude Unique ID must be defined for valid document
-            PropertyValue value = row.GetValue("path");
+            PropertyValue value = row.GetValue("longitudeidentifier");
             if ((!(value.Value is DBNull)) && (value.Value != null))
             {
                 this.m_LongitudeIdentifier = LongitudeIdentifier.FromString((string)value.Value);
