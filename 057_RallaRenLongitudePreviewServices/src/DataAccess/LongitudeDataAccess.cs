@@ -10,6 +10,7 @@ using System;
 using System.Collections.Generic;
 using System.Data;
 using System.Data.SqlTypes;
+using System.Globalization;
 using System.IO;
 using System.Text;
 using System.Xml;
@@ -387,9 +388,9 @@ namespace RallaRen.LongitudePreviewServices.Search.DataAccess
                 xmlWriter.WriteStartElement("Document");
                 xmlWriter.WriteAttributeString("LongitudeIdentifier",
                                                singleResult.LongitudeIdentifier.ToString());
-                // Rank uses the current culture's ToString, so the decimal separator in the XML
-                // depends on the thread culture.
-                xmlWriter.WriteAttributeString("Rank", singleResult.Rank.ToString());
+                // Rank is written with the invariant culture, so the decimal separator in the XML
+                // does not depend on the thread culture.
+                xmlWriter.WriteAttributeString("Rank", Convert.ToString(singleResult.Rank, CultureInfo.InvariantCulture));
                 xmlWriter.WriteEndElement();
             }
 
@@ -411,10 +412,10 @@ namespace RallaRen.LongitudePreviewServices.Search.DataAccess
 
         private AlternateMappingManager CreateAlternateMappingManager()
         {
-            // This reads the connection string from the configuration manager directly, not from
-            // the cached field, so it follows updates even when the cache was set by the internal
+            // This reads the connection string from the configuration manager directly when one is
+            // set, so it follows updates; otherwise it uses the cached field set by the internal
             // constructor.
-            return new AlternateMappingManager(ConfigurationStorageFactory.GetInstance(ConfigurationManager.LongitudeDatabaseConnectionString));
+            return new AlternateMappingManager(ConfigurationStorageFactory.GetInstance(ConfigurationManager != null ? ConfigurationManager.LongitudeDatabaseConnectionString : ConnectionString));
         }
     }
 
