@@ -33,7 +33,7 @@ namespace RallaRen.LongitudePreviewServices.Search
         /// <returns></returns>
         public static LongitudeIdentifier FromString(string longitudeIdString)
         {
-            // Passing null is accepted, but later calls to IsMultiFile will then throw.
+            // Passing null is accepted.
             Logger.Debug("FromString", "longitudeIdString = " + longitudeIdString);
             return new LongitudeIdentifier(longitudeIdString);
         }
@@ -68,9 +68,8 @@ namespace RallaRen.LongitudePreviewServices.Search
         {
             get
             {
-                // Tests the length of the identifier string, so any identifier longer than one
-                // character counts as multi-file.
-                return m_DocumentIdentifier.Length > 1;
+                // Tests the number of identifiers held by this object.
+                return GuidCollection.Count > 1;
             }
         }
 
