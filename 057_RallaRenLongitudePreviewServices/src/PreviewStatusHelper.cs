@@ -99,7 +99,7 @@ namespace RallaRen.LongitudePreviewServices.Search
             m_Logger.Debug("PreviewStatusHelper", "Document information was received");
             m_Logger.Debug("PreviewStatusHelper", $"Retrieved {documentInformationFromDB.Count} entries from ProcessedDocuments table.");
 
-            CleanUpOldOnDemandPreviews(docInfo, documentInformationFromDB);
+            CleanUpOldOnDemandPreviews(docInfo, documentInformationFromDB, longitudeIdentifiers);
 
             var queryResult = new DocumentsInformationQueryResult();
             
@@ -236,14 +236,16 @@ namespace RallaRen.LongitudePreviewServices.Search
 
         private void CleanUpOldOnDemandPreviews(
             List<DocumentInformation> documentsInformation,
-            List<ProcessedDocument> processedDocuments)
+            List<ProcessedDocument> processedDocuments,
+            List<string> indexUrls)
         {
             m_Logger.Debug("PreviewStatusHelper", "Starting CleanUpOldOnDemandPreviews.");
             foreach (var docInfo in documentsInformation)
             {
                 var metadata = docInfo.GetPropertiesDictionary();
                 var previewRule = m_RuleProcessor.GetRule(docInfo.Url, metadata);
-                var processedDocument = processedDocuments.FirstOrDefault(p => p.DocumentUri == docInfo.Url);
+                var indexUrl = indexUrls[documentsInformation.IndexOf(docInfo)];
+                var processedDocument = processedDocuments.FirstOrDefault(p => p.DocumentUri == docInfo.Url || p.DocumentUri == indexUrl);
 
                 m_Logger.Debug(
                     "PreviewStatusHelper",
