@@ -11,7 +11,9 @@ namespace RallaRen.LongitudePreviewServices.Search
         private Dictionary<string, PropertyValue> m_PropertyValues;
 
         public QueryRow()
-        { }
+        {
+            m_PropertyValues = new Dictionary<string, PropertyValue>(StringComparer.InvariantCultureIgnoreCase);
+        }
 
         public QueryRow(IDataReader reader)
         {
