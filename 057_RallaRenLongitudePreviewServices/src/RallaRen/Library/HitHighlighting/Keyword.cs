@@ -68,10 +68,15 @@ namespace RallaRen.Library.HitHighlighting
 						// phrases.
 						writer.WriteElementString("Keyword", "\"" + keyword.Phrase + "\"");
 					}
+					else if (keyword.IsRestriction)
+					{
+						// Restriction keywords have no words, so they are written as
+						// property:value so that ReadXml parses them back as restrictions.
+						writer.WriteElementString("Keyword", keyword.Property + ":" + keyword.PropertyValue);
+					}
 					else
 					{
-						// Only the first word of a non-phrase keyword is written. Restriction
-						// keywords have no words, so writing one would throw here.
+						// Only the first word of a non-phrase keyword is written.
 						writer.WriteElementString("Keyword", keyword.Words[0]);
 					}
 				}
