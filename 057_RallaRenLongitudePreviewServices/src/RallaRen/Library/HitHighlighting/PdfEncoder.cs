@@ -73,7 +73,7 @@ namespace RallaRen.Library.HitHighlighting
                 {
                     unicodeCode = (uint)FromPdfMappingTable[code];
                 }
-                else if (PrivateRangeLowerEnd < code && code < PrivateRangeUpperEnd)
+                else if (PrivateRangeLowerEnd < code && code < PrivateRangeUpperEnd && code <= 61728u)
                 {
                     unicodeCode = 61728u - code;
                 }
