@@ -51,20 +51,22 @@ namespace RallaRen.LongitudePreviewServices.Search
         public static DataSet GetThesaurusDataSet(string threeLetterWindowsLanguageName)
         {
             var thesaurusDs = new DataSet();
-            if (HttpRuntime.Cache[ThesaurusCache] == null)
+            var sspPath = GetSSPGUID();
+            var file = sspPath + threeLetterWindowsLanguageName + ".xml";
+            var cacheKey = ThesaurusCache + file;
+            if (HttpRuntime.Cache[cacheKey] == null)
             {
-                var file = GetThesuarusFilePath();
-                var scheme = GetSSPGUID() + Scheme;
+                var scheme = sspPath + Scheme;
                 SPSecurity.RunWithElevatedPrivileges(() =>
                                                          {
                                                              thesaurusDs.ReadXml(file);
                                                              thesaurusDs.ReadXmlSchema(scheme);
                                                          });
-                HttpRuntime.Cache.Insert(ThesaurusCache, thesaurusDs, new CacheDependency(file));
+                HttpRuntime.Cache.Insert(cacheKey, thesaurusDs, new CacheDependency(file));
             }
             else
             {
-                thesaurusDs = (DataSet)HttpRuntime.Cache[ThesaurusCache];
+                thesaurusDs = (DataSet)HttpRuntime.Cache[cacheKey];
             }
 
             if (m_Log.IsDebugEnabled)
