@@ -62,36 +62,45 @@ namespace RallaRen.PreviewCacheUpdater
             query.SelectProperties.Add(escbasecrawlurlPropertyName);
 
             var executor = new SearchExecutor();
-            var relevantResultTables = executor.ExecuteQuery(query)
-               .Filter("TableType", KnownTableTypes.RelevantResults);
-
-            // No relevant results table means the query adds nothing to the map.
-            if (relevantResultTables == null)
-            {
-                return;
-            }
-
             int tableCounter = 0;
-            foreach (ResultTable resultTable in relevantResultTables)
+            int pageRowCount;
+            do
             {
-                foreach (DataRow row in resultTable.ResultRows)
-                {
-                    var resultDictionary = row.Table.Columns.Cast<DataColumn>().ToDictionary(c => c.ColumnName, c => row[c]);
-                    if (resultDictionary.ContainsKey(pathPropertyName) && resultDictionary.ContainsKey(escbasecrawlurlPropertyName))
-                    {
-                        var currentPath = resultDictionary[pathPropertyName].ToString();
-                        var currentEscbaseCrawlUrl = resultDictionary[escbasecrawlurlPropertyName].ToString();
+                pageRowCount = 0;
+                var relevantResultTables = executor.ExecuteQuery(query)
+                   .Filter("TableType", KnownTableTypes.RelevantResults);
 
-                        if (!string.IsNullOrEmpty(currentEscbaseCrawlUrl))
+                // No relevant results table means the query adds nothing to the map.
+                if (relevantResultTables == null)
+                {
+                    return;
+                }
+
+                foreach (ResultTable resultTable in relevantResultTables)
+                {
+                    pageRowCount += resultTable.RowCount;
+                    foreach (DataRow row in resultTable.ResultRows)
+                    {
+                        var resultDictionary = row.Table.Columns.Cast<DataColumn>().ToDictionary(c => c.ColumnName, c => row[c]);
+                        if (resultDictionary.ContainsKey(pathPropertyName) && resultDictionary.ContainsKey(escbasecrawlurlPropertyName))
                         {
-                            // A path returned more than once keeps the last crawl address seen.
-                            documentPaths[currentPath] = currentEscbaseCrawlUrl;
+                            var currentPath = resultDictionary[pathPropertyName].ToString();
+                            var currentEscbaseCrawlUrl = resultDictionary[escbasecrawlurlPropertyName].ToString();
+
+                            if (!string.IsNullOrEmpty(currentEscbaseCrawlUrl))
+                            {
+                                // A path returned more than once keeps the last crawl address seen.
+                                documentPaths[currentPath] = currentEscbaseCrawlUrl;
+                            }
                         }
                     }
+                    // The count is cumulative across all tables and queries, not per table.
+                    ExceptionManager.LogInfo($"RelevantResults table {++tableCounter} contained {documentPaths.Count} results.");
                 }
-                // The count is cumulative across all tables and queries, not per table.
-                ExceptionManager.LogInfo($"RelevantResults table {++tableCounter} contained {documentPaths.Count} results.");
+
+                query.StartRow += pageRowCount;
             }
+            while (pageRowCount > 0);
         }
     }
 }

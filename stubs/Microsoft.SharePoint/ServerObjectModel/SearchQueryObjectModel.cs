@@ -59,6 +59,9 @@ namespace Microsoft.Office.Server.Search.Query
 
         public ResultType ResultTypes { get; set; } = ResultType.RelevantResults;
 
+        /// <summary>The first matching item (0-based) that the results start at.</summary>
+        public int StartRow { get; set; }
+
         /// <summary>Runs the query over the index: one table of relevant results.</summary>
         public ResultTableCollection Execute() => new ResultTableCollection { Run() };
 
@@ -70,7 +73,7 @@ namespace Microsoft.Office.Server.Search.Query
             var table = new DataTable();
             foreach (var column in columns.Distinct(StringComparer.OrdinalIgnoreCase))
                 table.Columns.Add(column, typeof(object));
-            foreach (var item in Proxy.Index.Where(i => anyOf.Any(c => Value(i, c.Key) is object v && string.Equals(Convert.ToString(v), c.Value, StringComparison.OrdinalIgnoreCase))))
+            foreach (var item in Proxy.Index.Where(i => anyOf.Any(c => Value(i, c.Key) is object v && string.Equals(Convert.ToString(v), c.Value, StringComparison.OrdinalIgnoreCase))).Skip(StartRow))
                 table.Rows.Add(table.Columns.Cast<DataColumn>().Select(c => Value(item, c.ColumnName)).ToArray());
             return new ResultTable(table);
         }
