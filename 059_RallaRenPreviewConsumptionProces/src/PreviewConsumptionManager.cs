@@ -235,7 +235,10 @@ namespace RallaRen.PreviewConsumption.Processing
             result = PreviewDataProcessor.ConvertHtmlPage(preview, pageIndex, resourcesUri + HttpUtility.UrlEncode(documentKey), cssUri, resources);             
             PreviewConsumptionLogger.Debug(string.Format("PreviewConsumptionManager: Ready - Html Page (generated - now caching) for document: documentPath: {0}, docIndex: {1}, pageIndex: {2}", documentId, docIndex, pageIndex));
             PreviewConsumptionLogger.Debug(string.Format("PreviewConsumptionManager: Ready - Html Page (generated - now caching) for document: documentPath: {0}, docIndex: {1}, pageIndex: {2}", documentId, docIndex, pageIndex));
-            m_ResourceCache.CacheResource(documentKey, MakeKey(pageIndex), Encoding.UTF8.GetBytes(result));
+            // A render for the resources alone (GetAndReturnResource) has no stylesheet link and
+            // leaves the cached page as it is.
+            if (useExistingResources)
+                m_ResourceCache.CacheResource(documentKey, MakeKey(pageIndex), Encoding.UTF8.GetBytes(result));
             PreviewConsumptionLogger.Debug(string.Format("[PreviewConsumptionManager.GenerateHtmlPage] Caching {0} resources...'", resources.Count));
             foreach (string resourceKey in resources.Keys)
             {
@@ -659,6 +662,19 @@ namespace RallaRen.PreviewConsumption.Processing
             int pageIndex = -1;
             PreviewConsumptionLogger.Debug(string.Format("PreviewConsumptionManager: Getting - GetAndReturnResource for resourceKey: {0}", resourceKey));
             Dictionary<string, byte[]> resources = new Dictionary<string, byte[]>();
+            string[] parts = resourceKey.Split(new[] { KEY_SEPARATOR }, StringSplitOptions.None);
+            if (parts.Length > 5)
+            {
+                byte[] thumbnailBytes;
+                int thumbDocIndex = Int32.Parse(parts[1]);
+                int width = Int32.Parse(parts[4]);
+                int height = Int32.Parse(parts[5]);
+                if (width == 0 && height == 0)
+                    GetThumbnailForDocument(parts[0], thumbDocIndex, resourcesUri, out thumbnailBytes);
+                else
+                    GetThumbnailForPage(parts[0], thumbDocIndex, Int32.Parse(parts[3]), width, height, resourcesUri, out thumbnailBytes);
+                return thumbnailBytes;
+            }
             DeserializeKey(resourceKey, out documentId, out docIndex, out pageIndex);            
             PreviewConsumptionLogger.Debug(string.Format("PreviewConsumptionManager: Getting - Resource (deserialized) for document: documentPath: {0}, docIndex: {1}, pageIndex: {2}", documentId, docIndex.ToString(), pageIndex.ToString()));
             // A null cssUri is passed, since only the resources are wanted here and the HTML is
