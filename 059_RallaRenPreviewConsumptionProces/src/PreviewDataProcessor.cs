@@ -380,6 +380,23 @@ namespace RallaRen.PreviewConsumption.Processing
         private static int CountTermFrequency(Analyzer analyzer, string text, string term)
         {
             int termOccurrences = 0;
+            var termTokens = GetTokens(analyzer, term);
+            var textTokens = GetTokens(analyzer, text);
+            if (termTokens.Count == 0)
+                return 0;
+            for (var i = 0; i + termTokens.Count <= textTokens.Count; i++)
+            {
+                if (textTokens.Skip(i).Take(termTokens.Count).SequenceEqual(termTokens))
+                {
+                    termOccurrences++;
+                }
+            }
+            return termOccurrences;
+        }
+
+        private static List<string> GetTokens(Analyzer analyzer, string text)
+        {
+            var tokens = new List<string>();
             using (TokenStream stream = analyzer.GetTokenStream("content", new StringReader(text)))
             {
                 ICharTermAttribute termAttribute = stream.AddAttribute<ICharTermAttribute>();
@@ -389,15 +406,12 @@ namespace RallaRen.PreviewConsumption.Processing
 
                 while (stream.IncrementToken())
                 {
-                    if (termAttribute.ToString().Equals(term))
-                    {
-                        termOccurrences++;
-                    }
+                    tokens.Add(termAttribute.ToString());
                 }
 
                 stream.End();
             }
-            return termOccurrences;
+            return tokens;
         }
 
         internal static QueryParser CreateQueryParser(Stemmer documentStemmer, Func<LuceneVersion, bool, StopwordAnalyzerBase> func)
@@ -709,8 +723,7 @@ namespace RallaRen.PreviewConsumption.Processing
             {
                 var hits = GetHits(preview, searcher, term, keepStopwords);
                 // Each document's score for a term is its best page count, not the sum of its
-                // pages. The best page is chosen with Max() on the strings, which compares them as
-                // text, so "9" beats "10".
+                // pages. The best page is chosen by comparing the counts as numbers.
                 foreach (var docIndex in hits.Keys)
                 {
                     // Add pages to calculated list
@@ -718,11 +731,11 @@ namespace RallaRen.PreviewConsumption.Processing
                     {
                         // Do initialization
                         if (hits[docIndex].Values.Count > 0)
-                            docs[int.Parse(docIndex)] = int.Parse(hits[docIndex].Values.Max());
+                            docs[int.Parse(docIndex)] = hits[docIndex].Values.Max(v => int.Parse(v));
                     }
                     // Update value
                     else if (hits[docIndex].Values.Count > 0)
-                        docs[int.Parse(docIndex)] += int.Parse(hits[docIndex].Values.Max());
+                        docs[int.Parse(docIndex)] += hits[docIndex].Values.Max(v => int.Parse(v));
                 }
             }
 
