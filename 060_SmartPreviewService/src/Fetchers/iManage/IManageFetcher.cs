@@ -24,6 +24,8 @@ namespace SmartPreviewService.Fetchers.iManage
     {
         private IManageFetcherSettings _iManageFetcherSettings;
         private readonly IManageFetcherProvider _provider;
+        [ThreadStatic]
+        private static bool _retryingAfterRefresh;
         /// <summary>
         /// Construction errors are logged and swallowed, so a failed setup shows up later as a null
         /// settings object or provider.
@@ -68,7 +70,7 @@ namespace SmartPreviewService.Fetchers.iManage
             catch (WebException e)
             {
 
-                if (e.Status == WebExceptionStatus.ProtocolError)
+                if (e.Status == WebExceptionStatus.ProtocolError && !_retryingAfterRefresh)
                 {
                     // Covers both a real HTTP 401 and the WebException that GetCustomerIdResponse
                     // raises for an auth status in the JSON body.
@@ -82,10 +84,17 @@ namespace SmartPreviewService.Fetchers.iManage
                         // requests use them.
                         IManageFetcherUtil.SaveNewTokensToXml(tokenPair, requestItem.DocumentUri, _iManageFetcherSettings);
 
-                        // The retry is unbounded: if refreshed tokens are still rejected, this
-                        // recursion continues until something other than the auth failure is
-                        // thrown.
-                        return GetSearchItemData(requestItem);
+                        // The retry happens once: if refreshed tokens are still rejected, the
+                        // auth failure is logged and rethrown.
+                        _retryingAfterRefresh = true;
+                        try
+                        {
+                            return GetSearchItemData(requestItem);
+                        }
+                        finally
+                        {
+                            _retryingAfterRefresh = false;
+                        }
                     }
                 }
                 
