@@ -273,10 +273,10 @@ namespace SmartPreviewService.Managers
             Dictionary<string, string>[] attachments = null;
             try
             {
-                // The name and bookmarks are read for startDocument, which may differ from the
-                // requested docIndex after relevance selection.
+                // The name, page count and bookmarks are read for startDocument, which may differ
+                // from the requested docIndex after relevance selection.
                 documentName = PreviewConsumptionManager.GetDocumentName(documentData, startDocument);
-                pageCount = PreviewConsumptionManager.GetPageCount(documentData, docIndex);
+                pageCount = PreviewConsumptionManager.GetPageCount(documentData, startDocument);
                 attachments = PreviewConsumptionManager.GetAttachmentList(documentData);
             }
             catch (Exception ex)
