@@ -379,12 +379,25 @@ namespace SmartPreviewService.Pages
 
                 if (!String.IsNullOrEmpty(connectionString))
                 {
-                    var builder = new SqlConnectionStringBuilder(connectionString);
+                    SqlConnectionStringBuilder builder;
+                    try
+                    {
+                        builder = new SqlConnectionStringBuilder(connectionString);
+                    }
+                    catch
+                    {
+                        PreviewLogger.Instance.Error("Plase enter a valid DataBase connectionString in the Configuration page");
+                        this.OperationStatus.Text = "Invalid DataBase Connection string. Please ensure you entered a valid Server and Database name.";
+                        this.OperationStatus.ForeColor = System.Drawing.Color.Red;
+                        return;
+                    }
 
-                    //If password is hidden, use original DB connection string with password
+                    //If password is hidden, use original password from the stored DB connection string
                     if (builder.Password == DisplayPassword)
                     {
-                        connectionString = Util.GetConfiguration(ConfigInfo.PreviewGenerationToken) ?? string.Empty;
+                        var storedBuilder = new SqlConnectionStringBuilder(Util.GetConfiguration(ConfigInfo.PreviewGenerationToken) ?? string.Empty);
+                        builder.Password = storedBuilder.Password;
+                        connectionString = builder.ConnectionString;
                     }
 
                     // The connection must open before anything is saved; on failure the method
