@@ -172,6 +172,8 @@ namespace SmartPreviewService.Pages
         private void DisplayFetcherUIConfiguration()
         {
             configuration config = Util.GetExistingConfiguration(true) ?? new configuration();
+            if (config.Fetchers == null)
+                config.Fetchers = new configurationFetcher[0];
             configurationFetcher[] fetchersToWrite = new configurationFetcher[config.Fetchers.Length];
             UpdateFetcherConfigObject(config, fetchersToWrite);
             var fetcherConfig = config.Fetchers.Where(f => f.urlPrefix == urlPrefixTextBox.Text).FirstOrDefault();
@@ -182,7 +184,7 @@ namespace SmartPreviewService.Pages
         {
             //Configuration to edit
             var config = Util.GetExistingConfiguration(true);
-            configurationFetcher configurationFetcherToEdit = config.Fetchers.Where(f => f.urlPrefix == requestFetcherUrlPrefix).FirstOrDefault();
+            configurationFetcher configurationFetcherToEdit = config?.Fetchers?.Where(f => f.urlPrefix == requestFetcherUrlPrefix).FirstOrDefault();
             return configurationFetcherToEdit ?? new configurationFetcher();
         }
 
@@ -296,6 +298,12 @@ namespace SmartPreviewService.Pages
                     return false;
                 }
                 UpdateFetcherConfigObject(configObject, fetchersToWrite);
+                if (configObject.Fetchers == null || !configObject.Fetchers.Any(f => f.urlPrefix == urlPrefixTextBox.Text))
+                {
+                    OperationStatus.CssClass = "operationstatus error";
+                    OperationStatus.Text = "Failed to initialize fetcher class. Verify full class settings.";
+                    return false;
+                }
                 //Modify xml file
                 SaveChangesToXmlFile(configObject);
                 return true;
