@@ -74,8 +74,8 @@ namespace SmartPreviewService.Providers
             catch (Exception ex)
             {
                 PreviewLogger.Instance.Error("[O365PropertyMetadataProvider][GetDocumentsPropertyData] error: ", ex);
-                // Reached on failures before GetRequestedProperties, which returns null on its own
-                // errors instead of throwing. Each given URI then comes back with only Url set and
+                // Reached on any failure, including errors passed on by GetRequestedProperties.
+                // Each given URI then comes back with only Url set and
                 // FileSize 1.
                 return documentUris.Select(i => new DocumentInformation() { Url = i, FileSize = 1 }).ToList();
             }
@@ -86,7 +86,7 @@ namespace SmartPreviewService.Providers
             try
             {
                 var requestedProperties = new List<DocumentInformation>();
-                // A missing ItemUrls element throws here, and the method returns null.
+                // A missing ItemUrls element throws here, and the error is passed on to the caller.
                 var xNodeList = requestData.DocumentElement["ItemUrls"].ChildNodes;
 
                 // Dates in the JSON are read as UTC.
@@ -105,7 +105,7 @@ namespace SmartPreviewService.Providers
             catch (Exception ex)
             {
                 PreviewLogger.Instance.Error("[O365PropertyMetadataProvider][GetRequestedProperties] error: ", ex);
-                return null;
+                throw;
             }
         }
     }
