@@ -214,7 +214,7 @@ namespace RallaRen.Longitude.PreviewProvider
                 // document.
                 case "FileName":
                     var fileName = string.Empty;
-                    if (Document != null && Document.ChildDocuments != null)
+                    if (Document != null && Document.ChildDocuments != null && Document.ChildDocuments.Count > 0)
                     {
                         fileName = Document.ChildDocuments[0].Title;
                         _log.Debug(

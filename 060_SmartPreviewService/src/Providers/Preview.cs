@@ -85,11 +85,10 @@ namespace SmartPreviewService.Providers
                     if (_previewProviderClient != null)
                     {
                         _document = _previewProviderClient.DownloadDocument(_documentId, new[] { "Author", "Write", "PublicUrl", "DocumentRating", "NumberOfReviews" });
-                        // The property lookup runs before the null check on the document, so a
-                        // null download throws here.
-                        var originalPathProperty = _document.Properties.FirstOrDefault(item => item.Name.Equals(PathMetadataProperty, StringComparison.InvariantCultureIgnoreCase));
+                        // The property lookup runs only after the null check on the document.
                         if (_document != null)
                         {
+                            var originalPathProperty = _document.Properties.FirstOrDefault(item => item.Name.Equals(PathMetadataProperty, StringComparison.InvariantCultureIgnoreCase));
                             if (originalPathProperty != null)
                             {
                                 using (var memStream = new MemoryStream(originalPathProperty.RawValue))
@@ -131,13 +130,8 @@ namespace SmartPreviewService.Providers
             // consulted.
             var document = Document;
 
-            // Unlocked fast path; the second check inside the lock keeps two threads from
-            // downloading and adding the same page.
-            if (_documentCache.ContainsKey(pageIndex))
-            {
-                return _documentCache[pageIndex].Page;
-            }
-
+            // The check runs inside the lock, which keeps two threads from downloading and
+            // adding the same page.
             lock (_lock)
             {
                 if (_documentCache.ContainsKey(pageIndex))
@@ -201,21 +195,26 @@ namespace SmartPreviewService.Providers
         {
             var page = GetPage(pageIndex);
             ResourceMap resourceMap;
+            DocumentData documentData;
+            lock (_lock)
+            {
+                documentData = _documentCache[pageIndex];
+            }
 
             // The resource map is built once per cached page from the parallel reference and
             // resource lists, then reused.
-            if (_documentCache[pageIndex].ResourceMap == null)
+            if (documentData.ResourceMap == null)
             {
                 resourceMap = new ResourceMap();
                 for (var resourceIndex = 0; resourceIndex < page.PageResourcesRef.Count; resourceIndex++)
                 {
                     resourceMap.Add(page.PageResourcesRef[resourceIndex], page.PageResources[resourceIndex]);
                 }
-                _documentCache[pageIndex].ResourceMap = resourceMap;
+                documentData.ResourceMap = resourceMap;
             }
             else
             {
-                resourceMap = _documentCache[pageIndex].ResourceMap;
+                resourceMap = documentData.ResourceMap;
             }
             var pageText = page.GetPageText(resourceMap);
 
@@ -231,7 +230,7 @@ namespace SmartPreviewService.Providers
                 case "FileName":
                     {
                         var fileName = string.Empty;
-                        if (Document != null && Document.ChildDocuments != null)
+                        if (Document != null && Document.ChildDocuments != null && Document.ChildDocuments.Count > 0)
                         {
                             // The file name always comes from the first child document, whatever
                             // this preview's index.
