@@ -35,8 +35,8 @@ namespace RallaRen.SmartPreviews.DAL.Repositories.Amazon.Storage
             _resourceRepository = new AmzResourceRepository(_containerRepository);
             _metadataRepository = new AmzMetadataRepository(_containerRepository);
 
-            // The logger is null when no log manager is given, and the Info calls below would then
-            // throw.
+            // The logger is null when no log manager is given, and the Info calls below are then
+            // skipped.
             _logger = logManager?.GetLogger(GetType());
         }
 
@@ -82,7 +82,7 @@ namespace RallaRen.SmartPreviews.DAL.Repositories.Amazon.Storage
                 document.Metadata = documentMetadata;
             }
             timer.Stop();
-            _logger.Info("AMZ: GetDocumentContainer", $"Elapsed time: {timer.ElapsedMilliseconds} ms");
+            _logger?.Info("AMZ: GetDocumentContainer", $"Elapsed time: {timer.ElapsedMilliseconds} ms");
             return containerTask.Result;
         }
 
@@ -101,7 +101,7 @@ namespace RallaRen.SmartPreviews.DAL.Repositories.Amazon.Storage
             Task.WaitAll(pageTask, resourceTask);
             pageTask.Result.Resources = resourceTask.Result.ToList();
             timer.Stop();
-            _logger.Info("AMZ: GetDocumentPage", $"Elapsed time: {timer.ElapsedMilliseconds} ms");
+            _logger?.Info("AMZ: GetDocumentPage", $"Elapsed time: {timer.ElapsedMilliseconds} ms");
             return pageTask.Result;
         }
 
@@ -150,7 +150,7 @@ namespace RallaRen.SmartPreviews.DAL.Repositories.Amazon.Storage
                         Task.WaitAll(tasks.ToArray());
                     }).ToArray());
             timer.Stop();
-            _logger.Info("AMZ: InsertDocumentAsync", $"Elapsed time: {timer.ElapsedMilliseconds} ms");
+            _logger?.Info("AMZ: InsertDocumentAsync", $"Elapsed time: {timer.ElapsedMilliseconds} ms");
             return containerId;
         }
 
@@ -159,7 +159,7 @@ namespace RallaRen.SmartPreviews.DAL.Repositories.Amazon.Storage
             var timer = Stopwatch.StartNew();
             _containerRepository.DeleteContainer(documentContainerId);
             timer.Stop();
-            _logger.Info("AMZ: DeleteDocument", $"Elapsed time: {timer.ElapsedMilliseconds} ms");
+            _logger?.Info("AMZ: DeleteDocument", $"Elapsed time: {timer.ElapsedMilliseconds} ms");
         }
 
         public void DeletePreviewsFromCache(string xml)
@@ -178,7 +178,7 @@ namespace RallaRen.SmartPreviews.DAL.Repositories.Amazon.Storage
                 DeleteDocument(caching);
             }
             timer.Stop();
-            _logger.Info("AMZ: DeletePreviewsFromCache", $"Elapsed time: {timer.ElapsedMilliseconds} ms");
+            _logger?.Info("AMZ: DeletePreviewsFromCache", $"Elapsed time: {timer.ElapsedMilliseconds} ms");
         }
 
         public string GetDatabaseSize()
@@ -216,7 +216,7 @@ namespace RallaRen.SmartPreviews.DAL.Repositories.Amazon.Storage
             Stopwatch timer = Stopwatch.StartNew();
             byte[] thumbnail = Task.Run(() => _pageRepository.GetPageThumbnailAsync(documentContainerId, luceneDocumentId, pageNumber)).GetAwaiter().GetResult();
             timer.Stop();
-            _logger.Info("AMZ: GetPageThumbnail", $"Elapsed time: {timer.ElapsedMilliseconds} ms");
+            _logger?.Info("AMZ: GetPageThumbnail", $"Elapsed time: {timer.ElapsedMilliseconds} ms");
             return thumbnail;
         }
 
@@ -225,7 +225,7 @@ namespace RallaRen.SmartPreviews.DAL.Repositories.Amazon.Storage
             Stopwatch timer = Stopwatch.StartNew();
             Task.Run(() => _pageRepository.SetPageThumbnailAsync(documentContainerId, luceneDocumentId, pageNumber, thumbnail)).GetAwaiter().GetResult();
             timer.Stop();
-            _logger.Info("AMZ: SetPageThumbnail", $"Elapsed time: {timer.ElapsedMilliseconds} ms");
+            _logger?.Info("AMZ: SetPageThumbnail", $"Elapsed time: {timer.ElapsedMilliseconds} ms");
         }
     }
 }
