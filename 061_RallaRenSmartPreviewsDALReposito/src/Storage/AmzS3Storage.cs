@@ -39,8 +39,8 @@ namespace RallaRen.SmartPreviews.DAL.Repositories.Amazon.Storage
             Client = CreateClient(_amzConnectionInfo.AccessKey, _amzConnectionInfo.SecretKey, _amzConnectionInfo.RegionEndpoint, _amzConnectionInfo.S3ServiceUrl);
             _amzDynamoStorage = new AmzDynamoStorage(_amzConnectionInfo);
 
-            // Logger stays null when no log manager is given, yet several methods below call
-            // Logger.Error without a null check.
+            // Logger stays null when no log manager is given, and the methods below then skip
+            // their log calls.
             Logger = logManager?.GetLogger(GetType());
         }
 
@@ -205,7 +205,7 @@ namespace RallaRen.SmartPreviews.DAL.Repositories.Amazon.Storage
             }
             catch (Exception ex)
             {
-                Logger.Error(ex.Message);
+                Logger?.Error(ex.Message);
                 throw;
             }
         }
@@ -223,7 +223,7 @@ namespace RallaRen.SmartPreviews.DAL.Repositories.Amazon.Storage
                 }
                 catch (Exception ex)
                 {
-                    Logger.Error(ex.Message);
+                    Logger?.Error(ex.Message);
                     throw;
                 }
                 return _amzDynamoStorage;
@@ -257,7 +257,7 @@ namespace RallaRen.SmartPreviews.DAL.Repositories.Amazon.Storage
             }
             catch (Exception ex)
             {
-                Logger.Error(ex.Message);
+                Logger?.Error(ex.Message);
                 throw;
             }
         }
@@ -290,11 +290,11 @@ namespace RallaRen.SmartPreviews.DAL.Repositories.Amazon.Storage
                 // put returns OK, so a failed bucket never gets a table.
                 CreateFolder("", "containers");
                 await _amzDynamoStorage.CreateTableCounterAndFillAsync("8.3");
-                Logger.Info($"CreateBucketAsync: Bucket: {BucketName} and a counter table are created successfully");
+                Logger?.Info($"CreateBucketAsync: Bucket: {BucketName} and a counter table are created successfully");
             }
             catch (Exception ex)
             {
-                Logger.Error(ex.Message);
+                Logger?.Error(ex.Message);
                 throw;
             }
         }
@@ -312,28 +312,35 @@ namespace RallaRen.SmartPreviews.DAL.Repositories.Amazon.Storage
         {
             try
             {
-                // Only one listing call is made with MaxKeys 1000, so keys past the first 1000
-                // under the prefix are not returned.
-                ListObjectsV2Request request = new ListObjectsV2Request { BucketName = BucketName, Prefix = path, MaxKeys = 1000 };
-                ListObjectsV2Response response = await Client.ListObjectsV2Async(request);
-
-                if (response.HttpStatusCode != HttpStatusCode.OK)
+                // Pages through the listing with continuation tokens, MaxKeys 1000 per call, so all
+                // keys under the prefix are returned.
+                List<S3Object> objects = new List<S3Object>();
+                string continuationToken = null;
+                do
                 {
-                    throw new Exception($"Cannot get items by key: {path}, status: {response.HttpStatusCode}");
-                }
+                    ListObjectsV2Request request = new ListObjectsV2Request { BucketName = BucketName, Prefix = path, MaxKeys = 1000, ContinuationToken = continuationToken };
+                    ListObjectsV2Response response = await Client.ListObjectsV2Async(request);
+
+                    if (response.HttpStatusCode != HttpStatusCode.OK)
+                    {
+                        throw new Exception($"Cannot get items by key: {path}, status: {response.HttpStatusCode}");
+                    }
+                    objects.AddRange(response.S3Objects);
+                    continuationToken = response.NextContinuationToken;
+                } while (continuationToken != null);
                 // The regex keeps the prefix plus the numeric id, with a trailing slash when
                 // isItem is false; for path "containers/1/documents/" the key
                 // "containers/1/documents/7/pages/2" gives "containers/1/documents/7/". Distinct
                 // then collapses keys sharing a directory, and anything listed in cachedResources
                 // is dropped.
-                return response.S3Objects
+                return objects
                     .Select(s => Regex.Match(s.Key, isItem ? path + @"\d+" : path + @"\d+/").Value)
                     .Where(x => !string.IsNullOrWhiteSpace(x) && (cachedResources?.Contains(x) != true))
                     .Distinct();
             }
             catch (Exception ex)
             {
-                Logger.Error(ex.Message);
+                Logger?.Error(ex.Message);
                 throw;
             }
         }
@@ -356,7 +363,7 @@ namespace RallaRen.SmartPreviews.DAL.Repositories.Amazon.Storage
             }
             catch (Exception ex)
             {
-                Logger.Error(ex.Message);
+                Logger?.Error(ex.Message);
                 throw;
             }
         }
