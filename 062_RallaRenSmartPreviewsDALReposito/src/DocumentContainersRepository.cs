@@ -311,10 +311,12 @@ namespace RallaRen.SmartPreviews.DAL.Repositories.Azure
 
 		private int ReadBlobContentAsInt32(Response<BlobDownloadInfo> blobEntry)
 		{
-			// Assumes the blob holds at least 4 bytes; a single Read may return fewer bytes than
-			// requested, leaving the rest zero.
+			// Assumes the blob holds at least 4 bytes; reads repeat until the whole content is in.
 			byte[] blobContent = new byte[blobEntry.Value.ContentLength];
-			blobEntry.Value.Content.Read(blobContent, 0, blobContent.Length);
+			for (int offset = 0, read = 1; offset < blobContent.Length && read > 0; offset += read)
+			{
+				read = blobEntry.Value.Content.Read(blobContent, offset, blobContent.Length - offset);
+			}
 			return BitConverter.ToInt32(blobContent, 0);
 		}
 	}

@@ -57,9 +57,14 @@ namespace RallaRen.SmartPreviews.DAL.Repositories.Amazon.Utils
                 memoryStream.Position = 0;
                 using (var decompressionStream = new GZipStream(memoryStream, CompressionMode.Decompress))
                 {
-                    // A single Read fills the buffer sized from the stored length; the result is
+                    // Reads repeat until the buffer sized from the stored length is full; the result is
                     // only as long as that header says.
-                    decompressionStream.Read(buffer, 0, buffer.Length);
+                    int offset = 0;
+                    int read;
+                    while (offset < buffer.Length && (read = decompressionStream.Read(buffer, offset, buffer.Length - offset)) > 0)
+                    {
+                        offset += read;
+                    }
                 }
 
                 return buffer;
