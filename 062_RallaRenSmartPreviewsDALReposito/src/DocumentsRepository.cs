@@ -43,7 +43,7 @@ namespace RallaRen.SmartPreviews.DAL.Repositories.Azure
 					FileName = x.FileName,
 					PageCount = x.PageCount,
 					IsRootDocument = x.IsRootDocument,
-					DocumentStemmer = x.DocumentStemmer,
+					DocumentStemmer = Convert.ToByte(x.DocumentStemmer),
 					DocumentId = x.DocumentId
 				}).ToList();
 
@@ -72,7 +72,7 @@ namespace RallaRen.SmartPreviews.DAL.Repositories.Azure
 					FileName = x.FileName,
 					PageCount = x.PageCount,
 					IsRootDocument = x.IsRootDocument,
-					DocumentStemmer = x.DocumentStemmer,
+					DocumentStemmer = Convert.ToByte(x.DocumentStemmer),
 					DocumentId = x.DocumentId
 				}).FirstOrDefault();
 

@@ -46,9 +46,9 @@ namespace RallaRen.SmartPreviews.DAL.Repositories.Azure.Entities
         public bool IsRootDocument { get; set; }
 
         /// <summary>
-        /// Store: Document Stemmer
+        /// Store: Document Stemmer, kept as its number's text
         /// </summary>
-        public byte DocumentStemmer { get; set; }
+        public string DocumentStemmer { get; set; }
 
         /// <summary>
         /// Document Id
