@@ -2,6 +2,7 @@ using RallaRen.Longitude.Logging;
 using RallaRen.SmartPreviews.DAL.Repositories.Azure.UpgradeSteps;
 using RallaRen.SmartPreviews.DAL.Repositories.Management;
 using System;
+using System.Text.RegularExpressions;
 
 namespace RallaRen.SmartPreviews.DAL.Repositories.Azure.Management
 {
@@ -47,8 +48,11 @@ namespace RallaRen.SmartPreviews.DAL.Repositories.Azure.Management
 
         public string GetDisplayableConnectionString()
         {
-            // Returns the full connection string as it stands.
-            return _storageConnectionString;
+            // Returns the connection string with its secret values masked.
+            if (string.IsNullOrEmpty(_storageConnectionString))
+                return _storageConnectionString;
+
+            return Regex.Replace(_storageConnectionString, @"(AccountKey|SharedAccessSignature)\s*=[^;]*", "$1=*****", RegexOptions.IgnoreCase);
         }
 
         /// <summary>
