@@ -254,6 +254,10 @@ namespace RallaRen.SmartPreviews.DAL.Repositories.Azure
 
             XDocument xmlDocument = XDocument.Parse(xmlIds);
             string filterCondition = GetFilterConditionFromXml(xmlDocument);
+            if (filterCondition == null)
+            {
+                return;
+            }
 
             var existingEntries = table.Query<ProcessedDocumentEntity>(filterCondition).ToList();
 
@@ -268,7 +272,7 @@ namespace RallaRen.SmartPreviews.DAL.Repositories.Azure
                     item.PreviewId = null;
                     item.DocumentStatus = (int)DocumentStatus.New;
 
-                    ongoingTransaction.Add(new TableTransactionAction(TableTransactionActionType.UpdateMerge, item));
+                    ongoingTransaction.Add(new TableTransactionAction(TableTransactionActionType.UpdateReplace, item));
                 }
 
                 table.SubmitTransaction(ongoingTransaction);
