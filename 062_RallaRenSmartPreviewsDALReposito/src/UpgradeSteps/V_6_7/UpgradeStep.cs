@@ -20,7 +20,7 @@ namespace RallaRen.SmartPreviews.DAL.Repositories.Azure.UpgradeSteps.V_6_7
         public void Perform(string connectionString)
         {
             var repository = new StorageMetadataRepository(connectionString, _logManager);
-            repository.UpdateVersion("6.8");
+            repository.UpdateVersion("6.7");
         }
     }
 }
