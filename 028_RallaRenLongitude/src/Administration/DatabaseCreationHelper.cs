@@ -40,10 +40,10 @@ namespace RallaRen.Longitude.Administration
         // Constant values
         private const string MasterDatabase = "master";
         /// <summary>
-        /// Scripts are split on GO followed by whitespace or a newline, case-insensitive. A GO at
+        /// Scripts are split on a standalone GO followed by whitespace or a newline, case-insensitive. A GO at
         /// the very end of a script with nothing after it is not matched.
         /// </summary>
-        private const string ScriptSplitTemlate = @"GO[\n\s]";
+        private const string ScriptSplitTemlate = @"\bGO[\n\s]";
 
         // Queries
         private const string TestDBCreatorRoleScript = "EXEC sp_helpsrvrolemember @srvrolename  = 'dbcreator'";

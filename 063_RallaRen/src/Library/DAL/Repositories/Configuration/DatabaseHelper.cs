@@ -35,7 +35,7 @@ namespace RallaRen.Library.DAL.Repositories.Configuration
 		/// <summary>
 		/// Regex template for split sql string by batches
 		/// </summary>
-        private const string SCRIPT_SPLIT_TEMLATE = @"GO[\n\s]";
+        private const string SCRIPT_SPLIT_TEMLATE = @"\bGO[\n\s]";
 
 		/// <summary>
 		/// Master database name
@@ -176,7 +176,7 @@ namespace RallaRen.Library.DAL.Repositories.Configuration
         {
             // The split needs "GO" followed by a newline or whitespace, matched
             // case-insensitively. A GO at the very end of the script with nothing after it is not
-            // matched. "GO" followed by whitespace inside other text also splits. Blank pieces are
+            // matched. A standalone "GO" followed by whitespace inside other text also splits. Blank pieces are
             // dropped.
             return Regex.Split(dataSql, SCRIPT_SPLIT_TEMLATE, RegexOptions.IgnoreCase).Where(command => !string.IsNullOrEmpty(command.Trim())).ToList();
         }
@@ -198,7 +198,16 @@ namespace RallaRen.Library.DAL.Repositories.Configuration
             {
                 // When the target database cannot be reached, the script runs against master on
                 // the same server, which allows create-database scripts to work.
-                connectionString = GetConnectionString(GetServer(connectionString), MASTER_DATABASE);
+                var masterBuilder = new SqlConnectionStringBuilder(connectionString);
+                if (masterBuilder.IntegratedSecurity)
+                {
+                    connectionString = GetConnectionString(GetServer(connectionString), MASTER_DATABASE);
+                }
+                else
+                {
+                    masterBuilder.InitialCatalog = MASTER_DATABASE;
+                    connectionString = masterBuilder.ConnectionString;
+                }
             }
             // The data path must be read after the master switch, because the query needs a
             // database that can be opened.
