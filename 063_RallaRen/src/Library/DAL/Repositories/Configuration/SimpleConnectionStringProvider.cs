@@ -15,7 +15,7 @@ namespace RallaRen.Library.DAL.Repositories.Configuration
         /// <param name="connectionString">Connection string</param>
         public SimpleConnectionStringProvider(string connectionString)
         {
-            // TrustServerCertificate is forced on once, at construction.
+            // The connection string is normalised once, at construction.
             m_ConnectionString = UpdateConnectionString(connectionString);
         }
 
@@ -34,7 +34,7 @@ namespace RallaRen.Library.DAL.Repositories.Configuration
             {
                 // Strings the builder cannot parse are kept unchanged instead of failing
                 // construction.
-                var connBuilder = new SqlConnectionStringBuilder(connectionString) { TrustServerCertificate = true };
+                var connBuilder = new SqlConnectionStringBuilder(connectionString);
                 return connBuilder.ConnectionString;
             }
             catch
