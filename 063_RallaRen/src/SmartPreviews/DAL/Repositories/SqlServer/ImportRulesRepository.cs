@@ -112,14 +112,16 @@ namespace RallaRen.SmartPreviews.DAL.Repositories.SqlServer
         {
             using (SqlConnection con = OpenConnection())
             {
-                // An empty procedure name is passed here, so this command has no procedure to
-                // call.
-                using (SqlCommand cmd = CreateProcedure("", con))
+                // Reads the rules from GetRules and returns the one whose id matches.
+                using (SqlCommand cmd = CreateProcedure(GetAllItemsCommandName, con))
                 {
                     var reader = cmd.ExecuteReader();
-                    if (reader.Read())
+                    while (reader.Read())
                     {
-                        return GenerateItem(reader);
+                        if ((int)reader[IdColumnName] == id)
+                        {
+                            return GenerateItem(reader);
+                        }
                     }
                 }
             }
