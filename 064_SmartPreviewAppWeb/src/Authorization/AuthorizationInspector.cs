@@ -89,7 +89,12 @@ namespace SmartPreviewAppWeb.Authorization
             dtNow = dtNow.ToUniversalTime();
             timestamp = dtNow.Ticks.ToString();
             padding = Guid.NewGuid().ToString("N").Substring(0, 16);
-            key = EncodeTo64(Guid.NewGuid().ToString("N").Substring(0, 16));
+            byte[] keyBytes = new byte[AESSize / 8];
+            using (var rng = RandomNumberGenerator.Create())
+            {
+                rng.GetBytes(keyBytes);
+            }
+            key = Convert.ToBase64String(keyBytes);
             aesProp = new KeyValuePair<string, string>(padding, key);
             securityHeader = CryptoUtils.Encrypt(timestamp, key, padding);
 
