@@ -26,6 +26,7 @@ namespace SmartPreviewAppWeb.Caching
 
                 if (connection == null || connection.IsConnected == false)
                 {
+                    connection?.Dispose();
                     connection = ConnectionMultiplexer.Connect(connectionString);
                 }
             
