@@ -129,12 +129,14 @@ namespace SmartPreviewAppWeb.Services
 			watch.Start();
 			SmartPreviewLogger.Info("[GetHitmap] Path: {0}, searchTerm: {1}", documentPath, searchTerm);
 
-			// Unlike the other forwarding calls this one uses SendRequest, so no
-			// RequestThreadParameters are built for the document path.
-			string hitmap = ProxyRouter.SendRequest<IPreviewService>(this,
+			// Like the other forwarding calls this one builds RequestThreadParameters for the
+			// document path so the request is authorized.
+			var requestInfo = new RequestThreadParameters(securityContext, documentPath);
+
+			string hitmap = ProxyRouter.SendRequestAndAuthorize<IPreviewService>(this,
 				Utility.MakeKey(new string[] { documentPath, searchTerm }, "GetHitmap"), securityContext,
 				service => service.GetHitmap(documentPath, searchTerm, keepStopwords, null),
-				(e) => HandleException(e, nameof(GetHitmap)));
+				(e) => HandleException(e, nameof(GetHitmap)), requestInfo);
 
 			watch.Stop();
 			SmartPreviewLogger.Info("Performance for GetHitmap for path: " + documentPath + "took " + watch.ElapsedMilliseconds + "ms");
