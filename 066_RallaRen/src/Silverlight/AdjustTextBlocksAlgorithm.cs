@@ -352,7 +352,7 @@ namespace RallaRen.Silverlight
                             }
                             else
                             {
-                                deltaLeft = paraHeight - totalHeight - containerHeight;
+                                deltaLeft = paraHeight - totalHeight;
                             }
                             break;
                         default:
