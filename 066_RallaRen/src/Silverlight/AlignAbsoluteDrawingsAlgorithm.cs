@@ -393,8 +393,8 @@ namespace RallaRen.Silverlight
 
                         case RallaRen.DocumentConversion.Output.Xml.HorizontalRelativeTo.TableCellPosition:
 
-                            // Needs a shape: a drawing object without one would throw here.
-                            TableCell cell = drawing.GetAncestor<TableCell>();
+                            // The cell is looked up from the shape when there is one, otherwise from the drawing object.
+                            TableCell cell = drawing != null ? drawing.GetAncestor<TableCell>() : drawingObject.GetAncestor<TableCell>();
                             if (cell != null)
                             {
                                 // cell with zero width or height is child of the table cell due to Undeclared Text option so it should not determine the drawing's position
@@ -609,8 +609,8 @@ namespace RallaRen.Silverlight
                             break;
 
                         case RallaRen.DocumentConversion.Output.Xml.VerticalRelativeTo.TableCellPosition:
-                            // Needs a shape, as for the horizontal table cell case.
-                            TableCell cell = drawing.GetAncestor<TableCell>();
+                            // The cell is looked up as in the horizontal table cell case.
+                            TableCell cell = drawing != null ? drawing.GetAncestor<TableCell>() : drawingObject.GetAncestor<TableCell>();
                             if (cell != null)
                             {
                                 // cell with zero width or height is child of the table cell due to Undeclared Text option so it should not determine the drawing's position
