@@ -100,7 +100,7 @@ namespace RallaRen.Silverlight
             // Load the page children
             for (int i = 0; i < Children.Count; i++)
             {
-                Children[i].LoadVisualChildren(back,front);
+                Children[i].LoadVisualChildren(front,back);
             }
 
             // Add the page children to the m_visualElement 
