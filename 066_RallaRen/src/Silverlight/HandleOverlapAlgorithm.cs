@@ -86,10 +86,10 @@ namespace RallaRen.Silverlight
                     // ActualParent is preferred when present; otherwise Parent is used.
                     UIElementObject drawingParent = overlappingTextBox.DrawingParent.ActualParent != null ? overlappingTextBox.DrawingParent.ActualParent : overlappingTextBox.DrawingParent.Parent;
                     if (drawingParent != null && drawingParent.Parent != null)
-                        drawingParent.Parent.VisualElement.Margin = new Thickness(overlappingTextBox.DrawingParent.Parent.VisualElement.Margin.Left,
-                                                                                    overlappingTextBox.DrawingParent.Parent.VisualElement.Margin.Top,
-                                                                                    overlappingTextBox.DrawingParent.Parent.VisualElement.Margin.Right,
-                                                                                    overlappingTextBox.DrawingParent.Parent.VisualElement.Margin.Bottom + overlappingTextBox.OverlappAdjustment + bottomMargin);
+                        drawingParent.Parent.VisualElement.Margin = new Thickness(drawingParent.Parent.VisualElement.Margin.Left,
+                                                                                    drawingParent.Parent.VisualElement.Margin.Top,
+                                                                                    drawingParent.Parent.VisualElement.Margin.Right,
+                                                                                    drawingParent.Parent.VisualElement.Margin.Bottom + overlappingTextBox.OverlappAdjustment + bottomMargin);
                 }
                 else if (overlappingTextBox.Direction == TextBoxRelativePosition.Top)
                 {
@@ -97,10 +97,10 @@ namespace RallaRen.Silverlight
 
                     UIElementObject drawingParent = overlappingTextBox.DrawingParent.ActualParent != null ? overlappingTextBox.DrawingParent.ActualParent : overlappingTextBox.DrawingParent.Parent;
                     if (drawingParent != null && drawingParent.Parent != null)
-                        drawingParent.Parent.VisualElement.Margin = new Thickness(overlappingTextBox.DrawingParent.Parent.VisualElement.Margin.Left,
-                                                                            overlappingTextBox.DrawingParent.Parent.VisualElement.Margin.Top + overlappingTextBox.OverlappAdjustment + topMargin,
-                                                                            overlappingTextBox.DrawingParent.Parent.VisualElement.Margin.Right,
-                                                                            overlappingTextBox.DrawingParent.Parent.VisualElement.Margin.Bottom);
+                        drawingParent.Parent.VisualElement.Margin = new Thickness(drawingParent.Parent.VisualElement.Margin.Left,
+                                                                            drawingParent.Parent.VisualElement.Margin.Top + overlappingTextBox.OverlappAdjustment + topMargin,
+                                                                            drawingParent.Parent.VisualElement.Margin.Right,
+                                                                            drawingParent.Parent.VisualElement.Margin.Bottom);
                 }
             }
         }
