@@ -26,6 +26,7 @@ namespace RallaRen.Silverlight
 
         public ImageObject(Panel container, Dictionary<string, string> attributes, ResourceMap m_resources )
         {
+            m_visualElement = new Image();
             m_visualElement .Stretch = System.Windows.Media.Stretch.Fill  ;
             m_image = new SilverlightImage(attributes, m_resources);
         }
