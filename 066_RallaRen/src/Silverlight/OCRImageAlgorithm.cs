@@ -80,12 +80,13 @@ namespace RallaRen.Silverlight
 
             foreach (TextBlock textBlock in invisibleTextBlockes)
             {
-                // Sets element opacity only; a brush whose opacity is zero still draws nothing.
+                // Sets both element opacity and brush opacity, so the text is drawn.
                 textBlock.Opacity = 1;
                 if (textBlock.Foreground == null)
                 {
                     textBlock.Foreground = new SolidColorBrush(Color.FromArgb(255, 0, 0, 0));
                 }
+                textBlock.Foreground.Opacity = 1;
             }
         }
 
