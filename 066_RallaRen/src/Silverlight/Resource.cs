@@ -43,6 +43,10 @@ namespace RallaRen.Silverlight
 
             try
             {
+                byte[] rawBytes = (type == ResourceType.Image || type == ResourceType.Chart) && !(stream is MemoryStream)
+                    ? ReadAllBytes(stream)
+                    : null;
+
                 // The reader is created for every type, but the Image and Chart branches never
                 // read from it and take the raw stream bytes instead.
                 using (XmlReader reader = XmlReader.Create(stream))
@@ -64,12 +68,9 @@ namespace RallaRen.Silverlight
                                 }
                                 else
                                 {
-                                    // Other streams are read from their current position into a
-                                    // buffer sized by Length; this needs a seekable stream, and a
-                                    // single Read call may return fewer bytes than asked for.
-                                    byte[] array = new byte[stream.Length];
-                                    stream.Read(array, 0, (int)stream.Length);
-                                    strb64 = Convert.ToBase64String(array);
+                                    // Other streams were read to the end from their current
+                                    // position before the XML reader was created.
+                                    strb64 = Convert.ToBase64String(rawBytes);
                                 }
                                 return new ImageResource(strb64);
                             }
@@ -219,9 +220,7 @@ namespace RallaRen.Silverlight
                                 }
                                 else
                                 {
-                                    byte[] array = new byte[stream.Length];
-                                    stream.Read(array, 0, (int)stream.Length);
-                                    strb64 = Convert.ToBase64String(array);
+                                    strb64 = Convert.ToBase64String(rawBytes);
                                 }
                                 return new ChartResource(strb64);
                             }
@@ -259,6 +258,20 @@ namespace RallaRen.Silverlight
                     return ResourceType.Hyperlink;
                 default:
                     return ResourceType.Unknown;
+            }
+        }
+
+        private static byte[] ReadAllBytes(Stream stream)
+        {
+            using (MemoryStream buffer = new MemoryStream())
+            {
+                byte[] chunk = new byte[4096];
+                int read;
+                while ((read = stream.Read(chunk, 0, chunk.Length)) > 0)
+                {
+                    buffer.Write(chunk, 0, read);
+                }
+                return buffer.ToArray();
             }
         }
     }
