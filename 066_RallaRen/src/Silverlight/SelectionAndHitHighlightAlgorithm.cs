@@ -792,7 +792,7 @@ namespace RallaRen.Silverlight
             {
                 // Rotated text runs from the bottom of the rectangle upward, so boundaries are
                 // measured back from rect.Y + rect.Height.
-                point.Y = point.Y < rect.Y - 0.5 * (offsetBefore + num4) ? rect.Y + rect.Height - offsetBefore : rect.Y + rect.Height - num4;
+                point.Y = point.Y > rect.Y + rect.Height - 0.5 * (offsetBefore + num4) ? rect.Y + rect.Height - offsetBefore : rect.Y + rect.Height - num4;
             }
         }
 
@@ -863,6 +863,7 @@ namespace RallaRen.Silverlight
             int crtTextBlockIndex = 0;
             int charsOutOfBounds = 0;
             m_pageObject.EnsurePageText();
+            m_selectedTextIds.Clear();
 
             // The loop runs at least once and continues while characters spill past the current
             // block. A range running past the last block indexes past the end of
@@ -914,8 +915,8 @@ namespace RallaRen.Silverlight
                     Text t = m_pageObject.SelectableObjects[crtTextBlockIndex] as Text;
                     if (t != null)
                     {
-                        // m_selectedTextIds is filled in step with the rectangles, and
-                        // GetHighlightBoxes pairs them by position. Both lists must grow together.
+                        // m_selectedTextIds records the text ids of the rectangles built by the
+                        // latest call.
                         m_selectedTextIds.Add(t.Id);
                     }
                 }
@@ -1062,15 +1063,17 @@ namespace RallaRen.Silverlight
             // Keys are text ids, so Add throws if the same Text object contributes two rectangles.
             Dictionary<int, Rect> boundingBoxes = new Dictionary<int, Rect>();
             List<KeyValuePair<Rect, FrameworkElement>> boundingBoxById = GetBoundingBoxesPairs(startIndex, length);
-            int i = 0;
             foreach (KeyValuePair<Rect, FrameworkElement> pair in boundingBoxById)
             {
                 Rect rect1 = pair.Key;
-                boundingBoxes.Add(m_selectedTextIds[i], rect1);
-                i++;
+                // Each rectangle takes its id from the text object of its own element.
+                SelectableElementInfo info = pair.Value.Tag as SelectableElementInfo;
+                Text t = info == null ? null : info.GeneratingObject as Text;
+                if (t != null)
+                {
+                    boundingBoxes.Add(t.Id, rect1);
+                }
             }
-            // The id list is reset only here. GetBoundingBoxes and HighlightRange leave their ids
-            // in the list, which then offsets the pairing on the next call to this method.
             m_selectedTextIds = new List<int>();
             return boundingBoxes;
         }
@@ -1550,11 +1553,10 @@ namespace RallaRen.Silverlight
                     // counts the removed spaces. Start points therefore stay in the uncollapsed
                     // coordinate system that search offsets use, while the returned string is
                     // shorter.
-                    int hyphensCount = System.Text.RegularExpressions.Regex.Matches(theText, "- ").Count;
                     text.Append(theText.Replace("- ", "-"));
-                    // The position is recomputed from the text length plus this block's hyphen
-                    // count. Collapsed hyphens from earlier blocks are not carried forward here.
-                    currentPosition = text.Length + hyphensCount;
+                    // The position advances by the uncollapsed length of this block, so
+                    // collapsed hyphens from all blocks are carried forward.
+                    currentPosition += theText.Length;
                 }
                 else if (obj is AnnotationObject && ((AnnotationObject)obj).AnnotationType == AnnotationType.LineBreak)
                 {
