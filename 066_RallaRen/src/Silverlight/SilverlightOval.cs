@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Linq;
 using System.Windows;
 using System.Windows.Media;
@@ -50,16 +51,16 @@ namespace RallaRen.Silverlight
             RotateTransform rot = new RotateTransform();
             // The angle is in degrees about center-x and center-y, which default to 0.
             if (m_attributes.ContainsKey("rot"))
-                rot.Angle = Double.Parse(m_attributes["rot"]);
+                rot.Angle = Double.Parse(m_attributes["rot"], CultureInfo.InvariantCulture);
             else
                 rot.Angle = 0;
 
             if (m_attributes.ContainsKey("center-x"))
-                rot.CenterX = Double.Parse(m_attributes["center-x"]);
+                rot.CenterX = Double.Parse(m_attributes["center-x"], CultureInfo.InvariantCulture);
             else
                 rot.CenterX = 0;
             if (m_attributes.ContainsKey("center-y"))
-                rot.CenterY = Double.Parse(m_attributes["center-y"]);
+                rot.CenterY = Double.Parse(m_attributes["center-y"], CultureInfo.InvariantCulture);
             else
                 rot.CenterY = 0;
             transgroup.Children.Add(rot);

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Shapes;
@@ -40,11 +41,11 @@ namespace RallaRen.Silverlight
             TransformGroup tg=new TransformGroup();
             RotateTransform Rotation=new RotateTransform();
             TranslateTransform Translation=new TranslateTransform();
-            // Missing "rot", "center-x" or "center-y" default to 0; Double.Parse uses the current
-            // culture.
+            // Missing "rot", "center-x" or "center-y" default to 0; values are read with the
+            // invariant culture.
             if (m_attributes.ContainsKey("rot"))
             {
-                Rotation.Angle = Double.Parse(m_attributes["rot"]);
+                Rotation.Angle = Double.Parse(m_attributes["rot"], CultureInfo.InvariantCulture);
             }
             else
             {
@@ -52,7 +53,7 @@ namespace RallaRen.Silverlight
             }
             if (m_attributes.ContainsKey("center-x"))
             {
-                Rotation.CenterX = Double.Parse(m_attributes["center-x"]);
+                Rotation.CenterX = Double.Parse(m_attributes["center-x"], CultureInfo.InvariantCulture);
             }
             else
             {
@@ -60,7 +61,7 @@ namespace RallaRen.Silverlight
             }
             if (m_attributes.ContainsKey("center-y"))
             {
-                Rotation.CenterY = Double.Parse(m_attributes["center-y"]);
+                Rotation.CenterY = Double.Parse(m_attributes["center-y"], CultureInfo.InvariantCulture);
             }
             else
             {
