@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Text;
+using System.Globalization;
 using System.Windows;
 using System.Windows.Shapes;
 using System.Windows.Media;
@@ -67,7 +68,7 @@ namespace RallaRen.Silverlight
                                 // Each ']' or space ends a number and adds it to the dash list;
                                 // this includes the offset when a space follows it, so "[3 2] 1 "
                                 // adds 1 as a dash and leaves the offset unset.
-                                m_dashArray.Add(Convert.ToDouble(builder.ToString()));
+                                m_dashArray.Add(Convert.ToDouble(builder.ToString(), CultureInfo.InvariantCulture));
                                 builder = new StringBuilder();
                             }
                         }
@@ -75,7 +76,7 @@ namespace RallaRen.Silverlight
                     }
                     // Only text left over after the last separator becomes the offset.
                     if (builder.Length > 0)
-                        m_dashArrayOffset = Convert.ToDouble(builder.ToString());
+                        m_dashArrayOffset = Convert.ToDouble(builder.ToString(), CultureInfo.InvariantCulture);
                     // Dashing is switched on only when an offset was parsed; a list with no
                     // trailing offset, such as "[3 2]", leaves it off.
                     if (!double.IsNaN(m_dashArrayOffset))
