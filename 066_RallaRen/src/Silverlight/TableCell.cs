@@ -377,7 +377,7 @@ namespace RallaRen.Silverlight
             
             // Sums the widths of the spanned columns, e.g. index 1 with span 2 over [50,60,70]
             // gives 130; the index plus the span must not exceed the list length.
-            for (int i = m_columnIdx; i < m_columnIdx + m_columnSpan; i++)
+            for (int i = m_columnIdx; i < m_columnIdx + Math.Max(m_columnSpan, 1); i++)
             {
                 width += columnWidthList[i];
             }
@@ -389,7 +389,7 @@ namespace RallaRen.Silverlight
         {
             double height = 0;
 
-            for (int i = m_rowIdx; i < m_rowIdx + m_rowSpan; i++)
+            for (int i = m_rowIdx; i < m_rowIdx + Math.Max(m_rowSpan, 1); i++)
             {
                 height += rowHeightList[i];
             }
