@@ -42,7 +42,7 @@ namespace RallaRen.Silverlight
         /// <summary>
         /// Gets the scale of the text block.
         /// </summary>
-        public double ScaleX { get { return this.m_scaleTransform.ScaleX; } }
+        public double ScaleX { get { return this.m_scaleTransform != null ? this.m_scaleTransform.ScaleX : 1.0; } }
 
         /// <summary>
         /// Gets the font family of the text block.
@@ -98,9 +98,9 @@ namespace RallaRen.Silverlight
             // work.
             FixedDocumentPage page = GetAncestor<PageObject>().VisualElement as FixedDocumentPage;
             // First joins the parent's transform to the page with the stored matrix, then adds the
-            // scale. Calling again folds the transforms in once more.
+            // scale, if any. Calling again folds the transforms in once more.
             m_matrixTransform = Utils.CombineTransforms(Parent.VisualElement.TransformToVisual(page) as Transform, m_matrixTransform);
-            m_matrixTransform = Utils.CombineTransforms(m_scaleTransform, m_matrixTransform);
+            m_matrixTransform = Utils.CombineTransforms(m_scaleTransform ?? Transform.Identity, m_matrixTransform);
         }
 
         /// <summary>
