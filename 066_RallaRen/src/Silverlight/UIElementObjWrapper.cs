@@ -305,9 +305,9 @@ namespace RallaRen.Silverlight
                         if (tc.Children.Count != 0 && tc.Children[0] is Paragraph)
                         {
                             Paragraph p = (Paragraph)tc.Children[0];
-                            // Takes the canvas from the first paragraph's first child; the
-                            // paragraph must have at least one child.
-                            if (p != null && p.Children[0] is CanvasObject)
+                            // Takes the canvas from the first paragraph's first child, when
+                            // the paragraph has one.
+                            if (p != null && p.Children.Count > 0 && p.Children[0] is CanvasObject)
                                 cnv = (CanvasObject)p.Children[0];
                         }
 
