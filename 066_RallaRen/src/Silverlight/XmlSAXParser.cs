@@ -1238,8 +1238,8 @@ namespace RallaRen.Silverlight
                             {
                                 valid = double.TryParse(attributes["x2"], out x2);
                                 valid &= double.TryParse(attributes["y2"], out y2);
-                                valid &= double.TryParse(attributes["cp1-x"], out cp1X);
-                                valid &= double.TryParse(attributes["cp1-y"], out cp1Y);
+                                valid &= double.TryParse(attributes["x1"], out cp1X);
+                                valid &= double.TryParse(attributes["y1"], out cp1Y);
 
                                 if (valid && m_objStack.Peek() is SilverlightSubPath)
                                 {
@@ -1548,7 +1548,7 @@ namespace RallaRen.Silverlight
                     m_objStack.Push(chart);
                 }
             }
-            else if (elementName == "chart-data")
+            else if (elementName == "chart-data" && m_objStack.Peek() is ChartObject)
             {
                 if (attributes.ContainsKey("name") && attributes.ContainsKey("value"))
                     (m_objStack.Peek() as ChartObject).AddData(attributes["name"], attributes["value"]);
@@ -1560,7 +1560,7 @@ namespace RallaRen.Silverlight
                         (m_objStack.Peek() as ChartObject).AddData(attributes["x"], attributes["y"]);
                 }
             }
-            else if (elementName == "series")
+            else if (elementName == "series" && m_objStack.Peek() is ChartObject)
             {
                 string title = "";
                 if (attributes.ContainsKey("title"))
