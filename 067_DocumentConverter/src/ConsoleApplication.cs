@@ -741,6 +741,11 @@ namespace DocumentConverter
             if (PipeMode)
             {
                 line = this.Read();
+                // An empty read means the peer closed the pipe, so the loop ends.
+                if (line.Length == 0)
+                {
+                    line = "exit";
+                }
             }
             else
             {
@@ -781,7 +786,23 @@ namespace DocumentConverter
             thread.ActionFinished += ServerModeCallback;
 
             thread.Start();
-            thread.Wait();
+            TimeSpan timeout = TimeSpan.FromSeconds(Timeout);
+            var timerLock = new object();
+            var monitor = new Timer((timerState) =>
+                {
+                    lock (timerLock)
+                    {
+                        thread.AbortCurrentActionIfTimeout(timeout);
+                    }
+                }, null, TimeSpan.FromSeconds(1), TimeSpan.FromSeconds(1));
+            try
+            {
+                thread.Wait();
+            }
+            finally
+            {
+                monitor.Dispose();
+            }
         }
 
         /// <summary>
