@@ -234,7 +234,16 @@ namespace RallaRen.Library.DocumentPreviewManager
 					// kills every descendant, otherwise only descendants with that name.
 					KillAllProcessesSpawnedBy( childProcessId, processName );
 
-					var childProcess = Process.GetProcessById( childProcessId );
+					Process childProcess;
+					try
+					{
+						childProcess = Process.GetProcessById( childProcessId );
+					}
+					catch( ArgumentException e )
+					{
+						LogHelper.WriteVerbose( String.Format( "Child process with Id [{0}] has already exited: {1}", childProcessId, e.Message ), m_Trace );
+						continue;
+					}
 					if( string.IsNullOrWhiteSpace( processName ) || 
 						( !string.IsNullOrWhiteSpace( processName ) && childProcess.ProcessName.Equals( processName ) ) )
 					{
