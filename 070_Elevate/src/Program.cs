@@ -24,9 +24,14 @@ namespace Elevate
 
             for (var i = 1; i < args.Length; i++)
             {
-                // Joins each argument with a trailing space and no quoting, so "a b" arrives as
-                // two words and the string ends with a space; e.g. args x, y give "x y ".
-                commandArgs += args[i] + " ";
+                // Joins the arguments with single spaces, quoting each one that needs it, so "a b"
+                // arrives as one word; e.g. args x, y give "x y".
+                if (i > 1)
+                {
+                    commandArgs += " ";
+                }
+
+                commandArgs += QuoteArgument(args[i]);
             }
 
             try
@@ -49,6 +54,33 @@ namespace Elevate
                 MessageBox.Show(string.Format("Failed to execute command [{0}]. Error: {1}", command, e.Message), "Application error");
                 return ReturnCodeFailedToStart;
             }
+        }
+
+        private static string QuoteArgument(string arg)
+        {
+            if (arg.Length > 0 && arg.IndexOfAny(new[] { ' ', '\t', '\n', '\v', '"' }) < 0)
+            {
+                return arg;
+            }
+
+            var quoted = new System.Text.StringBuilder("\"");
+            var backslashes = 0;
+            foreach (var c in arg)
+            {
+                if (c == '\\')
+                {
+                    backslashes++;
+                    continue;
+                }
+
+                quoted.Append('\\', c == '"' ? backslashes * 2 + 1 : backslashes);
+                backslashes = 0;
+                quoted.Append(c);
+            }
+
+            quoted.Append('\\', backslashes * 2);
+            quoted.Append('"');
+            return quoted.ToString();
         }
     }
 }
