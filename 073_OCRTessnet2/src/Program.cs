@@ -58,9 +58,9 @@ namespace OCRTessnet2
         // because Convert.FromBase64String rejects those characters.
         var rgx = new Regex("[^a-zA-Z0-9+/=]");
         encodedImage = rgx.Replace(encodedImage, "");
-        // The Bitmap is built from the stream while the stream is still open, and the conversion
-        // to Pix happens later, outside this using block.
-        using (var stream = new MemoryStream(Convert.FromBase64String(encodedImage)))
+        // The Bitmap is built from the stream, which stays open for the Bitmap's lifetime, and the
+        // conversion to Pix happens later, outside this block.
+        var stream = new MemoryStream(Convert.FromBase64String(encodedImage));
         {
           image = new Bitmap(stream);
         }
@@ -79,6 +79,7 @@ namespace OCRTessnet2
               // Root Element
               xmlTextWriter.WriteStartDocument();
               xmlTextWriter.WriteStartElement("WordList");
+              var wordOpen = false;
 
               do
               {
@@ -92,6 +93,7 @@ namespace OCRTessnet2
                   }
 
                   xmlTextWriter.WriteStartElement("Word");
+                  wordOpen = true;
                   xmlTextWriter.WriteAttributeString("Bottom", bounds.Y2.ToString());
                   xmlTextWriter.WriteAttributeString("Confidence", iterator.GetConfidence(PageIteratorLevel.Word).ToString());
                   xmlTextWriter.WriteAttributeString("Left", bounds.X1.ToString());
@@ -126,7 +128,11 @@ namespace OCRTessnet2
                 // word, and the loop ends when no word remains.
                 if (!iterator.Next(PageIteratorLevel.Word, PageIteratorLevel.Symbol))
                 {
-                  xmlTextWriter.WriteEndElement();
+                  if (wordOpen)
+                  {
+                    xmlTextWriter.WriteEndElement();
+                    wordOpen = false;
+                  }
                   if (!iterator.Next(PageIteratorLevel.Word))
                   {
                     break;
