@@ -245,10 +245,8 @@ namespace RallaRen.Longitude.DocumentPreviewWebService
         {
             return ExecuteMethodWithErrorHandling<string>(() =>
                 {
-                    // The tags returned by the client are discarded and null is returned, so the
-                    // caller never receives the tags.
-                    m_LongitudeServiceClient.GetTagsOfResearchNotebook(pageId);
-                    return null;
+                    // The tags returned by the client are passed back to the caller.
+                    return m_LongitudeServiceClient.GetTagsOfResearchNotebook(pageId);
                 } );
         }
 
