@@ -67,7 +67,7 @@ namespace RallaRen.DocumentAssembly.Engine {
                             WeightObject weightObj = strokeObj.Children.FirstOrDefault(p => p is WeightObject) as WeightObject;
                             // A colour is written only when it has exactly six characters; any
                             // other length gives the outline no fill.
-                            if (colorObj.hexRGBcolor.Length == 6) {
+                            if (colorObj != null && colorObj.hexRGBcolor.Length == 6) {
                                 if (colorObj != null) {
                                     ln.Append(new SolidFill() {
                                         RgbColorModelHex = new RgbColorModelHex() { Val = (HexBinaryValue)colorObj.hexRGBcolor }
@@ -152,12 +152,19 @@ namespace RallaRen.DocumentAssembly.Engine {
 
         
 
+        /// <summary>
+        /// x and y are in pixels; the callers pass the canvas size cx and cy in EMUs already. The
+        /// child space is the group's own, so the shapes keep their offsets.
+        /// </summary>
         TransformGroup DocXTransformGroup (double x, double y, double cx, double cy) {
             Offset offset1 = new Offset();
             offset1.X = (long)PixelsToEmus(x);
             offset1.Y = (long)PixelsToEmus(y);
+            Extents extents1 = new Extents() { Cx = (long)cx, Cy = (long)cy };
+            ChildOffset childOffset1 = new ChildOffset() { X = offset1.X, Y = offset1.Y };
+            ChildExtents childExtents1 = new ChildExtents() { Cx = (long)cx, Cy = (long)cy };
 
-            return new TransformGroup();
+            return new TransformGroup() { Offset = offset1, Extents = extents1, ChildOffset = childOffset1, ChildExtents = childExtents1 };
         }
 
         /// <summary>
