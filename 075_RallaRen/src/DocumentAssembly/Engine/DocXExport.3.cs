@@ -150,12 +150,12 @@ namespace RallaRen.DocumentAssembly.Engine
                 System.Drawing.Point br = new System.Drawing.Point((int)imgWidth, (int)imgHeight);
                 System.Drawing.Point[] points = new System.Drawing.Point[2] { tl, br };
                 // Only the two opposite corners are transformed. With b or c not zero, the
-                // differences can be smaller than the true bounding box or negative. Extent sizes
-                // therefore go through SafeAbs.
+                // differences can be smaller than the true bounding box or negative, so their
+                // absolute values are taken.
                 transMatrix.TransformPoints(points);
                 tl = points[0]; br = points[1];
-                imgWidth = br.X - tl.X;
-                imgHeight = br.Y - tl.Y;
+                imgWidth = Math.Abs(br.X - tl.X);
+                imgHeight = Math.Abs(br.Y - tl.Y);
             }
 
             // Only the first SectionProperties directly under the body is used for the page size,

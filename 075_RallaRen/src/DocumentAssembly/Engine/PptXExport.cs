@@ -563,9 +563,10 @@ namespace RallaRen.DocumentAssembly.Engine
 
                     // Width and height are taken from the transformed corners (0,0) and (W,H).
                     // Example: scale 2 on a 100x50 EMU box gives 200x100. System.Drawing.Point is
-                    // int, so the products must fit in 32 bits.
-                    imageW = p2.X - p1.X;
-                    imageH = p2.Y - p1.Y;
+                    // int, so the products must fit in 32 bits. A rotation can make the differences
+                    // negative, so their absolute values are taken.
+                    imageW = Math.Abs(p2.X - p1.X);
+                    imageH = Math.Abs(p2.Y - p1.Y);
 
                     // p1.X and p1.Y already sit in the EMU space of imageW/imageH but are
                     // converted from pixels a second time here.
