@@ -51,8 +51,8 @@ namespace RallaRen.DocumentAssembly.Engine
 					if (attrKey.Contains("bottom"))
 					{
 						// Every side uses the first key that contains "color", and a key that
-						// contains "width" must also exist, or the lookup below throws.
-						if (tableCellObj.Attributes.Keys.FirstOrDefault(a => a.Contains("color")) != null)
+						// contains "width" must also exist, or the border is not set.
+						if (tableCellObj.Attributes.Keys.FirstOrDefault(a => a.Contains("color")) != null && tableCellObj.Attributes.Keys.FirstOrDefault(a => a.Contains("width")) != null)
 						{
 							var borderColor = tableCellObj.Attributes[tableCellObj.Attributes.Keys.FirstOrDefault(a => a.Contains("color"))];
 							var size = tableCellObj.Attributes[tableCellObj.Attributes.Keys.FirstOrDefault(a => a.Contains("width"))];
@@ -72,7 +72,7 @@ namespace RallaRen.DocumentAssembly.Engine
 					}
 					if (attrKey.Contains("top"))
 					{
-						if (tableCellObj.Attributes.Keys.FirstOrDefault(a => a.Contains("color")) != null)
+						if (tableCellObj.Attributes.Keys.FirstOrDefault(a => a.Contains("color")) != null && tableCellObj.Attributes.Keys.FirstOrDefault(a => a.Contains("width")) != null)
 						{
 							var borderColor = tableCellObj.Attributes[tableCellObj.Attributes.Keys.FirstOrDefault(a => a.Contains("color"))];
 							var size = tableCellObj.Attributes[tableCellObj.Attributes.Keys.FirstOrDefault(a => a.Contains("width"))];
@@ -89,7 +89,7 @@ namespace RallaRen.DocumentAssembly.Engine
 					}
 					if (attrKey.Contains("left"))
 					{
-						if (tableCellObj.Attributes.Keys.FirstOrDefault(a => a.Contains("color")) != null)
+						if (tableCellObj.Attributes.Keys.FirstOrDefault(a => a.Contains("color")) != null && tableCellObj.Attributes.Keys.FirstOrDefault(a => a.Contains("width")) != null)
 						{
 							var borderColor = tableCellObj.Attributes[tableCellObj.Attributes.Keys.FirstOrDefault(a => a.Contains("color"))];
 							var size = tableCellObj.Attributes[tableCellObj.Attributes.Keys.FirstOrDefault(a => a.Contains("width"))];
@@ -106,7 +106,7 @@ namespace RallaRen.DocumentAssembly.Engine
 					}
 					if (attrKey.Contains("right"))
 					{
-						if (tableCellObj.Attributes.Keys.FirstOrDefault(a => a.Contains("color")) != null)
+						if (tableCellObj.Attributes.Keys.FirstOrDefault(a => a.Contains("color")) != null && tableCellObj.Attributes.Keys.FirstOrDefault(a => a.Contains("width")) != null)
 						{
 							var borderColor = tableCellObj.Attributes[tableCellObj.Attributes.Keys.FirstOrDefault(a => a.Contains("color"))];
 							var size = tableCellObj.Attributes[tableCellObj.Attributes.Keys.FirstOrDefault(a => a.Contains("width"))];

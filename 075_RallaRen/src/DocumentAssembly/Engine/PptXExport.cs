@@ -1068,11 +1068,12 @@ namespace RallaRen.DocumentAssembly.Engine
                         sideBorder.Append(new HeadEnd() { Type = LineEndValues.None, Width = LineEndWidthValues.Medium, Length = LineEndLengthValues.Medium });
                         sideBorder.Append(new TailEnd() { Type = LineEndValues.None, Width = LineEndWidthValues.Medium, Length = LineEndLengthValues.Medium });
 
-                        // When a color is present, a matching "-width" attribute is required;
-                        // without one the lookup key is null and the indexer throws.
-                        var widthStr = tableCellObj.Attributes[tableCellObj.Attributes.Keys.FirstOrDefault(p => p.Contains(side + "-width"))];
-                        int val = PixelsToEmus(double.Parse(widthStr));
-                        sideBorder.Width = val;
+                        // Without a matching "-width" attribute the line keeps its default width.
+                        var widthKey = tableCellObj.Attributes.Keys.FirstOrDefault(p => p.Contains(side + "-width"));
+                        if (widthKey != null)
+                        {
+                            sideBorder.Width = PixelsToEmus(double.Parse(tableCellObj.Attributes[widthKey]));
+                        }
                         sideBorder.CapType = LineCapValues.Flat;
                         sideBorder.Alignment = PenAlignmentValues.Center;
                         sideBorder.CompoundLineType = CompoundLineValues.Single;
