@@ -278,6 +278,7 @@ namespace RallaRen.DocumentAssembly.Engine
             // keeps the original dims.
             if (rotation != 0
                 && rotation - Math.Floor(rotation) == 0 //check if angle is integer
+                && rotation % 90 == 0 //check if angle is a multiple of 90
                 && (rotation / 90) % 2 != 0 // check if odd factor of 90 (odd here means with remainer 1 or -1 when divided by 2)
                 )
             {//Swapping if the rectangle is rotated
