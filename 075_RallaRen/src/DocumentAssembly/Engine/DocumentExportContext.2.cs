@@ -31,10 +31,11 @@ namespace RallaRen.DocumentAssembly.Engine
         protected Stack<TableGridColObject> m_TableColHistory = new Stack<TableGridColObject>();
         
         /// <summary>
-        /// Static, so it is shared across every export context and thread. Any value other than -1
+        /// Static per thread, and set to -1 when an export context is created. Any value other than -1
         /// makes ParagraphObject move the last written element into a new paragraph and reset this
         /// to -1.
         /// </summary>
+        [ThreadStatic]
         public static int m_LastIndexTextObject = -1;
 
         /// <summary>
@@ -48,6 +49,7 @@ namespace RallaRen.DocumentAssembly.Engine
         {
             TopLevelPage = thisObj;
             m_isSkipHiddenText = isSkipHiddenText;
+            m_LastIndexTextObject = -1;
         }
 
         /// <summary>

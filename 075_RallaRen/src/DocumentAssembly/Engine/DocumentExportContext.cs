@@ -1480,6 +1480,8 @@ namespace RallaRen.DocumentAssembly.Engine
         /// </summary>
         public void Export(Document input, Stream outStm, Dictionary<int, SnippetInfo> snippetInfoCollection, Dictionary<int, byte[]> embeddings)
         {
+            // No pending index of an earlier export may carry into this one.
+            m_LastIndexTextObject = -1;
             using (OpenXmlPackage presentation = CreateDocument(outStm, input))
             {
                 OpenXmlElement currentParent = GetRootElement();
