@@ -184,7 +184,8 @@ namespace RallaRen.DocumentAssembly.Engine
             using (var infStream = new ZipLib.Zip.Compression.Streams.InflaterInputStream(inChartData))
             {
                 string inflatedChartString = new StreamReader(infStream).ReadToEnd();
-                readyChartData.Write(Encoding.UTF8.GetBytes(inflatedChartString), 0, inflatedChartString.Length);
+                byte[] inflatedChartBytes = Encoding.UTF8.GetBytes(inflatedChartString);
+                readyChartData.Write(inflatedChartBytes, 0, inflatedChartBytes.Length);
             }
 
             XmlDocument xmlDoc = new XmlDocument();           
@@ -249,6 +250,10 @@ namespace RallaRen.DocumentAssembly.Engine
             // Data is written to the last worksheet in the template.
             WorksheetPart worksheetPart = workbookPart.WorksheetParts.ToArray().Last();
             X.SheetData sheetData = worksheetPart.Worksheet.GetFirstChild<X.SheetData>();
+
+            m_LeftUp_ChartTableReference = "";
+            m_RightDown_ChartTableReference = "";
+            m_ChartTableReference = ":";
 
             // The wildcard step matches any chart type element (bar, line, pie and so on), so
             // series under every plot type are collected.
@@ -320,19 +325,32 @@ namespace RallaRen.DocumentAssembly.Engine
                     if (catValuesNode != null)
                     {                      
                         XmlElement catPtCountValueNode = catValuesNode.SelectSingleNode("c:ptCount", nsmgr) as XmlElement;
-                        // ptCount sets the array size. Points with an index at or beyond ptCount
+                        // ptCount sets the array size, or the number of pt elements when ptCount
+                        // is absent. Points with an index at or beyond that size
                         // are dropped. Slots with no matching pt element stay null, and a pt
                         // without a value becomes an empty string.
-                        int.TryParse(catPtCountValueNode.Attributes["val"].Value, out catValuesNum);
+                        if (catPtCountValueNode != null)
+                        {
+                            int.TryParse(catPtCountValueNode.Attributes["val"].Value, out catValuesNum);
+                        }
+                        else
+                        {
+                            catValuesNum = catValuesNode.SelectNodes("c:pt", nsmgr).Count;
+                        }
                         catValues = new string[catValuesNum];
 
                         XmlNodeList catPts = catValuesNode.SelectNodes("c:pt", nsmgr);
                         for (int i = 0; i < catPts.Count; i++)
                         {
                             XmlText catPtsValues = catPts[i].SelectSingleNode("c:v/text()", nsmgr) as XmlText;
-                            if (i < catValues.Length)
+                            int ptIndex;
+                            if (!int.TryParse(((XmlElement)catPts[i]).GetAttribute("idx"), out ptIndex))
                             {
-                                catValues[i] = catPtsValues == null ? string.Empty : catPtsValues.Value;
+                                ptIndex = i;
+                            }
+                            if (ptIndex >= 0 && ptIndex < catValues.Length)
+                            {
+                                catValues[ptIndex] = catPtsValues == null ? string.Empty : catPtsValues.Value;
                             }
                         }
                     }
@@ -365,17 +383,31 @@ namespace RallaRen.DocumentAssembly.Engine
                     if (numCacheValuesNode != null)
                     {                        
                         XmlElement valuePtCountValueNode = numCacheValuesNode.SelectSingleNode("c:ptCount", nsmgr) as XmlElement;
-                        // A pt without a value becomes "0". Slots with no pt element stay null.
-                        int.TryParse(valuePtCountValueNode.Attributes["val"].Value, out valuesNum);
+                        // As for the categories, ptCount or else the number of pt elements sets
+                        // the size, and each pt goes to the slot of its idx. A pt without a value
+                        // becomes "0". Slots with no pt element stay null.
+                        if (valuePtCountValueNode != null)
+                        {
+                            int.TryParse(valuePtCountValueNode.Attributes["val"].Value, out valuesNum);
+                        }
+                        else
+                        {
+                            valuesNum = numCacheValuesNode.SelectNodes("c:pt", nsmgr).Count;
+                        }
                         valuesA = new string[valuesNum];
 
                         XmlNodeList catPts = numCacheValuesNode.SelectNodes("c:pt", nsmgr);
                         for (int i = 0; i < catPts.Count; i++)
                         {
                             XmlText catPtsValues = catPts[i].SelectSingleNode("c:v/text()", nsmgr) as XmlText;
-                            if (i < valuesA.Length)
+                            int ptIndex;
+                            if (!int.TryParse(((XmlElement)catPts[i]).GetAttribute("idx"), out ptIndex))
                             {
-                                valuesA[i] = catPtsValues == null ? "0" : catPtsValues.Value;
+                                ptIndex = i;
+                            }
+                            if (ptIndex >= 0 && ptIndex < valuesA.Length)
+                            {
+                                valuesA[ptIndex] = catPtsValues == null ? "0" : catPtsValues.Value;
                             }
                         }
                     }
@@ -428,6 +460,7 @@ namespace RallaRen.DocumentAssembly.Engine
                 sheetPart.Worksheet.Save();
             }
             excelDoc.WorkbookPart.Workbook.Save();
+            excelDoc.Dispose();
 
             // The workbook goes in as a package relationship on the chart part, with the id
             // "sheet<chartId>", for example "sheet3".
@@ -447,9 +480,9 @@ namespace RallaRen.DocumentAssembly.Engine
         /// </summary>
         private void DecodeFormulaRange(WorkbookPart workbookPart, X.SheetData sheetData, string formula, string[] values, X.CellValues dataType)
         {            
-            // A series with neither a formula nor values writes nothing. A non-empty values array
-            // with an empty formula still goes through the parsing below.
-            if (string.IsNullOrEmpty(formula) && values.Length == 0)
+            // A series without a formula writes nothing, since the formula names the target
+            // cells.
+            if (string.IsNullOrEmpty(formula))
             {
                 return;
             }
@@ -558,9 +591,17 @@ namespace RallaRen.DocumentAssembly.Engine
             if (m_ChartTableReference.StartsWith(":")) 
             {
                 char charToWrk = cellColumn[cellColumn.Length - 1]; charToWrk--;
-                m_ChartTableReference = charToWrk.ToString() + cellNumber + m_ChartTableReference;
+                if (charToWrk < 'A')
+                {
+                    // There is no column to the left, so the table starts at this cell.
+                    m_ChartTableReference = cellColumn + cellNumber + m_ChartTableReference;
+                }
+                else
+                {
+                    m_ChartTableReference = charToWrk.ToString() + cellNumber + m_ChartTableReference;
 
-                AddCell(workbookPart, sheetData, "Sheet1!$" + charToWrk.ToString() + "$" + cellNumber.ToString(), "Column1", X.CellValues.SharedString, rowSpanColumns);
+                    AddCell(workbookPart, sheetData, "Sheet1!$" + charToWrk.ToString() + "$" + cellNumber.ToString(), "Column1", X.CellValues.SharedString, rowSpanColumns);
+                }
             }
             
             // If the cell is already on the spreadsheet, stop and do not add it again.
@@ -864,8 +905,8 @@ namespace RallaRen.DocumentAssembly.Engine
                     }
                     if (strokeObj.Count > 0)
                     {
-                        strokeColorObj = (Objects.ColorObject)strokeObj.FirstOrDefault(p => p is Objects.ColorObject);
-                        strokeWeightObj = (Objects.WeightObject)strokeObj.FirstOrDefault(p => p is Objects.WeightObject);
+                        strokeColorObj = (Objects.ColorObject)strokeObj[0].Children.FirstOrDefault(p => p is Objects.ColorObject);
+                        strokeWeightObj = (Objects.WeightObject)strokeObj[0].Children.FirstOrDefault(p => p is Objects.WeightObject);
                     }
                 }
             }
@@ -1715,7 +1756,7 @@ namespace RallaRen.DocumentAssembly.Engine
                     {
                         foreach (Objects.BaseObject childValue in ((Objects.ParagraphObject)child).Children)
                         {
-                            if (!string.IsNullOrEmpty(((Objects.TextObject)childValue).Text))
+                            if (childValue is Objects.TextObject && !string.IsNullOrEmpty(((Objects.TextObject)childValue).Text))
                             {
                                 isTextbox = true;
                                 break;
