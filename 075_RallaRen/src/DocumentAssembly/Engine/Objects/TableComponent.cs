@@ -61,10 +61,18 @@ namespace RallaRen.DocumentAssembly.Engine.Objects
                 {
                     var maxRowHeight = 0.0;
                     var tarrColCounter = 0;
+                    while ((tarrColCounter < colCount) && (cellRowSpans[tarrColCounter] > 0)) //leading columns held by spans from earlier rows.
+                    {
+                        maxRowHeight = Math.Max(cellHeights[tarrColCounter], maxRowHeight);
+                        cellRowSpans[tarrColCounter]--;
+                        tarrColCounter++;
+                    }
                     foreach (BaseObject tarrChildObj in tableRow.Children) //cells level
                     {
                         TableCellObject tableCell = tarrChildObj as TableCellObject;
-                        if (tableCell != null)
+                        // Clones stand in the columns of spans from earlier rows, which the loops
+                        // over cellRowSpans count, so they are skipped here.
+                        if (tableCell != null && !(tableCell.Attributes.ContainsKey("rowspan") && tableCell.Attributes["rowspan"] == TableCellObject.EXTRA_ROW_SPAN_CELL))
                         {
                             int columnSpan = 1;
                             int cellColSpan;
@@ -80,8 +88,7 @@ namespace RallaRen.DocumentAssembly.Engine.Objects
                             {
                                 rowSpan = cellRowSpan;
                             }
-                            // A "rowspan" that fails to parse, such as the continuation marker on
-                            // clones, counts as 1.
+                            // A "rowspan" that fails to parse counts as 1.
                             var avgCellHeight = tableCell.GetLayoutHeight(ctx) / rowSpan; //for cells spanning across multiple rows
 
                             maxRowHeight = Math.Max(avgCellHeight, maxRowHeight);
