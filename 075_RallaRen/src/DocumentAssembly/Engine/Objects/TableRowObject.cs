@@ -47,10 +47,10 @@ namespace RallaRen.DocumentAssembly.Engine.Objects
 
             m_cellIdx = nextIdx;
 
-            if (child.Attributes.ContainsKey("rowspan"))
+            if (child.Attributes.ContainsKey("rowspan") && Convert.ToInt32(child.Attributes["rowspan"]) > 1)
             {
                 // The span is registered with rowspan-1, the rows left after this one. A rowspan
-                // of 1 registers 0, which DecreaseSpan then takes to -1 and never removes.
+                // of 1 spans no later rows, so nothing is registered for it.
                 multiCell.AddSpanCell(m_cellIdx, Convert.ToInt32(child.Attributes["rowspan"]) - 1, (TableCellObject)child);
             }
 
