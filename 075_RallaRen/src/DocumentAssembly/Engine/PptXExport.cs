@@ -274,7 +274,7 @@ namespace RallaRen.DocumentAssembly.Engine
 
         internal override void EndTableCell(OpenXmlElement tc)
         {
-            if (tc.ChildElements.Count == 0)
+            if (!tc.ChildElements.Any(c => c is Drawing.TextBody))
             {
                 // Add required body props
                 var textBody = new Drawing.TextBody();
