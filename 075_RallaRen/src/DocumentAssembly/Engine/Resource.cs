@@ -2,6 +2,7 @@ using DocumentFormat.OpenXml.Spreadsheet;
 using RallaRen.DocumentAssembly.Engine.Objects;
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using System.Xml;
 
@@ -33,9 +34,9 @@ namespace RallaRen.DocumentAssembly.Engine
         /// <returns></returns>
         public static Resource Create(ResourceType type, Stream stream)
         {
-            // The reader is created for every type, but only the font reference branch reads from
-            // it.
-            XmlReader reader = XmlReader.Create(stream);
+            // The reader is created only for the font reference branch, which is the only one that
+            // reads from it.
+            XmlReader reader = type == ResourceType.FontReference ? XmlReader.Create(stream) : null;
 
             switch (type)
             {
@@ -121,7 +122,7 @@ namespace RallaRen.DocumentAssembly.Engine
 
                                 if (attributes.ContainsKey("font-ascent"))
                                 {
-                                    ascent = Convert.ToDouble(attributes["font-ascent"]);
+                                    ascent = Convert.ToDouble(attributes["font-ascent"], CultureInfo.InvariantCulture);
                                 }
 
                                 if (attributes.ContainsKey("font-emSquare"))
