@@ -37,8 +37,8 @@ namespace RallaRen.DocumentAssembly.Engine
         private readonly bool m_PagePropsOnly;
         private bool m_ParsedPageProps;
         /// <summary>
-        /// Set by a bullet drawing and cleared only when a canvas element closes; while set, img
-        /// elements build nothing and drawing and img end tags pop nothing.
+        /// Set by a bullet drawing and cleared when an ordinary drawing starts or a canvas element
+        /// closes; while set, img elements build nothing and drawing and img end tags pop nothing.
         /// </summary>
         private bool m_foundBulletDrawing = false;
         /// <summary>
@@ -289,6 +289,7 @@ namespace RallaRen.DocumentAssembly.Engine
                     }
                     else
                     {
+                        m_foundBulletDrawing = false;
                         DrawingObject drawingObject = new DrawingObject();
                         drawingObject.Attributes = new Dictionary<string, string>(attributes);
 
