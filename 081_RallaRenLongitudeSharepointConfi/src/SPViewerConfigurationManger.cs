@@ -24,9 +24,10 @@ namespace RallaRen.Longitude.Sharepoint.Configuration
                     }
                     else
                     {
-                        // Changes are made only in memory here; no Update call persists them.
+                        // Changes are made in memory here and persisted by the Update call below.
                         webApplication.Properties.Add(Name, obj);
                     }
+                    webApplication.Update();
                 }
             });
         }
