@@ -27,9 +27,14 @@ namespace RallaRen.Longitude.PreviewProvider
 
         public IPreview GetPreviewForDocument(string documentId, int docIndex)
         {
-            // Checked without the lock so cached ids return quickly; the check is repeated inside
+            // Checked under the lock so cached ids return quickly; the check is repeated inside
             // the lock before adding.
-            if (!m_LongitudePreviewCache.ContainsKey(documentId))
+            bool cached;
+            lock (m_lock)
+            {
+                cached = m_LongitudePreviewCache.ContainsKey(documentId);
+            }
+            if (!cached)
             {
                 try
                 {
@@ -94,7 +99,10 @@ namespace RallaRen.Longitude.PreviewProvider
                 }
             }
 
-            return m_LongitudePreviewCache[documentId];
+            lock (m_lock)
+            {
+                return m_LongitudePreviewCache[documentId];
+            }
         }
                 
 
