@@ -94,7 +94,7 @@ namespace FontMappingEditor
             {
                 // A font that was deleted and then mapped again is listed only once, as a mapping,
                 // not also as removed.
-                if (!MappingImpl.temporaryFonts.ContainsKey(deleted.OriginalFontName))
+                if (!MappingImpl.isTemporary(deleted.OriginalFontName))
                 {
                     if (firstLine)
                     {

@@ -118,14 +118,14 @@ namespace FontMappingEditor
         }
 
         /// <summary>
-        /// Unlike isMapped, no spaces are stripped; the key must match exactly. A null name returns
+        /// Like isMapped, spaces are stripped before the names are compared. A null name returns
         /// false.
         /// </summary>
         public static bool isTemporary(string font)
         {
             try
             {
-                if (temporaryFonts.ContainsKey(font))
+                if (temporaryFonts.Keys.Any(key => key.Replace(" ", "") == font.Replace(" ", "")))
                 {
                     return true;
                 }
@@ -373,11 +373,12 @@ namespace FontMappingEditor
                 AddFontEntry(temporaryFonts[key]);
             }
             temporaryFonts.Clear();
+            XmlTextWriter xmlTextWriter = null;
             try
             {
                 // Opening the writer truncates the file. The catch writes back the text read at
                 // the start, so a failed save leaves the previous content.
-                XmlTextWriter xmlTextWriter = new XmlTextWriter(configFilePath, null);
+                xmlTextWriter = new XmlTextWriter(configFilePath, null);
                 xmlTextWriter.WriteStartElement("FontMapping");
                 foreach (FontProperties value in mappedFonts.Values)
                 {
@@ -398,13 +399,17 @@ namespace FontMappingEditor
             catch (Exception saveException)
             {
                 Log.Error("Error saving file " + saveException.ToString());
+                if (xmlTextWriter != null)
+                {
+                    xmlTextWriter.Close();
+                }
                 File.WriteAllText(configFilePath, contents);
                 throw new Exception("Error saving file");
             }
         }
 
         /// <summary>
-        /// Mapped entries whose OriginalFontName exactly matches a pending one are skipped, and the
+        /// Mapped entries whose OriginalFontName matches a pending one, spaces removed, are skipped, and the
         /// pending ones are appended, so pending values take precedence. The writer is left open
         /// because closing it would close the returned stream. The caller owns the stream, which is
         /// rewound to 0.
@@ -417,7 +422,7 @@ namespace FontMappingEditor
             xmlTextWriter.WriteStartElement("FontMapping");
             foreach (FontProperties fp in mappedFonts.Values)
             {
-                IEnumerable<FontProperties> source = temporaryFonts.Values.Where((FontProperties p) => p.OriginalFontName == fp.OriginalFontName);
+                IEnumerable<FontProperties> source = temporaryFonts.Values.Where((FontProperties p) => p.OriginalFontName.Replace(" ", "") == fp.OriginalFontName.Replace(" ", ""));
                 if (source != null && source.Any())
                 {
                     continue;
