@@ -667,7 +667,8 @@ namespace RallaRen.Longitude.Import
 
         /// <summary>
         /// Reloads from the source directory only when nothing is left. For example, with pending
-        /// [a1, a2, b1] where a1 and a2 share ticks, it returns [a1, a2] and leaves [b1].
+        /// [a1, a2, b1] where a1 and a2 share ticks, it returns [a1, a2] and leaves [b1]. A first
+        /// file that starts no batch is dropped from the pending files.
         /// </summary>
         private string[] GetNextChunk()
         {
@@ -680,10 +681,10 @@ namespace RallaRen.Longitude.Import
 
             int size = filesToProcess.Length;
 
-            if(size > 0)
+            if(m_PendingFiles.Length > 0)
             {
                 List<string> filesList = new List<string>(m_PendingFiles);
-                filesList.RemoveRange(0, size);
+                filesList.RemoveRange(0, Math.Max(size, 1));
                 m_PendingFiles = filesList.ToArray();
             }
 
@@ -692,22 +693,29 @@ namespace RallaRen.Longitude.Import
 
         /// <summary>
         /// A batch is the leading run of files whose parsed ticks equal those of the first file,
-        /// stopping at the first file that differs. If the first file's ticks are zero or less, the
-        /// result is empty. A file that throws FormatException is logged and skipped without ending
-        /// the run.
+        /// stopping at the first file that differs. If the first file's ticks are zero or less, or
+        /// its name does not parse, the result is empty. A file that throws FormatException is
+        /// logged and skipped without ending the run.
         /// </summary>
         private string[] IdentifyFilesToProcess(string[] pendingFiles)
         {
             var filesToProcess = new List<string>();
             if (pendingFiles.Length > 0)
             {
-                int ticks;
+                int ticks = 0;
                 Guid guid;
                 string objectId;
-                BaseFileDocument.ParseFileName(Convert.ToString(pendingFiles[0]),
-                                   out ticks,
-                                   out guid,
-                                   out objectId);
+                try
+                {
+                    BaseFileDocument.ParseFileName(Convert.ToString(pendingFiles[0]),
+                                       out ticks,
+                                       out guid,
+                                       out objectId);
+                }
+                catch (FormatException ex)
+                {
+                    LogHelper.WriteWarning(ex.Message + ex.StackTrace, m_ImportApplicationSwitch);
+                }
                 if (ticks > 0)
                     foreach (string filePath in pendingFiles)
                     {
