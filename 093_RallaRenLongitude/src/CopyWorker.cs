@@ -170,6 +170,7 @@ namespace RallaRen.Longitude
                                     {
                                         File.SetAttributes(targetPath, FileAttributes.Archive);
                                     }
+                                    m_FileSystem.DeleteFileOrDirectory(targetPath);
 
                                     m_Logger.DebugFormat("Copying file '{0}' to '{1}'", source, targetPath);
                                     m_FileSystem.MoveFile(source, targetPath);
@@ -179,8 +180,8 @@ namespace RallaRen.Longitude
                                 {
                                     m_Logger.Error(String.Format("Error while copying file '{0}' to '{1}', overriding file exists {2}", source, targetPath, alreadyExists), exc);
 
-                                    // allot of time to process file and send it to HRESULT = -2147024785 = ERROR_DISK_FULL, ensure we will try to copy file again by adding it to back of the queue 
-                                    if (exc.HResult == -2147024785)
+                                    // allot of time to process file and send it to HRESULT = -2147024784 = ERROR_DISK_FULL, ensure we will try to copy file again by adding it to back of the queue 
+                                    if (exc.HResult == -2147024784)
                                     {
                                         // file didn't complete copy, stick it back on queue
                                         lock (((System.Collections.ICollection)m_TaskQueue).SyncRoot)
@@ -197,7 +198,7 @@ namespace RallaRen.Longitude
                                         // steps, and each step also rechecks fullness.
                                         var tsr = new TimeSpan(0, 0, 0, 0, m_SpaceUnAvailableWaitSecs);
                                         // continue logging for the duration 
-                                        for (int waitForReset = (int)tsr.TotalMilliseconds; waitForReset != 0; waitForReset -= 50)
+                                        for (int waitForReset = (int)tsr.TotalMilliseconds; waitForReset > 0; waitForReset -= 50)
                                         {
                                             Thread.Sleep(50 - (Convert.ToInt32(waitForReset) % 50));
                                             // Modulo the raw value, so this logs only at step
@@ -218,6 +219,11 @@ namespace RallaRen.Longitude
                                         // directory checker stops reporting full before resuming.
                                         break;
                                     }
+                                    if (CopyFileFinished != null)
+                                    {
+                                        CopyFileFinished(this, new CopyEventArgs(source, targetPath, CopyStatus.Failed));
+                                    }
+                                    continue;
                                 }
                             }
                             else
@@ -227,6 +233,7 @@ namespace RallaRen.Longitude
                                 {
                                     CopyFileFinished(this, new CopyEventArgs(source, targetPath, CopyStatus.Failed));
                                 }
+                                continue;
                             }
                         }
 
@@ -309,8 +316,7 @@ namespace RallaRen.Longitude
 
                         } //end v3 copy
 
-                        // Reached after a failed move too. A non-existence IO error raises both
-                        // Failed and Succeeded.
+                        // Reached only after a successful move.
                         m_Logger.InfoFormat("Transferred file from {0} to {1}", source, targetPath);
                         if (CopyFileFinished != null)
                         {
