@@ -34,12 +34,12 @@ namespace RallaRen.Longitude.MonitoringService.Business
         }
 
         /// <summary>
-        /// Sums the folder sizes of all configured directories. The debug line reads the first two
-        /// entries, so at least two directories must be passed.
+        /// Sums the folder sizes of all configured directories. The debug line lists every
+        /// configured directory.
         /// </summary>
         public long GetCurrentDirectoriesUsedSize()
         {
-            m_Logger.DebugFormat("Directories for calculation are {0}, {1}", m_Directories[0], m_Directories[1]);
+            m_Logger.DebugFormat("Directories for calculation are {0}", string.Join(", ", m_Directories));
             return m_Directories.Sum(directory => m_FileSystem.GetFolderSize(directory));
         }
 
