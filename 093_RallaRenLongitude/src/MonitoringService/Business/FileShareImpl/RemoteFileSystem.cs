@@ -45,6 +45,7 @@ namespace RallaRen.Longitude.MonitoringService.Business.FileShareImpl
             // The temporary name is the target with its extension stripped, for example "a.pdf"
             // becomes "a", so the file is invisible to extension filters until renamed.
             var tempName = Path.ChangeExtension(targetFile, null);
+            var copied = false;
             try
             {
                 // delete temp file if it exists
@@ -76,13 +77,14 @@ namespace RallaRen.Longitude.MonitoringService.Business.FileShareImpl
 
                 // rename target file
                 File.Move(tempName, targetFile);                
+                copied = true;
                 
             }
             finally
             {
-                // The source is deleted on a move even when the copy threw, so a failed move can
-                // lose the file. Delete errors are only logged.
-                if (deleteSourceFile)
+                // The source is deleted on a move only after the target is in place. Delete errors
+                // are only logged.
+                if (deleteSourceFile && copied)
                 {
                     try
                     {
