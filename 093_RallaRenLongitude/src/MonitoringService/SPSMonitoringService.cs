@@ -130,7 +130,7 @@ namespace RallaRen.Longitude.MonitoringService
                     foreach (var extension in extensions)
                     {
                         if (!string.IsNullOrEmpty(extension.Trim()))
-                            excludedExtensions.Add("." + extension);
+                            excludedExtensions.Add("." + extension.Trim());
                     }
                 }
                 // Both import folders are created on startup, so the monitor never starts against
