@@ -85,6 +85,24 @@ public class DocumentConverterTests
     }
 
     [Fact]
+    public void SvgPathDataKeepsDotDecimalsUnderACommaCulture()
+    {
+        var culture = System.Threading.Thread.CurrentThread.CurrentCulture;
+        System.Threading.Thread.CurrentThread.CurrentCulture = new System.Globalization.CultureInfo("de-DE");
+        try
+        {
+            var path = new StringBuilder();
+            new MoveTo(new Dictionary<string, string> { { "x", "1.5" }, { "y", "2.25" } }).Write(path);
+            new LineTo(new Dictionary<string, string> { { "x2", "3.5" }, { "y2", "4" } }).Write(path);
+            Assert.Equal("M1.5 2.25 L3.5 4 ", path.ToString());
+        }
+        finally
+        {
+            System.Threading.Thread.CurrentThread.CurrentCulture = culture;
+        }
+    }
+
+    [Fact]
     public void PatternLibraryFallsBackToTheShippedDefaultPattern()
     {
         var pattern = new PptxPredefinedPatternLibrary().PatternByName("dkDnDiag");
