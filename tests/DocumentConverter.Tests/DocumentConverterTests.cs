@@ -103,6 +103,27 @@ public class DocumentConverterTests
     }
 
     [Fact]
+    public void TableMarksSpannedCellsAtTheirOwnColumns()
+    {
+        // Cells as "rowspan,columnspan" over three columns: the first cell covers rows 0-1 and
+        // columns 0-1, so row 1's cell goes to column 2 (rows 1-2), and row 2's to columns 0-1.
+        var table = new Table(new Dictionary<string, string>(), null);
+        table.ColumnWidths.AddRange(new double[] { 10, 10, 10 });
+        foreach (var rowCells in new[] { new[] { "2,2", "1,1" }, new[] { "2,1" }, new[] { "1,2" } })
+        {
+            var row = new TableRow(new Dictionary<string, string>(), table);
+            foreach (string spans in rowCells)
+                row.TableCells.Add(new TableCell(new Dictionary<string, string> { { "rowspan", spans.Split(',')[0] }, { "columnspan", spans.Split(',')[1] } }, row));
+            table.TableRows.Add(row);
+        }
+        using (var writer = System.Xml.XmlWriter.Create(new StringWriter(), new System.Xml.XmlWriterSettings { ConformanceLevel = System.Xml.ConformanceLevel.Fragment }))
+            table.Write(writer, null);
+        for (int r = 0; r < 3; r++)
+            for (int c = 0; c < 3; c++)
+                Assert.True(table.Matrix[r, c] == 1, $"row {r}, column {c}");
+    }
+
+    [Fact]
     public void PatternLibraryFallsBackToTheShippedDefaultPattern()
     {
         var pattern = new PptxPredefinedPatternLibrary().PatternByName("dkDnDiag");
