@@ -175,6 +175,17 @@ public class DocumentConverterTests
         Assert.True(File.Exists(Path.Combine(dir, "out", "Failed", "c.xyz")));
     }
 
+    [Fact]
+    public void ServerModeAbortsAConversionThatRunsPastTheTimeout()
+    {
+        string dir = InputFolder();
+        string big = Path.Combine(dir, "in", "big.txt");
+        File.WriteAllText(big, new StringBuilder().Insert(0, "Hello plain text that goes on and on\r\n", 10000).ToString());
+        string output = Run("/ServerMode", $"/I:{big}\n/O:{Path.Combine(dir, "out")}\n/T:1\nSTART\nexit\n");
+        Assert.Contains("FAIL: Timeout", output);
+        Assert.DoesNotContain("SUCCES", output);
+    }
+
     static string Normalize(string text)
     {
         return string.Join(" ", text.Split(new[] { ' ', '\r', '\n', '\t' }, StringSplitOptions.RemoveEmptyEntries));
