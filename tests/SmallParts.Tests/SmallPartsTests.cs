@@ -75,6 +75,19 @@ namespace SmallParts.Tests
             File.Delete(target);
         }
 
+        [Fact]
+        public void Elevate_PassesAnArgumentWithSpacesAsOneWord()
+        {
+            var dir = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"))).FullName;
+            var target = Path.Combine(dir, "two words");
+            var main = System.Reflection.Assembly.Load("Elevate").EntryPoint;
+
+            Assert.Equal(0, main.Invoke(null, new object[] { new[] { "touch", target } }));
+            for (var i = 0; i < 50 && !File.Exists(target); i++) System.Threading.Thread.Sleep(100);
+            Assert.Equal(new[] { target }, Directory.GetFiles(dir));
+            Directory.Delete(dir, true);
+        }
+
         public class NoContractService { }
 
         private class HostingService : CmdLineService<NoContractService>
