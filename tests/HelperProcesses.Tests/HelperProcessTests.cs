@@ -97,4 +97,23 @@ public class HelperProcessTests
         Assert.Equal(new[] { "HELLO", "WORLD" }, words.Select(w => (string)w.Attribute("Text")));
         Assert.Equal("HELLO", string.Concat(words[0].Elements("Character").Select(c => (string)c.Attribute("Value"))));
     }
+
+    [Fact]
+    public void OcrTessnet2PrintsAnEmptyWordListForABlankPng()
+    {
+        var png = new MemoryStream();
+        using (var bitmap = new Bitmap(300, 100))
+        using (var g = Graphics.FromImage(bitmap))
+        {
+            g.Clear(Color.White);
+            bitmap.Save(png, ImageFormat.Png);
+        }
+        string config = Path.Combine(Dir, "ocr.cfg");
+        File.WriteAllText(config, "user_defined_dpi 300\n");
+
+        string output = Run("OCRTessnet2.exe", "3 3 \"" + config + "\"", Convert.ToBase64String(png.ToArray()), out int exitCode);
+
+        Assert.Equal(0, exitCode);
+        Assert.Empty(XDocument.Parse(output).Root.Elements());
+    }
 }
