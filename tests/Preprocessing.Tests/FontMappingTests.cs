@@ -57,6 +57,22 @@ namespace Preprocessing.Tests
         }
 
         [Fact]
+        public void SubmittedMappingHoldsThePendingEntryInsteadOfTheMappedOne()
+        {
+            MappingImpl.UndoChanges();
+            MappingImpl.GetFonts(Config("submit.config", Font("TimesNewRoman", "Arial")));
+            MappingImpl.AddTemporaryFont(new FontProperties { OriginalFontName = "Times New Roman", Replacement = "Georgia", Weight = "auto", Style = "auto", SizeAdjust = 1, XScale = 1 });
+
+            using (var stream = MappingImpl.GetStreamFontMapping())
+            {
+                var fonts = XDocument.Load(stream).Root.Elements("Font").ToList();
+                Assert.Equal(new[] { "TimesNewRoman" }, fonts.Select(f => (string)f.Attribute("Name")));
+                Assert.Equal("Georgia", (string)fonts[0].Attribute("Replacement"));
+            }
+            MappingImpl.UndoChanges();
+        }
+
+        [Fact]
         public void BadMappingFilesAreRejected()
         {
             Assert.Throws<IOException>(() => MappingImpl.GetFonts(Path.Combine(Dir, "missing.config")));
