@@ -186,6 +186,20 @@ public class DocumentConverterTests
         Assert.DoesNotContain("SUCCES", output);
     }
 
+    [Fact]
+    public void ImageResourceReadFromAFileKeepsAllItsBytes()
+    {
+        string path = Path.Combine(InputFolder(), "picture.png");
+        byte[] bytes = new byte[6000];
+        new Random(1).NextBytes(bytes);
+        File.WriteAllBytes(path, bytes);
+        using (var stream = File.OpenRead(path))
+        {
+            var image = (RallaRen.Silverlight.ImageResource)RallaRen.Silverlight.Resource.Create(RallaRen.Silverlight.ResourceType.Image, stream);
+            Assert.Equal(Convert.ToBase64String(bytes), image.Src);
+        }
+    }
+
     static string Normalize(string text)
     {
         return string.Join(" ", text.Split(new[] { ' ', '\r', '\n', '\t' }, StringSplitOptions.RemoveEmptyEntries));
