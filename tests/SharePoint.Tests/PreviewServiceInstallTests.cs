@@ -1,3 +1,4 @@
+using System.Linq;
 using Microsoft.SharePoint.Administration;
 using RallaRen.LongitudePreviewServices.LongitudeService;
 using RallaRen.LongitudePreviewServices.LongitudeService.Admin;
@@ -27,6 +28,22 @@ namespace SharePoint.Tests
             ServiceHelper.RemoveLongitudePreviewServiceAndAllDependentObjects();
             Assert.Null(LongitudePreviewService.Local);
             Assert.Null(SPServer.Local.ServiceInstances.GetValue<LongitudePreviewServiceInstance>(LongitudePreviewServiceInstance.DefaultName));
+        }
+
+        /// <summary>Add-LongitudePreviewServiceApplication -RemoveExisting run twice with the same name.</summary>
+        [Fact]
+        public void ReplacingAnApplicationProvisionsTheNewOneAndReplacesItsProxy()
+        {
+            SPFarm.Local.Solutions.Add("SmartPreviews_AS.wsp").DeployLocal(true, true);
+            LongitudePreviewServiceInstaller.InstallLongitudePreviewService(true);
+            var pool = new SPIisWebServiceApplicationPool("SmartPreviewsPool");
+
+            LongitudePreviewServiceInstaller.CreateLongitudePreviewServiceApplicationAndProxy(pool, "Replaced", true, false);
+            var app = LongitudePreviewServiceInstaller.CreateLongitudePreviewServiceApplicationAndProxy(pool, "Replaced", true, false);
+
+            Assert.Equal(SPObjectStatus.Online, app.Status);
+            Assert.Single(SPFarm.Local.ServiceProxies.SelectMany(p => p.ApplicationProxies).Where(p => p.Name == "Replaced"));
+            ServiceHelper.RemoveLongitudePreviewServiceAndAllDependentObjects();
         }
     }
 }
