@@ -4,6 +4,7 @@ using System.IO;
 using System.Linq;
 using System.Net;
 using System.ServiceModel.Web;
+using System.Web;
 using System.Web.Script.Serialization;
 using Microsoft.Office.Server.Search.Administration;
 using Microsoft.SharePoint;
@@ -61,6 +62,16 @@ namespace PreviewServices.Tests
             Assert.Equal(2, PreviewConsumptionManager.GetRelevantPage("report", 1, new List<string> { "budgets" }, PreviewConsumptionManager.StartPageType.MostRelevantPage));
             Assert.Equal(2, PreviewConsumptionManager.GetRelevantPage("report", 1, new List<string> { "budget" }, PreviewConsumptionManager.StartPageType.FirstRelevantPage));
             Assert.Equal(1, PreviewConsumptionManager.GetRelevantPage("report", 1, new List<string> { "the" }, PreviewConsumptionManager.StartPageType.MostRelevantPage));
+            Assert.Equal(3, PreviewConsumptionManager.GetRelevantPage("report", 1, new List<string> { "\"budget note\"" }, PreviewConsumptionManager.StartPageType.MostRelevantPage));
+        }
+
+        [Fact]
+        public void AThumbnailAddressIsAnsweredAfterTheCacheHasDroppedIt()
+        {
+            const string resourcesUri = "http://127.0.0.1/resources/";
+            string address = PreviewConsumptionManager.GetThumbnailForDocument("report", 1, resourcesUri, out _);
+            Assert.Equal(IndexedPreviewProvider.Thumbnail,
+                PreviewConsumptionManager.GetResource(HttpUtility.UrlDecode(address.Substring(resourcesUri.Length)), resourcesUri));
         }
 
         [Fact]

@@ -23,6 +23,9 @@ namespace PreviewServices.Tests
     {
         public static string[] Pages = { "Opening remarks", "The budget rose. Budget cuts follow.", "A budget note" };
 
+        /// <summary>The stored thumbnail of the first page.</summary>
+        public static byte[] Thumbnail = { 0x89, 0x50, 0x4E, 0x47 };
+
         public IPreview GetPreviewForDocument(string documentId, int docIndex) => new IndexedPreview();
 
         private class IndexedPreview : IPreview
@@ -63,7 +66,7 @@ namespace PreviewServices.Tests
             public Metadata GetMetadata(string metadataKey) => null;
             public IPreview GetAttachment(int index) => this;
             public string GetPageText(int pageIndex) => Pages[pageIndex];
-            public byte[] GetPageThumbnail(int pageIndex) => null;
+            public byte[] GetPageThumbnail(int pageIndex) => pageIndex == 0 ? Thumbnail : null;
             public void SetPageThumbnail(int pageIndex, byte[] thumbnail) { }
         }
     }
