@@ -56,6 +56,25 @@ namespace SmartPreview.Tests
         }
 
         [Fact]
+        public void IManageFetcherRefreshesOnceWhenTheNewTokenIsRefusedToo()
+        {
+            // Past the third refresh the token endpoint refuses, so a fetcher that keeps retrying ends too.
+            int refreshes = 0;
+            using (var server = new Server(r =>
+                r.Target != "/auth/oauth2/token" ? "{\"data\":{\"auth_status\":\"not-authenticated\"}}" :
+                ++refreshes > 3 ? Reply(r, "", "", 400) : "{\"access_token\":\"AT-2\",\"refresh_token\":\"RT-2\"}"))
+            {
+                var url = "http://" + server.Address;
+                var fetcher = Configure(url + "/", "iManage.IManageFetcher", $"ClientId:cid;ClientSecret:sec;AccessToken:AT-1;RefreshToken:RT-1;ServerAddress:{url}");
+
+                var error = Assert.Throws<WebException>(() => fetcher.GetSearchItemData(new FetcherRequestItemData { DocumentUri = url + "/work/d/LIB!42.1" }));
+
+                Assert.Equal("not-authenticated", error.Message);
+                Assert.Equal(1, refreshes);
+            }
+        }
+
+        [Fact]
         public void EgnyteFetcherReadsTheFileDetailsAndContentOverHttps()
         {
             using (var server = new Server(r => r.Target.StartsWith("/pubapi/v1/fs/") ? "{\"name\":\"plan.docx\",\"size\":4}" : "plan"))
