@@ -2,6 +2,9 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Text;
+using ContentSourcePreviewMapping = RallaRen.Library.ConfigurationStorageDAL.Business.ContentSourcePreviewMapping;
+using RallaRen.Library.Entities;
+using RallaRen.Library.Entities.Enums;
 using RallaRen.Library.PreviewStorageDAL.Business;
 using RallaRen.SmartPreviews.DAL.Repositories;
 using RallaRen.SmartPreviews.DAL.Repositories.Amazon;
@@ -68,6 +71,61 @@ namespace Storage.Tests
                 Assert.Equal(1, storage.GetPreviewsNumber());
                 Assert.ThrowsAny<Exception>(() => storage.GetDocumentContainer(first));
             }
+        }
+
+        [Fact]
+        public void AzureStorageReadsBackEachDocumentsStemmer()
+        {
+            using (var azurite = Azurite())
+            {
+                IPreviewStorage storage = new PreviewStorageFactory(new TestLogManager(), null, null).GetInstance(AzuriteConnectionString(azurite));
+                DocumentContainer container = NewContainer();
+                container.Documents[0].DocumentStemmer = 2;
+                container.Documents[1].DocumentStemmer = 3;
+
+                int id = storage.InsertDocument(container);
+
+                Assert.Equal(new byte[] { 3, 2 }, storage.GetDocumentContainer(id).Documents.OrderBy(d => d.LuceneDocumentId).Select(d => d.DocumentStemmer));
+            }
+        }
+
+        [Fact]
+        public void AzureCleanUpAfterDeletingResetsOnlyTheListedDocuments()
+        {
+            using (var azurite = Azurite())
+            {
+                var repository = new ProcessedDocumentsRepository(new AzureStorageConnectionStringProvider(new Mappings(AzuriteConnectionString(azurite))), new TestLogManager());
+                string deleted = "file:///share/a.docx", kept = "file:///share/b.docx";
+                foreach (string uri in new[] { deleted, kept })
+                {
+                    repository.InsertProcessedDocument(new ProcessedDocument { DocumentUri = uri, ContentSourceId = 1, PreviewId = 5, Hash = new byte[16], LastModifiedTime = DateTime.UtcNow, DocumentStatus = (short)DocumentStatus.Completed });
+                }
+
+                // As DeletePreviewService sends it: an empty list when no preview was deleted, then the deleted one.
+                repository.CleanUpAfterDeleting("<ROOT/>");
+                repository.CleanUpAfterDeleting($"<ROOT><ID URL=\"{deleted}\"/></ROOT>");
+
+                ProcessedDocument reset = repository.GetProcessedDocument(deleted), untouched = repository.GetProcessedDocument(kept);
+                Assert.Equal(new int?[] { null, null, (int)DocumentStatus.New }, new int?[] { reset.ContentSourceId, reset.PreviewId, reset.DocumentStatus });
+                Assert.Equal(new int?[] { 1, 5, (int)DocumentStatus.Completed }, new int?[] { untouched.ContentSourceId, untouched.PreviewId, untouched.DocumentStatus });
+            }
+        }
+
+        private static Emulator Azurite() =>
+            new Emulator("azurite", p => $"--inMemoryPersistence --blobHost 127.0.0.1 --blobPort {p[0]} --queueHost 127.0.0.1 --queuePort {p[1]} --tableHost 127.0.0.1 --tablePort {p[2]}", 3);
+
+        // The emulator's documented development account.
+        private static string AzuriteConnectionString(Emulator azurite) =>
+            "DefaultEndpointsProtocol=http;AccountName=devstoreaccount1;AccountKey=Eby8vdM02xNOcqFlqUwJPLlmEtlCDXJ1OUzFT50uSRZ6IFsuFq2UVErCz4I6tq/K1SZFPTOtr/KBHBeksoGMGw==;" +
+            $"BlobEndpoint=http://127.0.0.1:{azurite.Ports[0]}/devstoreaccount1;TableEndpoint=http://127.0.0.1:{azurite.Ports[2]}/devstoreaccount1;";
+
+        /// <summary>The configuration database's mapping, naming the one preview storage.</summary>
+        private sealed class Mappings : IContentSourcePreviewMappingsRepository
+        {
+            private readonly string _connectionString;
+            public Mappings(string connectionString) { _connectionString = connectionString; }
+            public IEnumerable<ContentSourcePreviewMapping> GetContentSourcePreviewMappings() =>
+                new[] { new ContentSourcePreviewMapping { ContentSourceId = 1, ConnectionString = _connectionString } };
         }
 
         [Fact]
