@@ -58,6 +58,32 @@ namespace SmartPreview.Tests
         }
 
         [Fact]
+        public void ConfigurePageRefusesAMalformedConnectionStringAndKeepsTheEditsBesideAHiddenPassword()
+        {
+            var form = Form(Call("GET", "/Pages/Configure.aspx", null).Item2);
+            form["DataBaseConnectionString"] = "Data Source";
+            form["loadCertificate"] = "Save";
+            Assert.Contains("Invalid DataBase Connection string", Post("/Pages/Configure.aspx", form));
+
+            // Saved with a SQL login, the page shows the password hidden; the database changed beside it is what the next save keeps.
+            form["DataBaseConnectionString"] = $"Data Source={_site.Sql.DataSource};Initial Catalog=SmartPreviewsCache;User ID={SqlServerStandIn.SqlLogin};Password={SqlServerStandIn.SqlPassword};Connect Timeout=5";
+            form = Form(Post("/Pages/Configure.aspx", form));
+            var edited = WebUtility.HtmlDecode(form["DataBaseConnectionString"]).Replace("SmartPreviewsCache", "SmartPreviews");
+            Assert.Contains("Password=********", edited);
+            form["DataBaseConnectionString"] = edited;
+            form["loadCertificate"] = "Save";
+            var page = Post("/Pages/Configure.aspx", form);
+
+            Assert.Contains("Configuration saved successfully", page);
+            Assert.Equal(edited, WebUtility.HtmlDecode(Form(page)["DataBaseConnectionString"]));
+
+            form = Form(page);
+            form["DataBaseConnectionString"] = _site.Configuration;
+            form["loadCertificate"] = "Save";
+            Assert.Contains("Configuration saved successfully", Post("/Pages/Configure.aspx", form));
+        }
+
+        [Fact]
         public void PreviewOfAFetchedFileStoredInSqlServerAnswersStatusAndProfileAndItsPageUpToTheWpfRenderer()
         {
             var file = Path.Combine(Path.GetTempPath(), "sp-" + Guid.NewGuid().ToString("N") + ".txt");
