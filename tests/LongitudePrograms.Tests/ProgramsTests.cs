@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Threading;
+using System.Threading.Tasks;
 using Contracts.Tests;
 using Microsoft.Win32;
 using RallaRen.CewsFileFilter.FileFilters;
@@ -55,6 +56,24 @@ namespace LongitudePrograms.Tests
             Assert.Equal(ImporterApplication.AppErrorCode.NoError, code);
             Assert.Equal(new[] { document }, importer.Imported);
             Assert.False(File.Exists(Path.Combine(source, "junk.txt")));
+        }
+
+        [Fact]
+        public void ImportServerSkipsFilesWhoseNamesGiveNoBatch()
+        {
+            var source = Dir("Source");
+            // session 0, and a document id that is no GUID: neither starts a batch
+            File.WriteAllText(Path.Combine(source, "0-{" + Guid.NewGuid() + "}-draft.docx"), "x");
+            File.WriteAllText(Path.Combine(source, "11-{12345678-abcd-efgh-ijkl-123456789012}-notes.docx"), "x");
+            var document = Path.Combine(source, "12-{" + Guid.NewGuid() + "}-report.docx");
+            File.WriteAllText(document, "x");
+            var importer = new RecordingImporter();
+
+            var start = Task.Run(() => new ImporterApplication(new PendingFilesProvider(new System.Diagnostics.TraceSwitch("t", "t")), importer, source).Start());
+
+            Assert.True(start.Wait(TimeSpan.FromSeconds(60)), "the import server hangs");
+            Assert.Equal(ImporterApplication.AppErrorCode.NoError, start.Result);
+            Assert.Equal(new[] { document }, importer.Imported);
         }
 
         [Fact]
