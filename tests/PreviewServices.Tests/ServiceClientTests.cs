@@ -12,6 +12,7 @@ using DocumentFormat.OpenXml.Spreadsheet;
 using Microsoft.SharePoint;
 using Microsoft.SharePoint.Administration;
 using RallaRen.DocumentPreview.WebServices.DTO;
+using RallaRen.DocumentPreview.WebServices.DTO.ResearchNotebook;
 using RallaRen.DocumentViewer.Service;
 using RallaRen.LongitudePreviewServices.Common;
 using RallaRen.LongitudePreviewServices.Common.Contracts;
@@ -138,6 +139,34 @@ namespace PreviewServices.Tests
             AppDomain.CurrentDomain.SetData("document", $"{document?.PageCount} page, " +
                 (answer.ResultData?.PreviewVersion.VersionId == (int)AppDomain.CurrentDomain.GetData("previewId") ? "the stored version" : "another version"));
             AppDomain.CurrentDomain.SetData("culture", new DocumentLibraryPluginSettings().GetCultureNameFromLcid(1031));
+        }
+
+        [Fact]
+        public void ViewerWebMethodsGiveBackTheTagsOfAResearchNotebookPage()
+        {
+            var domain = SiteDomain("DocumentViewerService.web.config", out var serviceApplication);
+            try
+            {
+                domain.DoCallBack(TagNotebookPage);
+                Assert.Equal("budget", domain.GetData("tags"));
+            }
+            finally
+            {
+                serviceApplication.DoCallBack(() => s_ServiceApplicationHost.Close());
+            }
+        }
+
+        private static void TagNotebookPage()
+        {
+            var viewer = new AsmxViewerService();
+            var page = viewer.AddPageToResearchNotebook(new NotebookPageKeyData
+            {
+                DocumentUri = (string)AppDomain.CurrentDomain.GetData("uri"),
+                PageNumber = 1
+            }).ResultData.ID;
+            viewer.AddTagsToResearchNotebook(page, "budget");
+            var answer = viewer.GetTagsOfResearchNotebook(page);
+            AppDomain.CurrentDomain.SetData("tags", answer.ErrorData.IsSuccess ? answer.ResultData : answer.ErrorData.ErrorId);
         }
 
         [Fact]
