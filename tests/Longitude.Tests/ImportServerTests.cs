@@ -46,6 +46,15 @@ namespace Longitude.Tests
             Assert.Throws<ConfigurationLoadException>(() => Load("<ImportProcess><Unknown/></ImportProcess>"));
         }
 
+        [Fact]
+        public void SectionsWrittenSideBySideAreAllRead()
+        {
+            Load("<Database><ConnectionString>Data Source=sql01;Initial Catalog=Longitude;Integrated Security=True</ConnectionString></Database>" +
+                "<ImportProcess><ImportSourceDirectory>" + m_Dir + "</ImportSourceDirectory></ImportProcess>");
+            Assert.Equal("sql01", ServerSettings.Current.Database.ServerName);
+            Assert.Equal(m_Dir, ServerSettings.Current.ImportProcess.ImportSourceDirectory);
+        }
+
         private class Cache : ILogSummaryCache
         {
             public readonly Dictionary<string, LogSummary> Items = new Dictionary<string, LogSummary>();
