@@ -4,6 +4,8 @@ using System.IO;
 using System.Text;
 using ICSharpCode.SharpZipLib.Zip;
 using System.Collections.Generic;
+using System.Linq;
+using System.Threading;
 using RallaRen.DocumentConversion;
 using RallaRen.DocumentConversion.HtmlOutput;
 using RallaRen.DocumentConversion.HtmlOutput.Objects.SVG;
@@ -197,6 +199,54 @@ public class DocumentConverterTests
         {
             var image = (RallaRen.Silverlight.ImageResource)RallaRen.Silverlight.Resource.Create(RallaRen.Silverlight.ResourceType.Image, stream);
             Assert.Equal(Convert.ToBase64String(bytes), image.Src);
+        }
+    }
+
+    class OneItemThread : SequentialActionThread<string>
+    {
+        readonly Exception m_Failure;
+
+        public OneItemThread(Exception failure) : base(new Queue<string>(new[] { "a.txt" }))
+        {
+            m_Failure = failure;
+        }
+
+        protected override void DoAction(string item)
+        {
+            if (m_Failure != null)
+                throw m_Failure;
+        }
+    }
+
+    [Fact]
+    public void ItemWhoseHandlerRunsPastTheTimeoutIsReportedOnce()
+    {
+        foreach (var failure in new[] { null, new InvalidOperationException("Unsupported file format") })
+        {
+            var thread = new OneItemThread(failure);
+            var events = new List<ActionFinishedEventArgs<string>>();
+            var inHandler = new ManualResetEvent(false);
+            var release = new ManualResetEvent(false);
+            thread.ActionFinished += (sender, e) =>
+            {
+                lock (events)
+                    events.Add(e);
+                if (!e.IsTimeout)
+                {
+                    inHandler.Set();
+                    release.WaitOne(5000);
+                }
+            };
+
+            thread.Start();
+            Assert.True(inHandler.WaitOne(5000));
+            thread.AbortCurrentActionIfTimeout(TimeSpan.Zero);
+            release.Set();
+            thread.Wait();
+
+            var finished = Assert.Single(events);
+            Assert.False(finished.IsTimeout);
+            Assert.Same(failure, finished.Error);
         }
     }
 
