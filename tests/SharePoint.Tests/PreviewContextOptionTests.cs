@@ -4,6 +4,7 @@ using Microsoft.SharePoint;
 using Microsoft.SharePoint.Administration;
 using RallaRen.DocumentLibraryPlugin.Features.PreviewContextOption;
 using RallaRen.DocumentLibraryPlugin.Features.PreviewContextOptionConfiguration;
+using RallaRen.DocumentLibraryPlugin.Features.PreviewContextOptionNewWebConfiguration;
 using RallaRen.Longitude.Sharepoint.Configuration;
 using Xunit;
 
@@ -55,6 +56,24 @@ namespace SharePoint.Tests
 
             var viewer = new SPViewerConfigurationManger().GetProperty("PnP.Config.Key.RallaRen.DocumentLibraryPlugin.Viewer._Site_", subWeb.Url + "/Shared Documents");
             Assert.Equal("Longitude", viewer);
+        }
+
+        [Fact]
+        public void NewWebGetsTheDefaultStateAndOtherWebsKeepTheirOwn()
+        {
+            var site = CreateWebApplication().Sites.Add("http://new-web-config/sites/team");
+            var newWebFeature = typeof(PreviewContextOptionNewWebConfigurationEventReceiver);
+            if (SPFarm.Local.FeatureDefinitions[newWebFeature.GUID] == null)
+                SPFarm.Local.FeatureDefinitions.Add(new SPFeatureDefinition { Id = newWebFeature.GUID, ReceiverClass = newWebFeature.FullName, ReceiverAssembly = newWebFeature.Assembly.FullName });
+            site.RootWeb.AllProperties["PnP.Config.Key.RallaRen.DocumentLibraryPlugin.DeploymentType._Site_"] = "PerSite";
+            var switchedOff = site.RootWeb.Webs.Add("archive");
+            var newWeb = site.RootWeb.Webs.Add("projects");
+
+            newWeb.Features.Add(newWebFeature.GUID);
+
+            Assert.NotNull(newWeb.Features[WebFeatureId]);
+            Assert.Null(switchedOff.Features[WebFeatureId]);
+            Assert.Null(site.RootWeb.Features[WebFeatureId]);
         }
     }
 }
