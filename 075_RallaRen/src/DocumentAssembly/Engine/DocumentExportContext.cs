@@ -291,7 +291,6 @@ namespace RallaRen.DocumentAssembly.Engine
                 // Categories are read from the first source present, in this order: numeric cache,
                 // string cache, numeric literal, string list. The formula comes from numRef, or
                 // from strRef when numRef has none.
-                int catValuesNum = 0;
                 string catFormula = string.Empty;
                 string[] catValues = new string[] { };
 
@@ -323,41 +322,13 @@ namespace RallaRen.DocumentAssembly.Engine
                     }
 
                     if (catValuesNode != null)
-                    {                      
-                        XmlElement catPtCountValueNode = catValuesNode.SelectSingleNode("c:ptCount", nsmgr) as XmlElement;
-                        // ptCount sets the array size, or the number of pt elements when ptCount
-                        // is absent. Points with an index at or beyond that size
-                        // are dropped. Slots with no matching pt element stay null, and a pt
-                        // without a value becomes an empty string.
-                        if (catPtCountValueNode != null)
-                        {
-                            int.TryParse(catPtCountValueNode.Attributes["val"].Value, out catValuesNum);
-                        }
-                        else
-                        {
-                            catValuesNum = catValuesNode.SelectNodes("c:pt", nsmgr).Count;
-                        }
-                        catValues = new string[catValuesNum];
-
-                        XmlNodeList catPts = catValuesNode.SelectNodes("c:pt", nsmgr);
-                        for (int i = 0; i < catPts.Count; i++)
-                        {
-                            XmlText catPtsValues = catPts[i].SelectSingleNode("c:v/text()", nsmgr) as XmlText;
-                            int ptIndex;
-                            if (!int.TryParse(((XmlElement)catPts[i]).GetAttribute("idx"), out ptIndex))
-                            {
-                                ptIndex = i;
-                            }
-                            if (ptIndex >= 0 && ptIndex < catValues.Length)
-                            {
-                                catValues[ptIndex] = catPtsValues == null ? string.Empty : catPtsValues.Value;
-                            }
-                        }
+                    {
+                        // A pt without a value becomes an empty string.
+                        catValues = ReadCachedPoints(catValuesNode, nsmgr, string.Empty);
                     }
                 }
 
 
-                int valuesNum = 0;
                 string valueFormula = string.Empty;
                 string[] valuesA = new string[] { };
 
@@ -381,35 +352,9 @@ namespace RallaRen.DocumentAssembly.Engine
 
 
                     if (numCacheValuesNode != null)
-                    {                        
-                        XmlElement valuePtCountValueNode = numCacheValuesNode.SelectSingleNode("c:ptCount", nsmgr) as XmlElement;
-                        // As for the categories, ptCount or else the number of pt elements sets
-                        // the size, and each pt goes to the slot of its idx. A pt without a value
-                        // becomes "0". Slots with no pt element stay null.
-                        if (valuePtCountValueNode != null)
-                        {
-                            int.TryParse(valuePtCountValueNode.Attributes["val"].Value, out valuesNum);
-                        }
-                        else
-                        {
-                            valuesNum = numCacheValuesNode.SelectNodes("c:pt", nsmgr).Count;
-                        }
-                        valuesA = new string[valuesNum];
-
-                        XmlNodeList catPts = numCacheValuesNode.SelectNodes("c:pt", nsmgr);
-                        for (int i = 0; i < catPts.Count; i++)
-                        {
-                            XmlText catPtsValues = catPts[i].SelectSingleNode("c:v/text()", nsmgr) as XmlText;
-                            int ptIndex;
-                            if (!int.TryParse(((XmlElement)catPts[i]).GetAttribute("idx"), out ptIndex))
-                            {
-                                ptIndex = i;
-                            }
-                            if (ptIndex >= 0 && ptIndex < valuesA.Length)
-                            {
-                                valuesA[ptIndex] = catPtsValues == null ? "0" : catPtsValues.Value;
-                            }
-                        }
+                    {
+                        // A pt without a value becomes "0".
+                        valuesA = ReadCachedPoints(numCacheValuesNode, nsmgr, "0");
                     }
                 }
 
@@ -533,6 +478,43 @@ namespace RallaRen.DocumentAssembly.Engine
                     AddCell(workbookPart, sheetData, cellReferenceOriginal + "$" + firstLetter + "$" + b, "0", dataType, values.Length);
                 }
             }
+        }
+
+        /// <summary>
+        /// Reads the points of a chart data cache or literal. ptCount sets the array size, or the
+        /// number of pt elements when ptCount is absent. Each pt goes to the slot of its idx (its
+        /// position when idx is missing); points with an index at or beyond that size are dropped.
+        /// Slots with no matching pt element stay null, and a pt without a value gets noValue.
+        /// </summary>
+        private static string[] ReadCachedPoints(XmlElement cacheNode, XmlNamespaceManager nsmgr, string noValue)
+        {
+            int count = 0;
+            XmlElement ptCountNode = cacheNode.SelectSingleNode("c:ptCount", nsmgr) as XmlElement;
+            if (ptCountNode != null)
+            {
+                int.TryParse(ptCountNode.Attributes["val"].Value, out count);
+            }
+            else
+            {
+                count = cacheNode.SelectNodes("c:pt", nsmgr).Count;
+            }
+            string[] values = new string[count];
+
+            XmlNodeList pts = cacheNode.SelectNodes("c:pt", nsmgr);
+            for (int i = 0; i < pts.Count; i++)
+            {
+                XmlText ptValue = pts[i].SelectSingleNode("c:v/text()", nsmgr) as XmlText;
+                int ptIndex;
+                if (!int.TryParse(((XmlElement)pts[i]).GetAttribute("idx"), out ptIndex))
+                {
+                    ptIndex = i;
+                }
+                if (ptIndex >= 0 && ptIndex < values.Length)
+                {
+                    values[ptIndex] = ptValue == null ? noValue : ptValue.Value;
+                }
+            }
+            return values;
         }
 
         private static bool IsEmpty(string s)
