@@ -53,7 +53,7 @@ namespace LongitudePrograms.Tests
                 "<Configuration xmlns=\"http://www.RallaRen.net/Longitude/Schemas/Configuration.xsd/V2.5\">\n<Database><ConnectionString>" +
                 SecurityElement.Escape(SingleServerEncryptor.Encrypt(configuration.GetConnectionString())) + "</ConnectionString></Database>\n</Configuration>");
             string bin = Directory.CreateDirectory(Path.Combine(dir, "bin")).FullName, config = Path.Combine(bin, "RallaRen.FastProxyService.exe.config");
-            foreach (var file in Directory.GetFiles(SqlServerStandIn.Repo + "027_RallaRenFastProxyService/bin/Debug/net48"))
+            foreach (var file in Directory.GetFiles(SqlServerStandIn.Repo + "RallaRen.FastProxyService/bin/Debug/net48"))
                 File.Copy(file, Path.Combine(bin, Path.GetFileName(file)));
             File.WriteAllText(config, File.ReadAllText(config).Replace("/tmp/fastproxy/Incoming", incoming).Replace("/tmp/fastproxy/Output", output));
             var key = Registry.LocalMachine.CreateSubKey(ServerSettings.ProductRegistryKey);

@@ -55,7 +55,7 @@ namespace LongitudePrograms.Tests
             Transfer = Directory.CreateDirectory(Path.Combine(Install, "Transfer")).FullName;
             Directory.CreateDirectory(Path.Combine(Install, "Log"));
             // The installed web administration's log settings, where the farm reads the server's log level.
-            File.Copy(SqlServerStandIn.Repo + "033_RallaRen/Logging.config", Path.Combine(Directory.CreateDirectory(Path.Combine(Install, "WebAdmin")).FullName, "Logging.config"));
+            File.Copy(SqlServerStandIn.Repo + "RallaRen.Longitude.WebAdmin/Logging.config", Path.Combine(Directory.CreateDirectory(Path.Combine(Install, "WebAdmin")).FullName, "Logging.config"));
             File.WriteAllText(Path.Combine(Directory.CreateDirectory(Path.Combine(Install, "Conf")).FullName, "Configuration.xml"),
                 "<Configuration xmlns=\"http://www.RallaRen.net/Longitude/Schemas/Configuration.xsd/V2.5\">\n<Database><ConnectionString>" +
                 SecurityElement.Escape(SingleServerEncryptor.Encrypt(Configuration.GetConnectionString())) + "</ConnectionString></Database>\n" +
@@ -72,7 +72,7 @@ namespace LongitudePrograms.Tests
         /// <summary>Runs the server as the README does, to its end.</summary>
         public void RunImport()
         {
-            var info = new ProcessStartInfo("mono", "Import.exe") { WorkingDirectory = SqlServerStandIn.Repo + "087_Import/bin/Debug/net48", UseShellExecute = false };
+            var info = new ProcessStartInfo("mono", "Import.exe") { WorkingDirectory = SqlServerStandIn.Repo + "Import/bin/Debug/net48", UseShellExecute = false };
             info.EnvironmentVariables["MONO_IOMAP"] = "all";
             using (var import = Process.Start(info))
             {
@@ -202,7 +202,7 @@ namespace LongitudePrograms.Tests
             m_Farm.RunImport(m_Farm.Broken);
 
             // The failures manager's folder (FailedFilesFolder, ..\Failed from the program's folder), by FailureTypes.xml's type.
-            var stored = Directory.GetFiles(SqlServerStandIn.Repo + "087_Import/bin/Debug/Failed/OtherError", "*" + m_Farm.Broken.Id.ToString().ToUpper() + "*");
+            var stored = Directory.GetFiles(SqlServerStandIn.Repo + "Import/bin/Debug/Failed/OtherError", "*" + m_Farm.Broken.Id.ToString().ToUpper() + "*");
             stored.ToList().ForEach(File.Delete);
             Assert.Contains(stored, f => f.EndsWith(".docx"));
             // The day's Conversion log in the server's log folder, as the web administration's access logs read it.

@@ -141,7 +141,7 @@ namespace SmartPreview.Tests
             host.AddServiceEndpoint(typeof(IDocumentQueueManager), new BasicHttpBinding(), address);
             host.Open();
             // The generator as the process manager starts it ("passive"), from its folder, its exe.config naming this queue.
-            var bin = System.IO.Path.Combine(SmartPreviewServiceSiteTests.Site.Root, "091_RallaRenLibraryDocumentPreviewGe/bin/Debug/net48");
+            var bin = System.IO.Path.Combine(SmartPreviewServiceSiteTests.Site.Root, "RallaRen.Library.DocumentPreviewGenerator/bin/Debug/net48");
             var config = System.IO.Path.GetTempFileName();
             System.IO.File.WriteAllText(config, System.IO.File.ReadAllText(System.IO.Path.Combine(bin, "ZaltatecCachePreviewGenerator.exe.config")).Replace("http://127.0.0.1:8733/DocumentQueueManager", address));
             var generator = AppDomain.CreateDomain("generator", null, new AppDomainSetup { ApplicationBase = bin, ConfigurationFile = config });

@@ -239,7 +239,7 @@ namespace SmartPreview.Tests
         }
 
         /// <summary>
-        /// The stand-in web host serving a copy of 060_SmartPreviewService on a free port: its web.config's connection
+        /// The stand-in web host serving a copy of SmartPreviewService on a free port: its web.config's connection
         /// strings name the SQL Server stand-in, whose databases the web administration's creation path made.
         /// </summary>
         public sealed class Site : IDisposable
@@ -257,7 +257,7 @@ namespace SmartPreview.Tests
                 ImportServerInstall.CreateDatabases(Configuration, Sql.ConnectionString("SmartPreviewsProfiles"), Sql.ConnectionString("SmartPreviewsCache"));
 
                 // The site's files linked, its settings copied: the databases on the stand-in's port, the service on this host's.
-                var site = Path.Combine(Root, "060_SmartPreviewService");
+                var site = Path.Combine(Root, "SmartPreviewService");
                 Process.Start("cp", $"-rs {site}/. {Folder}").WaitForExit();
                 foreach (var name in new[] { "web.config", "App_Data/FetcherConfiguration.xml" })
                     File.Delete(Path.Combine(Folder, name));
@@ -290,7 +290,7 @@ namespace SmartPreview.Tests
             private static string FindRoot()
             {
                 var dir = AppDomain.CurrentDomain.BaseDirectory;
-                while (!File.Exists(Path.Combine(dir, "060_SmartPreviewService", "web.config"))) dir = Path.GetDirectoryName(dir.TrimEnd('/'));
+                while (!File.Exists(Path.Combine(dir, "SmartPreviewService", "web.config"))) dir = Path.GetDirectoryName(dir.TrimEnd('/'));
                 return dir;
             }
 

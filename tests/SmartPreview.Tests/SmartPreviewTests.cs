@@ -102,9 +102,9 @@ namespace SmartPreview.Tests
             var url = $"http://127.0.0.1:{FreePort()}/Pages/Configure.aspx";
             var root = SmartPreviewServiceSiteTests.Site.Root;
             var site = Path.Combine(Path.GetTempPath(), "site064-" + Guid.NewGuid().ToString("N"));
-            Run("cp", $"-rs {root}/064_SmartPreviewAppWeb/. {site}");
+            Run("cp", $"-rs {root}/SmartPreviewAppWeb/. {site}");
             File.Delete(Path.Combine(site, "web.config"));
-            File.WriteAllText(Path.Combine(site, "web.config"), File.ReadAllText($"{root}/064_SmartPreviewAppWeb/web.config").Replace("\"Sharepoint\"", "\"Public\""));
+            File.WriteAllText(Path.Combine(site, "web.config"), File.ReadAllText($"{root}/SmartPreviewAppWeb/web.config").Replace("\"Sharepoint\"", "\"Public\""));
             var certificate = Convert.FromBase64String(MakeCertificate());
             using (var host = new WebServiceHost(typeof(SmartPreviewService.PreviewService), new Uri(service + "PreviewService.svc")))
             using (var web = SmartPreviewServiceSiteTests.Site.Serve(site, new Uri(url).Port))

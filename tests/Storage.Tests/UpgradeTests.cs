@@ -44,11 +44,11 @@ namespace Storage.Tests
         public void ShippedUpgradeScriptsLoadForEveryDatabaseAndSplitIntoWholeBatches()
         {
             var dir = new DirectoryInfo(AppDomain.CurrentDomain.BaseDirectory);
-            while (!Directory.Exists(Path.Combine(dir.FullName, "063_RallaRen")))
+            while (!Directory.Exists(Path.Combine(dir.FullName, "RallaRen.SmartPreviews.DAL.Repositories.SqlServer")))
             {
                 dir = dir.Parent;
             }
-            VersionManager.Initialize(Path.Combine(dir.FullName, "063_RallaRen/src/SmartPreviews/DAL/Repositories/SqlServer/DatabaseUpgradeScripts"));
+            VersionManager.Initialize(Path.Combine(dir.FullName, "RallaRen.SmartPreviews.DAL.Repositories.SqlServer/src/SmartPreviews/DAL/Repositories/SqlServer/DatabaseUpgradeScripts"));
 
             foreach (DatabaseType type in Enum.GetValues(typeof(DatabaseType)))
             {

@@ -16,7 +16,7 @@ namespace WebAdmin.Tests
         [Fact]
         public void ManageReviewsShowsEveryMatchAndDeletesTheCheckedReview()
         {
-            Start(Path.Combine(Repo, "033_RallaRen"));
+            Start(Path.Combine(Repo, "RallaRen.Longitude.WebAdmin"));
             CreateDatabases("Reviews");
             var reviews = new DocumentReviewRepository(new SimpleConnectionStringProvider(m_Sql.ConnectionString("ReviewsProfiles")));
             foreach (int id in new[] { 1, 2 })
@@ -40,8 +40,8 @@ namespace WebAdmin.Tests
         {
             // The site in a folder whose path holds a dot.
             string site = Directory.CreateDirectory(Path.Combine(m_Dir, "Smart.Previews")).FullName;
-            Run("ln", "-s '" + Repo + "033_RallaRen' '" + site + "/033_RallaRen'");
-            Start(Path.Combine(site, "033_RallaRen"));
+            Run("ln", "-s '" + Repo + "RallaRen.Longitude.WebAdmin' '" + site + "/RallaRen.Longitude.WebAdmin'");
+            Start(Path.Combine(site, "RallaRen.Longitude.WebAdmin"));
             CreateDatabases("Upgrade");
 
             Assert.Equal(HttpStatusCode.OK, Get("UpgradeDatabase.aspx").Item1);
@@ -54,7 +54,7 @@ namespace WebAdmin.Tests
         [Fact]
         public void ConfigurationDatabasePageCreatesTheDatabasesOnlyWithTheSqlLoginsPassword()
         {
-            Start(Path.Combine(Repo, "033_RallaRen"));
+            Start(Path.Combine(Repo, "RallaRen.Longitude.WebAdmin"));
 
             CreateDatabasesAs(SqlServerStandIn.SqlLogin, "wrong");
             string page = "";

@@ -23,7 +23,7 @@ namespace WebAdmin.Tests
         private string m_Field = "ctl00$MainPanePlaceHolder$";
         private static readonly string Repo = FindRepo();
         /// <summary>053's Central Administration and _layouts pages with SharePoint's own, as its build lays them out.</summary>
-        private static readonly string CentralAdministration = Repo + "053_RallaRenLongitudePreviewServices/bin/Debug/net48/CentralAdministration";
+        private static readonly string CentralAdministration = Repo + "RallaRen.LongitudePreviewServices.LongitudeService/bin/Debug/net48/CentralAdministration";
         private readonly string m_Dir = Path.Combine(Path.GetTempPath(), "webadmin-" + Guid.NewGuid().ToString("N"));
         private readonly StringBuilder m_Output = new StringBuilder();
         private readonly CookieContainer m_Cookies = new CookieContainer();
@@ -49,13 +49,13 @@ namespace WebAdmin.Tests
             Directory.CreateDirectory(Path.Combine(m_Dir, "Install/tmp"));
             // the installed administration site's log settings, where the farm's log level is kept
             Directory.CreateDirectory(Path.Combine(m_Dir, "Install/WebAdmin"));
-            File.Copy(Path.Combine(Repo, "033_RallaRen/Logging.config"), Path.Combine(m_Dir, "Install/WebAdmin/Logging.config"));
+            File.Copy(Path.Combine(Repo, "RallaRen.Longitude.WebAdmin/Logging.config"), Path.Combine(m_Dir, "Install/WebAdmin/Logging.config"));
         }
 
         [Fact]
         public void ConfigurationDatabasePageCreatesTheDatabasesAndConnectsTheFarm()
         {
-            Start(Path.Combine(Repo, "033_RallaRen"));
+            Start(Path.Combine(Repo, "RallaRen.Longitude.WebAdmin"));
 
             CreateDatabases("New");
 
@@ -71,7 +71,7 @@ namespace WebAdmin.Tests
         [Fact]
         public void FarmSettingsSavedOnTheirPageAreReadBack()
         {
-            Start(Path.Combine(Repo, "033_RallaRen"));
+            Start(Path.Combine(Repo, "RallaRen.Longitude.WebAdmin"));
             CreateDatabases("Farm");
             string folders = Path.Combine(m_Dir, "transfer1") + ";" + Path.Combine(m_Dir, "transfer2");
             Directory.CreateDirectory(Path.Combine(m_Dir, "transfer1"));
@@ -89,7 +89,7 @@ namespace WebAdmin.Tests
         [Fact]
         public void ConfigurationDatabasePageShowsTheMistakesItChecks()
         {
-            Start(Path.Combine(Repo, "033_RallaRen"));
+            Start(Path.Combine(Repo, "RallaRen.Longitude.WebAdmin"));
 
             Assert.Contains("Server Name required", Post("ConfigurationDatabase.aspx", "txtServerNameId=", "txtConfigurationDBId=A",
                 "txtCachePreviewDBId=B", "txtUserProfileDBId=C", "createDatabases=Create").Item3);
@@ -105,7 +105,7 @@ namespace WebAdmin.Tests
         public void WebAdminServesPagesAndServices()
         {
             // Windows authentication: every request runs as the host's own account, which the security manager lets in.
-            Start(Path.Combine(Repo, "033_RallaRen"));
+            Start(Path.Combine(Repo, "RallaRen.Longitude.WebAdmin"));
 
             Assert.Equal("/Administration.aspx", Get("Default.aspx").Item2);
             // Not connected to a farm: the precondition sends the user to database management.
@@ -120,8 +120,8 @@ namespace WebAdmin.Tests
             // The same site without Windows authentication: the request has no user, and the security manager refuses it.
             string site = Path.Combine(m_Dir, "site");
             Directory.CreateDirectory(site);
-            Run("bash", "-c \"ln -s '" + Repo + "033_RallaRen'/* '" + site + "'/ && rm '" + site + "/web.config'\"");
-            File.WriteAllText(Path.Combine(site, "web.config"), File.ReadAllText(Path.Combine(Repo, "033_RallaRen/web.config"))
+            Run("bash", "-c \"ln -s '" + Repo + "RallaRen.Longitude.WebAdmin'/* '" + site + "'/ && rm '" + site + "/web.config'\"");
+            File.WriteAllText(Path.Combine(site, "web.config"), File.ReadAllText(Path.Combine(Repo, "RallaRen.Longitude.WebAdmin/web.config"))
                 .Replace("<authentication mode=\"Windows\" />", "<authentication mode=\"None\" />"));
             Start(site);
 
@@ -134,9 +134,9 @@ namespace WebAdmin.Tests
         [Fact]
         public void ZaltatecRankPagesAskTheKeyConceptsService()
         {
-            Start(Path.Combine(Repo, "033_RallaRen"));
+            Start(Path.Combine(Repo, "RallaRen.Longitude.WebAdmin"));
             CreateDatabases("Rank");
-            Start(Path.Combine(Repo, "029_RallaRenLongitudeZaltatecRank"));
+            Start(Path.Combine(Repo, "RallaRen.Longitude.ZaltatecRank"));
 
             // A new farm: no document has ranked concepts yet, so the pages link nothing.
             var response = Get("Links.aspx?s=4&e=9");
@@ -151,7 +151,7 @@ namespace WebAdmin.Tests
         [Fact]
         public void CentralAdministrationCreatesTheSmartPreviewsServiceApplicationAndManagesItsSettings()
         {
-            Start(Path.Combine(Repo, "033_RallaRen"));
+            Start(Path.Combine(Repo, "RallaRen.Longitude.WebAdmin"));
             CreateDatabases("Previews");
             Start(CentralAdministration);
             const string create = "_admin/ZaltatecCache/CreateServiceApplication.aspx";

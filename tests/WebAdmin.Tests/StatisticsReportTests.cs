@@ -19,7 +19,7 @@ namespace WebAdmin.Tests
         [Fact]
         public void StatisticsReportWorkbookHoldsTheImportedDocumentsAndTheFailures()
         {
-            Start(Path.Combine(Repo, "033_RallaRen"));
+            Start(Path.Combine(Repo, "RallaRen.Longitude.WebAdmin"));
             CreateDatabases("Report");
             var statistics = new DocumentStatisticsService(new DocumentStatisticsRepository(new SimpleConnectionStringProvider(m_Sql.ConnectionString("ReportConfig"))));
             statistics.Save(new ProcessedDocumentInfo { DocumentUri = "http://sp/docs/plan.txt", ServerName = "srv", FileExtension = ".txt", FileSize = 3000, FileStatus = ProcessedFileStatus.Success });
