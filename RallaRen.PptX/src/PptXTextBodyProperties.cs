@@ -2,7 +2,7 @@ using System.Linq;
 
 using DocumentFormat.OpenXml;
 using DocumentFormat.OpenXml.Presentation;
-using DrawingML = DocumentFormat.OpenXml.Drawing; // OpenXmlDrawing names the namespace RallaRen.OpenXmlDrawing (007)
+using DrawingML = DocumentFormat.OpenXml.Drawing; // OpenXmlDrawing names the namespace RallaRen.OpenXmlDrawing (RallaRen.Drawing)
 
 namespace RallaRen
 {

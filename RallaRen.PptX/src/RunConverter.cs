@@ -3,7 +3,7 @@ using System.Xml;
 
 using DocumentFormat.OpenXml;
 using DocumentFormat.OpenXml.Drawing;
-using DrawingML = DocumentFormat.OpenXml.Drawing; // OpenXmlDrawing names the namespace RallaRen.OpenXmlDrawing (007)
+using DrawingML = DocumentFormat.OpenXml.Drawing; // OpenXmlDrawing names the namespace RallaRen.OpenXmlDrawing (RallaRen.Drawing)
 
 namespace RallaRen
 {

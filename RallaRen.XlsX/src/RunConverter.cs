@@ -1,6 +1,6 @@
 using System.Xml;
 using OpenXml = DocumentFormat.OpenXml;
-using DrawingML = DocumentFormat.OpenXml.Drawing; // OpenXmlDrawing names the namespace RallaRen.OpenXmlDrawing (007)
+using DrawingML = DocumentFormat.OpenXml.Drawing; // OpenXmlDrawing names the namespace RallaRen.OpenXmlDrawing (RallaRen.Drawing)
 
 namespace RallaRen
 {

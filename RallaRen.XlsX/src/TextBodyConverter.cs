@@ -6,7 +6,7 @@ using System.Xml;
 using RallaRen.DocumentConversion;
 using RallaRen.LayoutEngine;
 using OpenXml = DocumentFormat.OpenXml;
-using DrawingML = DocumentFormat.OpenXml.Drawing; // OpenXmlDrawing names the namespace RallaRen.OpenXmlDrawing (007)
+using DrawingML = DocumentFormat.OpenXml.Drawing; // OpenXmlDrawing names the namespace RallaRen.OpenXmlDrawing (RallaRen.Drawing)
 using OpenXmlSpreadsheet = DocumentFormat.OpenXml.Drawing.Spreadsheet;
 
 namespace RallaRen

@@ -1,5 +1,5 @@
 // Stands in for the ANTLR 2 C# runtime (namespace antlr): the exception types the generated
-// lexers and parsers of 030 throw and catch. Written from those callers.
+// lexers and parsers of RallaRen.Longitude.Common throw and catch. Written from those callers.
 using System;
 using System.IO;
 

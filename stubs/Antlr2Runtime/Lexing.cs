@@ -1,5 +1,5 @@
 // Stands in for the ANTLR 2 C# runtime (namespace antlr): tokens, character input and the
-// CharScanner base class of the generated lexers in 030 (KeywordsLexer, PopularityLexer).
+// CharScanner base class of the generated lexers in RallaRen.Longitude.Common (KeywordsLexer, PopularityLexer).
 // Written from those callers: it buffers the input, keeps one- and two-character lookahead
 // (lower-cased when the lexer is case-insensitive), collects the token text in its original
 // case, supports mark/rewind for syntactic predicates and looks token text up in the literals table.

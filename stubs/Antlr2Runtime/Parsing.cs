@@ -1,5 +1,5 @@
 // Stands in for the ANTLR 2 C# runtime (namespace antlr): the LLkParser base class, its token
-// buffer and the flat AST building used by the generated PopularityParser of 030. Written from
+// buffer and the flat AST building used by the generated PopularityParser of RallaRen.Longitude.Common. Written from
 // that caller: tokens are pulled from the lexer on demand for k-token lookahead, rule methods add
 // nodes to an ASTPair (the first node is the root, the rest its next siblings), and an error is
 // reported and skipped up to the rule's follow set.

@@ -1,5 +1,5 @@
 // Stands in for the CodeProject FastDirectoryEnumerator library (not served by any registry):
-// the members its callers in 027, 028 and 093 use, over Directory.EnumerateFiles and FileInfo.
+// the members its callers in RallaRen.FastProxyService, RallaRen.Longitude and RallaRen.Longitude.MonitoringService use, over Directory.EnumerateFiles and FileInfo.
 using System;
 using System.Collections.Generic;
 using System.IO;

@@ -56,7 +56,7 @@ namespace LongitudePrograms.Tests
         {
             const string url = "http://fast/docs/plan.txt", text = "The project plan was approved.";
             string id = "{" + Guid.NewGuid() + "}", name = "4-" + id + "-plan.txt";
-            // The FAST pipeline's crawled-document record. Its writer (027's IDataAccessService.SaveCrawledDocumentMetadata)
+            // The FAST pipeline's crawled-document record. Its writer (RallaRen.FastProxyService's IDataAccessService.SaveCrawledDocumentMetadata)
             // is not in the build, so the test writes the row as that writer would.
             using (var connection = new SqlConnection(m_Farm.Configuration.GetConnectionString()))
             using (var insert = new SqlCommand("INSERT INTO dbo.CrawledDocument (LongitudeIdentifier, SessionId, Path, Size, ContentSource, ContentType, ContentClass, LastModifiedTime) " +

@@ -58,7 +58,7 @@ namespace PreviewServices.Tests
         }
 
         /// <summary>
-        /// The service application (053) as in its IIS site, whose web.config is the one of its setup folder
+        /// The service application (RallaRen.LongitudePreviewServices.LongitudeService) as in its IIS site, whose web.config is the one of its setup folder
         /// (hive/WebServices/ZaltatecCache): Mono reads that file only in an ASP.NET-hosted domain. The farm's Smart Previews
         /// service holds the application, with the configuration database as its setting; a WCF ServiceHost serves it on 127.0.0.1.
         /// </summary>

@@ -27,14 +27,14 @@ using Xunit;
 
 namespace SharePoint.Tests
 {
-    /// <summary>050's providers, as the preview service application resolves them from its Unity configuration.</summary>
+    /// <summary>RallaRen.LongitudePreviewServices.DocumentPreview's providers, as the preview service application resolves them from its Unity configuration.</summary>
     public class DocumentPreviewProviderTests
     {
         private static readonly string ConfigFile = typeof(DocumentPreviewProviderTests).Assembly.Location + ".config";
 
         private static readonly SearchServiceApplicationProxy Search = SearchServiceApplicationProxy.GetProxy(null);
 
-        /// <summary>The container the service application configures from its config file (053 opens it by path).</summary>
+        /// <summary>The container the service application configures from its config file (RallaRen.LongitudePreviewServices.LongitudeService opens it by path).</summary>
         private static IUnityContainer Container() =>
             ((UnityConfigurationSection)ConfigurationManager.OpenMappedExeConfiguration(new ExeConfigurationFileMap { ExeConfigFilename = ConfigFile },
                 ConfigurationUserLevel.None).GetSection("unity")).Configure(new UnityContainer(), "Repositories.SqlServer");

@@ -88,7 +88,7 @@ namespace SmartPreview.Tests
             var processed = new List<FileProcessedEventArgs>();
             manager.FileProcessed += (s, e) => processed.Add(e);
             var address = FreeAddress();
-            // As the import server's Importer hosts it, with the endpoint of 087's App.config.
+            // As the import server's Importer hosts it, with the endpoint of Import's App.config.
             var host = new ServiceHost(manager);
             host.AddServiceEndpoint(typeof(IDocumentQueueManager), new BasicHttpBinding(), address);
             host.Open();

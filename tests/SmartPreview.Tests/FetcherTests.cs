@@ -19,7 +19,7 @@ using Xunit;
 namespace SmartPreview.Tests
 {
     /// <summary>
-    /// The remote fetchers of 060, each made from its settings string as O365FetcherManager makes it,
+    /// The remote fetchers of SmartPreviewService, each made from its settings string as O365FetcherManager makes it,
     /// against a stand-in server on 127.0.0.1.
     /// </summary>
     public class FetcherTests

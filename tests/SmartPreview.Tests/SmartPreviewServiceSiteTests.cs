@@ -25,7 +25,7 @@ using Xunit;
 
 namespace SmartPreview.Tests
 {
-    /// <summary>The preview service site (060) served by the stand-in web host, as the README starts it.</summary>
+    /// <summary>The preview service site (SmartPreviewService) served by the stand-in web host, as the README starts it.</summary>
     public class SmartPreviewServiceSiteTests : IClassFixture<SmartPreviewServiceSiteTests.Site>
     {
         private readonly Site _site;

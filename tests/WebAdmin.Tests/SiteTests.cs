@@ -22,7 +22,7 @@ namespace WebAdmin.Tests
         /// <summary>The names of a page's content fields start so (the web administration's master page).</summary>
         private string m_Field = "ctl00$MainPanePlaceHolder$";
         private static readonly string Repo = FindRepo();
-        /// <summary>053's Central Administration and _layouts pages with SharePoint's own, as its build lays them out.</summary>
+        /// <summary>RallaRen.LongitudePreviewServices.LongitudeService's Central Administration and _layouts pages with SharePoint's own, as its build lays them out.</summary>
         private static readonly string CentralAdministration = Repo + "RallaRen.LongitudePreviewServices.LongitudeService/bin/Debug/net48/CentralAdministration";
         private readonly string m_Dir = Path.Combine(Path.GetTempPath(), "webadmin-" + Guid.NewGuid().ToString("N"));
         private readonly StringBuilder m_Output = new StringBuilder();

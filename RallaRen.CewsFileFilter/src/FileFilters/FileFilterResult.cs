@@ -16,7 +16,7 @@ namespace RallaRen.CewsFileFilter.FileFilters
         DeleteOnlyPreview = 2,
         DeleteAllExceptReviews = 4,
         DeleteAll = 8,
-        /// <summary>Mark the previews deleted and remove them from the cache in batches (FAST proxy service, 027).</summary>
+        /// <summary>Mark the previews deleted and remove them from the cache in batches (FAST proxy service, RallaRen.FastProxyService).</summary>
         MarkDeletedInChunk = 16,
     }
 

@@ -10,7 +10,7 @@ namespace RallaRen.Longitude.Administration
     public static class DatabaseScripts
     {
         public static string CreateConfigurationDatabaseInstance { get { return Read("CreateConfigurationDatabaseInstance"); } }
-        // Each creation script holds only what its database's 8.3 upgrade script (063, embedded here) does not do; that script follows it.
+        // Each creation script holds only what its database's 8.3 upgrade script (RallaRen.SmartPreviews.DAL.Repositories.SqlServer, embedded here) does not do; that script follows it.
         public static string CreateConfigurationDatabase { get { return Read("CreateConfigurationDatabase") + "\nGO\n" + Read("Upgrade.Configuration"); } }
         public static string CreateUserProfileDatabaseInstance { get { return Read("CreateUserProfileDatabaseInstance"); } }
         public static string CreateUserProfileDatabase { get { return Read("CreateUserProfileDatabase") + "\nGO\n" + Read("Upgrade.UserProfiles"); } }

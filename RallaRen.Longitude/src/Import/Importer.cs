@@ -604,7 +604,7 @@ namespace RallaRen.Longitude.Import
                 case ProcessedFileStatus.Imported:
                 // ImportedWithIssues is logged as a success.
                 case ProcessedFileStatus.ImportedWithIssues:
-                // Success and the failures below are what the preview generator (091) and the process manager report.
+                // Success and the failures below are what the preview generator (RallaRen.Library.DocumentPreviewGenerator) and the process manager report.
                 case ProcessedFileStatus.Success:
                     LogHelper.WriteInfo(string.Format("{0} imported", documentUrl), m_TraceLevel);
                     break;

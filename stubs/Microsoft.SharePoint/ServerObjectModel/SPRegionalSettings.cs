@@ -1,6 +1,6 @@
 // Stand-in for SharePoint's regional settings, SPWeb.GetFileOrFolderObject and the search
 // administration's SearchContext (SharePoint server object model), as the preview services' search
-// part (057) calls them.
+// part (RallaRen.LongitudePreviewServices.Search) calls them.
 namespace Microsoft.SharePoint
 {
     public class SPRegionalSettings

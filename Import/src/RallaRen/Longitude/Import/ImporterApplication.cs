@@ -376,7 +376,7 @@ namespace RallaRen.Longitude.Import
                 refreshRate: TimeSpan.FromSeconds(1),
                 memoryUsageLimitBytes: memoryUsageLimitBytes,
                 timeoutsProvider: manager,
-                processObjectProvider: new AdaptivPreviewGeneratorProcessObjectProvider(), // ZaltatecCachePreviewGenerator (091), the generator that asks this server's queue
+                processObjectProvider: new AdaptivPreviewGeneratorProcessObjectProvider(), // ZaltatecCachePreviewGenerator (RallaRen.Library.DocumentPreviewGenerator), the generator that asks this server's queue
                 serverMode: server.ServerMode);
 
             if (!Directory.Exists(serverSettings.ImportProcess.ImportTemporaryDirectory))

@@ -37,7 +37,7 @@ namespace RallaRen.Longitude.Administration
 		Online = OnlineMode,
 		Both = CombinedMode,
 		/// <summary>
-		/// The modes the preview generator process planner (068) reads: no generator processes,
+		/// The modes the preview generator process planner (RallaRen.Library.DocumentPreviewManager) reads: no generator processes,
 		/// half the process budget, or none started at all.
 		/// </summary>
 		Production,
