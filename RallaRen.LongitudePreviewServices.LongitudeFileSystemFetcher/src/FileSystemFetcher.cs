@@ -10,7 +10,7 @@ namespace RallaRen.LongitudePreviewServices.LongitudeFileSystemFetcher
 {
     public class FileSystemFetcher : SecuredFetcher
     {
-        private static readonly ILongitudeLog m_Logger = ((LogManager)new ASLogManager()).GetLogger(typeof(FileSystemFetcher));
+        private static readonly ILongitudeLog m_Logger = new ASLogManager().GetLogger(typeof(FileSystemFetcher));
 
         public FileSystemFetcher(List<NameValuePair<string, object>> parameters)
             : base(parameters)
