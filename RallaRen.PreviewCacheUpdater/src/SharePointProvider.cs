@@ -26,7 +26,7 @@ namespace RallaRen.PreviewCacheUpdater
 
             using (var site = new SPSite(siteCollectionAddress))
             {
-                var proxy = (SearchServiceApplicationProxy)SearchServiceApplicationProxy.GetProxy(SPServiceContext.GetContext(site));
+                var proxy = SearchServiceApplicationProxy.GetProxy(SPServiceContext.GetContext(site));
 
                 var queries = QueryBuilder.BuildQueries(maxQueryLength, requestedDocumentPaths, pathPropertyName);
 
