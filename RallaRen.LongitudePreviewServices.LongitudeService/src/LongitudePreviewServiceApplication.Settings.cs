@@ -136,11 +136,11 @@ namespace RallaRen.LongitudePreviewServices.LongitudeService
 					// Any string is valid, including null.
 					return true;
 				case "Boolean":
-					Boolean tmp1;
-					return Boolean.TryParse(value, out tmp1);
+					Boolean parsedBoolean;
+					return Boolean.TryParse(value, out parsedBoolean);
 				case "Int32":
-					Int32 tmp2;
-					return Int32.TryParse(value, out tmp2);
+					Int32 parsedInt32;
+					return Int32.TryParse(value, out parsedInt32);
 			}
 
 			return false;
