@@ -40,8 +40,7 @@ namespace RallaRen.Longitude.WebParts.Business
         {
             // Compares the values as XML, not as text, so a change in whitespace or comments alone
             // does not cause the value to be serialized.
-            bool result = !AreXmlPropertyValuesTheSame(m_Value, m_DefaultValue);
-            return result;
+            return !AreXmlPropertyValuesTheSame(m_Value, m_DefaultValue);
         }
 
         /// <summary>

@@ -22,9 +22,7 @@ namespace RallaRen.Longitude.WebParts.Models
         }
         protected virtual string GetOptionsString()
         {
-            var json = string.Empty;
-            json = JsonConvert.SerializeObject(this.Options, Formatting.None);
-            return json;
+            return JsonConvert.SerializeObject(this.Options, Formatting.None);
         }
 
         protected virtual string GetConstructor(string options)
