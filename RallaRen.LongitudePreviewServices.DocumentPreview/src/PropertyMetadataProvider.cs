@@ -355,8 +355,7 @@ namespace RallaRen.LongitudePreviewServices.DocumentPreview
         {
             var chars = uri.ToCharArray();
             var result = chars.Select(c => (EscapeCharacters.Contains(c)) ? "%" + ((int)c).ToString("x2") : c.ToString()).ToArray();
-            var ret = string.Join("", result);
-            return ret;
+            return string.Join("", result);
         }
 
         /// <summary>
