@@ -105,9 +105,7 @@ namespace RallaRen.LongitudePreviewServices.LongitudeService
 		{
 			get
 			{
-				SPAdministrationLink link = null;
-				link = new SPAdministrationLink("/_admin/ZaltatecCache/ManageServiceApplication.aspx?ID=" + Id);
-				return link;
+				return new SPAdministrationLink("/_admin/ZaltatecCache/ManageServiceApplication.aspx?ID=" + Id);
 			}
 		}
 

@@ -194,8 +194,7 @@ namespace RallaRen.LongitudePreviewServices.LongitudeService.Utilities
             SPServiceContext context = SPServiceContext.GetContext(site);
             if (context != null)
             {
-                var ssaProxy = context.GetDefaultProxy(typeof(SearchServiceApplicationProxy)) as SearchServiceApplicationProxy;
-                return ssaProxy;
+                return context.GetDefaultProxy(typeof(SearchServiceApplicationProxy)) as SearchServiceApplicationProxy;
             }
             throw new Exception("Search Service Application is not found for given site in creation of result type");
         }
