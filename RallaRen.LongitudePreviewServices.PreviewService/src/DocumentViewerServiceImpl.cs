@@ -663,13 +663,13 @@ namespace RallaRen.LongitudePreviewServices.PreviewService
 
         public byte[] GetThumbnail(string documentId, int luceneDocumentId, int pageId, int thumbnailXDimension, int thumbnailYDimension)
         {
-            NotebookPageKeyData pageId2 = new NotebookPageKeyData
+            NotebookPageKeyData pageKey = new NotebookPageKeyData
             {
                 DocumentUri = documentId,
                 LuceneDocumentId = luceneDocumentId,
                 PageNumber = pageId
             };
-            return GenerateThumbnail(pageId2, thumbnailXDimension, thumbnailYDimension);
+            return GenerateThumbnail(pageKey, thumbnailXDimension, thumbnailYDimension);
         }
 
         public IndexMetadata GetIndexMetadata(string documentUri)
