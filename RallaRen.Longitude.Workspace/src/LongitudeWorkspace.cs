@@ -39,19 +39,19 @@ namespace RallaRen.Longitude
                 throw new ApplicationException("LongitudeServiceClient is null.");
             }
 
-            NotebookPageKeyData n = new NotebookPageKeyData();
+            NotebookPageKeyData pageKey = new NotebookPageKeyData();
             // Int32.Parse on docIndex and pageNumber throws on empty or non-numeric text, so a
             // malformed value fails before any service call is made.
             WorkspacePageValue wpv = new WorkspacePageValue(wsObj.value);
-            n.DocumentUri = wpv.documentPath;
-            n.LuceneDocumentId = Int32.Parse(wpv.docIndex);
-            n.DocumentTitle = wpv.title;
-            n.PageNumber = Int32.Parse(wpv.pageNumber);
+            pageKey.DocumentUri = wpv.documentPath;
+            pageKey.LuceneDocumentId = Int32.Parse(wpv.docIndex);
+            pageKey.DocumentTitle = wpv.title;
+            pageKey.PageNumber = Int32.Parse(wpv.pageNumber);
 
             NotebookPageData pageData;
             if (string.IsNullOrEmpty(wpv.snippetHtml))
             {
-                pageData = LongitudeServiceClient.AddPageToResearchNotebook(n);
+                pageData = LongitudeServiceClient.AddPageToResearchNotebook(pageKey);
 
                 // "-1" marks a plain page with no snippet. Delete, reorder and tag calls map an
                 // empty snippet id to the same -1.
@@ -62,7 +62,7 @@ namespace RallaRen.Longitude
             {
                 // Snippets go through a separate service call. The returned ID carries the new
                 // snippet document id and URI that are stored back below.
-                pageData = LongitudeServiceClient.AddSnippetToResearchNotebook(n, wpv.snippetHtml, "http://localhost:1238/previewgeneratorservice");
+                pageData = LongitudeServiceClient.AddSnippetToResearchNotebook(pageKey, wpv.snippetHtml, "http://localhost:1238/previewgeneratorservice");
 
                 wpv.snippetDocumentId = pageData.ID.SnippetDocumentId.ToString();
                 wpv.snippetDocumentUri = pageData.SnippetDocumentUri;
@@ -123,18 +123,18 @@ namespace RallaRen.Longitude
 
             foreach (WorkspaceObject wsObj in objectList)
             {
-                NotebookPageKeyData n = new NotebookPageKeyData();
+                NotebookPageKeyData pageKey = new NotebookPageKeyData();
                 WorkspacePageValue wpv = new WorkspacePageValue(wsObj.value);
-                n.DocumentUri = wpv.documentPath;
-                n.LuceneDocumentId = Int32.Parse(wpv.docIndex);
-                n.DocumentTitle = wpv.title;
-                n.PageNumber = Int32.Parse(wpv.pageNumber);
+                pageKey.DocumentUri = wpv.documentPath;
+                pageKey.LuceneDocumentId = Int32.Parse(wpv.docIndex);
+                pageKey.DocumentTitle = wpv.title;
+                pageKey.PageNumber = Int32.Parse(wpv.pageNumber);
                 // Empty or null snippet id becomes -1, matching what AddWorkspaceObject stores for
                 // plain pages.
-                n.SnippetDocumentId = string.IsNullOrEmpty(wpv.snippetDocumentId) ? -1
+                pageKey.SnippetDocumentId = string.IsNullOrEmpty(wpv.snippetDocumentId) ? -1
                     : Int32.Parse(wpv.snippetDocumentId);
 
-                LongitudeServiceClient.DeletePageFromResearchNotebook(n);
+                LongitudeServiceClient.DeletePageFromResearchNotebook(pageKey);
 
                 objectsDeleted++;
             }
@@ -245,16 +245,16 @@ namespace RallaRen.Longitude
                 new List<RallaRen.DocumentPreview.WebServices.DTO.ResearchNotebook.NotebookPageKeyData>();
             foreach (WorkspaceObject wsObj in objectList)
             {
-                NotebookPageKeyData n = new NotebookPageKeyData();
+                NotebookPageKeyData pageKey = new NotebookPageKeyData();
                 WorkspacePageValue wpv = new WorkspacePageValue(wsObj.value);
-                n.DocumentUri = wpv.documentPath;
-                n.LuceneDocumentId = Int32.Parse(wpv.docIndex);
-                n.DocumentTitle = wpv.title;
-                n.PageNumber = Int32.Parse(wpv.pageNumber);
-                n.SnippetDocumentId = string.IsNullOrEmpty(wpv.snippetDocumentId) ? -1
+                pageKey.DocumentUri = wpv.documentPath;
+                pageKey.LuceneDocumentId = Int32.Parse(wpv.docIndex);
+                pageKey.DocumentTitle = wpv.title;
+                pageKey.PageNumber = Int32.Parse(wpv.pageNumber);
+                pageKey.SnippetDocumentId = string.IsNullOrEmpty(wpv.snippetDocumentId) ? -1
                     : Int32.Parse(wpv.snippetDocumentId);
 
-                pageKeyDataList.Add(n);
+                pageKeyDataList.Add(pageKey);
             }
 
             LongitudeServiceClient.ChangePageOrderInResearchNotebook(pageKeyDataList);
@@ -273,16 +273,16 @@ namespace RallaRen.Longitude
                 throw new ApplicationException("LongitudeServiceClient is null.");
             }
 
-            NotebookPageKeyData n = new NotebookPageKeyData();
+            NotebookPageKeyData pageKey = new NotebookPageKeyData();
             WorkspacePageValue wpv = new WorkspacePageValue(workspaceObject.value);
-            n.DocumentUri = wpv.documentPath;
-            n.LuceneDocumentId = Int32.Parse(wpv.docIndex);
-            n.DocumentTitle = wpv.title;
-            n.PageNumber = Int32.Parse(wpv.pageNumber);
-            n.SnippetDocumentId = string.IsNullOrEmpty(wpv.snippetDocumentId) ? -1
+            pageKey.DocumentUri = wpv.documentPath;
+            pageKey.LuceneDocumentId = Int32.Parse(wpv.docIndex);
+            pageKey.DocumentTitle = wpv.title;
+            pageKey.PageNumber = Int32.Parse(wpv.pageNumber);
+            pageKey.SnippetDocumentId = string.IsNullOrEmpty(wpv.snippetDocumentId) ? -1
                 : Int32.Parse(wpv.snippetDocumentId);
 
-            LongitudeServiceClient.AddTagsToResearchNotebook(n, tagsList);
+            LongitudeServiceClient.AddTagsToResearchNotebook(pageKey, tagsList);
 
             return true;
         }
@@ -294,16 +294,16 @@ namespace RallaRen.Longitude
                 throw new ApplicationException("LongitudeServiceClient is null.");
             }
 
-            NotebookPageKeyData n = new NotebookPageKeyData();
+            NotebookPageKeyData pageKey = new NotebookPageKeyData();
             WorkspacePageValue wpv = new WorkspacePageValue(workspaceObject.value);
-            n.DocumentUri = wpv.documentPath;
-            n.LuceneDocumentId = Int32.Parse(wpv.docIndex);
-            n.DocumentTitle = wpv.title;
-            n.PageNumber = Int32.Parse(wpv.pageNumber);
-            n.SnippetDocumentId = string.IsNullOrEmpty(wpv.snippetDocumentId) ? -1
+            pageKey.DocumentUri = wpv.documentPath;
+            pageKey.LuceneDocumentId = Int32.Parse(wpv.docIndex);
+            pageKey.DocumentTitle = wpv.title;
+            pageKey.PageNumber = Int32.Parse(wpv.pageNumber);
+            pageKey.SnippetDocumentId = string.IsNullOrEmpty(wpv.snippetDocumentId) ? -1
                 : Int32.Parse(wpv.snippetDocumentId);
 
-            return LongitudeServiceClient.GetTagsOfResearchNotebook(n);
+            return LongitudeServiceClient.GetTagsOfResearchNotebook(pageKey);
         }
 
         public IEnumerable<WorkspaceTagInfo> GetAvailableTags()
