@@ -102,19 +102,19 @@ namespace RallaRen.LongitudePreviewServices.LongitudeConnectorFrameworkFetcher
                 MetadataItem name = documentData.Metadata.FirstOrDefault(md => string.Equals(md.Name, "Title", StringComparison.InvariantCultureIgnoreCase));
                 // A fresh GUID stands in for the base name when there is no Title, so names differ
                 // on every call.
-                string getFilenameGuid = Guid.NewGuid().ToString();
+                string baseName = Guid.NewGuid().ToString();
 
                 if (name != null)
                 {
-                    getFilenameGuid = name.AsStringMetadata().Value.First();
+                    baseName = name.AsStringMetadata().Value.First();
                 }
 
-                m_Logger.Debug("Title: " + getFilenameGuid);
+                m_Logger.Debug("Title: " + baseName);
 
                 MetadataItem extension = documentData.Metadata.FirstOrDefault(md => string.Equals(md.Name, "ESCBASE_FILEEXTENSION", StringComparison.InvariantCultureIgnoreCase));
                 if (extension != null)
                 {
-                    getFilename = string.Format("file://{0}.{1}", getFilenameGuid, extension.AsStringMetadata().Value.First());
+                    getFilename = string.Format("file://{0}.{1}", baseName, extension.AsStringMetadata().Value.First());
                 }
                 else if (string.IsNullOrEmpty(documentData.extension))
                 {
@@ -122,7 +122,7 @@ namespace RallaRen.LongitudePreviewServices.LongitudeConnectorFrameworkFetcher
                 }
                 else
                 {
-                    getFilename = string.Format("file://{0}.{1}", getFilenameGuid, documentData.extension);
+                    getFilename = string.Format("file://{0}.{1}", baseName, documentData.extension);
                 }
 
                 m_Logger.Debug("File name: " + getFilename);
