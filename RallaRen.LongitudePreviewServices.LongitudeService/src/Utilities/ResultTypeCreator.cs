@@ -185,8 +185,8 @@ namespace RallaRen.LongitudePreviewServices.LongitudeService.Utilities
         /// </summary>
         private PropertyRule CustomPropertyRule(string propertyName, PropertyRuleOperator.DefaultOperator propertyOperator, string[] values)
         {
-            var pre = (Dictionary<PropertyRuleOperator.DefaultOperator, PropertyRuleOperator>)typeof(PropertyRuleOperator).GetProperty("DefaultOperators", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null);
-            return new PropertyRule(propertyName, pre[propertyOperator]) { PropertyValues = new List<string>(values) };
+            var defaultOperators = (Dictionary<PropertyRuleOperator.DefaultOperator, PropertyRuleOperator>)typeof(PropertyRuleOperator).GetProperty("DefaultOperators", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null);
+            return new PropertyRule(propertyName, defaultOperators[propertyOperator]) { PropertyValues = new List<string>(values) };
         }
 
         private SearchServiceApplicationProxy GetSearchServiceApplicationProxy(SPSite site)
