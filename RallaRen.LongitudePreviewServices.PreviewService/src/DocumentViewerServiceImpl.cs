@@ -491,7 +491,7 @@ namespace RallaRen.LongitudePreviewServices.PreviewService
             myBinding.MessageEncoding = WSMessageEncoding.Mtom;
             myBinding.TransferMode = TransferMode.Streamed;
             myBinding.MaxBufferSize = int.MaxValue;
-            myBinding.MaxReceivedMessageSize = 2147483647;
+            myBinding.MaxReceivedMessageSize = int.MaxValue;
             myBinding.ReaderQuotas.MaxArrayLength = int.MaxValue;
             myBinding.ReaderQuotas.MaxDepth = int.MaxValue;
             myBinding.ReaderQuotas.MaxStringContentLength = int.MaxValue;
