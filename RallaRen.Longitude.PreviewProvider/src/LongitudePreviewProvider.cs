@@ -42,12 +42,12 @@ namespace RallaRen.Longitude.PreviewProvider
                     // used by later error handling.
                     m_Log = m_UnityContainer.Resolve<ILogManager>().GetLogger("LongitudePreviewProvider");
                     m_Log.Debug($"{nameof(LongitudePreviewProvider)} get preview for document: {"Resolving ILongitudePreviewProviderServiceClient"}");
-                    var SearchClient = m_UnityContainer.Resolve<ILongitudePreviewServiceClient>();
+                    var longitudeServiceClient = m_UnityContainer.Resolve<ILongitudePreviewServiceClient>();
 
                     m_Log.Info($"Generating {nameof(LongitudePreview)} for document: {documentId} ");
                     var preview = new LongitudePreview(documentId, docIndex, m_Log)
                     {
-                        LongitudeServiceClient = SearchClient
+                        LongitudeServiceClient = longitudeServiceClient
                     };
 
                     // Two callers may both build a preview for the same id; only the first is
