@@ -1,159 +1,159 @@
 using System;
-using System.Diagnostics.CodeAnalysis;
-using System.Drawing;
+using System.Text;
+using RallaRen.DocumentConversion;
+using RallaRen.PreviewGeneration.Common;
 
 namespace RallaRen.LayoutEngine
 {
-    /// <summary>
-    /// A GDI+ font plus the horizontal scale and letter spacing the layout applies on top of it.
-    /// </summary>
-    public class LayoutFont
-    {
-        public Font Font { get; private set; }
-        public float ScaleX { get; private set; }
-        public float LetterSpacing { get; private set; }
+	//represents a font-family name in an html surrogate,
+	//or a font file name in an xcel blueprint
+	//(it represents the name of the font, except for scale or size adjust
+	internal class FontResource : XmlObject
+	{
+		private string m_originalFontName;
+		private string m_fontFamily;
+		private string m_key;
+		private bool m_isBold;
+		private bool m_isItalic;
 
-        internal LayoutFont(Font font, float scaleX, float letterSpacing)
-        {
-            Font = font;
-            ScaleX = scaleX;
-            LetterSpacing = letterSpacing;
-        }
+		private float m_scaleX = 1.0f;
+		private float m_sizeAdjust = 1.0f;
 
-        /// <summary>
-        /// The style comes from the resolved FontResource and not from the request, so a
-        /// substituted family's own bold or italic flags win.
-        /// </summary>
-        internal static LayoutFont CreateFrom(LayoutFontData lfData, PreviewGeneration.Common.IFontResolver fontResolver)
-        {
-            FontStyle style;
-            style = FontStyle.Regular;
+		/// <summary>
+		/// Family names that are not installed are swapped for a mapped replacement, whose bold or
+		/// italic can only add to the requested style, never remove it. Names with no mapping fall
+		/// back to the default font.
+		/// </summary>
+		public FontResource(string fontFamily, bool isBold, bool isItalic, IFontResolver fontResolver)
+		{
+			m_originalFontName = fontFamily;
+			m_fontFamily = fontFamily;
+			m_isBold = isBold;
+			m_isItalic = isItalic;
 
-            var fr = new FontResource(lfData.FontFamily, lfData.IsBold, lfData.IsItalic, fontResolver);
+			if (string.IsNullOrEmpty(m_fontFamily))
+				SetDefaultFont();
+			else if (!string.IsNullOrEmpty(m_fontFamily) && !fontResolver.IsFontInstalled (m_fontFamily))
+			{
+				Settings settings = Settings.Default;
 
-            if (fr.IsBold)
-            {
-                style |= FontStyle.Bold;
-            }
+				Font replacement = settings.FontMapping?.Find(m_fontFamily, m_isBold, m_isItalic);
 
-            if (fr.IsItalic)
-            {
-                style |= FontStyle.Italic;
-            }
+				if (replacement != null)
+				{
+					m_fontFamily = replacement.Replacement;
+					m_scaleX = replacement.ScaleX;
+					m_sizeAdjust = replacement.SizeAdjust;
+					m_isBold = m_isBold || replacement.Weight == FontWeight.bold;
+					m_isItalic = m_isItalic || replacement.Style == FontStyle.italic;
+				}
+				else
+					SetDefaultFont();
 
-            // Converts points to pixels and applies the resolver's size adjustment; the value
-            // depends on LayoutInfo.POINTS_TO_PX and SizeAdjust.
-            var pxFontSize = lfData.FontSize/LayoutInfo.POINTS_TO_PX*fr.SizeAdjust;
+			}
+			
+			// The key stores every field the key constructor reads back, so a resource can be
+			// rebuilt from its key alone.
+			m_key = MakeKey(m_fontFamily, m_isBold, m_isItalic, m_scaleX, m_sizeAdjust, m_originalFontName);
+		}
 
-            return new LayoutFont(new Font(fr.FontFamily, pxFontSize, style), fr.ScaleX, lfData.LetterSpacing);
-        }
-    }
+		public void SetDefaultFont()
+		{
+			// The original name is kept when one was given, so the key still records which font
+			// was asked for.
+			if (string.IsNullOrEmpty(m_originalFontName))
+				m_originalFontName = LayoutInfo.DefaultFontName;
 
-    /// <summary>
-    /// Font request read from an element's inherited properties, with a string key so that equal
-    /// requests share one font.
-    /// </summary>
-    internal class LayoutFontData
-    {
-        private string m_FontFamily;
-        private float m_FontSize;
-        private bool m_IsBold;
-        private bool m_IsItalic;
-        private float _letterSpacing;
-        private string m_Key;
+			m_fontFamily = LayoutInfo.DefaultFontName;
+			m_sizeAdjust = LayoutInfo.DefaultFontSizeAdjust;
+			m_scaleX = LayoutInfo.DefaultFontScale;
+		}
 
-        private LayoutFontData(string fontFamily, float fontSize, bool isBold, bool isItalic, float letterSpacing, string key)
-        {
-            m_FontFamily = fontFamily;
-            m_FontSize = fontSize;
-            m_IsBold = isBold;
-            m_IsItalic = isItalic;
-            _letterSpacing = letterSpacing;
-            m_Key = key;
-        }
+		//call back construtior
+		public FontResource(string key)
+		{
+			// Expects at least five '%'-separated parts in the order MakeKey writes them. Fewer
+			// parts throw, and a family name holding '%' shifts every later field.
+			string[] parts = key.Split('%');
 
-        /// <summary>
-        /// Create font data using the font properties of the supplied element.
-        /// </summary>
-        /// <param name="obj">Font styled element  </param>
-        /// <returns>LayoutFontData</returns>
-        public static LayoutFontData CreateFrom(XmlObject obj)
-        {
-            // The true argument makes each lookup inherit from ancestors.
-            var fontFamily = obj.GetProperty("font", true);
-            var fontSize = (float) obj.GetFontSize(true);
-            var sLetterSpacing = obj.GetProperty("letter-spacing", true);
-            var letterSpacing = 0f;
-            // Convert.ToSingle uses the current culture and throws on text that is not numeric; an
-            // empty or missing value means zero spacing.
-            if (!string.IsNullOrEmpty(sLetterSpacing))
-                letterSpacing = Convert.ToSingle(sLetterSpacing);
-            // Only the exact values "bold" and "italic" count; numeric weights such as "700" read
-            // as regular.
-            var isBold = obj.GetProperty("font-weight", true) == "bold";
-            var isItalic = (obj.GetProperty("font-style", true) == "italic");
-            var key = MakeFontKey(fontFamily, fontSize, isBold, isItalic, letterSpacing);
+			m_key = key;
+			m_fontFamily = parts[0];
+			// Uses the current culture, the same one MakeKey formats with. A key built under one
+			// decimal separator may not parse under another.
+			m_scaleX = (float)Convert.ToDouble(parts[1]);
+			m_sizeAdjust = (float)Convert.ToDouble(parts[2]);
+			// Any marker other than "B" or "I" reads as not bold or not italic, which matches the
+			// "A" that MakeKey writes.
+			if (parts[3] == "B")
+				m_isBold = true;
+			else
+				m_isBold = false;
+			if (parts[4] == "I")
+				m_isItalic = true;
+			else
+				m_isItalic = false;
+			if (parts.Length > 5)
+				m_originalFontName = parts[5];
+		}
 
-            return new LayoutFontData(fontFamily, fontSize, isBold, isItalic, letterSpacing, key);
-        }
+		/// <summary>
+		/// Example: Arial, scale 1, size adjust 1, bold, not italic, original Foo gives
+		/// "Arial%1%1%B%A%Foo".
+		/// </summary>
+		private static string MakeKey(string fontFamily, bool isBold, bool isItalic, float scaleX, float m_sizeAdjust, string originalFontName)
+		{
+			StringBuilder sb = new StringBuilder(fontFamily);
+			sb.Append('%');
+			sb.Append(scaleX.ToString());
+			sb.Append('%');
+			sb.Append(m_sizeAdjust);
+			if (isBold)
+				sb.Append("%B");
+			else
+				sb.Append("%A");
+			if (isItalic)
+				sb.Append("%I");
+			else
+				sb.Append("%A");
 
-        /// <summary>
-        /// Creates a unique key value for a font resource.
-        /// </summary>
-        /// <param name="fontFamily"> fontFamily, </param>
-        /// <param name="fontSize"> fontSize, </param>
-        /// <param name="isBold"> isBold, </param>
-        /// <param name="isItalic"> isItalic, </param>
-        /// <param name="letterSpacing"> letterSpacing </param>
-        /// <returns> String </returns>
-        private static string MakeFontKey(string fontFamily, float fontSize, bool isBold, bool isItalic, float letterSpacing)
-        {
-            // Every field takes part, so fonts differing only in spacing get distinct keys, for
-            // example "Arial:12:True:False:0".
-            return $"{fontFamily}:{fontSize}:{isBold}:{isItalic}:{letterSpacing}";
-        }
+			sb.Append("%" + originalFontName);
 
-        public string FontFamily
-        {
-            get
-            {
-                return m_FontFamily;
-            }
-        }
-        public float FontSize
-        {
-            get
-            {
-                return m_FontSize;
-            }
-        }
-        public bool IsBold
-        {
-            get
-            {
-                return m_IsBold;
-            }
-        }
-        public bool IsItalic
-        {
-            get
-            {
-                return m_IsItalic;
-            }
-        }
-        public string Key
-        {
-            get
-            {
-                return m_Key;
-            }
-        }
-        public float LetterSpacing
-        {
-            get
-            {
-                return _letterSpacing;
-            }
-        }
-    }
+			return sb.ToString();
+		}
+
+		public string FontFamily
+		{
+			get { return m_fontFamily; }
+		}
+
+		public string Key
+		{
+			get { return m_key; }
+		}
+
+		public bool IsBold
+		{
+			get { return m_isBold; }
+		}
+
+		public bool IsItalic
+		{
+			get { return m_isItalic; }
+		}
+
+		public float SizeAdjust
+		{
+			get { return m_sizeAdjust; }
+		}
+
+		public string OriginalFontName
+		{
+			get { return m_originalFontName; }
+		}
+
+		public float ScaleX
+		{
+			get { return m_scaleX; }
+		}
+	}
 }
