@@ -1,140 +1,107 @@
-using System;
 using System.Collections.Generic;
-using System.Linq;
+using System.Xml;
 
 namespace RallaRen.LayoutEngine
 {
-    internal class Tab : XmlObject
+    /// <summary>
+    /// String-keyed attribute bag. Missing keys read as an empty string, false, or 0 rather than
+    /// throwing.
+    /// </summary>
+    public class Properties
     {
-        public Tab(System.Collections.Generic.Dictionary<string, string> attributes)
-        {
-            m_properties = new Properties(attributes);
-        }
+        Dictionary<string, string> _properties = new Dictionary<string, string>(10);
 
-        public override void Process(XmlObjectIterator iter, FixedDocumentBuilder builder)
+        public Properties()
         {
-            builder.AddTab(this);
-        }
-
-        public override bool IsInlineLeafType()
-        {
-            return true;
-        }
-
-        public override bool HasInlineContent()
-        {
-            return true;
-        }
-    }
-
-    public sealed class TabStop
-    {
-        float m_Position;
-        TabStopType m_Type;
-        TabPattern m_Pattern;
-
-        private TabStop(float position, TabStopType type, TabPattern pattern)
-        {
-            m_Position = position;
-            m_Type = type;
-            m_Pattern = pattern;
-        }
-
-        public float Position
-        {
-            get { return m_Position; }
-        }
-
-        public TabStopType Type
-        {
-            get { return m_Type; }
-        }
-
-        public TabPattern Pattern
-        {
-            get { return m_Pattern; }
+            
         }
 
         /// <summary>
-        /// Parses "position:type:pattern" entries separated by ';'. Null or blank input gives an
-        /// empty list, and entries with fewer than three parts are dropped.
+        /// The dictionary passed in is used directly, not copied.
         /// </summary>
-        public static List<TabStop> ParseTabStops(string attr)
+        public Properties(Dictionary<string, string> properties)
         {
-            List<TabStop> result = new List<TabStop>();
-            if (attr == null)
+            _properties = properties;
+        }
+
+        public Dictionary<string, string> GetProperties { get { return _properties; } }
+        public void AddNewProperty(string name, string value)
+        {
+            if (_properties.ContainsKey(name))
             {
-                return result;
+                _properties[name] = value;
             }
-            if (string.IsNullOrEmpty(attr.Trim()))
+            else
             {
-                return result;
+                _properties.Add(name, value);
             }
-            string[] tabStops = attr.Split(';');
-            foreach (string tabStop in tabStops)
+        }
+
+        public bool WriteProperty(string name, XmlWriter pen)
+        {
+            if (_properties.Count == 0 || !_properties.ContainsKey(name))
             {
-                string[] parts = tabStop.Split(':');
-                if (parts.Length >= 3)
+                return false;
+            }
+
+            pen.WriteAttributeString(name, _properties[name]);
+            return true;
+        }
+
+        public void WriteAllProperties(XmlWriter pen)
+        {
+            foreach (string prop in _properties.Keys)
+            {
+                if(prop == "xmlns")
                 {
-                    float position;
-                    // A bad position becomes 0 rather than dropping the stop, so it sorts first.
-                    // TryParse uses the current culture.
-                    if (!float.TryParse(parts[0], out position))
-                    {
-                        Logger.Warn("Failed to parse tab stop position value as float: '" + parts[0] + "'. Defaulting to 0.");
-                        position = 0;
-                    }
-                    TabStopType type = ParseType(parts[1]);
-                    TabPattern pattern = ParsePattern(parts[2]);
-                    result.Add(new TabStop(position, type, pattern));
+                    continue;
+                }
+                // Writing stops at the first key that fails to write.
+                if (!WriteProperty(prop, pen))
+                {
+                    return;
                 }
             }
-            // Stops are returned sorted by position, so callers can scan for the first stop past
-            // the current X. OrderBy is stable, so equal positions keep their input order.
-            result = result.OrderBy(x => x.Position).ToList();
-            return result;
         }
 
-        private static TabStopType ParseType(string str)
+        public string GetProperty(string name)
         {
-            // The comparison ignores case, so "L" and "l" both give Left.
-            if (string.Compare(str, "l", true) == 0)
+            if (!_properties.ContainsKey(name))
             {
-                return TabStopType.Left;
+                return string.Empty;
             }
-            else if (string.Compare(str, "c", true) == 0)
-            {
-                return TabStopType.Center;
-            }
-            else if (string.Compare(str, "r", true) == 0)
-            {
-                return TabStopType.Right;
-            }
-            Logger.Warn("Unknown value for tab stop type: '" + str + "'. Defaulting to LayoutInfo.DefaultTabStopType (Left).");
-            return LayoutInfo.DefaultTabStopType;
+            return _properties[name];
         }
 
-        private static TabPattern ParsePattern(string str)
+        public bool GetPropertyAsBoolean(string name, bool defaultValue = false)
         {
-            if (string.Compare(str, "n", true) == 0)
+            if (!_properties.ContainsKey(name))
             {
-                return TabPattern.None;
+                return defaultValue;
             }
-            else if (string.Compare(str, ".", true) == 0)
+            // Convert.ToBoolean and Convert.ToSingle throw on values that cannot be converted.
+            // ToSingle parses with the current culture.
+            return System.Convert.ToBoolean(_properties[name]);
+        }
+
+        public float GetPropertyAsSingle(string name)
+        {
+            if (!_properties.ContainsKey(name))
             {
-                return TabPattern.Dot;
+                return 0;
             }
-            else if (string.Compare(str, "-", true) == 0)
+            return System.Convert.ToSingle(_properties[name]);
+        }
+
+        /// <summary>
+        /// Unlike AddNewProperty, this never adds a key that is missing.
+        /// </summary>
+        public void ModifyPropertyValue(string name, string newValue)
+        {
+            if (_properties.ContainsKey(name))
             {
-                return TabPattern.Hyphen;
+                _properties[name] = newValue;
             }
-            else if (string.Compare(str, "_", true) == 0)
-            {
-                return TabPattern.Underscore;
-            }
-            // Unknown patterns fall back to the default instead of failing the whole tab list.
-            Logger.Warn("Unknown value for tab pattern: '" + str + "'. Defaulting to LayoutInfo.DefaultTabPattern (None).");
-            return LayoutInfo.DefaultTabPattern;
         }
     }
 }
