@@ -273,12 +273,12 @@ namespace RallaRen.LayoutEngine
 			int length = m_text.Length;
 			if (!m_wrap)
 			{				
-				string str1 = m_text.Substring(m_crtIdx, m_text.Length - m_crtIdx);
-				SizeF size = LayoutInfo.MeasureText(str1, _layoutFont, overridePolicy);
+				string remainingText = m_text.Substring(m_crtIdx, m_text.Length - m_crtIdx);
+				SizeF size = LayoutInfo.MeasureText(remainingText, _layoutFont, overridePolicy);
 				newWidth = size.Width;
 				m_crtIdx = m_text.Length;
 				m_firstOnLine = true;
-				return new TextLayoutPart(str1, new SizeF(newWidth, m_spaceSize.Height), m_metrics, false)
+				return new TextLayoutPart(remainingText, new SizeF(newWidth, m_spaceSize.Height), m_metrics, false)
 				{
 					FontName = (m_fontModified ? _layoutFont.Font.FontFamily.Name : null)
 				};
