@@ -209,17 +209,16 @@ namespace RallaRen.LayoutEngine
 					}
 					newStrBuilder.Append(res);
 					newStrBuilder.Append(wordBuilder);
-					float temp222 = newWidth;
 					SizeF size = LayoutInfo.MeasureText(wordBuilder.ToString(), _layoutFont, overridePolicy);
-					float newWidth2 = temp222 + size.Width;
-					bool isLast = newWidth2 <= this.m_availableWidth;
+					float candidateWidth = newWidth + size.Width;
+					bool isLast = candidateWidth <= this.m_availableWidth;
 					if (end == length)
-						isLast = newWidth2 + m_wordTailWidth <= this.m_availableWidth;
+						isLast = candidateWidth + m_wordTailWidth <= this.m_availableWidth;
 					if (isLast)
 					{
 						res = new StringBuilder();
 						res.Append(newStrBuilder);
-						newWidth = newWidth2;
+						newWidth = candidateWidth;
 						m_firstOnLine = false;
 					}
 					else
@@ -229,14 +228,14 @@ namespace RallaRen.LayoutEngine
 						if (m_firstOnLine && newWidth == 0.0f)
 						{
 							int limit = m_firstOnLine ? idx + 1 : idx;
-							while ((newWidth2 > m_availableWidth) && (m_crtIdx != limit))
+							while ((candidateWidth > m_availableWidth) && (m_crtIdx != limit))
 							{
 								m_crtIdx--;
 								SizeF sizeInLoop = LayoutInfo.MeasureText(m_text.Substring(idx, m_crtIdx - idx), _layoutFont, overridePolicy);
-								newWidth2 = sizeInLoop.Width;
+								candidateWidth = sizeInLoop.Width;
 							}
 							res.Append(m_text.Substring(idx, m_crtIdx - idx));
-							newWidth = newWidth2;
+							newWidth = candidateWidth;
 							m_firstOnLine = true;
 							break;
 						}
@@ -299,16 +298,15 @@ namespace RallaRen.LayoutEngine
 					wordBuilder = new StringBuilder();
 					wordBuilder.Append(crtStr);
 					wordBuilder.Append(word);
-					float tmpNewWidth = newWidth;
 					SizeF wordSize = LayoutInfo.MeasureText(word, _layoutFont, overridePolicy);
-					float newWidth2 = tmpNewWidth + wordSize.Width;
-					bool isLastInText = newWidth2 <= this.m_availableWidth;
+					float candidateWidth = newWidth + wordSize.Width;
+					bool isLastInText = candidateWidth <= this.m_availableWidth;
 					if (endIdx == length)
-						isLastInText = newWidth2 + m_wordTailWidth <= this.m_availableWidth;
+						isLastInText = candidateWidth + m_wordTailWidth <= this.m_availableWidth;
 					if (isLastInText)
 					{
 						crtStr = wordBuilder.ToString();
-						newWidth = newWidth2;
+						newWidth = candidateWidth;
 						m_firstOnLine = false;
 						continue;
 					}
@@ -321,14 +319,14 @@ namespace RallaRen.LayoutEngine
 							if (newWidth == 0.0f)
 							{
 								int limit = m_firstOnLine ? startIdx + 1 : startIdx;
-								while (newWidth2 > this.m_availableWidth && m_crtIdx != limit)
+								while (candidateWidth > this.m_availableWidth && m_crtIdx != limit)
 								{
 									m_crtIdx--;
 									SizeF sizeToMi = LayoutInfo.MeasureText(this.m_text.Substring(startIdx, m_crtIdx - startIdx), _layoutFont, overridePolicy);
-									newWidth2 = sizeToMi.Width;
+									candidateWidth = sizeToMi.Width;
 								}
 								crtStr = m_text.Substring(startIdx, m_crtIdx - startIdx);
-								newWidth = newWidth2;
+								newWidth = candidateWidth;
 								m_firstOnLine = true;
 								break;
 							}
@@ -356,11 +354,10 @@ namespace RallaRen.LayoutEngine
 					wordBuilder = new StringBuilder();
 					wordBuilder.Append(crtStr);
 					wordBuilder.Append(word);
-					float temp = newWidth;
 					SizeF lastSize = LayoutInfo.MeasureText(word, _layoutFont, overridePolicy);
-					float newWidth2 = temp + lastSize.Width;
+					float candidateWidth = newWidth + lastSize.Width;
 					crtStr = wordBuilder.ToString();
-					newWidth = newWidth2;
+					newWidth = candidateWidth;
 					m_firstOnLine = false;
 				}
 			}
