@@ -71,12 +71,12 @@ namespace RallaRen.LayoutEngine
 
             // A break that leads the paragraph is processed first and then taken out of the tree,
             // so the child loop below does not emit it again.
-            var breakPoo = StartsWithBreak();
+            var leadingBreak = StartsWithBreak();
 
-            if (breakPoo != null)
+            if (leadingBreak != null)
             {
-                breakPoo.Process(iter, builder);
-                breakPoo.Parent.Children.Remove(breakPoo);
+                leadingBreak.Process(iter, builder);
+                leadingBreak.Parent.Children.Remove(leadingBreak);
             }
 
             builder.HandleIndent(this);
@@ -131,7 +131,7 @@ namespace RallaRen.LayoutEngine
                  builder.HandleEmptyParagraphHeight(this);
             }
 
-            builder.EndElement(this, breakPoo != null && !HasInlineContent());
+            builder.EndElement(this, leadingBreak != null && !HasInlineContent());
 
             // The derived builder is disposed only after EndElement, so the whole paragraph has
             // been written through it.
