@@ -49,7 +49,7 @@ namespace RallaRen
 		{
 			if (inStm.CanSeek)
 			{
-				inStm.Seek((long)0, SeekOrigin.Begin);
+				inStm.Seek(0, SeekOrigin.Begin);
 			}
 			Logger.Debug("Create iterator for input flow document");
 			// Reading the whole stream for the log moves its position, so the position is saved
@@ -58,7 +58,7 @@ namespace RallaRen
 			if (Logger.IsDebugEnabled && inStm.CanSeek)
 			{
 				long position = inStm.Position;
-				inStm.Position = (long)0;
+				inStm.Position = 0;
 				string end = (new StreamReader(inStm)).ReadToEnd();
 				Logger.Debug(string.Format("Flow document XML: {0}", end));
 				inStm.Position = position;
@@ -77,7 +77,7 @@ namespace RallaRen
 			if (Logger.IsDebugEnabled && inStm.CanSeek)
 			{
 				long position = inStm.Position;
-				inStm.Position = (long)0;
+				inStm.Position = 0;
 				string end = (new StreamReader(inStm)).ReadToEnd();
 				Logger.Debug(string.Format("Flow document XML: {0}", end));
 				inStm.Position = position;
@@ -91,12 +91,12 @@ namespace RallaRen
 		{
 			// Seeks without checking CanSeek, so a forward-only stream throws here, unlike the
 			// overload that takes a spreadsheet list.
-			inStm.Seek((long)0, SeekOrigin.Begin);
+			inStm.Seek(0, SeekOrigin.Begin);
 			Logger.Debug("Create iterator for input flow document");
 			if (Logger.IsDebugEnabled && inStm.CanSeek)
 			{
 				long position = inStm.Position;
-				inStm.Position = (long)0;
+				inStm.Position = 0;
 				string end = (new StreamReader(inStm)).ReadToEnd();
 				Logger.Debug(string.Format("Flow document XML: {0}", end));
 				inStm.Position = position;
@@ -128,11 +128,11 @@ namespace RallaRen
 					xmlWriter.WriteRaw(content);
 					xmlWriter.WriteEndElement();
 				}
-				memoryStream.Seek((long)0, SeekOrigin.Begin);
+				memoryStream.Seek(0, SeekOrigin.Begin);
 				using (MemoryStream memoryStream1 = new MemoryStream())
 				{
 					this.ConvertFragment2FixedDocument(memoryStream, memoryStream1, pageDefinition, processingOptions, out fontResources, suppressPageBreaks);
-					memoryStream1.Seek((long)0, SeekOrigin.Begin);
+					memoryStream1.Seek(0, SeekOrigin.Begin);
 					using (XmlReader xmlReader = XmlReader.Create(memoryStream1, new XmlReaderSettings()
 					{
 						ConformanceLevel = ConformanceLevel.Fragment
@@ -176,7 +176,7 @@ namespace RallaRen
 			if (Logger.IsDebugEnabled && inStm.CanSeek)
 			{
 				long position = inStm.Position;
-				inStm.Position = (long)0;
+				inStm.Position = 0;
 				string end = (new StreamReader(inStm)).ReadToEnd();
 				Logger.Debug(string.Format("Flow document XML: {0}", end));
 				inStm.Position = position;
@@ -234,7 +234,7 @@ namespace RallaRen
 		{
 			if (inStm.CanSeek)
 			{
-				inStm.Seek((long)0, SeekOrigin.Begin);
+				inStm.Seek(0, SeekOrigin.Begin);
 			}
 			Logger.Debug("Create iterator for input flow document");
 			DateTime now = DateTime.Now;
