@@ -59,8 +59,8 @@ namespace RallaRen
 			{
 				long position = inStm.Position;
 				inStm.Position = 0;
-				string end = (new StreamReader(inStm)).ReadToEnd();
-				Logger.Debug(string.Format("Flow document XML: {0}", end));
+				string flowXml = (new StreamReader(inStm)).ReadToEnd();
+				Logger.Debug(string.Format("Flow document XML: {0}", flowXml));
 				inStm.Position = position;
 			}
 			DateTime now = DateTime.Now;
@@ -78,8 +78,8 @@ namespace RallaRen
 			{
 				long position = inStm.Position;
 				inStm.Position = 0;
-				string end = (new StreamReader(inStm)).ReadToEnd();
-				Logger.Debug(string.Format("Flow document XML: {0}", end));
+				string flowXml = (new StreamReader(inStm)).ReadToEnd();
+				Logger.Debug(string.Format("Flow document XML: {0}", flowXml));
 				inStm.Position = position;
 			}
 			XmlObjectIterator xmlObjectIterator = new XmlObjectIterator(inStm);
@@ -97,8 +97,8 @@ namespace RallaRen
 			{
 				long position = inStm.Position;
 				inStm.Position = 0;
-				string end = (new StreamReader(inStm)).ReadToEnd();
-				Logger.Debug(string.Format("Flow document XML: {0}", end));
+				string flowXml = (new StreamReader(inStm)).ReadToEnd();
+				Logger.Debug(string.Format("Flow document XML: {0}", flowXml));
 				inStm.Position = position;
 			}
 			DateTime now = DateTime.Now;
@@ -116,7 +116,7 @@ namespace RallaRen
 		/// </summary>
 		public List<string> ConvertFragment2FixedDocument(string content, PageDefinition pageDefinition, FlowDocumentProcessingOptions processingOptions, out List<string> fontResources, bool suppressPageBreaks = true)
 		{
-			List<string> strs = new List<string>();
+			List<string> pages = new List<string>();
 			using (MemoryStream memoryStream = new MemoryStream())
 			{
 				using (XmlWriter xmlWriter = XmlWriter.Create(memoryStream, new XmlWriterSettings()
@@ -129,11 +129,11 @@ namespace RallaRen
 					xmlWriter.WriteEndElement();
 				}
 				memoryStream.Seek(0, SeekOrigin.Begin);
-				using (MemoryStream memoryStream1 = new MemoryStream())
+				using (MemoryStream fixedDocumentStream = new MemoryStream())
 				{
-					this.ConvertFragment2FixedDocument(memoryStream, memoryStream1, pageDefinition, processingOptions, out fontResources, suppressPageBreaks);
-					memoryStream1.Seek(0, SeekOrigin.Begin);
-					using (XmlReader xmlReader = XmlReader.Create(memoryStream1, new XmlReaderSettings()
+					this.ConvertFragment2FixedDocument(memoryStream, fixedDocumentStream, pageDefinition, processingOptions, out fontResources, suppressPageBreaks);
+					fixedDocumentStream.Seek(0, SeekOrigin.Begin);
+					using (XmlReader xmlReader = XmlReader.Create(fixedDocumentStream, new XmlReaderSettings()
 					{
 						ConformanceLevel = ConformanceLevel.Fragment
 					}))
@@ -153,13 +153,13 @@ namespace RallaRen
 								// page's inner XML so callers get unqualified markup; the match is
 								// literal, so a differently spelled or prefixed declaration is
 								// left in place.
-								strs.Add(xmlReader.ReadInnerXml().Replace(" xmlns=\"http://schemas.rallaren.com/Longitude/Unstructured/FixedDocument/v1.0\"", ""));
+								pages.Add(xmlReader.ReadInnerXml().Replace(" xmlns=\"http://schemas.rallaren.com/Longitude/Unstructured/FixedDocument/v1.0\"", ""));
 							}
 						}
 					}
 				}
 			}
-			return strs;
+			return pages;
 		}
 
 		/// <summary>
@@ -177,8 +177,8 @@ namespace RallaRen
 			{
 				long position = inStm.Position;
 				inStm.Position = 0;
-				string end = (new StreamReader(inStm)).ReadToEnd();
-				Logger.Debug(string.Format("Flow document XML: {0}", end));
+				string flowXml = (new StreamReader(inStm)).ReadToEnd();
+				Logger.Debug(string.Format("Flow document XML: {0}", flowXml));
 				inStm.Position = position;
 			}
 			XmlWriterSettings xmlWriterSetting = new XmlWriterSettings()
@@ -210,9 +210,9 @@ namespace RallaRen
 					xmlObject.Process(xmlObjectIterator, fixedDocumentBuilder);
 					while (xmlObjectIterator.MoveToNextElement())
 					{
-						XmlObject current1 = xmlObjectIterator.GetCurrent(false);
-						current1.Parent = current;
-						current1.Process(xmlObjectIterator, fixedDocumentBuilder);
+						XmlObject child = xmlObjectIterator.GetCurrent(false);
+						child.Parent = current;
+						child.Process(xmlObjectIterator, fixedDocumentBuilder);
 					}
 				}
 				// Finish must run before the font keys are read, and both inside the using block,
