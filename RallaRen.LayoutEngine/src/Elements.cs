@@ -373,7 +373,7 @@ namespace RallaRen.LayoutEngine
                                                    settings,false,
                                                    listNumberingAlgorithm, OutputType.Document, m_settingsScope);
             builder.Resources = new Resources();
-            InMemoryOutput.Document docum = new InMemoryOutput.Document();
+            InMemoryOutput.Document document = new InMemoryOutput.Document();
             if (iter.MoveToFirstChild())
             {
                 //Section cannot contain other sections, no need to call MoveInside
@@ -398,15 +398,15 @@ namespace RallaRen.LayoutEngine
             }
 
             DocumentBuilder docBuilder = builder.DocumentBuilder;
-            docum = builder.Document;
+            document = builder.Document;
             var memStm = new MemoryStream();
             // Resources are collected while sections are processed, so they are written only after
             // every section is done.
             builder.WriteResources(memStm);
             memStm.Seek(0, SeekOrigin.Begin);
-            docBuilder.AddResources(docum, memStm);
-            docum.FinishDocumentBuilder(m_settingsScope);
-            return docum;
+            docBuilder.AddResources(document, memStm);
+            document.FinishDocumentBuilder(m_settingsScope);
+            return document;
         }
 
         public InMemoryOutput.Document Process(FlowDocumentProcessingOptions processingOptions, XmlObjectIterator iter,List<SpreadSheetInfo > spreadSheetInfoList)
@@ -420,7 +420,7 @@ namespace RallaRen.LayoutEngine
                                                    settings, false,
                                                    listNumberingAlgorithm, OutputType.Document, m_settingsScope);
             builder.Resources = new Resources();
-            InMemoryOutput.Document docum = new InMemoryOutput.Document();
+            InMemoryOutput.Document document = new InMemoryOutput.Document();
             if (iter.MoveToFirstChild())
             {
                 //Section cannot contain other sections, no need to call MoveInside
@@ -466,13 +466,13 @@ namespace RallaRen.LayoutEngine
             }
 
             DocumentBuilder docBuilder = builder.DocumentBuilder;
-            docum = builder.Document;
+            document = builder.Document;
             var memStm = new MemoryStream();
             builder.WriteResources(memStm);
             memStm.Seek(0, SeekOrigin.Begin);
-            docBuilder.AddResources(docum, memStm);
-            docum.FinishDocumentBuilder(m_settingsScope);
-            return docum;
+            docBuilder.AddResources(document, memStm);
+            document.FinishDocumentBuilder(m_settingsScope);
+            return document;
         }
     }
 
