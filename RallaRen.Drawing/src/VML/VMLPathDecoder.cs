@@ -102,17 +102,17 @@ namespace RallaRen.VML
         {
             // The buffer is one longer than the match: the trailing comma is overwritten with '0'
             // and a new comma is appended, so "m," becomes "m0,".
-            char[] mychars2 = new char[m.Value.Length + 1];
+            char[] padded = new char[m.Value.Length + 1];
             int ctrChar = -1;
             
             string hola = m.Value;
             foreach (char c in hola)
             {
-                mychars2[++ctrChar] = c;
+                padded[++ctrChar] = c;
             }
-            mychars2[m.Length - 1] = '0';
-            mychars2[m.Length] = ',';
-            return new string(mychars2);
+            padded[m.Length - 1] = '0';
+            padded[m.Length] = ',';
+            return new string(padded);
         } // End of ReplaceCase1()
 
         //Replacement for match case 2
@@ -120,16 +120,16 @@ namespace RallaRen.VML
         {
             // The match is shifted right by one slot; slots 0 and 1 then become ",0", so ",m"
             // turns into ",0m" and the command lands after the inserted zero.
-            char[] mychars2 = new char[m.Value.Length + 1];
+            char[] padded = new char[m.Value.Length + 1];
             int ctrChar = 0;
             string hola = m.Value;
             foreach (char c in hola)
             {
-                mychars2[++ctrChar] = c;
+                padded[++ctrChar] = c;
             }
-            mychars2[0] = ',';
-            mychars2[1] = '0';
-            return new string(mychars2);
+            padded[0] = ',';
+            padded[1] = '0';
+            return new string(padded);
         } // End of ReplaceCase2()
 
         //Replacemente for match case 3
@@ -645,50 +645,50 @@ namespace RallaRen.VML
 				return Params;
             }
 
-            string lastc;
+            string pathText;
             // A formula reference directly following a number is separated from it by a comma
-            lastc = "";
-            lastc += text[0].ToString();
+            pathText = "";
+            pathText += text[0].ToString();
             for (int x = 1; x < text.Length; x++)
             {
                 // "12@3" becomes "12,@3", so the formula reference becomes its own token.
                 if (text[x] == '@' && text[x - 1] >= '0' && text[x - 1] <= '9')
                 {
 
-                    lastc += ",";
+                    pathText += ",";
 
                 }
-                lastc += text[x].ToString();
+                pathText += text[x].ToString();
             }
 
             
 			// Replace ",," with ",0,"
-            while (lastc.Contains(",,"))
+            while (pathText.Contains(",,"))
             {
-                lastc = lastc.Replace(",,", ",0,");
+                pathText = pathText.Replace(",,", ",0,");
             }
 
 
 			//pad leading and trailing commas with zero
-			if(lastc[0] == ','){
-                lastc = "0" + lastc;
+			if(pathText[0] == ','){
+                pathText = "0" + pathText;
 
             }
-			if(lastc[lastc.Length - 1] == ','){
-                lastc = lastc + "0";
+			if(pathText[pathText.Length - 1] == ','){
+                pathText = pathText + "0";
 
             }
             // Implicit zero-padding
-            lastc = ImplicitZeroPadding(lastc);
-            lastc = SeparateCommandsFromNumbers(lastc);
+            pathText = ImplicitZeroPadding(pathText);
+            pathText = SeparateCommandsFromNumbers(pathText);
 			
 			// Drops the first and last characters, which after separation are expected to be
 			// commas around the outer commands.
-			lastc = lastc.Substring(1, lastc.Length - 2);
+			pathText = pathText.Substring(1, pathText.Length - 2);
 			
-			lastc = lastc.Replace(",,",",");
+			pathText = pathText.Replace(",,",",");
 
-			Params = lastc.Split(',');
+			Params = pathText.Split(',');
 			
 
 			return Params;
