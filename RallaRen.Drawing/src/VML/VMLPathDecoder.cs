@@ -105,8 +105,7 @@ namespace RallaRen.VML
             char[] padded = new char[m.Value.Length + 1];
             int ctrChar = -1;
             
-            string hola = m.Value;
-            foreach (char c in hola)
+            foreach (char c in m.Value)
             {
                 padded[++ctrChar] = c;
             }
@@ -122,8 +121,7 @@ namespace RallaRen.VML
             // turns into ",0m" and the command lands after the inserted zero.
             char[] padded = new char[m.Value.Length + 1];
             int ctrChar = 0;
-            string hola = m.Value;
-            foreach (char c in hola)
+            foreach (char c in m.Value)
             {
                 padded[++ctrChar] = c;
             }
@@ -137,7 +135,7 @@ namespace RallaRen.VML
         {
             // Keeps the preceding character and wraps the one-letter command in commas, e.g. "3l"
             // becomes "3,l,". It relies on the match being exactly two characters.
-            return (string)("" + m.Value[0] + "," + m.Value[1] + ",");
+            return ("" + m.Value[0] + "," + m.Value[1] + ",");
         } // End of ReplaceCase3()
 
         /*method: ImplicitZeroPadding
