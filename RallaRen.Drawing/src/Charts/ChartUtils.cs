@@ -600,11 +600,11 @@ namespace RallaRen.Charts
                     var Color = ChartShapeProperties.GetFirstChild<DocumentFormat.OpenXml.Drawing.SolidFill>();
                     if (Color.RgbColorModelHex != null && Color.RgbColorModelHex.Val.Value != null)
                     {
-                        var Apacity = Color.RgbColorModelHex.GetFirstChild<DocumentFormat.OpenXml.Drawing.Alpha>();
+                        var Opacity = Color.RgbColorModelHex.GetFirstChild<DocumentFormat.OpenXml.Drawing.Alpha>();
 
-                        if (Apacity != null && Apacity.Val != null && Apacity.Val != 0)
+                        if (Opacity != null && Opacity.Val != null && Opacity.Val != 0)
                         {
-                            ColorBlender colorBlender = new ColorBlender("#" + Color.RgbColorModelHex.Val.Value, Apacity.Val.Value * 0.00001);
+                            ColorBlender colorBlender = new ColorBlender("#" + Color.RgbColorModelHex.Val.Value, Opacity.Val.Value * 0.00001);
                             var ProperBackColorvalue = colorBlender.GetBlendedColor();
                             ProperColor = "background: \"" + ProperBackColorvalue + "\"";
                         }
