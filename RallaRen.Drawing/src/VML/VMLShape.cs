@@ -248,12 +248,10 @@ namespace RallaRen.VML
                         m_textBBox = new RectangleF(0, 0, width, height);
                         foreach (var path in RootDrawingElement.Descendants<DocumentFormat.OpenXml.Vml.Path>())
                         {
-                            DocumentFormat.OpenXml.Vml.Path pathDec = (DocumentFormat.OpenXml.Vml.Path)path;
-                            string value1 = pathDec.Value;
                             
-                            if (pathDec.TextboxRectangle != null)
+                            if (path.TextboxRectangle != null)
                             {
-                                string textValue = pathDec.TextboxRectangle;
+                                string textValue = path.TextboxRectangle;
                                 var w = m_drawing.Style.Width;
                                 var h = m_drawing.Style.Height;
                                 w *= scale.X;
