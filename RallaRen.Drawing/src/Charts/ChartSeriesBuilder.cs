@@ -506,7 +506,7 @@ namespace RallaRen.Charts
                                 baseDate = new DateTime(1899,12,30);
                             
                             baseDate = baseDate.AddDays(timestampSeries);
-                            NumericPoint np2 = new NumericPoint()
+                            NumericPoint datePoint = new NumericPoint()
                             {
                                 Index = np.Index,
                                 NumericValue = new NumericValue(ChartUtils.FormatDateValue(baseDate.Date, formatCode.Text))
@@ -514,7 +514,7 @@ namespace RallaRen.Charts
                             
                             // Date points are keyed by their own point index, so a later cache
                             // with the same index overwrites an earlier one.
-                            names[(int)np.Index.Value] = np2;
+                            names[(int)np.Index.Value] = datePoint;
                         }                        
                     }
                 }
