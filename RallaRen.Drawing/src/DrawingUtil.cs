@@ -574,41 +574,41 @@ namespace RallaRen
 
         public static string ParseColor(DocumentFormat.OpenXml.Drawing.SolidFill solidFill, ISchemeColorHandler schemeColorHandler)
         {
-            DocumentFormat.OpenXml.Drawing.HslColor hslColor1 = solidFill.HslColor;
-            DocumentFormat.OpenXml.Drawing.PresetColor presetColor1 = solidFill.PresetColor;
-            DocumentFormat.OpenXml.Drawing.RgbColorModelHex rgbColorModelHex1 = solidFill.RgbColorModelHex;
-            DocumentFormat.OpenXml.Drawing.RgbColorModelPercentage rgbColorModelPercentage1 = solidFill.RgbColorModelPercentage;
+            DocumentFormat.OpenXml.Drawing.HslColor hslColor = solidFill.HslColor;
+            DocumentFormat.OpenXml.Drawing.PresetColor presetColor = solidFill.PresetColor;
+            DocumentFormat.OpenXml.Drawing.RgbColorModelHex rgbColorModelHex = solidFill.RgbColorModelHex;
+            DocumentFormat.OpenXml.Drawing.RgbColorModelPercentage rgbColorModelPercentage = solidFill.RgbColorModelPercentage;
             DocumentFormat.OpenXml.Drawing.SchemeColor schemeColor = solidFill.SchemeColor;
             DocumentFormat.OpenXml.Drawing.SystemColor systemColor = solidFill.SystemColor;
-            if (hslColor1 != null)
+            if (hslColor != null)
             {
-                DrawingHslColor drawingHslColor1 = new DrawingHslColor(hslColor1);
-                return drawingHslColor1.RGBColor;
+                DrawingHslColor drawingHslColor = new DrawingHslColor(hslColor);
+                return drawingHslColor.RGBColor;
             }
-            if (presetColor1 != null)
+            if (presetColor != null)
             {
-                DrawingPresetColor drawingPresetColor1 = new DrawingPresetColor(presetColor1);
-                return drawingPresetColor1.RGBColor;
+                DrawingPresetColor drawingPresetColor = new DrawingPresetColor(presetColor);
+                return drawingPresetColor.RGBColor;
             }
-            if (rgbColorModelHex1 != null)
+            if (rgbColorModelHex != null)
             {
-                DrawingRgbColorHex drawingRgbColorHex1 = new DrawingRgbColorHex(rgbColorModelHex1);
-                return drawingRgbColorHex1.RGBColor;
+                DrawingRgbColorHex drawingRgbColorHex = new DrawingRgbColorHex(rgbColorModelHex);
+                return drawingRgbColorHex.RGBColor;
             }
-            if (rgbColorModelPercentage1 != null)
+            if (rgbColorModelPercentage != null)
             {
-                DrawingRgbColorPercentage drawingRgbColorPercentage1 = new DrawingRgbColorPercentage(rgbColorModelPercentage1);
-                return drawingRgbColorPercentage1.RGBColor;
+                DrawingRgbColorPercentage drawingRgbColorPercentage = new DrawingRgbColorPercentage(rgbColorModelPercentage);
+                return drawingRgbColorPercentage.RGBColor;
             }
             if (schemeColor != null)
             {
-                DrawingSchemeColor drawingSchemeColor1 = new DrawingSchemeColor(schemeColor, schemeColorHandler);
-                return drawingSchemeColor1.RGBColor;
+                DrawingSchemeColor drawingSchemeColor = new DrawingSchemeColor(schemeColor, schemeColorHandler);
+                return drawingSchemeColor.RGBColor;
             }
             if (systemColor != null)
             {
-                DrawingSystemColor drawingSystemColor1 = new DrawingSystemColor(systemColor);
-                return drawingSystemColor1.RGBColor;
+                DrawingSystemColor drawingSystemColor = new DrawingSystemColor(systemColor);
+                return drawingSystemColor.RGBColor;
             }
             return null;
         }
