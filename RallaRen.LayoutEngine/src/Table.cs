@@ -340,11 +340,11 @@ namespace RallaRen.LayoutEngine
 				// leftover row width equally. For example, declared widths of 100 against a row
 				// width of 300, with 2 extra columns, give each extra column 100. The leftover is
 				// clamped at 0.
-				float widthSum1 = ComputeTotalWidth(m_columns);
-				float widthSum2 = ComputeTotalWidth(ileColumns);
+				float declaredWidth = ComputeTotalWidth(m_columns);
+				float rowWidth = ComputeTotalWidth(ileColumns);
 
 				int missing = ileColumns.Count - m_columns.Count;
-				float remaining = Math.Max(widthSum2 - widthSum1, 0) / missing;
+				float remaining = Math.Max(rowWidth - declaredWidth, 0) / missing;
 				for(int i = m_columns.Count; i != ileColumns.Count; ++i)
 				{
 					ileColumns[i].Width = remaining;
@@ -469,11 +469,11 @@ namespace RallaRen.LayoutEngine
 				m_columns = ileColumns;
 			else if(m_columns.Count < ileColumns.Count)
 			{
-				float widthSum1 = ComputeTotalWidth(m_columns);
-				float widthSum2 = ComputeTotalWidth(ileColumns);
+				float declaredWidth = ComputeTotalWidth(m_columns);
+				float rowWidth = ComputeTotalWidth(ileColumns);
 
 				int missing = ileColumns.Count - m_columns.Count;
-				float remaining = Math.Max(widthSum2 - widthSum1, 0) / missing;
+				float remaining = Math.Max(rowWidth - declaredWidth, 0) / missing;
 				for(int i = m_columns.Count; i != ileColumns.Count; ++i)
 				{
 					ileColumns[i].Width = remaining;
