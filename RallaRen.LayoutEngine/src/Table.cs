@@ -101,9 +101,9 @@ namespace RallaRen.LayoutEngine
                             {
                                 if (!orignalFontNames.Contains(fontName))
                                 {
-                                    var font1 = new FontResource(fontName);
-                                    font1.Parent = builder.Resources;
-                                    builder.Resources.AddChild(font1);
+                                    var fontResource = new FontResource(fontName);
+                                    fontResource.Parent = builder.Resources;
+                                    builder.Resources.AddChild(fontResource);
                                 }
                             }
                         }
