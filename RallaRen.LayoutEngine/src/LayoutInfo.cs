@@ -102,7 +102,7 @@ namespace RallaRen.LayoutEngine
 			TextFormatFlags flags = TextFormatFlags.Default;
 			flags |= TextFormatFlags.NoPadding;
 
-			float factor = 192f / font.Size;
+			float factor = DefaultSizeToMeasure / font.Size;
 
 			Font font2 = new Font(font.FontFamily, font.Size * factor, font.Style);
 
