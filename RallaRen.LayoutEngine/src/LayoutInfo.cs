@@ -104,13 +104,13 @@ namespace RallaRen.LayoutEngine
 
 			float factor = DefaultSizeToMeasure / font.Size;
 
-			Font font2 = new Font(font.FontFamily, font.Size * factor, font.Style);
+			Font scaledFont = new Font(font.FontFamily, font.Size * factor, font.Style);
 
 			SizeF size = new SizeF();
 			using (Bitmap bitmap = new Bitmap(10, 10))
 			using (Graphics g = Graphics.FromImage(bitmap))
 			{
-				size = TextRenderer.MeasureText(g, text, font2, new Size(Int32.MaxValue, Int32.MaxValue), flags);
+				size = TextRenderer.MeasureText(g, text, scaledFont, new Size(Int32.MaxValue, Int32.MaxValue), flags);
 			}
 
 			size.Width /= factor;
@@ -144,7 +144,7 @@ namespace RallaRen.LayoutEngine
 			}
 
 			float factor = size / font.Size;
-			Font font2 = new Font(font.FontFamily, size, font.Style);
+			Font scaledFont = new Font(font.FontFamily, size, font.Style);
 
 			SizeF result = Size.Empty;
 
@@ -163,7 +163,7 @@ namespace RallaRen.LayoutEngine
 				CharacterRange[] ranges = { new CharacterRange(0, text.Length) };
 				stringFormat.SetMeasurableCharacterRanges(ranges);
 
-				Region[] regions = g.MeasureCharacterRanges(text, font2, new RectangleF(0, 0, float.MaxValue, float.MaxValue), stringFormat);
+				Region[] regions = g.MeasureCharacterRanges(text, scaledFont, new RectangleF(0, 0, float.MaxValue, float.MaxValue), stringFormat);
 
 				RectangleF firstCharacterRect = regions[0].GetBounds(g);
 				RectangleF lastCharacterRect = regions[regions.Length - 1].GetBounds(g);
@@ -175,7 +175,7 @@ namespace RallaRen.LayoutEngine
 			
 			// The height is ascent plus descent, taken even for empty text, so an empty run still
 			// has line height.
-			result.Height = GetFontAscent(font2, policy) + GetFontDescent(font2, policy);
+			result.Height = GetFontAscent(scaledFont, policy) + GetFontDescent(scaledFont, policy);
 
 			result.Width /= factor;
 			result.Height /= factor;
