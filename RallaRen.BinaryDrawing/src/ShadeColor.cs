@@ -29,15 +29,15 @@ namespace RallaRen
                 int shift2 = 16;
                 if (elemSize < 8)
                 {
-                    mask1 = (long)ushort.MaxValue;
+                    mask1 = ushort.MaxValue;
                     mask2 = 0xFF;
                     shift1 = 16;
                     shift2 = 8;
                 }
                 for (int index = 0; index < values.Length; index++)
                 {
-                    long val = (long)values[index];
-                    uint fillColor = (uint)0;
+                    long val = values[index];
+                    uint fillColor = 0;
                     fillColor = (uint)(val & mask1);
                     m_colors.Add(new RGBColor(fillColor));
                     {
