@@ -23,29 +23,29 @@ namespace RallaRen
             {
                 // Each value packs a color in its low half and a point in the high half. Elements
                 // under 8 bytes use 16-bit halves with 8-bit coordinates.
-                long mask1 = uint.MaxValue;
-                int mask2 = 0xFFFF;
-                int shift1 = 32;
-                int shift2 = 16;
+                long halfMask = uint.MaxValue;
+                int coordinateMask = 0xFFFF;
+                int halfShift = 32;
+                int coordinateShift = 16;
                 if (elemSize < 8)
                 {
-                    mask1 = ushort.MaxValue;
-                    mask2 = 0xFF;
-                    shift1 = 16;
-                    shift2 = 8;
+                    halfMask = ushort.MaxValue;
+                    coordinateMask = 0xFF;
+                    halfShift = 16;
+                    coordinateShift = 8;
                 }
                 for (int index = 0; index < values.Length; index++)
                 {
                     long val = values[index];
                     uint fillColor = 0;
-                    fillColor = (uint)(val & mask1);
+                    fillColor = (uint)(val & halfMask);
                     m_colors.Add(new RGBColor(fillColor));
                     {
                         // Example with 8-byte elements: a high half of 0x00020001 gives x = 1 and
                         // y = 2 in EMU before scaling.
-                        int pointVal = (int)((val >> shift1) & mask1);
-                        int x = pointVal & mask2;
-                        int y = (pointVal >> shift2) & mask2;
+                        int pointVal = (int)((val >> halfShift) & halfMask);
+                        int x = pointVal & coordinateMask;
+                        int y = (pointVal >> coordinateShift) & coordinateMask;
                         // Integer division truncates, so sub-pixel positions collapse to whole
                         // pixels.
                         x /= OfficeBinaryUtil.EmuToPx;
