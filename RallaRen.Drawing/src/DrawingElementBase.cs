@@ -217,10 +217,10 @@ namespace RallaRen
                 if(transGroup.ChildExtents != null)
                     chExt = new PointF(DrawingUtil.EMUToPixel(transGroup.ChildExtents.Cx), DrawingUtil.EMUToPixel(transGroup.ChildExtents.Cy));
 
-				// Example: ext 200, chExt 100 and chOff 10 give s = 2 and t = -20, so child
-				// coordinate 10 maps to 0. The group's own offset does not enter t.
-				gp.s = new PointF(ext.X/chExt.X, ext.Y/chExt.Y);
-				gp.t = new PointF(-gp.s.X*chOff.X, -gp.s.Y*chOff.Y);
+				// Example: ext 200, chExt 100 and chOff 10 give Scale = 2 and Translation = -20, so child
+				// coordinate 10 maps to 0. The group's own offset does not enter Translation.
+				gp.Scale = new PointF(ext.X/chExt.X, ext.Y/chExt.Y);
+				gp.Translation = new PointF(-gp.Scale.X*chOff.X, -gp.Scale.Y*chOff.Y);
 				
                 m_grpPrLst.Add(gp);  
                
@@ -232,7 +232,7 @@ namespace RallaRen
 			{
 				for (int i = 0; i < m_grpPrLst.Count-1 ; i++)
 				{
-					m_grpPrLst[i] = new GroupProperties { s = m_grpPrLst[i].s, t = new PointF() };
+					m_grpPrLst[i] = new GroupProperties { Scale = m_grpPrLst[i].Scale, Translation = new PointF() };
 				}
 				m_grpPrLst.Reverse();
 			}

@@ -143,16 +143,16 @@ namespace RallaRen
             // s.X = 2 and t.X = 5 becomes 25. The rot argument is not read here.
             for (int i = 0; i < grpPrLst.Count; i++)
             {
-                m_offsetX = m_offsetX * grpPrLst[i].s.X;
-                m_offsetY = m_offsetY * grpPrLst[i].s.Y;
+                m_offsetX = m_offsetX * grpPrLst[i].Scale.X;
+                m_offsetY = m_offsetY * grpPrLst[i].Scale.Y;
 
                 // The centre is only scaled, never translated, because it measures half the size
                 // of the shape and not a position on the page.
-                m_centerX = m_centerX * grpPrLst[i].s.X;
-                m_centerY = m_centerY * grpPrLst[i].s.Y;
+                m_centerX = m_centerX * grpPrLst[i].Scale.X;
+                m_centerY = m_centerY * grpPrLst[i].Scale.Y;
 
-                m_offsetX = m_offsetX + grpPrLst[i].t.X;
-                m_offsetY = m_offsetY + grpPrLst[i].t.Y;
+                m_offsetX = m_offsetX + grpPrLst[i].Translation.X;
+                m_offsetY = m_offsetY + grpPrLst[i].Translation.Y;
             }
         }//AdjustToGroup
 

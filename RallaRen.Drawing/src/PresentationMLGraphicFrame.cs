@@ -244,13 +244,13 @@ namespace RallaRen
             // never translated.
             for (int i = 0; i < grpPrLst.Count; i++)
             {
-                this.Anchor.X *= grpPrLst[i].s.X;
-                this.Anchor.Y *= grpPrLst[i].s.Y;
-                this.BoundingBox.Width *= grpPrLst[i].s.X;
-                this.BoundingBox.Height *= grpPrLst[i].s.Y;
+                this.Anchor.X *= grpPrLst[i].Scale.X;
+                this.Anchor.Y *= grpPrLst[i].Scale.Y;
+                this.BoundingBox.Width *= grpPrLst[i].Scale.X;
+                this.BoundingBox.Height *= grpPrLst[i].Scale.Y;
                 
-                this.Anchor.X += grpPrLst[i].t.X;
-                this.Anchor.Y += grpPrLst[i].t.Y;
+                this.Anchor.X += grpPrLst[i].Translation.X;
+                this.Anchor.Y += grpPrLst[i].Translation.Y;
             }
         }
 

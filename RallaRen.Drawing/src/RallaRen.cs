@@ -159,9 +159,9 @@ namespace RallaRen
 
     internal struct GroupProperties
     {
-        public PointF s;
+        public PointF Scale;
 
-        public PointF t;
+        public PointF Translation;
     }
 
     /// <summary>

@@ -229,12 +229,12 @@ namespace RallaRen.OpenXmlDrawingShapes
                 switch ((int)m_rot)
                 {
                     default:
-                        OffsetX *= grpPrLst[i].s.X;
-                        OffsetY *= grpPrLst[i].s.Y;
-                        Width *= grpPrLst[i].s.X;
-                        Height *= grpPrLst[i].s.Y;
-                        OffsetX += grpPrLst[i].t.X;
-                        OffsetY += grpPrLst[i].t.Y;
+                        OffsetX *= grpPrLst[i].Scale.X;
+                        OffsetY *= grpPrLst[i].Scale.Y;
+                        Width *= grpPrLst[i].Scale.X;
+                        Height *= grpPrLst[i].Scale.Y;
+                        OffsetX += grpPrLst[i].Translation.X;
+                        OffsetY += grpPrLst[i].Translation.Y;
                         break;
                     case 90:
                     case 270:
@@ -243,15 +243,15 @@ namespace RallaRen.OpenXmlDrawingShapes
                         // the shape turning about its center.
                         OffsetX += Width / 2;
                         OffsetY += Height / 2;
-                        OffsetX *= grpPrLst[i].s.X;
-                        OffsetY *= grpPrLst[i].s.Y;
+                        OffsetX *= grpPrLst[i].Scale.X;
+                        OffsetY *= grpPrLst[i].Scale.Y;
                         // Under a quarter turn the shape's width lies along the group's Y axis, so
-                        // it takes s.Y. For example, width 100 and height 50 with s = (2, 1)
+                        // it takes Scale.Y. For example, width 100 and height 50 with Scale = (2, 1)
                         // become width 100 and height 100.
-                        Width *= grpPrLst[i].s.Y;
-                        Height *= grpPrLst[i].s.X;
-                        OffsetX += grpPrLst[i].t.X;
-                        OffsetY += grpPrLst[i].t.Y;
+                        Width *= grpPrLst[i].Scale.Y;
+                        Height *= grpPrLst[i].Scale.X;
+                        OffsetX += grpPrLst[i].Translation.X;
+                        OffsetY += grpPrLst[i].Translation.Y;
                         OffsetX -= Width / 2;
                         OffsetY -= Height / 2;
                         break;
@@ -290,14 +290,14 @@ namespace RallaRen.OpenXmlDrawingShapes
                 {
                     default:
 
-                        width *= grpPrLst[i].s.X;
-                        height *= grpPrLst[i].s.Y;
+                        width *= grpPrLst[i].Scale.X;
+                        height *= grpPrLst[i].Scale.Y;
 
                         break;
                     case 90:
                     case 270:
-                        width *= grpPrLst[i].s.Y;
-                        height *= grpPrLst[i].s.X;
+                        width *= grpPrLst[i].Scale.Y;
+                        height *= grpPrLst[i].Scale.X;
 
                         break;
                 }

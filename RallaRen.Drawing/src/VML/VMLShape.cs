@@ -306,8 +306,8 @@ namespace RallaRen.VML
                     VMLShapeStyle shapeStyleAttr = new VMLShapeStyle(item.Style);
                     shapeStyleAttr.Parse();
                     RectangleF scale = DrawingUtil.GetScaleValues(bb, shapeStyleAttr);
-                    grpPrLst.Add(new GroupProperties() { s = new PointF(scale.Width, scale.Height),
-                    t = new PointF(-bb.Left * scale.Width, -bb.Top * scale.Height)});
+                    grpPrLst.Add(new GroupProperties() { Scale = new PointF(scale.Width, scale.Height),
+                    Translation = new PointF(-bb.Left * scale.Width, -bb.Top * scale.Height)});
                 }
                 AdjustToGroup(0, grpPrLst);
 
@@ -323,12 +323,12 @@ namespace RallaRen.VML
             for (int i = 0; i < grpPrLst.Count; i++)
             {
                 
-                m_drawing.BoundingBox.X = (m_drawing.BoundingBox.X * grpPrLst[i].s.X) ;
-                m_drawing.BoundingBox.Y = (m_drawing.BoundingBox.Y * grpPrLst[i].s.Y) ;
-                m_drawing.BoundingBox.Width = (m_drawing.BoundingBox.Width * grpPrLst[i].s.X) ;
-                m_drawing.BoundingBox.Height = (m_drawing.BoundingBox.Height * grpPrLst[i].s.Y);
-                m_drawing.BoundingBox.X = (m_drawing.BoundingBox.X + grpPrLst[i].t.X) ;
-                m_drawing.BoundingBox.Y = (m_drawing.BoundingBox.Y + grpPrLst[i].t.Y) ;
+                m_drawing.BoundingBox.X = (m_drawing.BoundingBox.X * grpPrLst[i].Scale.X) ;
+                m_drawing.BoundingBox.Y = (m_drawing.BoundingBox.Y * grpPrLst[i].Scale.Y) ;
+                m_drawing.BoundingBox.Width = (m_drawing.BoundingBox.Width * grpPrLst[i].Scale.X) ;
+                m_drawing.BoundingBox.Height = (m_drawing.BoundingBox.Height * grpPrLst[i].Scale.Y);
+                m_drawing.BoundingBox.X = (m_drawing.BoundingBox.X + grpPrLst[i].Translation.X) ;
+                m_drawing.BoundingBox.Y = (m_drawing.BoundingBox.Y + grpPrLst[i].Translation.Y) ;
 
               
             }
