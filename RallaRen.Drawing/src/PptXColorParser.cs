@@ -328,7 +328,7 @@ namespace RallaRen
 					IEnumerable<Drawing.FillReference> fillReferences = x.Descendants<Drawing.FillReference>();
 					if (fillReferences.Count() != 0)
 					{
-						bool flag = false;
+						bool wasFound = false;
 						var l = fillReferences.First();
 
 
@@ -371,12 +371,12 @@ namespace RallaRen
 							{
 								result.AppendChild<Drawing.RgbColorModelHex>((Drawing.RgbColorModelHex)l.RgbColorModelHex.CloneNode(true));
 							}
-							m_result.GradientFillColors.AddRange(ExtractColorInformation((Drawing.GradientFill)result, false, out flag));
+							m_result.GradientFillColors.AddRange(ExtractColorInformation((Drawing.GradientFill)result, false, out wasFound));
 							m_result.GradientOffsets = ExtractGradientOffsets((Drawing.GradientFill)result);
 						}
 						else if (result.GetType() == typeof(Drawing.SolidFill))
 						{
-							m_result.FillColor = ExtractColorInformation((Drawing.SolidFill)result, false, out flag);
+							m_result.FillColor = ExtractColorInformation((Drawing.SolidFill)result, false, out wasFound);
 							// A phClr in the theme fill is replaced by the fill reference's scheme
 							// colour value.
 							if (m_useSchClr && m_styleschClr != null)
@@ -386,13 +386,13 @@ namespace RallaRen
 								m_schColor.Val = m_styleschClr.Val;
 								var solidFill = new Drawing.SolidFill();
 								solidFill.AppendChild<Drawing.SchemeColor>(m_schColor);
-								m_result.FillColor = ExtractColorInformation(solidFill, false, out flag);
+								m_result.FillColor = ExtractColorInformation(solidFill, false, out wasFound);
 								m_useSchClr = false;
 							}
 						}
 
-						m_fillFound = flag;
-						m_result.FillType = flag ? Drawing.PathFillModeValues.Norm : Drawing.PathFillModeValues.None;
+						m_fillFound = wasFound;
+						m_result.FillType = wasFound ? Drawing.PathFillModeValues.Norm : Drawing.PathFillModeValues.None;
 					}
 				}
 			}
@@ -492,8 +492,8 @@ namespace RallaRen
 			{
 				foreach (Drawing.SolidFill fill in outline.Descendants<Drawing.SolidFill>())
 				{
-					bool flag;
-					m_result.StrokeColor = ExtractColorInformation(fill, false, out flag);
+					bool wasFound;
+					m_result.StrokeColor = ExtractColorInformation(fill, false, out wasFound);
 					// phClr in the line style is resolved with the lnRef scheme colour's value,
 					// and its child transforms are added onto the placeholder's own.
 					if (m_useSchClr && m_styleschClr != null)
@@ -510,11 +510,11 @@ namespace RallaRen
 						}
 						var solidFill = new Drawing.SolidFill();
 						solidFill.AppendChild<Drawing.SchemeColor>(m_schColor);
-						m_result.StrokeColor = ExtractColorInformation(solidFill, false, out flag);
+						m_result.StrokeColor = ExtractColorInformation(solidFill, false, out wasFound);
 						m_useSchClr = false;
 					}
-					m_result.IsStroked = flag;
-					m_strokeFound = flag;
+					m_result.IsStroked = wasFound;
+					m_strokeFound = wasFound;
 				}
 			}
 			// The first dash found is kept; later outlines, including theme ones, do not replace
@@ -531,10 +531,10 @@ namespace RallaRen
 			}
 		}
 
-		Color ExtractColorInformation(Drawing.SolidFill color, bool useThemeColors, out bool flag)
+		Color ExtractColorInformation(Drawing.SolidFill color, bool useThemeColors, out bool wasFound)
 		{
 			return ExtractColorInformation(color.SchemeColor, color.RgbColorModelHex,
-					color.RgbColorModelPercentage, color.SystemColor, out flag);
+					color.RgbColorModelPercentage, color.SystemColor, out wasFound);
 		}
 
 		private Color ExtractColorInformation(Drawing.ColorType color, out bool wasFound)
@@ -544,15 +544,15 @@ namespace RallaRen
 		}
 		
 		/// <summary>
-		/// A phClr scheme colour only records the placeholder and returns black with flag false;
+		/// A phClr scheme colour only records the placeholder and returns black with wasFound false;
 		/// callers must check m_useSchClr.
 		/// </summary>
 		Color ExtractColorInformation(SchemeColor schemeColor, RgbColorModelHex rgbColorModelHex, 
-			RgbColorModelPercentage rgbColorModelPercentage, SystemColor systemColor, out bool flag)
+			RgbColorModelPercentage rgbColorModelPercentage, SystemColor systemColor, out bool wasFound)
 		{
 			m_useSchClr = false;
 			Color result = Color.Black;
-			flag = false;
+			wasFound = false;
 
 			if (schemeColor != null)
 			{
@@ -563,12 +563,12 @@ namespace RallaRen
 					return result;
 				}
 				result = DrawingUtil.ParseColor("#" + new DrawingSchemeColor(schemeColor, m_schemeColorHandler).RGBColor);
-				flag = true;
+				wasFound = true;
 			}
 			else if (rgbColorModelHex != null)
 			{
 				result = DrawingUtil.ParseColor("#" + new DrawingRgbColorHex(rgbColorModelHex).RGBColor);
-				flag = true;
+				wasFound = true;
 			}
 			else if (rgbColorModelPercentage != null)
 			{
@@ -583,11 +583,11 @@ namespace RallaRen
 				{
 					result = Color.FromArgb(255, (255 * (int)rgbColorModelPercentage.RedPortion) / 100000, (255 * (int)rgbColorModelPercentage.GreenPortion) / 100000, (255 * (int)rgbColorModelPercentage.BluePortion) / 100000);
 				}
-				flag = true;
+				wasFound = true;
 			}
 			else if (systemColor != null)
 			{
-				// System colours fill in the colour but leave flag false, so the style fallback
+				// System colours fill in the colour but leave wasFound false, so the style fallback
 				// may still replace it.
 				result = ColorTranslator.FromHtml(string.Format("#{0}", systemColor.LastColor));
 			}
@@ -598,12 +598,12 @@ namespace RallaRen
 		/// Stops with a colour the code does not handle repeat the previous stop's colour, or an
 		/// empty Color for the first stop.
 		/// </summary>
-		List<Color> ExtractColorInformation(Drawing.GradientFill gradient, bool useThemeColors, out bool flag)
+		List<Color> ExtractColorInformation(Drawing.GradientFill gradient, bool useThemeColors, out bool wasFound)
 		{
 			m_useSchClr = false;
 			List<Color> result = new List<Color>();
 
-			flag = false;
+			wasFound = false;
 
 			Color color = new Color();
 
@@ -626,24 +626,24 @@ namespace RallaRen
 								DrawingSchemeColor schemeColor = new DrawingSchemeColor(schColor, m_schemeColorHandler);
 								color = DrawingUtil.ParseColor("#" + schemeColor.RGBColor);
 								result.Add(color);
-								flag = true;
+								wasFound = true;
 							}
 							else if (gradient.LastChild is Drawing.RgbColorModelHex)
 							{
 								color = DrawingUtil.ParseColor("#" + new DrawingRgbColorHex((Drawing.RgbColorModelHex)gradient.LastChild).RGBColor);
 								result.Add(color);
-								flag = true;
+								wasFound = true;
 							}
 							m_useSchClr = true;
 							continue;
 						}
 						color = DrawingUtil.ParseColor("#" + new DrawingSchemeColor(gradientStop.SchemeColor, m_schemeColorHandler).RGBColor);
-						flag = true;
+						wasFound = true;
 					}
 					else if (gradientStop.RgbColorModelHex != null)
 					{
 						color = DrawingUtil.ParseColor("#" + new DrawingRgbColorHex(gradientStop.RgbColorModelHex).RGBColor);
-						flag = true;
+						wasFound = true;
 					}
 					result.Add(color);
 				}
@@ -659,7 +659,7 @@ namespace RallaRen
 						m_useSchClr = true;
 					}
 					color = DrawingUtil.ParseColor("#" + new DrawingSchemeColor(schemeColor, m_schemeColorHandler).RGBColor);
-					flag = true;
+					wasFound = true;
 				}
 				result.Add(color);
 
