@@ -304,13 +304,13 @@ namespace RallaRen
 						IEnumerable<Drawing.LineReference> lineReferences = x.Descendants<Drawing.LineReference>();
 						if (lineReferences.Count() != 0)
 						{
-							var l = lineReferences.First();
+							var lineReference = lineReferences.First();
 
 
 							// lnRef indices count from 1 into the theme line styles; for example
 							// idx 2 picks lnReferenceList[1].
-							int lnref = int.Parse(l.Index);
-							m_styleschClr = l.SchemeColor;
+							int lnref = int.Parse(lineReference.Index);
+							m_styleschClr = lineReference.SchemeColor;
 							// An index of 0 means no theme line; it is reported and treated as 1,
 							// so the first theme line style is used.
 							if (lnref == 0)
@@ -329,16 +329,16 @@ namespace RallaRen
 					if (fillReferences.Count() != 0)
 					{
 						bool wasFound = false;
-						var l = fillReferences.First();
+						var fillReference = fillReferences.First();
 
 
-						int fill = int.Parse(l.Index);
+						int fill = int.Parse(fillReference.Index);
 						// An index of 0 or 1000 means no fill, so this style element is skipped.
 						if (fill == 0 || fill == 1000)
 							continue;
 
 
-						m_styleschClr = l.SchemeColor;
+						m_styleschClr = fillReference.SchemeColor;
 						OpenXmlCompositeElement result;
 						// Values above 1000 select background fills, which this code does not
 						// index; the first collected fill is used instead.
@@ -363,13 +363,13 @@ namespace RallaRen
 						// itself is changed and keeps growing on each use.
 						if (result.GetType() == typeof(Drawing.GradientFill))
 						{
-							if (l.SchemeColor != null)
+							if (fillReference.SchemeColor != null)
 							{
-								result.AppendChild<Drawing.SchemeColor>(new Drawing.SchemeColor(l.SchemeColor.OuterXml));
+								result.AppendChild<Drawing.SchemeColor>(new Drawing.SchemeColor(fillReference.SchemeColor.OuterXml));
 							}
-							if (l.RgbColorModelHex != null)
+							if (fillReference.RgbColorModelHex != null)
 							{
-								result.AppendChild<Drawing.RgbColorModelHex>((Drawing.RgbColorModelHex)l.RgbColorModelHex.CloneNode(true));
+								result.AppendChild<Drawing.RgbColorModelHex>((Drawing.RgbColorModelHex)fillReference.RgbColorModelHex.CloneNode(true));
 							}
 							m_result.GradientFillColors.AddRange(ExtractColorInformation((Drawing.GradientFill)result, false, out wasFound));
 							m_result.GradientOffsets = ExtractGradientOffsets((Drawing.GradientFill)result);
@@ -572,12 +572,12 @@ namespace RallaRen
 			}
 			else if (rgbColorModelPercentage != null)
 			{
-				DocumentFormat.OpenXml.Drawing.Alpha a = rgbColorModelPercentage.GetFirstChild<DocumentFormat.OpenXml.Drawing.Alpha>();
-				if (a != null && a.Val != null && !string.IsNullOrEmpty(a.Val))
+				DocumentFormat.OpenXml.Drawing.Alpha alpha = rgbColorModelPercentage.GetFirstChild<DocumentFormat.OpenXml.Drawing.Alpha>();
+				if (alpha != null && alpha.Val != null && !string.IsNullOrEmpty(alpha.Val))
 				{
 					// Percent values are in thousandths of a percent, so 100000 maps to 255 and
 					// 50000 to 127.
-					result = Color.FromArgb((255 * (int)a.Val) / 100000, (255 * (int)rgbColorModelPercentage.RedPortion) / 100000, (255 * (int)rgbColorModelPercentage.GreenPortion) / 100000, (255 * (int)rgbColorModelPercentage.BluePortion) / 100000);
+					result = Color.FromArgb((255 * (int)alpha.Val) / 100000, (255 * (int)rgbColorModelPercentage.RedPortion) / 100000, (255 * (int)rgbColorModelPercentage.GreenPortion) / 100000, (255 * (int)rgbColorModelPercentage.BluePortion) / 100000);
 				}
 				else
 				{
