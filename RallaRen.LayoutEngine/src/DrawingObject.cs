@@ -74,11 +74,11 @@ namespace RallaRen.LayoutEngine
 		{
 			get
 			{
-				string a = null;
+				string attributeValue = null;
 				if (m_attributes.ContainsKey("allowOverlap"))
-					a = m_attributes["allowOverlap"];
+					attributeValue = m_attributes["allowOverlap"];
 
-				if (Boolean.TryParse(a, out bool result))
+				if (Boolean.TryParse(attributeValue, out bool result))
 					return result;
 				return true;
 			}
