@@ -301,9 +301,9 @@ namespace RallaRen
         {
             if (opacity.EndsWith("f"))
             {
-                double o = Convert.ToDouble(opacity.TrimEnd('f'));
-                o = o / (2 << 15);
-                color = Color.FromArgb(Convert.ToInt32(color.A * o), color.R, color.G, color.B);
+                double factor = Convert.ToDouble(opacity.TrimEnd('f'));
+                factor = factor / (2 << 15);
+                color = Color.FromArgb(Convert.ToInt32(color.A * factor), color.R, color.G, color.B);
             }
             else
                 color = Color.FromArgb(Convert.ToByte(Convert.ToDecimal(color.A) * Convert.ToDecimal(opacity)), color.R, color.G, color.B);
