@@ -140,8 +140,7 @@ namespace RallaRen.LayoutEngine
         /// </summary>
         public XmlObject GetChildren()
         {
-            var retVal = GetCurrentElementComplete(true);
-            return retVal ?? new Empty();
+            return GetCurrentElementComplete(true) ?? new Empty();
         }
 
         /// <summary>
