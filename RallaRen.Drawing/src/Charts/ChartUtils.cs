@@ -1389,8 +1389,7 @@ namespace RallaRen.Charts
 
         public static string FormatPercentageValue(float value, string formatCode)
         {
-            var formattedValue = (value * 100).ToString(formatCode.TrimEnd('%'));
-            return formattedValue;
+            return (value * 100).ToString(formatCode.TrimEnd('%'));
         }
 
         public static bool ReverseOrder(DocumentFormat.OpenXml.Drawing.Charts.ChartSpace chartSpace)

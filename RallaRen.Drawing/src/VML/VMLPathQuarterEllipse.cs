@@ -210,8 +210,7 @@ namespace RallaRen.VML
                 signy = -1;
             }
             
-            PointF result = new PointF() { X = (float)(center.X + Math.Cos(radAngle) * rx * signx), Y = (float)(center.Y + Math.Sin(radAngle) * ry * signy) };
-            return result;
+            return new PointF() { X = (float)(center.X + Math.Cos(radAngle) * rx * signx), Y = (float)(center.Y + Math.Sin(radAngle) * ry * signy) };
         }
 
         private double DegreeToRadian(double angle)
