@@ -79,15 +79,15 @@ namespace RallaRen.VML
             // The drawing attributes are written to a separate buffer and kept as a reader
             // positioned at the start, not written to pen.
             MemoryStream stream = new MemoryStream();
-            XmlWriter rdrNewWriter =
+            XmlWriter attributesWriter =
                 DrawingWriter.CreateXmlWriter(stream);
 
-            rdrNewWriter.WriteStartElement("drawing-attributes");
-            rdrNewWriter.WriteAttributeString("pos", "inline");
-            rdrNewWriter.WriteAttributeString("use-transform", "true");
-            rdrNewWriter.WriteAttributeString("z-index",  ZIndex.ToString());
-            rdrNewWriter.WriteEndElement();
-            rdrNewWriter.Flush();
+            attributesWriter.WriteStartElement("drawing-attributes");
+            attributesWriter.WriteAttributeString("pos", "inline");
+            attributesWriter.WriteAttributeString("use-transform", "true");
+            attributesWriter.WriteAttributeString("z-index",  ZIndex.ToString());
+            attributesWriter.WriteEndElement();
+            attributesWriter.Flush();
 
             stream.Seek(0, SeekOrigin.Begin);
 
