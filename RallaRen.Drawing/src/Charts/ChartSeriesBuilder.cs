@@ -396,8 +396,8 @@ namespace RallaRen.Charts
 
         private void AddNumberingCacheDataToChart(XmlWriter xmlWriter, OpenXmlCompositeElement ser, int seriesIndex)
         {
-            var ans = ser.Descendants<CategoryAxisData>();
-            var catAxisData = ans.Count() > 0 ? ans.First() : null;
+            var categoryAxisDataElements = ser.Descendants<CategoryAxisData>();
+            var catAxisData = categoryAxisDataElements.Count() > 0 ? categoryAxisDataElements.First() : null;
 
             if (catAxisData == null)
             {
