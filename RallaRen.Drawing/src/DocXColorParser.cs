@@ -159,7 +159,7 @@ namespace RallaRen
                         if (enumFillReference.Count() != 0)
                         {
                             bool flag = false;
-                            FillReference fillReference = (enumFillReference.First() as FillReference);
+                            FillReference fillReference = enumFillReference.First();
                             int index = int.Parse(fillReference.Index);
                             // Index Value of 0 or 1000 indicates the same fill format as the container application
                             if (index == 0 || index == 1000)
@@ -248,14 +248,14 @@ namespace RallaRen
             {
                 return;
             }
-            foreach (var lineStyleList in (themePart as OpenXmlPart).RootElement.Descendants<LineStyleList>())
+            foreach (var lineStyleList in themePart.RootElement.Descendants<LineStyleList>())
             {
                 foreach (Outline lnInLineStyleList in lineStyleList.Descendants<Outline>())
                 {
                     lnReferenceList.Add(lnInLineStyleList);
                 }
             }
-            foreach (FillStyleList fillStyleList in (themePart as OpenXmlPart).RootElement.Descendants<FillStyleList>())
+            foreach (FillStyleList fillStyleList in themePart.RootElement.Descendants<FillStyleList>())
             {
                 foreach (SolidFill solidFill in fillStyleList.Descendants<SolidFill>())
                 {

@@ -23,10 +23,10 @@ namespace RallaRen
 
             // Each edge is converted from EMU to pixels independently, so a value that is present
             // can sit beside one that defaults to 0.
-            Left = effectExtent.LeftEdge != null && effectExtent.LeftEdge.HasValue ? DrawingUtil.EMUToPixel((long)(effectExtent.LeftEdge.Value)) : 0;
-            Top = effectExtent.TopEdge != null && effectExtent.TopEdge.HasValue ? DrawingUtil.EMUToPixel((long)(effectExtent.TopEdge.Value)) : 0;
-            Right = effectExtent.RightEdge != null && effectExtent.RightEdge.HasValue ? DrawingUtil.EMUToPixel((long)(effectExtent.RightEdge.Value)) : 0;
-            Bottom = effectExtent.BottomEdge != null && effectExtent.BottomEdge.HasValue ? DrawingUtil.EMUToPixel((long)(effectExtent.BottomEdge.Value)) : 0;
+            Left = effectExtent.LeftEdge != null && effectExtent.LeftEdge.HasValue ? DrawingUtil.EMUToPixel(effectExtent.LeftEdge.Value) : 0;
+            Top = effectExtent.TopEdge != null && effectExtent.TopEdge.HasValue ? DrawingUtil.EMUToPixel(effectExtent.TopEdge.Value) : 0;
+            Right = effectExtent.RightEdge != null && effectExtent.RightEdge.HasValue ? DrawingUtil.EMUToPixel(effectExtent.RightEdge.Value) : 0;
+            Bottom = effectExtent.BottomEdge != null && effectExtent.BottomEdge.HasValue ? DrawingUtil.EMUToPixel(effectExtent.BottomEdge.Value) : 0;
         }
     }
 }

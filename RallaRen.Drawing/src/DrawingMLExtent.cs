@@ -18,8 +18,8 @@ namespace RallaRen
                 return;
             }
             // Values are cast to long before conversion so that large EMU sizes are not narrowed.
-            Width = DrawingUtil.EMUToPixel((long)extent.Cx.Value);
-            Height = DrawingUtil.EMUToPixel((long)extent.Cy.Value);
+            Width = DrawingUtil.EMUToPixel(extent.Cx.Value);
+            Height = DrawingUtil.EMUToPixel(extent.Cy.Value);
         }
     }
 }

@@ -18,8 +18,8 @@ namespace RallaRen
                 return;
             }
             // Converted from EMU to pixels, the same unit as the extent.
-            X = DrawingUtil.EMUToPixel((long)simplePos.X.Value);
-            Y = DrawingUtil.EMUToPixel((long)simplePos.Y.Value);
+            X = DrawingUtil.EMUToPixel(simplePos.X.Value);
+            Y = DrawingUtil.EMUToPixel(simplePos.Y.Value);
         }
     }
 }

@@ -26,12 +26,12 @@ namespace RallaRen
 		public override void Draw(XmlWriter pen)
 		{
 			pen.WriteStartElement("curve-to");
-			pen.WriteAttributeString("cp1-x", (m_scaleX * DrawingUtil.EMUToPixel(long.Parse(((AdjustPoint2DType)m_points[0]).X))).ToString());
-			pen.WriteAttributeString("cp1-y", (m_scaleY * DrawingUtil.EMUToPixel(long.Parse(((AdjustPoint2DType)m_points[0]).Y))).ToString());
-			pen.WriteAttributeString("cp2-x", (m_scaleX * DrawingUtil.EMUToPixel(long.Parse(((AdjustPoint2DType)m_points[1]).X))).ToString());
-			pen.WriteAttributeString("cp2-y", (m_scaleY * DrawingUtil.EMUToPixel(long.Parse(((AdjustPoint2DType)m_points[1]).Y))).ToString());
-			pen.WriteAttributeString("x2", (m_scaleX * DrawingUtil.EMUToPixel(long.Parse(((AdjustPoint2DType)m_points[2]).X))).ToString());
-			pen.WriteAttributeString("y2", (m_scaleY * DrawingUtil.EMUToPixel(long.Parse(((AdjustPoint2DType)m_points[2]).Y))).ToString());
+			pen.WriteAttributeString("cp1-x", (m_scaleX * DrawingUtil.EMUToPixel(long.Parse(m_points[0].X))).ToString());
+			pen.WriteAttributeString("cp1-y", (m_scaleY * DrawingUtil.EMUToPixel(long.Parse(m_points[0].Y))).ToString());
+			pen.WriteAttributeString("cp2-x", (m_scaleX * DrawingUtil.EMUToPixel(long.Parse(m_points[1].X))).ToString());
+			pen.WriteAttributeString("cp2-y", (m_scaleY * DrawingUtil.EMUToPixel(long.Parse(m_points[1].Y))).ToString());
+			pen.WriteAttributeString("x2", (m_scaleX * DrawingUtil.EMUToPixel(long.Parse(m_points[2].X))).ToString());
+			pen.WriteAttributeString("y2", (m_scaleY * DrawingUtil.EMUToPixel(long.Parse(m_points[2].Y))).ToString());
 			pen.WriteEndElement();
 		}
 
@@ -49,8 +49,8 @@ namespace RallaRen
 
 			// The end point is kept unscaled in pixels; the sub-path compares end points to decide
 			// whether it is closed.
-			m_endPoint = new PointF(DrawingUtil.EMUToPixel(long.Parse(((AdjustPoint2DType)m_points[2]).X)),
-				DrawingUtil.EMUToPixel(long.Parse(((AdjustPoint2DType)m_points[2]).Y)));
+			m_endPoint = new PointF(DrawingUtil.EMUToPixel(long.Parse(m_points[2].X)),
+				DrawingUtil.EMUToPixel(long.Parse(m_points[2].Y)));
 		}
 	}
 }

@@ -236,8 +236,8 @@ namespace RallaRen
 				{
 					m_result.PatternFill = patternFill;
 					m_result.FillType = Drawing.PathFillModeValues.Norm;
-					m_result.FillColor = ExtractColorInformation(patternFill.BackgroundColor as Drawing.ColorType, out m_fillFound);
-					m_result.StrokeColor = ExtractColorInformation(patternFill.ForegroundColor as Drawing.ColorType, out m_strokeFound);
+					m_result.FillColor = ExtractColorInformation(patternFill.BackgroundColor, out m_fillFound);
+					m_result.StrokeColor = ExtractColorInformation(patternFill.ForegroundColor, out m_strokeFound);
 				}
 
 			

@@ -248,7 +248,7 @@ namespace RallaRen
         /// </summary>
         protected void ExtractProperties()
         {
-            if (RootDrawingElement.FirstChild as OpenXmlElement == null)
+            if (RootDrawingElement.FirstChild == null)
             {
                 return;
             }
@@ -305,7 +305,7 @@ namespace RallaRen
                 {
                     // If the shape is behind the text we use a very low base value so the shape will also be behind the 
                     // paragraph background shading
-                    ZIndex = (long)long.MinValue/2 + anchor.RelativeHeight.Value;
+                    ZIndex = long.MinValue/2 + anchor.RelativeHeight.Value;
                 }
                 else
                 {

@@ -428,7 +428,7 @@ namespace RallaRen.Charts
                 // ignored.
                 if (formatCode == null || formatCode.Text == "General" || ChartUtils.IsPercentageFormatCode(formatCode.Text))
                 {
-                    var parent = ((OpenXmlElement)cache).Parent;
+                    var parent = cache.Parent;
                     if (parent != null)
                         parent = parent.Parent;
 
@@ -500,7 +500,7 @@ namespace RallaRen.Charts
                             // Workbooks flagged with date1904 count serial days from 1904-01-01;
                             // all others count from 1899-12-30, so serial 1 becomes 1899-12-31 and
                             // 45000 becomes 2023-03-15.
-                            if (baseElement != null && baseElement.Descendants<Date1904>().Count() != 0 && ((BooleanType)baseElement.Descendants<Date1904>().First()).Val == "1")
+                            if (baseElement != null && baseElement.Descendants<Date1904>().Count() != 0 && baseElement.Descendants<Date1904>().First().Val == "1")
                                 baseDate = new DateTime(1904,1,1);
                             else
                                 baseDate = new DateTime(1899,12,30);

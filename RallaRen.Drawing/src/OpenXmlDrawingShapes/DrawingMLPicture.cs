@@ -177,11 +177,11 @@ namespace RallaRen.OpenXmlDrawingShapes
             switch (this.m_foreignDocumentHandler.DocumentType)
             {
                 case HostDocumentContentType.PptX:
-                    parentOpenXmlPart = (parentPart as Slide) != null ? ((Slide)parentPart).SlidePart as SlidePart : null;
+                    parentOpenXmlPart = (parentPart as Slide) != null ? ((Slide)parentPart).SlidePart : null;
                     if (parentOpenXmlPart == null)
-                        parentOpenXmlPart = (parentPart as SlideLayout) != null ? ((SlideLayout)parentPart).SlideLayoutPart as SlideLayoutPart : null;
+                        parentOpenXmlPart = (parentPart as SlideLayout) != null ? ((SlideLayout)parentPart).SlideLayoutPart : null;
                     if (parentOpenXmlPart == null)
-                        parentOpenXmlPart = (parentPart as SlideMaster) != null ? ((SlideMaster)parentPart).SlideMasterPart as SlideMasterPart : null;
+                        parentOpenXmlPart = (parentPart as SlideMaster) != null ? ((SlideMaster)parentPart).SlideMasterPart : null;
                     else
                         break;
 
@@ -192,7 +192,7 @@ namespace RallaRen.OpenXmlDrawingShapes
             }
             //If the picture is embeded into a diagram, we need to use that part to get the image
             if (parentOpenXmlPart == null)
-                parentOpenXmlPart = (parentPart as DocumentFormat.OpenXml.Office.Drawing.Drawing) != null ? ((DocumentFormat.OpenXml.Office.Drawing.Drawing)parentPart).DiagramPersistLayoutPart as DiagramPersistLayoutPart : null;
+                parentOpenXmlPart = (parentPart as DocumentFormat.OpenXml.Office.Drawing.Drawing) != null ? ((DocumentFormat.OpenXml.Office.Drawing.Drawing)parentPart).DiagramPersistLayoutPart : null;
             // This is the generic lookup, used when no type-specific part was found.
             if (parentOpenXmlPart == null)
                 parentOpenXmlPart = OOXmlUtil.GetPart(parentPart);

@@ -118,8 +118,8 @@ namespace RallaRen.OpenXmlDrawingShapes
             if (m_path.Height != null)
                 m_scaleFactorY = (float)adjY / (float)m_path.Height.Value;
 
-            m_centerX = ((long)adjX).EMUToPixel() / 2;
-            m_centerY = ((long)adjY).EMUToPixel() / 2;
+            m_centerX = adjX.EMUToPixel() / 2;
+            m_centerY = adjY.EMUToPixel() / 2;
 
             foreach (FreeFormSubPath path in m_subPaths)
             {

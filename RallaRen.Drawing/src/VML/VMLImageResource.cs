@@ -80,7 +80,7 @@ namespace RallaRen.VML
             }
 
             // For the shapes in the group, the part required is the parentpart of a group
-            if ((this.Shape as OpenXmlElement).Parent is Group)
+            if (this.Shape.Parent is Group)
             {
                 container = OOXmlUtil.GetPart(currentParentElement as OpenXmlPartRootElement);
             }
