@@ -50,7 +50,7 @@ namespace RallaRen.LayoutEngine
                 // cells.
                 foreach (TableCell cell in m_children)
                 {
-                    colCount += (int)cell.ColumnSpan;
+                    colCount += cell.ColumnSpan;
                 }
                 var mustFillMissing = (totalNumberOfCols != colCount);
 

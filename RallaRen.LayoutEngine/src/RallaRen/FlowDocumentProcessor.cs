@@ -20,7 +20,7 @@ namespace RallaRen
 				// With no scope set, each get returns a new shallow clone of the global settings,
 				// so changes made to the returned object are not kept between reads and do not
 				// touch the globals.
-				return this.m_ss ?? ((ShallowBasePrototype<SettingsScope>)SettingsScope.Manager.GlobalSettings).ShallowClone();
+				return this.m_ss ?? SettingsScope.Manager.GlobalSettings.ShallowClone();
 			}
 			set
 			{
