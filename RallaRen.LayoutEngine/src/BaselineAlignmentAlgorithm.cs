@@ -12,19 +12,19 @@ namespace RallaRen.LayoutEngine
 		/// </summary>
 		public static void ProcessLine(List<InlineLayoutPart> lineObjects)
 		{
-			float single = 0f;
+			float maxAscent = 0f;
 			for (int i = 0; i != lineObjects.Count; i++)
 			{
 				if (!lineObjects[i].IsFloatingContent && !lineObjects[i].IsOverlayedContent)
 				{
-					single = Math.Max(lineObjects[i].InlineMetrics.Ascent, single);
+					maxAscent = Math.Max(lineObjects[i].InlineMetrics.Ascent, maxAscent);
 				}
 			}
 			for (int j = 0; j != lineObjects.Count; j++)
 			{
 				if (!lineObjects[j].IsFloatingContent && !lineObjects[j].IsOverlayedContent)
 				{
-					lineObjects[j].Position.Y = lineObjects[j].Position.Y + (single - lineObjects[j].InlineMetrics.Ascent);
+					lineObjects[j].Position.Y = lineObjects[j].Position.Y + (maxAscent - lineObjects[j].InlineMetrics.Ascent);
 				}
 			}
 		}
