@@ -322,8 +322,8 @@ namespace RallaRen.LayoutEngine
 								while (candidateWidth > this.m_availableWidth && m_crtIdx != limit)
 								{
 									m_crtIdx--;
-									SizeF sizeToMi = LayoutInfo.MeasureText(this.m_text.Substring(startIdx, m_crtIdx - startIdx), _layoutFont, overridePolicy);
-									candidateWidth = sizeToMi.Width;
+									SizeF sizeInLoop = LayoutInfo.MeasureText(this.m_text.Substring(startIdx, m_crtIdx - startIdx), _layoutFont, overridePolicy);
+									candidateWidth = sizeInLoop.Width;
 								}
 								crtStr = m_text.Substring(startIdx, m_crtIdx - startIdx);
 								newWidth = candidateWidth;
