@@ -129,15 +129,15 @@ namespace RallaRen
                 Id = new StringValue("_x0000_s" + this.m_shapeId),
             };
 
-            string temp = String.Empty;
+            string adjustments = String.Empty;
             // The adjustments string is built but not used in the group element.
             foreach (string adj in m_adjustments)
             {
-                temp += adj + ",";
+                adjustments += adj + ",";
             }
-            if (temp.Length > 0)
+            if (adjustments.Length > 0)
             {
-                temp = temp.Remove(temp.Length - 1);
+                adjustments = adjustments.Remove(adjustments.Length - 1);
             }
 
             bool floatFlag = true;
