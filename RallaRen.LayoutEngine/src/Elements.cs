@@ -129,7 +129,7 @@ namespace RallaRen.LayoutEngine
                 {
                     Text t = (Text)obj;
                     string str = t.GetTextContent();
-                    int ch = (int)0x2022;   //default "bullet" character
+                    int ch = 0x2022;   //default "bullet" character
 
                     if (!string.IsNullOrEmpty(str))
                     {
@@ -155,21 +155,21 @@ namespace RallaRen.LayoutEngine
                             // "Wingdings", "Symbol"
                             switch (value)
                             {
-                                case 0x006F:    ch = (int)0x25E6;  break;  //lower case "o"
-                                case 0x0071:    ch = (int)0x25A1;  break;  //lower case "q"
-                                case 0x0075:    ch = (int)0x2666;  break;  //lower case "u"
-                                case 0x0076:    ch = (int)0x2666;  break;  //lower case "v"
-                                case 0x00A7:    ch = (int)0x25A0;  break;  //Section Sign "§"
-                                case 0x00BB:    ch = (int)0x00BB;  break;  //Double greater-than sign "»"
-                                case 0x00D8:    ch = (int)0x003E;  break;  //Latin capital letter O with stroke "Ø"
-                                case 0x00FC:    ch = (int)0x221A;  break;  //Latin small letter U with diaeresis "ü"
-                                case 0xF0A7:    ch = (int)0x25AA;  break;  //Wingdings - small solid square
-                                case 0x2013:    ch = (int)0x00AD;  break;  //En dash "–"
-                                case 0xF076:    ch = (int)0x2666;  break;  //Wingdings 'v' - solid diamond
-                                case 0xF0D8:    ch = (int)0x203A;  break;  //Latin small letter O with stroke
-                                case 0xF0FC:    ch = (int)0x221A;  break;  //Latin small letter U with diaeresis "ü"
+                                case 0x006F:    ch = 0x25E6;  break;  //lower case "o"
+                                case 0x0071:    ch = 0x25A1;  break;  //lower case "q"
+                                case 0x0075:    ch = 0x2666;  break;  //lower case "u"
+                                case 0x0076:    ch = 0x2666;  break;  //lower case "v"
+                                case 0x00A7:    ch = 0x25A0;  break;  //Section Sign "§"
+                                case 0x00BB:    ch = 0x00BB;  break;  //Double greater-than sign "»"
+                                case 0x00D8:    ch = 0x003E;  break;  //Latin capital letter O with stroke "Ø"
+                                case 0x00FC:    ch = 0x221A;  break;  //Latin small letter U with diaeresis "ü"
+                                case 0xF0A7:    ch = 0x25AA;  break;  //Wingdings - small solid square
+                                case 0x2013:    ch = 0x00AD;  break;  //En dash "–"
+                                case 0xF076:    ch = 0x2666;  break;  //Wingdings 'v' - solid diamond
+                                case 0xF0D8:    ch = 0x203A;  break;  //Latin small letter O with stroke
+                                case 0xF0FC:    ch = 0x221A;  break;  //Latin small letter U with diaeresis "ü"
 
-                                default:        ch = (int)0x2022;  break;  //bullet character 
+                                default:        ch = 0x2022;  break;  //bullet character 
                             }
 
                             //assign the correct Unicode font
