@@ -58,31 +58,31 @@ namespace RallaRen
 		public ToUnicodeMap(TextReader predefinedMap, string fontEncoding, bool needTogenerateReverseTable = false)
 		{
 			NeedToGenerateReversedTable = needTogenerateReverseTable;
-			string text;
-			int num = 0;
-			while ((text = predefinedMap.ReadLine()) != null)
+			string line;
+			int column = 0;
+			while ((line = predefinedMap.ReadLine()) != null)
 			{
-				if (text.StartsWith("#") || text.StartsWith("CID"))
+				if (line.StartsWith("#") || line.StartsWith("CID"))
 				{
-					if (text.Contains("Column") && text.Contains(fontEncoding.Substring(0, fontEncoding.Length - 3)))
+					if (line.Contains("Column") && line.Contains(fontEncoding.Substring(0, fontEncoding.Length - 3)))
 					{
-						num = int.Parse(Regex.Match(text, "\\d+").Value);
+						column = int.Parse(Regex.Match(line, "\\d+").Value);
 					}
 					continue;
 				}
-				string[] array = text.Split('\t');
-				if (array.Length >= num)
+				string[] fields = line.Split('\t');
+				if (fields.Length >= column)
 				{
-					int key = Convert.ToInt32(array[0]);
-					string text2 = array[num - 1].Trim();
-					if (!(text2 == "*"))
+					int key = Convert.ToInt32(fields[0]);
+					string entry = fields[column - 1].Trim();
+					if (!(entry == "*"))
 					{
-						int num2 = text2.IndexOf(',');
-						if (num2 >= 0)
+						int commaIndex = entry.IndexOf(',');
+						if (commaIndex >= 0)
 						{
-							AddToParsedTable(key, text2.Substring(num2 + 1).TrimStart().TrimEnd());
+							AddToParsedTable(key, entry.Substring(commaIndex + 1).TrimStart().TrimEnd());
 						}
-						AddToParsedTable(key, (num2 >= 0) ? text2.Substring(0, num2).TrimEnd() : text2);
+						AddToParsedTable(key, (commaIndex >= 0) ? entry.Substring(0, commaIndex).TrimEnd() : entry);
 					}
 				}
 			}
@@ -105,12 +105,12 @@ namespace RallaRen
 
 		private void StreamToUnicodeMap(string StreamContent)
 		{
-			int num = StreamContent.IndexOf("begincodespacerange");
-			if (num != -1)
+			int codespaceStart = StreamContent.IndexOf("begincodespacerange");
+			if (codespaceStart != -1)
 			{
-				int num2 = StreamContent.IndexOf('<', num + "begincodespacerange".Length);
-				int num3 = StreamContent.IndexOf('>', num + "begincodespacerange".Length);
-				m_numberOfHexDigits = num3 - num2 - 1;
+				int rangeOpen = StreamContent.IndexOf('<', codespaceStart + "begincodespacerange".Length);
+				int rangeClose = StreamContent.IndexOf('>', codespaceStart + "begincodespacerange".Length);
+				m_numberOfHexDigits = rangeClose - rangeOpen - 1;
 			}
 			for (int i = 0; i < StreamContent.Length; i++)
 			{
@@ -122,15 +122,15 @@ namespace RallaRen
 						int key = 0;
 						string @value = null;
 						StringUtils.SkipWhitespaces(StreamContent, ref i);
-						int num13 = i;
+						int entryStart = i;
 						if (StreamContent[i] == '<')
 						{
 							i++;
-							int num4 = i;
-							StringUtils.SkipToHexaStringEnd(StreamContent, ref num4);
+							int keyEnd = i;
+							StringUtils.SkipToHexaStringEnd(StreamContent, ref keyEnd);
 							try
 							{
-								key = int.Parse(StreamContent.Substring(i, num4 - i), System.Globalization.NumberStyles.HexNumber);
+								key = int.Parse(StreamContent.Substring(i, keyEnd - i), System.Globalization.NumberStyles.HexNumber);
 							}
 							catch
 							{
@@ -139,21 +139,21 @@ namespace RallaRen
 								break;
 							}
 							//after skip-hexa the pointer is at '>' position
-							i = num4;
+							i = keyEnd;
 							i++;
 						}
 						StringUtils.SkipWhitespaces(StreamContent, ref i);
 						if (StreamContent[i] == '<')
 						{
 							i++;
-							int num5 = i;
-							StringUtils.SkipToHexaStringEnd(StreamContent, ref num5);
-							@value = StreamContent.Substring(i, num5 - i);
-							i = num5;
+							int valueEnd = i;
+							StringUtils.SkipToHexaStringEnd(StreamContent, ref valueEnd);
+							@value = StreamContent.Substring(i, valueEnd - i);
+							i = valueEnd;
 							i++;
 						}
 						//Wrong stream content section can cause a infinite loop. This way break the loop and don't add partially parsed map.
-						if (i == num13)
+						if (i == entryStart)
 						{
 							break;
 						}
@@ -167,73 +167,73 @@ namespace RallaRen
 					StreamContent.IndexOf("endbfrange", i);
 					while (StreamContent.Substring(i, "endbfrange".Length) != "endbfrange")
 					{
-						int num6 = i;
-						string text = null;
-						string text2 = null;
+						int rangeStart = i;
+						string srcLowHex = null;
+						string srcHighHex = null;
 						System.Collections.Generic.List<string> list = new System.Collections.Generic.List<string>();
 						StringUtils.SkipWhitespaces(StreamContent, ref i);
 						if (StreamContent[i] == '<')
 						{
 							i++;
-							int num7 = i;
-							StringUtils.SkipToHexaStringEnd(StreamContent, ref num7);
-							text = StreamContent.Substring(i, num7 - i);
-							i = num7;
+							int srcLowEnd = i;
+							StringUtils.SkipToHexaStringEnd(StreamContent, ref srcLowEnd);
+							srcLowHex = StreamContent.Substring(i, srcLowEnd - i);
+							i = srcLowEnd;
 							i++;
 						}
 						StringUtils.SkipWhitespaces(StreamContent, ref i);
 						if (StreamContent[i] == '<')
 						{
 							i++;
-							int num8 = i;
-							StringUtils.SkipToHexaStringEnd(StreamContent, ref num8);
-							text2 = StreamContent.Substring(i, num8 - i);
-							i = num8;
+							int srcHighEnd = i;
+							StringUtils.SkipToHexaStringEnd(StreamContent, ref srcHighEnd);
+							srcHighHex = StreamContent.Substring(i, srcHighEnd - i);
+							i = srcHighEnd;
 							i++;
 						}
 						StringUtils.SkipWhitespaces(StreamContent, ref i);
 						if (StreamContent[i] == '[')
 						{
 							i++;
-							int num9 = i;
-							StringUtils.SkipToArrayEnd(StreamContent, ref num9);
-							string content = StreamContent.Substring(i, num9 - i);
+							int arrayEnd = i;
+							StringUtils.SkipToArrayEnd(StreamContent, ref arrayEnd);
+							string content = StreamContent.Substring(i, arrayEnd - i);
 							list = ExtractDestStringList(content);
-							i = num9;
+							i = arrayEnd;
 							i++;
 						}
 						else if (StreamContent[i] == '<')
 						{
 							i++;
-							int num10 = i;
-							StringUtils.SkipToHexaStringEnd(StreamContent, ref num10);
-							list.Add(StreamContent.Substring(i, num10 - i));
-							i = num10;
+							int destEnd = i;
+							StringUtils.SkipToHexaStringEnd(StreamContent, ref destEnd);
+							list.Add(StreamContent.Substring(i, destEnd - i));
+							i = destEnd;
 							i++;
 						}
 						//Wrong stream content section can cause a infinite loop. This way break the loop and don't add partially parsed map.
-						if (i == num6)
+						if (i == rangeStart)
 						{
 							break;
 						}
 						StringUtils.SkipWhitespaces(StreamContent, ref i);
 						try
 						{
-							int srcLow = int.Parse(text, System.Globalization.NumberStyles.HexNumber);
-							int num11 = int.Parse(text2, System.Globalization.NumberStyles.HexNumber);
+							int srcLow = int.Parse(srcLowHex, System.Globalization.NumberStyles.HexNumber);
+							int srcHigh = int.Parse(srcHighHex, System.Globalization.NumberStyles.HexNumber);
 							if (list.Count == 1)
 							{
-								long num12 = long.Parse(list[0], System.Globalization.NumberStyles.HexNumber);
-								for (int j = 0; j <= num11 - srcLow; j++)
+								long destLow = long.Parse(list[0], System.Globalization.NumberStyles.HexNumber);
+								for (int j = 0; j <= srcHigh - srcLow; j++)
 								{
 									int key2 = srcLow + j;
-									string value2 = Convert.ToString(j + num12, 16);
-									AddToParsedTable(key2, value2);
+									string destValue = Convert.ToString(j + destLow, 16);
+									AddToParsedTable(key2, destValue);
 								}
 							}
 							else
 							{
-								for (int k = 0; k <= num11 - srcLow; k++)
+								for (int k = 0; k <= srcHigh - srcLow; k++)
 								{
 									if (k < list.Count)
 									{
