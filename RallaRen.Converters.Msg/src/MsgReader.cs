@@ -239,7 +239,7 @@ namespace RallaRen
             {
                 // Get existing entry.
                 propertyStm.Read(tmp, 16);
-                string type1 = null, id = null, flags = null;
+                string propType = null, id = null, flags = null;
                 string val = string.Empty;
 
                 // Loop to rearrange the bytes and create strings.
@@ -263,7 +263,7 @@ namespace RallaRen
                         val = "0" + val;
                     }
 
-                    type1 = type1 + val;
+                    propType = propType + val;
                 }
 
                 for (j = 7; j >= 4; j--)
@@ -277,12 +277,12 @@ namespace RallaRen
                     flags = flags + val;
                 }
 
-                // type1 is the Property type.
-                int intType1 = int.Parse(type1, NumberStyles.HexNumber);
-                Logger.Debug(string.Format("Found property in folder '{0}', ID '{1}', type '{2:X4}'.", Root, id, intType1));
+                // propType is the Property type.
+                int intPropType = int.Parse(propType, NumberStyles.HexNumber);
+                Logger.Debug(string.Format("Found property in folder '{0}', ID '{1}', type '{2:X4}'.", Root, id, intPropType));
 
                 // Check whether it's a fixedLengthProperty.
-                if (MsgConstants.PropertyValueTypes.isFixedLength(intType1))
+                if (MsgConstants.PropertyValueTypes.isFixedLength(intPropType))
                 {
                     // Extract sent info if present
                     if (id.ToUpper() == MsgConstants.PropertyId.PidTagClientSubmitTime.ToUpper())
@@ -303,7 +303,7 @@ namespace RallaRen
                     }
 
                     // Determine unicode from StoreSupportMask
-                    if (intType1 == MsgConstants.PropertyValueTypes.FixedLengthProp.PtypInteger32.value && id.ToUpper() == MsgConstants.PropertyId.PidTagStoreSupportMask.ToUpper())
+                    if (intPropType == MsgConstants.PropertyValueTypes.FixedLengthProp.PtypInteger32.value && id.ToUpper() == MsgConstants.PropertyId.PidTagStoreSupportMask.ToUpper())
                     {
                         string tmpbuf = null;
                         for (j = 11; j >= 8; j--)
@@ -341,20 +341,20 @@ namespace RallaRen
                     ulong streamsize = ulong.Parse(len, NumberStyles.HexNumber);
 
                     id = id.ToUpper();
-                    type1 = type1.ToUpper();
+                    propType = propType.ToUpper();
                     string curpath = Directory.GetCurrentDirectory();
-                    string curStreampath = Root + "\\" + MsgConstants.VariableLengthStreamPrefix + id + type1;
-                    ReadPropValueStream(type, curStreampath, streamsize, int.Parse(type1, NumberStyles.HexNumber), id, attachedObject, m_isUnicode);
+                    string curStreampath = Root + "\\" + MsgConstants.VariableLengthStreamPrefix + id + propType;
+                    ReadPropValueStream(type, curStreampath, streamsize, int.Parse(propType, NumberStyles.HexNumber), id, attachedObject, m_isUnicode);
                 }
             }
         }
 
         private string ExtractSentInfo(string Data)
         {
-            long test = long.Parse(Data, NumberStyles.HexNumber);
-            test = test / (10 * 1000 * 1000);
+            long elapsed = long.Parse(Data, NumberStyles.HexNumber);
+            elapsed = elapsed / (10 * 1000 * 1000);
             DateTime time = new DateTime(1601, 1, 1, 0, 0, 0, DateTimeKind.Utc);
-            time = time.AddSeconds(test);
+            time = time.AddSeconds(elapsed);
 
             var returnDateTimeFormat = Settings.Default.Configuration.Get(InputFormat.MSG).DateTimeFormat;
             var timezoneOffset = Settings.Default.Configuration.Get(InputFormat.MSG).DateTimeOffset.Trim().ToLowerInvariant();
@@ -401,11 +401,11 @@ namespace RallaRen
         private static UInt64 ParseUnsignedLong(InternalFileStream propertyStm)
         {
             StringBuilder buffer = new StringBuilder();
-            byte[] buffer1 = new byte[4];
-            propertyStm.Read(buffer1, 4);
-            for (int i = buffer1.Length - 1; i >= 0; i--)
+            byte[] bytes = new byte[4];
+            propertyStm.Read(bytes, 4);
+            for (int i = bytes.Length - 1; i >= 0; i--)
             {
-                buffer.Append(buffer1[i].ToString("x2"));
+                buffer.Append(bytes[i].ToString("x2"));
             }
 
             return ulong.Parse(buffer.ToString(), NumberStyles.HexNumber);
