@@ -246,48 +246,48 @@ namespace RallaRen
                     // Run starts in this piece and continues in the next one
                     if (fcStart >= d.m_fc && fcEnd > pieceLength)
                     {
-                        int distance2 = pieceLength - fcStart;
-                        byte[] pieceText = new byte[distance2];
-                        wordStream.Read(pieceText, 0, distance2, fcStart);
-                        string text2 = d.m_encoding.GetString(pieceText);
-                        foreach (char c4 in text2.ToCharArray())
+                        int distance = pieceLength - fcStart;
+                        byte[] pieceText = new byte[distance];
+                        wordStream.Read(pieceText, 0, distance, fcStart);
+                        string text = d.m_encoding.GetString(pieceText);
+                        foreach (char c in text.ToCharArray())
                         {
-                            listChar.Add(c4);
+                            listChar.Add(c);
                         }
                     }
                     // Piece contained entirely in the run
                     else if (fcStart <= d.m_fc && fcEnd >= pieceLength)
                     {
-                        int distance3 = pieceLength - (int)d.m_fc;
-                        byte[] pieceText2 = new byte[distance3];
-                        wordStream.Read(pieceText2, 0, distance3, (int)d.m_fc);
-                        string text3 = d.m_encoding.GetString(pieceText2);
-                        foreach (char c5 in text3.ToCharArray())
+                        int distance = pieceLength - (int)d.m_fc;
+                        byte[] pieceText = new byte[distance];
+                        wordStream.Read(pieceText, 0, distance, (int)d.m_fc);
+                        string text = d.m_encoding.GetString(pieceText);
+                        foreach (char c in text.ToCharArray())
                         {
-                            listChar.Add(c5);
+                            listChar.Add(c);
                         }
                     }
                     // Run ends in this piece
                     else if (fcStart < d.m_fc && fcEnd >= d.m_fc && fcEnd <= pieceLength)
                     {
-                        int distance4 = fcEnd - (int)d.m_fc;
-                        byte[] pieceText3 = new byte[distance4];
-                        wordStream.Read(pieceText3, 0, distance4, (int)d.m_fc);
-                        string text4 = d.m_encoding.GetString(pieceText3);
-                        foreach (char c6 in text4.ToCharArray())
+                        int distance = fcEnd - (int)d.m_fc;
+                        byte[] pieceText = new byte[distance];
+                        wordStream.Read(pieceText, 0, distance, (int)d.m_fc);
+                        string text = d.m_encoding.GetString(pieceText);
+                        foreach (char c in text.ToCharArray())
                         {
-                            listChar.Add(c6);
+                            listChar.Add(c);
                         }
                         break;
                     }
                     // Run contained only in this piece
                     else if (fcStart >= d.m_fc && fcEnd <= pieceLength)
                     {
-                        int distance5 = fcEnd - fcStart;
-                        byte[] pieceText4 = new byte[distance5];
-                        wordStream.Read(pieceText4, 0, distance5, fcStart);
-                        string text5 = d.m_encoding.GetString(pieceText4);
-                        listChar = new List<char>(text5.ToCharArray());
+                        int distance = fcEnd - fcStart;
+                        byte[] pieceText = new byte[distance];
+                        wordStream.Read(pieceText, 0, distance, fcStart);
+                        string text = d.m_encoding.GetString(pieceText);
+                        listChar = new List<char>(text.ToCharArray());
                         break;
                     }
                     else
