@@ -151,7 +151,7 @@ namespace RallaRen
         {
             var rowNumber = GetResources().WorksheetResources.RowNumber;
             var worksheet = (Del.Worksheet)GetParent<WorksheetConverter>().OpenXmlElementBase;
-            var firstChild = (Del.Drawing)worksheet.GetFirstChild<Del.Drawing>();
+            var firstChild = worksheet.GetFirstChild<Del.Drawing>();
             if (firstChild != null)
             {
                 Drawing.Rectangle drawingRange;

@@ -163,7 +163,7 @@ namespace RallaRen
         private void UpdateResourcesWithHyperlinks()
         {
             // Hyperlinks from every sheet are collected, hidden or not, in Sheets order.
-            Del.Sheets sheets = (Del.Sheets)m_workbook.GetFirstChild<Del.Sheets>();
+            Del.Sheets sheets = m_workbook.GetFirstChild<Del.Sheets>();
             foreach (OpenXmlElement item in sheets)
             {
                 Del.Sheet sheet = (Del.Sheet)item;
