@@ -318,8 +318,7 @@ namespace RallaRen
 
         public static TablePr InitTable()
         {
-            TablePr p = new TablePr();
-            return p;
+            return new TablePr();
         }
 
         public ParagraphPr InitParagraph()
