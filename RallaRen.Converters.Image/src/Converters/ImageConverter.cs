@@ -104,8 +104,7 @@ namespace RallaRen.Converters
         {
             var previewAssembler = new PreviewAssembler(rp.InputFileName);
             previewAssembler.AddImages(pageArray);
-            var doc = previewAssembler.Document;
-            return doc;
+            return previewAssembler.Document;
         }
 
         private static IEnumerable<ImagePreviewData> LoadWithFreeImage(RequestParameters rp, SourceDocumentProfile profile, byte[] imgBytes)
@@ -127,8 +126,7 @@ namespace RallaRen.Converters
         {
             // Parse images and create a collection out of them
             var fip = new FreeImageProcessor();
-            var imgs = fip.MakeBitmap(imgBytes);
-            return imgs;
+            return fip.MakeBitmap(imgBytes);
         }
 
         private static IEnumerable<ImagePreviewData> ExtractData(RequestParameters rp, SourceDocumentProfile profile, IImageDataExtractor extractor)
