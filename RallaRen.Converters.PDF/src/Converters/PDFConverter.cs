@@ -47,8 +47,7 @@ namespace RallaRen.Converters
             // ReadPdf must run before Document is read, or the processor receives an unpopulated
             // document.
             reader.ReadPdf();
-            PDFProcessor pdfproc = new PDFProcessor(reader.Document, ss);
-            return pdfproc;
+            return new PDFProcessor(reader.Document, ss);
         }
         #endregion               
     }
