@@ -281,10 +281,10 @@ namespace RallaRen
 				if (content[i] == '<')
 				{
 					i++;
-					int num = i;
-					StringUtils.SkipToHexaStringEnd(content, ref num);
-					string item = content.Substring(i, num - i);
-					i = num;
+					int hexEnd = i;
+					StringUtils.SkipToHexaStringEnd(content, ref hexEnd);
+					string item = content.Substring(i, hexEnd - i);
+					i = hexEnd;
 					i++;
 					list.Add(item);
 				}
