@@ -29,18 +29,18 @@ namespace RallaRen
         {
             foreach (TableStylePr item in this)
             {
-                bool flag = false;
+                bool found = false;
                 TableStylePr tableStylePr = null;
-                foreach (TableStylePr item2 in destination)
+                foreach (TableStylePr existing in destination)
                 {
-                    if (item.TableStyleType == item2.TableStyleType)
+                    if (item.TableStyleType == existing.TableStyleType)
                     {
-                        flag = true;
-                        item.CopyImpl(item2);
+                        found = true;
+                        item.CopyImpl(existing);
                         break;
                     }
                 }
-                if (!flag)
+                if (!found)
                 {
                     tableStylePr = new TableStylePr();
                     item.CopyPropertyTo(ref tableStylePr);
