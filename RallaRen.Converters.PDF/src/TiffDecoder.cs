@@ -144,10 +144,10 @@ namespace RallaRen
             return whole;
         }
 
-        private static ImageCodecInfo GetEncoderInfo(string p)
+        private static ImageCodecInfo GetEncoderInfo(string mimeType)
         {
             foreach(ImageCodecInfo info in ImageCodecInfo.GetImageEncoders()){
-                if(info.MimeType==p)
+                if(info.MimeType==mimeType)
                 {
                     return info;
                 }
