@@ -169,13 +169,13 @@ namespace RallaRen
                 return false;
             }
 
-            // puzzler11349 - For a placeholder in the layout that doesn't have a placeholder shape type
+            // For a placeholder in the layout that doesn't have a placeholder shape type
             if (slidePlaceholderShape.Type == null && slideLayoutPlaceholderShape.Type == null && slidePlaceholderShape.Index != null && slideLayoutPlaceholderShape.Index != null)
             {
                 return (slideLayoutPlaceholderShape.Index.Value == slidePlaceholderShape.Index.Value);
             }
 
-            // puzzler11347
+            // For placeholders that give a type but no index
             if (slidePlaceholderShape.Index == null && slideLayoutPlaceholderShape.Index == null && slidePlaceholderShape.Type != null && slideLayoutPlaceholderShape.Type != null)
             {
                 if (slidePlaceholderShape.Size != null && slideLayoutPlaceholderShape.Size != null)

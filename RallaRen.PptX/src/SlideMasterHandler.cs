@@ -191,7 +191,7 @@ namespace RallaRen
                 }
             }
 
-            // puzzler12264 - For a master shape that doesn't have a type inherit from body
+            // For a master shape that doesn't have a type inherit from body
             return (slideLayoutPlaceholderShape.Type == null && slideMasterPlaceholderShape.Type != null && slideMasterPlaceholderShape.Type.Value == PlaceholderValues.Body && slideMasterPlaceholderShape.Index != null && slideLayoutPlaceholderShape.Index != null && slideMasterPlaceholderShape.Index.Value == slideLayoutPlaceholderShape.Index.Value);
         }
     }
