@@ -375,7 +375,7 @@ namespace RallaRen
         private bool MakeFileKeyByOwnerPassword(int encVersion, int encRevision, int keyLength, string ownerKey, string userKey, int permissions, string fileID, string ownerPassword, string userPassword)
         {
             byte[] testU = new byte[32];
-            byte[] test = new byte[256];
+            byte[] rc4State = new byte[256];
             byte[] tmpKey = new byte[DEFAULT_OBJKEY_LENGTH];
 
             if (!string.IsNullOrEmpty(ownerPassword))
@@ -404,11 +404,11 @@ namespace RallaRen
 
                 if (encRevision == 2)
                 {
-                    rc4InitKey(userPad, keyLength, test);
+                    rc4InitKey(userPad, keyLength, rc4State);
                     byte x = 0, y = 0;
                     for (i = 0; i < 32; ++i)
                     {
-                        testU[i] = rc4DecryptByte(test, ref x, ref y, (byte)ownerKey[i]);
+                        testU[i] = rc4DecryptByte(rc4State, ref x, ref y, (byte)ownerKey[i]);
                     }
                 }
                 else
@@ -419,10 +419,10 @@ namespace RallaRen
                     {
                         for (int j = 0; j < keyLength; ++j)
                             tmpKey[j] = (byte)(userPad[j] ^ i);
-                        rc4InitKey(tmpKey, keyLength, test);
+                        rc4InitKey(tmpKey, keyLength, rc4State);
                         byte x = 0, y = 0;
                         for (int j = 0; j < 32; ++j)
-                            testU[j] = rc4DecryptByte(test, ref x, ref y, testU[j]);
+                            testU[j] = rc4DecryptByte(rc4State, ref x, ref y, testU[j]);
                     }
                 }
 
@@ -447,8 +447,8 @@ namespace RallaRen
         /// </summary>
         private bool MakeFileKeyByUserPassword(int encVersion, int encRevision, int keyLength, string ownerKey, string userKey, int permissions, string fileID, string userPassword)
         {
-            byte[] test = new byte[32];
-            byte[] test1 = new byte[256];
+            byte[] decryptedUserKey = new byte[32];
+            byte[] rc4State = new byte[256];
             byte[] tmpKey = new byte[DEFAULT_OBJKEY_LENGTH];
             byte[] userPad = new byte[72 + fileID.Length];
 
@@ -505,35 +505,35 @@ namespace RallaRen
 
             if (encRevision == 2)
             {
-                rc4InitKey(m_encryptFileKey, keyLength, test1);
+                rc4InitKey(m_encryptFileKey, keyLength, rc4State);
                 byte x = 0, y = 0;
                 for (int i = 0; i < 32; ++i)
                 {
-                    test[i] = rc4DecryptByte(test1, ref x, ref y, (byte)userKey[i]);
+                    decryptedUserKey[i] = rc4DecryptByte(rc4State, ref x, ref y, (byte)userKey[i]);
                 }
 
-                return memcmp(test, passwordPad, 32, 0);
+                return memcmp(decryptedUserKey, passwordPad, 32, 0);
 
             }
             else if (encRevision == 3)
             {
-                    memcpy(test, userKey.ToCharArray(), 32, 0);
+                    memcpy(decryptedUserKey, userKey.ToCharArray(), 32, 0);
                     //20 times RC4 with different key
                     for (int i = 19; i >= 0; --i)
                     {
                         for (int j = 0; j < keyLength; j++)
                             tmpKey[j] = (byte)(m_encryptFileKey[j] ^ i);
 
-                        rc4InitKey(tmpKey, keyLength, test1);
+                        rc4InitKey(tmpKey, keyLength, rc4State);
                         byte x = 0, y = 0;
                         for (int j = 0; j < 32; ++j)
-                            test[j] = rc4DecryptByte(test1, ref x, ref y, test[j]);
+                            decryptedUserKey[j] = rc4DecryptByte(rc4State, ref x, ref y, decryptedUserKey[j]);
                     }
                     memcpy(userPad, passwordPad, 32, 0);
                     memcpy(userPad, fileID.ToCharArray(), fileID.Length, 32);
                     md5(userPad, 32 + fileID.Length, userPad);
 
-                    return memcmp(test, userPad, DEFAULT_OBJKEY_LENGTH, 0);
+                    return memcmp(decryptedUserKey, userPad, DEFAULT_OBJKEY_LENGTH, 0);
             }
             return false;
         }
