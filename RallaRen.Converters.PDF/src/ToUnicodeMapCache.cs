@@ -46,11 +46,11 @@ namespace RallaRen
 					m_toUnicodeMaps.Remove(m_oldestMaps[0]);
 					m_oldestMaps.RemoveAt(0);
 				}
-				long objNo3 = objNo;
-				objNo3 <<= 32;
-				objNo3 += genNo;
-				m_toUnicodeMaps.Add(objNo3, toUnicodeMap);
-				m_oldestMaps.Add(objNo3);
+				long key = objNo;
+				key <<= 32;
+				key += genNo;
+				m_toUnicodeMaps.Add(key, toUnicodeMap);
+				m_oldestMaps.Add(key);
 			}
 		}
 
