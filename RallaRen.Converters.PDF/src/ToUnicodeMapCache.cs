@@ -41,7 +41,7 @@ namespace RallaRen
 				{
 					return;
 				}
-				if (m_toUnicodeMaps.Count >= 25)
+				if (m_toUnicodeMaps.Count >= m_maxNumberOfMaps)
 				{
 					m_toUnicodeMaps.Remove(m_oldestMaps[0]);
 					m_oldestMaps.RemoveAt(0);
