@@ -237,7 +237,7 @@ namespace RallaRen
                 else
                 {
                     xmlWriter.WriteAttributeString("line-spacing-rule", "multiply");
-                    xmlWriter.WriteAttributeString("line-spacing", ((Double)m_spacingLine / (double)100.0).ToString());
+                    xmlWriter.WriteAttributeString("line-spacing", ((Double)m_spacingLine / 100.0).ToString());
                 }
             }
 
@@ -258,7 +258,7 @@ namespace RallaRen
                 {
                     // Positive spacing is a percentage of the largest font in the paragraph; 50
                     // with a 20 pt font gives 10.
-                    xmlWriter.WriteAttributeString("margin-top", (((Double)m_topMargin / (double)100.0) * GetMaxFontSize()).ToString());
+                    xmlWriter.WriteAttributeString("margin-top", (((Double)m_topMargin / 100.0) * GetMaxFontSize()).ToString());
                 }
             }
 
@@ -277,7 +277,7 @@ namespace RallaRen
                 }
                 else
                 {
-                    xmlWriter.WriteAttributeString("margin-bottom", (((Double)m_bottomMargin / (double)100.0) * GetMaxFontSize()).ToString());
+                    xmlWriter.WriteAttributeString("margin-bottom", (((Double)m_bottomMargin / 100.0) * GetMaxFontSize()).ToString());
                 }
             }
 
