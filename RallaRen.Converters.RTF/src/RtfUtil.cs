@@ -175,12 +175,12 @@ namespace RallaRen
         /// Detects and captures full name of the control word and
         /// the numeric value as argument of the control word
         /// </summary>
-        internal static string ReadControlWord(Stream m_stm)
+        internal static string ReadControlWord(Stream stream)
         {
-            if (m_stm == null) { return string.Empty; }
+            if (stream == null) { return string.Empty; }
             // Returns -1 at end of stream, which becomes an unusual char and is returned as a
             // one-character symbol.
-            var charRead = m_stm.ReadByte();
+            var charRead = stream.ReadByte();
 
             var controlWordValue = new StringBuilder();
 
@@ -198,28 +198,28 @@ namespace RallaRen
             while (char.IsLetter((char)charRead))
             {
                 controlWordName.Append((char)charRead);
-                charRead = m_stm.ReadByte();
+                charRead = stream.ReadByte();
             }
             var arg = new StringBuilder();
             // An optional minus sign belongs to the parameter, as in "li-360".
             if (charRead == '-') // in case of negative parameters
             {
                 arg.Append((char)charRead);
-                charRead = m_stm.ReadByte();
+                charRead = stream.ReadByte();
             }
             if (char.IsDigit((char)charRead))
             {
                 arg.Append((char)charRead);
-                charRead = m_stm.ReadByte();
+                charRead = stream.ReadByte();
                 while (char.IsDigit((char)charRead))
                 {
                     arg.Append((char)charRead);
-                    charRead = m_stm.ReadByte();
+                    charRead = stream.ReadByte();
                 }
             }
             // The byte that ended the word is pushed back so the caller reads it as the next
             // token.
-            m_stm.Seek(-1, SeekOrigin.Current);
+            stream.Seek(-1, SeekOrigin.Current);
             // The name and parameter are joined with no separator, so the caller must split them
             // again.
             controlWordName = controlWordName.Append(arg);
@@ -268,12 +268,12 @@ namespace RallaRen
         /// </summary>
         /// <param name="fontID"></param>
         /// <returns></returns>
-        internal static int GetCharSetFromFont(int fontID, List<string> m_fontTable)
+        internal static int GetCharSetFromFont(int fontID, List<string> fontTable)
         {
             // Defaults to charset 0 when the font or its fcharset word is not found.
             var retVal = new StringBuilder("0");
             var target = "\\f" + fontID.ToString();
-            foreach (var item in m_fontTable)
+            foreach (var item in fontTable)
             {
                 // Substring match, so "\f1" also matches "\f10" entries; the first matching entry
                 // wins.
@@ -310,13 +310,13 @@ namespace RallaRen
         /// </summary>
         /// <param name="fontID"></param>
         /// <returns></returns>
-        internal static string GetFontNameFromId(int fontID, List<string> m_fontTable)
+        internal static string GetFontNameFromId(int fontID, List<string> fontTable)
         {
             // The name is taken from the first uppercase letter to the end of the entry, so
             // lowercase-initial names are not found.
             var fontName = "";
             var target = "\\f" + fontID.ToString();
-            foreach (var item in m_fontTable)
+            foreach (var item in fontTable)
             {
                 if (item.Contains(target))
                 {
