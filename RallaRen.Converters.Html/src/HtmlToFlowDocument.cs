@@ -54,24 +54,24 @@ namespace RallaRen
 
                 if (string.IsNullOrEmpty(tag) == false)
                 {
-                    int c1 = tag.IndexOf("charset=", StringComparison.InvariantCultureIgnoreCase);
-                    if (c1 != -1)
+                    int charsetPos = tag.IndexOf("charset=", StringComparison.InvariantCultureIgnoreCase);
+                    if (charsetPos != -1)
                     {
-                        c1 += ("charset=").Length;
+                        charsetPos += ("charset=").Length;
 
                         string foundEncoding = string.Empty;
 
                         // The value ends at the first quote, '>', ';' or line break. For example,
                         // content="text/html; charset=utf-8" yields "utf-8", and <meta
                         // charset="utf-8"> stops at its own closing quote.
-                        if (tag[c1] == '\"')
+                        if (tag[charsetPos] == '\"')
                         {
-                            ++c1;
+                            ++charsetPos;
                         }
-                        while (tag[c1] != '\"' && tag[c1] != '>' && tag[c1] != ';' && tag[c1] != '\n' && tag[c1] != '\r')
+                        while (tag[charsetPos] != '\"' && tag[charsetPos] != '>' && tag[charsetPos] != ';' && tag[charsetPos] != '\n' && tag[charsetPos] != '\r')
                         {
-                            foundEncoding = foundEncoding + tag[c1].ToString();
-                            ++c1;
+                            foundEncoding = foundEncoding + tag[charsetPos].ToString();
+                            ++charsetPos;
                         }
 
                         try
