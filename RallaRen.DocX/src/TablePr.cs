@@ -47,32 +47,32 @@ namespace RallaRen
         /// </summary>
         public static TablePr CreateFromStyle(TableStyleConditionalFormattingTableProperties source)
         {
-            TableProperties val = new TableProperties();
+            TableProperties tableProperties = new TableProperties();
             if (source.TableBorders != null)
             {
-                val.TableBorders = (TableBorders)source.TableBorders.CloneNode(true);
+                tableProperties.TableBorders = (TableBorders)source.TableBorders.CloneNode(true);
             }
             if (source.TableCellMarginDefault != null)
             {
-                val.TableCellMarginDefault = (TableCellMarginDefault)source.TableCellMarginDefault.CloneNode(true);
+                tableProperties.TableCellMarginDefault = (TableCellMarginDefault)source.TableCellMarginDefault.CloneNode(true);
             }
             if (source.TableCellSpacing != null)
             {
-                val.TableCellSpacing = (TableCellSpacing)source.TableCellSpacing.CloneNode(true);
+                tableProperties.TableCellSpacing = (TableCellSpacing)source.TableCellSpacing.CloneNode(true);
             }
             if (source.TableIndentation != null)
             {
-                val.TableIndentation = (TableIndentation)source.TableIndentation.CloneNode(true);
+                tableProperties.TableIndentation = (TableIndentation)source.TableIndentation.CloneNode(true);
             }
             if (source.TableJustification != null)
             {
-                val.TableJustification = (TableJustification)source.TableJustification.CloneNode(true);
+                tableProperties.TableJustification = (TableJustification)source.TableJustification.CloneNode(true);
             }
             if (source.Shading != null)
             {
-                val.Shading = (Shading)source.Shading.CloneNode(true);
+                tableProperties.Shading = (Shading)source.Shading.CloneNode(true);
             }
-            return new TablePr(val);
+            return new TablePr(tableProperties);
         }
 
         /// <summary>
@@ -146,31 +146,31 @@ namespace RallaRen
                     {
                         if (tableStyleProperty.GetFirstChild<RunPropertiesBaseStyle>() != null)
                         {
-                            RunPropertiesBaseStyle firstChild = tableStyleProperty.GetFirstChild<RunPropertiesBaseStyle>();
+                            RunPropertiesBaseStyle runPropertiesBaseStyle = tableStyleProperty.GetFirstChild<RunPropertiesBaseStyle>();
                             // A bold element with no value counts as on, matching the toggle rule
                             // for run properties; an explicit false is ignored rather than turning
                             // bold off.
-                            if (firstChild.GetFirstChild<Bold>() != null && (firstChild.GetFirstChild<Bold>().Val == null || firstChild.GetFirstChild<Bold>().Val.Value))
+                            if (runPropertiesBaseStyle.GetFirstChild<Bold>() != null && (runPropertiesBaseStyle.GetFirstChild<Bold>().Val == null || runPropertiesBaseStyle.GetFirstChild<Bold>().Val.Value))
                             {
-                                Bold val = new Bold();
-                                val.Val = true;
-                                tableStyleProperty.RunProperties.Bold = val;
+                                Bold bold = new Bold();
+                                bold.Val = true;
+                                tableStyleProperty.RunProperties.Bold = bold;
                             }
-                            if (firstChild.GetFirstChild<global::DocumentFormat.OpenXml.Wordprocessing.Color>() != null)
+                            if (runPropertiesBaseStyle.GetFirstChild<global::DocumentFormat.OpenXml.Wordprocessing.Color>() != null)
                             {
-                                global::DocumentFormat.OpenXml.Wordprocessing.Color val2 = new global::DocumentFormat.OpenXml.Wordprocessing.Color();
+                                global::DocumentFormat.OpenXml.Wordprocessing.Color color = new global::DocumentFormat.OpenXml.Wordprocessing.Color();
                                 // The new Color above is replaced at once; only the cloned copy is
                                 // stored, so the style's own element stays in its tree.
-                                val2 = firstChild.GetFirstChild<global::DocumentFormat.OpenXml.Wordprocessing.Color>();
-                                tableStyleProperty.RunProperties.Color = val2.CloneNode(true) as global::DocumentFormat.OpenXml.Wordprocessing.Color;
+                                color = runPropertiesBaseStyle.GetFirstChild<global::DocumentFormat.OpenXml.Wordprocessing.Color>();
+                                tableStyleProperty.RunProperties.Color = color.CloneNode(true) as global::DocumentFormat.OpenXml.Wordprocessing.Color;
                             }
                         }
                         if (tableStyleProperty.GetFirstChild<TableStyleConditionalFormattingTableCellProperties>() != null)
                         {
-                            TableStyleConditionalFormattingTableCellProperties firstChild2 = tableStyleProperty.GetFirstChild<TableStyleConditionalFormattingTableCellProperties>();
-                            if (firstChild2.GetFirstChild<TableCellBorders>() != null)
+                            TableStyleConditionalFormattingTableCellProperties conditionalCellProperties = tableStyleProperty.GetFirstChild<TableStyleConditionalFormattingTableCellProperties>();
+                            if (conditionalCellProperties.GetFirstChild<TableCellBorders>() != null)
                             {
-                                tableStyleProperty.CellProperties.m_tcBorders = firstChild2.GetFirstChild<TableCellBorders>();
+                                tableStyleProperty.CellProperties.m_tcBorders = conditionalCellProperties.GetFirstChild<TableCellBorders>();
                             }
                         }
                         // Entries are appended without checking for an existing type, so expanding
