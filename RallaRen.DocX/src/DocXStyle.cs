@@ -165,81 +165,81 @@ namespace RallaRen
             {
                 if (parentStyle != null && parentStyle.TableRowProperties != null)
                 {
-                    TableRowPr destination = new TableRowPr((OpenXmlElement)parentStyle.TableRowProperties);
-                    destination.CopyPropertyTo(ref m_rowProperties);
+                    TableRowPr parentRowProperties = new TableRowPr((OpenXmlElement)parentStyle.TableRowProperties);
+                    parentRowProperties.CopyPropertyTo(ref m_rowProperties);
                 }
-                TableRowPr destination2 = new TableRowPr(element);
-                destination2.CopyPropertyTo(ref m_rowProperties);
+                TableRowPr rowProperties = new TableRowPr(element);
+                rowProperties.CopyPropertyTo(ref m_rowProperties);
             }
             element = GetElement(styleTemp, "tblPr");
             if (element != null)
             {
                 if (parentStyle != null && parentStyle.TableProperties != null)
                 {
-                    TablePr destination3 = new TablePr((OpenXmlElement)parentStyle.TableProperties);
-                    destination3.CopyPropertyTo(ref m_tableProperties);
+                    TablePr parentTableProperties = new TablePr((OpenXmlElement)parentStyle.TableProperties);
+                    parentTableProperties.CopyPropertyTo(ref m_tableProperties);
                 }
-                TablePr destination4 = new TablePr(element);
-                destination4.CopyPropertyTo(ref m_tableProperties);
+                TablePr tableProperties = new TablePr(element);
+                tableProperties.CopyPropertyTo(ref m_tableProperties);
             }
             element = GetElement(styleTemp, "tcPr");
             if (element != null)
             {
                 if (parentStyle != null && parentStyle.TableCellProperties != null)
                 {
-                    TableCellPr destination5 = new TableCellPr((OpenXmlElement)parentStyle.TableCellProperties);
-                    destination5.CopyPropertyTo(ref m_cellProperties);
+                    TableCellPr parentCellProperties = new TableCellPr((OpenXmlElement)parentStyle.TableCellProperties);
+                    parentCellProperties.CopyPropertyTo(ref m_cellProperties);
                 }
-                TableCellPr destination6 = new TableCellPr(element);
-                destination6.CopyPropertyTo(ref m_cellProperties);
+                TableCellPr cellProperties = new TableCellPr(element);
+                cellProperties.CopyPropertyTo(ref m_cellProperties);
             }
             element = GetElement(styleTemp, "pPr");
             if (element != null)
             {
                 if (parentStyle != null && parentStyle.ParagraphProperties != null)
                 {
-                    ParagraphPr destination7 = new ParagraphPr((OpenXmlElement)parentStyle.ParagraphProperties);
-                    destination7.CopyPropertyTo(ref m_paragraphProperties);
+                    ParagraphPr parentParagraphProperties = new ParagraphPr((OpenXmlElement)parentStyle.ParagraphProperties);
+                    parentParagraphProperties.CopyPropertyTo(ref m_paragraphProperties);
                 }
-                ParagraphPr destination8 = new ParagraphPr(element);
-                destination8.CopyPropertyTo(ref m_paragraphProperties);
+                ParagraphPr paragraphProperties = new ParagraphPr(element);
+                paragraphProperties.CopyPropertyTo(ref m_paragraphProperties);
             }
             element = GetElement(styleTemp, "rPr");
             if (element != null)
             {
                 if (parentStyle != null && parentStyle.RunProperties != null)
                 {
-                    RunPr destination9 = new RunPr(parentStyle.RunProperties);
-                    destination9.CopyPropertyTo(ref m_runProperties);
+                    RunPr parentRunProperties = new RunPr(parentStyle.RunProperties);
+                    parentRunProperties.CopyPropertyTo(ref m_runProperties);
                 }
                 if (element.GetFirstChild<RunFonts>() != null)
                 {
-                    RunFonts firstChild = element.GetFirstChild<RunFonts>();
-                    if (firstChild.EastAsia != null)
+                    RunFonts runFonts = element.GetFirstChild<RunFonts>();
+                    if (runFonts.EastAsia != null)
                     {
                         // Font names are rewritten in place on the source element, so the styles
                         // part itself is altered as well as this copy.
-                        firstChild.EastAsia.Value = Utils.Sanitize(firstChild.EastAsia.Value, InputFormat.OOXML, Utils.SanitizeType.XmlText);
+                        runFonts.EastAsia.Value = Utils.Sanitize(runFonts.EastAsia.Value, InputFormat.OOXML, Utils.SanitizeType.XmlText);
                     }
-                    if (firstChild.Ascii != null)
+                    if (runFonts.Ascii != null)
                     {
-                        firstChild.Ascii.Value = Utils.Sanitize(firstChild.Ascii.Value, InputFormat.OOXML, Utils.SanitizeType.XmlText);
+                        runFonts.Ascii.Value = Utils.Sanitize(runFonts.Ascii.Value, InputFormat.OOXML, Utils.SanitizeType.XmlText);
                     }
-                    if (firstChild.HighAnsi != null)
+                    if (runFonts.HighAnsi != null)
                     {
-                        firstChild.HighAnsi.Value = Utils.Sanitize(firstChild.HighAnsi.Value, InputFormat.OOXML, Utils.SanitizeType.XmlText);
+                        runFonts.HighAnsi.Value = Utils.Sanitize(runFonts.HighAnsi.Value, InputFormat.OOXML, Utils.SanitizeType.XmlText);
                     }
                 }
                 // A complex-script size clears the inherited plain font size, so only the
                 // complex-script size from this style is used afterwards.
                 if (element.GetFirstChild<FontSizeComplexScript>() != null)
                 {
-                    FontSizeComplexScript firstChild2 = element.GetFirstChild<FontSizeComplexScript>();
-                    m_runProperties.FontSizeComplexScript = (FontSizeComplexScript)firstChild2.Clone();
+                    FontSizeComplexScript fontSizeComplexScript = element.GetFirstChild<FontSizeComplexScript>();
+                    m_runProperties.FontSizeComplexScript = (FontSizeComplexScript)fontSizeComplexScript.Clone();
                     m_runProperties.FontSize = null;
                 }
-                RunPr destination10 = new RunPr(element);
-                destination10.CopyPropertyTo(ref m_runProperties);
+                RunPr runProperties = new RunPr(element);
+                runProperties.CopyPropertyTo(ref m_runProperties);
             }
             // OfType never returns null, so this check always passes; an empty sequence just adds
             // nothing.
