@@ -198,36 +198,36 @@ namespace RallaRen
 
         public DW.TableWidthUnitValues GetTableCellWithType(int val)
         {
-            DW.TableWidthUnitValues val1;
+            DW.TableWidthUnitValues widthType;
             switch (val)
             {
                 case 0:
                     {
-                        val1 = DW.TableWidthUnitValues.Nil;
+                        widthType = DW.TableWidthUnitValues.Nil;
                     }
                     break;
                 case 1:
                     {
-                        val1 = DW.TableWidthUnitValues.Auto;
+                        widthType = DW.TableWidthUnitValues.Auto;
                     }
                     break;
                 case 2:
                     {
-                        val1 = DW.TableWidthUnitValues.Pct;
+                        widthType = DW.TableWidthUnitValues.Pct;
                     }
                     break;
                 case 3:
                     {
-                        val1 = DW.TableWidthUnitValues.Dxa;
+                        widthType = DW.TableWidthUnitValues.Dxa;
                     }
                     break;
                 default:
                     {
-                        val1 = DW.TableWidthUnitValues.Auto;
+                        widthType = DW.TableWidthUnitValues.Auto;
                     }
                     break;
             }
-            return val1;
+            return widthType;
 
         }
     }
