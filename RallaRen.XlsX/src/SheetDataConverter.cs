@@ -151,13 +151,13 @@ namespace RallaRen
         {
             var rowNumber = GetResources().WorksheetResources.RowNumber;
             var worksheet = (Del.Worksheet)GetParent<WorksheetConverter>().OpenXmlElementBase;
-            var firstChild = worksheet.GetFirstChild<Del.Drawing>();
-            if (firstChild != null)
+            var drawing = worksheet.GetFirstChild<Del.Drawing>();
+            if (drawing != null)
             {
                 Drawing.Rectangle drawingRange;
                 foreach (var idPartPair in worksheet.WorksheetPart.Parts)
                 {
-                    if (!idPartPair.RelationshipId.Equals(firstChild.Id)) continue;
+                    if (!idPartPair.RelationshipId.Equals(drawing.Id)) continue;
                     if (!idPartPair.OpenXmlPart.GetType().Equals(typeof(DrawingsPart)))
                         continue;
                     foreach (var childElement in idPartPair.OpenXmlPart.RootElement.ChildElements)
