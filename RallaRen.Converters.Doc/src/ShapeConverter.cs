@@ -626,26 +626,26 @@ namespace RallaRen
                             imageData.RelationshipId = m_document.GetIdOfPart(imagePart);
                         break;
                     case ShapePropertyId.cropFromBottom: // Point to crop from bottom edge of picture cropped value (fixed point float through end)
-                        int crop1 = (int)option.op;
-                        imageData.CropBottom = crop1.ToString() + "f";
+                        int cropBottom = (int)option.op;
+                        imageData.CropBottom = cropBottom.ToString() + "f";
                         break;
 
                     case ShapePropertyId.cropFromLeft:
 
-                        int crop2 = (int)option.op;
-                        imageData.CropLeft = crop2.ToString() + "f";
+                        int cropLeft = (int)option.op;
+                        imageData.CropLeft = cropLeft.ToString() + "f";
                         
                         break;
                     case ShapePropertyId.cropFromRight: // Point to crop from right edge of picture cropped value (fixed point float through end
 
-                        int crop3 = (int)option.op;
-                        imageData.CropRight = crop3.ToString() + "f";
+                        int cropRight = (int)option.op;
+                        imageData.CropRight = cropRight.ToString() + "f";
 
                         
                         break;
                     case ShapePropertyId.cropFromTop: // Point to crop from top edge of picture cropped value (fixed point float through end)
-                        int crop4 = (int)option.op;
-                        imageData.CropTop = crop4.ToString() + "f";
+                        int cropTop = (int)option.op;
+                        imageData.CropTop = cropTop.ToString() + "f";
 
                         break;
                 }
