@@ -388,8 +388,7 @@ namespace RallaRen
             foreach (ZipFolder zipFolder in rootFolder.Folders)
             {
                 // recursively call this same method from within itself
-                string result1 = WriteRootTree(zipFolder);
-                result += result1;
+                result += WriteRootTree(zipFolder);
             }
             result += "</dir>";
             return result;
