@@ -21,8 +21,7 @@ namespace RallaRen
             // With a zero top byte the value is a plain colour with red in the low byte.
             if (colorBytes[3] == 0)
             {
-                RgbColor rgbValue = new RgbColor(colorValue, true);
-                return rgbValue.GetRgbSixDigit;
+                return new RgbColor(colorValue, true).GetRgbSixDigit;
             }
             else
             {
@@ -57,32 +56,23 @@ namespace RallaRen
                         case 0xFF:
                             break;
                         case 0x00:
-                            RgbColor rgbValue0 = new RgbColor(colorScheme.Background, true);
-                            return rgbValue0.GetRgbSixDigit;
+                            return new RgbColor(colorScheme.Background, true).GetRgbSixDigit;
                         case 0x01:
-                            RgbColor rgbValue1 = new RgbColor(colorScheme.TextAndLines, true);
-                            return rgbValue1.GetRgbSixDigit;
+                            return new RgbColor(colorScheme.TextAndLines, true).GetRgbSixDigit;
                         case 0x02:
-                            RgbColor rgbValue2 = new RgbColor(colorScheme.Shadows, true);
-                            return rgbValue2.GetRgbSixDigit;
+                            return new RgbColor(colorScheme.Shadows, true).GetRgbSixDigit;
                         case 0x03:
-                            RgbColor rgbValue3 = new RgbColor(colorScheme.TitleText, true);
-                            return rgbValue3.GetRgbSixDigit;
+                            return new RgbColor(colorScheme.TitleText, true).GetRgbSixDigit;
                         case 0x04:
-                            RgbColor rgbValue4 = new RgbColor(colorScheme.Fills, true);
-                            return rgbValue4.GetRgbSixDigit;
+                            return new RgbColor(colorScheme.Fills, true).GetRgbSixDigit;
                         case 0x05:
-                            RgbColor rgbValue5 = new RgbColor(colorScheme.Accent, true);
-                            return rgbValue5.GetRgbSixDigit;
+                            return new RgbColor(colorScheme.Accent, true).GetRgbSixDigit;
                         case 0x06:
-                            RgbColor rgbValue6 = new RgbColor(colorScheme.AccentAndHyperlink, true);
-                            return rgbValue6.GetRgbSixDigit;
+                            return new RgbColor(colorScheme.AccentAndHyperlink, true).GetRgbSixDigit;
                         case 0x07:
-                            RgbColor rgbValue7 = new RgbColor(colorScheme.AccentAndFollowedHyperlink, true);
-                            return rgbValue7.GetRgbSixDigit;
+                            return new RgbColor(colorScheme.AccentAndFollowedHyperlink, true).GetRgbSixDigit;
                         case 0xFE:
-                            RgbColor rgbValue = new RgbColor(colorValue, true);
-                            return rgbValue.GetRgbSixDigit;
+                            return new RgbColor(colorValue, true).GetRgbSixDigit;
                     }
                 }
             }
