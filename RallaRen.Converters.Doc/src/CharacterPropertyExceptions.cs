@@ -99,7 +99,7 @@ namespace RallaRen
 					case SinglePropertyModifier.OperationCode.sprmCHps:
 						{
 							run.FontSize = new FontSize();
-							run.FontSize.Val = ((byte)sprm.Arguments[0]).ToString();
+							run.FontSize.Val = sprm.Arguments[0].ToString();
 							break;
 						}
 					case SinglePropertyModifier.OperationCode.sprmCCv:

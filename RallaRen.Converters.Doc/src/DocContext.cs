@@ -150,7 +150,7 @@ namespace RallaRen
 				m_officeDrawingContent = new OfficeDrawingContent(m_fib, m_tableStream);
 
 				m_pieceTable = new PieceTable(m_fib, m_tableStream);
-				m_text = m_pieceTable.GetAllChars(m_wordDocumentStream as InternalFileStream);
+				m_text = m_pieceTable.GetAllChars(m_wordDocumentStream);
 				ExtractFloatingFields();
 
 				m_papxFkpsMap = FormattedDiskPagePAPX.GetAllPAPXFKPs(m_fib, m_wordDocumentStream, m_tableStream, m_dataStream);

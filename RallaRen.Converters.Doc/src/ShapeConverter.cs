@@ -113,7 +113,7 @@ namespace RallaRen
 
             foreach (var option in options)
             {
-                switch ((ShapePropertyId)option.pid)
+                switch (option.pid)
                 {
                     case ShapePropertyId.hPosition:
                         style.Append("mso-position-horizontal:" +
@@ -609,7 +609,7 @@ namespace RallaRen
             var options = shapeContainer.ExtractProperties();
             foreach (var option in options)
             {
-                switch ((ShapePropertyId)option.pid)
+                switch (option.pid)
                 {                                                                                                           
                     case ShapePropertyId.pib:
                         int val = ((int)option.op) - 1;  // Index must be started from zero
@@ -758,7 +758,7 @@ namespace RallaRen
             {
                 foreach (var option in shapeContainer.ExtractProperties())
                 {
-                    switch ((ShapePropertyId)option.pid)
+                    switch (option.pid)
                     {
                         case ShapePropertyId.txid: //  Id of text
                             result = ShapeType.TextBox;

@@ -166,7 +166,7 @@ namespace RallaRen
             DW.TableCellWidth cellWidth = new DW.TableCellWidth();
 
             cellWidth.Width = m_width.ToString();
-            cellWidth.Type = (DW.TableWidthUnitValues)GetTableCellWithType((int)m_ftsWidth);
+            cellWidth.Type = GetTableCellWithType((int)m_ftsWidth);
 
             tcProperties.Append(cellWidth);
             //Hande for variable column width

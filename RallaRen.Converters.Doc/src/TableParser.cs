@@ -42,7 +42,7 @@ namespace RallaRen
                 {
                     if (prop.OpCode == SinglePropertyModifier.OperationCode.sprmTDefTable)
                     {
-                        byte itcMac = (byte)prop.Arguments[0];
+                        byte itcMac = prop.Arguments[0];
                         for (int i = 0; i < itcMac + 1 && 1 + (i + 1) * 2 <= prop.Arguments.Length; i++)
                         {
                             Int16 width = BitConverter.ToInt16(prop.Arguments, (1 + i * 2));
@@ -99,7 +99,7 @@ namespace RallaRen
                 {
                     if (prop.OpCode == SinglePropertyModifier.OperationCode.sprmTDefTable)
                     {
-                        byte itcMac = (byte)prop.Arguments[0];
+                        byte itcMac = prop.Arguments[0];
                         for (int i = 0; i < itcMac && 1 + (i + 2) * 2 <= prop.Arguments.Length; i++)
                         {
                             Int16 width = BitConverter.ToInt16(prop.Arguments, (1 + i * 2));
