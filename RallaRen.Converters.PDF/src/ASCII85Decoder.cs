@@ -14,7 +14,7 @@ namespace RallaRen
 			int[] chars = new int[5];
 			for (int i = 0; i < inp.Length; i++)
 			{
-				int ch = (int)(inp[i] & 0xff);
+				int ch = inp[i] & 0xff;
 				if (ch == '~')
 				{
 					break; //end of stream

@@ -13,7 +13,7 @@ namespace RallaRen
 			int firstDigit = 0;
 			for (int i = 0; i < inBytes.Length; i++)
 			{
-				int ch = (int)(inBytes[i] & 0xff);
+				int ch = inBytes[i] & 0xff;
 				if (ch == '>')
 				{
 					break;

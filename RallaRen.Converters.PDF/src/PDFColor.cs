@@ -339,14 +339,14 @@ namespace RallaRen
                         // and v = 0 gives 0. Samples are read MSB-first at
                         // offsets 0, n and 2n, so bits must hold at least 3n characters or
                         // Substring throws.
-                        int red = (int)(Convert.ToInt32(bits.Substring(0, (int)bitsPerComponent), 2) * 255 / (maxValue - 1));
-                        int green = (int)(Convert.ToInt32(bits.Substring((int)bitsPerComponent, (int)bitsPerComponent), 2) * 255 / (maxValue - 1));
-                        int blue = (int)(Convert.ToInt32(bits.Substring((int)(2 * bitsPerComponent), (int)bitsPerComponent), 2) * 255 / (maxValue - 1));
+                        int red = (int)(Convert.ToInt32(bits.Substring(0, bitsPerComponent), 2) * 255 / (maxValue - 1));
+                        int green = (int)(Convert.ToInt32(bits.Substring(bitsPerComponent, bitsPerComponent), 2) * 255 / (maxValue - 1));
+                        int blue = (int)(Convert.ToInt32(bits.Substring(2 * bitsPerComponent, bitsPerComponent), 2) * 255 / (maxValue - 1));
                         return Color.FromArgb(red, green, blue);
                     }
                 case ColorSpaceValue.DeviceGray:
                     {
-                        string gray = bits.Substring(0, (int)bitsPerComponent);
+                        string gray = bits.Substring(0, bitsPerComponent);
                         // The 1-bit case is mapped directly to black or white.
                         if (bitsPerComponent == 1)
                         {

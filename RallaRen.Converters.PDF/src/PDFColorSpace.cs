@@ -732,7 +732,7 @@ namespace RallaRen
 
                     if (pixel < lookUpTable.Count)
                     {
-                        ArrayList arrColor = (ArrayList)lookUpTable[pixel];
+                        ArrayList arrColor = lookUpTable[pixel];
                         Color color = Color.Empty;
 
                         // Only 1- and 3-component entries give a colour. CMYK entries stay

@@ -800,7 +800,7 @@ namespace RallaRen
                 {
                     if (n == (msgLen - 3)) 
                     {
-                        x[k] = (ulong)((int)((((((0x80 << 8) + msg[n + 2]) << 8) + msg[n + 1]) << 8) + msg[n]) & 0xffffffff);
+                        x[k] = (ulong)(((((((0x80 << 8) + msg[n + 2]) << 8) + msg[n + 1]) << 8) + msg[n]) & 0xffffffff);
                     }
                     else if (n == (msgLen - 2)) 
                     {

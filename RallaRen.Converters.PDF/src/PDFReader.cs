@@ -416,7 +416,7 @@ namespace RallaRen
                 prev = (int)((NumericObject)item).Val;
             }
 
-            m_document.Xref.ChangeSize((int)size * 2);
+            m_document.Xref.ChangeSize(size * 2);
 
             if (m_document.ObjStmMark == null)
             {
@@ -661,7 +661,7 @@ namespace RallaRen
                     {
                         throw new Exception("Invalid cross-reference subsection.");
                     }
-                    m_document.Xref.ChangeSize((int)(objectNumber + numberOfEntries) * 2);
+                    m_document.Xref.ChangeSize((objectNumber + numberOfEntries) * 2);
 
                     for (int i = objectNumber; i < (objectNumber + numberOfEntries); i++)
                     {
