@@ -99,7 +99,7 @@ namespace RallaRen {
             var eml                 = emlObj.textData;
             // A header that is neither multipart nor a known text, image or application type makes
             // GetNextContentTypeData return null, which ends the loop above.
-            lastContentTypeIndex    = (int)emlObj.intData;
+            lastContentTypeIndex    = emlObj.intData;
 
             if (eml != null)
             {
