@@ -19,7 +19,7 @@ namespace RallaRen
             m_parent = _parent;
 
             //extract title style
-            PptSlideKeeper masterSldKeeper = (this.GetParent<PptSlide>() as PptSlide).GetMainMaster();
+            PptSlideKeeper masterSldKeeper = this.GetParent<PptSlide>().GetMainMaster();
             if (masterSldKeeper != null && masterSldKeeper.Slide != null)
             {
                 m_textStyles = masterSldKeeper.Slide.GetChildren<TextMasterStyleAtom>();
@@ -169,7 +169,7 @@ namespace RallaRen
                 // With no master at all, the color scheme is taken from the slide itself.
                 if (this.GetParent<PptSlide>().GetMainMaster() == null)
                 {
-                    foreach (ColorSchemeAtom clrScheme in (this.GetParent<PptSlide>().SlideReference as SlideRecord).GetChildren<ColorSchemeAtom>())
+                    foreach (ColorSchemeAtom clrScheme in this.GetParent<PptSlide>().SlideReference.GetChildren<ColorSchemeAtom>())
                     {
                         // Instance 1 selects the scheme in use, as opposed to any other schemes
                         // that are stored.

@@ -342,7 +342,7 @@ namespace RallaRen
                     // match an empty fill or the background fill, so the bullet stays visible.
                     int addOne = 1;
 
-                    string backgroundFillColor = GetSlideBackground(slide.SlideReference as SlideRecord);
+                    string backgroundFillColor = GetSlideBackground(slide.SlideReference);
                     string shape0FillColor = string.Empty;
                     FillStyleProperties fill = this.GetParent<PptTextBoxObject>().ShapeStyle.FillStyleProperties;
                     if (fill.UseFFilled == false || fill.FFilled == true)
@@ -351,7 +351,7 @@ namespace RallaRen
                         {
                             if (this.GetParent<PptTextBoxObject>().ShapeStyle.Fill != null)
                             {
-                                shape0FillColor = Util.GetRgb(this.GetParent<PptTextBoxObject>().ShapeStyle.Fill.FillValue, (this.GetParent<PptSlide>().SlideReference as SlideRecord));
+                                shape0FillColor = Util.GetRgb(this.GetParent<PptTextBoxObject>().ShapeStyle.Fill.FillValue, this.GetParent<PptSlide>().SlideReference);
                             }
                         }
                         catch (Exception ex)

@@ -163,7 +163,7 @@ namespace RallaRen
             // of zero or less writes no attribute.
             if (m_fontSize > 0)
             {
-                xmlWriter.WriteAttributeString("font-size", (m_fontSize * (double)PptDocument.PtToPx).ToString(System.Globalization.CultureInfo.InvariantCulture));
+                xmlWriter.WriteAttributeString("font-size", (m_fontSize * PptDocument.PtToPx).ToString(System.Globalization.CultureInfo.InvariantCulture));
             }
 
             if (m_color != null)
@@ -234,7 +234,7 @@ namespace RallaRen
             get
             {
                 // Same points-to-pixels conversion as the written font-size attribute.
-                return m_fontSize * (double)PptDocument.PtToPx;
+                return m_fontSize * PptDocument.PtToPx;
             }
         }
 
