@@ -1340,7 +1340,7 @@ namespace RallaRen
                                     {
                                         if ( 55296 > ch || ch > 57343 )
                                         {
-                                            hexChar = Char.ConvertFromUtf32( (int) ch );
+                                            hexChar = Char.ConvertFromUtf32( ch );
                                         }
                                         else
                                         {
@@ -2169,12 +2169,12 @@ namespace RallaRen
                 if ( !(currentParagraphObj.Attributes.ContainsKey( "line-spacing" )) )
                 {
 					
-                    currentParagraphObj.Attributes.Add( "line-spacing", Math.Abs(((float)m_currentState.ParaLineSpacing / 240)).ToString() );
+                    currentParagraphObj.Attributes.Add( "line-spacing", Math.Abs(m_currentState.ParaLineSpacing / 240).ToString() );
                 }
                 else
                 {
                     
-                    currentParagraphObj.Attributes[ "line-spacing" ] = Math.Abs(((float)m_currentState.ParaLineSpacing / 240)).ToString();
+                    currentParagraphObj.Attributes[ "line-spacing" ] = Math.Abs(m_currentState.ParaLineSpacing / 240).ToString();
                 }
             } 
             if ( !(currentParagraphObj.Attributes.ContainsKey( "first-line-indent" )) )
@@ -2261,7 +2261,7 @@ namespace RallaRen
             }
             if ( state.ParaLineSpacing != 0 )
             {
-                paragraphAttrribs.Add( "line-spacing", Math.Abs(((float)state.ParaLineSpacing / 240)).ToString() );
+                paragraphAttrribs.Add( "line-spacing", Math.Abs(state.ParaLineSpacing / 240).ToString() );
             }
             if ( state.FirstLineIndent > 0 )
             {
