@@ -259,7 +259,7 @@ namespace RallaRen
 						eof = true;
 						break;
 					case 0x85:
-						boundsheets.Add(new BOUNDSHEET(this.m_reader, (BiffRecordId)recordId, (ushort)recordLength));
+						boundsheets.Add(new BOUNDSHEET(this.m_reader, (BiffRecordId)recordId, recordLength));
 						break;
 					default:
 						this.m_reader.BaseStream.Seek(recordLength, SeekOrigin.Current);
