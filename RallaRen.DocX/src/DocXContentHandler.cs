@@ -3471,8 +3471,8 @@ namespace RallaRen
 
                             int prevCellOffset = prevCell.Annotation<Offset>().Val;
                             // Check if the grid width and start position combination of current cell and the first merged matches with each other
-                            TableCellWidth curGridWidth = ((TableCellPr)curCell.Annotation<TableCellPr>()).GetFirstChild<TableCellWidth>();
-                            TableCellWidth prevGridWidth = ((TableCellPr)prevCell.Annotation<TableCellPr>()).GetFirstChild<TableCellWidth>();
+                            TableCellWidth curGridWidth = curCell.Annotation<TableCellPr>().GetFirstChild<TableCellWidth>();
+                            TableCellWidth prevGridWidth = prevCell.Annotation<TableCellPr>().GetFirstChild<TableCellWidth>();
 
                             // If match found, then join and assign the grid span value with the current one , therefore the new annotation will be added and will have higher span value.
                             // If this is the case, merging should be executed from bottom-top
