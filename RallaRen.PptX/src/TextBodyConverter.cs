@@ -412,7 +412,7 @@ namespace RallaRen
             tempXmlWriter.WriteStartElement( "resources" );
             if ( ContentHandler is PptXContentHandler )
             {
-                ( ( ( PptXContentHandler )ContentHandler ).ResourcesHandler as PptxResourceHandler ).WriteHyprelinkResources( tempXmlWriter );
+                ( ContentHandler.ResourcesHandler as PptxResourceHandler ).WriteHyprelinkResources( tempXmlWriter );
             }
             tempXmlWriter.WriteEndElement();
             // The child paragraphs are written into a standalone section fragment with hyperlink
