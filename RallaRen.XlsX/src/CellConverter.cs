@@ -233,7 +233,7 @@ namespace RallaRen
                                 {
                                     if(rowCell.StyleIndex != null && rowCell.StyleIndex < m_resources.WorkbookResources.CellFormatList.Count)
                                     {
-                                        cfTransparent = (CellFormat)m_resources.WorkbookResources.CellFormatList[(int)rowCell.StyleIndex.Value];
+                                        cfTransparent = m_resources.WorkbookResources.CellFormatList[(int)rowCell.StyleIndex.Value];
                                         break;
                                     }
 
@@ -248,11 +248,11 @@ namespace RallaRen
                 Border bdrTransparent = null;
                 if (cf.BorderId != null)
                 {
-                    bdr = (Border)m_resources.WorkbookResources.BorderList[(int)cf.BorderId.Value];
+                    bdr = m_resources.WorkbookResources.BorderList[(int)cf.BorderId.Value];
                 }
                 if (cfTransparent != null && cfTransparent.BorderId != null)
                 {
-                    bdrTransparent = (Border)m_resources.WorkbookResources.BorderList[(int)cfTransparent.BorderId.Value];
+                    bdrTransparent = m_resources.WorkbookResources.BorderList[(int)cfTransparent.BorderId.Value];
                 }
 
                 if (bdr == null && bdrTransparent == null )
