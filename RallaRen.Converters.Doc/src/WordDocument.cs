@@ -177,7 +177,7 @@ namespace RallaRen
         /// The table starts with 0xFFFF when the entries use two-byte character counts; otherwise
         /// each entry has a one-byte byte length.
         /// </summary>
-        private List<Font> ParseFontTable(InternalFileStream m_tableStream, uint fc, uint lcb)
+        private List<Font> ParseFontTable(InternalFileStream tableStream, uint fc, uint lcb)
         {
             List<Font> fonts = new List<Font>(10);
             bool fExtendable = false;
@@ -186,8 +186,8 @@ namespace RallaRen
             if (lcb > 0)
             // Does a font table exist
             {
-                m_tableStream.Seek(fc, SeekOrigin.Begin);
-                InternalFileReader freader = new InternalFileReader(m_tableStream);
+                tableStream.Seek(fc, SeekOrigin.Begin);
+                InternalFileReader freader = new InternalFileReader(tableStream);
                 if (freader.ReadUInt16() == 0xFFFF)   // means extended version EN: The string table has extended length.
                 {
                     fExtendable = true;
@@ -213,7 +213,7 @@ namespace RallaRen
                 ushort cbExtra = freader.ReadUInt16();
                 // Clamped to the stream length so a declared size past the end cannot drive reads
                 // beyond it.
-                long tableEnd = Math.Min((long)fc + lcb, m_tableStream.Length);
+                long tableEnd = Math.Min((long)fc + lcb, tableStream.Length);
                 for (int i = 0; i < cDataInt; i++)
                 {
                     if (freader.BaseStream.Position >= tableEnd)
