@@ -108,11 +108,11 @@ namespace RallaRen
 
             return m_tagInfoStack.Pop();
         }
-        private void Push(HtmlTagInfo m_current) {
-            if (m_current.IsKindOf(ElementType.ListItem))
+        private void Push(HtmlTagInfo tagInfo) {
+            if (tagInfo.IsKindOf(ElementType.ListItem))
                 m_crtListLevel++;
 
-            m_tagInfoStack.Push(m_current);
+            m_tagInfoStack.Push(tagInfo);
         }
 
         public HtmlTagInfo Current
