@@ -34,10 +34,10 @@ namespace RallaRen
 
         #region Private Methods
 
-        private List<PDFPostScriptElement> ParseFunctionBody(string m_functionBody)
+        private List<PDFPostScriptElement> ParseFunctionBody(string bodyText)
         {
-            m_functionBody = m_functionBody.ToLower();
-            List<string> functionBody = new List<string>(m_functionBody.Split(new char[] { ' ' }));
+            bodyText = bodyText.ToLower();
+            List<string> functionBody = new List<string>(bodyText.Split(new char[] { ' ' }));
 
             for (int i = 0; i < functionBody.Count; i++)
             {
