@@ -185,7 +185,7 @@ namespace RallaRen.Objects
         /// Key layout is replacement%scaleX%sizeAdjust%B-or-A%I-or-A%original, for example
         /// "Arial%1%1%B%A%Tahoma"; A marks a flag that is off.
         /// </summary>
-        public static string MakeKey(string fontFamily, string originalFontName, bool isBold = false, bool isItalic = false, float scaleX = 1.0f, float m_sizeAdjust = 1.0f)
+        public static string MakeKey(string fontFamily, string originalFontName, bool isBold = false, bool isItalic = false, float scaleX = 1.0f, float sizeAdjust = 1.0f)
         {
             var sb = new StringBuilder(fontFamily);
             sb.Append('%');
@@ -193,7 +193,7 @@ namespace RallaRen.Objects
             // machines.
             sb.Append(scaleX.ToString());
             sb.Append('%');
-            sb.Append(m_sizeAdjust);
+            sb.Append(sizeAdjust);
             if (isBold)
             {
                 sb.Append("%B");
