@@ -685,10 +685,10 @@ namespace RallaRen
         /// The hyperlink key uses the worksheet Id, not the sheet name, for example
         /// "&lt;Id&gt;!B4". It therefore differs from m_cellName.
         /// </summary>
-        private static StringBuilder GetCompleteCellName(XlsXResources m_resources, Cell cell)
+        private static StringBuilder GetCompleteCellName(XlsXResources resources, Cell cell)
         {
             StringBuilder completeCellName = new StringBuilder();
-            completeCellName.Append(m_resources.WorksheetResources.Id);
+            completeCellName.Append(resources.WorksheetResources.Id);
             completeCellName.Append("!");
             completeCellName.Append((string)cell.CellReference);
             return completeCellName;
