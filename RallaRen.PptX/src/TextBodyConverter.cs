@@ -1,4 +1,4 @@
-using AI = DocumentFormat.OpenXml.Drawing;
+using A = DocumentFormat.OpenXml.Drawing;
 using P = DocumentFormat.OpenXml.Presentation;
 using RallaRen.LayoutEngine;
 using System;
@@ -720,12 +720,12 @@ namespace RallaRen
 
             if (pptPart == null || !(m_element is P.TextBody textBody)) return;
 
-            OpenXmlElement pptFill = Find<P.Slide>()?.CommonSlideData.Background?.BackgroundProperties?.SingleOrDefault(x => x.GetType() == typeof(AI.PatternFill));
-            var newsch = (pptFill as AI.PatternFill)?.BackgroundColor?.SchemeColor?.Val;
+            OpenXmlElement pptFill = Find<P.Slide>()?.CommonSlideData.Background?.BackgroundProperties?.SingleOrDefault(x => x.GetType() == typeof(A.PatternFill));
+            var newsch = (pptFill as A.PatternFill)?.BackgroundColor?.SchemeColor?.Val;
             if (newsch != null && textBody.ListStyle?.Level1ParagraphProperties == null)
             {
-                textBody.ListStyle = textBody.ListStyle ?? new AI.ListStyle();
-                textBody.ListStyle.Level1ParagraphProperties = (AI.Level1ParagraphProperties)pptPart.Level1ParagraphProperties?.CloneNode(true);
+                textBody.ListStyle = textBody.ListStyle ?? new A.ListStyle();
+                textBody.ListStyle.Level1ParagraphProperties = (A.Level1ParagraphProperties)pptPart.Level1ParagraphProperties?.CloneNode(true);
                 var oldsch = textBody.ListStyle.Level1ParagraphProperties?.FirstChild?.FirstChild?.FirstChild;
                 if ((oldsch as SchemeColor) != null)
                 {

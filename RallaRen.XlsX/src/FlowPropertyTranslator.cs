@@ -1,6 +1,6 @@
 using System.Xml;
 using DocumentFormat.OpenXml;
-using Del = DocumentFormat.OpenXml.Drawing;
+using A = DocumentFormat.OpenXml.Drawing;
 
 namespace RallaRen
 {
@@ -19,7 +19,7 @@ namespace RallaRen
         /// </summary>
         public static readonly float POINTS_TO_PX = 4f / 3f;
 
-        public static void TranslateProperty(Del.ParagraphProperties paraProperties, XmlWriter xmlWriter)
+        public static void TranslateProperty(A.ParagraphProperties paraProperties, XmlWriter xmlWriter)
         {
             if (paraProperties == null)
             {
@@ -44,7 +44,7 @@ namespace RallaRen
             {
                 xmlWriter.WriteAttributeString("first-line-indent", (paraProperties.Indent.Value / EMU_TO_PX).ToString());
             }
-            Del.LineSpacing lineSpacing = paraProperties.GetFirstChild<Del.LineSpacing>();
+            A.LineSpacing lineSpacing = paraProperties.GetFirstChild<A.LineSpacing>();
 
             if (lineSpacing != null)
             {
@@ -57,7 +57,7 @@ namespace RallaRen
             }
         }
 
-        public static void TranslateProperty(Del.RunProperties runPropesties, XmlWriter xmlWriter, ISchemeColorHandler schemeColorHandler)
+        public static void TranslateProperty(A.RunProperties runPropesties, XmlWriter xmlWriter, ISchemeColorHandler schemeColorHandler)
         {
             // No null check on runPropesties, unlike the paragraph overload.
             if (runPropesties.FontSize != null)
@@ -81,10 +81,10 @@ namespace RallaRen
             {
                 xmlWriter.WriteAttributeString("strike", runPropesties.Strike.Value.ToString());
             }
-            Del.SolidFill solidFill = runPropesties.GetFirstChild<Del.SolidFill>();
-            Del.LatinFont latinFont = runPropesties.GetFirstChild<Del.LatinFont>();
-            Del.ComplexScriptFont complexScriptFont = runPropesties.GetFirstChild<Del.ComplexScriptFont>();
-            Del.EastAsianFont eastAsianFont = runPropesties.GetFirstChild<Del.EastAsianFont>();
+            A.SolidFill solidFill = runPropesties.GetFirstChild<A.SolidFill>();
+            A.LatinFont latinFont = runPropesties.GetFirstChild<A.LatinFont>();
+            A.ComplexScriptFont complexScriptFont = runPropesties.GetFirstChild<A.ComplexScriptFont>();
+            A.EastAsianFont eastAsianFont = runPropesties.GetFirstChild<A.EastAsianFont>();
             DrawingUtil.TranslateProperty(solidFill, xmlWriter, schemeColorHandler, "color");
             TranslateProperty(latinFont, xmlWriter);
             // Font fallback order is Latin, then complex script, then East Asian; at most one
@@ -99,7 +99,7 @@ namespace RallaRen
             }
         }
 
-        private static void TranslateProperty(Del.TextFontType textFontType, XmlWriter xmlWriter)
+        private static void TranslateProperty(A.TextFontType textFontType, XmlWriter xmlWriter)
         {
             if (textFontType == null)
             {
@@ -109,7 +109,7 @@ namespace RallaRen
         }
 
 
-        public static string GetTextAlign(EnumValue<Del.TextAlignmentTypeValues> textAlign)
+        public static string GetTextAlign(EnumValue<A.TextAlignmentTypeValues> textAlign)
         {
             if (textAlign == null)
             {
@@ -117,11 +117,11 @@ namespace RallaRen
             }
             switch (textAlign.Value)
             {
-                case Del.TextAlignmentTypeValues.Left:
+                case A.TextAlignmentTypeValues.Left:
                     return "left";
-                case Del.TextAlignmentTypeValues.Center:
+                case A.TextAlignmentTypeValues.Center:
                     return "center";
-                case Del.TextAlignmentTypeValues.Right:
+                case A.TextAlignmentTypeValues.Right:
                     return "right";
             }
             // Justified and other alignments are reported and give an empty string, so no

@@ -4,7 +4,7 @@ using System.Xml;
 using DocumentFormat.OpenXml;
 using DocumentFormat.OpenXml.Packaging;
 using Drawing = System.Drawing;
-using Del = DocumentFormat.OpenXml.Spreadsheet;
+using OpenXmlSpreadsheet = DocumentFormat.OpenXml.Spreadsheet;
 
 namespace RallaRen
 {
@@ -17,7 +17,7 @@ namespace RallaRen
         // Highest row index a worksheet can hold.
         private const uint MaxRowIndex = 1048576;
         private List<RowConverter> m_rows = new List<RowConverter>();
-        private Del.SheetData m_sheetData;
+        private OpenXmlSpreadsheet.SheetData m_sheetData;
         public SheetDataConverter(OpenXmlElement element) : base(element)
         {
             if (XlsXUtil.GetElementType(element) != OpenXmlElementType.SheetData)
@@ -28,7 +28,7 @@ namespace RallaRen
             }
             // Only reached when the element type check passed, so the cast holds; otherwise
             // m_valid stays false and every public method returns at once.
-            m_sheetData = (Del.SheetData) element;
+            m_sheetData = (OpenXmlSpreadsheet.SheetData) element;
         }
 
         public override void Convert()
@@ -41,7 +41,7 @@ namespace RallaRen
             GetResources();
 
             uint i = 0;
-            foreach (Del.Row row in m_sheetData.Elements<Del.Row>())
+            foreach (OpenXmlSpreadsheet.Row row in m_sheetData.Elements<OpenXmlSpreadsheet.Row>())
             {
                 // Rows beyond the worksheet limit are dropped rather than padded, so a bad
                 // RowIndex cannot make the gap loop run past the limit.
@@ -56,7 +56,7 @@ namespace RallaRen
                     // empty rows 4, 5 and 6. Duplicate or descending indices add nothing here.
                     for (uint j = i + 1; j < row.RowIndex; ++j)
                     {
-                        RowConverter emptyRowConverter = new RowConverter(new Del.Row());
+                        RowConverter emptyRowConverter = new RowConverter(new OpenXmlSpreadsheet.Row());
                         emptyRowConverter.Parent = this;
                         emptyRowConverter.Convert();
                         m_rows.Add(emptyRowConverter);
@@ -75,7 +75,7 @@ namespace RallaRen
             // itself is never added.
             for (uint i2 = i + 1; i2 < Math.Min(GetResources().WorksheetResources.RowNumber, (int)MaxRowIndex + 1); ++i2)
             {
-                RowConverter rowConverter = new RowConverter(new Del.Row());
+                RowConverter rowConverter = new RowConverter(new OpenXmlSpreadsheet.Row());
                 rowConverter.Parent = this;
                 rowConverter.Convert();
                 m_rows.Add(rowConverter);
@@ -96,7 +96,7 @@ namespace RallaRen
 
             // Process all the row in the sheet
             uint lastRow = 0;
-            foreach (Del.Row row in m_sheetData.Elements<Del.Row>())
+            foreach (OpenXmlSpreadsheet.Row row in m_sheetData.Elements<OpenXmlSpreadsheet.Row>())
             {
                 if (row.RowIndex > MaxRowIndex)
                 {
@@ -107,7 +107,7 @@ namespace RallaRen
                     // There are some empty row
                     for (uint j = lastRow + 1; j < row.RowIndex; ++j)
                     {
-                        Del.Row newEmptyRow = new Del.Row();
+                        OpenXmlSpreadsheet.Row newEmptyRow = new OpenXmlSpreadsheet.Row();
                         // Unlike Convert, each padding row carries its index, because the row
                         // group may depend on where the row sits.
                         newEmptyRow.RowIndex = j;
@@ -127,7 +127,7 @@ namespace RallaRen
 
             for (uint i2 = lastRow + 1; i2 < rowNumber; ++i2)
             {
-                Del.Row newEmptyRow = new Del.Row();
+                OpenXmlSpreadsheet.Row newEmptyRow = new OpenXmlSpreadsheet.Row();
                 newEmptyRow.RowIndex = i2;
 
                 if (rgcv.AddRow(newEmptyRow))
@@ -150,8 +150,8 @@ namespace RallaRen
         private int ComputeRowNumber()
         {
             var rowNumber = GetResources().WorksheetResources.RowNumber;
-            var worksheet = (Del.Worksheet)GetParent<WorksheetConverter>().OpenXmlElementBase;
-            var drawing = worksheet.GetFirstChild<Del.Drawing>();
+            var worksheet = (OpenXmlSpreadsheet.Worksheet)GetParent<WorksheetConverter>().OpenXmlElementBase;
+            var drawing = worksheet.GetFirstChild<OpenXmlSpreadsheet.Drawing>();
             if (drawing != null)
             {
                 Drawing.Rectangle drawingRange;
@@ -187,7 +187,7 @@ namespace RallaRen
             // Process all the row in the sheet
             uint lastRow = 0;
             bool blank = true;
-            foreach (Del.Row row in m_sheetData.Elements<Del.Row>())
+            foreach (OpenXmlSpreadsheet.Row row in m_sheetData.Elements<OpenXmlSpreadsheet.Row>())
             {
                 if (row.RowIndex > MaxRowIndex)
                 {
@@ -203,7 +203,7 @@ namespace RallaRen
                         // There are some empty row
                         for (uint j = lastRow + 1; j < row.RowIndex; ++j)
                         {
-                            Del.Row newEmptyRow = new Del.Row();
+                            OpenXmlSpreadsheet.Row newEmptyRow = new OpenXmlSpreadsheet.Row();
                             newEmptyRow.RowIndex = j;
 
                             if (rgcv.AddRow(newEmptyRow))
@@ -219,7 +219,7 @@ namespace RallaRen
 
             for (uint i2 = lastRow + 1; i2 < rowNumber; ++i2)
             {
-                Del.Row newEmptyRow = new Del.Row();
+                OpenXmlSpreadsheet.Row newEmptyRow = new OpenXmlSpreadsheet.Row();
                 newEmptyRow.RowIndex = i2;
 
                 if (rgcv.AddRow(newEmptyRow))
@@ -232,7 +232,7 @@ namespace RallaRen
             {
                 for (int extraRow = 0; extraRow < (RowGroupConverter.MAX_ROW_NUMBER - rowNumber % RowGroupConverter.MAX_ROW_NUMBER); extraRow++)
                 {
-                    Del.Row newEmptyRow = new Del.Row();
+                    OpenXmlSpreadsheet.Row newEmptyRow = new OpenXmlSpreadsheet.Row();
                     newEmptyRow.RowIndex = (uint)(rowNumber + extraRow + 1);
                     // The return value is ignored, so these rows are never flushed here; the final
                     // write after this loop emits them.

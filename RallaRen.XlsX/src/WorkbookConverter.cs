@@ -6,7 +6,7 @@ using System.Xml;
 using DocumentFormat.OpenXml;
 using DocumentFormat.OpenXml.Packaging;
 
-using Del = DocumentFormat.OpenXml.Spreadsheet;
+using OpenXmlSpreadsheet = DocumentFormat.OpenXml.Spreadsheet;
 
 namespace RallaRen
 {
@@ -16,7 +16,7 @@ namespace RallaRen
     /// </summary>
     internal class WorkbookConverter : XlsXObjectConverter
     {
-        private Del.Workbook m_workbook = null;
+        private OpenXmlSpreadsheet.Workbook m_workbook = null;
         private WorkbookResources m_resources = null;
         /// <summary>
         /// Suffix appended to each hyperlink key so internal and external targets with the same
@@ -34,7 +34,7 @@ namespace RallaRen
                 return;
             }
 
-            m_workbook = (Del.Workbook)element;
+            m_workbook = (OpenXmlSpreadsheet.Workbook)element;
         }
 
         public override void Convert()
@@ -51,9 +51,9 @@ namespace RallaRen
             // sheet resolve while rows are written.
             UpdateResourcesWithHyperlinks();
 
-            foreach (OpenXmlElement openXmlElement in m_workbook.GetFirstChild<Del.Sheets>())
+            foreach (OpenXmlElement openXmlElement in m_workbook.GetFirstChild<OpenXmlSpreadsheet.Sheets>())
             {
-                Del.Sheet sheet = (Del.Sheet)openXmlElement;
+                OpenXmlSpreadsheet.Sheet sheet = (OpenXmlSpreadsheet.Sheet)openXmlElement;
                 if ((sheet.State) != "hidden")
                 {
                     foreach (IdPartPair idPartPair in m_workbook.WorkbookPart.Parts)
@@ -92,9 +92,9 @@ namespace RallaRen
 
             m_resources = new WorkbookResources(m_workbook.WorkbookPart);
             UpdateResourcesWithHyperlinks();
-            foreach (OpenXmlElement openXmlElement in m_workbook.GetFirstChild<Del.Sheets>())
+            foreach (OpenXmlElement openXmlElement in m_workbook.GetFirstChild<OpenXmlSpreadsheet.Sheets>())
             {
-                Del.Sheet sheet = (Del.Sheet)openXmlElement;
+                OpenXmlSpreadsheet.Sheet sheet = (OpenXmlSpreadsheet.Sheet)openXmlElement;
                 if ((sheet.State) != "hidden")
                 {
                     foreach (IdPartPair idPartPair in m_workbook.WorkbookPart.Parts)
@@ -130,9 +130,9 @@ namespace RallaRen
 
             m_resources = new WorkbookResources(m_workbook.WorkbookPart);
             UpdateResourcesWithHyperlinks();
-            foreach (OpenXmlElement openXmlElement in m_workbook.GetFirstChild<Del.Sheets>())
+            foreach (OpenXmlElement openXmlElement in m_workbook.GetFirstChild<OpenXmlSpreadsheet.Sheets>())
             {
-                Del.Sheet sheet = (Del.Sheet)openXmlElement;
+                OpenXmlSpreadsheet.Sheet sheet = (OpenXmlSpreadsheet.Sheet)openXmlElement;
                 if ((sheet.State) != "hidden")
                 {
                     foreach (IdPartPair idPartPair in m_workbook.WorkbookPart.Parts)
@@ -163,10 +163,10 @@ namespace RallaRen
         private void UpdateResourcesWithHyperlinks()
         {
             // Hyperlinks from every sheet are collected, hidden or not, in Sheets order.
-            Del.Sheets sheets = m_workbook.GetFirstChild<Del.Sheets>();
+            OpenXmlSpreadsheet.Sheets sheets = m_workbook.GetFirstChild<OpenXmlSpreadsheet.Sheets>();
             foreach (OpenXmlElement item in sheets)
             {
-                Del.Sheet sheet = (Del.Sheet)item;
+                OpenXmlSpreadsheet.Sheet sheet = (OpenXmlSpreadsheet.Sheet)item;
                 foreach (IdPartPair idPartPair in m_workbook.WorkbookPart.Parts)
                 {
                     if (!idPartPair.RelationshipId.Equals(sheet.Id) || !idPartPair.OpenXmlPart.GetType().Equals(typeof(WorksheetPart)))
@@ -185,7 +185,7 @@ namespace RallaRen
             }
         }
 
-        private void SetSheetIdAndName(Del.Sheet sheet)
+        private void SetSheetIdAndName(OpenXmlSpreadsheet.Sheet sheet)
         {
             if (m_children.Last() is WorksheetConverter)
             {
@@ -194,7 +194,7 @@ namespace RallaRen
             }
         }
         #region HYPERLINK RESOURCES
-        private void AddHyperlinksToResources(Del.Sheet sheet, WorksheetPart worksheetPart)
+        private void AddHyperlinksToResources(OpenXmlSpreadsheet.Sheet sheet, WorksheetPart worksheetPart)
         {
             // Parts whose URI yields no sheet id are skipped, since every key below is prefixed
             // with that id.
@@ -237,7 +237,7 @@ namespace RallaRen
             }
         }
 
-        private void AppendHyperlinksResourcesForWorksheet(string sheetId, Del.Worksheet worksheet)
+        private void AppendHyperlinksResourcesForWorksheet(string sheetId, OpenXmlSpreadsheet.Worksheet worksheet)
         {
 
             if (worksheet == null)
@@ -245,13 +245,13 @@ namespace RallaRen
                 return;
             }
 
-            OpenXmlElement element = worksheet.ChildElements.FirstOrDefault(p => p is Del.Hyperlinks);
+            OpenXmlElement element = worksheet.ChildElements.FirstOrDefault(p => p is OpenXmlSpreadsheet.Hyperlinks);
             if (element == null)
                 return;
             foreach (var child in element)
             {
 
-                Del.Hyperlink hyperlink = child as Del.Hyperlink;
+                OpenXmlSpreadsheet.Hyperlink hyperlink = child as OpenXmlSpreadsheet.Hyperlink;
                 // Entries without a cell reference are skipped, since the reference forms the map
                 // key.
                 if (hyperlink.Reference == null)
@@ -287,7 +287,7 @@ namespace RallaRen
             }
         }
 
-        private string MakeHyperlinkKey(Del.Hyperlink hyperlink)
+        private string MakeHyperlinkKey(OpenXmlSpreadsheet.Hyperlink hyperlink)
         {
             string cellRef = hyperlink.Location;
             StringBuilder sb = new StringBuilder();
