@@ -93,12 +93,12 @@ namespace RallaRen.DocumentLibraryPlugin.Logging
                 var oFilesToDelete = new List<string>();
                 // Example: 10 dated files with MaxSizeRollBackups 7 deletes the 3 oldest; a zero
                 // or negative result deletes nothing.
-                var nKeepTheseCount = oModifiedFlattenDictionary.Keys.Count - MaxSizeRollBackups;     // the count of the less recent files to delete, all the others are kept
+                var nDeleteTheseCount = oModifiedFlattenDictionary.Keys.Count - MaxSizeRollBackups;     // the count of the less recent files to delete, all the others are kept
 
                 int nFileIdx = 0;
                 foreach (DateTime dtDate in oModifiedFlattenDictionary.Keys)
                 {
-                    if (nFileIdx >= nKeepTheseCount)
+                    if (nFileIdx >= nDeleteTheseCount)
                     {
                         break;                            // the remaining ones are within our roll settings, so break
                     }
