@@ -434,12 +434,12 @@ namespace RallaRen.DocumentLibraryPlugin.Layouts.PreviewContextOption.Configurat
                     longFilesUrl);
                 log.InfoFormat("Longitude files url: '{0}'", longFilesUrl);
 
-                string docLibraryPlinPlugInUrl = DefinedConfigParameters.ResolveUrlForSiteCollection(site, DefinedConfigParameters.DefaultDocumentLibraryPluginSettingsUrl);
+                string docLibraryPlugInUrl = DefinedConfigParameters.ResolveUrlForSiteCollection(site, DefinedConfigParameters.DefaultDocumentLibraryPluginSettingsUrl);
                 this.SetSiteProperty(
                     site,
                     ContextOptionFeatureParameters.DocumentLibraryPluginSettingsUrlCaption,
-                    docLibraryPlinPlugInUrl);
-                log.InfoFormat("Document Library settings web service url: '{0}'", docLibraryPlinPlugInUrl);
+                    docLibraryPlugInUrl);
+                log.InfoFormat("Document Library settings web service url: '{0}'", docLibraryPlugInUrl);
 
                 // The viewer value is stored as it is, with no URL resolution.
                 string defaultViewer = DefinedConfigParameters.DefaultViewer;
