@@ -20,12 +20,12 @@ namespace RallaRen.Cews.Tika
 			serializer.MaxJsonLength = int.MaxValue;
 			// The response is an array of metadata objects: the first is the container document,
 			// the rest are embedded documents.
-			var qq = (object[])serializer.DeserializeObject(json);
-			var pp = (Dictionary<string, object>)qq[0];
+			var metadataObjects = (object[])serializer.DeserializeObject(json);
+			var containerMetadata = (Dictionary<string, object>)metadataObjects[0];
 
 			StringBuilder sb = new StringBuilder();
 
-			foreach (var item in pp)
+			foreach (var item in containerMetadata)
 			{
 				if (item.Key == "X-TIKA:content")
 				{
@@ -51,11 +51,11 @@ namespace RallaRen.Cews.Tika
 			}
 
 			// Only text is taken from embedded documents; their metadata is not added.
-			for (int i = 1; i < qq.Length; i++)
+			for (int i = 1; i < metadataObjects.Length; i++)
 			{
-				var rr = (Dictionary<string, object>)qq[i];
-				if (rr.ContainsKey("X-TIKA:content"))
-					sb.AppendLine((string)rr["X-TIKA:content"]);
+				var embeddedMetadata = (Dictionary<string, object>)metadataObjects[i];
+				if (embeddedMetadata.ContainsKey("X-TIKA:content"))
+					sb.AppendLine((string)embeddedMetadata["X-TIKA:content"]);
 			}
 
 			// Body is always added, even when empty, after the container text and then each
