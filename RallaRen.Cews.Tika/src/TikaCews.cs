@@ -63,9 +63,9 @@ namespace RallaRen.Cews.Tika
 
 					string extension = null;
 					// If several properties match, the last one wins; the name match ignores case.
-					foreach (ContentProcessing.AbstractProperty item2 in item.ItemProperties)
-						if (item2.Name.ToLower() == "fileextension")
-							extension = item2.ObjectValue.ToString();
+					foreach (ContentProcessing.AbstractProperty property in item.ItemProperties)
+						if (property.Name.ToLower() == "fileextension")
+							extension = property.ObjectValue.ToString();
 
 					if (extension == null)
 						TikaCewsContext.Logger.Info("Extension was not found in metadata.");
@@ -73,9 +73,9 @@ namespace RallaRen.Cews.Tika
 						TikaCewsContext.Logger.Info(string.Format("Extension was found in metadata: {0}", extension));
 
 					string responseBody = textExtractor.ExtractText(item.RawData, extension);
-					var processedItem2 = TikaResultParser.Parse(responseBody);
+					var parsedItem = TikaResultParser.Parse(responseBody);
 
-					var contentType = processedItem2.ItemProperties.RetrieveAbstractPropertyStringValue("Content-Type");
+					var contentType = parsedItem.ItemProperties.RetrieveAbstractPropertyStringValue("Content-Type");
 					List<string> includeSites = new List<string>() { "*" };
 					List<string> excludeSites = new List<string>() { "*" };
 					// Matches both "text/html" and values with a charset suffix. Throws if Tika
@@ -95,13 +95,13 @@ namespace RallaRen.Cews.Tika
 							{
 								if (htmlDataItem.Key == "HtmlDescription" || htmlDataItem.Key == "HtmlTitle")
 								{
-									processedItem2.ItemProperties.Add(new ContentProcessing.Property<string> { Name = htmlDataItem.Key, Value = string.Join(" ", htmlDataItem.Value) });
+									parsedItem.ItemProperties.Add(new ContentProcessing.Property<string> { Name = htmlDataItem.Key, Value = string.Join(" ", htmlDataItem.Value) });
 								}
 								else
 								{
 									// Other HTML keys stay as lists so each meta value is kept
 									// separately.
-									processedItem2.ItemProperties.Add(new ContentProcessing.Property<List<string>> { Name = htmlDataItem.Key, Value = htmlDataItem.Value });
+									parsedItem.ItemProperties.Add(new ContentProcessing.Property<List<string>> { Name = htmlDataItem.Key, Value = htmlDataItem.Value });
 								}
 							}
 
@@ -112,7 +112,7 @@ namespace RallaRen.Cews.Tika
 						}
 					}
 
-					return processedItem2;
+					return parsedItem;
 				}
 				catch (Exception ex)
 				{
