@@ -76,8 +76,8 @@ namespace RallaRen.Cews.Tika
 					var parsedItem = TikaResultParser.Parse(responseBody);
 
 					var contentType = parsedItem.ItemProperties.RetrieveAbstractPropertyStringValue("Content-Type");
-					List<string> includeSites = new List<string>() { "*" };
-					List<string> excludeSites = new List<string>() { "*" };
+					List<string> metaDataKeys = new List<string>() { "*" };
+					List<string> linkKeys = new List<string>() { "*" };
 					// Matches both "text/html" and values with a charset suffix. Throws if Tika
 					// returns no Content-Type.
 					if (contentType.Contains("text/htm"))
@@ -89,7 +89,7 @@ namespace RallaRen.Cews.Tika
 							var htmlText = Encoding.UTF8.GetString(item.RawData);
 							HtmlDataExtractor htmlDataExtractor = new HtmlDataExtractor(htmlText);
 
-							Dictionary<string, List<string>> htmlMetadata = htmlDataExtractor.ExtractMetadata(true, includeSites, excludeSites);
+							Dictionary<string, List<string>> htmlMetadata = htmlDataExtractor.ExtractMetadata(true, metaDataKeys, linkKeys);
 
 							foreach (var htmlDataItem in htmlMetadata)
 							{
