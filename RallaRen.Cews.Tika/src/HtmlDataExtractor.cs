@@ -76,12 +76,10 @@ namespace RallaRen.Cews.Tika
 
         private string ExtractTitle()
         {
-            var title = "";
             // The title is read from the raw string rather than the parsed document; leading
             // whitespace is skipped, trailing whitespace and inner markup are kept, and no match
             // yields an empty string, which is then not stored.
-            title = Regex.Match(_html, "\\<title\\b[^>]*\\>\\s*(?<Title>[\\s\\S]*?)\\</title\\>", RegexOptions.IgnoreCase).Groups["Title"].Value;
-            return title;
+            return Regex.Match(_html, "\\<title\\b[^>]*\\>\\s*(?<Title>[\\s\\S]*?)\\</title\\>", RegexOptions.IgnoreCase).Groups["Title"].Value;
         }
         
         private Dictionary<string, List<string>> ExtractMetadataTags(HtmlDocument htmlDocument, List<string> metaDataKeys)
