@@ -147,14 +147,14 @@ namespace RallaRen.Cews.Tika
                         if ((linkKeys.Contains(link.Attributes["rel"].Value) || linkKeys.Contains("*")) && !string.IsNullOrEmpty(link.Attributes["href"].Value))
                         {
                             var rel = link.Attributes["rel"].Value.ToLower();
-                            var values = link.Attributes["href"].Value;
+                            var href = link.Attributes["href"].Value;
                             if (!entries.ContainsKey(rel))
                                 entries.Add(rel, new List<string>());
 
                             // Link targets that differ only in case are stored once, keeping the
                             // first spelling seen.
-                            if (!entries[rel].Contains(values, StringComparer.OrdinalIgnoreCase))
-                                entries[rel].Add(values);
+                            if (!entries[rel].Contains(href, StringComparer.OrdinalIgnoreCase))
+                                entries[rel].Add(href);
                         }
                     }
                 }
