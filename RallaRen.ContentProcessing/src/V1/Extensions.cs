@@ -16,7 +16,7 @@ namespace RallaRen.ContentProcessing.V1
         /// </summary>
         public static RallaRen.ContentProcessing.ProcessedItem TransformToV0(this ProcessedItem item)
         {
-            RallaRen.ContentProcessing.ProcessedItem upgried = new RallaRen.ContentProcessing.ProcessedItem()
+            RallaRen.ContentProcessing.ProcessedItem v0Item = new RallaRen.ContentProcessing.ProcessedItem()
             {
                 ItemProperties= new List<RallaRen.ContentProcessing.AbstractProperty>(),
             };
@@ -26,12 +26,12 @@ namespace RallaRen.ContentProcessing.V1
             // data, not an exception.
             if (item == null)
             {
-                return upgried;
+                return v0Item;
             }
 
-            upgried.ErrorCode = item.ErrorCode;
+            v0Item.ErrorCode = item.ErrorCode;
             // RawData is never null on the result. A missing payload becomes a zero-length array.
-            upgried.RawData = item.RawData ?? new byte[0];
+            v0Item.RawData = item.RawData ?? new byte[0];
 
             RallaRen.ContentProcessing.LogEntry[] logs = new RallaRen.ContentProcessing.LogEntry[0];
 
@@ -47,7 +47,7 @@ namespace RallaRen.ContentProcessing.V1
                         Message = l.Message
                     }).ToArray();
                 }
-            upgried.Logs = logs;
+            v0Item.Logs = logs;
 
             if (item.ItemProperties != null)
                 foreach (AbstractProperty p in item.ItemProperties)
@@ -69,7 +69,7 @@ namespace RallaRen.ContentProcessing.V1
                     // result, not copied.
                     if (type == typeof(string))
                     {
-                        upgried.ItemProperties.Add
+                        v0Item.ItemProperties.Add
                         (
                             new RallaRen.ContentProcessing.Property<string>()
                             {
@@ -81,7 +81,7 @@ namespace RallaRen.ContentProcessing.V1
 
                     else if (type == typeof(int))
                     {
-                        upgried.ItemProperties.Add
+                        v0Item.ItemProperties.Add
                         (
                             new RallaRen.ContentProcessing.Property<int>()
                             {
@@ -93,7 +93,7 @@ namespace RallaRen.ContentProcessing.V1
 
                     else if (type == typeof(Int64))
                     {
-                        upgried.ItemProperties.Add
+                        v0Item.ItemProperties.Add
                         (
                             new RallaRen.ContentProcessing.Property<long>()
                             {
@@ -105,7 +105,7 @@ namespace RallaRen.ContentProcessing.V1
 
                     else if (type == typeof(DateTime))
                     {
-                        upgried.ItemProperties.Add
+                        v0Item.ItemProperties.Add
                         (
                             new RallaRen.ContentProcessing.Property<DateTime>()
                             {
@@ -117,7 +117,7 @@ namespace RallaRen.ContentProcessing.V1
 
                     else if (type == typeof(bool))
                     {
-                        upgried.ItemProperties.Add
+                        v0Item.ItemProperties.Add
                         (
                             new RallaRen.ContentProcessing.Property<bool>()
                             {
@@ -129,7 +129,7 @@ namespace RallaRen.ContentProcessing.V1
 
                     else if (type == typeof(Guid))
                     {
-                        upgried.ItemProperties.Add
+                        v0Item.ItemProperties.Add
                         (
                             new RallaRen.ContentProcessing.Property<Guid>()
                             {
@@ -141,7 +141,7 @@ namespace RallaRen.ContentProcessing.V1
 
                     else if (type == typeof(double))
                     {
-                        upgried.ItemProperties.Add
+                        v0Item.ItemProperties.Add
                         (
                             new RallaRen.ContentProcessing.Property<double>()
                             {
@@ -153,7 +153,7 @@ namespace RallaRen.ContentProcessing.V1
 
                     else if (type == typeof(Decimal))
                     {
-                        upgried.ItemProperties.Add
+                        v0Item.ItemProperties.Add
                         (
                             new RallaRen.ContentProcessing.Property<decimal>()
                             {
@@ -165,7 +165,7 @@ namespace RallaRen.ContentProcessing.V1
 
                     else if (type == typeof(byte[]))
                     {
-                        upgried.ItemProperties.Add
+                        v0Item.ItemProperties.Add
                         (
                             new RallaRen.ContentProcessing.Property<byte[]>()
                             {
@@ -177,7 +177,7 @@ namespace RallaRen.ContentProcessing.V1
 
                     else if (type == typeof(List<string>))
                     {
-                        upgried.ItemProperties.Add
+                        v0Item.ItemProperties.Add
                         (
                             new RallaRen.ContentProcessing.Property<List<string>>()
                             {
@@ -189,7 +189,7 @@ namespace RallaRen.ContentProcessing.V1
 
                     else if (type == typeof(List<Int32>))
                     {
-                        upgried.ItemProperties.Add
+                        v0Item.ItemProperties.Add
                         (
                             new RallaRen.ContentProcessing.Property<List<Int32>>()
                             {
@@ -201,7 +201,7 @@ namespace RallaRen.ContentProcessing.V1
 
                     else if (type == typeof(List<Int64>))
                     {
-                        upgried.ItemProperties.Add
+                        v0Item.ItemProperties.Add
                         (
                             new RallaRen.ContentProcessing.Property<List<Int64>>()
                             {
@@ -213,7 +213,7 @@ namespace RallaRen.ContentProcessing.V1
 
                     else if (type == typeof(List<DateTime>))
                     {
-                        upgried.ItemProperties.Add
+                        v0Item.ItemProperties.Add
                         (
                             new RallaRen.ContentProcessing.Property<List<DateTime>>()
                             {
@@ -225,7 +225,7 @@ namespace RallaRen.ContentProcessing.V1
 
                     else if (type == typeof(List<Guid>))
                     {
-                        upgried.ItemProperties.Add
+                        v0Item.ItemProperties.Add
                         (
                             new RallaRen.ContentProcessing.Property<List<Guid>>()
                             {
@@ -237,7 +237,7 @@ namespace RallaRen.ContentProcessing.V1
 
                     else if (type == typeof(List<double>))
                     {
-                        upgried.ItemProperties.Add
+                        v0Item.ItemProperties.Add
                         (
                             new RallaRen.ContentProcessing.Property<List<double>>()
                             {
@@ -249,7 +249,7 @@ namespace RallaRen.ContentProcessing.V1
 
                     else if (type == typeof(List<decimal>))
                     {
-                        upgried.ItemProperties.Add
+                        v0Item.ItemProperties.Add
                         (
                             new RallaRen.ContentProcessing.Property<List<decimal>>()
                             {
@@ -261,7 +261,7 @@ namespace RallaRen.ContentProcessing.V1
 
                     else if (type == typeof(List<byte[]>))
                     {
-                        upgried.ItemProperties.Add
+                        v0Item.ItemProperties.Add
                         (
                             new RallaRen.ContentProcessing.Property<List<byte[]>>()
                             {
@@ -272,7 +272,7 @@ namespace RallaRen.ContentProcessing.V1
                     }
                 }
 
-            return upgried;
+            return v0Item;
         }
         #endregion
         #region Item
