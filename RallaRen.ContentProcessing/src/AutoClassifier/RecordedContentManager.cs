@@ -97,12 +97,12 @@ namespace RallaRen.ContentProcessing.AutoClassifier
                                     {
                                         if (!String.IsNullOrEmpty(value))
                                         {
-                                            long intValue;
-                                            if (long.TryParse(value, out intValue))
+                                            long longValue;
+                                            if (long.TryParse(value, out longValue))
                                             {
                                                 RallaRen.ContentProcessing.AutoClassifier.Property<long> newProp = new RallaRen.ContentProcessing.AutoClassifier.Property<long>();
                                                 newProp.Name = sInputName;
-                                                newProp.Value = intValue;
+                                                newProp.Value = longValue;
                                                 myNewItem.ItemProperties.Add(newProp);
                                             }
                                             else
@@ -115,14 +115,14 @@ namespace RallaRen.ContentProcessing.AutoClassifier
                                     {
                                         if (!String.IsNullOrEmpty(value))
                                         {
-                                            DateTime intValue;
+                                            DateTime dateValue;
                                             // Parsing uses the current culture, so the date text
                                             // must match the format of the machine that reads it.
-                                            if (DateTime.TryParse(value, out intValue))
+                                            if (DateTime.TryParse(value, out dateValue))
                                             {
                                                 RallaRen.ContentProcessing.AutoClassifier.Property<DateTime> newProp = new RallaRen.ContentProcessing.AutoClassifier.Property<DateTime>();
                                                 newProp.Name = sInputName;
-                                                newProp.Value = intValue;
+                                                newProp.Value = dateValue;
                                                 myNewItem.ItemProperties.Add(newProp);
                                             }
                                             else
@@ -199,9 +199,9 @@ namespace RallaRen.ContentProcessing.AutoClassifier
                                             if (xmlReader.NodeType == XmlNodeType.Text)
                                                 if (!String.IsNullOrEmpty(xmlReader.Value))
                                                 {
-                                                    long intValue;
-                                                    if (long.TryParse(xmlReader.Value, out intValue))
-                                                        list.Add(intValue);
+                                                    long longValue;
+                                                    if (long.TryParse(xmlReader.Value, out longValue))
+                                                        list.Add(longValue);
                                                     else
                                                         throw new ApplicationException(String.Format("Invalid Format. Property: {0} Value: {1}", sInputName, value));
                                                 }
@@ -228,9 +228,9 @@ namespace RallaRen.ContentProcessing.AutoClassifier
                                             if (xmlReader.NodeType == XmlNodeType.Text)
                                                 if (!String.IsNullOrEmpty(xmlReader.Value))
                                                 {
-                                                    DateTime intValue;
-                                                    if (DateTime.TryParse(xmlReader.Value, out intValue))
-                                                        list.Add(intValue);
+                                                    DateTime dateValue;
+                                                    if (DateTime.TryParse(xmlReader.Value, out dateValue))
+                                                        list.Add(dateValue);
                                                     else
                                                         throw new ApplicationException(String.Format("Invalid Format. Property: {0} Value: {1}", sInputName, value));
                                                 }
