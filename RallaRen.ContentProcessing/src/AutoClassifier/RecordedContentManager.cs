@@ -327,7 +327,6 @@ namespace RallaRen.ContentProcessing.AutoClassifier
                         // the form the List branches of the reader expect.
                         if (itemProperty.ObjectValue.GetType().IsGenericType)
                         {
-                            var splitValues = new List<string>();
                             foreach (object itemElement in (IEnumerable)itemProperty.ObjectValue)
                             {
                                 string tmpValue = itemElement.ToString();
@@ -361,9 +360,7 @@ namespace RallaRen.ContentProcessing.AutoClassifier
                 xmlWriter.WriteEndElement();
                 xmlWriter.WriteEndElement();
             }
-            string retValue = stringBuilder.ToString();
- 
-            return retValue;
+            return stringBuilder.ToString();
 
         }
 
