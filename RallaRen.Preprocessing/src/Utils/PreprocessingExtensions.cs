@@ -92,13 +92,13 @@ namespace RallaRen.Preprocessing.Utils
 		{
 			// Searched only in the assembly of the given type; if the enum is not found this is
 			// null and Enum.GetValues throws.
-			var assInfo = type.Assembly.GetType(enumFullName);
-			IEnumerator enumValues = Enum.GetValues(assInfo).GetEnumerator();
+			var enumType = type.Assembly.GetType(enumFullName);
+			IEnumerator enumValues = Enum.GetValues(enumType).GetEnumerator();
 			while (enumValues.MoveNext())
 			{
 				// The name comparison is case-sensitive; when no member matches, the method
 				// returns null.
-				if (Enum.GetName(assInfo, enumValues.Current) != enumValueName)
+				if (Enum.GetName(enumType, enumValues.Current) != enumValueName)
 				{
 					continue;
 				}
