@@ -81,7 +81,6 @@ namespace RallaRen.Preprocessing.Plugins
             _logger.Debug("Received file " + InputFile.FilePath, null);
 
             var sw = Stopwatch.StartNew();
-            Stream output;
 
 			//Load the DWG file.  The Load method automatically determines the
 			//kind of image that it is.
@@ -89,11 +88,10 @@ namespace RallaRen.Preprocessing.Plugins
 
 			// The PDF is kept in memory and rewound for the caller, which owns the returned
 			// stream.
-			var temp = new MemoryStream();
+			var output = new MemoryStream();
 			var pdfOptions = new PdfOptions();
-			img.Save(temp, pdfOptions);
-			temp.Seek(0, SeekOrigin.Begin);
-			output = temp;
+			img.Save(output, pdfOptions);
+			output.Seek(0, SeekOrigin.Begin);
 
 
             _logger.Debug($"Finished AutoCAD conversion in {sw.ElapsedMilliseconds} milliseconds", null);
