@@ -42,8 +42,7 @@ namespace RallaRen.SharePoint.Search.Bases{
 				factory.CreateEndStrategy().PerformAlgorithmStep();
 	
 				// Result stored in a stack. Extract and return it
-				ITreeNode res = (ITreeNode)m_stackArguments.Pop();
-				return res;
+				return (ITreeNode)m_stackArguments.Pop();
 			}catch (Exception ex){
 				// Every failure, including empty input or unbalanced brackets, surfaces as
 				// ParserException with the cause as inner exception.
@@ -64,11 +63,9 @@ namespace RallaRen.SharePoint.Search.Bases{
 				// Collapses bottom-up, children before parent.
 				CollapseTree(node);
 				if (node.IsOperation && root.IsOperation){
-					ITreeNode source = node;
-					ITreeNode destination = root;
 					// Flattens only nesting of the same operation. Grandsons are appended at the
 					// end, e.g. AND(AND(A, B), C) becomes AND(C, A, B).
-					if (source.Operation == destination.Operation){
+					if (node.Operation == root.Operation){
 						root.RemoveArgument(node);
 						foreach(ITreeNode grandson in node.Arguments){
 							root.AddArgument(grandson.Clone());
