@@ -49,8 +49,8 @@ namespace RallaRen.Longitude.Common.UserProfiles
 		{
 			try
 			{
-				var b = new SqlConnectionStringBuilder(connectionString);
-				return b.ConnectionString;
+				var builder = new SqlConnectionStringBuilder(connectionString);
+				return builder.ConnectionString;
 			}
 			catch
 			{
