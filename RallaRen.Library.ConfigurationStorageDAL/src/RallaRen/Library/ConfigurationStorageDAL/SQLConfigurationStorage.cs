@@ -222,7 +222,7 @@ namespace RallaRen.Library.ConfigurationStorageDAL
             return connection;
         }
 
-        // LGTD-5176
+        // Normalises the keywords through SqlConnectionStringBuilder; text that does not parse is kept as it is.
         private static string UpdateConnectionString(string connectionString)
         {
             try

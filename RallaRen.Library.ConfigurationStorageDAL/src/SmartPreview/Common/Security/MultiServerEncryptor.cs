@@ -14,11 +14,11 @@ namespace SmartPreview.Common.Security
             if (string.IsNullOrEmpty(plainText))
                 return string.Empty;
 
-            // LGTD-5298: if encryption key has not been set/updated, do not initiate encryption/decryption calls
+            // If encryption key has not been set/updated, do not initiate encryption/decryption calls
             if (!Encryptor.IsConfigured)
                 return plainText;
 
-            // LGTD-5956: DB stored value might already be encrypted so we need to decrypt it first in order to know if plainText is a hashed value
+            // DB stored value might already be encrypted so we need to decrypt it first in order to know if plainText is a hashed value
             if (Encryptor.TryDecrypt(plainText, out _))
                 return plainText;
 
@@ -34,11 +34,11 @@ namespace SmartPreview.Common.Security
             if (string.IsNullOrEmpty(cipherText))
                 return string.Empty;
 
-            // LGTD-5298: if encryption key has not been set/updated, do not initiate encryption/decryption calls
+            // If encryption key has not been set/updated, do not initiate encryption/decryption calls
             if (!Encryptor.IsConfigured)
                 return cipherText;
 
-            // LGTD-5956: DB stored value might not be encrypted so we need to test if cipherText is actually encrypted before attempting to decrypt
+            // DB stored value might not be encrypted so we need to test if cipherText is actually encrypted before attempting to decrypt
             if (!Encryptor.TryDecrypt(cipherText, out _))
                 return cipherText;
 
