@@ -180,9 +180,9 @@ namespace RallaRen.Longitude.FastWriter
             }
 
             //URL -- use this for URL property
-            var file = managedProperties.Find(property => property.Name.ToLower() == correctUrlProperty);
-            Log.Debug(string.Format("URL: {0}", file.ObjectValue.ToString()));
-            FastXmlWriter.CreateUrlFastMappedProperty(file.ObjectValue.ToString(), result);
+            var foundProperty = managedProperties.Find(property => property.Name.ToLower() == correctUrlProperty);
+            Log.Debug(string.Format("URL: {0}", foundProperty.ObjectValue.ToString()));
+            FastXmlWriter.CreateUrlFastMappedProperty(foundProperty.ObjectValue.ToString(), result);
 
             //DATA
             FastXmlWriter.CreateDataFastMappedProperty(
@@ -196,13 +196,13 @@ namespace RallaRen.Longitude.FastWriter
             var fileExt = managedProperties.Find(property => property.Name.ToLower() == FileExtension);
             // Extension precedence is a fileextension property first, then filetype, then the
             // extension of the URL's path.
-            var fileExt2 = managedProperties.Find(property => property.Name.ToLower() == FileType);
+            var fileTypeProperty = managedProperties.Find(property => property.Name.ToLower() == FileType);
             if (fileExt == null)
             {
-                if (fileExt2 != null)
+                if (fileTypeProperty != null)
                 {
-                    Log.Debug(string.Format("Extracting '{0}' FileExtension from FileType.", fileExt2.ObjectValue.ToString()));
-                    FastXmlWriter.CreateExtensionFastMappedProperty(fileExt2.ObjectValue.ToString(), result);
+                    Log.Debug(string.Format("Extracting '{0}' FileExtension from FileType.", fileTypeProperty.ObjectValue.ToString()));
+                    FastXmlWriter.CreateExtensionFastMappedProperty(fileTypeProperty.ObjectValue.ToString(), result);
                 }
                 else
                 {
@@ -210,8 +210,8 @@ namespace RallaRen.Longitude.FastWriter
                     // fragment: for path /docs/report.docx, GetExtension gives .docx and Trim('.')
                     // leaves docx. A path with no extension still adds a mapping, with an empty
                     // value.
-                    Log.Debug(string.Format("Extracting '{0} FileExtension from URL.", System.IO.Path.GetExtension(new Uri(file.ObjectValue.ToString()).AbsolutePath).Trim('.')));
-                    FastXmlWriter.CreateExtensionFastMappedProperty(System.IO.Path.GetExtension(new Uri(file.ObjectValue.ToString()).AbsolutePath).Trim('.'), result);
+                    Log.Debug(string.Format("Extracting '{0} FileExtension from URL.", System.IO.Path.GetExtension(new Uri(foundProperty.ObjectValue.ToString()).AbsolutePath).Trim('.')));
+                    FastXmlWriter.CreateExtensionFastMappedProperty(System.IO.Path.GetExtension(new Uri(foundProperty.ObjectValue.ToString()).AbsolutePath).Trim('.'), result);
                 }
             }
             else
@@ -220,27 +220,27 @@ namespace RallaRen.Longitude.FastWriter
                 FastXmlWriter.CreateExtensionFastMappedProperty(fileExt.ObjectValue.ToString(), result);
             }
             //MIME properties
-            file = managedProperties.Find(property => property.Name.ToLower() == MimeType);
-            if (file != null)
+            foundProperty = managedProperties.Find(property => property.Name.ToLower() == MimeType);
+            if (foundProperty != null)
             {
-                Log.Debug(string.Format("MimeType : {0}", file.ObjectValue.ToString()));
-                FastXmlWriter.CreateMIMEFastMappedProperty(file.ObjectValue.ToString(), result);
+                Log.Debug(string.Format("MimeType : {0}", foundProperty.ObjectValue.ToString()));
+                FastXmlWriter.CreateMIMEFastMappedProperty(foundProperty.ObjectValue.ToString(), result);
             }
             //FileDateWrite
-            file = managedProperties.Find(property => property.Name.ToLower() == LastModifiedTime);
+            foundProperty = managedProperties.Find(property => property.Name.ToLower() == LastModifiedTime);
             // The value is written via ObjectValue.ToString(), so its text depends on the type
             // held and, for a DateTime, on the current culture.
-            if (file != null)
+            if (foundProperty != null)
             {
-                Log.Debug(string.Format("LastModifiedTime : {0}", file.ObjectValue.ToString()));
+                Log.Debug(string.Format("LastModifiedTime : {0}", foundProperty.ObjectValue.ToString()));
                 FastXmlWriter.CreateWriteFastMappedProperty(
                     managedProperties.Find(
                         property => property.Name.ToLower() == LastModifiedTime).ObjectValue.ToString(),
                     result);
             }
             //PreviewStatus
-            file = managedProperties.Find(property => property.Name.ToLower() == PreviewStatusValue);
-            if (file != null)
+            foundProperty = managedProperties.Find(property => property.Name.ToLower() == PreviewStatusValue);
+            if (foundProperty != null)
             {
                 FastXmlWriter.CreatePreviewStatusValueMappedProperty(
                     managedProperties.Find(
@@ -248,16 +248,16 @@ namespace RallaRen.Longitude.FastWriter
                     result);
             }
             //ContentType
-            file = managedProperties.Find(property => property.Name.ToLower() == ContentType);
-            if (file != null)
+            foundProperty = managedProperties.Find(property => property.Name.ToLower() == ContentType);
+            if (foundProperty != null)
             {
-                FastXmlWriter.CreateContentTypeFastMappedProperty(file.ObjectValue, result);
+                FastXmlWriter.CreateContentTypeFastMappedProperty(foundProperty.ObjectValue, result);
             }
             //ContentClass
-            file = managedProperties.Find(property => property.Name.ToLower() == ContentClass);
-            if (file != null)
+            foundProperty = managedProperties.Find(property => property.Name.ToLower() == ContentClass);
+            if (foundProperty != null)
             {
-                FastXmlWriter.CreateContentClassFastMappedProperty(file.ObjectValue, result);
+                FastXmlWriter.CreateContentClassFastMappedProperty(foundProperty.ObjectValue, result);
             }
             return result;
         }
