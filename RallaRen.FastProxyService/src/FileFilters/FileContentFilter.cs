@@ -24,23 +24,23 @@ namespace RallaRen.FastProxyService.FileFilters
             var result = new FileFilterResult();
 
             //Check if given document should be processed
-            DocumentResult isDocValidForCrawling = m_DocumentService.CheckIfDocumentShouldBeProcessed(fileItem.Url, fileItem.MD5Hash, fileItem.LastModifiedTime.HasValue ? fileItem.LastModifiedTime.Value : DateTime.Now, string.Empty);
+            DocumentResult documentResult = m_DocumentService.CheckIfDocumentShouldBeProcessed(fileItem.Url, fileItem.MD5Hash, fileItem.LastModifiedTime.HasValue ? fileItem.LastModifiedTime.Value : DateTime.Now, string.Empty);
 
-            if (isDocValidForCrawling == DocumentResult.OutDatedFile)
+            if (documentResult == DocumentResult.OutDatedFile)
             {
                 result.Message.AppendLine(string.Format("File {0} is an out dated document and hence ignored.", fileItem.Url));
                 result.ProcessDocument = false;
             }
 
             //Check wheather the crawled document hasn't been crawled along with its changes
-            if (isDocValidForCrawling == DocumentResult.AlreadyCrawled)
+            if (documentResult == DocumentResult.AlreadyCrawled)
             {
                 result.Message.AppendLine(string.Format("File {0} has not been modified since last crawl and hence ignored.", fileItem.Url));
                 result.ProcessDocument = false;
             }
 
             //Check wheather we need to update the document processing status
-            if (isDocValidForCrawling == DocumentResult.CrawlAgain)
+            if (documentResult == DocumentResult.CrawlAgain)
             {
                 // Any other result leaves ProcessDocument at its default of true.
                 result.ProcessDocument = true;
