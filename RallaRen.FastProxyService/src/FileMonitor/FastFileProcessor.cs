@@ -401,8 +401,8 @@ namespace RallaRen.FastProxyService.FileMonitor
             // LocalLow sits beside the Local application-data folder; the path is built from
             // Local's parent.
             string local = Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData);
-            string grandParent = Path.GetDirectoryName(local);
-            string locallow = Path.Combine(grandParent, LocalLowRelativePath);
+            string localParent = Path.GetDirectoryName(local);
+            string locallow = Path.Combine(localParent, LocalLowRelativePath);
             return template.Replace("%LocalLow%", locallow);
         }
         #endregion
