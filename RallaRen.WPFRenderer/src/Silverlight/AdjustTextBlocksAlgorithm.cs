@@ -234,19 +234,19 @@ namespace RallaRen.Silverlight
                 {
                     continue;
                 }
-                TextBlock text1 = (TextBlock)m_pageObject.SelectableElements[i];
-                Text text = (Text)((SelectableElementInfo)text1.Tag).GeneratingObject;
+                TextBlock textBlock = (TextBlock)m_pageObject.SelectableElements[i];
+                Text text = (Text)((SelectableElementInfo)textBlock.Tag).GeneratingObject;
                 AlignTextBox(text);
                 if (text.BackgroundRectangle != null)
                 {
-                    var parent = text1.Parent as Panel;
+                    var parent = textBlock.Parent as Panel;
                     if (parent != null)
                     {
                         // The TextBlock is moved into its background rectangle and its transform
                         // cleared, so it is positioned by the rectangle's transform alone.
-                        parent.Children.Remove(text1);
-                        text.BackgroundRectangle.Children.Add(text1);
-                        text1.RenderTransform = null;
+                        parent.Children.Remove(textBlock);
+                        text.BackgroundRectangle.Children.Add(textBlock);
+                        textBlock.RenderTransform = null;
                     }
                 }
             }

@@ -384,17 +384,17 @@ namespace RallaRen.Silverlight
             bottomRightExtended = transform.Transform(bottomRightExtended);
             // The ScaleTransform is left at its defaults, so these transforms leave the points
             // unchanged.
-            ScaleTransform transform2 = new ScaleTransform();
-            topLeft = transform2.Transform(topLeft);
-            bottomRight = transform2.Transform(bottomRight);
-            topLeftExtended = transform2.Transform(topLeftExtended);
-            bottomRightExtended = transform2.Transform(bottomRightExtended);
-            IEnumerable<UIElement> list1 = Utils.FindElementsInHostCoordinates(topLeft, m_pageObject.VisualElement);
-            IEnumerable<UIElement> list2 = Utils.FindElementsInHostCoordinates(bottomRight, m_pageObject.VisualElement);
+            ScaleTransform scaleTransform = new ScaleTransform();
+            topLeft = scaleTransform.Transform(topLeft);
+            bottomRight = scaleTransform.Transform(bottomRight);
+            topLeftExtended = scaleTransform.Transform(topLeftExtended);
+            bottomRightExtended = scaleTransform.Transform(bottomRightExtended);
+            IEnumerable<UIElement> elementsAtTopLeft = Utils.FindElementsInHostCoordinates(topLeft, m_pageObject.VisualElement);
+            IEnumerable<UIElement> elementsAtBottomRight = Utils.FindElementsInHostCoordinates(bottomRight, m_pageObject.VisualElement);
 
             int maxIndexFound = int.MinValue;
             FrameworkElement selectedElementForTopLeft = null;
-            foreach (UIElement element in list1)
+            foreach (UIElement element in elementsAtTopLeft)
             {
                 if (IsSelectableElement(element as FrameworkElement))
                 {
@@ -410,7 +410,7 @@ namespace RallaRen.Silverlight
             int minIndexFound = int.MaxValue;
 
             FrameworkElement selectedElementForBottomRight = null;
-            foreach (UIElement element in list2)
+            foreach (UIElement element in elementsAtBottomRight)
             {
                 if (IsSelectableElement(element as FrameworkElement))
                 {
@@ -433,7 +433,7 @@ namespace RallaRen.Silverlight
                     hitTestBox.Width = 1;
                 if (hitTestBox.Height == 0)
                     hitTestBox.Height = 1;
-                List<UIElement> list3 = (List<UIElement>)Utils.FindElementsInHostCoordinates(hitTestBox, m_pageObject.VisualElement);
+                List<UIElement> elementsInHitTestBox = (List<UIElement>)Utils.FindElementsInHostCoordinates(hitTestBox, m_pageObject.VisualElement);
 
                 // Only the corner that found nothing is replaced. The band takes the lowest index
                 // for the start and the highest for the end, so the selection covers all the text
@@ -443,7 +443,7 @@ namespace RallaRen.Silverlight
 
                 minIndexFound = int.MaxValue;
                 maxIndexFound = int.MinValue;
-                foreach (UIElement element in list3)
+                foreach (UIElement element in elementsInHitTestBox)
                 {
                     if (IsSelectableElement(element as FrameworkElement))
                     {
@@ -744,55 +744,55 @@ namespace RallaRen.Silverlight
         /// <param name="textBlock">The text block.</param>
         public void SnapToCharWidthInTextBlock(ref Point point, TextBlock textBlock)
         {
-            TextBlock block1 = new TextBlock();
-            block1.FontSize = textBlock.FontSize;
-            block1.FontFamily = textBlock.FontFamily;
-            block1.FontWeight = textBlock.FontWeight;
-            block1.FontStyle = textBlock.FontStyle;
+            TextBlock probeBlock = new TextBlock();
+            probeBlock.FontSize = textBlock.FontSize;
+            probeBlock.FontFamily = textBlock.FontFamily;
+            probeBlock.FontWeight = textBlock.FontWeight;
+            probeBlock.FontStyle = textBlock.FontStyle;
 
-            block1.Text = string.Empty;
+            probeBlock.Text = string.Empty;
             double scaleX = ((Text)((SelectableElementInfo)textBlock.Tag).GeneratingObject).ScaleTransform.ScaleX;
             Rect rect = Utils.GetRelativeRect(textBlock, m_pageObject.VisualElement as FixedDocumentPage);
-            double num2 = (m_pageObject.RotateMode == RotateMode.R0) ? rect.Height : rect.Width;
+            double lineHeight = (m_pageObject.RotateMode == RotateMode.R0) ? rect.Height : rect.Width;
             // The empty probe block is never arranged, so this starts at zero width.
-            double num4 = block1.ActualWidth * scaleX;
+            double offsetAfter = probeBlock.ActualWidth * scaleX;
 
             int charactersCount = 0;
-            double offsetBefore = num4;
+            double offsetBefore = offsetAfter;
 
             while (charactersCount != textBlock.Text.Length)
             {
                 if (m_pageObject.RotateMode == RotateMode.R0)
                 {
-                    if (point.X <= rect.X + num4)
+                    if (point.X <= rect.X + offsetAfter)
                         break;
                 }
                 else
                 {
-                    if (point.Y >= rect.Y + rect.Height - num4)
+                    if (point.Y >= rect.Y + rect.Height - offsetAfter)
                         break;
                 }
-                block1.Text += textBlock.Text[charactersCount];
-                block1.Arrange(default(Rect));
-                offsetBefore = num4;
-                num4 = block1.ActualWidth * scaleX;
+                probeBlock.Text += textBlock.Text[charactersCount];
+                probeBlock.Arrange(default(Rect));
+                offsetBefore = offsetAfter;
+                offsetAfter = probeBlock.ActualWidth * scaleX;
                 // Measured prefix width is scaled to the rendered line height, so the boundaries
                 // match text drawn at a different size from the probe font.
-                if (num2 != block1.ActualHeight)
-                    num4 = num4 * (num2 / block1.ActualHeight);
+                if (lineHeight != probeBlock.ActualHeight)
+                    offsetAfter = offsetAfter * (lineHeight / probeBlock.ActualHeight);
                 charactersCount++;
             }
             if (m_pageObject.RotateMode == RotateMode.R0)
             {
                 // Snaps to the boundary before or after the last character, depending on which
                 // half of that character the point falls in.
-                point.X = point.X < rect.X + 0.5 * (offsetBefore + num4) ? rect.X + offsetBefore : rect.X + num4;
+                point.X = point.X < rect.X + 0.5 * (offsetBefore + offsetAfter) ? rect.X + offsetBefore : rect.X + offsetAfter;
             }
             else
             {
                 // Rotated text runs from the bottom of the rectangle upward, so boundaries are
                 // measured back from rect.Y + rect.Height.
-                point.Y = point.Y > rect.Y + rect.Height - 0.5 * (offsetBefore + num4) ? rect.Y + rect.Height - offsetBefore : rect.Y + rect.Height - num4;
+                point.Y = point.Y > rect.Y + rect.Height - 0.5 * (offsetBefore + offsetAfter) ? rect.Y + rect.Height - offsetBefore : rect.Y + rect.Height - offsetAfter;
             }
         }
 
@@ -804,29 +804,29 @@ namespace RallaRen.Silverlight
         /// <returns>The width of char.</returns>
         public double GetCharWidthInTextBlock(Char c, TextBlock textBlock)
         {
-            TextBlock block1 = new TextBlock();
-            block1.FontSize = textBlock.FontSize;
-            block1.FontFamily = textBlock.FontFamily;
-            block1.FontWeight = textBlock.FontWeight;
-            block1.FontStyle = textBlock.FontStyle;
+            TextBlock probeBlock = new TextBlock();
+            probeBlock.FontSize = textBlock.FontSize;
+            probeBlock.FontFamily = textBlock.FontFamily;
+            probeBlock.FontWeight = textBlock.FontWeight;
+            probeBlock.FontStyle = textBlock.FontStyle;
 
-            block1.Text = c.ToString();
-            block1.Arrange(default(Rect));
+            probeBlock.Text = c.ToString();
+            probeBlock.Arrange(default(Rect));
             double scaleX = ((Text)((SelectableElementInfo)textBlock.Tag).GeneratingObject).ScaleTransform.ScaleX;
             Rect rect = Utils.GetRelativeRect(textBlock, m_pageObject.VisualElement as FixedDocumentPage);
-            double Charwidth = block1.ActualWidth;
+            double Charwidth = probeBlock.ActualWidth;
             if (m_pageObject.RotateMode == RotateMode.R0)
             {
-                if (rect.Height != block1.ActualHeight)
+                if (rect.Height != probeBlock.ActualHeight)
                 {
-                    Charwidth *= rect.Height / block1.ActualHeight;
+                    Charwidth *= rect.Height / probeBlock.ActualHeight;
                 }
             }
             else
             {
-                if (rect.Width != block1.ActualHeight)
+                if (rect.Width != probeBlock.ActualHeight)
                 {
-                    Charwidth *= rect.Width / block1.ActualHeight;
+                    Charwidth *= rect.Width / probeBlock.ActualHeight;
                 }
             }
             return Charwidth;
