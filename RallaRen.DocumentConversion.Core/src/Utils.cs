@@ -110,8 +110,8 @@ namespace RallaRen.DocumentConversion
            if (text.StartsWith("þÿ") && (inputFormat == InputFormat.PDF))
            {
                text = text.Substring(2);
-               StringBuilder stringBuilder = new StringBuilder();
-               StringBuilder stringBuilder2 = new StringBuilder();
+               StringBuilder nullLedText = new StringBuilder();
+               StringBuilder plainText = new StringBuilder();
                for (int i = 0; i < text.Length; )
                {
                    if (text[i] == '\0')
@@ -119,13 +119,13 @@ namespace RallaRen.DocumentConversion
                        i++;
                        if (i < text.Length && (Char.IsLetterOrDigit(text[i]) || (text[i] == ' ')))
                        {
-                           stringBuilder.Append(text[i]);
+                           nullLedText.Append(text[i]);
                        }
                        i++;
                    }
                    else if (Char.IsLetterOrDigit(text[i]) || (text[i] == ' '))
                    {
-                       stringBuilder2.Append(text[i]);
+                       plainText.Append(text[i]);
                        i++;
                    }
                    else
@@ -134,49 +134,49 @@ namespace RallaRen.DocumentConversion
                    }
                }
                // Nothing followed a '\0', so only the two leading characters are stripped.
-               if (stringBuilder.Length == 0) return text;
+               if (nullLedText.Length == 0) return text;
                // When both collections are the same length, the method picks one of them by
                // comparing their upper-case forms.
-               if (stringBuilder.Length == stringBuilder2.Length)
+               if (nullLedText.Length == plainText.Length)
                {
-                   if (stringBuilder.ToString() == stringBuilder2.ToString())
+                   if (nullLedText.ToString() == plainText.ToString())
                    {
-                        text = stringBuilder.ToString().ToUpper();
+                        text = nullLedText.ToString().ToUpper();
                    }
-                   else if (stringBuilder.ToString().ToUpper() == stringBuilder2.ToString())
+                   else if (nullLedText.ToString().ToUpper() == plainText.ToString())
                    {
-                       text = stringBuilder2.ToString();
+                       text = plainText.ToString();
                    }
-                   else if (stringBuilder2.ToString().ToUpper() == stringBuilder.ToString())
+                   else if (plainText.ToString().ToUpper() == nullLedText.ToString())
                    {
-                       text = stringBuilder.ToString();
+                       text = nullLedText.ToString();
                    }
                    else
                    {
-                       text = stringBuilder2.ToString();
+                       text = plainText.ToString();
                    }
                }
-               else if(stringBuilder2.Length < stringBuilder.Length)
+               else if(plainText.Length < nullLedText.Length)
                {
                     // The null-led text is longer. Matching leading characters are upper-cased and
                     // its surplus tail is appended; for example "abcd" against "abX" gives "AB" +
                     // "d".
                     StringBuilder temp = new StringBuilder();
-                    String temp1 = stringBuilder.ToString();
-                    String temp2 = stringBuilder2.ToString();
-                    for (int i = 0; i < stringBuilder2.Length; i++)
+                    String nullLedString = nullLedText.ToString();
+                    String plainString = plainText.ToString();
+                    for (int i = 0; i < plainText.Length; i++)
                     {
-                        if(temp1[i] ==temp2[i])
+                        if(nullLedString[i] ==plainString[i])
                         {
-                            temp.Append(temp1[i]);
+                            temp.Append(nullLedString[i]);
                         }
                     }
                     if(temp.Length >0)
                     {
-                        return temp.ToString().ToUpper() + temp1.Substring(temp2.Length);
+                        return temp.ToString().ToUpper() + nullLedString.Substring(plainString.Length);
                     }
 
-                    else return temp1;
+                    else return nullLedString;
                }
            }
            return text;
