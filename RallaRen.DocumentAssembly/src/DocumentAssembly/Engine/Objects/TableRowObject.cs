@@ -25,22 +25,22 @@ namespace RallaRen.DocumentAssembly.Engine.Objects
             int nextIdx = multiCell.NextFreeColIdx(m_cellIdx);
 
             int colCount = GetAncestor<TableObject>().NoOfColumns;
-            int temp1 = m_cellIdx;
+            int colIdx = m_cellIdx;
             // Fills each span-held column in front of the new cell with a clone, and counts down
             // the span's remaining rows.
-            while (temp1 < nextIdx)
+            while (colIdx < nextIdx)
             {
-                TableCellObject c = multiCell.GetSpanCell(temp1).SpanClone();
+                TableCellObject c = multiCell.GetSpanCell(colIdx).SpanClone();
                 c.Parent = this;
                 m_children.Add(c);
-                var prevIdx = temp1;
-                if (multiCell.GetSpanCell(temp1).Attributes.ContainsKey("columnspan"))
+                var prevIdx = colIdx;
+                if (multiCell.GetSpanCell(colIdx).Attributes.ContainsKey("columnspan"))
                 {
-                    temp1 += Convert.ToInt32(multiCell.GetSpanCell(temp1).Attributes["columnspan"]);
+                    colIdx += Convert.ToInt32(multiCell.GetSpanCell(colIdx).Attributes["columnspan"]);
                 }
                 else
                 {
-                    temp1 += 1;
+                    colIdx += 1;
                 }
                 multiCell.DecreaseSpan(prevIdx);
             }
