@@ -257,7 +257,7 @@ namespace RallaRen.DocumentConversion.InMemoryOutput
             {
                 // Setting IsEmpty clears all children of the old root, so the combined list from
                 // the new document fully replaces them.
-                oldPageDoc.DocumentElement.IsEmpty = true; // Removes the shape issue while highlighting PPT based on location of the first glyph in the shape (instead of PRE - issue introduced in DV-7057)
+                oldPageDoc.DocumentElement.IsEmpty = true; // Removes the shape issue while highlighting PPT based on location of the first glyph in the shape (instead of PRE)
                 foreach (XmlNode node in newPageDoc.DocumentElement.ChildNodes)
                 {
                     var importNode = oldPageDoc.ImportNode(node, true);

@@ -59,7 +59,7 @@ namespace RallaRen.DocumentConversion.InMemoryOutput
         /// </summary>
         public static string ReplaceHexadecimalValues(string value)
         {
-            if (!string.IsNullOrEmpty(value) && value.Contains((char)0x0007)) // DV-7101
+            if (!string.IsNullOrEmpty(value) && value.Contains((char)0x0007))
             {
                 return value.Replace((char)0x0007, ' ');
             }
