@@ -142,7 +142,7 @@ namespace RallaRen.DocumentAssembly.Engine
 
             anchorNode.Append(new DocProperties()
             {
-                Id = (UInt32)m_DocPropId++,
+                Id = m_DocPropId++,
                 Name = ""
             });
 
@@ -166,7 +166,7 @@ namespace RallaRen.DocumentAssembly.Engine
 
             nonVisualGroupShapeProperties.NonVisualDrawingProperties = new LockedCanvas.NonVisualDrawingProperties()
             {
-                Id = (UInt32)0U,
+                Id = 0U,
                 Name = ""
             };
             nonVisualGroupShapeProperties.NonVisualGroupShapeDrawingProperties = new LockedCanvas.NonVisualGroupShapeDrawingProperties();
@@ -195,7 +195,7 @@ namespace RallaRen.DocumentAssembly.Engine
 
             nonVisualGroupShapeProperties2.NonVisualDrawingProperties = new LockedCanvas.NonVisualDrawingProperties()
             {
-                Id = (UInt32)1U,
+                Id = 1U,
                 Name = ""
             };
             nonVisualGroupShapeProperties2.NonVisualGroupShapeDrawingProperties = new LockedCanvas.NonVisualGroupShapeDrawingProperties() { GroupShapeLocks = new LockedCanvas.GroupShapeLocks() };
@@ -224,7 +224,7 @@ namespace RallaRen.DocumentAssembly.Engine
             shape.NonVisualShapeProperties = new LockedCanvas.NonVisualShapeProperties();
             shape.NonVisualShapeProperties.Append(new LockedCanvas.NonVisualDrawingProperties()
             {
-                Id = (UInt32)2U
+                Id = 2U
                 , Name = ""
             });
             shape.NonVisualShapeProperties.Append(new LockedCanvas.NonVisualShapeDrawingProperties());
@@ -316,7 +316,7 @@ namespace RallaRen.DocumentAssembly.Engine
             });
             shape.ShapeStyle.LineReference = new LockedCanvas.LineReference()
             {
-                Index = (UInt32)2U,
+                Index = 2U,
                 SchemeColor = schemeColor
             };
             //<a:fillRef idx="1">
@@ -324,7 +324,7 @@ namespace RallaRen.DocumentAssembly.Engine
             //</a:fillRef >
             shape.ShapeStyle.FillReference = new LockedCanvas.FillReference()
             {
-                Index = (UInt32)1U,
+                Index = 1U,
                 SchemeColor = new LockedCanvas.SchemeColor()
                 {
                     Val = LockedCanvas.SchemeColorValues.Accent1
@@ -335,7 +335,7 @@ namespace RallaRen.DocumentAssembly.Engine
             //</a:effectRef>
             shape.ShapeStyle.EffectReference = new LockedCanvas.EffectReference()
             {
-                Index = (UInt32)0U,
+                Index = 0U,
                 SchemeColor = new LockedCanvas.SchemeColor()
                 {
                     Val = LockedCanvas.SchemeColorValues.Accent1

@@ -66,7 +66,7 @@ namespace RallaRen.DocumentAssembly.Engine
 								Color = borderColor,
 								Size = new UInt32Value((uint)ssize),
 								Val = new EnumValue<BorderValues>(BorderValues.Single),
-								Space = new UInt32Value((uint)0U),
+								Space = new UInt32Value(0U),
 							};
 						}
 					}
@@ -83,7 +83,7 @@ namespace RallaRen.DocumentAssembly.Engine
 								Color = borderColor,
 								Size = new UInt32Value((uint)ssize),
 								Val = new EnumValue<BorderValues>(BorderValues.Single),
-								Space = new UInt32Value((uint)0U),
+								Space = new UInt32Value(0U),
 							};
 						}
 					}
@@ -100,7 +100,7 @@ namespace RallaRen.DocumentAssembly.Engine
 								Color = borderColor,
 								Size = new UInt32Value((uint)ssize),
 								Val = new EnumValue<BorderValues>(BorderValues.Single),
-								Space = new UInt32Value((uint)0U),
+								Space = new UInt32Value(0U),
 							};
 						}
 					}
@@ -117,7 +117,7 @@ namespace RallaRen.DocumentAssembly.Engine
 								Color = borderColor,
 								Size = new UInt32Value((uint)ssize),
 								Val = new EnumValue<BorderValues>(BorderValues.Single),
-								Space = new UInt32Value((uint)0U),
+								Space = new UInt32Value(0U),
 							};
 						}
 					}

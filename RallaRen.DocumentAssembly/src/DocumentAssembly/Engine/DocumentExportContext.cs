@@ -1467,7 +1467,7 @@ namespace RallaRen.DocumentAssembly.Engine
                 {
                     if (paraObj.Attributes["list-type"] == "bulleted")
                     {
-                        Objects.TextObject bullText = (Objects.TextObject) paraObj.GetChild<Objects.TextObject>();
+                        Objects.TextObject bullText = paraObj.GetChild<Objects.TextObject>();
                         if (bullText != null && bullText.Attributes.ContainsKey("list-bullet") && bullText.Attributes["list-bullet"].Equals("true", StringComparison.InvariantCultureIgnoreCase))
                         {
                             ppr.Append(new A.CharacterBullet() { Char = bullText.Text });
@@ -1730,7 +1730,7 @@ namespace RallaRen.DocumentAssembly.Engine
 
             if (paraObj != null)
             {
-                Objects.ContainerObject tboxObj = (Objects.ContainerObject)((Objects.ParagraphObject)paraObj).Children.FirstOrDefault(p => p is Objects.ContainerObject);
+                Objects.ContainerObject tboxObj = (Objects.ContainerObject)paraObj.Children.FirstOrDefault(p => p is Objects.ContainerObject);
 
                 if (tboxObj != null)
                 {

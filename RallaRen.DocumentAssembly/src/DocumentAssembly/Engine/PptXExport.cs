@@ -1441,7 +1441,7 @@ namespace RallaRen.DocumentAssembly.Engine
             ZIndexAwareAppend(targetShape,0, ShapeTree1);
 
             // Ensure we don't have a mix of elements from different parents
-            var sp = (DocumentFormat.OpenXml.Presentation.Shape)targetShape;
+            var sp = targetShape;
 
             var nonVisualShapeProperties1 = new NonVisualShapeProperties();
             var nonVisualDrawingProperties1 = new NonVisualDrawingProperties() { Id = ++m_CrtElementId, Name = "" };
@@ -2494,8 +2494,8 @@ namespace RallaRen.DocumentAssembly.Engine
                 },
                 Extents = new Extents()
                 {
-                    Cx = Utils.SafeAbs((int)(imageW)),
-                    Cy = Utils.SafeAbs((int)(imageH))
+                    Cx = Utils.SafeAbs(imageW),
+                    Cy = Utils.SafeAbs(imageH)
                 }
             });
 

@@ -122,7 +122,7 @@ namespace RallaRen.DocumentAssembly.Engine.Objects
                 // affected.
                 if (DocumentExportContext.m_LastIndexTextObject != -1)
                 {
-                    OpenXmlElement parapragraph_lv1 = (OpenXmlElement)paragraph.ChildElements.Last();
+                    OpenXmlElement parapragraph_lv1 = paragraph.ChildElements.Last();
                     paragraph.RemoveChild(parapragraph_lv1);
                     
                     paragraph = ctx.Write(this, xmlElement);
