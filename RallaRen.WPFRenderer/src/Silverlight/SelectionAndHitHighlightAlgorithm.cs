@@ -433,7 +433,7 @@ namespace RallaRen.Silverlight
                     hitTestBox.Width = 1;
                 if (hitTestBox.Height == 0)
                     hitTestBox.Height = 1;
-                List<UIElement> elementsInHitTestBox = (List<UIElement>)Utils.FindElementsInHostCoordinates(hitTestBox, m_pageObject.VisualElement);
+                List<UIElement> elementsInHitTestBox = Utils.FindElementsInHostCoordinates(hitTestBox, m_pageObject.VisualElement);
 
                 // Only the corner that found nothing is replaced. The band takes the lowest index
                 // for the start and the highest for the end, so the selection covers all the text
@@ -841,7 +841,7 @@ namespace RallaRen.Silverlight
         /// <param name="color"></param>
         public void Highlight(ISelectable selectableObject, int startPosition, int length, Color color)
         {
-            FrameworkElement visualTextBlock = (FrameworkElement)selectableObject.VisualElement;
+            FrameworkElement visualTextBlock = selectableObject.VisualElement;
             Rect rect1 = visualTextBlock is TextBlock
                              ? Utils.GetRelativeRect((TextBlock)visualTextBlock, startPosition, length, m_pageObject.VisualElement as FixedDocumentPage)
                              : Utils.GetRelativeRect(visualTextBlock, m_pageObject.VisualElement as FixedDocumentPage);
@@ -1158,7 +1158,7 @@ namespace RallaRen.Silverlight
 
                         if (lastParagraph != null)
                         {
-                            Paragraph p = (Paragraph)curText.GetAncestor<Paragraph>();
+                            Paragraph p = curText.GetAncestor<Paragraph>();
                             if (p != lastParagraph)
                             {
                                 shuldAddSpaceAtTheEnd = true;
@@ -1252,7 +1252,7 @@ namespace RallaRen.Silverlight
                         }
                     }
                     lastMax = rect1.X + rect1.Width;
-                    lastParagraph = (Paragraph)curText.GetAncestor<Paragraph>();
+                    lastParagraph = curText.GetAncestor<Paragraph>();
                 }
             }
             TextBlock res = new TextBlock();
@@ -1296,7 +1296,7 @@ namespace RallaRen.Silverlight
 
                         if (lastParagraph != null)
                         {
-                            Paragraph p = (Paragraph)curText.GetAncestor<Paragraph>();
+                            Paragraph p = curText.GetAncestor<Paragraph>();
                             if (p != lastParagraph)
                             {
                                 shuldAddSpaceAtTheEnd = true;
@@ -1387,7 +1387,7 @@ namespace RallaRen.Silverlight
                     // lastMax takes the block's top edge, not its far edge as in the unrotated
                     // version.
                     lastMax = rect1.Y;
-                    lastParagraph = (Paragraph)curText.GetAncestor<Paragraph>();
+                    lastParagraph = curText.GetAncestor<Paragraph>();
                 }
             }
             TextBlock res = new TextBlock();
@@ -1451,7 +1451,7 @@ namespace RallaRen.Silverlight
 
                         if (lastParagraph != null)
                         {
-                            Paragraph p = (Paragraph)curText.GetAncestor<Paragraph>();
+                            Paragraph p = curText.GetAncestor<Paragraph>();
                             if (p != lastParagraph)
                             {
                                 shouldAddSpaceAtTheEnd = true;
@@ -1500,7 +1500,7 @@ namespace RallaRen.Silverlight
                         lastMin = boundingBox.Y;
                         lastLen = boundingBox.Height;
                     }
-                    lastParagraph = (Paragraph)curText.GetAncestor<Paragraph>();
+                    lastParagraph = curText.GetAncestor<Paragraph>();
                     // The hyphen flag stays set through consecutive hyphen blocks and clears only
                     // after the first block that does not end in a hyphen.
                     if (blockWithHyphenWasAdded && !hyphenBlock)
