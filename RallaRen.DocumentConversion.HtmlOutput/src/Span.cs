@@ -215,7 +215,7 @@ namespace RallaRen.DocumentConversion.HtmlOutput
                     // parent.
                     if(color.A == 0)
                     {
-                        parent = parent.Parent as HtmlElement;
+                        parent = parent.Parent;
                     }
                     else
                     {
@@ -244,7 +244,7 @@ namespace RallaRen.DocumentConversion.HtmlOutput
                             return "black";
                         }
                     }
-                    parent = parent.Parent as HtmlElement;
+                    parent = parent.Parent;
                 }
             }
             return "black";//Fallback to black by default
