@@ -829,14 +829,14 @@ namespace DocumentConverter
             {
                 // On the error path the input size is logged in KB, while the other paths pass
                 // InputFileSize unchanged.
-                RallaRen.DocumentConversion.StatisticsManager.LogInfoAdoNetProcessedFiles(System.DateTime.Now, args.Item.Path, Path.GetExtension(args.Item.Path).Replace(".", ""), (int)((sender as ConvertFilesThread).InputFileSize / 1024), false, 0, 0, 0, (args.Error as Exception).Message, this.RunTitle, oSender.ResourceCount, oSender.PageCount, oSender.AttachmentsCount, oSender.PreOcrCount, oSender.Jbig2Count, oSender.ResourcexmlCompresedSize, oSender.AttachmentsCompressedSize, this.dllSize, fileInfo.CreationTime, fileInfo.LastWriteTime);
+                RallaRen.DocumentConversion.StatisticsManager.LogInfoAdoNetProcessedFiles(System.DateTime.Now, args.Item.Path, Path.GetExtension(args.Item.Path).Replace(".", ""), (int)((sender as ConvertFilesThread).InputFileSize / 1024), false, 0, 0, 0, args.Error.Message, this.RunTitle, oSender.ResourceCount, oSender.PageCount, oSender.AttachmentsCount, oSender.PreOcrCount, oSender.Jbig2Count, oSender.ResourcexmlCompresedSize, oSender.AttachmentsCompressedSize, this.dllSize, fileInfo.CreationTime, fileInfo.LastWriteTime);
                 if (pipeStreamRecv != null) 
                 { 
                     WriteOutput("FAIL6 ");
                     this.Read();
                     WriteOutput("LOG");
                 }
-                Console.WriteLine("FAIL: " + (args.Error as Exception).Message);
+                Console.WriteLine("FAIL: " + args.Error.Message);
                 return;
             }
             else
@@ -903,7 +903,7 @@ namespace DocumentConverter
                     TotalFilesFailed++;
                     FileInfo fileInfo = new FileInfo(args.Item.Path);
                     Console.WriteLine("File {0} failed to convert: {1}", args.Item.Path, args.Error);
-                    RallaRen.DocumentConversion.StatisticsManager.LogInfoAdoNetProcessedFiles(System.DateTime.Now, args.Item.Path, Path.GetExtension(args.Item.Path).Replace(".", ""), (int)((sender as ConvertFilesThread).InputFileSize / 1024), false, 0, 0, 0, (args.Error as Exception).Message, this.RunTitle, oSender.ResourceCount, oSender.PageCount, oSender.AttachmentsCount, oSender.PreOcrCount, oSender.Jbig2Count, oSender.ResourcexmlCompresedSize, oSender.AttachmentsCompressedSize, this.dllSize, fileInfo.CreationTime, fileInfo.LastWriteTime);
+                    RallaRen.DocumentConversion.StatisticsManager.LogInfoAdoNetProcessedFiles(System.DateTime.Now, args.Item.Path, Path.GetExtension(args.Item.Path).Replace(".", ""), (int)((sender as ConvertFilesThread).InputFileSize / 1024), false, 0, 0, 0, args.Error.Message, this.RunTitle, oSender.ResourceCount, oSender.PageCount, oSender.AttachmentsCount, oSender.PreOcrCount, oSender.Jbig2Count, oSender.ResourcexmlCompresedSize, oSender.AttachmentsCompressedSize, this.dllSize, fileInfo.CreationTime, fileInfo.LastWriteTime);
                 }
                 else
                 {
