@@ -351,8 +351,7 @@ namespace RallaRen.DocumentConversion.HtmlOutput
         protected string GetChartName()
         {
             int objectNumber = GetAncestor<HtmlPage>().GetChartNumber();
-            string chartName = "Chart" + objectNumber;
-            return chartName;
+            return "Chart" + objectNumber;
         }
 
         protected void BuildScript(StringBuilder script, string chartName)
