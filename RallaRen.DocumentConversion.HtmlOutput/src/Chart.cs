@@ -252,16 +252,16 @@ namespace RallaRen.DocumentConversion.HtmlOutput
 
             var data = new List<string>();
 
-            var series1 = new Dictionary<string, Series>();
+            var seriesByName = new Dictionary<string, Series>();
             foreach (var serie in m_SeriesList)
             {
-                if (!series1.ContainsKey(serie.Name))
+                if (!seriesByName.ContainsKey(serie.Name))
                 {
-                    series1.Add(serie.Name, serie);
+                    seriesByName.Add(serie.Name, serie);
                 }
             }
-            var min = series1.Min(x => x.Value.Categories.Count);
-            var max = series1.Max(x => x.Value.Categories.Count);
+            var min = seriesByName.Min(x => x.Value.Categories.Count);
+            var max = seriesByName.Max(x => x.Value.Categories.Count);
             if (min != max)
             {
                 for (int idx = 1; idx <= max; idx++)
@@ -275,9 +275,9 @@ namespace RallaRen.DocumentConversion.HtmlOutput
             }
             else
             {
-                foreach (var data1 in series.Categories)
+                foreach (var category in series.Categories)
                 {
-                    data.Add("{ value: " + data1.Value + ", visible: " + data1.Visible + ", color: \"" + GetColor(data1) + "\" }");
+                    data.Add("{ value: " + category.Value + ", visible: " + category.Visible + ", color: \"" + GetColor(category) + "\" }");
                 }
             }
             return data.ToArray();
