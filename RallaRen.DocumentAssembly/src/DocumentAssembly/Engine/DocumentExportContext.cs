@@ -1399,8 +1399,7 @@ namespace RallaRen.DocumentAssembly.Engine
         /// </summary>
         protected static int AngleToOOFormat(double angle)
         {
-            long angleUnit = 60000L;
-            return (int)(angle * angleUnit);
+            return (int)(angle * DEGREE);
         }
 
         /// <summary>
