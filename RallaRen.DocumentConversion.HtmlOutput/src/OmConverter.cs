@@ -354,7 +354,7 @@ namespace RallaRen.DocumentConversion.HtmlOutput
         {
             // Keeps the start index so the pos attribute can be read after the cursor has moved
             // through the children.
-            int tmp = m_position;
+            int startPosition = m_position;
             Drawing drawing = new Drawing(this.m_elements[this.m_position].Attributes, parent);
 
             ++this.m_position;
@@ -428,7 +428,7 @@ namespace RallaRen.DocumentConversion.HtmlOutput
             }
 
             // order ids
-            if (this.m_elements[tmp].Attributes.ContainsKey("pos") && (this.m_elements[tmp].Attributes["pos"] == "absolute"))
+            if (this.m_elements[startPosition].Attributes.ContainsKey("pos") && (this.m_elements[startPosition].Attributes["pos"] == "absolute"))
             {
                 this.drawingOrderId++;
                 drawing.OrderId = this.drawingOrderId;
