@@ -441,11 +441,11 @@ namespace RallaRen.DocumentConversion.InMemoryOutput
             // incoming ids keep their own values.
             foreach (var resourceKey in m_resources.Keys)
             {
-                int tmp = -1;
-                if (Int32.TryParse(resourceKey, out tmp))
+                int parsedKey = -1;
+                if (Int32.TryParse(resourceKey, out parsedKey))
                 {
-                    if (tmp > maxNewResourceStringId)
-                        maxNewResourceStringId = tmp;
+                    if (parsedKey > maxNewResourceStringId)
+                        maxNewResourceStringId = parsedKey;
                 }
             }
 
