@@ -1723,37 +1723,37 @@ namespace RallaRen.Silverlight
                             else
                             {
                                 //normal PPTX _File
-                                string pos2;
+                                string fillRect;
 
-                                attributes.TryGetValue("fillRect", out pos2);
+                                attributes.TryGetValue("fillRect", out fillRect);
 
-                                string[] tokens2 = new string[4];
+                                string[] fillRectTokens = new string[4];
 
-                                for (int i = 0; i < pos2.Length; i++)
+                                for (int i = 0; i < fillRect.Length; i++)
                                 {
-                                    if ((pos2[i].Equals(';')))
+                                    if ((fillRect[i].Equals(';')))
                                     {
                                         pos_start++;
                                     }
                                     else
                                     {
-                                        tokens2[pos_start] = tokens2[pos_start] + pos2[i];
+                                        fillRectTokens[pos_start] = fillRectTokens[pos_start] + fillRect[i];
 
                                     }
                                 }
-                                double tx1;
-                                double ty1;
-                                double tx2;
-                                double ty2;
+                                double left;
+                                double top;
+                                double right;
+                                double bottom;
 
-                                double.TryParse(tokens2[0], out tx1);
-                                double.TryParse(tokens2[1], out ty1);
-                                double.TryParse(tokens2[2], out tx2);
-                                double.TryParse(tokens2[3], out ty2);
+                                double.TryParse(fillRectTokens[0], out left);
+                                double.TryParse(fillRectTokens[1], out top);
+                                double.TryParse(fillRectTokens[2], out right);
+                                double.TryParse(fillRectTokens[3], out bottom);
 
                                 // fillRect is "l;t;r;b" in percent, so an origin of 50;0;50;0
                                 // gives (0.5, 0.5). The y value is taken from the third token.
-                                radialGradient.GradientOrigin = new Point((tx1/100), (tx2)/100);
+                                radialGradient.GradientOrigin = new Point((left/100), (right)/100);
                                 radialGradient.RadiusY = 1;
                                 radialGradient.RadiusX = 1;
                             }
