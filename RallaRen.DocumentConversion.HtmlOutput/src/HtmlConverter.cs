@@ -326,10 +326,10 @@ namespace RallaRen.DocumentConversion.HtmlOutput
             body.AddAttribute("onload", "loadPages("+doc.Pages.Count.ToString()+","+pageWidth+","+pageHeight+")");
             body.StartTag(xmlWriter);
             {
-                HtmlTag div2 = new HtmlTag("div");
-                div2.AddAttribute("class","toolbar");
+                HtmlTag toolbar = new HtmlTag("div");
+                toolbar.AddAttribute("class","toolbar");
 
-                div2.StartTag(xmlWriter);
+                toolbar.StartTag(xmlWriter);
                 {
                     HtmlTag div = new HtmlTag("div");
                     div.AddAttribute("id","nav");
@@ -342,9 +342,9 @@ namespace RallaRen.DocumentConversion.HtmlOutput
                             HtmlTag ul = new HtmlTag("ul");
                             ul.StartTag(xmlWriter);
                             {
-                                HtmlTag li6 = new HtmlTag("li");
-                                li6.AddAttribute("onclick", "next()");
-                                li6.StartTag(xmlWriter);
+                                HtmlTag nextItem = new HtmlTag("li");
+                                nextItem.AddAttribute("onclick", "next()");
+                                nextItem.StartTag(xmlWriter);
                                 {
                                     HtmlTag a = new HtmlTag("a");
                                     a.AddAttribute("href","#");
@@ -352,9 +352,9 @@ namespace RallaRen.DocumentConversion.HtmlOutput
                                     a.WriteRawData(xmlWriter, "Next");
                                     a.EndTag(xmlWriter);
                                 }
-                                li6.EndTag(xmlWriter);
-                                HtmlTag li4 = new HtmlTag("li");
-                                li4.StartTag(xmlWriter);
+                                nextItem.EndTag(xmlWriter);
+                                HtmlTag pageNumberItem = new HtmlTag("li");
+                                pageNumberItem.StartTag(xmlWriter);
                                 {
                                     HtmlTag input = new HtmlTag("input");
                                     input.AddAttribute("type", "text");
@@ -365,10 +365,10 @@ namespace RallaRen.DocumentConversion.HtmlOutput
                                     input.StartTag(xmlWriter);
                                     input.EndTag(xmlWriter);
                                 }
-                                li4.EndTag(xmlWriter);
-                                HtmlTag li5 = new HtmlTag("li");
-                                li5.AddAttribute("onclick", "prev()");
-                                li5.StartTag(xmlWriter);
+                                pageNumberItem.EndTag(xmlWriter);
+                                HtmlTag prevItem = new HtmlTag("li");
+                                prevItem.AddAttribute("onclick", "prev()");
+                                prevItem.StartTag(xmlWriter);
                                 {
                                     HtmlTag a = new HtmlTag("a");
                                     a.AddAttribute("href", "#");
@@ -376,7 +376,7 @@ namespace RallaRen.DocumentConversion.HtmlOutput
                                     a.WriteRawData(xmlWriter, "Prev");
                                     a.EndTag(xmlWriter);
                                 }
-                                li5.EndTag(xmlWriter);
+                                prevItem.EndTag(xmlWriter);
                             }
                             ul.EndTag(xmlWriter);
                         }
@@ -384,9 +384,9 @@ namespace RallaRen.DocumentConversion.HtmlOutput
                     }
                     div.EndTag(xmlWriter);
                 }
-                div2.EndTag(xmlWriter);
-                HtmlTag div1 = new HtmlTag("div");
-                div1.StartTag(xmlWriter);
+                toolbar.EndTag(xmlWriter);
+                HtmlTag viewerDiv = new HtmlTag("div");
+                viewerDiv.StartTag(xmlWriter);
                 {
                     HtmlTag iframe = new HtmlTag("iframe");
                     iframe.AddAttribute("id", "pageViewer");
@@ -396,7 +396,7 @@ namespace RallaRen.DocumentConversion.HtmlOutput
                     iframe.WriteRawData(xmlWriter, "test page container");
                     iframe.EndTag(xmlWriter);
                 }
-                div1.EndTag(xmlWriter);
+                viewerDiv.EndTag(xmlWriter);
                 HtmlTag span = new HtmlTag("span");
                 span.StartTag(xmlWriter);
                 span.EndTag(xmlWriter);
