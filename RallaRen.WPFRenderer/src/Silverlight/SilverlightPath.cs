@@ -160,20 +160,16 @@ namespace RallaRen.Silverlight
             switch (m_lineCapStyle)
             {
                 case 0://Flat
-                    PenLineCap plc = PenLineCap.Flat;
-                    m_path.StrokeEndLineCap = m_path.StrokeStartLineCap = m_path.StrokeDashCap = plc; 
+                    m_path.StrokeEndLineCap = m_path.StrokeStartLineCap = m_path.StrokeDashCap = PenLineCap.Flat; 
                     break;
                 case 1://Round
-                    PenLineCap plc1 = PenLineCap.Round;
-                    m_path.StrokeEndLineCap = m_path.StrokeStartLineCap = m_path.StrokeDashCap = plc1;
+                    m_path.StrokeEndLineCap = m_path.StrokeStartLineCap = m_path.StrokeDashCap = PenLineCap.Round;
                     break;
                 case 2://Square
-                    PenLineCap plc2 = PenLineCap.Square;
-                    m_path.StrokeEndLineCap = m_path.StrokeStartLineCap = m_path.StrokeDashCap = plc2;
+                    m_path.StrokeEndLineCap = m_path.StrokeStartLineCap = m_path.StrokeDashCap = PenLineCap.Square;
                     break;
                 default://PenLineCap.Flat
-                    PenLineCap plc3 = PenLineCap.Flat;
-                    m_path.StrokeEndLineCap = m_path.StrokeStartLineCap = m_path.StrokeDashCap = plc3;
+                    m_path.StrokeEndLineCap = m_path.StrokeStartLineCap = m_path.StrokeDashCap = PenLineCap.Flat;
                     break;
             }
             // Dashed paths are registered with the enclosing page so the dash pattern is applied
