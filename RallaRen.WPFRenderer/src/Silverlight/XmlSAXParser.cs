@@ -1801,8 +1801,8 @@ namespace RallaRen.Silverlight
                         else // linear gradient
                         {
                             LinearGradientBrush linearGradient = new LinearGradientBrush();
-                            string pos;
-                            attributes.TryGetValue("StartPoint", out pos);
+                            string startPointText;
+                            attributes.TryGetValue("StartPoint", out startPointText);
 
                             double stx = 0;
                             double sty = 0;
@@ -1810,17 +1810,17 @@ namespace RallaRen.Silverlight
 
                             // "x,y" is split at the last comma. A value with no comma leaves x at
                             // its default and reads the whole string as y; a missing attribute
-                            // makes pos null and throws.
-                            for (int i = 0; i < pos.Length; i++)
+                            // makes startPointText null and throws.
+                            for (int i = 0; i < startPointText.Length; i++)
                             {
-                                if (pos[i] == ',')
+                                if (startPointText[i] == ',')
                                 {
                                     double.TryParse(out_val, out stx);
                                     out_val = null;
                                 }
                                 else
                                 {
-                                    out_val = out_val + pos[i];
+                                    out_val = out_val + startPointText[i];
                                 }
                             }
                             double.TryParse(out_val, out sty);
@@ -1831,18 +1831,18 @@ namespace RallaRen.Silverlight
                             sty = 1;
                             out_val = null;
 
-                            string pos1;
-                            attributes.TryGetValue("EndPoint", out pos1);
-                            for (int i = 0; i < pos1.Length; i++)
+                            string endPointText;
+                            attributes.TryGetValue("EndPoint", out endPointText);
+                            for (int i = 0; i < endPointText.Length; i++)
                             {
-                                if (pos1[i] == ',')
+                                if (endPointText[i] == ',')
                                 {
                                     double.TryParse(out_val, out stx);
                                     out_val = null;
                                 }
                                 else
                                 {
-                                    out_val = out_val + pos1[i];
+                                    out_val = out_val + endPointText[i];
                                 }
                             }
 
