@@ -9,7 +9,7 @@ namespace RallaRen.DocumentConversion.HtmlOutput
   {
     private readonly string m_color;
     private readonly double m_offset;
-    private readonly double m_pacity;
+    private readonly double m_opacity;
 
     /// <summary>
     /// The colour dictionary must hold r, g, b and a, or it throws. Alpha is scaled from 0–255 to
@@ -22,7 +22,7 @@ namespace RallaRen.DocumentConversion.HtmlOutput
         m_offset = HtmlUtils.ParseDouble(attributes["offset"]);
       }
       m_color = $"rgb({color["r"]},{color["g"]},{color["b"]})";
-      m_pacity = HtmlUtils.ParseDouble(color["a"]) / 255;
+      m_opacity = HtmlUtils.ParseDouble(color["a"]) / 255;
     }
     /// <summary>
     /// Orders stops by offset for sorting; it never returns 0, so equal offsets keep no defined
@@ -42,7 +42,7 @@ namespace RallaRen.DocumentConversion.HtmlOutput
       HtmlTag stopTag = new HtmlTag("stop");
       stopTag.AddAttribute("offset", m_offset.ToString(System.Globalization.CultureInfo.InvariantCulture));
       stopTag.AddAttribute("stop-color", m_color);
-      stopTag.AddAttribute("stop-opacity", m_pacity.ToString(System.Globalization.CultureInfo.InvariantCulture));
+      stopTag.AddAttribute("stop-opacity", m_opacity.ToString(System.Globalization.CultureInfo.InvariantCulture));
       stopTag.StartTag(xmlWriter);
       stopTag.EndTag(xmlWriter);
     }
