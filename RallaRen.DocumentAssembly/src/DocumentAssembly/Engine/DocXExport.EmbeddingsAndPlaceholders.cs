@@ -34,15 +34,15 @@ namespace RallaRen.DocumentAssembly.Engine
             // it.
             m_Document.MainDocumentPart.Document.Body.Append(paragraph);
 
-            Paragraph para2 = new Paragraph();
-            Run run2 = new Run();
-            run2.Append(new Text("Original Page"));
-            para2.Append(run2);
+            Paragraph captionParagraph = new Paragraph();
+            Run captionRun = new Run();
+            captionRun.Append(new Text("Original Page"));
+            captionParagraph.Append(captionRun);
 
-            m_Document.MainDocumentPart.Document.Body.Append(para2);
+            m_Document.MainDocumentPart.Document.Body.Append(captionParagraph);
 
-            var par3 = new Paragraph();
-            m_Document.MainDocumentPart.Document.Body.Append(par3);
+            var separatorParagraph = new Paragraph();
+            m_Document.MainDocumentPart.Document.Body.Append(separatorParagraph);
         }
 
         /// <summary>
