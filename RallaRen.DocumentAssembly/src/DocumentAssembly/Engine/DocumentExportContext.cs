@@ -1868,13 +1868,13 @@ namespace RallaRen.DocumentAssembly.Engine
                     xmlRoot.InnerXml = theString;
                     XmlNamespaceManager nsmgr = new XmlNamespaceManager(new NameTable());
                     nsmgr.AddNamespace("fixed", GlobalConstants.FixedDocumentNamespace);
-                    XmlNode n1 = xmlRoot.SelectSingleNode("fixed:font-resource|font-resource", nsmgr);
+                    XmlNode fontNode = xmlRoot.SelectSingleNode("fixed:font-resource|font-resource", nsmgr);
 
-                   if (n1.Attributes["font-weight"].Value == "bold")
+                   if (fontNode.Attributes["font-weight"].Value == "bold")
                    {
                        ((A.TextCharacterPropertiesType)runProperties).Bold = true;
                    }
-                   if (n1.Attributes["font-style"].Value == "italic")
+                   if (fontNode.Attributes["font-style"].Value == "italic")
                    {
                        ((A.TextCharacterPropertiesType)runProperties).Italic = true;
                    }
