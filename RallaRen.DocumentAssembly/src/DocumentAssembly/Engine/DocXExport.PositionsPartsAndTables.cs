@@ -190,11 +190,11 @@ namespace RallaRen.DocumentAssembly.Engine
             // part under an id that the SDK generated instead.
             m_Document.MainDocumentPart.ChangeIdOfPart(embeddedObjectPart, embeddingResId);
             //Add PDF document stream.
-            using (Stream stream1 = System.Reflection.Assembly.GetExecutingAssembly().GetManifestResourceStream("RallaRen.DocumentAssembly.Engine.Resources.OleObjectPdfHeader.bin"))
+            using (Stream headerStream = System.Reflection.Assembly.GetExecutingAssembly().GetManifestResourceStream("RallaRen.DocumentAssembly.Engine.Resources.OleObjectPdfHeader.bin"))
             {
-                byte[] holder = new byte[stream1.Length];
-                stream1.Read(holder, 0, holder.Length);
-                stream1.Flush();
+                byte[] holder = new byte[headerStream.Length];
+                headerStream.Read(holder, 0, holder.Length);
+                headerStream.Flush();
                 using (MemoryStream documentStream = new MemoryStream())
                 {
                     // The header bytes from the resource must come before the PDF bytes. Swapping
