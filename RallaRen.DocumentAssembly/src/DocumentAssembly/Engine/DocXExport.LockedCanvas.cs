@@ -55,14 +55,14 @@ namespace RallaRen.DocumentAssembly.Engine {
                 byte strokeOptionAppendOnce = 0;
                 try {
                     if (strokeObj != null) {
-                        bool isStroked = false;
+                        bool strokeTurnedOff = false;
                         // The match is case-sensitive; only the exact text "False" sets this flag,
                         // and a set flag skips the colour and width settings entirely.
                         if (strokeObj.Attributes.ContainsKey("is-stroked") && strokeObj.Attributes["is-stroked"].Equals("False")) {
-                            isStroked = true;
+                            strokeTurnedOff = true;
                         }
 
-                        if (isStroked == false) {
+                        if (strokeTurnedOff == false) {
                             ColorObject colorObj = strokeObj.Children.FirstOrDefault(p => p is ColorObject) as ColorObject;
                             WeightObject weightObj = strokeObj.Children.FirstOrDefault(p => p is WeightObject) as WeightObject;
                             // A colour is written only when it has exactly six characters; any

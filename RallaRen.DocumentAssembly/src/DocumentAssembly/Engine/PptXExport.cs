@@ -1803,15 +1803,15 @@ namespace RallaRen.DocumentAssembly.Engine
                 {
                     if (strokeObject != null)
                     {
-                        // isStroked is true when is-stroked is "False", so the outline block below
+                        // strokeTurnedOff is true when is-stroked is "False", so the outline block below
                         // runs only when stroking is not explicitly turned off.
-                        bool isStroked = false;
+                        bool strokeTurnedOff = false;
                         if (strokeObject.Attributes.ContainsKey("is-stroked")
                             && strokeObject.Attributes["is-stroked"].Equals("False"))
                         {
-                            isStroked = true;
+                            strokeTurnedOff = true;
                         }
-                        if (!isStroked)
+                        if (!strokeTurnedOff)
                         {
                             var temp = strokeObject.Children.FirstOrDefault(p => p is ColorObject) as ColorObject;
                             var weight = strokeObject.Children.FirstOrDefault(p => p is WeightObject) as WeightObject;
