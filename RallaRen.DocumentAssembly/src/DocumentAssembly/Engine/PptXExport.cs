@@ -1813,14 +1813,14 @@ namespace RallaRen.DocumentAssembly.Engine
                         }
                         if (!strokeTurnedOff)
                         {
-                            var temp = strokeObject.Children.FirstOrDefault(p => p is ColorObject) as ColorObject;
+                            var color = strokeObject.Children.FirstOrDefault(p => p is ColorObject) as ColorObject;
                             var weight = strokeObject.Children.FirstOrDefault(p => p is WeightObject) as WeightObject;
 
-                            if (temp != null)
+                            if (color != null)
                             {
-                                if (temp.hexRGBcolor.Length == 6)
+                                if (color.hexRGBcolor.Length == 6)
                                 {
-                                    outLine.Append(new SolidFill() { RgbColorModelHex = new RgbColorModelHex() { Val = temp.hexRGBcolor } });
+                                    outLine.Append(new SolidFill() { RgbColorModelHex = new RgbColorModelHex() { Val = color.hexRGBcolor } });
                                 }
                                 else
                                 {
