@@ -1583,13 +1583,13 @@ namespace RallaRen.DocumentAssembly.Engine
                 {
                     var strokeObject = (rectObject.Children.FirstOrDefault(p => p is StrokeObject) as StrokeObject);
 
-                    var temp = (strokeObject.Children.FirstOrDefault(p => p is ColorObject) as ColorObject);
+                    var color = (strokeObject.Children.FirstOrDefault(p => p is ColorObject) as ColorObject);
 
-                    if (temp.hexRGBcolor.Length == 6)
+                    if (color.hexRGBcolor.Length == 6)
                     {
-                        if (!temp.Attributes.ContainsKey("a") || temp.Attributes["a"] != "0")
+                        if (!color.Attributes.ContainsKey("a") || color.Attributes["a"] != "0")
                         {
-                            strokeColor = temp.hexRGBcolor;
+                            strokeColor = color.hexRGBcolor;
                         }
                     }
 
