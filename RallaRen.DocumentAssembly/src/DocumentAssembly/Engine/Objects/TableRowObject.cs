@@ -62,20 +62,20 @@ namespace RallaRen.DocumentAssembly.Engine.Objects
             // because no later cell would trigger them.
             if (multiCell.OnlySpanCells(m_cellIdx, colCount))
             {
-                int temp = m_cellIdx;
-                while (temp <= multiCell.ColSpanMax)
+                int trailingColIdx = m_cellIdx;
+                while (trailingColIdx <= multiCell.ColSpanMax)
                 {
-                    TableCellObject c = multiCell.GetSpanCell(temp).SpanClone();
+                    TableCellObject c = multiCell.GetSpanCell(trailingColIdx).SpanClone();
                     c.Parent = this;
                     m_children.Add(c);
-                    var prevIdx = temp;
-                    if (multiCell.GetSpanCell(temp).Attributes.ContainsKey("columnspan"))
+                    var prevIdx = trailingColIdx;
+                    if (multiCell.GetSpanCell(trailingColIdx).Attributes.ContainsKey("columnspan"))
                     {
-                        temp += Convert.ToInt32(multiCell.GetSpanCell(temp).Attributes["columnspan"]);
+                        trailingColIdx += Convert.ToInt32(multiCell.GetSpanCell(trailingColIdx).Attributes["columnspan"]);
                     }
                     else
                     {
-                        temp += 1;
+                        trailingColIdx += 1;
                     }
                     multiCell.DecreaseSpan(prevIdx);
                 }
