@@ -22,7 +22,7 @@ public class ImportServerControlWebService : System.Web.Services.WebService
     public void Stop(bool removePendingFiles)
     {
         m_Log.Debug("Stop. Enter.");
-        ((BaseImportServer)FarmManager.CurrentFarm.LocalImportServer).Stop(removePendingFiles);
+        FarmManager.CurrentFarm.LocalImportServer.Stop(removePendingFiles);
         m_Log.Debug("Stop. Exit.");
     }
 
@@ -31,7 +31,7 @@ public class ImportServerControlWebService : System.Web.Services.WebService
     public void Start()
     {
         m_Log.Debug("Start. Enter.");
-        ((BaseImportServer)FarmManager.CurrentFarm.LocalImportServer).Start();
+        FarmManager.CurrentFarm.LocalImportServer.Start();
         m_Log.Debug("Start. Exit.");
     }
 
@@ -40,7 +40,7 @@ public class ImportServerControlWebService : System.Web.Services.WebService
     public void StartWithDelay(int msecDelay)
     {
         m_Log.Debug("StartWithDelay. Enter.");
-        ((BaseImportServer)FarmManager.CurrentFarm.LocalImportServer).StartWithDelay(msecDelay);
+        FarmManager.CurrentFarm.LocalImportServer.StartWithDelay(msecDelay);
         m_Log.Debug("StartWithDelay. Exit.");
     }
 
@@ -49,7 +49,7 @@ public class ImportServerControlWebService : System.Web.Services.WebService
     public void Recycle()
     {
         m_Log.Debug("Recycle. Enter");
-        ((BaseImportServer)FarmManager.CurrentFarm.LocalImportServer).Recycle();
+        FarmManager.CurrentFarm.LocalImportServer.Recycle();
         m_Log.Debug("Recycle. Exit");
     }        
 
@@ -57,8 +57,7 @@ public class ImportServerControlWebService : System.Web.Services.WebService
     public ServerStatus GetStatus()
     {
         m_Log.Debug("GetStatus. Enter.");
-        ServerStatus status = ((BaseImportServer)FarmManager.CurrentFarm.LocalImportServer).Status;
-        return status;
+        return FarmManager.CurrentFarm.LocalImportServer.Status;
     }
 
 
