@@ -167,8 +167,7 @@ namespace RallaRen.Longitude.Administration
             var configuration = XDocument.Load(configurationFilePath);
             // Reads only the WebAdmin file and assumes every other config file holds the same
             // level. This is only true if all levels were set through SetLogLevel.
-            var logLevel = (string)configuration.Element("log4net").Element("root").Element("level").Attribute("value");
-            return logLevel;
+            return (string)configuration.Element("log4net").Element("root").Element("level").Attribute("value");
         }
 
         public void SetLogLevel(string logLevel)

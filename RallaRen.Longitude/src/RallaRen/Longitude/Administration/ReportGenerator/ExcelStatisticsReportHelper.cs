@@ -140,8 +140,7 @@ namespace RallaRen.Longitude.Administration.ReportGenerator
             }
 
             string relationshipId = sheets.First().Id.Value;
-            WorksheetPart resultWorksheetPart = (WorksheetPart)workbookPart.GetPartById(relationshipId);
-            return resultWorksheetPart;
+            return (WorksheetPart)workbookPart.GetPartById(relationshipId);
         }
 
         /// <summary>
