@@ -36,7 +36,7 @@ namespace RallaRen.Logging
                 }
                 // Nested arrays recurse, so {1, {2, 3}} keeps its braces; null elements become
                 // <null>.
-                sb.Append((item as object).ToStringEx());
+                sb.Append(item.ToStringEx());
             }
 
             return "{" + sb + "}";
