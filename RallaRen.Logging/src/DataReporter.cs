@@ -10,7 +10,7 @@ namespace RallaRen.Logging
     {
         private readonly ILog _loggerImpl;
         private readonly string _reportName;
-        private readonly string[] _mColumnHeaders;
+        private readonly string[] _columnHeaders;
         /// <summary>
         /// Reports always carry exactly ten header and value slots, whatever the column count.
         /// </summary>
@@ -26,7 +26,7 @@ namespace RallaRen.Logging
         {
             _loggerImpl = logger;
             _reportName = reportName;
-            _mColumnHeaders = columnHeaders;
+            _columnHeaders = columnHeaders;
         }
 
         /// <summary>
@@ -52,7 +52,7 @@ namespace RallaRen.Logging
             {
                 // Headers go to the thread context, not the event, so they remain set on this
                 // thread after the call and are overwritten by the next report.
-                log4net.ThreadContext.Properties["ColumnHeader" + (i + 1)] = i < _mColumnHeaders.Length ? _mColumnHeaders[i] : "";
+                log4net.ThreadContext.Properties["ColumnHeader" + (i + 1)] = i < _columnHeaders.Length ? _columnHeaders[i] : "";
                 // Values beyond ten are dropped and missing ones become empty strings, so layouts
                 // always find all ten properties.
                 le.Properties["ColumnValue" + (i + 1)] = i < record.Length ? record[i] : "";
