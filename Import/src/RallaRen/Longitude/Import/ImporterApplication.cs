@@ -90,7 +90,7 @@ namespace RallaRen.Longitude.Import
         {
             Boolean createdNew = false;
             AppErrorCode returnCode = AppErrorCode.NoError;
-            Mutex m = null; //mutex used to single thread here, also acts as a named semaphore for the import server
+            Mutex mutex = null; //mutex used to single thread here, also acts as a named semaphore for the import server
             // Attached before anything else so that exceptions on other threads are reported. They
             // go to the console until m_AppInstance exists and the log is set up.
             AppDomain.CurrentDomain.UnhandledException += AppDomainExceptioHandler;
@@ -99,7 +99,7 @@ namespace RallaRen.Longitude.Import
             {
                 // don't use current process name to construct mutex name, 
                 // as it can be varying depending on how the process was started
-                m = new Mutex(initiallyOwned:true, // technically we acquire mutex right away, so why not create owned it?
+                mutex = new Mutex(initiallyOwned:true, // technically we acquire mutex right away, so why not create owned it?
                     name:Assembly.GetExecutingAssembly().FullName,
                     createdNew:out createdNew);
 
@@ -204,10 +204,10 @@ namespace RallaRen.Longitude.Import
             }
             finally
             {
-                // If single instance, signal to other instances (safely) that we are done and release m.
-                if (createdNew && m != null)
+                // If single instance, signal to other instances (safely) that we are done and release the mutex.
+                if (createdNew && mutex != null)
                 {
-                    m.ReleaseMutex();
+                    mutex.ReleaseMutex();
                 }
             }
 
