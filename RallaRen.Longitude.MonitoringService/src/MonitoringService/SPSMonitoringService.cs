@@ -200,11 +200,11 @@ namespace RallaRen.Longitude.MonitoringService
         {
             try
             {
-                int workerThreads;
+                int completionPortThreads;
                 int maxworkerThreads;
                 // The out parameters are in (workerThreads, completionPortThreads) order, so
                 // maxworkerThreads actually receives the worker-thread maximum.
-                ThreadPool.GetMaxThreads(out maxworkerThreads, out workerThreads);
+                ThreadPool.GetMaxThreads(out maxworkerThreads, out completionPortThreads);
 
                 var value = Settings.Default.NumberOfWorkerThreads;
                 if (value < 0) // Default number of thread
