@@ -16,7 +16,7 @@ namespace RallaRen.Longitude
         /// </summary>
         /// <param name="sourcePath">The path of the file that has been copied</param>
         /// <param name="targetPath">The path to which the file has been copied</param>
-        public CopyEventArgs(string sourcePath, string targetPath, CopyStatus c)
+        public CopyEventArgs(string sourcePath, string targetPath, CopyStatus status)
         {
             // Source must be non-null and contain more than whitespace; otherwise construction
             // fails with ArgumentException.
@@ -30,7 +30,7 @@ namespace RallaRen.Longitude
 
             // Status records whether the copy to Target succeeded or failed, so handlers can tell
             // the two outcomes apart.
-            Status = c;
+            Status = status;
         }
     }
 }
