@@ -50,9 +50,8 @@ namespace RallaRen.Longitude.Import.HashCalculation
                 ThreadPool.QueueUserWorkItem(ComputeCallback, new object[] { mc, mre });
             }
 
-            WaitHandle[] values = m_ComputationCompleted;
             // Blocks until all chunks finish. WaitAll accepts at most 64 handles.
-            WaitHandle.WaitAll(values);
+            WaitHandle.WaitAll(m_ComputationCompleted);
         }
 
         public void ComputeCallback(object state)
