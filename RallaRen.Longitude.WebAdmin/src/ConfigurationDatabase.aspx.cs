@@ -138,8 +138,8 @@ public partial class ConfigurationDatabase : PageWithPreCondition
 
   protected void StorageTypeListId_SelectedIndexChanged(object sender, EventArgs e)
   {
-    var tmp = ((DropDownList)(sender)).SelectedIndex;
-    SetVisibilities(tmp, IsAdvancedMode);
+    var selectedIndex = ((DropDownList)(sender)).SelectedIndex;
+    SetVisibilities(selectedIndex, IsAdvancedMode);
   }
 
   private bool IsAdvancedMode => AdvanceFieldId.Value == "true" ? true : false;
