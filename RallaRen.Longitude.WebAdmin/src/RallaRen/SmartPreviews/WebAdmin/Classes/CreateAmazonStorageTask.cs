@@ -178,10 +178,10 @@ namespace RallaRen.SmartPreviews.WebAdmin.Classes
 		{
 			// The bucket is the third of the four parts. Any other part count gives an empty name,
 			// which then fails the length rule.
-			var regions = _amazonConnectionString.Split(';');
-			if (regions.Length == 4)
+			var parts = _amazonConnectionString.Split(';');
+			if (parts.Length == 4)
 			{
-				return regions[2];
+				return parts[2];
 			}
 
 			return "";
