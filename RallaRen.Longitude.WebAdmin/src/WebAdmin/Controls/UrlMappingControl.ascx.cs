@@ -247,7 +247,7 @@ namespace WebAdmin.Controls
 			// contiguous ordering, otherwise indexing the empty Select result throws.
 			int order = (int)item[OrderingColumnName];
 
-			MappingsDataSet.Tables[0].Select(string.Format("{1} = {0}", order + (int)direction, OrderingColumnName))[0][OrderingColumnName] = (object)order;
+			MappingsDataSet.Tables[0].Select(string.Format("{1} = {0}", order + (int)direction, OrderingColumnName))[0][OrderingColumnName] = order;
 			item[OrderingColumnName] = order + (int)direction;
 		}
 
