@@ -590,12 +590,12 @@ namespace WebAdmin.Controls
                 // Moving changes only Order and State; PopulateData rebinds so the list shows the
                 // new order.
                 case "Down":
-                    MoveItem(e, 1);
+                    MoveItem(e, (int)MovingDirection.Down);
                     PopulateData();
                     break;
 
                 case "Up":
-                    MoveItem(e, -1);
+                    MoveItem(e, (int)MovingDirection.Up);
                     PopulateData();
                     break;
             }
