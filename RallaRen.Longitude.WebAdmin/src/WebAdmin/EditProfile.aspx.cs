@@ -106,7 +106,7 @@ namespace WebAdmin {
         {
             string serverName = sqlServerNameTextBox.Text;
             string adminDb = ssaAdminDbNameTextBox.Text;
-            string pathTextBox = indexingPathTextBox.Text;
+            string indexingPath = indexingPathTextBox.Text;
             string longitudeAdminGroup = securityGroupTextBox.Text;
             if (farm.Sharepoint != null)
             {
@@ -124,7 +124,7 @@ namespace WebAdmin {
                 farm.Sharepoint.LongitudeAdministratorsGroup = longitudeAdminGroup;
                 // Split keeps empty entries, e.g. "a;;b" yields three items with an empty middle
                 // one.
-                farm.Sharepoint.SharedFolder = new System.Collections.Generic.List<String>(pathTextBox.Split(';'));
+                farm.Sharepoint.SharedFolder = new System.Collections.Generic.List<String>(indexingPath.Split(';'));
                 // A blank alias is stored as null rather than an empty string.
                 farm.Sharepoint.LinkedServerAlias = string.IsNullOrEmpty(m_LinkedServerAliasTextBox.Text) ? null : m_LinkedServerAliasTextBox.Text;
                 farm.LogLevel = _logLevelDropdown.SelectedValue;
@@ -168,7 +168,7 @@ namespace WebAdmin {
             CheckProperties();
 
             string serverName = sqlServerNameTextBox.Text;
-            string pathTextBox = indexingPathTextBox.Text;
+            string indexingPath = indexingPathTextBox.Text;
             string longitudeAdminGroup = securityGroupTextBox.Text;
             ISecurityManager securityManager = Application.GetContainer().Resolve<RallaRen.SmartPreviews.WebAdmin.ISecurityManager>();
             // An empty group skips the membership check entirely.
@@ -187,7 +187,7 @@ namespace WebAdmin {
                         "\tDatabase Server Name:{0}" + Environment.NewLine +
                         "\tLinked Server Alias:{1}" + Environment.NewLine +
                         "\tIndexing Server Path:{2}" + Environment.NewLine +
-                        "\tLongitude Security Group:{3}" + Environment.NewLine, serverName, m_LinkedServerAliasTextBox.Text, pathTextBox, longitudeAdminGroup);
+                        "\tLongitude Security Group:{3}" + Environment.NewLine, serverName, m_LinkedServerAliasTextBox.Text, indexingPath, longitudeAdminGroup);
                 currentFarm.EnsureConfiguration();
                 // Wraps the update so the people-scope task runs with it; old and new farms are
                 // both passed.
