@@ -77,8 +77,8 @@ namespace WebAdmin
                 m_PendingCounter = new PendingFilesCounterThreadWrapper(new PendingFilesCounter(), Cache, ResultKeyServer);
                 // Must run before RenderServiceStatus, which reads m_Info.Status.
                 m_Info.Update();
-                List<string> tf = FarmManager.CurrentFarm.Sharepoint.SharedFolder;
-                m_TransferPendingCounter = new PendingFilesCounterThreadWrapper(new PendingTransferFilesCounter(tf), Cache, ResultKeyFarm);
+                List<string> transferFolders = FarmManager.CurrentFarm.Sharepoint.SharedFolder;
+                m_TransferPendingCounter = new PendingFilesCounterThreadWrapper(new PendingTransferFilesCounter(transferFolders), Cache, ResultKeyFarm);
 
                 RenderServiceStatus();
                 RenderStatistics();
@@ -270,8 +270,8 @@ namespace WebAdmin
             {
                 // taskStartDelay is in seconds; e.g. 5 gives a 5000 ms delay. A missing setting
                 // gives 0.
-                int tld = Convert.ToInt32(ConfigurationManager.AppSettings["taskStartDelay"]) * 1000;
-                LongRunningTask.Instance.RunTask(new StartServiceTask(FarmManager.CurrentFarm.LocalImportServer, tld), Request.RawUrl);
+                int taskStartDelay = Convert.ToInt32(ConfigurationManager.AppSettings["taskStartDelay"]) * 1000;
+                LongRunningTask.Instance.RunTask(new StartServiceTask(FarmManager.CurrentFarm.LocalImportServer, taskStartDelay), Request.RawUrl);
                 // Response.Redirect ends the request with ThreadAbortException, which is swallowed
                 // below so it is not logged as an error.
                 Response.Redirect("ManageService.aspx");
@@ -290,8 +290,8 @@ namespace WebAdmin
             try
             {
                 // Same seconds-to-milliseconds conversion as StartingService.
-                int tld = Convert.ToInt32(ConfigurationManager.AppSettings["taskStartDelay"]) * 1000;
-                LongRunningTask.Instance.RunTask(new RecycleServiceTask(FarmManager.CurrentFarm.LocalImportServer, tld), Request.RawUrl);
+                int taskStartDelay = Convert.ToInt32(ConfigurationManager.AppSettings["taskStartDelay"]) * 1000;
+                LongRunningTask.Instance.RunTask(new RecycleServiceTask(FarmManager.CurrentFarm.LocalImportServer, taskStartDelay), Request.RawUrl);
                 Response.Redirect("ManageService.aspx");
             }
             catch (ThreadAbortException)
