@@ -150,10 +150,10 @@ namespace RallaRen.Longitude.Administration.ReportGenerator
             // FileSize is divided by 1024 and then rounded down to a 1-2-5 step. Example: 3500
             // gives about 3.42, the power of ten is 1, the part is 3.42, so the group value is 2.
             // A size of 0 makes Log10 return negative infinity and the result is NaN.
-            var strValue = double.Parse(m_DataReader.GetValue(m_DataReader.GetOrdinal(DRFieldNameSize)).ToString());
-            strValue /= 1024;
-            var sizeLog10 = Math.Pow(10, Math.Floor(Math.Log10(strValue)));
-            var sizePart = strValue / sizeLog10;
+            var size = double.Parse(m_DataReader.GetValue(m_DataReader.GetOrdinal(DRFieldNameSize)).ToString());
+            size /= 1024;
+            var sizeLog10 = Math.Pow(10, Math.Floor(Math.Log10(size)));
+            var sizePart = size / sizeLog10;
 
             double megabytes;
 
@@ -425,20 +425,20 @@ namespace RallaRen.Longitude.Administration.ReportGenerator
             {
                 var row = new Row { RowIndex = rowIterator };
 
-                var p = 0;
+                var fieldIndex = 0;
                 for (var i = 0; i < m_Alphabet.Length; i++)
                 {
                     // When the reader has fewer fields than columns, the remaining columns are
                     // skipped. Columns 2 and 4 use no reader field, so reader fields map to B, D,
                     // F, G, H, I, J, K in order.
-                    if (p >= m_DataReader.FieldCount) continue;
+                    if (fieldIndex >= m_DataReader.FieldCount) continue;
 
                     Cell cell;
                     switch (i)
                     {
                         case 0: // Type of documents - name.
                             cell = m_ExcelHelper.GetNewCell(m_Alphabet[i], rowIterator,
-                                m_ExcelHelper.ValidatedString(m_DataReader.GetValue(p++).ToString()), CellValues.InlineString);
+                                m_ExcelHelper.ValidatedString(m_DataReader.GetValue(fieldIndex++).ToString()), CellValues.InlineString);
                             break;
                         // These cells are left empty; the loop after the Total row puts
                         // percent-of-total formulas into D and F.
@@ -448,15 +448,15 @@ namespace RallaRen.Longitude.Administration.ReportGenerator
                             break;
                         case 7: // Performance per type - part #2.
                             cell = m_ExcelHelper.GetNewCell(m_Alphabet[i], rowIterator,
-                                m_ExcelHelper.ValidatedString(Convert.ToString(m_DataReader.GetValue(p++), System.Globalization.CultureInfo.InvariantCulture)), CellValues.Number, "percentage");
+                                m_ExcelHelper.ValidatedString(Convert.ToString(m_DataReader.GetValue(fieldIndex++), System.Globalization.CultureInfo.InvariantCulture)), CellValues.Number, "percentage");
                             break;
                         case 9: // Performance per type - part #4.
                             cell = m_ExcelHelper.GetNewCell(m_Alphabet[i], rowIterator,
-                                m_ExcelHelper.ValidatedString(Convert.ToString(m_DataReader.GetValue(p++), System.Globalization.CultureInfo.InvariantCulture)), CellValues.Number, "percentage+2dec");
+                                m_ExcelHelper.ValidatedString(Convert.ToString(m_DataReader.GetValue(fieldIndex++), System.Globalization.CultureInfo.InvariantCulture)), CellValues.Number, "percentage+2dec");
                             break;
                         default: // The rest numeric.
                             cell = m_ExcelHelper.GetNewCell(m_Alphabet[i], rowIterator,
-                                m_ExcelHelper.ValidatedString(Convert.ToString(m_DataReader.GetValue(p++), System.Globalization.CultureInfo.InvariantCulture)), CellValues.Number, "number");
+                                m_ExcelHelper.ValidatedString(Convert.ToString(m_DataReader.GetValue(fieldIndex++), System.Globalization.CultureInfo.InvariantCulture)), CellValues.Number, "number");
                             break;
                     }
                     if (cell != null)
