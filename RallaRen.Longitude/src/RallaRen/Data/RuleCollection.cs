@@ -159,7 +159,7 @@ namespace RallaRen.Data
 				// Operator is inserted verbatim between non-empty parts; with an empty Operator,
 				// two rules join with only spaces.
 				string opStr = string.Format(" {0} ", Operator);
-				bool first = false;
+				bool hasPrevious = false;
 				int dataCount = 0;
 				foreach (IRule rule in ruleArray)
 				{
@@ -168,10 +168,10 @@ namespace RallaRen.Data
 					// dangling operator is emitted.
 					if (ruleStr != string.Empty)
 					{
-						if (first) sb.Append(opStr);
+						if (hasPrevious) sb.Append(opStr);
 						sb.Append(ruleStr);
 						dataCount++;
-						first = true;
+						hasPrevious = true;
 					}
 				
 				}
@@ -276,13 +276,13 @@ namespace RallaRen.Data
 			if (tp == typeof(int) || tp == typeof(float)) return value;
 			if (tp == typeof(TimeSpan))
 			{
-				int i = 0;
+				int days = 0;
 				string[] arDot = value.Split('.');
 				// Only "d.rest" input yields a day count; "3.00:00:00" gives 3 days back, while
 				// "5" or "1.2.3" fall back to 0, which means now.
-				if (arDot.Length == 2) i = int.Parse(arDot[0]);
+				if (arDot.Length == 2) days = int.Parse(arDot[0]);
                 
-				TimeSpan ts = new TimeSpan(i, 0, 0, 0);
+				TimeSpan ts = new TimeSpan(days, 0, 0, 0);
 				DateTime dt = DateTime.Now.Subtract(ts);
 				// The result is a point in time measured back from the current clock, so the same
 				// rule produces different text on each call.
