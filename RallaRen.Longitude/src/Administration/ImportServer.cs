@@ -242,13 +242,13 @@ namespace RallaRen.Longitude.Administration
         {
             // True while the task may still be running; the loop ends once the task is missing or
             // is no longer in the Running state.
-            bool exit = true;
+            bool keepWaiting = true;
 
             try
             {
                 // Stop only asks the task to end, so the state is checked again every second until
                 // it leaves Running. This has no upper bound if the task never stops.
-                while (exit)
+                while (keepWaiting)
                 {
                     Task t = tasks.GetTask(taskName);
                     if (t == null) break;
@@ -260,7 +260,7 @@ namespace RallaRen.Longitude.Administration
                     }
                     else
                     {
-                        exit = false;
+                        keepWaiting = false;
                     }
                 }
             }
