@@ -60,14 +60,14 @@ namespace RallaRen.Longitude.Administration
                     // The second result set holds one transfer folder per row. No rows gives an
                     // empty list.
                     reader.NextResult();
-                    List<string> tempFolder = new List<string>();
+                    List<string> transferFolders = new List<string>();
                     while (reader.Read())
                     {
-                        tempFolder.Add((string)reader[TransferFolderElement]);
+                        transferFolders.Add((string)reader[TransferFolderElement]);
                     }
 
                     if (!this.m_ConfigurationItems.ContainsKey(TransferFolderElement))
-                        this.m_ConfigurationItems.Add(TransferFolderElement, tempFolder);
+                        this.m_ConfigurationItems.Add(TransferFolderElement, transferFolders);
                 }
             }
         }
