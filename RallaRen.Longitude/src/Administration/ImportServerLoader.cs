@@ -45,20 +45,20 @@ namespace RallaRen.Longitude.Administration
                     // they are, without being checked.
                     var mode = (ImportServerMode)dr["ServerMode"];
 
-                    BaseImportServer s;
+                    BaseImportServer server;
                     // Only the row whose name matches this machine can be controlled locally.
                     // Every other row becomes a RemoteImportServer, whose control operations do
                     // nothing.
                     if (m_LocalServerFinder.IsLocalImportServer(name))
                     {
-                        s = new ImportServer(name, order, adminUrl, cpuUsage, serviceId, mode);
+                        server = new ImportServer(name, order, adminUrl, cpuUsage, serviceId, mode);
                     }
                     else
                     {
-                        s = new RemoteImportServer(name, order, adminUrl, cpuUsage, serviceId, mode);
+                        server = new RemoteImportServer(name, order, adminUrl, cpuUsage, serviceId, mode);
                     }
 
-                    servers.Add(s);
+                    servers.Add(server);
                 }
             }
 
