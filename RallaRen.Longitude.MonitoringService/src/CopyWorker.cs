@@ -196,9 +196,9 @@ namespace RallaRen.Longitude
                                         // The setting is used as milliseconds here. For example,
                                         // with a value of 30000 the wait covers 30000 ms in 50 ms
                                         // steps, and each step also rechecks fullness.
-                                        var tsr = new TimeSpan(0, 0, 0, 0, m_SpaceUnAvailableWaitSecs);
+                                        var waitTime = new TimeSpan(0, 0, 0, 0, m_SpaceUnAvailableWaitSecs);
                                         // continue logging for the duration 
-                                        for (int waitForReset = (int)tsr.TotalMilliseconds; waitForReset > 0; waitForReset -= 50)
+                                        for (int waitForReset = (int)waitTime.TotalMilliseconds; waitForReset > 0; waitForReset -= 50)
                                         {
                                             Thread.Sleep(50 - (Convert.ToInt32(waitForReset) % 50));
                                             // Modulo the raw value, so this logs only at step
