@@ -61,15 +61,14 @@ namespace SmartPreviewService.Fetchers
                 throw new FetcherInputDataException(" Fetcher failed to retrieve information for document " + requestItem.SearchUri, ex);
             }
 
-            FetcherItemResponseMessage foo = itemData;
-            return foo;
+            return itemData;
         }
 
         private FetcherItemResponseMessage GetFetcherItem(string filePath)
         {
             filePath = System.Uri.UnescapeDataString(filePath);
-            Stream foo2 = new FileStream(filePath, FileMode.Open, FileAccess.Read);
-            return new FetcherItemResponseMessage(new FetcherItemMetaData(Path.GetFileName(filePath)), foo2);
+            Stream fileStream = new FileStream(filePath, FileMode.Open, FileAccess.Read);
+            return new FetcherItemResponseMessage(new FetcherItemMetaData(Path.GetFileName(filePath)), fileStream);
         }
     }
 
