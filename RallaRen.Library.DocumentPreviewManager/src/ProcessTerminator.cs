@@ -193,12 +193,12 @@ namespace RallaRen.Library.DocumentPreviewManager
 		/// </summary>
 		public void KillTree( int processToKillId, string processName)
 		{
-			var processName2 = !String.IsNullOrEmpty( processName ) && processName.EndsWith( ExeSuffix ) ? 
+			var processNameWithoutExe = !String.IsNullOrEmpty( processName ) && processName.EndsWith( ExeSuffix ) ? 
 				processName.Substring( 0, processName.Length - ExeSuffix.Length ) : 
 				processName;
 
 			// Descendants are killed first so the kill of the root cannot leave orphans running.
-			KillAllProcessesSpawnedBy( processToKillId, processName2 );
+			KillAllProcessesSpawnedBy( processToKillId, processNameWithoutExe );
 
 			try
 			{
