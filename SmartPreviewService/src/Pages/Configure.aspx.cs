@@ -275,7 +275,7 @@ namespace SmartPreviewService.Pages
         /// <param name="e"></param>
         protected void DeleteFetcherByUrlPrefix(object sender, EventArgs e)
         {
-            var urlToDelete = ((System.Web.UI.WebControls.GridViewDeleteEventArgs)(object)e).RowIndex;
+            var urlToDelete = ((System.Web.UI.WebControls.GridViewDeleteEventArgs)e).RowIndex;
             // Column 3 of the grid is expected to hold the URL prefix. Every fetcher sharing that
             // prefix is removed.
             var fetcherUrlPrefix = this.GridViewOfFetchers.Rows[urlToDelete].Cells[3].Text;
