@@ -275,10 +275,10 @@ namespace SmartPreviewService.Pages
         /// <param name="e"></param>
         protected void DeleteFetcherByUrlPrefix(object sender, EventArgs e)
         {
-            var urlToDelete = ((System.Web.UI.WebControls.GridViewDeleteEventArgs)e).RowIndex;
+            var rowToDelete = ((System.Web.UI.WebControls.GridViewDeleteEventArgs)e).RowIndex;
             // Column 3 of the grid is expected to hold the URL prefix. Every fetcher sharing that
             // prefix is removed.
-            var fetcherUrlPrefix = this.GridViewOfFetchers.Rows[urlToDelete].Cells[3].Text;
+            var fetcherUrlPrefix = this.GridViewOfFetchers.Rows[rowToDelete].Cells[3].Text;
 
             var curConfig = SmartPreview.Common.Utils.Util.GetExistingConfiguration(true);
             if (curConfig.Fetchers.Any(f => f.urlPrefix == fetcherUrlPrefix))
