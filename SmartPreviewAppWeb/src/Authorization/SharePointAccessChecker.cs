@@ -149,20 +149,20 @@ namespace SmartPreviewAppWeb.Authorization
 
         public List<ResultTable> GetResults(string[] documentPaths)
         {
-            var qq = new List<KeywordQuery>();
-            var queries = new List<string>();
+            var keywordQueries = new List<KeywordQuery>();
+            var queryIds = new List<string>();
             var queryPair = Utils.BuildQueryText(documentPaths);
 
             foreach (var query in queryPair)
             {
-                var kq = BuildQuery(_clientContext, _sourcename, _sourcelevel, query);
-                qq.Add(kq);
-                queries.Add(Guid.NewGuid().ToString());
+                var keywordQuery = BuildQuery(_clientContext, _sourcename, _sourcelevel, query);
+                keywordQueries.Add(keywordQuery);
+                queryIds.Add(Guid.NewGuid().ToString());
             }
 
             var searchManager = new SearchExecutor(_clientContext);
 
-            var qryResults = searchManager.ExecuteQueries(queries.ToArray(), qq.ToArray(), false);
+            var qryResults = searchManager.ExecuteQueries(queryIds.ToArray(), keywordQueries.ToArray(), false);
             _clientContext.TryExecuteQuery();
 
             return GetRevelantResults(qryResults.Value);
