@@ -122,18 +122,18 @@ namespace SmartPreviewService.Fetchers.NetDocsFetcher
             var content = new MemoryStream();
 
             HttpStatusCode statusCode;
-            var di = "";
+            var separator = "";
             if (parameters != null)
             {
                 foreach (var item in parameters)
                 {
                     // The separator is empty before the first pair and "&" after it, so a
                     // dictionary {a=1, b=2} yields "a=1&b=2".
-                    parametersString.AppendFormat("{0}{1}={2}", di
+                    parametersString.AppendFormat("{0}{1}={2}", separator
                                                 , HttpUtility.UrlEncode(item.Key)
                                                 , HttpUtility.UrlEncode(item.Value.ToString()));
 
-                    di = "&";
+                    separator = "&";
                 }
             }
 
