@@ -39,10 +39,10 @@ namespace RallaRen.SmartPreviews.DAL.Repositories.Amazon.Repositories
 
                 var path = $"containers/{amzContainer.DocumentContainerId}/";
 
-                var replponse = await AddItemAsync<AmzDocumentContainer>(path, amzContainer);
+                var response = await AddItemAsync<AmzDocumentContainer>(path, amzContainer);
 
                 // Any status other than 200 counts as a failure, including other 2xx codes.
-                if (replponse.HttpStatusCode != System.Net.HttpStatusCode.OK)
+                if (response.HttpStatusCode != System.Net.HttpStatusCode.OK)
                 {
                     throw new Exception($"Document container has not been {amzContainer.DocumentUri} created");
                 }
