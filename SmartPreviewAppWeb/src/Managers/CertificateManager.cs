@@ -29,8 +29,7 @@ namespace SmartPreviewAppWeb.Managers
             try
             {
                 File.WriteAllBytes(tempPath, certBytes);
-                var cert = new X509Certificate2(tempPath, (string)null, X509KeyStorageFlags.Exportable);
-                return cert;
+                return new X509Certificate2(tempPath, (string)null, X509KeyStorageFlags.Exportable);
             }
             finally
             {
@@ -42,9 +41,8 @@ namespace SmartPreviewAppWeb.Managers
         {
             var certificate = (X509Certificate2)certif;
             var certificateBytes = certificate.Export(X509ContentType.Pfx);
-            var base64String = Convert.ToBase64String(certificateBytes);
 
-            return base64String;
+            return Convert.ToBase64String(certificateBytes);
         }
 
     }
