@@ -135,8 +135,7 @@ namespace SmartPreviewService.Fetchers
 
             FetcherItemMetaData fetcherMetaData = new FetcherItemMetaData(fileName);
 
-            FetcherItemResponseMessage response = new FetcherItemResponseMessage(fetcherMetaData, docLoaderResponseCopy);
-            return response;
+            return new FetcherItemResponseMessage(fetcherMetaData, docLoaderResponseCopy);
         }
 
         private string GetResponseString(Stream response)

@@ -52,8 +52,7 @@ namespace SmartPreviewService.Managers
             {
                 var connectionStringConfig = LongitudeDatabaseConnectionString;
                 var db = new SqlConnectionStringBuilder(connectionStringConfig);
-                var result = db.InitialCatalog;
-                return result;
+                return db.InitialCatalog;
             }
         }
 
@@ -63,8 +62,7 @@ namespace SmartPreviewService.Managers
             {
                 var connectionStringConfig = LongitudeDatabaseConnectionString;
                 var db = new SqlConnectionStringBuilder(connectionStringConfig);
-                var result = db.DataSource;
-                return result;
+                return db.DataSource;
             }
         }
     }

@@ -120,8 +120,7 @@ namespace SmartPreviewService.Providers
         public IPreview GetAttachment(int index)
         {
             // Attachment previews get their own client and take the attachment index as docIndex.
-            var attachmentPreview = new Preview(_documentId, index, new PreviewProviderClient());
-            return attachmentPreview;
+            return new Preview(_documentId, index, new PreviewProviderClient());
         }
 
         public Page GetPage(int pageIndex)
@@ -216,9 +215,8 @@ namespace SmartPreviewService.Providers
             {
                 resourceMap = documentData.ResourceMap;
             }
-            var pageText = page.GetPageText(resourceMap);
 
-            return pageText;
+            return page.GetPageText(resourceMap);
         }
 
         public object GetProperty(string propertyName)

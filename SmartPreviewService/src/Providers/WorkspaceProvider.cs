@@ -356,9 +356,7 @@ namespace SmartPreviewService.Providers
             notePageKey.PageNumber = Int32.Parse(wpv.pageNumber);
             notePageKey.SnippetDocumentId = Int32.Parse(wpv.snippetDocumentId);
 
-            string tags = WorkspaceProviderClient.GetTagsOfResearchNotebook(notePageKey);
-
-            return tags;
+            return WorkspaceProviderClient.GetTagsOfResearchNotebook(notePageKey);
         }
 
         /// <summary>

@@ -121,8 +121,7 @@ namespace SmartPreviewService.Fetchers.Egynte
 			// into the parser.
 			var reader = new StreamReader(stream);
 			var allText = reader.ReadToEnd();
-			EgnyteFileDetails egnyteFileDetails = JsonConvert.DeserializeObject<EgnyteFileDetails>(allText);
-			return egnyteFileDetails;
+			return JsonConvert.DeserializeObject<EgnyteFileDetails>(allText);
 		}
 	}
 }

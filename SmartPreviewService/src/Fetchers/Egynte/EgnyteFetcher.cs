@@ -92,9 +92,7 @@ namespace SmartPreviewService.Fetchers.Egynte
 				EgnyteFileDetails docInfo = client.GetDocumentInfo(docId);
 				var docData = client.GetDocumentData(docId);
 
-				var responseMessage = GetFetcherItemResponseForFile(docInfo, docData);
-
-				return responseMessage;
+				return GetFetcherItemResponseForFile(docInfo, docData);
 			}
 			catch (Exception ex)
 			{
@@ -132,8 +130,7 @@ namespace SmartPreviewService.Fetchers.Egynte
 		{
 			// The form is filled from the decrypted stored configuration.
 			EgnyteConfiguration configuration = new EgnyteConfiguration(fetcherConfig);
-			EgnyteFetcherControl egnyteFetcherControl = new EgnyteFetcherControl(configuration);
-			return egnyteFetcherControl;
+			return new EgnyteFetcherControl(configuration);
 		}
 
 		/// <summary>

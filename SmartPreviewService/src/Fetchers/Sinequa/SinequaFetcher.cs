@@ -308,9 +308,7 @@ namespace SmartPreviewService.Fetchers.Sinequa
             config.APIPassword = SinequaFetcher.FakePassword;
             config.NTLMPassword = SinequaFetcher.FakePassword;
 
-            SinequaFetcherControl cfc = new SinequaFetcherControl(config);
-
-            return cfc;
+            return new SinequaFetcherControl(config);
         }
 
         /// <summary>

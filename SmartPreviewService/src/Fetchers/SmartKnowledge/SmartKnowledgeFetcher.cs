@@ -118,8 +118,7 @@ namespace SmartPreviewService.Fetchers.SmartKnowledge
 
             // The result looks like "SmartHubAddress:a;MSLoginEndpoint:b;...;Scope:h". Values are
             // escaped first so that ':' or ';' inside a value does not break the pairs.
-            string ret = string.Join(";", settingsData);
-            return ret;
+            return string.Join(";", settingsData);
         }
 
         /// <summary>
@@ -195,9 +194,7 @@ namespace SmartPreviewService.Fetchers.SmartKnowledge
 
                 var docData = client.GetDocumentCompleteData(docId);
 
-                FetcherItemResponseMessage response = GetFetcherItemResponseForFile(docData);
-
-                return response;
+                return GetFetcherItemResponseForFile(docData);
             }
             catch (Exception swExc)
             {
@@ -224,8 +221,7 @@ namespace SmartPreviewService.Fetchers.SmartKnowledge
         {
             SmartKnowledgeFetcherUISettings settings = new SmartKnowledgeFetcherUISettings(fetcherConfig);
 
-            SmartKnowledgeFetcherControl control = new SmartKnowledgeFetcherControl(settings);
-            return control;
+            return new SmartKnowledgeFetcherControl(settings);
         }
 
         /// <summary>

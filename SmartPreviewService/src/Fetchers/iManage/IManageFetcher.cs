@@ -102,9 +102,7 @@ namespace SmartPreviewService.Fetchers.iManage
                 throw;
             }
 
-            var response = IManageFetcherUtil.GetFetcherItemResponse(documentStream, requestItem.DocumentUri, document.Extension);
-            
-            return response;
+            return IManageFetcherUtil.GetFetcherItemResponse(documentStream, requestItem.DocumentUri, document.Extension);
         }
 
         /// <summary>
@@ -113,9 +111,8 @@ namespace SmartPreviewService.Fetchers.iManage
         public Control BuildCustomControl(configurationFetcher fetcherConfig)
         {
             var iManageFetcherSettings = new IManageFetcherSettings(fetcherConfig);
-            var iManageFetcherControl = new IManageFetcherControl(iManageFetcherSettings);
 
-            return iManageFetcherControl;
+            return new IManageFetcherControl(iManageFetcherSettings);
         }
 
         /// <summary>

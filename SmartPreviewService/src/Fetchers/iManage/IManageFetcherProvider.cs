@@ -123,9 +123,8 @@ namespace SmartPreviewService.Fetchers.iManage
         {
             // The fresh GUID at the end makes every download URL distinct.
             var uri = $"{manageFetcherSettings.ServerAddress}/api/v2/customers/{customerId}/libraries/{GetLibraryName(documentId)}/documents/{documentId}/download/{Guid.NewGuid()}";
-            var response = _requestManager.GetResponseArrayFromiManage(uri, manageFetcherSettings);
 
-            return response;
+            return _requestManager.GetResponseArrayFromiManage(uri, manageFetcherSettings);
         }
 
         /// <summary>
@@ -140,9 +139,7 @@ namespace SmartPreviewService.Fetchers.iManage
                 return string.Empty;
             }
 
-            var id = url.Substring(markerIndex + 3);
-
-            return id;
+            return url.Substring(markerIndex + 3);
         }
 
         /// <summary>

@@ -38,8 +38,7 @@ namespace SmartPreviewService.Fetchers.iManage
 
 			// The file name is the last segment of the url plus the extension, e.g.
 			// ".../docs/ABC123" with "pdf" gives "ABC123.pdf".
-			var responseItem = new FetcherItemResponseMessage(new FetcherItemMetaData(string.Format("{0}.{1}", Path.GetFileName(documentUrl), documentExtension)), returnValue);
-			return responseItem;
+			return new FetcherItemResponseMessage(new FetcherItemMetaData(string.Format("{0}.{1}", Path.GetFileName(documentUrl), documentExtension)), returnValue);
 		}
 
 		/// <summary>
