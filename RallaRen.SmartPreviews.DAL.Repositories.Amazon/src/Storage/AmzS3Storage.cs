@@ -120,8 +120,7 @@ namespace RallaRen.SmartPreviews.DAL.Repositories.Amazon.Storage
                     Key = path,
                     InputStream = new MemoryStream(element.Compress())
                 };
-                PutObjectResponse response = await Client.PutObjectAsync(putRequest);
-                return response;
+                return await Client.PutObjectAsync(putRequest);
             }
             else
             {
@@ -132,8 +131,7 @@ namespace RallaRen.SmartPreviews.DAL.Repositories.Amazon.Storage
                     ContentBody = JsonConvert.SerializeObject(item).Compress(),
                     ContentType = "application/json"
                 };
-                PutObjectResponse response = await Client.PutObjectAsync(putRequest);
-                return response;
+                return await Client.PutObjectAsync(putRequest);
             }
         }
 
