@@ -45,9 +45,7 @@ namespace SmartPreviewAppWeb.Authorization
                 results = GetResults(documentpath);
             }
 
-            var result = ConvertResponse(results);
-            
-            return result;
+            return ConvertResponse(results);
         }
 
         public static IEnumerable<string> ConvertResponse(List<ResultTable> responses)
@@ -130,8 +128,7 @@ namespace SmartPreviewAppWeb.Authorization
                 string.IsNullOrEmpty(securityContext.SharepointUrl))
                 return null;
 
-            var clientContext = TokenHelper.GetClientContextWithAccessToken(securityContext.SharepointUrl, securityContext.AccessToken);            
-            return clientContext;
+            return TokenHelper.GetClientContextWithAccessToken(securityContext.SharepointUrl, securityContext.AccessToken);
         }
 
         public bool IsAdmin(string accessToken)

@@ -122,8 +122,7 @@ namespace SmartPreviewAppWeb.Caching
                 using (MemoryStream memoryStream = new MemoryStream())
                 {
                     binaryFormatter.Serialize(memoryStream, o);
-                    byte[] objectDataAsStream = memoryStream.ToArray();
-                    return objectDataAsStream;
+                    return memoryStream.ToArray();
                 }
             }
             catch (Exception ex)
@@ -144,8 +143,7 @@ namespace SmartPreviewAppWeb.Caching
             {
                 using (MemoryStream memoryStream = new MemoryStream(stream))
                 {
-                    T result = (T)binaryFormatter.Deserialize(memoryStream);
-                    return result;
+                    return (T)binaryFormatter.Deserialize(memoryStream);
                 }
             }
             catch (Exception ex)

@@ -64,8 +64,7 @@ namespace SmartPreviewAppWeb.Managers
                     throw new Exception(string.Format("Processing file {0} threw exception: {1}", fontFile.Name, ex));
                 }
             }
-            var customCSSBuilderString = customCSSBuilder.ToString();
-            return customCSSBuilderString;
+            return customCSSBuilder.ToString();
         }
 
         private static string GetFontFormat(string extension)
