@@ -12,12 +12,12 @@ namespace SmartPreviewService.Fetchers.NetDocsFetcher.Models
     public class DocumentData
     {
         private DocInfoV1Profile _profile = null;
-        private Stream _dContent = null;
+        private Stream _content = null;
 
         public DocumentData(DocInfoV1Profile profile, Stream content)
         {
             _profile = profile;
-            _dContent = content;
+            _content = content;
 
         }
 
@@ -28,7 +28,7 @@ namespace SmartPreviewService.Fetchers.NetDocsFetcher.Models
 
         public Stream Content
         {
-            get { return _dContent; }
+            get { return _content; }
         }
     }
 
