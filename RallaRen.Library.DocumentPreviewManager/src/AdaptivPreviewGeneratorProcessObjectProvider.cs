@@ -36,7 +36,7 @@ namespace RallaRen.Library.DocumentPreviewManager
         /// <param name="serverMode">The server mode.</param>
         public List<ProcessObject> GetProcesses(int processorsCount, float cpuUsage, ImportServerMode serverMode)
         {
-            var obj = new List<ProcessObject>();
+            var processObjects = new List<ProcessObject>();
 
             if (serverMode != ImportServerMode.Disabled)
             {
@@ -45,8 +45,8 @@ namespace RallaRen.Library.DocumentPreviewManager
                 // argument is started, whatever the processor count.
                 if (_isDebugMode)
                 {
-                    obj.Add(new ProcessObject(ProcessPriorityClass.Normal, PreviewGeneratorExecutableFileName, "passive /debug"));
-                    return obj;
+                    processObjects.Add(new ProcessObject(ProcessPriorityClass.Normal, PreviewGeneratorExecutableFileName, "passive /debug"));
+                    return processObjects;
                 }
 
                 
@@ -59,29 +59,29 @@ namespace RallaRen.Library.DocumentPreviewManager
 
                 for (int i = 0; i < wholeNumberOfProcesses; i++)
                 {
-                    obj.Add(new ProcessObject(ProcessPriorityClass.Normal, PreviewGeneratorExecutableFileName, "passive"));
+                    processObjects.Add(new ProcessObject(ProcessPriorityClass.Normal, PreviewGeneratorExecutableFileName, "passive"));
                 }
 
                 // A remainder of 0.9 or more counts as a nearly full processor and gets Normal
                 // priority; any smaller non-zero remainder gets BelowNormal.
                 if (fraction >= .9F && fraction < 1F)
                 {
-                    obj.Add(new ProcessObject(ProcessPriorityClass.Normal, PreviewGeneratorExecutableFileName,"passive"));
+                    processObjects.Add(new ProcessObject(ProcessPriorityClass.Normal, PreviewGeneratorExecutableFileName,"passive"));
                 }
                 else if (fraction > 0 && fraction < .9F)
                 {
-                    obj.Add(new ProcessObject(ProcessPriorityClass.BelowNormal, PreviewGeneratorExecutableFileName,"passive"));
+                    processObjects.Add(new ProcessObject(ProcessPriorityClass.BelowNormal, PreviewGeneratorExecutableFileName,"passive"));
                 }
 
                 // Guarantees at least one generator whenever the mode is not Disabled, even when
                 // processorsCount or cpuUsage is zero or negative.
-                if (obj.Count == 0)
+                if (processObjects.Count == 0)
                 {
-                    obj.Add(new ProcessObject(ProcessPriorityClass.BelowNormal, PreviewGeneratorExecutableFileName, "passive"));
+                    processObjects.Add(new ProcessObject(ProcessPriorityClass.BelowNormal, PreviewGeneratorExecutableFileName, "passive"));
                 }
             }
 
-            return obj;
+            return processObjects;
         }
 
         public string ExecutableFileName => PreviewGeneratorExecutableFileName;

@@ -22,7 +22,7 @@ namespace RallaRen.Library.DocumentPreviewManager
         /// <param name="serverMode">The server mode.</param>
         public List<ProcessObject> GetProcesses(int processorsCount, float cpuUsage, ImportServerMode serverMode)
         {
-            var procObj = new List<ProcessObject>();
+            var processObjects = new List<ProcessObject>();
 
             // Processes are planned in every mode except Production; Production always gets an
             // empty list.
@@ -37,28 +37,28 @@ namespace RallaRen.Library.DocumentPreviewManager
                 float fraction = numberOfProcesses - (int) numberOfProcesses;
                 for (int i = 0; i < wholeNumberOfProcesses; i++)
                 {
-                    procObj.Add(new ProcessObject(ProcessPriorityClass.Normal, PreviewGeneratorExecutableFileName));
+                    processObjects.Add(new ProcessObject(ProcessPriorityClass.Normal, PreviewGeneratorExecutableFileName));
                 }
 
                 // Same remainder rule: 0.9 or more adds a Normal process, a smaller non-zero
                 // remainder adds a BelowNormal one.
                 if (fraction >= .9F && fraction < 1F)
                 {
-                    procObj.Add(new ProcessObject(ProcessPriorityClass.Normal, PreviewGeneratorExecutableFileName));
+                    processObjects.Add(new ProcessObject(ProcessPriorityClass.Normal, PreviewGeneratorExecutableFileName));
                 }
                 else if (fraction > 0 && fraction < .9F)
                 {
-                    procObj.Add(new ProcessObject(ProcessPriorityClass.BelowNormal, PreviewGeneratorExecutableFileName));
+                    processObjects.Add(new ProcessObject(ProcessPriorityClass.BelowNormal, PreviewGeneratorExecutableFileName));
                 }
 
                 // Ensures at least one BelowNormal process whenever any are planned, even for a
                 // zero budget.
-                if (procObj.Count == 0)
+                if (processObjects.Count == 0)
                 {
-                    procObj.Add(new ProcessObject(ProcessPriorityClass.BelowNormal, PreviewGeneratorExecutableFileName));
+                    processObjects.Add(new ProcessObject(ProcessPriorityClass.BelowNormal, PreviewGeneratorExecutableFileName));
                 }
             }
-            return procObj;
+            return processObjects;
         }
 
         public string ExecutableFileName
