@@ -33,10 +33,10 @@ namespace SmartPreviewAppWeb.Authorization
         public object BeforeSendRequest(ref Message request, IClientChannel channel)
         {
             HttpRequestMessageProperty httpRequest;
-            object httpher;
-            if (request.Properties.TryGetValue(HttpRequestMessageProperty.Name, out httpher))
+            object httpRequestProperty;
+            if (request.Properties.TryGetValue(HttpRequestMessageProperty.Name, out httpRequestProperty))
             {
-                httpRequest = httpher as HttpRequestMessageProperty;
+                httpRequest = httpRequestProperty as HttpRequestMessageProperty;
                 if (!string.IsNullOrEmpty(httpRequest.Method)
                    && string.Equals("GET", httpRequest.Method, StringComparison.OrdinalIgnoreCase))
                     return null;
@@ -57,9 +57,9 @@ namespace SmartPreviewAppWeb.Authorization
             var aesIV = certificatePublicKey.Encrypt(Convert.FromBase64String(prop.Value), RSAEncryptionPadding.OaepSHA1);
 
 
-            if (request.Properties.TryGetValue(HttpRequestMessageProperty.Name, out httpher))
+            if (request.Properties.TryGetValue(HttpRequestMessageProperty.Name, out httpRequestProperty))
             {
-                httpRequest = httpher as HttpRequestMessageProperty;
+                httpRequest = httpRequestProperty as HttpRequestMessageProperty;
                 if (string.IsNullOrEmpty(httpRequest.Headers[SecurityHeader]))
                 {
                     httpRequest.Headers[SecurityHeader] = securityHeader;
