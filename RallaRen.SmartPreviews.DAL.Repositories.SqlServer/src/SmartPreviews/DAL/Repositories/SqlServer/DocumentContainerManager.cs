@@ -83,23 +83,23 @@ namespace RallaRen.SmartPreviews.DAL.Repositories.SqlServer
     /// </summary>
     public static string[] GetContainerUriByDocumentId(int[] documentIds, SqlConnection connection)
     {
-        var objSB = new StringBuilder();
+        var idsBuilder = new StringBuilder();
 
         for (int i = 0; i < documentIds.Length; i++)
         {
           if (i > 0)
           {
-            objSB.AppendFormat(",{0}", documentIds[i]);
+            idsBuilder.AppendFormat(",{0}", documentIds[i]);
           }
           else
           {
-            objSB.AppendFormat("{0}", documentIds[i]);
+            idsBuilder.AppendFormat("{0}", documentIds[i]);
           }                
         }
 
         SqlCommand cmd = cmdGetContainerUriByDocumentId.Clone();
         cmd.Connection = connection;
-        cmd.Parameters.Add("@ids", SqlDbType.NVarChar).Value = objSB.ToString();
+        cmd.Parameters.Add("@ids", SqlDbType.NVarChar).Value = idsBuilder.ToString();
 
         var containerUris = new List<string>();
 
