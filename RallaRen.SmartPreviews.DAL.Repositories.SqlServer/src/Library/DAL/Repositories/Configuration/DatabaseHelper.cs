@@ -299,13 +299,13 @@ namespace RallaRen.Library.DAL.Repositories.Configuration
                 var configDataArray = ReadUserProfileInfo(con).ToArray();
                 var previewDataArray = ReadPreviewInfo(con).ToArray();
                 // SingleOrDefault throws if the parameter name appears more than once.
-                var previewStorageTypeDataArray = configDataArray.SingleOrDefault(x => x.Name == "StorageType");
-                var profilesDataArray = configDataArray.SingleOrDefault(x => x.Name == "UserProfilesDatabaseConnectionString");
-                UpdateConnectionString(builder, profilesDataArray);
-                UpdateUserProfileInfo(configConnectionString, profilesDataArray);
+                var previewStorageTypeData = configDataArray.SingleOrDefault(x => x.Name == "StorageType");
+                var profilesData = configDataArray.SingleOrDefault(x => x.Name == "UserProfilesDatabaseConnectionString");
+                UpdateConnectionString(builder, profilesData);
+                UpdateUserProfileInfo(configConnectionString, profilesData);
 
                 // Preview mapping strings are only rewritten when no StorageType setting exists.
-                if (previewStorageTypeDataArray == null)
+                if (previewStorageTypeData == null)
                 {
                     foreach (var data in previewDataArray)
                     {
