@@ -174,8 +174,8 @@ namespace RallaRen.SmartPreviews.DAL.Repositories.Amazon.Storage
             {
                 // Each child element of the root must carry a ContainerID attribute; a missing one
                 // converts to 0 rather than failing.
-                int caching = Convert.ToInt32((string)element.Attribute("ContainerID"));
-                DeleteDocument(caching);
+                int documentContainerId = Convert.ToInt32((string)element.Attribute("ContainerID"));
+                DeleteDocument(documentContainerId);
             }
             timer.Stop();
             _logger?.Info("AMZ: DeletePreviewsFromCache", $"Elapsed time: {timer.ElapsedMilliseconds} ms");
