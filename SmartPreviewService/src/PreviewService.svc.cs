@@ -50,12 +50,12 @@ namespace SmartPreviewService
             var sw = new System.Diagnostics.Stopwatch();
 
             sw.Start();
-            var licenceData = HandleExceptions(() => _requestManager.GetPreviewStatus(ItemUrls));
+            var previewStatus = HandleExceptions(() => _requestManager.GetPreviewStatus(ItemUrls));
             sw.Stop();
 
             PreviewLogger.Instance.Info("Performance for GetPreviewStatustook " + sw.ElapsedMilliseconds  + "ms");
 
-            return licenceData;
+            return previewStatus;
         }
         /// <summary>
         /// Extra parameters such as the access token are not forwarded; only the document and
@@ -104,12 +104,12 @@ namespace SmartPreviewService
             var sw = new System.Diagnostics.Stopwatch();
 
             sw.Start();
-            var htmlPage = HandleExceptions(() => _requestManager.GetHitmap(documentData, searchTerm, keepStopwords));
+            var hitmap = HandleExceptions(() => _requestManager.GetHitmap(documentData, searchTerm, keepStopwords));
             sw.Stop();
 
             PreviewLogger.Instance.Info("Performance for GetHitmap for path: " + documentData + "took " + sw.ElapsedMilliseconds + "ms");
 
-            return htmlPage;
+            return hitmap;
         }
 
         /// <summary>
