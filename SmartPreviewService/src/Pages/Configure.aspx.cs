@@ -338,9 +338,8 @@ namespace SmartPreviewService.Pages
 
                 var requiredReconfiguration = CheckIfReconfigurationIsRequired(config);
               
-                // Despite the name, this holds the preview generation service address from the UI
-                // and is stored as the service URL.
-                var uiCertificateThumbprint = PreviewGenerationServiceAddress.Value;
+                // The preview generation service address from the UI is stored as the service URL.
+                var uiPreviewGenerationServiceAddress = PreviewGenerationServiceAddress.Value;
                
 
                 if (certs.Count == 0)
@@ -373,7 +372,7 @@ namespace SmartPreviewService.Pages
                     return;
                 }
 
-                config.PreviewGenerationServiceUrl = uiCertificateThumbprint;
+                config.PreviewGenerationServiceUrl = uiPreviewGenerationServiceAddress;
 
                 var connectionString = DataBaseConnectionString.Value;
 
