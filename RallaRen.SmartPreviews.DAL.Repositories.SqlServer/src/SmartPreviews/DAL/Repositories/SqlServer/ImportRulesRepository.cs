@@ -304,10 +304,10 @@ namespace RallaRen.SmartPreviews.DAL.Repositories.SqlServer
         /// Loads every rule and filters in memory. Rules with a NULL preview database id are never
         /// counted.
         /// </summary>
-        public int GetRulesCountForPreviewDatabase(int contentSourceId)
+        public int GetRulesCountForPreviewDatabase(int previewDatabaseId)
         {
             IEnumerable<Rule> rules =  GetAll();
-            return rules.Count(r => r.PreviewDatabaseId == contentSourceId);
+            return rules.Count(r => r.PreviewDatabaseId == previewDatabaseId);
         }
     }
 }
