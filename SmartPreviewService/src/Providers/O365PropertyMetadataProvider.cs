@@ -90,11 +90,11 @@ namespace SmartPreviewService.Providers
                 var xNodeList = requestData.DocumentElement["ItemUrls"].ChildNodes;
 
                 // Dates in the JSON are read as UTC.
-                var variable = new JsonSerializerSettings { DateTimeZoneHandling = Newtonsoft.Json.DateTimeZoneHandling.Utc };
+                var serializerSettings = new JsonSerializerSettings { DateTimeZoneHandling = Newtonsoft.Json.DateTimeZoneHandling.Utc };
 
                 foreach (XmlNode node in xNodeList)
                 {
-                    var parsedData = JsonConvert.DeserializeObject<DocumentInformation>(node.InnerText, variable);
+                    var parsedData = JsonConvert.DeserializeObject<DocumentInformation>(node.InnerText, serializerSettings);
                     // Url arrives encoded, so "a%20b" becomes "a b".
                     parsedData.Url = HttpUtility.UrlDecode(parsedData.Url);
                     requestedProperties.Add(parsedData);
