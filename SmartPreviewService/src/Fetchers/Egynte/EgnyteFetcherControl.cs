@@ -21,7 +21,7 @@ namespace SmartPreviewService.Fetchers.Egynte
         private System.Web.UI.WebControls.Label _clientSecretLabel;
         private System.Web.UI.WebControls.Label _accessTokenLabel;
         private System.Web.UI.WebControls.Label _authCodeLabel;
-        private System.Web.UI.WebControls.Label __domainLabel;
+        private System.Web.UI.WebControls.Label _domainLabel;
         private System.Web.UI.WebControls.Button _authorizeButton;
         private System.Web.UI.WebControls.Button _getTokensButton;        
 
@@ -38,12 +38,12 @@ namespace SmartPreviewService.Fetchers.Egynte
 
         private void InitializeServerAddressControls(EgnyteConfiguration egnyteConfiguration)
         {
-            __domainLabel = new System.Web.UI.WebControls.Label
+            _domainLabel = new System.Web.UI.WebControls.Label
             {
                 ID = "EgnyteDomain_Label",
                 Text = "Egnyte Domain"
             };
-            __domainLabel.CssClass = "label-wrapper";
+            _domainLabel.CssClass = "label-wrapper";
 
             _domainTextBox = new System.Web.UI.WebControls.TextBox
             {
@@ -173,7 +173,7 @@ namespace SmartPreviewService.Fetchers.Egynte
         {
             var _domainLabelContainer = new System.Web.UI.WebControls.Panel();
             _domainLabelContainer.Attributes.Add("class", "row");
-            _domainLabelContainer.Controls.Add(__domainLabel);
+            _domainLabelContainer.Controls.Add(_domainLabel);
             var _egnyteDomainTextBoxWrapper = new System.Web.UI.WebControls.Panel();
             _egnyteDomainTextBoxWrapper.CssClass = "input-wrapper";
             _egnyteDomainTextBoxWrapper.Controls.Add(_domainTextBox);
