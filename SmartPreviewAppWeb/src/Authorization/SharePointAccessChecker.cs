@@ -31,7 +31,7 @@ namespace SmartPreviewAppWeb.Authorization
             if (_clientContext == null) return null;
             var results = GetResults(documentpath);
 
-            var max_retry = 5;
+            var max_retry = AuthorizationManager.NrOfRetries;
             while ((results == null || results.Count == 0) && max_retry > 0)
             {
                 SmartPreviewLogger.Info(
