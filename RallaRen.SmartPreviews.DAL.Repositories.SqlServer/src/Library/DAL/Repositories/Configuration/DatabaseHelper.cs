@@ -344,7 +344,7 @@ namespace RallaRen.Library.DAL.Repositories.Configuration
             }
             var command = CreateTextCommand(OpenConnection(connectionString), "update LongitudeConfigurations set ParameterValue = @parameterValue where ParameterName = 'UserProfilesDatabaseConnectionString'");
             // Values are stored encrypted, mirroring the Decrypt done on read.
-            command.Parameters.AddWithValue("@parameterValue", (object)SingleServerEncryptor.Encrypt(data.Connection) ?? string.Empty);
+            command.Parameters.AddWithValue("@parameterValue", SingleServerEncryptor.Encrypt(data.Connection) ?? string.Empty);
             command.ExecuteNonQuery();
         }
 
@@ -354,8 +354,8 @@ namespace RallaRen.Library.DAL.Repositories.Configuration
             foreach (var data in list)
             {
                 var command = CreateTextCommand(con, "update ContentSourcePreviewMapping set ConnectionString = @connectionString where ContentSourceName = @contentSourceName");
-                command.Parameters.AddWithValue("@connectionString", (object)SingleServerEncryptor.Encrypt(data.Connection) ?? string.Empty);
-                command.Parameters.AddWithValue("@contentSourceName", (object)data.Name ?? string.Empty);
+                command.Parameters.AddWithValue("@connectionString", SingleServerEncryptor.Encrypt(data.Connection) ?? string.Empty);
+                command.Parameters.AddWithValue("@contentSourceName", data.Name ?? string.Empty);
                 command.ExecuteNonQuery();
             }
         }
