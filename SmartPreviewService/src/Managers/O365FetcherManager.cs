@@ -64,18 +64,18 @@ namespace SmartPreviewService.Managers
         /// <returns></returns>
         public List<NameValuePair<string, Fetcher>> ExtractFetchersFromConfig(configuration config)
         {
-            var fetcherNames = new List<NameValuePair<string, Fetcher>>();
+            var fetchers = new List<NameValuePair<string, Fetcher>>();
 
             foreach (configurationFetcher configFetcher in config.Fetchers)
             {
                 var fetcher = ExtractFetcherInstance(configFetcher);
                 if (fetcher != null)
-                    fetcherNames.Add(new NameValuePair<string, Fetcher>(configFetcher.urlPrefix.Trim(), fetcher));
+                    fetchers.Add(new NameValuePair<string, Fetcher>(configFetcher.urlPrefix.Trim(), fetcher));
             }
 
-            fetcherNames = fetcherNames.OrderByDescending(f => f.Key).ToList();
+            fetchers = fetchers.OrderByDescending(f => f.Key).ToList();
 
-            return fetcherNames;
+            return fetchers;
         }
 
         public Fetcher ExtractFetcherInstance(configurationFetcher configFetcher)
