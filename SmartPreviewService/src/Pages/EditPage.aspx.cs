@@ -191,7 +191,7 @@ namespace SmartPreviewService.Pages
         private bool SaveFetcherChanges(configuration configuration)
         {
             //Check other fetchers urlPrefix to avoid duplicated urlprefixes and names
-            var existingOTherFetchersWithSameNameOrPrefix = (configuration.Fetchers ?? new configurationFetcher[0]).Where(f => f.name == nameTextBox.Text && f.urlPrefix != _requestFetcherUrlPrefix).FirstOrDefault();
+            var existingOtherFetchersWithSameName = (configuration.Fetchers ?? new configurationFetcher[0]).Where(f => f.name == nameTextBox.Text && f.urlPrefix != _requestFetcherUrlPrefix).FirstOrDefault();
             var existingOtherFetchersWithSameUrlPrefix = (configuration.Fetchers ?? new configurationFetcher[0]).Where(f => f.urlPrefix == urlPrefixTextBox.Text && f.urlPrefix != _requestFetcherUrlPrefix).FirstOrDefault();
             if (configuration.Fetchers == null || configuration.Fetchers.Length == 0)
             {
@@ -205,7 +205,7 @@ namespace SmartPreviewService.Pages
                 OperationStatus.Text = "There is another fetcher using the same urlPrefix. Please write another url prefix for this fetcher.";
                 return false;
             }
-            else if (existingOTherFetchersWithSameNameOrPrefix != null)
+            else if (existingOtherFetchersWithSameName != null)
             {
                 OperationStatus.CssClass = "operationstatus warning";
                 OperationStatus.Text = "There is another fetcher using the same name. Please write another name for this fetcher.";
