@@ -23,7 +23,7 @@ namespace Contracts.Tests
 
     internal class MemoryRules : MemoryRepository<Rule>, IRulesRepository
     {
-        public int GetRulesCountForPreviewDatabase(int contentSourceId) => Items.Count(r => r.PreviewDatabaseId == contentSourceId);
+        public int GetRulesCountForPreviewDatabase(int previewDatabaseId) => Items.Count(r => r.PreviewDatabaseId == previewDatabaseId);
     }
 
     internal class MemoryFilterSettings : MemoryRepository<FilterSetting>, IFilterSettingsRepository
