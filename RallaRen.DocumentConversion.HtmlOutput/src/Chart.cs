@@ -303,9 +303,9 @@ namespace RallaRen.DocumentConversion.HtmlOutput
                     var categoryText = new StringBuilder();
                     categoryText.Append("\"");
                     float lineWidth = 0;
-                    var test = item.Name.Trim('"').Split(' ').Select((string t) => new { Token = t, Size = LayoutInfo.MeasureText(t, LayoutInfo.DefaultFont) + spaceSize });
+                    var measuredTokens = item.Name.Trim('"').Split(' ').Select((string t) => new { Token = t, Size = LayoutInfo.MeasureText(t, LayoutInfo.DefaultFont) + spaceSize });
 
-                    foreach (var name in test)
+                    foreach (var name in measuredTokens)
                     {
                         if (lineWidth + name.Size.Width > catAxisMarging)
                         {
