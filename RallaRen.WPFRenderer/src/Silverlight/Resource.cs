@@ -265,12 +265,7 @@ namespace RallaRen.Silverlight
         {
             using (MemoryStream buffer = new MemoryStream())
             {
-                byte[] chunk = new byte[4096];
-                int read;
-                while ((read = stream.Read(chunk, 0, chunk.Length)) > 0)
-                {
-                    buffer.Write(chunk, 0, read);
-                }
+                stream.CopyTo(buffer);
                 return buffer.ToArray();
             }
         }
