@@ -27,8 +27,8 @@ namespace RallaRen.Longitude.PreviewProvider
 
         public IPreview GetPreviewForDocument(string documentId, int docIndex)
         {
-            // Checked under the lock so cached ids return quickly; the check is repeated inside
-            // the lock before adding.
+            // Checked under the lock, as the cache is written by other threads; the check is
+            // repeated inside the lock before adding.
             bool cached;
             lock (m_lock)
             {
