@@ -318,7 +318,7 @@ namespace RallaRen.LayoutEngine
         private bool m_suppressPageBreaks;
 
         [Obsolete]
-        public Document(bool suppressPageBreaks) : this(suppressPageBreaks, null)
+        public Document(bool suppressPageBreaks) : this(suppressPageBreaks, SettingsScope.Manager.GlobalSettings)
         {
         }
 
@@ -326,7 +326,7 @@ namespace RallaRen.LayoutEngine
         {
             m_suppressPageBreaks = suppressPageBreaks;
             // The settings scope is cloned, so later changes to the caller's scope do not affect
-            // this document. Passing null (as the obsolete constructor does) throws here.
+            // this document. The obsolete constructor passes the global settings.
             m_settingsScope = ss.ShallowClone();
         }
 
