@@ -330,7 +330,7 @@ namespace RallaRen.LayoutEngine
             m_settingsScope = ss.ShallowClone();
         }
 
-        public void Process(Stream outStm, FlowDocumentProcessingOptions processingOptions, XmlObjectIterator iter)
+        public void Process(Stream outStm, FlowDocumentProcessingOptions processingOptions, XmlObjectIterator iter, List<SpreadSheetInfo> spreadSheetInfoList = null)
         {
             var listNumberingAlgorithm = new ListNumberingAlgorithm();
 
@@ -349,13 +349,21 @@ namespace RallaRen.LayoutEngine
                 //Section cannot contain other sections, no need to call MoveInside
                 XmlObject obj = iter.GetCurrent(false);
                 obj.Parent = this;
-                obj.Process(iter, builder);
+                // With a spreadsheet info list, sections take their infos by order, as in the
+                // in-memory output.
+                if (spreadSheetInfoList != null && obj.GetType() == typeof(Section))
+                    obj.Process(iter, builder, spreadSheetInfoList.Count > m_countSections ? spreadSheetInfoList[m_countSections++] : null);
+                else
+                    obj.Process(iter, builder);
 
                 while (iter.MoveToNextElement())
                 {
                     obj = iter.GetCurrent(false);
                     obj.Parent = this;
-                    obj.Process(iter, builder);
+                    if (spreadSheetInfoList != null && obj.GetType() == typeof(Section))
+                        obj.Process(iter, builder, spreadSheetInfoList.Count > m_countSections ? spreadSheetInfoList[m_countSections++] : null);
+                    else
+                        obj.Process(iter, builder);
                 }
             }
 

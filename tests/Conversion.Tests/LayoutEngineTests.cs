@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Drawing.Text;
 using System.IO;
 using System.Text;
@@ -50,6 +51,26 @@ namespace Conversion.Tests
 
 			Assert.Contains("Cell", xml);
 			Assert.Contains("After", xml);
+		}
+
+		[Fact]
+		public void StreamOutputTakesTheSpreadSheetInfo()
+		{
+			// As in the in-memory output, a sheet whose info marks no used row writes no section.
+			if (SettingsScope.Manager.GlobalSettings.FontResolver == null)
+				SettingsScope.Manager.GlobalSettings.FontResolver = new SystemFontResolver();
+			string xml = "<document xmlns=\"" + GlobalConstants.FlowDocumentNamespace + "\"><resources>" + Font + "</resources>"
+				+ "<section><para><text>Blank</text></para></section><section><para><text>Filled</text></para></section></document>";
+			var sheets = new List<SpreadSheetInfo> { new SpreadSheetInfo(), new SpreadSheetInfo(0, 0, 0, 0) };
+			using (var inStm = new MemoryStream(Encoding.UTF8.GetBytes(xml)))
+			using (var outStm = new MemoryStream())
+			{
+				new FlowDocumentProcessor().Convert2FixedDocument(inStm, outStm, FlowDocumentProcessor.PredefinedProcessingOptions.SpreadSheet, sheets);
+				string fixedXml = Encoding.UTF8.GetString(outStm.ToArray());
+
+				Assert.Contains("Filled", fixedXml);
+				Assert.DoesNotContain("Blank", fixedXml);
+			}
 		}
 
 		[Fact]

@@ -227,7 +227,7 @@ namespace RallaRen
 			Logger.Debug("Create iterator for input flow document");
 			XmlObjectIterator xmlObjectIterator = new XmlObjectIterator(inStm);
 			Logger.Debug("Performing layout on Flow Document");
-			((RallaRen.LayoutEngine.Document)xmlObjectIterator.GetCurrent(false)).Process(outStm, processingOptions, xmlObjectIterator);
+			((RallaRen.LayoutEngine.Document)xmlObjectIterator.GetCurrent(false)).Process(outStm, processingOptions, xmlObjectIterator, spreadSheetInfoList);
 		}
 
 		public RallaRen.DocumentConversion.InMemoryOutput.Document Convert2FixedDocument(Stream inStm, FlowDocumentProcessingOptions processingOptions, List<SpreadSheetInfo> spreadSheetInfoList)
