@@ -26,6 +26,7 @@ namespace RallaRen
 				case "lnTo":
 					return new FreeFormLineTo(element, lastPoint);
 				case "cubicBezTo":
+				case "quadBezTo":
 					return new FreeFormCurveTo(element, lastPoint);
 				case "arcTo":
 					return new FreeFormArcTo(element, lastPoint);

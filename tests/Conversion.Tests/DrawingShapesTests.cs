@@ -134,6 +134,23 @@ namespace Conversion.Tests
 			Assert.Contains("Radial", doc.Pages[0].PageXml);
 		}
 
+		[Fact]
+		public void FreeFormWithQuadraticCurveIsConverted()
+		{
+			// Points are in EMU (9525 a pixel): from (0,0) through control point (60,90) to (90,0) pixels.
+			var path = new A.Path(new A.MoveTo(new A.Point { X = "0", Y = "0" }),
+				new A.QuadraticBezierCurveTo(new A.Point { X = "571500", Y = "857250" }, new A.Point { X = "857250", Y = "0" }),
+				new A.CloseShapePath()) { Width = 857250, Height = 857250 };
+			var curve = new P.Shape(
+				new P.NonVisualShapeProperties(new P.NonVisualDrawingProperties { Id = 2, Name = "Curve" }, new P.NonVisualShapeDrawingProperties(), new P.ApplicationNonVisualDrawingProperties()),
+				new P.ShapeProperties(new A.Transform2D(new A.Offset { X = 0, Y = 0 }, new A.Extents { Cx = 857250, Cy = 857250 }),
+					new A.CustomGeometry(new A.AdjustValueList(), new A.ShapeGuideList(), new A.Rectangle { Left = "l", Top = "t", Right = "r", Bottom = "b" }, new A.PathList(path))));
+			var doc = Engine.Convert("curve.pptx", Pptx(false, curve));
+
+			// Drawn as the same curve in cubic form: control points two thirds of the way to (60,90).
+			Assert.Contains("<curve-to cp1-x=\"40\" cp1-y=\"60\" cp2-x=\"70\" cp2-y=\"60\" x2=\"90\" y2=\"0\"", doc.Pages[0].PageXml);
+		}
+
 		static A.GradientStopList Stops()
 		{
 			return new A.GradientStopList(
