@@ -24,20 +24,22 @@ namespace Conversion.Tests
 				MainDocumentPart main = package.AddMainDocumentPart();
 				main.AddNewPart<StyleDefinitionsPart>().Styles = new DocumentFormat.OpenXml.Wordprocessing.Styles();
 				if (withImage)
-				{
-					ImagePart image = main.AddImagePart(ImagePartType.Png, "rIdImg");
-					using (var bitmap = new Bitmap(4, 4))
-					using (var png = new MemoryStream())
-					{
-						bitmap.Save(png, ImageFormat.Png);
-						png.Position = 0;
-						image.FeedData(png);
-					}
-				}
+					FeedPng(main.AddImagePart(ImagePartType.Png, "rIdImg"));
 				main.FeedData(new MemoryStream(Encoding.UTF8.GetBytes("<w:document " + WordNs + "><w:body>" + bodyXml
 					+ "<w:p><w:r><w:t>Closing words</w:t></w:r></w:p><w:sectPr/></w:body></w:document>")));
 			}
 			return stream.ToArray();
+		}
+
+		static void FeedPng(ImagePart image)
+		{
+			using (var bitmap = new Bitmap(4, 4))
+			using (var png = new MemoryStream())
+			{
+				bitmap.Save(png, ImageFormat.Png);
+				png.Position = 0;
+				image.FeedData(png);
+			}
 		}
 
 		static string Pict(string vml)
@@ -87,6 +89,8 @@ namespace Conversion.Tests
 				SlidePart slide = presentation.AddNewPart<SlidePart>();
 				slide.AddPart(layout);
 				slide.Slide = new P.Slide(new P.CommonSlideData(Tree(shapes)));
+				if (shapes.Any(shape => shape.Descendants<A.Blip>().Any()))
+					FeedPng(slide.AddImagePart(ImagePartType.Png, "rIdImg"));
 				presentation.Presentation = new P.Presentation(
 					new P.SlideMasterIdList(new P.SlideMasterId { Id = 2147483648U, RelationshipId = presentation.GetIdOfPart(master) }),
 					new P.SlideIdList(new P.SlideId { Id = 256U, RelationshipId = presentation.GetIdOfPart(slide) }),
@@ -149,6 +153,17 @@ namespace Conversion.Tests
 
 			// Drawn as the same curve in cubic form: control points two thirds of the way to (60,90).
 			Assert.Contains("<curve-to cp1-x=\"40\" cp1-y=\"60\" cp2-x=\"70\" cp2-y=\"60\" x2=\"90\" y2=\"0\"", doc.Pages[0].PageXml);
+		}
+
+		[Fact]
+		public void PictureFillIsPaintedBehindTheOutline()
+		{
+			var shape = TextShape(2, "Framed", null, null);
+			shape.ShapeProperties.InsertAfter(new A.BlipFill(new A.Blip { Embed = "rIdImg" }, new A.Stretch(new A.FillRectangle())), shape.ShapeProperties.GetFirstChild<A.PresetGeometry>());
+			shape.ShapeProperties.Append(new A.Outline(new A.SolidFill(new A.RgbColorModelHex { Val = "FF0000" })) { Width = 12700 });
+			string xml = Engine.Convert("framed.pptx", Pptx(false, shape)).Pages[0].PageXml;
+
+			Assert.True(xml.IndexOf("<img") < xml.IndexOf("<path"), xml);
 		}
 
 		static A.GradientStopList Stops()

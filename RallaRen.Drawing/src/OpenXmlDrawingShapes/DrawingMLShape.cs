@@ -53,7 +53,7 @@ namespace RallaRen.OpenXmlDrawingShapes
             // The factory may return null; Convert, Draw and IsValid all depend on that case.
             this.m_geometryShape = GeometryShapeFactory.CreateGeometryShape(m_shapeProperties, this);
 
-            // A picture fill on the shape becomes a second picture drawn over the geometry. It is
+            // A picture fill on the shape becomes a second picture drawn under the geometry. It is
             // built from the same root element.
             if(m_shapeProperties.BlipFillProperties!=null)
                 m_backgroundPicture = new DrawingMLPicture(parentSlide, m_rootDrawingElement, this.m_foreignDocumentHandler);
@@ -89,10 +89,10 @@ namespace RallaRen.OpenXmlDrawingShapes
             if (this.m_geometryShape == null)
                 return;
             
-            this.m_geometryShape.Draw(writer);
-            // The picture is drawn after the geometry so it is painted on top of it.
+            // The picture is drawn before the geometry so it sits behind the outline.
             if(this.m_backgroundPicture!=null)
                 this.m_backgroundPicture.Draw(writer);
+            this.m_geometryShape.Draw(writer);
         }
 
         /// <summary>
