@@ -24,6 +24,7 @@ namespace RallaRen.Silverlight
         public TextBlockInfo(MatrixTransform matrixTransform, ScaleTransform scaleTransform, string fontFamily, double fontSize, bool isBold, bool isItalic, bool isUnderline, SolidColorBrush color, SolidColorBrush backgroundColor)
         {
             this.m_matrixTransform = matrixTransform;
+            this.m_textTransform = matrixTransform;
             this.m_scaleTransform = scaleTransform;
             this.m_fontFamily = fontFamily;
             this.m_fontSize = fontSize;
@@ -97,9 +98,9 @@ namespace RallaRen.Silverlight
             // The page ancestor and Parent must exist and be rendered for TransformToVisual to
             // work.
             FixedDocumentPage page = GetAncestor<PageObject>().VisualElement as FixedDocumentPage;
-            // First joins the parent's transform to the page with the stored matrix, then adds the
-            // scale, if any. Calling again folds the transforms in once more.
-            m_matrixTransform = Utils.CombineTransforms(Parent.VisualElement.TransformToVisual(page) as Transform, m_matrixTransform);
+            // First joins the parent's transform to the page with the text's own matrix, then adds
+            // the scale, if any; each call starts again from the text's own matrix.
+            m_matrixTransform = Utils.CombineTransforms(Parent.VisualElement.TransformToVisual(page) as Transform, m_textTransform);
             m_matrixTransform = Utils.CombineTransforms(m_scaleTransform ?? Transform.Identity, m_matrixTransform);
         }
 
@@ -132,6 +133,7 @@ namespace RallaRen.Silverlight
         }
 
         private MatrixTransform m_matrixTransform;
+        private MatrixTransform m_textTransform;
         private ScaleTransform m_scaleTransform;
         private string m_fontFamily;
         private double m_fontSize;
