@@ -2,6 +2,8 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using RallaRen.Longitude.PopularityRating;
+using RallaRen.SharePoint.Search.Bases;
+using RallaRen.SharePoint.Search.BooleanSearch;
 using RallaRen.SharePoint.Search.BooleanSearch.AntlrClasses;
 using Xunit;
 
@@ -32,6 +34,12 @@ namespace Longitude.Tests
             for (var t = lexer.nextToken(); t.Type != KeywordsLexer.EOF; t = lexer.nextToken())
                 tokens.Add(t.Type + "=" + t.getText());
             Assert.Equal(new[] { "13=alpha", "4=And", "9=(", "13=-\"b c\"", "5=OR", "13=x-y", "10=)", "7=near", "13=z", "11=:", "13=w" }, tokens);
+        }
+
+        [Fact]
+        public void KeywordQueryWithAnUnclosedBracketIsRejected()
+        {
+            Assert.Throws<ParserException>(() => new KeywordExpression("apple AND (pear OR plum").GetBooleanExpressionTree());
         }
     }
 }

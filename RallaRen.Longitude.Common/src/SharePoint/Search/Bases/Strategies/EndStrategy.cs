@@ -1,3 +1,4 @@
+using System;
 using System.Collections;
 
 namespace RallaRen.SharePoint.Search.Bases.Strategies{
@@ -14,11 +15,15 @@ namespace RallaRen.SharePoint.Search.Bases.Strategies{
 		}
 
 		/// <summary>
-		/// An unclosed ( stays on the operation stack and is not reported by this step.
+		/// An unclosed ( stops the collapse and stays on the operation stack; it is reported as
+		/// invalid brackets.
 		/// </summary>
 		public override void PerformAlgorithmStep(){
 			// Calculate all operations saved on the stack( AND, OR ...)
 			CollapseLexemes(-1); 
+			if (m_stackOperations.Count > 0){
+				throw new Exception("Invalid brackets!");
+			}
 		}
 	}
 }
