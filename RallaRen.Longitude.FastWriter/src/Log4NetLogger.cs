@@ -30,13 +30,6 @@ namespace RallaRen.Longitude.FastWriter
         }
 
         /// <summary>
-        /// Garbage collection of any instance calls Dispose and shuts down logging process-wide.
-        /// </summary>
-        ~Log4NetLogger() {
-            Dispose();
-        }
-
-        /// <summary>
         /// Information is logged at Debug and Verbose at Info. Any other event type, such as
         /// Warning, is not logged.
         /// </summary>

@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Threading;
 using System.Xml.Linq;
 using Microsoft.Office.Server.Search.ContentProcessingEnrichment.PropertyTypes;
 using RallaRen.Longitude.FastWriter;
@@ -31,6 +32,21 @@ namespace ContentProcessing.Tests
             Assert.Equal("docx", props["FileExtension"]);
             Assert.Equal("application/msword", props["mime"]);
             Directory.Delete(folder, true);
+        }
+
+        [Fact]
+        public void ALoggerLeftToTheCollectorLeavesLoggingOn()
+        {
+            var appender = new log4net.Appender.MemoryAppender();
+            log4net.Config.BasicConfigurator.Configure(appender);
+            var thread = new Thread(() => new Log4NetLogger());
+            thread.Start();
+            thread.Join();
+            GC.Collect();
+            GC.WaitForPendingFinalizers();
+
+            log4net.LogManager.GetLogger(typeof(FastXmlWriterTests)).Error("still logged");
+            Assert.Contains(appender.GetEvents(), e => e.RenderedMessage == "still logged");
         }
     }
 }
