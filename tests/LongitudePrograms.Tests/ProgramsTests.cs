@@ -19,6 +19,8 @@ using RallaRen.Library.Entities.Enums;
 using RallaRen.Library.ImportRules;
 using RallaRen.Longitude.Converter;
 using RallaRen.Longitude.Import;
+using RallaRen.Longitude.MonitoringService.Business;
+using RallaRen.Longitude.MonitoringService.Business.FileShareImpl;
 using RallaRen.Longitude.PreviewChecker.BLL;
 using RallaRen.Longitude.PreviewChecker.BLL.Entities;
 using DocumentStatus = RallaRen.Longitude.PreviewChecker.BLL.Entities.DocumentStatus;
@@ -104,6 +106,34 @@ namespace LongitudePrograms.Tests
             "</CrawledProperty><CrawledProperty propertySet=\"11280615-f653-448f-8ed8-2915008789f2\" propertyName=\"data\">" +
             Convert.ToBase64String(new byte[] { 1, 2, 3 }) + "</CrawledProperty><CrawledProperty propertySet=\"0b63e343-9ccc-11d0-bcdb-00805fccce04\" " +
             "propertyName=\"FileExtension\">docx</CrawledProperty></Document>";
+
+        [Fact]
+        public void MonitoringServiceKeepsAFileWhoseCopyFailedAndCopiesItLater()
+        {
+            var session = Dir("Transfer/session1");
+            var target = Dir("Source");
+            File.WriteAllText(Path.Combine(session, "a.docx"), "content");
+            var monitor = new FileMonitor(new[] { Path.GetDirectoryName(session) }, target, "", null, TimeSpan.FromHours(1), 1000, 0,
+                TimeSpan.FromMilliseconds(100), TimeSpan.FromSeconds(1), new FirstCopyFails(), 1, 100, 0, target, 1, 95);
+
+            string copy = Path.Combine(target, "a.docx");
+            WaitFor(() => File.Exists(copy));
+            monitor.Stop();
+
+            Assert.Equal("content", File.ReadAllText(copy));
+        }
+
+        /// <summary>The file system of the service, whose first copy fails as on a share that is briefly unreachable.</summary>
+        private class FirstCopyFails : RemoteFileSystem, IFileSystem
+        {
+            private int m_Copies;
+
+            public new void CopyFile(string sourceFile, string targetFile)
+            {
+                if (Interlocked.Increment(ref m_Copies) == 1) throw new IOException("The network path was not found.");
+                base.CopyFile(sourceFile, targetFile);
+            }
+        }
 
         [Fact]
         public void PreviewCheckerFindsADocumentWaitingInTheTempFolder()

@@ -148,7 +148,7 @@ namespace RallaRen.Longitude.MonitoringService.Business
                 catch (Exception ex)
                 {
                     // Log the copy exceptions
-                    m_Logger.Error($"Error while copying file {filename} to {newfile}. The file will be removed from the Longitude Cache folder ", ex);
+                    m_Logger.Error($"Error while copying file {filename} to {newfile}. The file stays in its session folder and is queued again", ex);
                     OnCopyFileFinished(new CopyEventArgs(filename, newfile, CopyStatus.Failed));
                 }
             }

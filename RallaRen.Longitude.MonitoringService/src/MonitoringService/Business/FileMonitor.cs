@@ -180,13 +180,20 @@ namespace RallaRen.Longitude.MonitoringService.Business
         }
 
         /// <summary>
-        /// Raised on a worker thread for every outcome, including Failed and SourceLocked, so each
-        /// one schedules the source for removal and marks it processed. A file requeued as
-        /// SourceLocked is therefore also recorded here.
+        /// Raised on a worker thread for every outcome. Only a copied source is scheduled for
+        /// removal and marked processed. A failed one is no longer queued, so a later tick queues
+        /// it again; a SourceLocked one is still in the worker's queue and is reported again.
         /// </summary>
         void FileMonitor_CopyFileFinished(object sender, CopyEventArgs e)
         {
-            m_FileRemover.Remove(e.Source);
+            if (e.Status == CopyStatus.SourceLocked)
+            {
+                return;
+            }
+            if (e.Status == CopyStatus.Succeeded)
+            {
+                m_FileRemover.Remove(e.Source);
+            }
             var directory = Path.GetDirectoryName(e.Source);
 
             if (!string.IsNullOrEmpty(directory))
@@ -202,7 +209,17 @@ namespace RallaRen.Longitude.MonitoringService.Business
                         // StartTime.
                         m_PendingDirectoriesToProcessedFiles.Add(directory, new ProcessedDirectory());
                     }
-                    m_PendingDirectoriesToProcessedFiles[directory].ProcessedFiles.Add(e.Source);
+                    if (e.Status == CopyStatus.Succeeded)
+                    {
+                        m_PendingDirectoriesToProcessedFiles[directory].ProcessedFiles.Add(e.Source);
+                    }
+                    else
+                    {
+                        lock (m_PendingDirectoriesToProcessedFiles[directory].QueuedFilesSyncRoot)
+                        {
+                            m_PendingDirectoriesToProcessedFiles[directory].QueuedFiles.Remove(e.Source);
+                        }
+                    }
                 }
             }
         }
