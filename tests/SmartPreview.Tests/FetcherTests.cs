@@ -13,6 +13,7 @@ using System.Threading;
 using System.Web;
 using RallaRen.LongitudePreviewServices.LongitudeFetcherInterface;
 using SmartPreview.Common.Utils;
+using SmartPreviewService.Fetchers.Sinequa;
 using SmartPreviewService.Managers;
 using Xunit;
 
@@ -165,6 +166,22 @@ namespace SmartPreview.Tests
                 Assert.Contains("refresh_token=RT-1&client_id=cid&client_secret=sec&scope=api%3A%2F%2Fhub%2Fread+offline_access", server.Requests[1].Body);
                 Assert.Equal("/api/documents/doc-9", server.Requests[2].Target);
             }
+        }
+
+        [Fact]
+        public void SinequaSettingsSaveKeepsTheStoredPasswordsWhoseBoxesStillShowThePlaceholder()
+        {
+            // The form shows this placeholder in place of each stored password (Mono's System.Web lacks the
+            // AntiXssEncoder that the form itself needs, so it is posted here as the browser sends it back).
+            const string placeholder = "*************************************";
+            var stored = Util.GetParameters("SinequaUrl:http\\://sinequa;NtlmUsername:u;NtlmPassword:n\\;1\\:2;ApiUsername:v;ApiPassword:a\\;b");
+            var form = new NameValueCollection { { "SinequaNTLMUsername_TextBox", "u" }, { "SinequaNTLMPassword_TextBox", placeholder }, { "SinequaAPIPassword_TextBox", placeholder } };
+
+            var saved = Util.GetParameters(new SinequaFetcher(stored).ExtractSettings("http://sinequa/", form, stored));
+
+            Assert.Equal("n;1:2", Util.GetSpecificParameter(saved, "NtlmPassword"));
+            Assert.Equal("a;b", Util.GetSpecificParameter(saved, "ApiPassword"));
+            Assert.Equal("u", Util.GetSpecificParameter(saved, "NtlmUsername"));
         }
 
         private static Fetcher Create(string className, string settings)

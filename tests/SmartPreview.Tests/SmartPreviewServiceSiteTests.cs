@@ -17,6 +17,7 @@ using RallaRen.Library.Entities.Enums;
 using RallaRen.SmartPreviews.DAL.Repositories.SqlServer;
 using RallaRen.SmartPreviews.Logging;
 using SmartPreviewService;
+using SmartPreview.Common.Utils;
 using Tests.Shared;
 using RallaRen.LongitudePreviewServices.LongitudeFetcherInterface;
 using SmartPreviewService.Fetchers.Sinequa;
@@ -81,6 +82,26 @@ namespace SmartPreview.Tests
             form["DataBaseConnectionString"] = _site.Configuration;
             form["loadCertificate"] = "Save";
             Assert.Contains("Configuration saved successfully", Post("/Pages/Configure.aspx", form));
+        }
+
+        [Fact]
+        public void EditPageSaveKeepsTheStoredFetcherPasswordThatItShowsHidden()
+        {
+            var file = Path.Combine(_site.Folder, "App_Data", "FetcherConfiguration.xml");
+            var config = ConfigureUtils<global::configuration>.Load(file);
+            config.Fetchers = config.Fetchers.Concat(new[] { new global::configurationFetcher { name = "Shares", urlPrefix = "http://shares/", assembly = "SmartPreviewService",
+                className = "SmartPreviewService.Fetchers.FileSystemFetcher", settings = "root:x;name:u;password:p\\;w\\:1;authenticationMode:userAuth" } }).ToArray();
+            ConfigureUtils<global::configuration>.Save(file, config);
+
+            var path = "/Pages/EditPage.aspx?urlPrefix=" + Uri.EscapeDataString("http://shares/");
+            var form = Form(Call("GET", path, null).Item2);
+            Assert.DoesNotContain("p;w:1", form["passTextBox"]);
+            form["save"] = "Save";
+            Post(path, form);
+
+            var saved = ConfigureUtils<global::configuration>.Load(file).Fetchers.Single(f => f.urlPrefix == "http://shares/").settings;
+            Assert.Equal("p;w:1", Util.GetSpecificParameter(Util.GetParameters(saved), "password"));
+            Assert.Equal("u", Util.GetSpecificParameter(Util.GetParameters(saved), "name"));
         }
 
         [Fact]

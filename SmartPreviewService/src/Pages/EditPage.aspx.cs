@@ -231,7 +231,7 @@ namespace SmartPreviewService.Pages
                         }
                         else
                         {
-                            string password = passTextBox.Text != FakePassword ? Util.EscapeSpecialCharacters(passTextBox.Text) : Util.GetSpecificParameter(existingParametersList, "password");
+                            string password = passTextBox.Text != FakePassword ? Util.EscapeSpecialCharacters(passTextBox.Text) : Util.EscapeSpecialCharacters(Util.GetSpecificParameter(existingParametersList, "password"));
                             settings = string.Format("{0};name:{1};password:{2};authenticationMode:{3}",
                                 settingsTextBox.Text, userTextBox.Text, password, authMode.SelectedValue);
                         }

@@ -323,12 +323,12 @@ namespace SmartPreviewService.Fetchers.Sinequa
             settings.Add($"NtlmUsername:{Util.EscapeSpecialCharacters(parameters[SinequaFetcherControl.NTLM_USERNAME_TEXTBOX_ID])}");
             // Stored NtlmPassword is kept only when existing settings are given and the field
             // still shows the placeholder. Any other value, including empty, replaces it.
-            var ntlmPassword = existingSettings != null && Util.EscapeSpecialCharacters(parameters[SinequaFetcherControl.NTLM_PASSWORD_TEXTBOX_ID]) == FakePassword ? Util.GetSpecificParameter(existingSettings, "NtlmPassword") : Util.EscapeSpecialCharacters(parameters[SinequaFetcherControl.NTLM_PASSWORD_TEXTBOX_ID]);
+            var ntlmPassword = existingSettings != null && Util.EscapeSpecialCharacters(parameters[SinequaFetcherControl.NTLM_PASSWORD_TEXTBOX_ID]) == FakePassword ? Util.EscapeSpecialCharacters(Util.GetSpecificParameter(existingSettings, "NtlmPassword")) : Util.EscapeSpecialCharacters(parameters[SinequaFetcherControl.NTLM_PASSWORD_TEXTBOX_ID]);
             settings.Add($"NtlmPassword:{ntlmPassword}");
             settings.Add($"ApiDomain:{Util.EscapeSpecialCharacters(parameters[SinequaFetcherControl.API_DOMAIN_TEXTBOX_ID])}");
             settings.Add($"ApiUsername:{Util.EscapeSpecialCharacters(parameters[SinequaFetcherControl.API_USERNAME_TEXTBOX_ID])}");
             // Same rule as the NTLM password, applied to ApiPassword.
-            var apiPassword = existingSettings != null && Util.EscapeSpecialCharacters(parameters[SinequaFetcherControl.API_PASSWORD_TEXTBOX_ID]) == FakePassword ? Util.GetSpecificParameter(existingSettings, "ApiPassword") : Util.EscapeSpecialCharacters(parameters[SinequaFetcherControl.API_PASSWORD_TEXTBOX_ID]);
+            var apiPassword = existingSettings != null && Util.EscapeSpecialCharacters(parameters[SinequaFetcherControl.API_PASSWORD_TEXTBOX_ID]) == FakePassword ? Util.EscapeSpecialCharacters(Util.GetSpecificParameter(existingSettings, "ApiPassword")) : Util.EscapeSpecialCharacters(parameters[SinequaFetcherControl.API_PASSWORD_TEXTBOX_ID]);
             settings.Add($"ApiPassword:{apiPassword}");
             settings.Add($"ProfileName:{Util.EscapeSpecialCharacters(parameters[SinequaFetcherControl.PROFILE_NAME_TEXTBOX_ID])}");
             settings.Add($"DocUrlPropertyName:{Util.EscapeSpecialCharacters(parameters[SinequaFetcherControl.DOC_URL_PROP_NAME_TEXTBOX_ID])}");
