@@ -13,6 +13,7 @@ using System.Threading;
 using System.Web;
 using RallaRen.LongitudePreviewServices.LongitudeFetcherInterface;
 using SmartPreview.Common.Utils;
+using SmartPreviewService.Fetchers.Egynte;
 using SmartPreviewService.Fetchers.Sinequa;
 using SmartPreviewService.Managers;
 using Xunit;
@@ -182,6 +183,20 @@ namespace SmartPreview.Tests
             Assert.Equal("n;1:2", Util.GetSpecificParameter(saved, "NtlmPassword"));
             Assert.Equal("a;b", Util.GetSpecificParameter(saved, "ApiPassword"));
             Assert.Equal("u", Util.GetSpecificParameter(saved, "NtlmUsername"));
+        }
+
+        [Fact]
+        public void EgnyteSettingsSaveKeepsTheStoredClientSecretWhoseBoxComesBackEmpty()
+        {
+            // The form does not show the stored client secret, so its box comes back empty unless one is typed
+            // (posted here as the browser sends it: Mono's System.Web lacks the AntiXssEncoder the form needs).
+            var stored = Util.GetParameters("accesstoken:AT-1;clientid:cid;clientsecret:s\\;1;domain:acme.egnyte.com");
+            var form = new NameValueCollection { { "EgnyteClientId_TextBox", "cid" }, { "EgnyteClientSecret_TextBox", "" }, { "EgnyteAccessToken_TextBox", "" }, { "EgnyteDomain_TextBox", "acme.egnyte.com" } };
+
+            var saved = Util.GetParameters(new EgnyteFetcher(stored).ExtractSettings("https://acme.egnyte.com/", form, stored));
+
+            Assert.Equal("s;1", Util.GetSpecificParameter(saved, "clientsecret"));
+            Assert.Equal("cid", Util.GetSpecificParameter(saved, "clientid"));
         }
 
         private static Fetcher Create(string className, string settings)

@@ -87,7 +87,7 @@ namespace SmartPreviewService.Fetchers.Egynte
             };
             _clientSecretTextBox.Attributes.Add("placeholder", "Add Client Secret here...");
             _clientSecretTextBox.Style.Add("display", "block");
-            _clientSecretTextBox.Attributes["value"] = AntiXssEncoder.HtmlEncode(egnyteConfiguration.ClientSecret, false);
+            _clientSecretTextBox.Text = egnyteConfiguration.ClientSecret;
         }
 
         private void InitializeAuthorizationControls(EgnyteConfiguration egnyteConfiguration)
@@ -126,7 +126,7 @@ namespace SmartPreviewService.Fetchers.Egynte
             _authCodeTextBox.Attributes.Add("placeholder", "Add authorization code here...");
             _authCodeTextBox.Style.Add("display", "none");
             _authCodeTextBox.TextMode = System.Web.UI.WebControls.TextBoxMode.Password;
-            _authCodeTextBox.Attributes["value"] = egnyteConfiguration.AccessToken;
+            _authCodeTextBox.Text = egnyteConfiguration.AccessToken;
         }
 
         private void InitializeTokenControls(EgnyteConfiguration egnyteConfiguration)
