@@ -186,9 +186,9 @@ namespace SmartPreview.Tests
         }
 
         [Fact]
-        public void EgnyteSettingsSaveKeepsTheStoredClientSecretWhoseBoxComesBackEmpty()
+        public void EgnyteSettingsSaveKeepsTheStoredClientSecretAndAccessTokenWhoseBoxesComeBackEmpty()
         {
-            // The form does not show the stored client secret, so its box comes back empty unless one is typed
+            // The form does not show the stored client secret and access token, so their boxes come back empty unless typed
             // (posted here as the browser sends it: Mono's System.Web lacks the AntiXssEncoder the form needs).
             var stored = Util.GetParameters("accesstoken:AT-1;clientid:cid;clientsecret:s\\;1;domain:acme.egnyte.com");
             var form = new NameValueCollection { { "EgnyteClientId_TextBox", "cid" }, { "EgnyteClientSecret_TextBox", "" }, { "EgnyteAccessToken_TextBox", "" }, { "EgnyteDomain_TextBox", "acme.egnyte.com" } };
@@ -196,6 +196,7 @@ namespace SmartPreview.Tests
             var saved = Util.GetParameters(new EgnyteFetcher(stored).ExtractSettings("https://acme.egnyte.com/", form, stored));
 
             Assert.Equal("s;1", Util.GetSpecificParameter(saved, "clientsecret"));
+            Assert.Equal("AT-1", Util.GetSpecificParameter(saved, "accesstoken"));
             Assert.Equal("cid", Util.GetSpecificParameter(saved, "clientid"));
         }
 

@@ -143,9 +143,10 @@ namespace SmartPreviewService.Fetchers.Egynte
 			var parameterString = new List<string>();
 
 			// A form field that was not posted is null, and it is passed to
-			// EscapeSpecialCharacters as it is. The form does not show the stored client secret,
-			// so an empty one keeps the stored value when existing settings are given.
-			var accessToken = parameters[EgnyteFetcherControl.ACCESS_TOKEN_TEXTBOX_ID];
+			// EscapeSpecialCharacters as it is. The form does not show the stored access token and
+			// client secret, so an empty one keeps the stored value when existing settings are given.
+			var accessToken = string.IsNullOrEmpty(parameters[EgnyteFetcherControl.ACCESS_TOKEN_TEXTBOX_ID]) && existingSettings != null ?
+				Util.GetSpecificParameter(existingSettings, "accesstoken") : parameters[EgnyteFetcherControl.ACCESS_TOKEN_TEXTBOX_ID];
 			var clientSecret = string.IsNullOrEmpty(parameters[EgnyteFetcherControl.CLIENTSECRET_TEXTBOX_ID]) && existingSettings != null ?
 				Util.GetSpecificParameter(existingSettings, "clientsecret") : parameters[EgnyteFetcherControl.CLIENTSECRET_TEXTBOX_ID];
 			parameterString.Add(string.Format("{0}:{1}", "accesstoken",
