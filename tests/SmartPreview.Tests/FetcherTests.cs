@@ -9,12 +9,15 @@ using System.Net.Security;
 using System.Net.Sockets;
 using System.Security.Cryptography.X509Certificates;
 using System.Text;
+using System.Text.RegularExpressions;
 using System.Threading;
 using System.Web;
+using System.Web.UI;
 using RallaRen.LongitudePreviewServices.LongitudeFetcherInterface;
 using SmartPreview.Common.Utils;
 using SmartPreviewService.Fetchers.Egynte;
 using SmartPreviewService.Fetchers.Sinequa;
+using SmartPreviewService.Fetchers.SmartKnowledge;
 using SmartPreviewService.Managers;
 using Xunit;
 
@@ -200,6 +203,22 @@ namespace SmartPreview.Tests
             Assert.Equal("cid", Util.GetSpecificParameter(saved, "clientid"));
         }
 
+        [Fact]
+        public void SmartKnowledgeSettingsFormShowsNoStoredSecretOrTokenAndASaveKeepsThem()
+        {
+            const string stored = "SmartHubAddress:http\\://hub;MSLoginEndpoint:http\\://login;TenantId:t1;ClientId:cid;ClientSecret:secret-1;AccessToken:AT-1;RefreshToken:RT-1;Scope:read";
+            var fetcher = (SmartKnowledgeFetcher)Create("SmartKnowledge.SmartKnowledgeFetcher", stored);
+
+            var page = Render(fetcher.BuildCustomControl(Entry("SmartKnowledge.SmartKnowledgeFetcher", stored, "http://hub/api/")));
+            var saved = Util.GetParameters(fetcher.ExtractSettings("http://hub/api/", Inputs(page), Util.GetParameters(stored)));
+
+            Assert.Contains("value=\"cid\"", page);
+            Assert.DoesNotContain("secret-1", page);
+            Assert.DoesNotContain("AT-1", page);
+            Assert.DoesNotContain("RT-1", page);
+            Assert.Equal(Util.GetParameters(stored).Select(p => p.Key + "=" + p.Value), saved.Select(p => p.Key + "=" + p.Value));
+        }
+
         private static Fetcher Create(string className, string settings)
         {
             return new O365FetcherManager().ExtractFetcherInstance(Entry(className, settings, null));
@@ -219,6 +238,27 @@ namespace SmartPreview.Tests
         private static global::configurationFetcher Entry(string className, string settings, string urlPrefix)
         {
             return new global::configurationFetcher { name = className, urlPrefix = urlPrefix, assembly = "SmartPreviewService", className = "SmartPreviewService.Fetchers." + className, settings = settings };
+        }
+
+        /// <summary>The HTML of a settings form as the edit page renders it.</summary>
+        private static string Render(Control control)
+        {
+            var html = new StringWriter();
+            control.RenderControl(new HtmlTextWriter(html));
+            return html.ToString();
+        }
+
+        /// <summary>The named inputs of a rendered form with their values, as the browser posts them back untouched.</summary>
+        private static NameValueCollection Inputs(string page)
+        {
+            var form = new NameValueCollection();
+            foreach (Match input in Regex.Matches(page, "<input[^>]*>"))
+            {
+                var name = Regex.Match(input.Value, "name=\"([^\"]*)\"");
+                if (name.Success && !Regex.IsMatch(input.Value, "type=\"(submit|button)\""))
+                    form[name.Groups[1].Value] = WebUtility.HtmlDecode(Regex.Match(input.Value, "value=\"([^\"]*)\"").Groups[1].Value);
+            }
+            return form;
         }
 
         private static string Read(FetcherItemResponseMessage item)

@@ -52,8 +52,8 @@ namespace SmartPreviewService.Fetchers.SmartKnowledge
 
         /// <summary>
         /// Adds a "row" panel with the label and an "input-wrapper" panel holding the text box, and
-        /// returns the wrapper. A password box keeps its value in the value attribute, since
-        /// password boxes do not render their Text.
+        /// returns the wrapper. A password box takes its value as Text, which it does not render,
+        /// so a stored secret stays off the page; ExtractSettings keeps it when the box comes back empty.
         /// </summary>
         private Panel AddRow(string labelText, string textBoxId, string value, bool password)
         {
@@ -65,7 +65,7 @@ namespace SmartPreviewService.Fetchers.SmartKnowledge
             if (password)
             {
                 textBox.TextMode = TextBoxMode.Password;
-                textBox.Attributes["value"] = value;
+                textBox.Text = value;
             }
             else
             {
