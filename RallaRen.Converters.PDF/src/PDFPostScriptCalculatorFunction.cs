@@ -1,6 +1,7 @@
 using System;
 using System.Text;
 using System.Collections.Generic;
+using System.Linq;
 using RallaRen.Objects.PDFFunctions;
 
 namespace RallaRen
@@ -99,7 +100,7 @@ namespace RallaRen
                 {
                     if (stack.Pop() > 0)
                     {
-                        stack = new Stack<double>(ParsePostscriptFunction(ifElement, stack.ToArray()));
+                        stack = new Stack<double>(ParsePostscriptFunction(ifElement, stack.Reverse().ToArray()));
                     }
 
                     ifElement = null;
@@ -111,11 +112,11 @@ namespace RallaRen
                         double[] temp;
                         if (stack.Pop() > 0)
                         {
-                            temp = ParsePostscriptFunction(ifElement, stack.ToArray());
+                            temp = ParsePostscriptFunction(ifElement, stack.Reverse().ToArray());
                         }
                         else
                         {
-                            temp = ParsePostscriptFunction(elseElement, stack.ToArray());
+                            temp = ParsePostscriptFunction(elseElement, stack.Reverse().ToArray());
                         }
 
                         stack = new Stack<double>(temp);

@@ -119,6 +119,18 @@ namespace Pdf.Tests
         }
 
         [Fact]
+        public void CalculatorFunctionKeepsTheStackOrderThroughIfAndIfelse()
+        {
+            Func<string, double> run = body => PDFFunction.Create(new StreamObject((DictionaryObject)new PDFReader(new MemoryStream(Encoding.ASCII.GetBytes(
+                "<< /FunctionType 4 /Domain [0 1 0 1] /Range [0 1] /Length " + body.Length + " >>"))).ReadBlock()) { Content = Encoding.ASCII.GetBytes(body) },
+                new PDFDocument()).GetFunctionValue(new[] { 0.2, 0.8 })[0];
+
+            // The inputs 0.2 and 0.8 are pushed in order, so 0.8 is on top.
+            Assert.Equal(0.2, run("{ true { pop } if }"), 6);
+            Assert.Equal(0.8, run("{ false { pop } { exch pop } ifelse }"), 6);
+        }
+
+        [Fact]
         public void RawRgbImagesWithFourAndOneBitSamplesKeepTheirColours()
         {
             // 4 bits: red then blue, the samples F 0 0 | 0 0 F packed as F0 00 0F.
