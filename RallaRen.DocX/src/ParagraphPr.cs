@@ -487,18 +487,17 @@ using TabStop = DocumentFormat.OpenXml.Wordprocessing.TabStop;
                     if (paragraphStyle != null && paragraphStyle.Val != null)
                     {
                         // When the level names a paragraph style, that style's run properties
-                        // format the marker. The level's symbol font replaces RunFonts on the
-                        // style object that GetStyleByName returned, so that style keeps this font
-                        // for later use.
+                        // format the marker. The level's symbol font replaces RunFonts on a copy
+                        // of them, so the style itself keeps its own fonts.
                         DocXStyle docXStyle = m_document.Styles.GetStyleByName(paragraphStyle.Val.Value);
                         if (docXStyle != null && docXStyle.RunProperties != null)
                         {
+                            var pr = new RunPr(docXStyle.RunProperties, this.Document);                            
                             if (numberingProperties.NumberingSymbolRunProperties != null && numberingProperties.NumberingSymbolRunProperties.RunFonts != null)
                             {
-                                docXStyle.RunProperties.RunFonts = (RunFonts)numberingProperties.NumberingSymbolRunProperties.RunFonts.CloneNode(true);
+                                pr.RunFonts = (RunFonts)numberingProperties.NumberingSymbolRunProperties.RunFonts.CloneNode(true);
                             }
 
-                            var pr = new RunPr(docXStyle.RunProperties, this.Document);                            
                             pr.WriteAttributes(pen);
                         }
                     }

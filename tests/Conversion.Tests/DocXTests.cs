@@ -1,7 +1,10 @@
 using System.IO;
 using System.Linq;
+using System.Text;
+using System.Text.RegularExpressions;
 using DocumentFormat.OpenXml;
 using DocumentFormat.OpenXml.Packaging;
+using RallaRen.DocumentConversion.InMemoryOutput;
 using Xunit;
 using W = DocumentFormat.OpenXml.Wordprocessing;
 
@@ -11,16 +14,24 @@ namespace Conversion.Tests
 	{
 		static string ConvertBody(string fileName, W.Numbering numbering, params OpenXmlElement[] body)
 		{
+			return string.Concat(ConvertDocument(fileName, new W.Styles(), numbering, null, body).Pages.Select(p => p.PageXml));
+		}
+
+		/// <summary>A header, when given, is part "rIdHeader".</summary>
+		static Document ConvertDocument(string fileName, W.Styles styles, W.Numbering numbering, W.Header header, params OpenXmlElement[] body)
+		{
 			var stream = new MemoryStream();
 			using (var package = WordprocessingDocument.Create(stream, WordprocessingDocumentType.Document))
 			{
 				MainDocumentPart main = package.AddMainDocumentPart();
-				main.AddNewPart<StyleDefinitionsPart>().Styles = new W.Styles();
+				main.AddNewPart<StyleDefinitionsPart>().Styles = styles;
 				if (numbering != null)
 					main.AddNewPart<NumberingDefinitionsPart>().Numbering = numbering;
+				if (header != null)
+					main.AddNewPart<HeaderPart>("rIdHeader").Header = header;
 				main.Document = new W.Document(new W.Body(body));
 			}
-			return string.Concat(Engine.Convert(fileName, stream.ToArray()).Pages.Select(p => p.PageXml));
+			return Engine.Convert(fileName, stream.ToArray());
 		}
 
 		static W.AbstractNum Definition(int id, W.NumberFormatValues format)
@@ -49,6 +60,24 @@ namespace Conversion.Tests
 				ListParagraph("Plain", 1), ListParagraph("Roman", 2), ListParagraph("Lettered", 3));
 
 			Assert.Matches(">[IVX]+\\.</text>", xml);
+		}
+
+		[Fact]
+		public void BulletSymbolFontStaysOffTheLevelsParagraphStyle()
+		{
+			// The bullet level names the "Listed" style and draws its symbol in Symbol; the header,
+			// written after the body, has a paragraph of that style in the style's own font.
+			var styles = new W.Styles(new W.Style(new W.StyleRunProperties(new W.RunFonts { Ascii = "Courier New", HighAnsi = "Courier New" })) { Type = W.StyleValues.Paragraph, StyleId = "Listed" });
+			var bullet = new W.Level(new W.NumberingFormat { Val = W.NumberFormatValues.Bullet }, new W.LevelText { Val = "\uF0B7" }, new W.ParagraphStyleIdInLevel { Val = "Listed" },
+				new W.NumberingSymbolRunProperties(new W.RunFonts { Ascii = "Symbol", HighAnsi = "Symbol" })) { LevelIndex = 0 };
+			var numbering = new W.Numbering(new W.AbstractNum(bullet) { AbstractNumberId = 1 }, new W.NumberingInstance(new W.AbstractNumId { Val = 1 }) { NumberID = 1 });
+
+			var header = new W.Header(new W.Paragraph(new W.ParagraphProperties(new W.ParagraphStyleId { Val = "Listed" }), new W.Run(new W.Text("Plain"))));
+			Page page = ConvertDocument("bullets.docx", styles, numbering, header, ListParagraph("Item", 1),
+				new W.SectionProperties(new W.HeaderReference { Type = W.HeaderFooterValues.Default, Id = "rIdHeader" })).Pages.Single();
+
+			string font = Regex.Match(page.PageXml, "font=\"(\\d+)\"[^>]*>Plain<").Groups[1].Value;
+			Assert.Contains("original-name=\"Courier New\"", Encoding.UTF8.GetString(page.PageResources.Single(r => r.Id == font).Bytes));
 		}
 
 		[Fact]
