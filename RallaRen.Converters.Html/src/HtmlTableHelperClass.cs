@@ -526,7 +526,8 @@ namespace RallaRen
                                 }
                                 else
                                 {
-                                    i = i + m_tableCellWidths[j][k].ColSpan;
+                                    // The i++ below then moves past the last spanned column.
+                                    i = i + m_tableCellWidths[j][k].ColSpan - 1;
                                 }
 
                             }
@@ -534,10 +535,10 @@ namespace RallaRen
                             #region other cells which don't have colspan context
                             else
                             {
-                                if (MaxColumnWidth(i, startrow) >= 0)
+                                if (MaxColumnWidth(i, j) >= 0)
                                 {
                                     content = m_tableCellWidths[j][k];
-                                    content.Width = MaxColumnWidth(i, startrow);
+                                    content.Width = MaxColumnWidth(i, j);
                                     m_tableCellWidths[j][k] = content;
                                 }
                             }

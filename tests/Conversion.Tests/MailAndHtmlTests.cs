@@ -43,6 +43,16 @@ namespace Conversion.Tests
 		}
 
 		[Fact]
+		public void HtmlTableColumnsAfterASpanningCellKeepTheirWidths()
+		{
+			string flow = Flow(Encoding.UTF8.GetBytes("<html><body><table>"
+				+ "<tr><td width=\"50\"><p>A</p></td><td colspan=\"2\" width=\"200\"><p>B</p></td><td width=\"60\"><p>C</p></td></tr>"
+				+ "<tr><td width=\"50\"><p>a</p></td><td width=\"100\"><p>b</p></td><td width=\"100\"><p>c</p></td><td width=\"60\"><p>d</p></td></tr></table></body></html>"));
+
+			Assert.Contains("<table-column width=\"100\" repeat=\"2\" /><table-column width=\"60\" repeat=\"1\" />", flow);
+		}
+
+		[Fact]
 		public void HtmlDeclaredCharsetIsApplied()
 		{
 			var cyrillic = Encoding.GetEncoding("windows-1251");
