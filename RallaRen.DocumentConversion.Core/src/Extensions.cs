@@ -5,8 +5,8 @@ namespace RallaRen.DocumentConversion
 	public static class Extensions
 	{
 		/// <summary>
-		/// Converts by member name, so both enums must keep matching names; Enum.Parse throws if a
-		/// name exists in only one of them.
+		/// Converts by member name, so both enums must keep matching names; NearestNeighbor, which
+		/// the configuration enum lacks, maps to its lowest quality, Low.
 		/// </summary>
 		public static InterpolationMode ToConfigurationType(this System.Drawing.Drawing2D.InterpolationMode value)
 		{
@@ -15,6 +15,10 @@ namespace RallaRen.DocumentConversion
 			if (string.IsNullOrEmpty(name))
 			{
 				return InterpolationMode.Invalid;
+			}
+			if (value == System.Drawing.Drawing2D.InterpolationMode.NearestNeighbor)
+			{
+				return InterpolationMode.Low;
 			}
 			return (InterpolationMode)Enum.Parse(typeof(InterpolationMode), name);
 		}

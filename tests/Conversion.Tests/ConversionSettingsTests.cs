@@ -17,6 +17,12 @@ namespace Conversion.Tests
 		}
 
 		[Fact]
+		public void NearestNeighbourInterpolationMapsToTheLowQualitySetting()
+		{
+			Assert.Equal(InterpolationMode.Low, System.Drawing.Drawing2D.InterpolationMode.NearestNeighbor.ToConfigurationType());
+		}
+
+		[Fact]
 		public void EmbeddedNamesAndBaseUrisKeepTheirPlace()
 		{
 			// An archive in a folder with a space names its entries in that folder.
