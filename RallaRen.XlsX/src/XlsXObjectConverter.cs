@@ -85,29 +85,18 @@ namespace RallaRen
         /// </summary>
         public virtual void ConvertAndWrite(System.Xml.XmlWriter pen)
         {
-            // Children are converted and written before this node, so in the output a child's XML
-            // precedes its parent's. The cast to the concrete class throws if a child implements
-            // only the interface.
-            foreach (XlsXObjectConverter converter in m_children)
-            {
-                converter.ConvertAndWrite(pen);
-            }
-            // Convert runs after the children's ConvertAndWrite and also walks the children again,
-            // so each child's Convert runs a second time from here.
+            // Convert converts the children and Write writes them inside this node, so each child
+            // is converted and written once.
             Convert();
             Write(pen);
         }
 
         /// <summary>
-        /// Same order as the single-argument overload, but the sheet info list is passed down to
-        /// every child.
+        /// Same as the single-argument overload; converters that use the sheet info list
+        /// override it.
         /// </summary>
         public virtual void ConvertAndWrite(System.Xml.XmlWriter pen, List<SpreadSheetInfo> spreadSheetInfoList)
         {
-            foreach (XlsXObjectConverter converter in m_children)
-            {
-                converter.ConvertAndWrite(pen, spreadSheetInfoList);
-            }
             Convert();
             Write(pen);
         }
