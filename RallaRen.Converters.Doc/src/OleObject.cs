@@ -93,8 +93,8 @@ namespace RallaRen
 			//Append the chart to the document
 			graphicData1.Append(drawing);			
 			graphic1.Append(graphicData1);			
-			inline.Append(graphic1);
 			inline.Append(extent);			
+			inline.Append(graphic1);
 			wordprocessingDrawing.Append(inline);
 			return wordprocessingDrawing;
 		}
@@ -124,8 +124,8 @@ namespace RallaRen
 			//Append the chart to the document
 			graphicData1.Append(drawing);
 			graphic1.Append(graphicData1);
-			anchor.Append(graphic1);
 			anchor.Append(extent);
+			anchor.Append(graphic1);
 
 			wordprocessingDrawing.Append(anchor);
 			return wordprocessingDrawing;
