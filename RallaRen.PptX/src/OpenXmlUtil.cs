@@ -85,10 +85,8 @@ namespace RallaRen
         {
             if (element == null) return OpenXmlElementType.Unknown;
 
-            // A slide is classified as TableRow here, not as Slide, so callers switching on the
-            // result see slides and table rows alike.
             if (element.GetType().Equals(typeof(Presentation.Slide)))
-                return OpenXmlElementType.TableRow;
+                return OpenXmlElementType.Slide;
             else if (element.GetType().Equals(typeof(Paragraph)))
                 return OpenXmlElementType.Paragraph;
             else if (element.GetType().Equals(typeof(Run)))
