@@ -66,6 +66,9 @@ namespace WebAdmin.Tests
             Assert.Contains("Initial Catalog=NewProfiles;", databases);
             Assert.Contains("Initial Catalog=NewPreviews;", databases);
             Assert.Contains("Test rule", Get("Home/CreateImportRule").Item3);
+            // Cancel on the preview database form goes back to the page it came from, or without one to the databases
+            Assert.Equal("/ManageService.aspx", Get("Home/CreatePreviewDatabase", "returnUrl=%2FManageService.aspx&submitButton=Cancel").Item2);
+            Assert.Equal("/Home/ManageDatabasesInFarm", Get("Home/CreatePreviewDatabase", "returnUrl=&submitButton=Cancel").Item2);
         }
 
         [Fact]

@@ -307,7 +307,7 @@ namespace RallaRen.Longitude.WebAdmin.Mvc.Controllers
 
                 if (submitButton.Equals("Cancel", StringComparison.CurrentCultureIgnoreCase))
                 {
-                    return Redirect(returnUrl);
+                    return Url.IsLocalUrl(returnUrl) ? Redirect(returnUrl) : (ActionResult)RedirectToAction("ManageDatabasesInFarm", "Home");
                 }
 
                 if (submitButton.Equals("Create", StringComparison.CurrentCultureIgnoreCase))
@@ -328,7 +328,7 @@ namespace RallaRen.Longitude.WebAdmin.Mvc.Controllers
                                 m_DatabaseHelper.CreatePreviewCacheDatabase(configurationDbConnectionString, previwCacheDbConnectionString, contentSourceName);
                             });
 
-                        return Redirect(returnUrl);
+                        return Url.IsLocalUrl(returnUrl) ? Redirect(returnUrl) : (ActionResult)RedirectToAction("ManageDatabasesInFarm", "Home");
                     }
                     catch (Exception exc)
                     {
