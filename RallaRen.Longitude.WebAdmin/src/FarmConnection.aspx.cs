@@ -107,15 +107,16 @@ public class FarmConnection : PageWithPreCondition
                 connectionString = ConnectionStringHelper.GetConnectionString(serverName, databaseName);
             }
 
-            // The stored connection strings are updated before the existence and version checks. A
-            // failure after this point does not undo the update.
-            DatabaseHelper.UpdateConnectionStrings(connectionString);
             if (!DatabaseHelper.DatabaseExists(connectionString))
             {
                 DisplayErrorMessage("Database does not exist");
                 upgradeButton.Visible = false;
                 return;
             }
+            // The stored connection strings are updated once the database is known to exist, before
+            // the version check, since the upgrade reads them. A failure after this point does not
+            // undo the update.
+            DatabaseHelper.UpdateConnectionStrings(connectionString);
 
             // Resource path for the version scripts; it has to be set before the upgrade check.
             VersionManager.Initialize(Server.MapPath(BaseFilePath));

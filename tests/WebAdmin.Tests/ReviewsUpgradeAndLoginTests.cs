@@ -49,6 +49,9 @@ namespace WebAdmin.Tests
                 "databaseNameTextBox=UpgradeConfig", "btnCheckStatus=Check").Item3);
             Assert.Contains("Database does not exist", Post("UpgradeDatabase.aspx", "serverNameTextBox=" + m_Sql.DataSource,
                 "databaseNameTextBox=Missing", "btnCheckStatus=Check").Item3);
+            Get("FarmConnection.aspx");   // its first visit reports the creation task, without OK
+            Assert.Contains("Database does not exist", Post("FarmConnection.aspx", "serverNameTextBox=" + m_Sql.DataSource,
+                "databaseNameTextBox=Missing", "okButton=OK").Item3);
         }
 
         [Fact]
