@@ -3,9 +3,13 @@ using SmartPreview.Common.Security;
 using SmartPreviewAppWeb.Logging;
 using StackExchange.Redis;
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Configuration;
+using System.Reflection;
+using System.Runtime.Serialization;
 using System.Runtime.Serialization.Formatters.Binary;
+using SmartPreviewAppWeb.Utilities;
 
 
 namespace SmartPreviewAppWeb.Caching
@@ -137,7 +141,7 @@ namespace SmartPreviewAppWeb.Caching
             if (stream == null)
                 return default(T);
 
-            BinaryFormatter binaryFormatter = new BinaryFormatter();
+            BinaryFormatter binaryFormatter = new BinaryFormatter { Binder = new CachedTypesBinder() };
 
             try
             {
@@ -151,6 +155,25 @@ namespace SmartPreviewAppWeb.Caching
                 SmartPreviewLogger.Error($"[RedisStore][Deserialization error] Exception: ", ex);
                 return default(T);
             }
+        }
+    }
+
+    /// <summary>
+    /// Binds only the types that CachingManager stores: a CacheObject holding a string, bytes or a
+    /// PreviewState (with its list of user ids). An entry naming any other type is not read.
+    /// </summary>
+    sealed class CachedTypesBinder : SerializationBinder
+    {
+        static readonly Type[] CachedTypes = { typeof(CacheObject<Object>), typeof(String), typeof(Byte[]), typeof(PreviewState), typeof(List<String>) };
+
+        public override Type BindToType(string assemblyName, string typeName)
+        {
+            foreach (Type type in CachedTypes)
+            {
+                if (type.FullName == typeName && type.Assembly.GetName().Name == new AssemblyName(assemblyName).Name)
+                    return type;
+            }
+            throw new SerializationException($"[RedisStore] The cache holds no entries of type {typeName}.");
         }
     }
 }
