@@ -86,8 +86,12 @@ namespace RallaRen
                 {
                     List<PDFPostScriptElement> child = new List<PDFPostScriptElement>();
                     i++;
-                    for (; i < parsedFunctionBody.Count && parsedFunctionBody[i].Token != PDFPostScriptToken.EndingBrace; i++)
+                    for (int depth = 0; i < parsedFunctionBody.Count && (depth > 0 || parsedFunctionBody[i].Token != PDFPostScriptToken.EndingBrace); i++)
                     {
+                        if (parsedFunctionBody[i].Token == PDFPostScriptToken.OpeningBrace)
+                            depth++;
+                        else if (parsedFunctionBody[i].Token == PDFPostScriptToken.EndingBrace)
+                            depth--;
                         child.Add(parsedFunctionBody[i]);
                     }
 

@@ -118,16 +118,28 @@ namespace Pdf.Tests
             Assert.Equal(0.8, function.GetFunctionValue(0.6)[0], 6);
         }
 
+        /// <summary>The first output of a type 4 function with the inputs 0.2 and 0.8 (pushed in order, so 0.8 is on top).</summary>
+        private static double CalculatorFunctionValue(string body)
+        {
+            return PDFFunction.Create(new StreamObject((DictionaryObject)new PDFReader(new MemoryStream(Encoding.ASCII.GetBytes(
+                "<< /FunctionType 4 /Domain [0 1 0 1] /Range [0 1] /Length " + body.Length + " >>"))).ReadBlock()) { Content = Encoding.ASCII.GetBytes(body) },
+                new PDFDocument()).GetFunctionValue(new[] { 0.2, 0.8 })[0];
+        }
+
         [Fact]
         public void CalculatorFunctionKeepsTheStackOrderThroughIfAndIfelse()
         {
-            Func<string, double> run = body => PDFFunction.Create(new StreamObject((DictionaryObject)new PDFReader(new MemoryStream(Encoding.ASCII.GetBytes(
-                "<< /FunctionType 4 /Domain [0 1 0 1] /Range [0 1] /Length " + body.Length + " >>"))).ReadBlock()) { Content = Encoding.ASCII.GetBytes(body) },
-                new PDFDocument()).GetFunctionValue(new[] { 0.2, 0.8 })[0];
+            Func<string, double> run = CalculatorFunctionValue;
 
             // The inputs 0.2 and 0.8 are pushed in order, so 0.8 is on top.
             Assert.Equal(0.2, run("{ true { pop } if }"), 6);
             Assert.Equal(0.8, run("{ false { pop } { exch pop } ifelse }"), 6);
+        }
+
+        [Fact]
+        public void CalculatorFunctionRunsAProcedureNestedInAnIfProcedure()
+        {
+            Assert.Equal(0.8, CalculatorFunctionValue("{ true { false { pop } { exch pop } ifelse } if }"), 6);
         }
 
         [Fact]
