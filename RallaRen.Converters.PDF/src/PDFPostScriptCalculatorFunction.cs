@@ -278,6 +278,11 @@ namespace RallaRen
                     op1 = stack.Pop();
                     stack.Push(op1 > op2 ? .5 : -.5);
                     break;
+                case PDFPostScriptToken.Ge:
+                    op2 = stack.Pop();
+                    op1 = stack.Pop();
+                    stack.Push(op1 >= op2 ? .5 : -.5);
+                    break;
                 case PDFPostScriptToken.Le:
                     op2 = stack.Pop();
                     op1 = stack.Pop();
@@ -468,6 +473,8 @@ namespace RallaRen
                     return new PDFPostScriptElement(PDFPostScriptToken.False);
                 case "gt":
                     return new PDFPostScriptElement(PDFPostScriptToken.Gt);
+                case "ge":
+                    return new PDFPostScriptElement(PDFPostScriptToken.Ge);
                 case "le":
                     return new PDFPostScriptElement(PDFPostScriptToken.Le);
                 case "lt":

@@ -143,6 +143,12 @@ namespace Pdf.Tests
         }
 
         [Fact]
+        public void CalculatorFunctionComparesWithGe()
+        {
+            Assert.Equal(1, CalculatorFunctionValue("{ pop dup ge { 1 } { 0 } ifelse }"), 6);
+        }
+
+        [Fact]
         public void RawRgbImagesWithFourAndOneBitSamplesKeepTheirColours()
         {
             // 4 bits: red then blue, the samples F 0 0 | 0 0 F packed as F0 00 0F.

@@ -109,6 +109,10 @@ namespace RallaRen.Objects.PDFFunctions
         /// </summary>
         Gt,
         /// <summary>
+        /// http://help.adobe.com/en_US/PostScript/3.0/PLRM.pdf
+        /// </summary>
+        Ge,
+        /// <summary>
         /// http://help.adobe.com/en_US/PostScript/3.0/PLRM.pdf Page : 313
         /// </summary>
         Lt,
