@@ -1,6 +1,7 @@
 using System;
 using System.Text;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Linq;
 using RallaRen.Objects.PDFFunctions;
 
@@ -520,7 +521,7 @@ namespace RallaRen
                 default:
 
                     double result;
-                    if (double.TryParse(word, out result))
+                    if (double.TryParse(word, NumberStyles.Float, CultureInfo.InvariantCulture, out result))
                     {
                         return new PDFPostScriptElement(result);
                     }

@@ -1,9 +1,11 @@
 using System;
 using System.Collections.Generic;
 using System.Drawing;
+using System.Globalization;
 using System.IO;
 using System.Text;
 using System.Text.RegularExpressions;
+using System.Threading;
 using RallaRen;
 using RallaRen.Converters;
 using RallaRen.DocumentConversion;
@@ -146,6 +148,21 @@ namespace Pdf.Tests
         public void CalculatorFunctionComparesWithGe()
         {
             Assert.Equal(1, CalculatorFunctionValue("{ pop dup ge { 1 } { 0 } ifelse }"), 6);
+        }
+
+        [Fact]
+        public void CalculatorFunctionReadsDotDecimalsUnderACommaCulture()
+        {
+            var culture = Thread.CurrentThread.CurrentCulture;
+            Thread.CurrentThread.CurrentCulture = new CultureInfo("de-DE");
+            try
+            {
+                Assert.Equal(0.1, CalculatorFunctionValue("{ pop 0.5 mul }"), 6);
+            }
+            finally
+            {
+                Thread.CurrentThread.CurrentCulture = culture;
+            }
         }
 
         [Fact]
