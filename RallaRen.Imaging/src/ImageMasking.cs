@@ -68,28 +68,28 @@ namespace RallaRen
 	{
 		public static void ApplyBitmapMask(ref Pixel32[][] imagePixelMatrix, Pixel32[][] maskPixelMatrix, int xOffset, int yOffset)
 		{
-			// Outer index x walks mask columns and is shifted by yOffset; inner index y walks rows
-			// and is shifted by xOffset, so the two offset names are swapped against their axes.
+			// Outer index x walks mask columns and is shifted by xOffset; inner index y walks rows
+			// and is shifted by yOffset.
 			for (int x = 0; x < maskPixelMatrix[0].Length; x++)
 			{
 				// The width is taken from row 0 of each jagged matrix, so all rows must be at
 				// least that long.
-				if (x + yOffset >= imagePixelMatrix[0].Length)
+				if (x + xOffset >= imagePixelMatrix[0].Length)
 					break;
 
 				for (int y = 0; y < maskPixelMatrix.GetLength(0); y++)
 				{
-					if (y + xOffset >= imagePixelMatrix.GetLength(0))
+					if (y + yOffset >= imagePixelMatrix.GetLength(0))
 						break;
 
 					if (maskPixelMatrix[y][x].A == 0)
 					{
 						// Pixels masked out become transparent white; pixels with mask alpha other
 						// than 0 are left untouched.
-						imagePixelMatrix[y + xOffset][x + yOffset].A = 0;
-						imagePixelMatrix[y + xOffset][x + yOffset].R = 255;
-						imagePixelMatrix[y + xOffset][x + yOffset].G = 255;
-						imagePixelMatrix[y + xOffset][x + yOffset].B = 255;
+						imagePixelMatrix[y + yOffset][x + xOffset].A = 0;
+						imagePixelMatrix[y + yOffset][x + xOffset].R = 255;
+						imagePixelMatrix[y + yOffset][x + xOffset].G = 255;
+						imagePixelMatrix[y + yOffset][x + xOffset].B = 255;
 					}
 				}
 			}

@@ -198,5 +198,15 @@ namespace Conversion.Tests
 				Assert.Equal(16, resized.Palette.Entries.Length);
 			}
 		}
+
+		[Fact]
+		public void BitmapMaskIsPlacedAtItsXAndYOffsets()
+		{
+			// Two rows of three pixels, and one mask pixel whose alpha 0 masks out (to white).
+			Pixel32[][] image = { new Pixel32[3], new Pixel32[3] };
+			ImageMasking.ApplyBitmapMask(ref image, new[] { new Pixel32[1] }, 2, 1);
+
+			Assert.Equal(255, image[1][2].R);
+		}
 	}
 }
