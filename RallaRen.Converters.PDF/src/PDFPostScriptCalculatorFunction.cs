@@ -39,7 +39,7 @@ namespace RallaRen
         private List<PDFPostScriptElement> ParseFunctionBody(string bodyText)
         {
             bodyText = bodyText.ToLower();
-            List<string> functionBody = new List<string>(bodyText.Split(new char[] { ' ' }));
+            List<string> functionBody = new List<string>(bodyText.Split(new char[] { ' ', '\t', '\r', '\n' }));
 
             for (int i = 0; i < functionBody.Count; i++)
             {

@@ -166,6 +166,12 @@ namespace Pdf.Tests
         }
 
         [Fact]
+        public void CalculatorFunctionReadsABodyWrittenOverSeveralLines()
+        {
+            Assert.Equal(0.1, CalculatorFunctionValue("{\r\npop\r\n0.5 mul\r\n}"), 6);
+        }
+
+        [Fact]
         public void RawRgbImagesWithFourAndOneBitSamplesKeepTheirColours()
         {
             // 4 bits: red then blue, the samples F 0 0 | 0 0 F packed as F0 00 0F.
