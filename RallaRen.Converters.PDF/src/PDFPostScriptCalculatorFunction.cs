@@ -177,7 +177,7 @@ namespace RallaRen
                 case PDFPostScriptToken.Atan:
                     op2 = stack.Pop();
                     op1 = stack.Pop();
-                    stack.Push(Math.Atan2(op1, op2) * 180.0 / Math.PI);
+                    stack.Push((Math.Atan2(op1, op2) * 180.0 / Math.PI + 360.0) % 360.0);
                     break;
                 case PDFPostScriptToken.Ceiling:
                     stack.Push(Math.Ceiling(stack.Pop()));

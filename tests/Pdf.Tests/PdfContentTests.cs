@@ -172,6 +172,12 @@ namespace Pdf.Tests
         }
 
         [Fact]
+        public void CalculatorFunctionAtanGivesAnAngleFrom0To360()
+        {
+            Assert.Equal(0.875, CalculatorFunctionValue("{ pop pop -1 1 atan 360 div }"), 6);
+        }
+
+        [Fact]
         public void RawRgbImagesWithFourAndOneBitSamplesKeepTheirColours()
         {
             // 4 bits: red then blue, the samples F 0 0 | 0 0 F packed as F0 00 0F.
