@@ -61,6 +61,24 @@ namespace Conversion.Tests
 			Assert.Contains("<drawing pos=\"inline\"", string.Concat(doc.Pages.Select(p => p.PageXml)));
 		}
 
+		/// <summary>The drawings' paths, which the flow document keeps.</summary>
+		static string Flow(byte[] docx)
+		{
+			var flow = new MemoryStream();
+			RallaRen.DocXToFlowDocument.ConvertToFlowDocument(new MemoryStream(docx), flow);
+			return Encoding.UTF8.GetString(flow.ToArray());
+		}
+
+		[Fact]
+		public void VmlLineDrawnRightToLeftKeepsItsPlaceAndDirection()
+		{
+			// From (100,0) to (0,50) points: a box from x 0, drawn from its top right corner.
+			string xml = Flow(Docx(Pict("<v:line style=\"position:absolute\" from=\"100pt,0\" to=\"0,50pt\"/>"), false));
+
+			Assert.Contains("<drawing pos=\"absolute\" x=\"0\" y=\"0\"", xml);
+			Assert.Contains("<move-to x=\"133.33332824707\" y=\"0\" /><line-to x2=\"0\" y2=\"66.6666641235352\"", xml);
+		}
+
 		static P.ShapeTree Tree(params OpenXmlElement[] shapes)
 		{
 			var tree = new P.ShapeTree(new P.NonVisualGroupShapeProperties(new P.NonVisualDrawingProperties { Id = 1, Name = "" },

@@ -29,8 +29,9 @@ namespace RallaRen.VML
             Href = Line.Href;
             Style = new VMLShapeStyle(Line.Style);
             Style.Parse();
-            // Called here and again in Draw; with FlipY set the second call swaps the arrow ends
-            // back to their original order.
+            // Called here and again in Draw; with FlipY set in the style the second call swaps the
+            // arrow ends back to their original order, and a FlipY set below for an upward line
+            // swaps them once.
             FlipShape();
 
             #region path extraction
@@ -48,10 +49,22 @@ namespace RallaRen.VML
             if (toXY != null)
             {
                 string[] points = toXY.Value.Split(new char[] { ',' });
-                // Width and height are absolute distances, so direction is lost here and comes
-                // back only through the flip flags in Draw.
-                Style.Width = Math.Abs(DrawingUtil.ParseValue(points[0]) - Style.MarginLeft);
-                Style.Height = Math.Abs(DrawingUtil.ParseValue(points[1]) - Style.MarginTop);
+                float toX = DrawingUtil.ParseValue(points[0]);
+                float toY = DrawingUtil.ParseValue(points[1]);
+                // Width and height are absolute distances. A line running left or up starts its
+                // box at the end point and keeps its direction through the flip flags in Draw.
+                Style.Width = Math.Abs(toX - Style.MarginLeft);
+                Style.Height = Math.Abs(toY - Style.MarginTop);
+                if (toX < Style.MarginLeft)
+                {
+                    Style.MarginLeft = toX;
+                    Style.FlipX = !Style.FlipX;
+                }
+                if (toY < Style.MarginTop)
+                {
+                    Style.MarginTop = toY;
+                    Style.FlipY = !Style.FlipY;
+                }
             }
             #endregion path extraction
 
