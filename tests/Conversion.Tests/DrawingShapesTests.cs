@@ -79,6 +79,15 @@ namespace Conversion.Tests
 			Assert.Contains("<move-to x=\"133.33332824707\" y=\"0\" /><line-to x2=\"0\" y2=\"66.6666641235352\"", xml);
 		}
 
+		[Fact]
+		public void VmlArcSweepsFromItsStartPoint()
+		{
+			// Counter-clockwise half an ellipse, from its left end (0,50) to its right end (100,50).
+			string xml = Flow(Docx(Pict("<v:shape style=\"position:absolute;width:100pt;height:100pt\" coordsize=\"100,100\" path=\"m0,50at0,0,100,100,0,50,100,50e\"/>"), false));
+
+			Assert.Contains("angle-length=\"-180\"", xml);
+		}
+
 		static P.ShapeTree Tree(params OpenXmlElement[] shapes)
 		{
 			var tree = new P.ShapeTree(new P.NonVisualGroupShapeProperties(new P.NonVisualDrawingProperties { Id = 1, Name = "" },

@@ -14,21 +14,22 @@ namespace RallaRen.VML
         public float AngleLength { get; set; }
         public ArcDirection ArcDir { get; set; }
         
-        public VMLPathArcTo(VMLLineType type, PointF end,
+        public VMLPathArcTo(VMLLineType type, PointF begin, PointF end,
             RectangleF _BoundingBox)
         {
+            BeginPoint = begin;
             EndPoint = end;
             BoundingBox = _BoundingBox;
             Type = type;
-            // Angles are computed from BeginPoint, which these constructors never set, so it must
-            // be valid before this call.
+            // Angles are computed from BeginPoint and EndPoint, so both are set before this call.
             ComputeArcToParameters();
             this.ArcDir = ArcDirection.CounterClockWise;
         }
 
-        public VMLPathArcTo(VMLLineType type, PointF end,
+        public VMLPathArcTo(VMLLineType type, PointF begin, PointF end,
             RectangleF _BoundingBox, ArcDirection arcDirection)
         {
+            BeginPoint = begin;
             EndPoint = end;
             BoundingBox = _BoundingBox;
             Type = type;

@@ -482,7 +482,7 @@ namespace RallaRen.VML
 							// this choice.
 							ArcDirection dir = ((!FlipX && !FlipY) || (FlipX && FlipY)) ? ArcDirection.CounterClockWise : ArcDirection.ClockWise;
 							
-							subPaths.Last().AddPathElement(new VMLPathArcTo(VMLLineType.ArcTo, endAngle, boundingBox, dir));
+							subPaths.Last().AddPathElement(new VMLPathArcTo(VMLLineType.ArcTo, startAngle, endAngle, boundingBox, dir));
 							i+=8;
 						}
 						break;
@@ -521,7 +521,7 @@ namespace RallaRen.VML
 							
 							ArcDirection dir = ((!FlipX && !FlipY) || (FlipX && FlipY)) ? ArcDirection.CounterClockWise : ArcDirection.ClockWise;
 						
-							subPaths.Last().AddPathElement(new VMLPathArcTo(VMLLineType.ArcTo,endAngleWAR,boundingBoxWar,dir));
+							subPaths.Last().AddPathElement(new VMLPathArcTo(VMLLineType.ArcTo,startAngleWAR,endAngleWAR,boundingBoxWar,dir));
 							
 						    i+= 8;
 							 
@@ -559,7 +559,7 @@ namespace RallaRen.VML
 							
 							ArcDirection dir = ((!FlipX && !FlipY) || (FlipX && FlipY)) ? ArcDirection.ClockWise : ArcDirection.CounterClockWise;
 							
-							subPaths.Last().AddPathElement(new VMLPathArcTo(VMLLineType.ArcTo,endAngleWR,boundingBoxWr,dir));
+							subPaths.Last().AddPathElement(new VMLPathArcTo(VMLLineType.ArcTo,startAngleWR,endAngleWR,boundingBoxWr,dir));
 							
 						    i+= 8;
 						}
@@ -591,7 +591,7 @@ namespace RallaRen.VML
 							ArcDirection dir = ((!FlipX && !FlipY) || (FlipX && FlipY)) ? ArcDirection.ClockWise : ArcDirection.CounterClockWise;
 							
 							
-							subPaths.Last().AddPathElement(new VMLPathArcTo(VMLLineType.ArcTo,endAngleWa,boundingBoxWa,dir));
+							subPaths.Last().AddPathElement(new VMLPathArcTo(VMLLineType.ArcTo,startAngleWa,endAngleWa,boundingBoxWa,dir));
 							
 							i+=8;
 						}
