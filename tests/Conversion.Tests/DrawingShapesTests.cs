@@ -88,6 +88,15 @@ namespace Conversion.Tests
 			Assert.Contains("angle-length=\"-180\"", xml);
 		}
 
+		[Fact]
+		public void ClockwiseVmlArcSweepsClockwise()
+		{
+			// A quarter of an ellipse, clockwise from its left end (0,50) to its top (50,0).
+			string xml = Flow(Docx(Pict("<v:shape style=\"position:absolute;width:100pt;height:100pt\" coordsize=\"100,100\" path=\"m0,50wa0,0,100,100,0,50,50,0e\"/>"), false));
+
+			Assert.Contains("angle-length=\"90\" arc-dir=\"ClockWise\"", xml);
+		}
+
 		static P.ShapeTree Tree(params OpenXmlElement[] shapes)
 		{
 			var tree = new P.ShapeTree(new P.NonVisualGroupShapeProperties(new P.NonVisualDrawingProperties { Id = 1, Name = "" },

@@ -21,9 +21,10 @@ namespace RallaRen.VML
             EndPoint = end;
             BoundingBox = _BoundingBox;
             Type = type;
-            // Angles are computed from BeginPoint and EndPoint, so both are set before this call.
-            ComputeArcToParameters();
             this.ArcDir = ArcDirection.CounterClockWise;
+            // Angles are computed from BeginPoint, EndPoint and ArcDir, so all are set before this
+            // call.
+            ComputeArcToParameters();
         }
 
         public VMLPathArcTo(VMLLineType type, PointF begin, PointF end,
@@ -33,8 +34,8 @@ namespace RallaRen.VML
             EndPoint = end;
             BoundingBox = _BoundingBox;
             Type = type;
-            ComputeArcToParameters();
             this.ArcDir = arcDirection;
+            ComputeArcToParameters();
         }
 
         /// <summary>
@@ -55,9 +56,10 @@ namespace RallaRen.VML
             if (ang1 < 0) ang1 += 360;
             if (ang2 < 0) ang2 += 360;
             BeginAngle = ang1;
-            // Negative length sweeps the other way. Example: begin 90, end 0 gives length 90,
-            // stored as -90; begin 0, end 90 gives 270, stored as -270.
-            AngleLength = -ComputeArcLength(ang1, ang2);
+            // Negative length sweeps counter-clockwise, positive clockwise. Example: begin 90, end 0
+            // gives length 90, stored as -90 (clockwise 270); begin 0, end 90 gives 270, stored as
+            // -270 (clockwise 90).
+            AngleLength = ArcDir == ArcDirection.ClockWise ? 360 - ComputeArcLength(ang1, ang2) : -ComputeArcLength(ang1, ang2);
         }
 
         private float ComputeArcLength(float ang1, float ang2)
