@@ -457,7 +457,7 @@ using TabStop = DocumentFormat.OpenXml.Wordprocessing.TabStop;
                                 for (int i = 0; i < (int)numberingProperties.LevelIndex; i++)
                                 {
                                     var lvl = m_document.ListHandler.GetLevelProperty(NumberingProperties.NumberingId.Val, i.ToString());
-                                    listLowerLevelFormat += ":" + lvl.NumberingFormat.Val;
+                                    listLowerLevelFormat += ":" + lvl.NumberingFormat?.Val;
                                 }
                                 if (listLowerLevelFormat.Length > 0)
                                 {
@@ -523,7 +523,7 @@ using TabStop = DocumentFormat.OpenXml.Wordprocessing.TabStop;
 
                     // Only bullets write literal text. Numbered levels leave the text empty, so
                     // the number is produced from list-leveltext and the other list attributes.
-                    if (numberingProperties.NumberingFormat.Val == NumberFormatValues.Bullet)
+                    if (numberingProperties.NumberingFormat != null && numberingProperties.NumberingFormat.Val == NumberFormatValues.Bullet)
                     {
                         pen.WriteString(numberingProperties.LevelText.Val);
                     }

@@ -63,6 +63,15 @@ namespace Conversion.Tests
 		}
 
 		[Fact]
+		public void ListLevelWithoutNumberFormatIsConverted()
+		{
+			var level = new W.Level(new W.StartNumberingValue { Val = 1 }, new W.LevelText { Val = "%1." }) { LevelIndex = 0 };
+			var numbering = new W.Numbering(new W.AbstractNum(level) { AbstractNumberId = 1 }, new W.NumberingInstance(new W.AbstractNumId { Val = 1 }) { NumberID = 1 });
+
+			Assert.Contains("First item", ConvertBody("plainlevel.docx", numbering, ListParagraph("First item", 1)));
+		}
+
+		[Fact]
 		public void BulletSymbolFontStaysOffTheLevelsParagraphStyle()
 		{
 			// The bullet level names the "Listed" style and draws its symbol in Symbol; the header,
