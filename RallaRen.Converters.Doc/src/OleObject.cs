@@ -106,6 +106,7 @@ namespace RallaRen
 			Anchor anchor = new Anchor();
 			HorizontalPosition horizontalPosition1 = new HorizontalPosition() { PositionOffset = new PositionOffset() { Text = ((long)(x / 20 * EMU_PER_POINTS)).ToString() } };
 			VerticalPosition verticalPosition1 = new VerticalPosition() { PositionOffset = new PositionOffset() { Text = ((long)(y / 20 * EMU_PER_POINTS)).ToString() } };
+			anchor.Append(new SimplePosition() { X = 0L, Y = 0L });
 			anchor.Append(horizontalPosition1);
 			anchor.Append(verticalPosition1);
 
@@ -125,6 +126,8 @@ namespace RallaRen
 			graphicData1.Append(drawing);
 			graphic1.Append(graphicData1);
 			anchor.Append(extent);
+			anchor.Append(new WrapNone());
+			anchor.Append(new DocProperties() { Id = 1U, Name = "Chart" });
 			anchor.Append(graphic1);
 
 			wordprocessingDrawing.Append(anchor);
