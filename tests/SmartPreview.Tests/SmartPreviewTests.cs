@@ -116,6 +116,9 @@ namespace SmartPreview.Tests
                     Assert.Contains("You didn't provide a valid certificate", Save(url, service, null, ""));
                     // Mono's WCF client cannot send previewStatus's two wrapped parameters: the service check ends in the page's alert.
                     Assert.Contains("Preview service cannot be reached", Save(url, service, certificate, ""));
+                    // A certificate with no service address, or a file that is no certificate, ends in the same alert.
+                    Assert.Contains("Preview service cannot be reached", Save(url, "", certificate, ""));
+                    Assert.Contains("Preview service cannot be reached", Save(url, service, new byte[] { 1, 2, 3 }, ""));
 
                     // With the certificate stored as before, Save keeps the address and writes RedisCache into web.config.
                     ConfigureUtils<CloudConfiguration>.Save(Path.Combine(site, "App_Data/CloudConfiguration.xml"), new CloudConfiguration { previewCertificate = Convert.ToBase64String(certificate) });

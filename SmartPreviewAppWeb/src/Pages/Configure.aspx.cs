@@ -155,19 +155,19 @@ namespace SmartPreviewAppWeb.Pages
 
         private bool ConfirmServiceConnection(byte[] certificateByte, string serviceAddress)
         {
-            //You need to start the service in order to validate it.
-            var serviceURI = new Uri(serviceAddress);
-
-            var tenantEndpoint = new TenantEndpoint {
-                Certificate = new X509Certificate2(certificateByte, (string)null, X509KeyStorageFlags.Exportable),
-                Endpoint = serviceURI
-            };
-
-
-            var previewService = EndpointManager.Build<IPreviewService>(new PreviewProxyService(), tenantEndpoint);
-            
             try
             {
+                //You need to start the service in order to validate it.
+                var serviceURI = new Uri(serviceAddress);
+
+                var tenantEndpoint = new TenantEndpoint {
+                    Certificate = new X509Certificate2(certificateByte, (string)null, X509KeyStorageFlags.Exportable),
+                    Endpoint = serviceURI
+                };
+
+
+                var previewService = EndpointManager.Build<IPreviewService>(new PreviewProxyService(), tenantEndpoint);
+
               previewService.GetPreviewStatus(new string[0], null);
             }
             catch (ProtocolException protocolException)
