@@ -41,6 +41,15 @@ namespace Storage.Tests
         }
 
         [Fact]
+        public void VersionIsTheDefaultOnlyForADatabaseWithoutTheVersionFunction()
+        {
+            DatabaseHelper.ExecuteScript("CREATE DATABASE Versionless\nGO\n", _sql.ConnectionString("master"), 60);
+            Assert.Equal("8.3", VersionManager.GetCurrentVersion(_sql.ConnectionString("Versionless")));
+            // A database that can't be read is not taken for an old one.
+            Assert.Throws<Microsoft.Data.SqlClient.SqlException>(() => VersionManager.GetCurrentVersion(_sql.ConnectionString("Unreachable")));
+        }
+
+        [Fact]
         public void ShippedUpgradeScriptsLoadForEveryDatabaseAndSplitIntoWholeBatches()
         {
             var dir = new DirectoryInfo(AppDomain.CurrentDomain.BaseDirectory);

@@ -5,6 +5,7 @@ using System.Reflection;
 using System.IO;
 using System.Diagnostics;
 using System.Data;
+using Microsoft.Data.SqlClient;
 using RallaRen.Library.DAL.Repositories.Configuration;
 using RallaRen.SmartPreviews.DAL.Repositories.Management;
 using RallaRen.SmartPreviews.DAL.Repositories.SqlServer.DatabaseUpgradeScripts;
@@ -43,8 +44,8 @@ namespace RallaRen.Library.DAL.Repositories.Configuration
         private const string ResourceFileName = "UpgradeScript.sql";
         private const string ScriptsFolder = "DatabaseUpgradeScripts";
         /// <summary>
-        /// This is returned when the version function cannot be queried, for example on a database
-        /// created before it existed.
+        /// This is returned when the database has no version function, for example one created
+        /// before it existed.
         /// </summary>
         private const string DefaultDatabaseVersion = "8.3";
         private const string BaseFilePath = @"~//Resource//";
@@ -221,11 +222,11 @@ namespace RallaRen.Library.DAL.Repositories.Configuration
         {
             try
             {
-                // Any failure here falls back to the default version, including a connection
-                // failure. The upgrade may then start from 8.3.
+                // Only a database without the version function falls back to the default version;
+                // any other failure, such as a connection failure, is thrown to the caller.
                 return DatabaseHelper.ExecuteScalarSqlCommandText(connectionString, "SELECT [dbo].[fn_GetDatabaseVersion]()");
             }
-            catch (Exception e)
+            catch (SqlException e) when (e.Number == 4121)
             {
                 m_Log.Warn("Version is not found.", e);
             }
