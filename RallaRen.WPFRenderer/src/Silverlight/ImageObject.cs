@@ -41,12 +41,12 @@ namespace RallaRen.Silverlight
         }
 
         /// <summary>
-        /// The element shown is the one built by SilverlightImage, not an Image passed to the first
+        /// The element shown is the one built by SilverlightImage, or the Image passed to the first
         /// constructor.
         /// </summary>
         public override FrameworkElement VisualElement
         {
-			get { return m_image.Image; }
+			get { return m_image != null ? m_image.Image : m_visualElement; }
         }
 	}
 }
