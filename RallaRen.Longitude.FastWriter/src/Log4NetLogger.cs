@@ -30,8 +30,8 @@ namespace RallaRen.Longitude.FastWriter
         }
 
         /// <summary>
-        /// Information is logged at Debug and Verbose at Info. Any other event type, such as
-        /// Warning, is not logged.
+        /// Information is logged at Info, Verbose at Debug and Warning at Warn. The activity event
+        /// types (Start, Stop and the like) are not logged.
         /// </summary>
         public void Log(string message, TraceEventType eventType) {
             switch (eventType) {
@@ -39,11 +39,14 @@ namespace RallaRen.Longitude.FastWriter
                 case TraceEventType.Critical:
                     this.Error(message);
                     break;
+                case TraceEventType.Warning:
+                    _log.Warn(message);
+                    break;
                 case TraceEventType.Information:
-                    this.Debug(message);
+                    this.Info(message);
                     break;
                 case TraceEventType.Verbose:
-                    this.Info(message);
+                    this.Debug(message);
                     break;
             }
         }

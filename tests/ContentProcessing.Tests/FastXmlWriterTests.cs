@@ -48,5 +48,21 @@ namespace ContentProcessing.Tests
             log4net.LogManager.GetLogger(typeof(FastXmlWriterTests)).Error("still logged");
             Assert.Contains(appender.GetEvents(), e => e.RenderedMessage == "still logged");
         }
+
+        [Fact]
+        public void TraceEventTypesAreLoggedAtTheirOwnLevels()
+        {
+            var appender = new log4net.Appender.MemoryAppender();
+            log4net.Config.BasicConfigurator.Configure(appender);
+            var logger = new Log4NetLogger();
+            logger.Log("info", System.Diagnostics.TraceEventType.Information);
+            logger.Log("verbose", System.Diagnostics.TraceEventType.Verbose);
+            logger.Log("warning", System.Diagnostics.TraceEventType.Warning);
+
+            var levels = appender.GetEvents().ToDictionary(e => e.RenderedMessage, e => e.Level);
+            Assert.Equal(log4net.Core.Level.Info, levels["info"]);
+            Assert.Equal(log4net.Core.Level.Debug, levels["verbose"]);
+            Assert.Equal(log4net.Core.Level.Warn, levels["warning"]);
+        }
     }
 }
