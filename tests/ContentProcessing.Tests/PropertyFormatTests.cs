@@ -1,3 +1,4 @@
+using System;
 using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
@@ -22,6 +23,25 @@ namespace ContentProcessing.Tests
 
             Assert.Equal(new[] { "a", "b" }, (List<string>)v1Back.ItemProperties.Single().ObjectValue);
             Assert.Equal(new[] { "a", "b" }, (List<string>)v0Back.ItemProperties.Single().ObjectValue);
+        }
+
+        [Fact]
+        public void DatesKeepTheirFractionsAndKindThroughXml()
+        {
+            var when = new DateTime(2026, 1, 2, 3, 4, 5, 678, DateTimeKind.Utc);
+            var v1 = new List<AbstractProperty>
+            {
+                new Property<DateTime> { Name = "Modified", Value = when },
+                new Property<List<DateTime>> { Name = "Edits", Value = new List<DateTime> { when } }
+            };
+            var back = new Item(ItemUtilities.SerializeProperties(v1));
+
+            var modified = (DateTime)back.ItemProperties[0].ObjectValue;
+            var edit = ((List<DateTime>)back.ItemProperties[1].ObjectValue).Single();
+            Assert.Equal(when, modified);
+            Assert.Equal(DateTimeKind.Utc, modified.Kind);
+            Assert.Equal(when, edit);
+            Assert.Equal(DateTimeKind.Utc, edit.Kind);
         }
 
         [Fact]

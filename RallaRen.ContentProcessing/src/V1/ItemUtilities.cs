@@ -85,7 +85,7 @@ namespace RallaRen.ContentProcessing.V1
                         {
                             foreach (var item in ((IEnumerable)property.ObjectValue))
                             {
-                                String textToWrite = (item != null) ? item.ToString() : "";
+                                String textToWrite = (item is DateTime) ? ((DateTime)item).ToString("o") : (item != null) ? item.ToString() : "";
 
                                 // ToString may return null, so that case falls back to an empty
                                 // string.
@@ -112,7 +112,7 @@ namespace RallaRen.ContentProcessing.V1
                             }
                             else
                             {
-                                writer.WriteAttributeString("value", RemoveInvalidXMLChars(property.ObjectValue.ToString()));
+                                writer.WriteAttributeString("value", RemoveInvalidXMLChars(property.ObjectValue is DateTime ? ((DateTime)property.ObjectValue).ToString("o") : property.ObjectValue.ToString()));
                             }
                         }
                     }
@@ -246,10 +246,10 @@ namespace RallaRen.ContentProcessing.V1
                                     {
                                         DateTime valueDateTime;
 
-                                        // DateTime.TryParse uses the current culture. A value
-                                        // written under a different culture may fail to parse or
-                                        // come back as a different date.
-                                        if (DateTime.TryParse(value, out valueDateTime) == true)
+                                        // Dates are written in the round-trip ("o") form, which keeps
+                                        // fractions of a second and the Kind. Values stored earlier in
+                                        // the current culture's form still parse as before.
+                                        if (DateTime.TryParse(value, CultureInfo.CurrentCulture, DateTimeStyles.RoundtripKind, out valueDateTime) == true)
                                         {
                                             Property<DateTime> prop = new Property<DateTime>();
                                             prop.Name = name;
@@ -385,7 +385,7 @@ namespace RallaRen.ContentProcessing.V1
                                         {
                                             DateTime valueDateTime;
 
-                                            if (DateTime.TryParse(reader.Value, out valueDateTime) == true)
+                                            if (DateTime.TryParse(reader.Value, CultureInfo.CurrentCulture, DateTimeStyles.RoundtripKind, out valueDateTime) == true)
                                             {
                                                 valueList.Add(valueDateTime);
                                             }
