@@ -21,5 +21,13 @@ namespace PreviewServices.Tests
             Assert.Equal("(\"big dog\" AND \"whale*\" AND NOT FORMSOF(INFLECTIONAL, \"plum\"))",
                 new BooleanQueryContainsFormatter(expression, true).Format());
         }
+
+        [Fact]
+        public void ContainsFormatterStemsATermWithAnAmpersandInOneQuote()
+        {
+            var expression = new KeywordExpression("AT&T");
+            Assert.Equal("FORMSOF(INFLECTIONAL, \"AT&T\")", new BooleanQueryContainsFormatter(expression, true).Format());
+            Assert.Equal("\"AT&T\"", new BooleanQueryContainsFormatter(expression, false).Format());
+        }
     }
 }

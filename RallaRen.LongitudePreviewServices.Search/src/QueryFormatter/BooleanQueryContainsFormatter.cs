@@ -30,7 +30,8 @@ public class BooleanQueryContainsFormatter : BooleanQueryFormatter
         }
         else
         {
-            return EncodeKeywordWithFormsof(EncodeKeywordForContains(value));
+            // FORMSOF puts the term in its own quotes, so a stemmed term is not quoted again.
+            return m_UseSQLStemming ? EncodeKeywordWithFormsof(value.Replace("'", "''")) : EncodeKeywordForContains(value);
         }
     }
 
