@@ -15,14 +15,26 @@ namespace RallaRen.Longitude.MonitoringService.Business.FileShareImpl
     class RemoteFileSystem : IFileSystem
     {
         /// <summary>
-        /// The free space reported is for the drive letter of the path's root. For a UNC path the
-        /// first character taken is a backslash, not a drive letter.
+        /// The free space reported is for the drive letter of the path's root. A UNC path
+        /// (\\server\share\...) has no drive letter, so its share's free space is asked of Windows.
         /// </summary>
         public long GetkDiskFreeSpace(string path)
         {
-            var driveInfo = new DriveInfo(Path.GetPathRoot(path).Substring(0, 1));
+            var root = Path.GetPathRoot(path);
+            if (root.StartsWith(@"\\"))
+            {
+                ulong freeBytesAvailable, totalBytes, totalFreeBytes;
+                // The share's root (\\server\share) needs a trailing backslash.
+                if (!GetDiskFreeSpaceEx(root + @"\", out freeBytesAvailable, out totalBytes, out totalFreeBytes))
+                    throw new System.ComponentModel.Win32Exception();
+                return (long)freeBytesAvailable;
+            }
+            var driveInfo = new DriveInfo(root.Substring(0, 1));
             return driveInfo.AvailableFreeSpace;
         }
+
+        [System.Runtime.InteropServices.DllImport("kernel32.dll", CharSet = System.Runtime.InteropServices.CharSet.Unicode, SetLastError = true)]
+        private static extern bool GetDiskFreeSpaceEx(string directoryName, out ulong freeBytesAvailable, out ulong totalBytes, out ulong totalFreeBytes);
 
         public void CopyFile(string sourceFile, string targetFile)
         {
