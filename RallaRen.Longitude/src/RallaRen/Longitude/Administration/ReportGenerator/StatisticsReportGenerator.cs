@@ -149,7 +149,7 @@ namespace RallaRen.Longitude.Administration.ReportGenerator
         {
             // FileSize is divided by 1024 and then rounded down to a 1-2-5 step. Example: 3500
             // gives about 3.42, the power of ten is 1, the part is 3.42, so the group value is 2.
-            // A size of 0 makes Log10 return negative infinity and the result is NaN.
+            // A size of 0 makes Log10 return negative infinity, so the part is NaN and the group value 0.
             var size = double.Parse(m_DataReader.GetValue(m_DataReader.GetOrdinal(DRFieldNameSize)).ToString());
             size /= 1024;
             var sizeLog10 = Math.Pow(10, Math.Floor(Math.Log10(size)));
