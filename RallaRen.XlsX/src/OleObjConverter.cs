@@ -68,6 +68,11 @@ namespace RallaRen
 
             foreach (VmlDrawingPart vmlDrawing in worksheetPart.VmlDrawingParts.ToList<VmlDrawingPart>())
             {
+                // Reading stops at the matching shape, so m_part and m_range stay those of the match.
+                if (m_shape != null)
+                {
+                    break;
+                }
                 Stream testStream = vmlDrawing.GetStream();
                 // Rewind the stream so the reader starts at the beginning of the drawing part.
                 testStream.Seek(0, SeekOrigin.Begin);
@@ -75,7 +80,7 @@ namespace RallaRen
                 // against this part in WriteImage.
                 m_part = vmlDrawing;
                 XmlReader reader = XmlReader.Create(testStream);
-                while (!reader.EOF)
+                while (!reader.EOF && m_shape == null)
                 {
                     reader.Read();
                     // ReadOuterXml moves the reader past the shape it consumed, so a shape that

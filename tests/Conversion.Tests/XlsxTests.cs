@@ -10,7 +10,7 @@ namespace Conversion.Tests
 {
 	public class XlsxTests
 	{
-		static string Convert(S.Stylesheet styles, S.Worksheet worksheet)
+		static string Convert(S.Stylesheet styles, S.Worksheet worksheet, System.Action<WorksheetPart> addParts = null)
 		{
 			var stream = new MemoryStream();
 			using (var package = SpreadsheetDocument.Create(stream, SpreadsheetDocumentType.Workbook))
@@ -18,6 +18,7 @@ namespace Conversion.Tests
 				WorkbookPart workbook = package.AddWorkbookPart();
 				workbook.AddNewPart<WorkbookStylesPart>().Stylesheet = styles;
 				WorksheetPart sheet = workbook.AddNewPart<WorksheetPart>();
+				addParts?.Invoke(sheet);
 				sheet.Worksheet = worksheet;
 				workbook.Workbook = new S.Workbook(new S.Sheets(new S.Sheet { Name = "Sheet1", SheetId = 1, Id = workbook.GetIdOfPart(sheet) }));
 			}
@@ -78,6 +79,24 @@ namespace Conversion.Tests
 			Assert.DoesNotContain("fill=\"000000\"", xml);
 			Assert.Contains("fill=\"ff8080\"", xml);
 			Assert.Contains("margin-left=\"48\" margin-right=\"48\" margin-top=\"72\"", xml);
+		}
+
+		[Fact]
+		public void OleObjectIsDrawnWhenMoreShapesFollowItsOwn()
+		{
+			// The drawing part holds the OLE object's picture at A1, then a note at row 501.
+			var worksheet = new S.Worksheet(new S.SheetData(new S.Row(Text("A1", "Beside")) { RowIndex = 1 }),
+				new S.LegacyDrawing { Id = "rIdVml" }, new S.OleObjects(new S.OleObject { ProgId = "Package", ShapeId = 1025U }));
+			string xml = Convert(new S.Stylesheet(new S.Fonts(new S.Font()), new S.Fills(new S.Fill()), new S.Borders(new S.Border()), new S.CellFormats(new S.CellFormat { FontId = 0, FillId = 0, BorderId = 0 })), worksheet, sheet =>
+			{
+				VmlDrawingPart vml = sheet.AddNewPart<VmlDrawingPart>("rIdVml");
+				vml.AddImagePart(ImagePartType.Png, "rIdPicture").FeedData(new MemoryStream(new byte[] { 1, 2, 3 }));
+				vml.FeedData(new MemoryStream(System.Text.Encoding.UTF8.GetBytes("<xml xmlns:v=\"urn:schemas-microsoft-com:vml\" xmlns:o=\"urn:schemas-microsoft-com:office:office\" xmlns:x=\"urn:schemas-microsoft-com:office:excel\">\n" +
+					"<v:shape id=\"_x0000_s1025\" style=\"position:absolute;margin-left:0;margin-top:0;width:96pt;height:48pt\"><v:imagedata o:relid=\"rIdPicture\"/><x:ClientData ObjectType=\"Pict\"><x:Anchor>0, 0, 0, 0, 2, 0, 3, 0</x:Anchor></x:ClientData></v:shape>\n" +
+					"<v:shape id=\"_x0000_s1026\" style=\"position:absolute;width:96pt;height:48pt\"><x:ClientData ObjectType=\"Note\"><x:Anchor>3, 0, 500, 0, 5, 0, 504, 0</x:Anchor></x:ClientData></v:shape>\n</xml>")));
+			});
+
+			Assert.Contains("<img width=\"128\" height=\"64\"", xml);
 		}
 	}
 }
