@@ -118,12 +118,12 @@ namespace RallaRen
                 var motionPath = new PptXAnimateMotionPath(m_shapeMotionAnimation.Path);
                 if (motionPath.OrderedPathActions != null)
                 {
-                    // The final LineTo or MoveTo point is the animation's resting position. Path
+                    // The final LineTo, CurveTo or MoveTo point is the animation's resting position. Path
                     // coordinates are fractions of the slide size; for example, X=0.25 on a
                     // 960-pixel-wide slide adds 240 pixels.
                     var motionPathEnd =
                         motionPath.OrderedPathActions.LastOrDefault(
-                            m => m.Type == AnimateMotionActionType.LineTo || m.Type == AnimateMotionActionType.MoveTo);
+                            m => m.Type == AnimateMotionActionType.LineTo || m.Type == AnimateMotionActionType.CurveTo || m.Type == AnimateMotionActionType.MoveTo);
                     if (motionPathEnd != null)
                     {
                         if (motionPathEnd.X.HasValue)

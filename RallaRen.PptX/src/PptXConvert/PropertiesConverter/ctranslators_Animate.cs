@@ -35,19 +35,33 @@ namespace PptXConvert.PropertiesConverter
                 {
                     actions.Add(new PptxAnimateMotionAction() { Type = AnimateMotionActionType.LineTo });
                 }
+                else if (vector == "C")
+                {
+                    actions.Add(new PptxAnimateMotionAction() { Type = AnimateMotionActionType.CurveTo });
+                }
+                else if (vector == "Z")
+                {
+                    actions.Add(new PptxAnimateMotionAction() { Type = AnimateMotionActionType.CloseLoop });
+                }
+                else if (vector == "E")
+                {
+                    actions.Add(new PptxAnimateMotionAction() { Type = AnimateMotionActionType.End });
+                }
                 else
                 {
-                    // A number token before any "M" or "L" leaves the list empty, so Last()
+                    // A number token before any command leaves the list empty, so Last()
                     // throws; the path must open with a command.
                     var lastAction = actions.Last();
                     // Tokens that fail to parse are skipped. The first number fills X, the second
                     // Y, and any further numbers for the same command are dropped, so "M 0.5 0.25
-                    // L 1 0" gives MoveTo(0.5, 0.25) then LineTo(1, 0).
+                    // L 1 0" gives MoveTo(0.5, 0.25) then LineTo(1, 0). A curve's later pairs
+                    // replace the earlier ones, so "C 0 1 1 1 1 0" gives CurveTo(1, 0), its end point.
                     if (double.TryParse(vector, NumberStyles.Float, CultureInfo.InvariantCulture, out double parsedDouble))
                     {
-                        if(!lastAction.X.HasValue)
+                        if(!lastAction.X.HasValue || (lastAction.Type == AnimateMotionActionType.CurveTo && lastAction.Y.HasValue))
                         {
                             lastAction.X = (float)parsedDouble;
+                            lastAction.Y = null;
                         }
                         else if(!lastAction.Y.HasValue)
                         {
