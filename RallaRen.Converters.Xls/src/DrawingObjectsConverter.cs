@@ -40,11 +40,12 @@ namespace RallaRen
             List<IXlsDrawingObject> result = new List<IXlsDrawingObject>(3);
 
             // Recursion starts at the root group and descends into groups whose top-left corner
-            // lies before the range start.
+            // lies outside the range, whose LastRow and LastColumn are exclusive.
             IXlsDrawingObject root = current != null ? current : m_mainGroupObject;
 
             //get starting point object
-            if ((root.Anchor.ColL >= range.FirstColumn) && (root.Anchor.RwT >= range.FirstRow))
+            if ((root.Anchor.ColL >= range.FirstColumn) && (root.Anchor.RwT >= range.FirstRow)
+                && (root.Anchor.ColL < range.LastColumn) && (root.Anchor.RwT < range.LastRow))
             {
                 result.Add(root);
             }

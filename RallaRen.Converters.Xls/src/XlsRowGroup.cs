@@ -189,12 +189,11 @@ namespace RallaRen
                 xmlWriter.WriteAttributeString("file-type","xls");
 
                 bool containsGraphicElement = false;
-                REF sectionRefStructure = null;
-                
-                if (m_rowIdxList[lastProcessedRowIndex] <= m_xlsSheetParent.GetTableDimension().LastRow || i == (sectionColumnIdx.Count - 2))
-                    sectionRefStructure = new REF(m_rowIdxList[0], (System.Math.Max(MaxRowNumber, m_rowIdxList[lastProcessedRowIndex]) + 1), sectionColumnIdx[i], sectionColumnIdx[i+1]);
-                else
-                    sectionRefStructure = new REF(m_rowIdxList[0], m_rowIdxList[lastProcessedRowIndex], sectionColumnIdx[i], sectionColumnIdx[i+1]);
+                // A drawing goes to the section that holds its top-left cell: a row group ends where
+                // the next one starts, and the last row group and column section also take the
+                // drawings past the cells.
+                REF sectionRefStructure = new REF(m_rowIdxList[0], lastProcessedRowIndex + 1 < m_rowIdxList.Count ? m_rowIdxList[lastProcessedRowIndex + 1] : int.MaxValue,
+                    sectionColumnIdx[i], i + 2 < sectionColumnIdx.Count ? sectionColumnIdx[i + 1] : int.MaxValue);
                 
                 foreach(IXlsDrawingObject drawingObject in m_xlsSheetParent.GetDrawingObjectsConverter.GetElementsInRange(sectionRefStructure,null))
                 {

@@ -17,5 +17,15 @@ namespace BinaryFormats.Tests
             string text = Regex.Replace(string.Concat(doc.Pages.Select(p => p.PageXml)), "<[^>]+>", string.Empty);
             Assert.Contains("9:45:00", text);
         }
+
+        [Fact]
+        public void ChartPastTheFirstColumnSectionIsDrawnOnce()
+        {
+            // chart-right.xls: chart.xls with the chart anchored at columns 70-74, so the sheet is
+            // written in two column sections, the second from column 60.
+            Document doc = Engine.Convert("chart-right.xls");
+
+            Assert.Single(Regex.Matches(string.Concat(doc.Pages.Select(p => p.PageXml)), "<chart title=\"Harvest\""));
+        }
     }
 }
