@@ -529,8 +529,8 @@ namespace RallaRen.DocumentConversion.HtmlOutput
             foreach (var element in Elements)
             {
                 // Elements already drawn inside the SVG blocks above are skipped so they do not
-                // appear twice.
-                if (((element is HtmlImage) && (ClipPath != null)) || ((element is Paragraph) && (TextPath != null)))
+                // appear twice; the text path takes the paragraphs of canvases and containers too.
+                if (((element is HtmlImage) && (ClipPath != null)) || ((element is Paragraph || element is Canvas || element is Container) && (TextPath != null)))
                     // Skip image shapes that have been rendered per gvml image clipping and text shapes that have been rendered per text wrapping
                     continue;
                 element.Write(xmlWriter, hctx);
