@@ -131,11 +131,9 @@ namespace Pdf.Tests
         [Fact]
         public void CalculatorFunctionKeepsTheStackOrderThroughIfAndIfelse()
         {
-            Func<string, double> run = CalculatorFunctionValue;
-
             // The inputs 0.2 and 0.8 are pushed in order, so 0.8 is on top.
-            Assert.Equal(0.2, run("{ true { pop } if }"), 6);
-            Assert.Equal(0.8, run("{ false { pop } { exch pop } ifelse }"), 6);
+            Assert.Equal(0.2, CalculatorFunctionValue("{ true { pop } if }"), 6);
+            Assert.Equal(0.8, CalculatorFunctionValue("{ false { pop } { exch pop } ifelse }"), 6);
         }
 
         [Fact]
