@@ -157,6 +157,34 @@ namespace Conversion.Tests
 		}
 
 		[Fact]
+		public void PackageWithABrokenAttachmentLoadsWithoutIt()
+		{
+			Document doc = Engine.ConvertText("Main text");
+			doc.Attachments.Add(Engine.ConvertText("Attached text"));
+			string path = Path.GetTempFileName();
+			try
+			{
+				using (var file = File.Create(path))
+					doc.WriteToStreamImpl(file, "document");
+				using (var zip = new ICSharpCode.SharpZipLib.Zip.ZipFile(path))
+				{
+					zip.BeginUpdate();
+					zip.Delete("document/attachment1/resource.xml");
+					zip.CommitUpdate();
+				}
+
+				Document loaded = Document.LoadDocumentFromXap(path);
+
+				Assert.Empty(loaded.Attachments);
+				loaded.WriteToStreamImpl(new MemoryStream(), "document");
+			}
+			finally
+			{
+				File.Delete(path);
+			}
+		}
+
+		[Fact]
 		public void SettingsScopeClonesKeepTheGlobalsApart()
 		{
 			SettingsScope global = SettingsScope.Manager.GlobalSettings;

@@ -165,9 +165,10 @@ namespace RallaRen.DocumentConversion.InMemoryOutput
                 for (int attachment = 0; attachment < attachmentCount; attachment++)
                 {
                     // Attachments are nested folders under the parent path and load recursively; a
-                    // failed attachment comes back as null and is still added.
+                    // failed attachment comes back as null and is not added.
                     Document loadedAttachment = LoadDocumentFromXapRecImpl(zipInputStream, zipFile, basePath + "/attachment" + (attachment + 1));
-                    loadedDocument.Attachments.Add(loadedAttachment);
+                    if (loadedAttachment != null)
+                        loadedDocument.Attachments.Add(loadedAttachment);
                 }
 
                 return loadedDocument;
