@@ -2402,9 +2402,9 @@ namespace RallaRen
                 RTFTableRow row = table[ table.RowCount - 1 ] as RTFTableRow;
                 _attrs = ( row [ row.CellCount - 1 ] as RTFTableCell ).Attributes.Clone () as BaseObj;
             }
-            else if ( m_cellAttributesOfCurrentRow.Count > 0 )
+            else if ( m_cellAttributesOfCurrentRow.Count > m_cellNo[ m_cellNo.Count - 1 ] )
             {
-                _attrs = m_cellAttributesOfCurrentRow[ 0 ];
+                _attrs = m_cellAttributesOfCurrentRow[ m_cellNo[ m_cellNo.Count - 1 ] ];
                 m_lastLeftCellAttributes = _attrs;
             }
             else
