@@ -38,8 +38,8 @@ namespace RallaRen.DocumentConversion.HtmlOutput
             m_text = HtmlUtils.HtmlEncodeSpecialChars(text);
             if(attributes == null)
             {
-                // With no attributes there is no transform or font id, and Write would fail on
-                // them.
+                // With no attributes there is no transform or font id to read, and Write then
+                // uses the default font.
                 return;
             }
             if(CheckAttributeKey("transform"))
@@ -60,7 +60,7 @@ namespace RallaRen.DocumentConversion.HtmlOutput
             // The horizontal font scale is folded into the transform's M11 before the transform is
             // serialised. GetTSpanStyle applies the scale again afterwards, so calling Write twice
             // compounds it.
-            if (m_transform != null && m_fontResource.ScaleX != 1)
+            if (m_transform != null && (m_fontResource?.ScaleX ?? 1) != 1)
             {
                 m_transform.Matrix = new Matrix(
                     m_transform.Matrix.M11 * m_fontResource.ScaleX, 
@@ -162,9 +162,9 @@ namespace RallaRen.DocumentConversion.HtmlOutput
                 }
             }
             FontFamily fontFamily;
-            // The family name falls back to the default font when it is empty, and the default
-            // font is not listed twice.
-            if(m_fontResource.FamilyName == LayoutInfo.DefaultFontName || string.IsNullOrEmpty(m_fontResource.FamilyName))
+            // The family name falls back to the default font when it is empty or there is no font
+            // resource, and the default font is not listed twice.
+            if(m_fontResource?.FamilyName == LayoutInfo.DefaultFontName || string.IsNullOrEmpty(m_fontResource?.FamilyName))
             {
                 fontFamily = new FontFamily(LayoutInfo.DefaultFontName + FallBackFonts);
             }
@@ -172,17 +172,17 @@ namespace RallaRen.DocumentConversion.HtmlOutput
             {
                 fontFamily = new FontFamily(m_fontResource.FamilyName + ", " + LayoutInfo.DefaultFontName + FallBackFonts);
             }
-            if (m_fontResource.IsBold)
+            if (m_fontResource?.IsBold == true)
             {
                 sb.Append("font-weight : bold;");
             }
-            if (m_fontResource.IsItalic)
+            if (m_fontResource?.IsItalic == true)
             {
                 sb.Append("font-style : italic;");
             }
             // This second scaling happens after the style is built and only affects later uses of
             // the transform.
-            if (m_transform != null && m_fontResource.ScaleX != 1)
+            if (m_transform != null && (m_fontResource?.ScaleX ?? 1) != 1)
             {
                 m_transform.Matrix = new Matrix(
                     m_transform.Matrix.M11 * m_fontResource.ScaleX,
@@ -253,9 +253,12 @@ namespace RallaRen.DocumentConversion.HtmlOutput
         public override void Write(XmlWriter xmlWriter, HtmlRenderingContext hctx)
         {
             var span = new HtmlTag((int) hctx.RenderingMode == (int) Mode.Svg ? "tspan" : "span");
-            // The font resource is resolved at write time; a missing id throws, and a non-font
-            // resource becomes null.
-            m_fontResource = hctx.ResourceMap[m_fontId] as FontResource;
+            // The font resource is resolved at write time; with no font id, an id missing from the
+            // map or a non-font resource it stays null and the text takes the default font.
+            if (m_fontId != null && hctx.ResourceMap.ContainsKey(m_fontId))
+            {
+                m_fontResource = hctx.ResourceMap[m_fontId] as FontResource;
+            }
             span.AddAttribute("class", "BBox");
             // TextElementIndex gives each run a distinct BBox id.
             span.AddAttribute("id", "BBox_" + TextElementIndex.ToString(CultureInfo.InvariantCulture));
