@@ -503,8 +503,8 @@ namespace RallaRen
                             for (int j = 0; j < m_width; j++)
                             {
                                 double L = m_imagePixels[i][j].R / 2.55;
-                                double A = m_imagePixels[i][j].G + labParameters.Amin;
-                                double B = m_imagePixels[i][j].B + labParameters.Bmin;
+                                double A = labParameters.Amin + m_imagePixels[i][j].G * (labParameters.Amax - labParameters.Amin) / 255.0;
+                                double B = labParameters.Bmin + m_imagePixels[i][j].B * (labParameters.Bmax - labParameters.Bmin) / 255.0;
                                 Color color = PDFColor.CieLABtoRGB(L, A, B, labParameters);
                                 m_imagePixels[i][j].A = color.A;
                                 m_imagePixels[i][j].R = color.R;
@@ -1013,8 +1013,8 @@ namespace RallaRen
                     {
                         PDFColorSpaceLabParameters par = m_colorSpace.BaseColorSpace.LabParameters;
                         double L = ((int)m_colorSpace.LookUPTable[i][0]) / 2.55;
-                        double A = ((int)m_colorSpace.LookUPTable[i][1]) + par.Amin;
-                        double B = ((int)m_colorSpace.LookUPTable[i][2]) + par.Bmin;
+                        double A = par.Amin + ((int)m_colorSpace.LookUPTable[i][1]) * (par.Amax - par.Amin) / 255.0;
+                        double B = par.Bmin + ((int)m_colorSpace.LookUPTable[i][2]) * (par.Bmax - par.Bmin) / 255.0;
                         Color color = PDFColor.CieLABtoRGB(L, A, B, par);
                         r = color.R;
                         g = color.G;

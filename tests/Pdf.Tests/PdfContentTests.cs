@@ -212,6 +212,22 @@ namespace Pdf.Tests
         }
 
         [Fact]
+        public void LabImageSamplesAreScaledToTheRange()
+        {
+            // The samples 80 80 80 are L 50.2, a and b 0.4 in the range -100 to 100: nearly the a = b = 0 grey.
+            const string lab = "[/Lab << /WhitePoint [0.9505 1 1.089] /Range [-100 100 -100 100] >>]";
+            Color grey = PDFColor.CieLABtoRGB(0x80 / 2.55, 0, 0, new PDFColorSpaceLabParameters { Xw = 0.9505, Zw = 1.089 });
+            Bitmap direct = ConvertImage(StreamObject("/Type /XObject /Subtype /Image /Width 1 /Height 1 /ColorSpace " + lab + " /BitsPerComponent 8", "\x80\x80\x80"));
+            Bitmap indexed = ConvertImage(StreamObject("/Type /XObject /Subtype /Image /Width 1 /Height 1 /ColorSpace [/Indexed " + lab + " 0 <808080>] /BitsPerComponent 8", "\x00"));
+            foreach (Color pixel in new[] { direct.GetPixel(0, 0), indexed.GetPixel(0, 0) })
+            {
+                Assert.InRange(pixel.R, grey.R - 2, grey.R + 2);
+                Assert.InRange(pixel.G, grey.G - 2, grey.G + 2);
+                Assert.InRange(pixel.B, grey.B - 2, grey.B + 2);
+            }
+        }
+
+        [Fact]
         public void CcittImageWithoutBitsPerComponentIsDecoded()
         {
             // Group 4 data of a 16 x 8 image whose left half is black, then EOFB.
