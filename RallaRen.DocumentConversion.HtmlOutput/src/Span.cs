@@ -254,11 +254,8 @@ namespace RallaRen.DocumentConversion.HtmlOutput
         {
             var span = new HtmlTag((int) hctx.RenderingMode == (int) Mode.Svg ? "tspan" : "span");
             // The font resource is resolved at write time; with no font id, an id missing from the
-            // map or a non-font resource it stays null and the text takes the default font.
-            if (m_fontId != null && hctx.ResourceMap.ContainsKey(m_fontId))
-            {
-                m_fontResource = hctx.ResourceMap[m_fontId] as FontResource;
-            }
+            // map or a non-font resource it is null and the text takes the default font.
+            m_fontResource = m_fontId != null && hctx.ResourceMap.ContainsKey(m_fontId) ? hctx.ResourceMap[m_fontId] as FontResource : null;
             span.AddAttribute("class", "BBox");
             // TextElementIndex gives each run a distinct BBox id.
             span.AddAttribute("id", "BBox_" + TextElementIndex.ToString(CultureInfo.InvariantCulture));
